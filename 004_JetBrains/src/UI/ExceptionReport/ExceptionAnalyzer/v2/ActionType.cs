@@ -1,0 +1,7 @@
+namespace JetBrains.UI.ExceptionReport.ExceptionAnalyzer.v2
+{
+  public enum ActionType
+  {
+    Submit
+  }
+}

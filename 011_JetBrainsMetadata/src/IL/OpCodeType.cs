@@ -1,0 +1,18 @@
+using System;
+
+namespace JetBrains.Metadata.IL
+{
+  /// <summary>
+  /// Categories of IL operation codes; member order sets the underlying values, so reordering
+  /// changes stored or serialized values.
+  /// </summary>
+  [Serializable]
+  public enum OpCodeType
+  {
+    Prefix,
+    Objmodel,
+    Primitive,
+    Macro,
+    Internal
+  }
+}

@@ -1,0 +1,39 @@
+using System;
+using NUnit.Core;
+
+namespace JetBrains.SyneLio.NUnitLauncher
+{
+  /// <summary>
+  /// Passes a test when either filter passes it; the second constructor argument is asked first.
+  /// </summary>
+  [Serializable]
+  public class OrFilter : IFilter
+	{
+    readonly IFilter mySubFilter;
+    readonly IFilter myFilter;
+
+    public OrFilter(IFilter subFilter, IFilter filter)
+    {
+      mySubFilter = subFilter;
+      myFilter = filter;
+    }
+
+    public bool Exclude
+    {
+      get
+      {
+        return false;
+      }
+    }
+
+    public bool Pass(TestSuite suite)
+    {
+      return myFilter.Pass(suite) || mySubFilter.Pass(suite);
+    }
+
+    public bool Pass(TestCase test)
+    {
+      return myFilter.Pass(test) || mySubFilter.Pass(test);
+    }
+  }
+}

@@ -1,0 +1,20 @@
+using JetBrains.TextControl.Util;
+using JetBrains.Util.Logging;
+
+namespace JetBrains.TextControl
+{
+  /// <summary>
+  /// Represents the current error stripe state.
+  /// </summary>
+  public enum ErrorStripeIndicatorState
+  {
+    /// <summary>
+    /// The indicator states run from hidden, through off, invalid and working, to on.
+    /// </summary>
+    HIDDEN,
+    OFF,
+    INVALID,
+    WORKING,
+    ON
+  }
+}

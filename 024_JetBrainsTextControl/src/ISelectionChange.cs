@@ -1,0 +1,18 @@
+using JetBrains.Annotations;
+using JetBrains.DataFlow;
+using JetBrains.Util.Logging;
+
+namespace JetBrains.TextControl
+{
+  /// <summary>
+  /// Details of a selection change on one text control.
+  /// </summary>
+  public interface ISelectionChange
+  {
+    /// <summary>
+    /// Never null; the control whose selection changed.
+    /// </summary>
+    [NotNull]
+    ITextControl TextControl { get; }
+  }
+}

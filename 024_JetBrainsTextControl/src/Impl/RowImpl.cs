@@ -1,0 +1,181 @@
+using System;
+using System.Collections;
+using JetBrains.Annotations;
+using JetBrains.Util;
+using JetBrains.Util.dataStructures.TypedIntrinsics;
+
+namespace JetBrains.TextControl.Impl
+{
+  /// <summary>
+  /// Maps a row's visual columns to document offsets; int entries in the column data are
+  /// row-relative offsets that start a run of one column per character, any other entry is a single
+  /// column with no document character.
+  /// </summary>
+  internal class RowImpl : IRow, IComparer
+  {
+    private readonly bool myIsVirtualSpace;
+
+    [NotNull]
+    [ItemCanBeNull]
+    private readonly ArrayList myColumnData;
+
+    [NotNull]
+    private readonly int[] myColumnIndices;
+
+    private readonly Int32<TextControlColumn> myEOLColumn;
+
+    private int myStartOffset;
+    private int myEndOffset;
+
+    public RowImpl([NotNull] Int32<TextControlLine> index,
+                   [NotNull] [ItemCanBeNull] ArrayList columns,
+                   int startOffset, int endOffset,
+                   bool isVirtualSpace)
+    {
+      Index = index;
+      myStartOffset = startOffset;
+      myEndOffset = endOffset;
+      myColumnData = columns;
+
+      int n = myColumnData.Count;
+      myColumnIndices = new int[n];
+      var prevSpaceColumn = 0;
+      var firstData = 0;
+      for (int i = 0; i < n; i++)
+      {
+        var obj = myColumnData[i];
+        if (obj is int)
+        {
+          // Each int entry advances the column by the characters since the previous int entry;
+          // e.g. entries 0 then 4 put the second run at column 4. Every non-int entry adds exactly
+          // one column.
+          firstData += prevSpaceColumn >= 0 ? (int) obj - prevSpaceColumn : 1;
+          prevSpaceColumn = (int) obj;
+        }
+        myColumnIndices[i] = firstData;
+      }
+
+      var length = myEndOffset - myStartOffset;
+      // The EOL column follows the last run's remaining characters; e.g. entries 0 and 4 with a
+      // length of 10 give column 4 + (10 - 4) = 10.
+      myEOLColumn = (Int32<TextControlColumn>) (firstData + (prevSpaceColumn >= 0 ? length - prevSpaceColumn : 1));
+      myIsVirtualSpace = isVirtualSpace;
+    }
+
+    #region IRowData implementation
+
+    public Int32<TextControlLine> Index { get; set; }
+
+    public Column GetColumn(Int32<TextControlColumn> columnIndex)
+    {
+      if (columnIndex == myEOLColumn)
+        return new Column(VirtualSpaceType.EOL);
+
+      // Columns past EOL have no document character and map to virtual space.
+      if (columnIndex > myEOLColumn)
+        return new Column(VirtualSpaceType.BEYOND_EOL);
+
+      var dataIndex = FindDataIndex((int) columnIndex);
+      var data = myColumnData[dataIndex];
+      // This casts to int, so a column landing on a non-int entry throws here, unlike
+      // GetDocumentOffset, which returns -1.
+      return new Column(myStartOffset + (int) data + (int) columnIndex - myColumnIndices[dataIndex]);
+    }
+
+    private int FindDataIndex(int columnIndex)
+    {
+      var index = Array.BinarySearch(myColumnIndices, columnIndex);
+      if (index >= 0)
+        return index;
+      // On a miss, BinarySearch returns the complement of the next larger index; stepping back one
+      // gives the entry whose run covers this column.
+      var nearIndex = (-index - 1) - 1;
+      return nearIndex;
+    }
+
+    public ColumnType GetColumnType(Int32<TextControlColumn> columnIndex)
+    {
+      if (columnIndex >= myEOLColumn)
+        return ColumnType.VIRTUAL_SPACE;
+
+      var dataIndex = FindDataIndex((int) columnIndex);
+      var data = myColumnData[dataIndex];
+      return ColumnType.DOCUMENT_CHAR;
+    }
+
+    public int GetDocumentOffset(Int32<TextControlColumn> columnIndex)
+    {
+      // EOL and virtual columns have no document offset, so -1 is returned.
+      if (columnIndex >= myEOLColumn)
+        return -1;
+
+      var dataIndex = FindDataIndex((int) columnIndex);
+      var data = myColumnData[dataIndex];
+      if (data is int)
+        return myStartOffset + (int) data + (int) columnIndex - myColumnIndices[dataIndex];
+      return -1;
+    }
+
+    public int StartOffset
+    {
+      get { return myStartOffset; }
+      set { myStartOffset = value; }
+    }
+
+    public int EndOffset
+    {
+      get { return myEndOffset; }
+      set { myEndOffset = value; }
+    }
+
+    public Int32<TextControlColumn> GetColumnCount()
+    {
+      // Rows allowing virtual space report an unbounded column count so the caret can go past the
+      // line end.
+      if (myIsVirtualSpace)
+        return Int32<TextControlColumn>.MaxValue;
+      return GetEOLColumnIndex();
+    }
+
+    public Int32<TextControlColumn> GetEOLColumnIndex()
+    {
+      return myEOLColumn;
+    }
+
+    /// <summary>
+    /// Ordering used when binary-searching the column data by row offset; both arguments are
+    /// unboxed as int.
+    /// </summary>
+    public int Compare(object x, object y)
+    {
+      var xi = (int) x;
+      var yi = (int) y;
+      return xi < yi ? -1 : xi == yi ? 0 : +1;
+    }
+
+    public Int32<TextControlColumn> GetColumnByOffset(int documentOffset)
+    {
+      // Offsets at or past the row end map to the EOL column.
+      if (documentOffset >= myEndOffset)
+        return myEOLColumn;
+
+      var rowOffset = documentOffset - myStartOffset;
+      var index = myColumnData.BinarySearch(rowOffset, this);
+      if (index >= 0)
+        return GetColumnNumber(index, rowOffset);
+
+      var nearValue = (-index - 1) - 1;
+      return GetColumnNumber(nearValue, rowOffset);
+    }
+
+    private Int32<TextControlColumn> GetColumnNumber(int index, int rowOffset)
+    {
+      var obj = myColumnData[index];
+      // A non-int entry occupies one column, so no offset delta applies within it.
+      var delta = obj is int ? rowOffset - (int) obj : 0;
+      return (Int32<TextControlColumn>) (myColumnIndices[index] + delta);
+    }
+
+    #endregion
+  }
+}

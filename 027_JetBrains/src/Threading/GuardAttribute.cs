@@ -1,0 +1,47 @@
+using System;
+
+namespace JetBrains.Threading
+{
+  /// <summary>
+  /// These values are meant for GuardAttribute to mark the guard state a member requires.
+  /// </summary>
+  public enum Rgc
+  {
+    // Условно назовём "guarded" – защищённым любой примитив синхронизации.
+    Guarded = 0,
+    /// <summary>Invariant members never require structural write access be performed atomically. In other words, there is not operation which should always be performed together with this member to preserve a valid structural state invariant.</summary>
+    Invariant = 1,
+    /// <summary>Special members are allowed to break state invariant (that's what atomicity is about) or do something unusual with guard. See the method description.</summary>
+    Special = 2
+  }
+
+  /// <summary>
+  /// Specifies the required reentrancy guard state for a member.
+  /// Should be used in conjunction with <see cref="IReentrancyGuard"/>.
+  /// </summary>
+  public sealed class GuardAttribute : Attribute
+  {
+    #region .ctor
+
+    public GuardAttribute(Rgc context)
+    {
+      _context = context;
+    }
+
+    #endregion
+
+    #region API
+
+    /// <summary>
+    /// Guard context for the annotated member.
+    /// </summary>
+    public Rgc Context
+    {
+      get { return _context; }
+    }
+
+    #endregion
+
+    private readonly Rgc _context;
+  }
+}

@@ -1,0 +1,34 @@
+using JetBrains.Application;
+using JetBrains.Application.Env;
+using JetBrains.CommandLine.Common;
+using JetBrains.DataFlow;
+using JetBrains.Util;
+
+namespace JetBrains.CommandLine.DupFinder
+{
+  /// <summary>
+  /// Lets the product start only under SyneLio or a functional test. The value is fixed at
+  /// construction and made read-only, so every caller gets this same property.
+  /// </summary>
+  [EnvironmentComponent(Sharing.Product)]
+  public class DupFinderCanBeStartedComponent : IProductCanBeStarted
+  {
+    private readonly IProperty<bool> myCanBeStarted;
+
+    public DupFinderCanBeStartedComponent(Lifetime lifetime)
+    {
+      myCanBeStarted = new Property<bool>(lifetime, "DupFinderCanBeStarted",
+        ConfiguraionUtils.IsRunningUnderSyneLio || ConfiguraionUtils.IsRunningUnderFuncTest).EnsureReadonly(new StandardPreconditions.ReadonlyToken("DupFinderCanBeStarted.Readonly"));
+    }
+
+    public double Priority
+    {
+      get { return ProductCanBeStartedPriorityThresholds.Licensing; }
+    }
+
+    public IProperty<bool> CreateCanBeStarted(Lifetime lifetime)
+    {
+      return myCanBeStarted;
+    }
+  }
+}

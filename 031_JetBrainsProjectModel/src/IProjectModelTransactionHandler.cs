@@ -1,0 +1,8 @@
+namespace JetBrains.ProjectModel {
+	/// <summary>
+	/// Receives each action made in a transaction.
+	/// </summary>
+	public interface IProjectModelTransactionHandler {
+		void RegisterNewChange(ITransactionAction transactionAction);
+	}
+}

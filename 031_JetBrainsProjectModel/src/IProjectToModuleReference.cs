@@ -1,0 +1,12 @@
+using JetBrains.ProjectModel.Model2.References;
+
+namespace JetBrains.ProjectModel {
+  /// <summary>
+  /// A reference from a project to a module, with its build options.
+  /// </summary>
+  public interface IProjectToModuleReference : IProjectElement, IModuleToModuleReference {
+    bool CopyLocal { get; set; }
+    bool EmbedInteropTypes { get; set; }
+    string AliasList { get; set; }
+  }
+}

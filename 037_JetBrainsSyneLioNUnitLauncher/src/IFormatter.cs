@@ -1,0 +1,15 @@
+using JetBrains.SyneLio.NUnitCommon.NUnit;
+using JetBrains.SyneLio.TestRunnerCommon.Util;
+using NUnit.Core;
+using log4net;
+
+namespace JetBrains.SyneLio.NUnitLauncher
+{
+  /// <summary>
+  /// Formats a test result with the configured formatters.
+  /// </summary>
+  public interface IFormatter
+  {
+    void FormatResult(NUnitTestArguments testElement, TestResult result, NUnitFormatter[] formatters);
+  }
+}

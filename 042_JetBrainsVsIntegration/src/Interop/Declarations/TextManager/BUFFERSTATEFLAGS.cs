@@ -1,0 +1,17 @@
+using System;
+
+namespace JetBrains.VsIntegration.Interop.Declarations.TextManager
+{
+  /// <summary>
+  /// Bit flags; BSF_RESERVED covers every bit above the low three, so 4294967288 is 0xFFFFFFF8.
+  /// </summary>
+  [Flags]
+  public enum BUFFERSTATEFLAGS : uint
+  {
+    BSF_USER_READONLY = 1,
+    BSF_FILESYS_READONLY = 2,
+    BSF_MODIFIED = 4,
+    BSF_SUPPRESS_UI = 8,
+    BSF_RESERVED = 4294967288,
+  }
+}
