@@ -1,0 +1,15 @@
+#!/bin/bash
+# The README's test command: installs what the machine lacks, builds Program.sln, runs all tests.
+set -e
+cd "$(dirname "$0")/.."
+need=""
+for p in mono-complete xvfb libnunit-cil-dev nunit-console; do
+  dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
+done
+if [ -n "$need" ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
+fi
+export MONO_IOMAP=all
+dotnet build Program.sln -nologo -v q
+xvfb-run -a dotnet test Program.sln --no-build -nologo
