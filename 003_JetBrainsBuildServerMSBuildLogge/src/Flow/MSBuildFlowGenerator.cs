@@ -43,7 +43,7 @@ namespace JetBrains.BuildServer.MSBuildLoggers.Flow
         myLogger = logger;
         // The Open event is sent as soon as the object exists, so every instance must be disposed
         // or the flow stays open.
-        myTask.LogCustomAction(new FlowEvent(FlowId, FlowAction.Open));
+        myTask.LogCustomAction(new FlowEvent(FlowId, FlowAction.START));
       }
 
       public string FlowId
@@ -62,7 +62,7 @@ namespace JetBrains.BuildServer.MSBuildLoggers.Flow
 
       public void Dispose()
       {
-        myTask.LogCustomAction(new FlowEvent(FlowId, FlowAction.Close));
+        myTask.LogCustomAction(new FlowEvent(FlowId, FlowAction.FINISH));
       }
     }
   }
