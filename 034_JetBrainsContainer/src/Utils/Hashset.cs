@@ -7,7 +7,7 @@ namespace JetBrains.Container.Utils
     /// Set of objects backed by a Hashtable; keys are the members and the stored value is ignored.
     /// Adding a duplicate overwrites and keeps one entry.
     /// </summary>
-    internal class Hashset
+    public class Hashset
     {
         private readonly Hashtable myValues = new Hashtable();
 
