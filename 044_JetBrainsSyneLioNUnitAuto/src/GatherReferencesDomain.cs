@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using JetBrains.Container;
+using JetBrains.Container.Utils;
 using JetBrains.SyneLio.NUnitCommon.NUnit;
 using JetBrains.SyneLio.Utils;
 

@@ -29,8 +29,8 @@ namespace JetBrains.SyneLio.GenericProcessSupport
     /// Defaults apply when neither XML nor build properties supply a value: x86 bitness, any
     /// runtime, and null path and command line.
     /// </summary>
-    private PlatformType myBitness = PlatformType.x86;
-    private PlatformVersion myRuntimeVersion = PlatformVersion.Any;
+    private PlatformType myBitness = PlatformType.X86;
+    private PlatformVersion myRuntimeVersion = PlatformVersion.Default;
     private string myExtraCommandline;
 
     [XmlElement("path"), PropertyBind(PropertyType.System, "proc_path")]
