@@ -305,7 +305,7 @@ namespace JetBrains.UI.Interop
           hdc = graphics.GetHdc();
           // WM_PRINT asks the window to draw its client area, non-client area, background and
           // children into the bitmap's DC.
-          User32Dll.SendMessageW(window.Handle.Instance(), WindowsMessage.WM_PRINT, hdc, new IntPtr((int) (WindowsMessageFlags.PRF_CHILDREN | WindowsMessageFlags.PRF_CLIENT | WindowsMessageFlags.PRF_NONCLIENT | WindowsMessageFlags.PRF_ERASEBKGND)));
+          User32Dll.SendMessageW(window.Handle.Instance(), WindowsMessages.WM_PRINT, hdc, new IntPtr((int) (WindowsMessageFlags.PRF_CHILDREN | WindowsMessageFlags.PRF_CLIENT | WindowsMessageFlags.PRF_NONCLIENT | WindowsMessageFlags.PRF_ERASEBKGND)));
         }
         finally
         {

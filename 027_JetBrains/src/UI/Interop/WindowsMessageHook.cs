@@ -618,7 +618,7 @@ namespace JetBrains.UI.Interop
             // Parents are read once at registration; a window reparented later does not get its
             // new ancestors, which is why ReceivedIncludingParents is marked obsolete.
             IntPtr parenthwnd = window;
-            while ((parenthwnd = Win32Declarations.GetAncestor(parenthwnd, GetAncestorFlags.Parent)) != IntPtr.Zero)
+            while ((parenthwnd = Win32Declarations.GetAncestor(parenthwnd, GetAncestorFlags.GA_PARENT)) != IntPtr.Zero)
               AddRemoveHookEntry(new WindowsMessageHookEntry(parenthwnd, window, message, handler, handlerOriginal), addremove);
             break;
           case AddRemove.Remove:

@@ -1,0 +1,43 @@
+using System;
+using System.Drawing;
+using System.Runtime.InteropServices;
+
+namespace JetBrains.Interop.WinApi
+{
+  [StructLayout(LayoutKind.Sequential)]
+  public struct POINT
+  {
+    public int x;
+    public int y;
+
+    public POINT(int X, int Y)
+    {
+      x = X;
+      y = Y;
+    }
+
+    public static implicit operator Point(POINT pt)
+    {
+      return new Point(pt.x, pt.y);
+    }
+
+    public static implicit operator POINT(Point pt)
+    {
+      return new POINT(pt.X, pt.Y);
+    }
+
+    /// <summary>
+    /// Unpacks a point from a message lParam as GET_X_LPARAM/GET_Y_LPARAM do: signed low and high words.
+    /// </summary>
+    public static explicit operator POINT(IntPtr lParam)
+    {
+      var value = unchecked((int)lParam.ToInt64());
+      return new POINT((short)(value & 0xFFFF), (short)((value >> 16) & 0xFFFF));
+    }
+
+    public override string ToString()
+    {
+      return new Point(x, y).ToString();
+    }
+  }
+}

@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using JetBrains.Interop.WinApi.Declarations.Structures;
+
+namespace JetBrains.Interop.WinApi
+{
+  /// <summary>
+  /// Raw P/Invoke over user32; window handles are untyped pointers. <see cref="Helpers"/> holds the
+  /// managed-friendly wrappers over these calls.
+  /// </summary>
+  public static class User32Dll
+  {
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe IntPtr DispatchMessageW(MSG* lpmsg);
+
+    /// <summary>
+    /// bEnable is a BOOL; returns nonzero if the window was disabled before the call.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe int EnableWindow(void* hWnd, int bEnable);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe int EnumWindows(EnumWindowsProc lpEnumFunc, IntPtr lParam);
+
+    /// <summary>
+    /// Exists in 64-bit user32 only; a 32-bit process gets EntryPointNotFoundException.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe IntPtr GetWindowLongPtrW(void* hWnd, GetWindowLongOffsets nIndex);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe IntPtr SetWindowLongPtrW(void* hWnd, GetWindowLongOffsets nIndex, IntPtr dwNewLong);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe uint GetWindowThreadProcessId(void* hWnd, uint* lpdwProcessId);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe int IsWindow(void* hWnd);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe int IsWindowVisible(void* hWnd);
+
+    /// <summary>
+    /// uType is a combination of <see cref="MessageBoxFlags"/>; the result is a <see cref="DialogBoxCommandId"/>, or 0 on failure.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe int MessageBoxW(void* hWnd, string lpText, string lpCaption, uint uType);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe int PeekMessageW(MSG* lpMsg, void* hWnd, uint wMsgFilterMin, uint wMsgFilterMax, uint wRemoveMsg);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe int PostMessageW(void* hWnd, WindowsMessages Msg, IntPtr wParam, IntPtr lParam);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe IntPtr SendMessageW(void* hWnd, WindowsMessages Msg, IntPtr wParam, IntPtr lParam);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe int TranslateMessage(MSG* lpMsg);
+
+    /// <summary>
+    /// A null rectangle validates the whole client area.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe int ValidateRect(void* hWnd, RECT* lpRect);
+
+    public delegate int EnumWindowsProc(IntPtr hwnd, IntPtr lParam);
+
+    /// <summary>
+    /// Managed-friendly wrappers: handles as <see cref="IntPtr"/>, BOOLs as <see cref="bool"/>.
+    /// </summary>
+    public static class Helpers
+    {
+      public static unsafe bool IsWindow(IntPtr hwnd)
+      {
+        return User32Dll.IsWindow((void*)hwnd) != 0;
+      }
+
+      public static unsafe bool IsWindowVisible(IntPtr hwnd)
+      {
+        return User32Dll.IsWindowVisible((void*)hwnd) != 0;
+      }
+
+      /// <summary>
+      /// Lists the top-level windows of all processes on the current desktop, in Z order.
+      /// </summary>
+      public static List<IntPtr> GetTopLevelWindowHandles()
+      {
+        var result = new List<IntPtr>();
+        EnumWindowsProc callback = (hwnd, lParam) =>
+          {
+            result.Add(hwnd);
+            return 1;
+          };
+        EnumWindows(callback, IntPtr.Zero);
+        GC.KeepAlive(callback);
+        return result;
+      }
+
+      public static unsafe int GetWindowProcessId(IntPtr hwnd)
+      {
+        uint processId = 0;
+        GetWindowThreadProcessId((void*)hwnd, &processId);
+        return (int)processId;
+      }
+
+      public static unsafe bool PostMessage(IntPtr hwnd, WindowsMessages message, IntPtr wParam, IntPtr lParam)
+      {
+        return PostMessageW((void*)hwnd, message, wParam, lParam) != 0;
+      }
+
+      /// <summary>
+      /// Sets or clears the given extended style bits, leaving the other bits as they are.
+      /// </summary>
+      public static unsafe void SetWindowExStyle(void* hwnd, WindowExStyles style, bool set)
+      {
+        var old = (WindowExStyles)(ulong)GetWindowLongPtrW(hwnd, GetWindowLongOffsets.GWL_EXSTYLE);
+        var updated = set ? old | style : old & ~style;
+        if (updated != old)
+          SetWindowLongPtrW(hwnd, GetWindowLongOffsets.GWL_EXSTYLE, (IntPtr)(long)(ulong)updated);
+      }
+    }
+  }
+}

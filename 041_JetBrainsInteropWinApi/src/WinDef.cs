@@ -1,0 +1,17 @@
+using System;
+
+namespace JetBrains.Interop.WinApi
+{
+  public static class WinDef
+  {
+    /// <summary>
+    /// The handle value (-1) that CreateFile, CreateToolhelp32Snapshot and the like return on failure.
+    /// </summary>
+    public static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
+
+    /// <summary>
+    /// The largest timer interval, in milliseconds, that SetTimer accepts (0x7FFFFFFF).
+    /// </summary>
+    public const int USER_TIMER_MAXIMUM = 0x7FFFFFFF;
+  }
+}

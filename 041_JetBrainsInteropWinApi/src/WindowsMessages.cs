@@ -1,0 +1,35 @@
+namespace JetBrains.Interop.WinApi
+{
+  /// <summary>
+  /// Window message codes with their winuser.h values. OCM_ codes are reflected messages: OCM__BASE (WM_USER + 0x1C00) plus the message.
+  /// </summary>
+  public enum WindowsMessages : uint
+  {
+    WM_NULL = 0x0000,
+    WM_CREATE = 0x0001,
+    WM_MOVE = 0x0003,
+    WM_SIZE = 0x0005,
+    WM_SETREDRAW = 0x000B,
+    WM_CLOSE = 0x0010,
+    WM_WINDOWPOSCHANGING = 0x0046,
+    WM_WINDOWPOSCHANGED = 0x0047,
+    WM_PARENTNOTIFY = 0x0210,
+    WM_PRINT = 0x0317,
+    WM_USER = 0x0400,
+    OCM_PARENTNOTIFY = 0x2000 + WM_PARENTNOTIFY,
+  }
+
+  /// <summary>
+  /// The lParam drawing options of WM_PRINT.
+  /// </summary>
+  [System.Flags]
+  public enum WindowsMessageFlags : uint
+  {
+    PRF_CHECKVISIBLE = 0x00000001,
+    PRF_NONCLIENT = 0x00000002,
+    PRF_CLIENT = 0x00000004,
+    PRF_ERASEBKGND = 0x00000008,
+    PRF_CHILDREN = 0x00000010,
+    PRF_OWNED = 0x00000020,
+  }
+}
