@@ -3,6 +3,7 @@ using System.Collections;
 using JetBrains.BuildServer.CommonLoggers;
 using JetBrains.BuildServer.CommonLoggers.Messages;
 using JetBrains.BuildServer.CommonLoggers.Util;
+using JetBrains.Annotations;
 using JetBrains.Container;
 using JetBrains.SyneLio.NUnitCommon;
 using JetBrains.SyneLio.NUnitCommon.NUnit;

@@ -1,5 +1,4 @@
 using JetBrains.SyneLio.NUnitCommon.NUnit;
-using JetBrains.SyneLio.TestRunnerCommon.Util;
 using NUnit.Core;
 using log4net;
 

@@ -184,6 +184,7 @@ namespace JetBrains.SyneLio.NUnitLauncher
     {
       switch (ProcessTestResult(result))
       {
+        case TestRunResult.ExceptionErrored:
         case TestRunResult.Failed:
           String message = CreateTestProblemMessage(result);
           myLogger.TestProblemMessage(DateTime.Now, myRunningTest,

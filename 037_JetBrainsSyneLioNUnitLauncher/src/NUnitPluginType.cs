@@ -1,7 +1,6 @@
 #region
 
 using JetBrains.Container;
-using JetBrains.Container.impl;
 using JetBrains.SyneLio.NUnitCommon.NUnit;
 using log4net;
 

@@ -13,6 +13,8 @@ using NUnit.Core;
 using NUnit.Core.Filters;
 using NUnit.Core.Extensibility;
 using NUnit.Util;
+using AssemblyHelper = JetBrains.SyneLio.Utils.AssemblyHelper;
+using AssemblyResolver = JetBrains.SyneLio.Utils.AssemblyResolver;
 
 namespace JetBrains.SyneLio.NUnitLauncher
 {

@@ -2,13 +2,11 @@ using System;
 using System.Collections;
 using JetBrains.BuildServer.CommonLoggers.Messages;
 using JetBrains.Container;
-using JetBrains.JetNUnitCSAddin.Client.Utils;
 using JetBrains.SyneLio.NUnitCommon.Arguments;
 using log4net;
 using JetBrains.SyneLio.Utils;
 using JetBrains.SyneLio.Utils.Runtime;
 using JetBrains.SyneLio.NUnitCommon.NUnit;
-using ALogger = JetBrains.BuildServer.CommonLoggers.ILogger;
 
 namespace JetBrains.SyneLio.NUnitLauncher
 {

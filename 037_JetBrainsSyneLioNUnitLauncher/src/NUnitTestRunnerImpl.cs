@@ -2,13 +2,11 @@ using System;
 using System.IO;
 using JetBrains.BuildServer.CommonLoggers.Messages;
 using JetBrains.Container;
-using JetBrains.JetNUnitCSAddin.Client.Utils;
 using JetBrains.SyneLio.NUnitCommon;
 using JetBrains.SyneLio.NUnitCommon.Arguments;
 using JetBrains.SyneLio.NUnitCommon.NUnit;
 using log4net;
 using JetBrains.SyneLio.Utils;
-using ALogger = JetBrains.BuildServer.CommonLoggers.ILogger;
 
 namespace JetBrains.SyneLio.NUnitLauncher
 {

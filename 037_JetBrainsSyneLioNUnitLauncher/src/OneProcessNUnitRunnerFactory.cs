@@ -1,7 +1,6 @@
 using JetBrains.BuildServer.CommonLoggers.Messages;
 using JetBrains.SyneLio.Utils.Runtime;
 using JetBrains.Container;
-using JetBrains.Container.impl;
 using JetBrains.SyneLio.NUnitCommon;
 using JetBrains.SyneLio.NUnitCommon.Arguments;
 using JetBrains.SyneLio.NUnitCommon.NUnitFactory;

@@ -1,6 +1,5 @@
 using System;
 using JetBrains.BuildServer.CommonLoggers.Messages;
-using JetBrains.JetNUnitCSAddin.Client.Utils;
 using NUnit.Core;
 using log4net;
 using JetBrains.SyneLio.NUnitCommon.Arguments;

@@ -1,6 +1,5 @@
 using JetBrains.Container;
 using JetBrains.SyneLio.NUnitCommon.Arguments;
-using JetBrains.JetNUnitCSAddin.Client.Utils;
 using JetBrains.SyneLio.NUnitCommon.NUnit;
 
 namespace JetBrains.SyneLio.NUnitLauncher

@@ -31,7 +31,7 @@ namespace JetBrains.SyneLio.NUnitLauncher
       // Any value containing the recently-failed marker selects that mode; null or anything else
       // means all tests.
       myMode = groupTestsMode == null || !StringUtil.Contains(groupTestsMode, RECENTLY_FAILED_VALUE)
-               ? RiskGroupMode.ALL_TESTS
+               ? RiskGroupMode.DISABLED
                : RiskGroupMode.RECENTLY_FAILED;
       LOG.Info("Recently failed tests mode: " + myMode);
       String riskTestFileParam = util.GetBuildParameter(RECENTLY_FAILED_TESTS_FILE_PARAM);

@@ -7,6 +7,7 @@ namespace JetBrains.SyneLio.NUnitLauncher
   {
     Success,
     Failed,
-    Ignored
+    Ignored,
+    ExceptionErrored
   }
 }

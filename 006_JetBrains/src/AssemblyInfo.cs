@@ -1,0 +1,3 @@
+using JetBrains.Container;
+
+[assembly: AssemblyWithComponents]
