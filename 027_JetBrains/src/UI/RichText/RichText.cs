@@ -1,0 +1,236 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Text;
+using System.Windows.Forms;
+using System.Xml;
+
+namespace JetBrains.UI.RichText
+{
+  /// <summary>
+  /// A line of text made of runs, each in its own <see cref="TextStyle"/>. Append changes the instance; Trim, Split and the like
+  /// return new ones.
+  /// </summary>
+  public class RichText
+  {
+    private readonly List<RichString> myParts = new List<RichString>();
+    private readonly StringBuilder myText = new StringBuilder();
+
+    private const TextFormatFlags ourFormatFlags = TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine;
+
+    public RichText()
+    {
+    }
+
+    public RichText(string text)
+      : this(text, TextStyle.Default)
+    {
+    }
+
+    public RichText(string text, TextStyle style)
+    {
+      Append(text, style);
+    }
+
+    /// <summary>
+    /// A new empty instance on each call, since a rich text can be appended to.
+    /// </summary>
+    public static RichText Empty
+    {
+      get { return new RichText(); }
+    }
+
+    public string Text
+    {
+      get { return myText.ToString(); }
+    }
+
+    public int Length
+    {
+      get { return myText.Length; }
+    }
+
+    public bool IsEmpty
+    {
+      get { return myText.Length == 0; }
+    }
+
+    public static implicit operator RichText(string text)
+    {
+      return new RichText(text);
+    }
+
+    /// <summary>
+    /// Adds a run at the end; an empty or null string adds nothing.
+    /// </summary>
+    public RichText Append(string text, TextStyle style)
+    {
+      if (string.IsNullOrEmpty(text))
+        return this;
+      myParts.Add(new RichString(text, style));
+      myText.Append(text);
+      return this;
+    }
+
+    public RichText Append(RichText text)
+    {
+      if (text == null)
+        throw new ArgumentNullException("text");
+      foreach (RichString part in text.GetFormattedParts())
+        Append(part.Text, part.Style);
+      return this;
+    }
+
+    public IList<RichString> GetFormattedParts()
+    {
+      return myParts.AsReadOnly();
+    }
+
+    /// <summary>
+    /// The characters from start on, with their styles.
+    /// </summary>
+    public RichText Substring(int start, int length)
+    {
+      if (start < 0 || start > Length)
+        throw new ArgumentOutOfRangeException("start", start, "The start must be within the text.");
+      if (length < 0 || start + length > Length)
+        throw new ArgumentOutOfRangeException("length", length, "The range must be within the text.");
+
+      var result = new RichText();
+      int offset = 0;
+      foreach (RichString part in myParts)
+      {
+        int from = Math.Max(start, offset);
+        int to = Math.Min(start + length, offset + part.Text.Length);
+        if (from < to)
+          result.Append(part.Text.Substring(from - offset, to - from), part.Style);
+        offset += part.Text.Length;
+      }
+      return result;
+    }
+
+    /// <summary>
+    /// Cuts the text in two at the given position: the characters before it and the rest.
+    /// </summary>
+    public RichText[] Split(int position)
+    {
+      return new[] {Substring(0, position), Substring(position, Length - position)};
+    }
+
+    public RichText TrimStart()
+    {
+      string text = Text;
+      int start = text.Length - text.TrimStart().Length;
+      return Substring(start, Length - start);
+    }
+
+    public RichText TrimEnd()
+    {
+      return Substring(0, Text.TrimEnd().Length);
+    }
+
+    public RichText Trim()
+    {
+      return TrimStart().TrimEnd();
+    }
+
+    /// <summary>
+    /// The size of the text drawn on one line with the font of the render parameters, each run in its own font style.
+    /// </summary>
+    public Size GetSize(Graphics g, RenderParams renderParams)
+    {
+      if (g == null)
+        throw new ArgumentNullException("g");
+      if (renderParams == null)
+        throw new ArgumentNullException("renderParams");
+
+      int width = 0;
+      int height = renderParams.Font.Height;
+      foreach (RichString part in myParts)
+      {
+        Size size = MeasurePart(g, renderParams, part.Text, part.Style);
+        width += size.Width;
+        height = Math.Max(height, size.Height);
+      }
+      return new Size(width, height);
+    }
+
+    /// <summary>
+    /// The index of the character under the horizontal position x (from the left of the text), or <see cref="Length"/> when x is past its end.
+    /// </summary>
+    public int GetIndexFromPoint(Graphics g, RenderParams renderParams, int x)
+    {
+      if (g == null)
+        throw new ArgumentNullException("g");
+      if (renderParams == null)
+        throw new ArgumentNullException("renderParams");
+
+      int index = 0;
+      int left = 0;
+      foreach (RichString part in myParts)
+      {
+        int partWidth = MeasurePart(g, renderParams, part.Text, part.Style).Width;
+        if (left + partWidth <= x)
+        {
+          left += partWidth;
+          index += part.Text.Length;
+          continue;
+        }
+        // The character under x is the first one whose end lies past x.
+        for (int i = 1; i <= part.Text.Length; i++)
+        {
+          if (left + MeasurePart(g, renderParams, part.Text.Substring(0, i), part.Style).Width > x)
+            return index + i - 1;
+        }
+        return index + part.Text.Length;
+      }
+      return index;
+    }
+
+    private static Size MeasurePart(Graphics g, RenderParams renderParams, string text, TextStyle style)
+    {
+      if (text.Length == 0)
+        return Size.Empty;
+      using (var font = new Font(renderParams.Font, renderParams.Font.Style | renderParams.FontStyle | style.FontStyle))
+      {
+        if (renderParams.TextRenderingMethod == TextRenderingMethod.Gdi)
+          return TextRenderer.MeasureText(g, text, font, new Size(int.MaxValue, int.MaxValue), ourFormatFlags);
+        using (var format = (StringFormat)StringFormat.GenericTypographic.Clone())
+        {
+          format.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces | StringFormatFlags.NoWrap;
+          SizeF size = g.MeasureString(text, font, PointF.Empty, format);
+          return new Size((int)Math.Ceiling(size.Width), (int)Math.Ceiling(size.Height));
+        }
+      }
+    }
+
+    public void Dump(XmlWriter writer)
+    {
+      writer.WriteStartElement("RichText");
+      foreach (RichString part in myParts)
+      {
+        writer.WriteStartElement("RichString");
+        writer.WriteAttributeString("Text", part.Text);
+        part.Style.Dump(writer);
+        writer.WriteEndElement();
+      }
+      writer.WriteEndElement();
+    }
+
+    /// <summary>
+    /// The runs as XML, for diagnostics.
+    /// </summary>
+    public string DumpToString()
+    {
+      var builder = new StringBuilder();
+      using (XmlWriter writer = XmlWriter.Create(builder, JetBrains.Util.XmlWriterEx.WriterSettings))
+        Dump(writer);
+      return builder.ToString();
+    }
+
+    public override string ToString()
+    {
+      return Text;
+    }
+  }
+}

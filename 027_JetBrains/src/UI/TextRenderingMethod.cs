@@ -1,0 +1,20 @@
+namespace JetBrains.UI
+{
+  /// <summary>
+  /// How text is measured and drawn: through GDI (<see cref="System.Windows.Forms.TextRenderer"/>) or through GDI+ (<see cref="System.Drawing.Graphics"/>).
+  /// </summary>
+  public enum TextRenderingMethod
+  {
+    Gdi,
+    GdiPlus,
+  }
+
+  /// <summary>
+  /// How <see cref="RenderParams.ExpectedBackgroundColorHint"/> is applied when choosing readable text colors.
+  /// </summary>
+  public enum ExpectedBackgroundColorHintMode
+  {
+    Basic,
+    Override,
+  }
+}
