@@ -61,7 +61,7 @@ namespace JetBrains.SyneLio.NUnitLauncher
 
     public void LoadTest(string testAssembly, string testName, TestRunner runner)
     {
-      var package = new TestPackage(Path.GetFileName(testAssembly), new[] { testAssembly });
+      var package = new TestPackage(Path.GetFileName(testAssembly), new[] { Path.GetFullPath(testAssembly) });
       if (!runner.Load(package))
         throw new WarningException("Failed to load test assembly " + testAssembly);
     }

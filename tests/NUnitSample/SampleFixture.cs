@@ -13,7 +13,7 @@ namespace NUnitSample
       Assert.AreEqual(4, 2 + 2);
     }
 
-    [Test]
+    [Test, Category("Failing")]
     public void Fails()
     {
       Assert.AreEqual(5, 2 + 2, "two and two");
