@@ -1,8 +1,6 @@
 using JetBrains.BuildServer.CommonLoggers.Binder;
 using JetBrains.Container;
 using JetBrains.SyneLio.NUnitCommon.Arguments;
-using JetBrains.SyneLio.NUnitCommon.Base;
-using JetBrains.SyneLio.NUnitCommon.Consts;
 using JetBrains.SyneLio.Utils.Runtime;
 using JetBrains.BuildServer.NAntLoggers.CommandLine.Implicit;
 
@@ -54,7 +52,7 @@ namespace JetBrains.SyneLio.GenericProcessSupport
       // These run-level platform values are fixed. The bitness and runtime actually used come from
       // the plugin arguments saved below.
       argz.PlatformType = PlatformType.MSIL;
-      argz.PlatformVersion = PlatformVersion.Clr10;
+      argz.PlatformVersion = PlatformVersion.VER_10;
       argz.AddPlugin(myType.Save(Arguments));
       return argz;
     }

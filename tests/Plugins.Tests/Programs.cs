@@ -19,11 +19,21 @@ namespace Plugins.Tests
 
     public static int Run(string exe, out string output, params string[] args)
     {
+      return RunWith(null, null, exe, out output, args);
+    }
+
+    /// <summary>
+    /// With an environment variable set for the program.
+    /// </summary>
+    public static int RunWith(string variable, string value, string exe, out string output, params string[] args)
+    {
       var info = new ProcessStartInfo("mono", Quote(Path(exe)) + " " + string.Join(" ", Array.ConvertAll(args, Quote)));
       info.UseShellExecute = false;
       info.RedirectStandardOutput = true;
       info.RedirectStandardError = true;
       info.WorkingDirectory = Root;
+      if (variable != null)
+        info.EnvironmentVariables[variable] = value;
       var text = new StringBuilder();
       using (var process = new Process {StartInfo = info})
       {

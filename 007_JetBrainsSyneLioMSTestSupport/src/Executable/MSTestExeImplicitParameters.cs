@@ -34,10 +34,10 @@ namespace JetBrains.SyneLio.MSTestSupport.Executable
     public ITestRunArguments CreateArguments()
     {
       var argz = new TestRunArguments();
-      argz.PlatformType = PlatformType.DotNET;
+      argz.PlatformType = PlatformType.MSIL;
       // A fixed .NET platform and version are recorded for the launcher; the external process
       // reports its own platform separately.
-      argz.PlatformVersion = PlatformVersion.NET10;
+      argz.PlatformVersion = PlatformVersion.VER_10;
 
       argz.AddPlugin(myType.Save(Arguments));
       return argz;
