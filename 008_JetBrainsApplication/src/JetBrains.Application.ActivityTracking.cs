@@ -549,12 +549,12 @@ namespace JetBrains.Application.License
         void SaveLicense(JetBrains.Application.License.LicenseData license, JetBrains.Util.DataStructures.ISettingsTable settings);
         string ProductFamily { get; }
         int Version { get; }
-        string GetLicenseServerEdition(JetBrains.Application.License.ProductEdition edition);
-        System.Collections.Generic.IEnumerable<JetBrains.Application.License.ProductEdition> Editions { get; }
+        string GetLicenseServerEdition(JetBrains.Application.ProductEdition edition);
+        System.Collections.Generic.IEnumerable<JetBrains.Application.ProductEdition> Editions { get; }
         /// <summary>
         /// The descriptor is passed along with the numeric code when decoding an edition.
         /// </summary>
-        JetBrains.Application.License.ProductEdition DecodeProductEdition(int editionCode, IApplicationDescriptor descriptor);
+        JetBrains.Application.ProductEdition DecodeProductEdition(int editionCode, IApplicationDescriptor descriptor);
     }
 }
 

@@ -6,7 +6,7 @@ using System.Linq;
 using JetBrains.Annotations;
 using JetBrains.Build.AllAssemblies;
 
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Util;
 
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Reflection;
 using JetBrains.Application;
 using JetBrains.Application.Env;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Parts;
 using JetBrains.DataFlow;
 using JetBrains.Util;

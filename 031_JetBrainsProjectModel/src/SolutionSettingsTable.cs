@@ -1,6 +1,6 @@
 using System;
 using JetBrains.Application.Configuration;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 
 namespace JetBrains.ProjectModel
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 using JetBrains.Application;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.UI.PopupMenu;
 using JetBrains.UI.PopupWindowManager;
 using JetBrains.Annotations;

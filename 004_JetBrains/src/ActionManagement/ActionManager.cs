@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using System.Xml;
 using JetBrains.Annotations;
 using JetBrains.Application;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.DataContext;
 using JetBrains.Application.ActivityTrackingNew;
 using JetBrains.Application.Progress;

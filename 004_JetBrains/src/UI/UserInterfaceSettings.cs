@@ -2,7 +2,7 @@ using System;
 using System.Linq.Expressions;
 using JetBrains.Application.Configuration;
 using JetBrains.Application.Configuration.Upgrade;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.Upgrade;
 using JetBrains.DataFlow;

@@ -8,7 +8,7 @@ using JetBrains.Annotations;
 using JetBrains.Application.ActivityTrackingNew.StatisticsProviders;
 using JetBrains.Application.Env;
 using JetBrains.Application.Env.Components;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.DataFlow;
 using JetBrains.Util;
 

@@ -3,7 +3,7 @@ namespace JetBrains.Application.ActivityTrackingNew
   using System.Xml;
   using Configuration;
   using DataFlow;
-  using Env.RunsProducts;
+  using static Env.RunsProducts;
   using JetBrains.Application.Configuration.Upgrade;
   using JetBrains.Application.Settings;
   using JetBrains.Application.Settings.Upgrade;

@@ -1,7 +1,7 @@
 namespace JetBrains.Application.Configuration
 {
   using DataFlow;
-  using Env.RunsProducts;
+  using static Env.RunsProducts;
   using Settings;
   using Settings.Upgrade;
   using Upgrade;

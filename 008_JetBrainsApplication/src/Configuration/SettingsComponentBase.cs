@@ -4,7 +4,7 @@ using System.Xml;
 using JetBrains.Annotations;
 using JetBrains.Application.Env;
 using JetBrains.Application.Env.Components;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Util;
 
 namespace JetBrains.Application.Configuration

@@ -6,7 +6,7 @@ using System.Globalization;
 using System.ComponentModel;
 using JetBrains.Annotations;
 using JetBrains.Application.Env;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.DataFlow;
 using JetBrains.Util;
 using JetBrains.Util.DataStructures;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using JetBrains.Application.Env.Components;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.DataFlow;
 using JetBrains.Threading;
 using JetBrains.Util;

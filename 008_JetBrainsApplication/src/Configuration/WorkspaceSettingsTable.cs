@@ -1,5 +1,5 @@
 using System;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 
 namespace JetBrains.Application.Configuration
 {

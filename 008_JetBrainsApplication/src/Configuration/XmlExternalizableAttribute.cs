@@ -1,7 +1,7 @@
 using System;
 using JetBrains.Annotations;
 using JetBrains.Application.Configuration;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Environment;
 using JetBrains.Application.Parts;
 using JetBrains.Application.Threading;

@@ -8,7 +8,7 @@ using JetBrains.UI.Application;
 using JetBrains.UI.WindowManagement;
 using System.Linq;
 using JetBrains.Util;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 
 namespace JetBrains.TextControl.Impl
 {

@@ -3,7 +3,7 @@ using System.Linq.Expressions;
 using System.Windows.Forms;
 using JetBrains.Application.Configuration;
 using JetBrains.Application.Configuration.Upgrade;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Settings;
 using JetBrains.DataFlow;
 using JetBrains.Util;

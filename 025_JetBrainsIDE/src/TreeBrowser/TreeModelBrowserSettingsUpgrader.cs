@@ -1,7 +1,7 @@
 using JetBrains.Annotations;
 using JetBrains.Application.Configuration;
 using JetBrains.Application.Configuration.Upgrade;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.Upgrade;
 using JetBrains.DataFlow;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using JetBrains.ActionManagement;
 using JetBrains.Application;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.DataFlow;
 using JetBrains.TreeModels;
 using JetBrains.UI;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Xml;
 using JetBrains.Application;
 using JetBrains.Application.Configuration;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Settings;
 using JetBrains.ProjectModel.Settings.Storages;
 using JetBrains.Util;

@@ -7,7 +7,7 @@ using System.Xml;
 using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.Configuration;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.ProjectModel.Impl;
 using JetBrains.UI.Components;
 using JetBrains.UI.ModalUI;

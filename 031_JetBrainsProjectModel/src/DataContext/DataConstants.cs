@@ -1,5 +1,5 @@
 using JetBrains.Application.DataContext;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.ProjectModel.model2.References;
 
 namespace JetBrains.ProjectModel.DataContext

@@ -10,7 +10,7 @@ using JetBrains.Application;
 using JetBrains.Application.Configuration;
 using JetBrains.Application.Configuration.Upgrade;
 using JetBrains.Application.Env;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.Upgrade;
 using JetBrains.Application.Settings.Store.Implementation;

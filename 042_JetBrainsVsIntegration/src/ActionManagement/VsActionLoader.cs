@@ -8,7 +8,7 @@ using JetBrains.ActionManagement.ActionLoader;
 using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.Env;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Parts;
 using JetBrains.Application.Progress;
 using JetBrains.DataFlow;

@@ -13,7 +13,7 @@ using JetBrains.Application;
 using JetBrains.Application.ActivityTrackingNew;
 using JetBrains.Application.DataContext;
 using JetBrains.Application.Env;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Parts;
 using JetBrains.Application.Settings;
 using JetBrains.ActionManagement;

@@ -10,7 +10,7 @@ using JetBrains.Application;
 using JetBrains.Application.Components;
 using JetBrains.Application.Env;
 using JetBrains.Application.Env.Components;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Parts;
 using JetBrains.DataFlow;
 using JetBrains.Threading;

@@ -6,7 +6,7 @@ namespace JetBrains.VSIntegration.Updates
   using JetBrains.Application;
   using JetBrains.Application.ActivityTrackingNew;
   using JetBrains.Application.Env.Components;
-  using JetBrains.Application.Env.RunsProducts;
+  using static JetBrains.Application.Env.RunsProducts;
   using JetBrains.Application.PluginSupport;
   using JetBrains.ProjectModel;
   using JetBrains.UI.Application;

@@ -7,7 +7,7 @@ using System.Xml.Schema;
 using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.Env;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Parts;
 using JetBrains.DataFlow;
 using JetBrains.Metadata.Reader.API;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using JetBrains.Application;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Extension;
 using JetBrains.Util;
 

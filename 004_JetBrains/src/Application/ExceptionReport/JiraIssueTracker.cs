@@ -6,7 +6,7 @@ using System.Text;
 using System.Windows.Forms;
 using CookComputing.XmlRpc;
 using JetBrains.Annotations;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Progress;
 using JetBrains.Application.XmlRpc;
 using JetBrains.UI.Application;

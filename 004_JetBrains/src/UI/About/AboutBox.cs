@@ -5,7 +5,7 @@ using JetBrains.ActionManagement;
 using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.DataContext;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.PluginSupport;
 using JetBrains.DataFlow;
 using JetBrains.UI.Application;

@@ -8,7 +8,7 @@ using System.Windows.Forms;
 using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.Env;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.PluginSupport;
 using JetBrains.DataFlow;
 using JetBrains.Threading;

@@ -1,6 +1,6 @@
 using JetBrains.Application.Configuration;
 using JetBrains.Application.Configuration.Upgrade;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.Upgrade;
 using JetBrains.Application.Settings.WellKnownRootKeys;

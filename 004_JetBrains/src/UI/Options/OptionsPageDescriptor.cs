@@ -7,7 +7,7 @@ namespace JetBrains.UI.Options
   using JetBrains.Annotations;
   using JetBrains.Application;
   using JetBrains.Application.Env;
-  using JetBrains.Application.Env.RunsProducts;
+  using static JetBrains.Application.Env.RunsProducts;
   using JetBrains.UI.Icons;
   using JetBrains.UI.Options.OptionPages;
   using JetBrains.UI.Resources;

@@ -1,7 +1,7 @@
 using JetBrains.Application.Components;
 using JetBrains.Application.Env;
 using JetBrains.Application.Env.Components;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Parts;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.Store.Implementation;

@@ -1,5 +1,5 @@
 using JetBrains.Application.Configuration;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.Upgrade;
 using JetBrains.DataFlow;

@@ -4,7 +4,7 @@ using JetBrains.Annotations;
 using JetBrains.Application.Components;
 using JetBrains.Application.Configuration;
 using JetBrains.Application.Configuration.Upgrade;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.Store.Implementation;
 using JetBrains.Application.Parts;

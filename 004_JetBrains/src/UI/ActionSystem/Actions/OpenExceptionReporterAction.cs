@@ -1,6 +1,6 @@
 using JetBrains.Application;
 using JetBrains.Application.Env;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.ActionManagement;
 using JetBrains.UI.Application.ExceptionReport;
 

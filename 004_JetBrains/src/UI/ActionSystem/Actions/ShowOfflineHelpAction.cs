@@ -1,7 +1,7 @@
 using JetBrains.Application;
 using JetBrains.ActionManagement;
 using JetBrains.Application.Env;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.UI.Application;
 
 namespace JetBrains.UI.ActionSystem.Actions

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using JetBrains.Application;
 using JetBrains.Application.Env;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.ExceptionReport;
 using JetBrains.DataFlow;
 using JetBrains.Util;

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.Env;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.ExceptionReport;
 using Exception = System.Exception;
 using JetBrains.Util.Special;

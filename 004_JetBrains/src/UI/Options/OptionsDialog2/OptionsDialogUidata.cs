@@ -7,7 +7,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using JetBrains.Application;
 using JetBrains.Application.Env;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Settings.UserInterface;
 using JetBrains.DataFlow;
 using JetBrains.Threading;

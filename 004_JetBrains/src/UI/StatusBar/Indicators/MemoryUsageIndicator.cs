@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using JetBrains.Annotations;
 using JetBrains.Application.DataContext;
 using JetBrains.Application.Env;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.EnvironmentSettings;
 using JetBrains.Application.Settings.WellKnownRootKeys;

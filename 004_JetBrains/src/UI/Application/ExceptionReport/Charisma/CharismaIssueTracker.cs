@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.ExceptionReport;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Progress;
 using JetBrains.IDE;
 using JetBrains.Util;

@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Serialization;
 using JetBrains.Application;
-using JetBrains.Application.Env.RunsProducts;
+using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.ExceptionReport;
 using JetBrains.Application.Progress;
 using JetBrains.Application.XmlRpc;
