@@ -59,6 +59,23 @@ namespace Launcher.Tests
     }
 
     [Fact]
+    public void RecentlyFailedFixtureRunsFirstAndOnlyOnce()
+    {
+      var names = Path.GetTempFileName();
+      File.WriteAllText(names, "NUnitSample.SampleFixture\n");
+      var properties = Path.GetTempFileName();
+      File.WriteAllText(properties, "synelio.tests.runRiskGroupTestsFirst=recentlyFailed\nsynelio.tests.recentlyFailedTests.file=" + names + "\n");
+      string output;
+      Assert.Equal(1, RunWith(properties, LAUNCHER, out output, "v4.0", "MSIL", "NUnit-2.6.0", Sample));
+
+      var phase1 = output.IndexOf("Phase 1: Running selected tests.");
+      var phase2 = output.IndexOf("Phase 2: Running the rest of the tests.");
+      var started = output.IndexOf("testStarted name='NUnitSample.SampleFixture.Passes'");
+      Assert.True(phase1 >= 0 && phase1 < started && started < phase2);
+      Assert.Equal(started, output.LastIndexOf("testStarted name='NUnitSample.SampleFixture.Passes'"));
+    }
+
+    [Fact]
     public void MissingAssemblyEndsWithMinus11()
     {
       string output;
@@ -85,8 +102,18 @@ namespace Launcher.Tests
 
     private static int Run(string exe, out string output, params string[] args)
     {
+      return RunWith(null, exe, out output, args);
+    }
+
+    /// <summary>
+    /// With a build properties file: the agent's build parameters the plug-in reads.
+    /// </summary>
+    private static int RunWith(string buildProperties, string exe, out string output, params string[] args)
+    {
       var info = new ProcessStartInfo("mono", "\"" + exe + "\" \"" + string.Join("\" \"", args) + "\"");
       info.UseShellExecute = false;
+      if (buildProperties != null)
+        info.EnvironmentVariables["SYNELIO_BUILD_PROPERTIES_FILE"] = buildProperties;
       info.RedirectStandardOutput = true;
       info.WorkingDirectory = Root;
       using (var process = Process.Start(info))
