@@ -183,11 +183,11 @@ namespace JetBrains.SyneLio.MSTestSupport
       var stdout = (string)GetProperty(result, "StdOut");
       var stderr = (string)GetProperty(result, "StdErr");
 
-      // Empty output streams are not reported; true marks stdout, false stderr.
+      // Empty output streams are not reported; false marks stdout, true stderr.
       if (!string.IsNullOrEmpty(stdout))
-        myTestLogger.TestOutputMessage(time, testName, true, stdout);
+        myTestLogger.TestOutputMessage(time, testName, false, stdout);
       if (!string.IsNullOrEmpty(stderr))
-        myTestLogger.TestOutputMessage(time, testName, false, stderr);
+        myTestLogger.TestOutputMessage(time, testName, true, stderr);
 
       if (!hasPassed)
         myTestLogger.TestProblemMessage(time, testName, errorMessage, errorStackTrace);
