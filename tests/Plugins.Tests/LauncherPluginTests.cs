@@ -72,6 +72,15 @@ namespace Plugins.Tests
     }
 
     [Fact]
+    public void MSTestInProcessStopsWithoutTheIDEsCommandLineAssembly()
+    {
+      string output;
+      Assert.Equal(1, Programs.Run(Launcher, out output, "v4.0", "MSIL", "mstest", "/mstestlocation:bin", "/testcontainer:" + Data));
+      Assert.Contains("##synelio[message text='MSTest test runner failed with internal error' errorDetails='System.IO.FileNotFoundException", output);
+      Assert.Contains("Microsoft.VisualStudio.QualityTools.CommandLine", output);
+    }
+
+    [Fact]
     public void NUnitAutoFindsNoSelectorForNUnit26AndReportsIt()
     {
       var file = Programs.ArgumentsFile("NUnit-Auto",
