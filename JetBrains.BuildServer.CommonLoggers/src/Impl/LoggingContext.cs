@@ -96,9 +96,10 @@ namespace JetBrains.BuildServer.CommonLoggers.Impl
   }
 
   /// <summary>
-  /// A container of its own for one flow: only what is registered or added to it.
+  /// A container of its own for one flow: only what is registered or added to it. Components may
+  /// take it as IComponentContainer to look others up.
   /// </summary>
-  public class FlowContainer : IContainer
+  public class FlowContainer : IContainer, IComponentContainer
   {
     private readonly ComponentContainer myContainer;
     private IComponentContainerAssemblyBinder myBinder;

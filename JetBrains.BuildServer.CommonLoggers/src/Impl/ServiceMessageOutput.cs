@@ -11,7 +11,7 @@ namespace JetBrains.BuildServer.CommonLoggers.Impl
   /// standard output stream itself.
   /// </summary>
   [ComponentImplementation]
-  public class ServiceMessageOutput : IFlushable, IPausable
+  public class ServiceMessageOutput : IFlushable
   {
     private TextWriter myWriter;
 
@@ -51,9 +51,19 @@ namespace JetBrains.BuildServer.CommonLoggers.Impl
   }
 
   /// <summary>
-  /// A component handed to the loggers' per-project containers; callers use no members of it.
+  /// A component the MSBuild logger hands to its per-project containers; callers use no members of
+  /// it.
   /// </summary>
   public interface IPausable
+  {
+  }
+
+  /// <summary>
+  /// Apart from the output: the per-project containers get it registered once more, and must not
+  /// get a second IFlushable with it.
+  /// </summary>
+  [ComponentImplementation]
+  public class Pausable : IPausable
   {
   }
 }
