@@ -7,10 +7,10 @@ namespace JetBrains.Metadata.IL
   /// changes stored or serialized values.
   /// </summary>
   [Serializable]
-  public enum OpCodeType
+  public enum OpcodeType
   {
     Prefix,
-    Objmodel,
+    ObjectModel,
     Primitive,
     Macro,
     Internal

@@ -8,6 +8,7 @@ using JetBrains.Metadata.Access;
 using JetBrains.Metadata.Reader;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.Metadata.Reader.Impl;
+using MarshalSpec = JetBrains.Metadata.Reader.API.MarshalSpec;
 using JetBrains.Util;
 
 namespace JetBrains.Metadata.Utils

@@ -3,7 +3,6 @@
 
 using JetBrains.Annotations;
 using JetBrains.Metadata.Access;
-using JetBrains.Metadata.Loaders;
 using JetBrains.Metadata.Reader.Impl;
 using JetBrains.Metadata.Utils;
 using JetBrains.Util;

@@ -1,4 +1,5 @@
 using System;
+using System.Security.Permissions;
 using JetBrains.Metadata.Access;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.Metadata.Utils;

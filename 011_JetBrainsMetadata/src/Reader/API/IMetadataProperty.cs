@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+using JetBrains.Metadata.Access;
+using JetBrains.Metadata.Utils;
+
+namespace JetBrains.Metadata.Reader.API
+{
+  /// <summary>
+  /// A property (Property row) with its accessors.
+  /// </summary>
+  public interface IMetadataProperty : IMetadataEntity
+  {
+    string Name { get; }
+    IMetadataType Type { get; }
+    IMetadataTypeInfo DeclaringType { get; }
+    IMetadataMethod Getter { get; }
+    IMetadataMethod Setter { get; }
+    IMetadataMethod[] OtherAccessors { get; }
+    bool IsSpecialName { get; }
+  }
+}
