@@ -20,6 +20,28 @@ namespace Agent.Tests
     }
 
     [Fact]
+    public void ServiceMessageLinesInAMessageTextPassAsTheyAre()
+    {
+      var output = new StringWriter();
+      var old = Console.Out;
+      Console.SetOut(output);
+      try
+      {
+        new ServiceMessageLogger(new ServiceMessageOutput(), new FlowHolder(null))
+          .Message(DateTime.Now, "before\r\n  ##synelio[buildNumber number='7']\r\nafter", Status.NORMAL);
+      }
+      finally
+      {
+        Console.SetOut(old);
+      }
+      var lines = output.ToString().Trim().Split('\n');
+      Assert.Equal(3, lines.Length);
+      Assert.StartsWith("##synelio[message text='before' status='NORMAL'", lines[0]);
+      Assert.Equal("##synelio[buildNumber number='7']", lines[1].TrimEnd('\r'));
+      Assert.StartsWith("##synelio[message text='after' status='NORMAL'", lines[2]);
+    }
+
+    [Fact]
     public void NestedFlowsCarryTheirIdsAndFinishWithOpenBlocksClosed()
     {
       var output = new StringWriter();

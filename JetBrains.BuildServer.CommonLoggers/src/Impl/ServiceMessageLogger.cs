@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Text;
 using JetBrains.BuildServer.CommonLoggers.Messages;
 using JetBrains.Container;
 
@@ -90,9 +91,33 @@ namespace JetBrains.BuildServer.CommonLoggers.Impl
 
     #region ITextMessage
 
+    /// <summary>
+    /// Service message lines in the text (for instance from a tool the build ran) are written as
+    /// they are, so that the server gets them; the other lines around them become messages.
+    /// </summary>
     public void Message(DateTime time, string text, Status status)
     {
-      Write(time, "message", "text", text ?? "", "status", status.ToString());
+      if (text == null || text.IndexOf(ServiceMessage.PREFIX, StringComparison.Ordinal) < 0)
+      {
+        Write(time, "message", "text", text ?? "", "status", status.ToString());
+        return;
+      }
+      var plain = new StringBuilder();
+      foreach (string line in text.Split('\n'))
+      {
+        var trimmed = line.Trim();
+        if (!trimmed.StartsWith(ServiceMessage.PREFIX))
+        {
+          plain.Append(plain.Length > 0 ? "\n" : "").Append(line.TrimEnd('\r'));
+          continue;
+        }
+        if (plain.ToString().Trim().Length > 0)
+          Write(time, "message", "text", plain.ToString(), "status", status.ToString());
+        plain.Length = 0;
+        myOutput.WriteLine(trimmed);
+      }
+      if (plain.ToString().Trim().Length > 0)
+        Write(time, "message", "text", plain.ToString(), "status", status.ToString());
     }
 
     public void ErrorMessage(DateTime time, string text, string details)
