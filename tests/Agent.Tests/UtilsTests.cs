@@ -33,6 +33,37 @@ namespace Agent.Tests
       Assert.False(CurrentEnvironment.IsMatched(PlatformVersion.Default, other));
     }
 
+    private class Agent : JetBrains.BuildServer.CommonLoggers.IAgentUtil
+    {
+      public string WorkingDirectory { get; set; }
+      public string CheckoutDirectory { get { return WorkingDirectory; } }
+      public string GetBuildParameter(string key) { return null; }
+      public string GetConfigParameter(string key) { return null; }
+      public string GetRunnerParameter(string key) { return null; }
+    }
+
+    [Fact]
+    public void WildcardsFindFilesBelowTheWorkingDirectory()
+    {
+      var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+      foreach (var file in new[] {"a.dll", "bin/b.dll", "bin/obj/c.dll", "bin/b.pdb", "test/t.dll"})
+      {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, file)));
+        File.WriteAllText(Path.Combine(dir, file), "");
+      }
+      try
+      {
+        var found = new DirectoryWildcardResolver(new Agent {WorkingDirectory = dir})
+          .FindFiles(new[] {"**/*.dll", "bin/?.pdb"}, new[] {"bin/obj/**", "test\\*.dll"});
+        Assert.Equal(new[] {"a.dll", "bin/b.dll", "bin/b.pdb"},
+                     Array.ConvertAll(found, f => f.Substring(dir.Length + 1).Replace('\\', '/')));
+      }
+      finally
+      {
+        Directory.Delete(dir, true);
+      }
+    }
+
     [Fact]
     public void PEReaderFindsTheRuntimeInTheCliHeader()
     {
