@@ -5,17 +5,13 @@ using System.Reflection;
 using JetBrains.Annotations;
 using JetBrains.Application.Components;
 using JetBrains.Application.DataContext;
-using JetBrains.Application.UserDataHolders;
 using JetBrains.Application.ExceptionReport;
 using JetBrains.Application.License;
 using JetBrains.Application.Progress;
-using JetBrains.Application.Properties;
 using JetBrains.Application.Threading;
-using JetBrains.Build.Platform;
 using JetBrains.Build.AllAssemblies;
 using JetBrains.Util;
 using JetBrains.DataFlow;
-using JetBrains.Application.Environment;
 
 namespace JetBrains.Application
 {

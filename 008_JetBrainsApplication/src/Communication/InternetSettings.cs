@@ -1,5 +1,4 @@
 using JetBrains.Application.Settings;
-using JetBrains.Platform.SyneLio.ActivityTracking;
 
 namespace JetBrains.Application.Communication
 {

@@ -2,7 +2,6 @@ using System;
 using JetBrains.Annotations;
 using JetBrains.Application.Configuration;
 using static JetBrains.Application.Env.RunsProducts;
-using JetBrains.Application.Environment;
 using JetBrains.Application.Parts;
 using JetBrains.Application.Threading;
 using JetBrains.DataFlow;

@@ -8,7 +8,6 @@ using System.Linq.Expressions;
 using System.Reflection;
 using JetBrains.Annotations;
 using JetBrains.Application.Parts;
-using JetBrains.Application.Settings.Attributes;
 using JetBrains.Application.Settings.Storage;
 using JetBrains.Diagnostics;
 using JetBrains.Extension;

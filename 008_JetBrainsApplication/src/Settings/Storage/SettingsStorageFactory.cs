@@ -1,7 +1,5 @@
 using System;
 using JetBrains.Annotations;
-using JetBrains.Application.Settings.Impl;
-using JetBrains.Application.Settings.Storage.Impl;
 using JetBrains.DataFlow;
 using JetBrains.Util;
 

@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using JetBrains.Annotations;
 using JetBrains.Application.FileSystemTracker;
-using JetBrains.Application.Settings.Storage.Persistence.Xml;
-using JetBrains.Application.Settings.Storage.Store;
 using JetBrains.DataFlow;
 using JetBrains.DataFlow.Properties;
 using JetBrains.Threading;
