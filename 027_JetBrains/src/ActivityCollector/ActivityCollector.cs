@@ -121,7 +121,7 @@ namespace JetBrains.ActivityCollector {
       FileSystemPath temporaryFile =
         FileSystemDefinition.CreateTemporaryFile(null, ".txt", "Resharper_ActivityCollector", null);
       // The file is opened once, for the process lifetime, and all threads share one writer.
-      FileStream writerStream = temporaryFile.OpenFileForWritingExclusive();
+      Stream writerStream = temporaryFile.OpenFileForWritingExclusive();
       myBinaryWriter = new BinaryWriter(writerStream);
     }
 
