@@ -34,7 +34,7 @@ namespace JetBrains.Metadata.Access
       return result;
     }
 
-    public static TablesOrderingState CreateFromSortedTablesList(MetadataTableId[] sortedTables)
+    public static TablesOrderingState CreateFromSortedTablesList(params MetadataTableId[] sortedTables)
     {
       var result = new TablesOrderingState();
       foreach (var sortedTableId in sortedTables)

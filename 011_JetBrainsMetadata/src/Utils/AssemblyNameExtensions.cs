@@ -19,7 +19,7 @@ namespace JetBrains.Metadata.Utils
     /// Returns a <see cref="AssemblyNameInfo"/> object corresponding to the assembly file.
     /// </summary>
     [CanBeNull]
-    public static AssemblyNameInfo GetAssemblyName([NotNull] FileSystemPath assemblyPath)
+    public static AssemblyNameInfo GetAssemblyName([NotNull] this FileSystemPath assemblyPath)
     {
       if (assemblyPath == null)
         throw new ArgumentNullException("assemblyPath");
@@ -96,7 +96,7 @@ namespace JetBrains.Metadata.Utils
     }
 
     [CanBeNull]
-    public static AssemblyNameInfo ParseAssemblyName(string assemblyFullName)
+    public static AssemblyNameInfo ParseAssemblyName(this string assemblyFullName)
     {
       try
       {
@@ -168,7 +168,7 @@ namespace JetBrains.Metadata.Utils
       return location;
     }
 
-    public static bool CompareNameAndVersion(AssemblyNameInfo name1, AssemblyNameInfo name2)
+    public static bool CompareNameAndVersion(this AssemblyNameInfo name1, AssemblyNameInfo name2)
     {
       if (ReferenceEquals(name1, name2))
         return true;
@@ -218,7 +218,7 @@ namespace JetBrains.Metadata.Utils
     /// a token mismatch, a candidate without a token when one is required, or a candidate without a
     /// version, so those rank just ahead of unrelated names.
     /// </summary>
-    public static long Distance([CanBeNull] AssemblyNameInfo required, [CanBeNull] AssemblyNameInfo candidate)
+    public static long Distance([CanBeNull] this AssemblyNameInfo required, [CanBeNull] AssemblyNameInfo candidate)
     {
       if (required == null || candidate == null)
       {
@@ -257,7 +257,7 @@ namespace JetBrains.Metadata.Utils
     ///  Converts AssemblyName from string form to byte form.
     ///  The string form is display as hex, wherease the byte form is the data that used to construct the string form.
     /// </summary>
-    public static byte[] GetPublicKeyToken(string value)
+    public static byte[] GetPublicKeyToken(this string value)
     {
       // The text "null" and any length other than 16 both give an empty token. For example, 16 hex
       // characters give 8 bytes.
@@ -276,7 +276,7 @@ namespace JetBrains.Metadata.Utils
       return result;
     }
 
-    public static byte[] GetPublicKey(string value)
+    public static byte[] GetPublicKey(this string value)
     {
       var result = new byte[value.Length / 2];
       for (int i = 0; i < value.Length; i += 2)
@@ -299,7 +299,7 @@ namespace JetBrains.Metadata.Utils
         sb.Append(t.ToString("x2", NumberFormatInfo.InvariantInfo));
     }
 
-    public static string GetPublicKeyTokenString(byte[] value)
+    public static string GetPublicKeyTokenString(this byte[] value)
     {
       var sb = new StringBuilder();
       GetPublicKeyTokenString(value, sb);
@@ -313,7 +313,7 @@ namespace JetBrains.Metadata.Utils
     /// null.
     /// </summary>
     [CanBeNull]
-    public static AssemblyNameInfo ChooseAssemblyName(AssemblyNameInfo name, IList<AssemblyNameInfo> candidates, out int index)
+    public static AssemblyNameInfo ChooseAssemblyName(this AssemblyNameInfo name, IList<AssemblyNameInfo> candidates, out int index)
     {
       var location = EvaluateFileSystemPath(name);
       if (!location.IsEmpty)
@@ -372,7 +372,7 @@ namespace JetBrains.Metadata.Utils
       return ArrayUtil.Equals<byte>(nameToken, token);
     }
 
-    public static bool CompareIgnoreCultureAndVersion(AssemblyNameInfo name1, AssemblyNameInfo name2)
+    public static bool CompareIgnoreCultureAndVersion(this AssemblyNameInfo name1, AssemblyNameInfo name2)
     {
       if (String.Compare(name1.Name, name2.Name, StringComparison.OrdinalIgnoreCase) != 0)
       {

@@ -19,4 +19,13 @@ namespace JetBrains.Metadata.Utils
     uint ReadCompressedInteger(int offset, out int size);
     string ReadUtf8Constant(int offset, out int len);
   }
+
+  public static class BlobReaderEx
+  {
+    /// <summary>A reader from the start of the blob.</summary>
+    public static IBinaryReader CreateReader(this IBlob blob)
+    {
+      return blob.CreateReader(0);
+    }
+  }
 }

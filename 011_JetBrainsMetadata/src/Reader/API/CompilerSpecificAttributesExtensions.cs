@@ -244,7 +244,7 @@ namespace JetBrains.Metadata.Reader.API
       // Fast path: a plain IL method with no option flags, no native import and no special name
       // has nothing to show.
       if (implFlags == 0 &&
-          method.CodeType == CorMethodImpl.IL &&
+          (CorMethodImpl) method.CodeType == CorMethodImpl.IL &&
           method.PInvokeInfo == null &&
           !method.IsSpecialName)
       {
@@ -278,7 +278,7 @@ namespace JetBrains.Metadata.Reader.API
       }
 
       // MethodImplAttribute is needed for a non-IL code type, for leftover option flags, or both.
-      if (method.CodeType != CorMethodImpl.IL || implFlags != 0)
+      if ((CorMethodImpl) method.CodeType != CorMethodImpl.IL || implFlags != 0)
       {
         var methodImplAttributeType = corlib.GetTypeInfoFromQualifiedName(
           "System.Runtime.CompilerServices.MethodImplAttribute");
@@ -289,7 +289,7 @@ namespace JetBrains.Metadata.Reader.API
           var namedArguments = new System.Collections.Generic.List<Pair<string, MetadataAttributeValue>>();
           // MethodCodeType is given only when the attribute type in this core library declares
           // such a field or property and the enum type resolves.
-          if (method.CodeType != CorMethodImpl.IL && methodImplAttributeType.HasNamedParameter("MethodCodeType"))
+          if ((CorMethodImpl) method.CodeType != CorMethodImpl.IL && methodImplAttributeType.HasNamedParameter("MethodCodeType"))
           {
             var methodCodeTypeType = corlib.GetTypeInfoFromQualifiedName(
               "System.Runtime.CompilerServices.MethodCodeType");

@@ -10,7 +10,7 @@ namespace JetBrains.Metadata.Reader.API
   /// One assembly (or module) read by a <see cref="MetadataLoader"/>: its types by token or name,
   /// its references, and the assembly-level custom attributes.
   /// </summary>
-  public interface IMetadataAssembly : IMetadataEntity
+  public interface IMetadataAssembly : IMetadataEntity, ITypeInfoByNameProvider
   {
     IMetadataAccess MetadataAccess { get; }
     /// <summary>Members meant for the reader itself: token decoding and the loader.</summary>
@@ -23,8 +23,11 @@ namespace JetBrains.Metadata.Reader.API
 
     /// <summary>A TypeDef, or the type a TypeRef points to; an unresolved placeholder when it cannot be found.</summary>
     IMetadataTypeInfo GetTypeInfoFromToken(MetadataToken token);
-    /// <summary>The type of this assembly with that name ("Ns.Outer+Inner"), following type forwarders; an unresolved placeholder when there is none.</summary>
-    IMetadataTypeInfo GetTypeInfoFromQualifiedName(string qualifiedName);
+    /// <summary>
+    /// The type of this assembly with that name ("Ns.Outer+Inner"), following type forwarders, and
+    /// then, if asked, of the referenced assemblies; an unresolved placeholder when there is none.
+    /// </summary>
+    IMetadataTypeInfo GetTypeInfoFromQualifiedName(string qualifiedName, bool searchReferencedAssemblies = false);
     /// <summary>Parses a type name as custom attribute blobs write it (II.23.3), assembly-qualified or not.</summary>
     IMetadataType GetTypeFromQualifiedName(string qualifiedName, bool searchInReferencedAssemblies);
 

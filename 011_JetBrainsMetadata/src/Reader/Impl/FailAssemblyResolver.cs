@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using JetBrains.Annotations;
 using JetBrains.Metadata.Access;
 using JetBrains.Metadata.Reader.API;

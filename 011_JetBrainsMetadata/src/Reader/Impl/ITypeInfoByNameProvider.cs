@@ -8,6 +8,6 @@ namespace JetBrains.Metadata.Reader.Impl
     /// Looks the type up by qualified name in the named assembly, optionally also in the assemblies
     /// it references.
     /// </summary>
-    IMetadataTypeInfo GetTypeInfoFromQualifiedName(string name, Utils.AssemblyNameInfo assemblyName, bool searchReferencedAssemblies);
+    IMetadataTypeInfo GetTypeInfoFromQualifiedName(string name, string assemblyName, bool searchReferencedAssemblies);
   }
 }

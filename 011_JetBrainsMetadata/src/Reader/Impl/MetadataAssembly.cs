@@ -178,7 +178,12 @@ namespace JetBrains.Metadata.Reader.Impl
       }
     }
 
-    public IMetadataTypeInfo GetTypeInfoFromQualifiedName(string qualifiedName)
+    public IMetadataTypeInfo GetTypeInfoFromQualifiedName(string qualifiedName, bool searchReferencedAssemblies = false)
+    {
+      return GetTypeInfoFromQualifiedName(qualifiedName, null, searchReferencedAssemblies);
+    }
+
+    private IMetadataTypeInfo GetOwnTypeInfo(string qualifiedName)
     {
       MetadataToken token;
       if (myMetadataAccess.TypeName2TokenMapping.TryGetValue(qualifiedName, out token))
@@ -207,15 +212,16 @@ namespace JetBrains.Metadata.Reader.Impl
       return new UnresolvedTypeInfo(qualifiedName);
     }
 
-    public IMetadataTypeInfo GetTypeInfoFromQualifiedName(string name, AssemblyNameInfo assemblyName, bool searchReferencedAssemblies)
+    public IMetadataTypeInfo GetTypeInfoFromQualifiedName(string name, string assemblyFullName, bool searchReferencedAssemblies)
     {
+      AssemblyNameInfo assemblyName = string.IsNullOrEmpty(assemblyFullName) ? null : AssemblyNameExtensions.ParseAssemblyName(assemblyFullName);
       if (assemblyName != null && !assemblyName.CompareNameAndVersion(AssemblyName))
       {
         IMetadataAssembly assembly = myPredicate(assemblyName) ? myLoader.TryLoad(assemblyName, myPredicate) : null;
-        return assembly != null ? assembly.GetTypeInfoFromQualifiedName(name) : new UnresolvedTypeInfo(name);
+        return assembly != null ? assembly.GetTypeInfoFromQualifiedName(name) : new UnresolvedTypeInfo(name, assemblyName);
       }
 
-      IMetadataTypeInfo typeInfo = GetTypeInfoFromQualifiedName(name);
+      IMetadataTypeInfo typeInfo = GetOwnTypeInfo(name);
       if (typeInfo.IsResolved || assemblyName != null || !searchReferencedAssemblies)
         return typeInfo;
 

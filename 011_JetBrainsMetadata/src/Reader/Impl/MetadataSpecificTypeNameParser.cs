@@ -31,11 +31,11 @@ namespace JetBrains.Metadata.Reader.Impl
     protected override IMetadataType CreateTypeByNameAndAssembly(string typeName, TextRange typeNameRange, string assemblyName,
       TextRange assemblyNameRange, TextRange assemblyFullNameRange, IMetadataType[] genericParameters)
     {
-      // A null assembly name passes a null AssemblyNameInfo, leaving the lookup to the provider
+      // A null assembly name is passed on as null, leaving the lookup to the provider
       // and the referenced-assemblies flag.
       return MetadataTypeFactory.CreateClassType(
         myTypeInfoByNameProvider.GetTypeInfoFromQualifiedName(typeName,
-          assemblyName == null ? null : new AssemblyNameInfo(assemblyName), mySearchReferencedAssemblies),
+          assemblyName == null ? null : assemblyName, mySearchReferencedAssemblies),
         genericParameters, null, false);
     }
 

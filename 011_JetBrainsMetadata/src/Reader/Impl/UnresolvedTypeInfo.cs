@@ -6,17 +6,20 @@ using JetBrains.Util;
 namespace JetBrains.Metadata.Reader.Impl
 {
   /// <summary>
-  /// Stands for a type known only by its fully qualified name: it has no assembly, no members and
-  /// no flags. Two of them are equal when their names are.
+  /// Stands for a type known only by its fully qualified name, and maybe the name of the assembly
+  /// it was looked for in: it has no members and no flags. Two of them are equal when their names
+  /// are.
   /// </summary>
   public class UnresolvedTypeInfo : UnresolvedMetadataEntity, IMetadataTypeInfo
   {
     private readonly string myFullyQualifiedName;
+    private readonly AssemblyNameInfo myDeclaringAssemblyName;
 
-    public UnresolvedTypeInfo(string fullyQualifiedName)
+    public UnresolvedTypeInfo(string fullyQualifiedName, AssemblyNameInfo declaringAssemblyName = null)
       : base(null)
     {
       myFullyQualifiedName = fullyQualifiedName;
+      myDeclaringAssemblyName = declaringAssemblyName;
     }
 
     public string FullyQualifiedName
@@ -26,7 +29,12 @@ namespace JetBrains.Metadata.Reader.Impl
 
     public string AssemblyQualifiedName
     {
-      get { return myFullyQualifiedName; }
+      get
+      {
+        if (myDeclaringAssemblyName != null)
+          return string.Format("{0}, {1}", myFullyQualifiedName, myDeclaringAssemblyName.FullName);
+        return myFullyQualifiedName;
+      }
     }
 
     /// <summary>The part after the last dot or plus sign.</summary>
@@ -51,7 +59,7 @@ namespace JetBrains.Metadata.Reader.Impl
       get { return myFullyQualifiedName.Substring(myFullyQualifiedName.LastIndexOf('.') + 1); }
     }
 
-    public AssemblyNameInfo DeclaringAssemblyName { get { return null; } }
+    public AssemblyNameInfo DeclaringAssemblyName { get { return myDeclaringAssemblyName; } }
     public IMetadataClassType Base { get { return null; } }
     public IMetadataTypeInfo DeclaringType { get { return null; } }
     public IMetadataClassType[] Interfaces { get { return EmptyArray<IMetadataClassType>.Instance; } }
@@ -119,7 +127,8 @@ namespace JetBrains.Metadata.Reader.Impl
     public override bool Equals(IMetadataEntity other)
     {
       var typeInfo = other as UnresolvedTypeInfo;
-      return typeInfo != null && myFullyQualifiedName == typeInfo.myFullyQualifiedName;
+      return typeInfo != null && myFullyQualifiedName == typeInfo.myFullyQualifiedName &&
+             Equals(myDeclaringAssemblyName, typeInfo.myDeclaringAssemblyName);
     }
 
     public override int GetHashCode()

@@ -2,6 +2,7 @@ using System;
 using JetBrains.Annotations;
 using JetBrains.Util;
 using JetBrains.Util.DataStructures;
+using JetBrains.Metadata.Utils.Pdb.DebugSubsection;
 
 namespace JetBrains.Metadata.Utils.Pdb
 {
