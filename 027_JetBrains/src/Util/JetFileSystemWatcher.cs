@@ -6,6 +6,7 @@ using System.Threading;
 using JetBrains.Annotations;
 using JetBrains.Interop.WinApi;
 using JetBrains.Interop.WinApi.Declarations;
+using Constants = JetBrains.Interop.WinApi.Declarations.Constants;
 using Microsoft.Win32.SafeHandles;
 
 namespace JetBrains.Util
