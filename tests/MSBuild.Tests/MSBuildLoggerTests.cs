@@ -11,9 +11,9 @@ namespace MSBuild.Tests
   {
     private static readonly string[] NoTimes = {" timestamp='[^']*'", " flowId='[^']*'"};
 
-    private static string Build(string project, string configuration, out int exitCode)
+    private static string Build(string project, string configuration, out int exitCode, string target = null)
     {
-      string output = XBuild.Run(project, configuration, out exitCode);
+      string output = XBuild.Run(project, configuration, out exitCode, target);
       foreach (var pattern in NoTimes)
         output = Regex.Replace(output, pattern, "");
       return output.Replace("\r", "");
@@ -70,6 +70,17 @@ namespace MSBuild.Tests
         "##synelio[progressMessage text='halfway' status='NORMAL']",
         "##synelio[importData type='mstest' path='" + XBuild.Root + "/tests/MSBuild/results.trx']"), output);
       Assert.DoesNotContain("Failed to process", output);
+    }
+
+    [Fact]
+    public void AnUnknownStatusFailsTheTaskWithTheAcceptedNames()
+    {
+      int exitCode;
+      string output = Build("Tasks.proj", null, out exitCode, "BadStatus");
+
+      Assert.NotEqual(0, exitCode);
+      Assert.Contains("Tasks.proj Failed to parse Status value |'done|', possible variants are: SUCCESS, FAILURE, NEEDS_ADDITIONAL_LOGS' status='FAILURE']", output);
+      Assert.DoesNotContain("##synelio[buildStatus", output);
     }
 
     [Fact]

@@ -15,12 +15,12 @@ namespace MSBuild.Tests
     /// configuration: a properties file of tests/MSBuild with the agent's configuration parameters,
     /// or null for none.
     /// </summary>
-    public static string Run(string projectFile, string configuration, out int exitCode)
+    public static string Run(string projectFile, string configuration, out int exitCode, string target = null)
     {
       string logger = Path.Combine(Root, "bin/JetBrains.BuildServer.MSBuildLoggers.dll");
       var start = new ProcessStartInfo("xbuild",
         "/nologo /noconsolelogger /logger:JetBrains.BuildServer.MSBuildLoggers.MSBuildLogger," + logger +
-        " " + Path.Combine(Root, "tests/MSBuild/" + projectFile))
+        (target == null ? "" : " /t:" + target) + " " + Path.Combine(Root, "tests/MSBuild/" + projectFile))
       {
         UseShellExecute = false,
         RedirectStandardOutput = true,
