@@ -56,6 +56,16 @@ namespace MSBuild.Tests
     }
 
     [Fact]
+    public void AMessageBelowTheVerbosityPassesOnlyWhenItCarriesAServiceMessage()
+    {
+      int exitCode;
+      string output = Build("Tasks.proj", null, out exitCode, "Messages");
+
+      Assert.Contains("##synelio[buildNumber number='9.9']", output);
+      Assert.DoesNotContain("plain low message", output);
+    }
+
+    [Fact]
     public void EachTaskWritesItsServiceMessage()
     {
       int exitCode;
