@@ -80,6 +80,8 @@ namespace MSBuild.Tests
         "##synelio[progressMessage text='halfway' status='NORMAL']",
         "##synelio[importData type='mstest' path='" + XBuild.Root + "/tests/MSBuild/results.trx']"), output);
       Assert.DoesNotContain("Failed to process", output);
+      // SyneLioContainerTest: the task container's flow ids come from the task, not the agent
+      Assert.DoesNotContain("AgentFlowAwareFlowIdGeneratorImpl", output);
     }
 
     [Fact]
