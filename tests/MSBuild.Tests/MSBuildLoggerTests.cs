@@ -111,5 +111,19 @@ namespace MSBuild.Tests
       Assert.Contains("##synelio[testIgnored name='NUnitSample.SampleFixture.Ignored' message='not ready yet']", output);
       Assert.Matches("##synelio\\[message text='[^']*NUnit.proj [^']*JetBrains.BuildServer.NUnitLauncher.exe @@ [^']* exited with code 1.' status='FAILURE'\\]", output);
     }
+
+    [Fact]
+    public void TheNUnitTaskWarnsOfTheAttributesItIgnoresAndRunsTheRest()
+    {
+      int exitCode;
+      string output = Build("NUnit.proj", null, out exitCode, "NUnitTask");
+
+      Assert.Equal(0, exitCode);
+      Assert.Contains("NUnit.proj Value from NUnit task attribute Fixture has been ignored because SyneLio NUnit task is used' status='WARNING']", output);
+      // ToolPath is ignored without a warning (a plain message, below xbuild's verbosity)
+      Assert.DoesNotContain("attribute ToolPath", output);
+      Assert.Contains("##synelio[testFinished name='NUnitSample.SampleFixture.Passes'", output);
+      Assert.DoesNotContain("NUnitSample.SampleFixture.Fails", output);
+    }
   }
 }
