@@ -36,6 +36,7 @@ namespace JetBrains.Metadata.Reader.API
     /// <summary>Types of the other modules of this assembly that it exports.</summary>
     IEnumerable<IMetadataTypeInfo> GetExportedTypes();
     IEnumerable<IMetadataForwardedTypeInfo> GetForwardedTypes();
+    IMetadataManifestResource[] GetManifestResources();
 
     IMethodBodyReader CreateMethodBodyReader();
     IMethodBodyUsagesFinder CreateUsagesFinder();

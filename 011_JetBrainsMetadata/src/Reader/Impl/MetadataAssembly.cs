@@ -404,6 +404,65 @@ namespace JetBrains.Metadata.Reader.Impl
 
     #endregion
 
+    #region Manifest resources
+
+    public IMetadataManifestResource[] GetManifestResources()
+    {
+      var result = new List<IMetadataManifestResource>();
+      foreach (MetadataToken token in myMetadataAccess.GetManifestResources())
+        result.Add(new MetadataManifestResource(this, myMetadataAccess.GetManifestResourceProperties(token)));
+      return result.ToArray();
+    }
+
+    /// <summary>
+    /// A resource lies in this file (no implementation), in a file beside it, or in a referenced
+    /// assembly under the same name.
+    /// </summary>
+    [CanBeNull]
+    private IManifestResourceDisposition GetDisposition(ManifestResourceProperties properties)
+    {
+      MetadataToken implementation = properties.Implementation;
+      if (implementation.IsNil)
+      {
+        long offset = myMetadataAccess.GetEmbeddedResourceOffset(properties.Offset);
+        return myLocation != null && offset >= 0 ? new EmbeddedManifestResourceDisposition(properties.Name, myLocation, offset) : null;
+      }
+      if (implementation.TableId == MetadataTableId.File)
+      {
+        FileReference file = myMetadataAccess.GetAssemblyInfo().GetReferencedFiles().FirstOrDefault(reference => reference.Token == implementation);
+        return myLocation != null && file.Name != null ? new FileManifestResourceDisposition(properties.Name, myLocation.Directory.Combine(file.Name)) : null;
+      }
+      IMetadataAssembly assembly = GetReferencedAssembly(implementation);
+      if (assembly == null)
+        return null;
+      IMetadataManifestResource resource = assembly.GetManifestResources().FirstOrDefault(candidate => candidate.Name == properties.Name);
+      return resource != null ? resource.GetDisposition() : null;
+    }
+
+    private sealed class MetadataManifestResource : IMetadataManifestResource
+    {
+      private readonly MetadataAssembly myAssembly;
+      private readonly ManifestResourceProperties myProperties;
+
+      public MetadataManifestResource(MetadataAssembly assembly, ManifestResourceProperties properties)
+      {
+        myAssembly = assembly;
+        myProperties = properties;
+      }
+
+      public string Name
+      {
+        get { return myProperties.Name; }
+      }
+
+      public IManifestResourceDisposition GetDisposition()
+      {
+        return myAssembly.GetDisposition(myProperties);
+      }
+    }
+
+    #endregion
+
     public IMethodBodyReader CreateMethodBodyReader()
     {
       return new ImageBodyReader(this);
