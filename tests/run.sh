@@ -3,7 +3,7 @@
 set -e
 cd "$(dirname "$0")/.."
 need=""
-for p in mono-complete xvfb libnunit-cil-dev nunit-console; do
+for p in mono-complete mono-xbuild xvfb libnunit-cil-dev nunit-console; do
   dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
 done
 if [ -n "$need" ]; then
