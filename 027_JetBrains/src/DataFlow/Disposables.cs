@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using JetBrains.Annotations;
 using JetBrains.Util;
 using JetBrains.Util.Concurrency;
-using ReSharper.Util;
 
 namespace JetBrains.DataFlow
 {

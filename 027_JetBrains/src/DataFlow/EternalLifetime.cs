@@ -21,6 +21,7 @@ namespace JetBrains.DataFlow
     [Flags]
     internal enum LifetimeFlags
     {
+      Default = 0x00,
       IsEternal = 0x01,
       IsTerminated = 0x02
     }

@@ -668,7 +668,7 @@ namespace JetBrains.DataFlow
     #region Non-public
 
     [CanBeNull]
-    public static Type TryGetPropertyType([NotNull] Type type)
+    public static Type TryGetPropertyType([NotNull] this Type type)
     {
       if (type == null)
         throw new ArgumentNullException("type");

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using JetBrains.Annotations;
-using JetBrains.Collections;
 using JetBrains.Util;
 
 namespace JetBrains.DataFlow

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
 using System.Text;
-using ReSharper.Util;
 using JetBrains.Threading;
 using JetBrains.Annotations;
-using JetBrains.Threading.Synchronization;
 using JetBrains.Util;
 
 namespace JetBrains.DataFlow

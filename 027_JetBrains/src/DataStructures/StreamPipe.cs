@@ -26,7 +26,7 @@ namespace JetBrains.DataStructures
       private int _nMinDemand = MinDemandDefault;
 
       [NotNull] private readonly ObsoleteLifetimeAndDefinitionAtTheSameTime Disposables =
-        Lifetimes.Define(EternalLifetime.Instance, "StreamPipeRun").EnsureEverTerminated_FreeThreaded("StreamPipeRun");
+        (ObsoleteLifetimeAndDefinitionAtTheSameTime)Lifetimes.Define(EternalLifetime.Instance, "StreamPipeRun").EnsureEverTerminated_FreeThreaded("StreamPipeRun");
 
       public StreamPipeRun([NotNull] Action<Stream> funcWriter, [NotNull] Action<Stream> funcReader)
       {

@@ -219,12 +219,12 @@ namespace JetBrains.Reflection
       return meth.Invoke(reflectedObject, args);
     }
 
-    public static object ParseInvariantString([NotNull] string value, [NotNull] Type type, ILogger logger = null)
+    public static object ParseInvariantString([NotNull] this string value, [NotNull] Type type, ILogger logger = null)
     {
       return StringConversion.ParseInvariantString(value, type, logger);
     }
 
-    public static T ParseInvariantString<T>([NotNull] string value, ILogger logger = null)
+    public static T ParseInvariantString<T>([NotNull] this string value, ILogger logger = null)
     {
       return StringConversion.ParseInvariantString<T>(value, logger);
     }
@@ -318,7 +318,7 @@ namespace JetBrains.Reflection
     }
 
     [NotNull]
-    public static string ToInvariantString([NotNull] object value, ILogger logger = null)
+    public static string ToInvariantString([NotNull] this object value, ILogger logger = null)
     {
       return StringConversion.ToInvariantString(value, logger);
     }

@@ -1,4 +1,5 @@
 using System;
+using JetBrains.Util;
 
 namespace JetBrains.Text
 {

@@ -30,7 +30,7 @@ namespace JetBrains.Threading
       if (interval <= TimeSpan.Zero)
         throw new ArgumentOutOfRangeException("interval", interval, "The interval must be positive.");
       if (interval > MaxInterval)
-        throw new ArgumentOutOfRangeException("interval", interval, "The interval must not exceed the MaxInterval limit {0}.".FmtStr(MaxInterval));
+        throw new ArgumentOutOfRangeException("interval", interval, "The interval must not exceed the MaxInterval limit {0}.".FormatEx(MaxInterval));
 
       myName = name;
       myHost = host;
@@ -256,7 +256,7 @@ namespace JetBrains.Threading
 
     public override string ToString()
     {
-      return "GroupingEvent({0} interval {1})".FmtStr(Name.QuoteIfNeeded(), Interval);
+      return "GroupingEvent({0} interval {1})".FormatEx(Name.QuoteIfNeeded(), Interval);
     }
 
     private long myDeadline;

@@ -68,7 +68,7 @@ namespace JetBrains.Threading
       try
       {
         if (myEvents.Contains(evt))
-          throw new InvalidOperationException("The event {0} has already been added to the host.".FmtStr(evt.ToString().QuoteIfNeeded()));
+          throw new InvalidOperationException("The event {0} has already been added to the host.".FormatEx(evt.ToString().QuoteIfNeeded()));
         myEvents.Add(evt);
         count = myEvents.Count;
       }
@@ -290,14 +290,14 @@ namespace JetBrains.Threading
     [NotNull]
     public GroupingEvent CreateEvent([NotNull] Lifetime lifetime, [NotNull] String name, TimeSpan interval, Rgc guarding, [CanBeNull] Action FFirstHandler)
     {
-      return myHosts.GetValue(guarding, "There is no grouping events host for the {0} guarding mode.".FmtStr(guarding)).CreateEvent(lifetime, name, interval, FFirstHandler);
+      return myHosts.GetValue(guarding, "There is no grouping events host for the {0} guarding mode.".FormatEx(guarding)).CreateEvent(lifetime, name, interval, FFirstHandler);
     }
 
     [NotNull] public GroupingEventHost this[Rgc guarding]
     {
       get
       {
-        return myHosts.GetValue(guarding, "There is no grouping events host for the {0} guarding mode.".FmtStr(guarding));
+        return myHosts.GetValue(guarding, "There is no grouping events host for the {0} guarding mode.".FormatEx(guarding));
       }
     }
 

@@ -12,10 +12,10 @@ using JetBrains.Util;
 using JetBrains.Util.Concurrency;
 using SWF = System.Windows.Forms;
 using Threads = System.Threading;
-using Threading = System.Windows.Threading;
 
 namespace JetBrains.Threading
 {
+  using Threading = System.Windows.Threading;
   public partial class JetDispatcher
   {
     #region constants and fields

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ReSharper.Util;
-using JetBrains.Util.Storages;
 
 namespace JetBrains.Util
 {
@@ -46,7 +45,7 @@ namespace JetBrains.Util
     /// Builds a new array and leaves the buffer unchanged; offset must be in 0..Length. For "abcd"
     /// with offset 2 and "XY", the result is "abXYcd".
     /// </summary>
-    public static char[] Insert(Text.IBuffer buffer, int offset, string text)
+    public static char[] Insert(JetBrains.Text.IBuffer buffer, int offset, string text)
     {
       char[] result = new char[buffer.Length + text.Length];
       buffer.CopyTo(0, result, 0, offset);

@@ -1842,9 +1842,9 @@ namespace JetBrains.Util
         throw new ArgumentNullException("expected");
 
       // Construct hashset to ignore the same objects (collection actual and actual: a,b,a and expected: a,b is true for the purpose)
-      var set1 = thіs.OfType<object>().ToHashSet();
+      var set1 = EnumerableExJet.ToHashSet(thіs.OfType<object>());
       // OfType<object> drops null elements, so nulls take no part in the comparison.
-      var set2 = expected.OfType<object>().ToHashSet();
+      var set2 = EnumerableExJet.ToHashSet(expected.OfType<object>());
 
       if (set1.SetEquals(set2))
         return;

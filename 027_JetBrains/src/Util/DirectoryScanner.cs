@@ -264,7 +264,7 @@ namespace JetBrains.Util
         myExcludePatterns
           .Select (x => new AntPatternState (ParsePattern (fs, wildcardPrefix, caseSensitive, x))).ToArray ()
       );
-      return result.ToImmutableArray();
+      return ((ICollection<FileSystemPath>) result).ToImmutableArray();
     }
 
     public ImmutableArray<FileSystemPath> FindFiles (FileSystemPath root, bool caseSensitive) {

@@ -9,7 +9,6 @@ namespace JetBrains.Util
   using JetBrains.Interop.WinApi;
   using JetBrains.Interop.WinApi.Declarations.Constants;
   using JetBrains.Util.dataStructures;
-  using JetBrains.Util.Internal;
 
 
   /// <summary>Defines a platform-specific sets of constants and base filesystem paths.</summary>
@@ -127,7 +126,7 @@ namespace JetBrains.Util
     /// File guaranted to exist and to be accessible for reading and writing.
     /// </returns>
     [NotNull]
-    public static FileSystemPath CreateTemporaryFile(JetBrains.DataFlow.Lifetime lifetime, FileSystemPath parent = null, string extensionWithDot = ".bin", string prefix = "", Action<FileStream> handler = null)
+    public static FileSystemPath CreateTemporaryFile(this JetBrains.DataFlow.Lifetime lifetime, FileSystemPath parent = null, string extensionWithDot = ".bin", string prefix = "", Action<FileStream> handler = null)
     {
       // Deletion is attached to the lifetime only after creation succeeds, so a failed attempt
       // never schedules a delete.

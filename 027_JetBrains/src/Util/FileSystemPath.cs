@@ -14,7 +14,6 @@ namespace JetBrains.Util
   using JetBrains.Interop.WinApi.Declarations.Structures;
   using JetBrains.Interop.WinApi.Wrappers;
   using JetBrains.Reflection;
-  using JetBrains.Serialization;
   
   using Microsoft.Win32.SafeHandles;
 

@@ -8,7 +8,7 @@ namespace JetBrains.Util
 {
   //Sort related util functions
   // all the sort methods are NOT thread safe unless specified otherwise
-  public static class SortUtil
+  public static partial class SortUtil
   {
     //converts the internal ICollection (of FileSystemPath's) to the more-strongly typed ICollection<FileSystemPath> and sorts it
     public static ICollection<FileSystemPath> SortFilePaths(ICollection filePaths)

@@ -715,7 +715,7 @@ namespace JetBrains.Util
         }
 
         [NotNull, StringFormatMethod("format")]
-        public static string FormatQuoted([NotNull] string format, [NotNull] params object[] args)
+        public static string FormatQuoted([NotNull] this string format, [NotNull] params object[] args)
         {
             if (format == null)
             {

@@ -9,7 +9,7 @@ namespace JetBrains.Util
     public TemporaryDirectoryCookie()
     {
       // The directory is created at construction, before any async handler is set.
-      Path = FileSystemDefinition.CreateTemporaryDirectory(null);
+      Path = FileSystemDefinition.CreateTemporaryDirectory((FileSystemPath) null);
     }
 
     public TemporaryDirectoryCookie(Action<Action> asyncHandler)

@@ -76,7 +76,7 @@ namespace JetBrains.Util.Graph
       graph.DepthFirstSearch(DoNothing, toReturn.Add);
       // Reversing the postorder puts a before b for every edge a->b when the graph has no cycles;
       // with cycles it is still the order the component step needs.
-      return toReturn.ReverseEnumerable();
+      return CollectionUtil.Reverse(toReturn);
     }
 
     //_____________________________________________________________________________________

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using JetBrains.Annotations;
-using JetBrains.Util.Internal;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.Util.dataStructures
 {

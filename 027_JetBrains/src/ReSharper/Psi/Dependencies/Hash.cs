@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using JetBrains.Annotations;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.ReSharper.Psi.Dependencies {
   [StructLayout(LayoutKind.Auto)]

@@ -1,0 +1,8 @@
+namespace JetBrains.DataFlow
+{
+  public enum AddRemove
+  {
+    Add,
+    Remove
+  }
+}

@@ -1,0 +1,7 @@
+namespace JetBrains.DataFlow
+{
+  public interface IHaveUntypedProperty
+  {
+    IUntypedProperty AsUntyped { get; }
+  }
+}

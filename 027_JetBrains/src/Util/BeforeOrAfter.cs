@@ -1,0 +1,11 @@
+namespace JetBrains.Util
+{
+  /// <summary>
+  /// Where an item goes relative to its anchor.
+  /// </summary>
+  public enum BeforeOrAfter
+  {
+    BEFORE,
+    AFTER
+  }
+}

@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using JetBrains.Annotations;
+
+namespace JetBrains.Util
+{
+  /// <summary>
+  /// Typed helpers over <see cref="Enum"/>.
+  /// </summary>
+  public static class EnumEx
+  {
+    /// <summary>
+    /// Whether all bits of <paramref name="flag"/> are set in <paramref name="flags"/>.
+    /// </summary>
+    public static bool Has<T>(this T flags, T flag) where T : struct, Enum
+    {
+      var bits = ToBits(flag);
+      return (ToBits(flags) & bits) == bits;
+    }
+
+    [NotNull]
+    public static T[] GetValues<T>() where T : struct, Enum
+    {
+      return (T[]) Enum.GetValues(typeof(T));
+    }
+
+    /// <summary>
+    /// The value of the enum member named <paramref name="name"/> (case matters), or null when there is none.
+    /// </summary>
+    public static T? ToEnum<T>([CanBeNull] string name) where T : struct
+    {
+      T value;
+      if (name == null || !Enum.IsDefined(typeof(T), name) || !Enum.TryParse(name, false, out value))
+        return null;
+      return value;
+    }
+
+    /// <summary>
+    /// The names of the members of <paramref name="enumType"/> whose value is <paramref name="value"/>.
+    /// </summary>
+    [NotNull]
+    public static IEnumerable<string> GetNamesOfValue([NotNull] Type enumType, ulong value)
+    {
+      if (enumType == null) throw new ArgumentNullException("enumType");
+      return Enum.GetNames(enumType).Where(name => ToBits(Enum.Parse(enumType, name)) == value);
+    }
+
+    /// <summary>
+    /// The bits of an enum value at the width of its underlying type, so int -1 gives 0xFFFFFFFF.
+    /// </summary>
+    private static ulong ToBits([NotNull] object enumValue)
+    {
+      switch (Type.GetTypeCode(Enum.GetUnderlyingType(enumValue.GetType())))
+      {
+        case TypeCode.SByte: return (byte) Convert.ToSByte(enumValue);
+        case TypeCode.Int16: return (ushort) Convert.ToInt16(enumValue);
+        case TypeCode.Int32: return (uint) Convert.ToInt32(enumValue);
+        case TypeCode.Int64: return (ulong) Convert.ToInt64(enumValue);
+        default: return Convert.ToUInt64(enumValue);
+      }
+    }
+  }
+}

@@ -1,0 +1,8 @@
+namespace JetBrains.Util
+{
+  public enum OperationResultType
+  {
+    Success,
+    Fail
+  }
+}
