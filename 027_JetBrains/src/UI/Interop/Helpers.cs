@@ -50,7 +50,7 @@ namespace JetBrains.UI.Interop
       // Brackets run their release delegates in reverse order when the lifetime ends, so the old
       // bitmap is selected back before the HBITMAP is deleted and before any DC created here is
       // deleted.
-      using (var cleanup = Lifetimes.Define(EternalLifetime.Instance))
+      using (var cleanup = (ObsoleteLifetimeAndDefinitionAtTheSameTime)Lifetimes.Define(EternalLifetime.Instance))
       {
         // Only a DC created here is deleted on exit; a DC passed in by the caller is left to the
         // caller.
@@ -61,7 +61,7 @@ namespace JetBrains.UI.Interop
 
           void* hBitmap = null;
         cleanup.AddBracket(
-          delegate { hBitmap = bitmapSource.GetHbitmap(); }, // IMPL: can return HBITMAP with an alpha channel
+          delegate { hBitmap = (void*) bitmapSource.GetHbitmap(); }, // IMPL: can return HBITMAP with an alpha channel
           delegate { Gdi32Dll.DeleteObject(hBitmap); });
 
         void* hBitmapOld = null;
@@ -342,7 +342,7 @@ namespace JetBrains.UI.Interop
         return;
       }
 
-      using (var cleanup = Lifetimes.Define(EternalLifetime.Instance))
+      using (var cleanup = (ObsoleteLifetimeAndDefinitionAtTheSameTime)Lifetimes.Define(EternalLifetime.Instance))
       {
         int nResult;
 
@@ -430,7 +430,7 @@ namespace JetBrains.UI.Interop
       User32Dll.Helpers.SetWindowExStyle(
         hwnd.Instance(), WindowExStyles.WS_EX_LAYERED, true);
 
-      using (var cleanup = Lifetimes.Define(EternalLifetime.Instance))
+      using (var cleanup = (ObsoleteLifetimeAndDefinitionAtTheSameTime)Lifetimes.Define(EternalLifetime.Instance))
       {
         try
         {
