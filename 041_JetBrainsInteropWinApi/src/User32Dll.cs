@@ -60,6 +60,12 @@ namespace JetBrains.Interop.WinApi
     public static extern unsafe int TranslateMessage(MSG* lpMsg);
 
     /// <summary>
+    /// The window must have <see cref="WindowExStyles.WS_EX_LAYERED"/> set before the call.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe int UpdateLayeredWindow(void* hwnd, void* hdcDst, POINT* pptDst, SIZE* psize, void* hdcSrc, POINT* pptSrc, uint crKey, BLENDFUNCTION* pblend, UpdateLayeredWindowFlags dwFlags);
+
+    /// <summary>
     /// A null rectangle validates the whole client area.
     /// </summary>
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
