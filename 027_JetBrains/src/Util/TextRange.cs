@@ -98,6 +98,15 @@ namespace JetBrains.Util
       return new TextRange(myStartOffset + delta, myEndOffset + delta);
     }
 
+    /// <summary>
+    /// The same range with its offsets in order: [7,3) gives [3,7).
+    /// </summary>
+    [Pure]
+    public TextRange Normalized()
+    {
+      return myStartOffset <= myEndOffset ? this : new TextRange(myEndOffset, myStartOffset);
+    }
+
     [Pure]
     public bool Contains(int offset)
     {
