@@ -26,7 +26,7 @@ namespace JetBrains.Util {
       writer.Write(array, 0, array.Length);
     }
 
-    public static Dictionary<string, string> ReadStringDictionary(BinaryReader reader) {
+    public static Dictionary<string, string> ReadStringDictionary(this BinaryReader reader) {
       int numItems = reader.ReadInt32();
       // The count is used as initial capacity; duplicate keys in the stream overwrite earlier
       // values rather than throwing.
@@ -76,7 +76,7 @@ namespace JetBrains.Util {
     /// <summary>
     /// Read back with ReadStringDictionary; null values cannot be written.
     /// </summary>
-    public static void WriteStringDictionary(BinaryWriter writer, IDictionary<string, string> dict) {
+    public static void WriteStringDictionary(this BinaryWriter writer, IDictionary<string, string> dict) {
       writer.Write(dict.Count);
       foreach(var pair in dict) {
         writer.Write(pair.Key);
@@ -84,7 +84,7 @@ namespace JetBrains.Util {
       }
     }
 
-    public static void WriteStringCollection(BinaryWriter writer, ICollection<string> strings) {
+    public static void WriteStringCollection(this BinaryWriter writer, ICollection<string> strings) {
       writer.Write(strings.Count);
       foreach(var key in strings) {
         writer.Write(key);
@@ -94,7 +94,7 @@ namespace JetBrains.Util {
     /// <summary>
     /// Returns an array regardless of the collection type that was written.
     /// </summary>
-    public static string[] ReadStringCollection(BinaryReader reader) {
+    public static string[] ReadStringCollection(this BinaryReader reader) {
       int count = reader.ReadInt32();
       var result = new string[count];
       for(int i = 0; i < count; i++) {

@@ -126,7 +126,7 @@ public static class Logger {
     /// However, the stack trace from the current point will be logger with the exception.
     /// </remarks>
     /// <exception cref="ArgumentNullException"><paramref name="ex"/> is <c>null</c>.</exception>
-    public static void LogException([NotNull] Exception ex) {
+    public static void LogException([NotNull] this Exception ex) {
       LogExceptionEx(ex, "", true);
     }
 
@@ -166,7 +166,7 @@ public static class Logger {
     /// Writes only to the file, never to listeners. Full exception data is rendered only at VERBOSE
     /// level, because rendering costs more.
     /// </summary>
-    public static void LogExceptionSilently([NotNull] Exception ex) {
+    public static void LogExceptionSilently([NotNull] this Exception ex) {
       var flags = LogExceptionCoreFlags.WriteLog;
       if (FileLoggingLevel == LoggingLevel.VERBOSE)
         flags |= LogExceptionCoreFlags.RenderExceptionData;
