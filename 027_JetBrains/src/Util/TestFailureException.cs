@@ -1,3 +1,4 @@
+#define JET_MODE_ASSERT
 using System;
 using JetBrains.UI.Application;
 
@@ -15,6 +16,16 @@ namespace JetBrains.Util
 
     public TestFailureException(string reason) : base(reason)
     {
+    }
+
+    /// <summary>
+    /// Attaches diagnostic data (see <see cref="ExceptionEx.AddData{TException}(TException,string,Func{object})"/>) and returns this
+    /// exception, so a failure is built in one expression.
+    /// </summary>
+    public TestFailureException AddData(string name, Func<object> FValue)
+    {
+      ExceptionEx.AddData(this, name, FValue);
+      return this;
     }
 
     #endregion

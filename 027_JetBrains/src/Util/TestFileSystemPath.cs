@@ -20,7 +20,7 @@ namespace JetBrains.Util
       {
         var fileName = tmpDir.Path.Combine("testfile");
         File.WriteAllText(fileName.FullPath, "");
-        var modificationTime = fileName.FileModificationTime;
+        var modificationTime = fileName.FileModificationTimeUtc;
         // Allows five seconds between the write and the read. The comparison with UtcNow means
         // FileModificationTime is expected in UTC.
         Assert.IsTrue(DateTime.UtcNow - modificationTime <= TimeSpan.FromSeconds(5));
@@ -65,7 +65,7 @@ namespace JetBrains.Util
         // fails the test.
         try
         {
-          var modificationTime = fileName.FileModificationTime;
+          var modificationTime = fileName.FileModificationTimeUtc;
           Assert.Fail("FileModificationTime should fail on non-existent files");
         }
         catch (FileNotFoundException)

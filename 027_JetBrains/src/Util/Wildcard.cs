@@ -12,6 +12,14 @@ namespace JetBrains.Util
     private readonly string myPattern;
     private readonly bool myCaseSensitive;
 
+    /// <summary>
+    /// Matches case-sensitively.
+    /// </summary>
+    public Wildcard(string pattern)
+      : this(pattern, true)
+    {
+    }
+
     public Wildcard(string pattern, bool caseSensitive)
     {
       // Collapses runs of stars so the matcher never sees two adjacent '*' characters.
