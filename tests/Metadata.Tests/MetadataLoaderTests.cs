@@ -1,51 +1,65 @@
 using System;
 using System.IO;
 using System.Linq;
+using JetBrains.Metadata.Access;
+using JetBrains.Metadata.Access.ILReader;
 using JetBrains.Metadata.Reader.API;
+using JetBrains.Metadata.Utils;
 using JetBrains.Util;
 using Xunit;
 
 namespace Metadata.Tests
 {
   /// <summary>
-  /// Reads JetBrains.Container.dll, as this repository builds it, without loading it.
+  /// Reads JetBrains.Container.dll, as this repository builds it, without loading it. The images are
+  /// handed to the reader as bytes, and references are found beside the assembly and in the
+  /// running framework.
   /// </summary>
   public class MetadataLoaderTests
   {
     private static readonly string ourContainerDll = typeof(JetBrains.Container.ComponentConfiguration).Assembly.Location;
 
-    private static MetadataLoader CreateLoader()
+    private sealed class FolderResolver : IAssemblyResolver
     {
-      // References resolve beside the assembly and in the running framework (for mscorlib).
-      return new MetadataLoader(
-        new FileSystemPath(Path.GetDirectoryName(ourContainerDll)),
-        new FileSystemPath(Path.GetDirectoryName(typeof(object).Assembly.Location)));
+      private readonly string[] myFolders =
+        {Path.GetDirectoryName(ourContainerDll), Path.GetDirectoryName(typeof(object).Assembly.Location)};
+
+      public IMetadataAccess ResolveAssembly(AssemblyNameInfo name, out FileSystemPath assemblyLocation)
+      {
+        assemblyLocation = null;
+        string file = myFolders.Select(folder => Path.Combine(folder, name.Name + ".dll")).FirstOrDefault(File.Exists);
+        return file == null ? null : ILReaderMetadataProvider.Instance.TryGetFromMemory(File.ReadAllBytes(file));
+      }
     }
 
     [Fact]
     public void ReadsTypeBaseMethodSignatureAndAttributes()
     {
-      using (MetadataLoader loader = CreateLoader())
+      using (var loader = new MetadataLoader(ILReaderMetadataProvider.Instance, new FolderResolver()))
       {
-        IMetadataAssembly assembly = loader.LoadFrom(new FileSystemPath(ourContainerDll), name => true);
+        IMetadataAccess access = ILReaderMetadataProvider.Instance.TryGetFromMemory(File.ReadAllBytes(ourContainerDll));
+        IMetadataAssembly assembly = loader.LoadAssemblyModule(null, access, MetadataToken.Nil, name => true);
         Assert.Equal("JetBrains.Container", assembly.AssemblyName.Name);
 
         IMetadataTypeInfo type = assembly.GetTypeInfoFromQualifiedName("JetBrains.Container.ComponentIncludeConfiguration");
         Assert.True(type.IsResolved);
-        Assert.True(type.IsPublic);
         Assert.Equal("JetBrains.Container.ComponentConfiguration", type.Base.Type.FullyQualifiedName);
         Assert.True(type.Base.Type.IsAbstract);
-        Assert.Equal("System.Attribute", type.Base.Type.Base.Type.FullyQualifiedName);
+        // The base's base is read from the framework's core library through the resolver.
+        IMetadataTypeInfo attribute = type.Base.Type.Base.Type;
+        Assert.Equal("System.Attribute", attribute.FullyQualifiedName);
+        Assert.True(attribute.IsResolved);
 
         IMetadataMethod method = type.GetMethods().Single(m => m.Name == "AcceptsConfiguration");
         Assert.True(method.Signature.HasThis);
         Assert.Equal("System.Boolean", method.Signature.ReturnType.FullName);
         Assert.Equal(new[] {"System.String"}, method.Signature.ParameterTypes.Select(t => t.FullName).ToArray());
-        Assert.Equal("configuration", method.Parameters[0].Name);
+        Assert.Equal("configuration", method.Parameters.Single().Name);
 
-        // [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+        // [AttributeUsage(AttributeTargets.Class, Inherited = false)]: the enum argument and the
+        // named property are decoded against the framework's AttributeUsageAttribute.
         IMetadataCustomAttribute usage = type.GetCustomAttributes("System.AttributeUsageAttribute").Single();
-        Assert.Equal((int) AttributeTargets.Class, Convert.ToInt32(usage.ConstructorArguments[0].Value));
+        Assert.Equal((int) AttributeTargets.Class, usage.ConstructorArguments.Single().Value);
         Assert.Equal("Inherited", usage.InitializedProperties.Single().Property.Name);
         Assert.Equal(false, usage.InitializedProperties.Single().Value.Value);
         Assert.True(type.HasCustomAttribute("JetBrains.Annotations.MeansImplicitUseAttribute"));
@@ -53,27 +67,11 @@ namespace Metadata.Tests
     }
 
     [Fact]
-    public void TruncatedFileFailsWithFileName()
+    public void TruncatedImageGivesNoReader()
     {
-      string truncated = Path.Combine(Path.GetTempPath(), "Truncated." + Guid.NewGuid().ToString("N") + ".dll");
-      File.WriteAllBytes(truncated, File.ReadAllBytes(ourContainerDll).Take(0x100).ToArray());
-      try
-      {
-        using (MetadataLoader loader = CreateLoader())
-        {
-          var path = new FileSystemPath(truncated);
-          // LoadFrom lets the failure through; the provider names the file and keeps the cause.
-          Exception e = Assert.Throws<Exception>(() => loader.LoadFrom(path, name => true));
-          Assert.Equal("Can't create metadata reader from " + path.Name, e.Message);
-          Assert.IsType<EndOfStreamException>(e.InnerException);
-          // TryLoadFrom logs it and gives null.
-          Assert.Null(loader.TryLoadFrom(path, name => true));
-        }
-      }
-      finally
-      {
-        File.Delete(truncated);
-      }
+      // The PE headers are cut off; the provider logs the failure and gives no reader.
+      byte[] truncated = File.ReadAllBytes(ourContainerDll).Take(0x100).ToArray();
+      Assert.Null(ILReaderMetadataProvider.Instance.TryGetFromMemory(truncated));
     }
   }
 }

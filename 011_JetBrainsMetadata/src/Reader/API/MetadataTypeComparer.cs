@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 #endregion
 

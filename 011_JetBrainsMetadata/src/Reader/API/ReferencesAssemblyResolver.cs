@@ -6,7 +6,6 @@ using JetBrains.Metadata.Access;
 using JetBrains.Metadata.Reader.Impl;
 using JetBrains.Metadata.Utils;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 #endregion
 

@@ -4,7 +4,6 @@ using JetBrains.Metadata.Access;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.Metadata.Utils;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 #endregion
 

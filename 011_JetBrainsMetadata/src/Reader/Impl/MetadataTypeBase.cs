@@ -53,5 +53,10 @@ namespace JetBrains.Metadata.Reader.Impl
     public abstract void Accept(IMetadataTypeVisitor visitor);
 
     public abstract IMetadataType Transform(IMetadataTypeTransformer transformer);
+
+    public override string ToString()
+    {
+      return FullName;
+    }
   }
 }

@@ -31,7 +31,7 @@ namespace JetBrains.Metadata.Reader.Impl
     /// </summary>
     private static string CheckedGetAssemblyLocation(IMetadataAssembly assembly)
     {
-      string filePath = assembly.Location;
+      string filePath = (string) assembly.Location;
       Assertion.Assert(
         !String.IsNullOrEmpty(filePath),
         "Image file for assembly {0} can't null or empty",

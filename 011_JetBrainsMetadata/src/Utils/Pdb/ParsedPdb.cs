@@ -114,7 +114,9 @@ namespace JetBrains.Metadata.Utils.Pdb
       if (mySrcSrvInfo != null)
       {
         writer.WriteLine("*** SrcSrvInfo ***");
-        mySrcSrvInfo.DumpSelf(writer, 0, -1);
+        var dump = new System.Text.StringBuilder();
+        mySrcSrvInfo.DumpSelf(dump, 0, -1);
+        writer.Write(dump);
       }
       else
       {
