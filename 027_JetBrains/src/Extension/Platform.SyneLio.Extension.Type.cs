@@ -133,7 +133,7 @@ namespace JetBrains.Extension
 		/// Gets a local name from a full name given, stripping namespaces and string type arguments; doesn't work with numeric generic form.
 		/// </summary>
 		[NotNull]
-		public static string GetLocalNameFromFullTypeName([NotNull] String fullname)
+		public static string GetLocalNameFromFullTypeName([NotNull] this String fullname)
 		{
 			if (fullname == null)
 				throw new ArgumentNullException("fullname");

@@ -87,7 +87,7 @@ namespace JetBrains.Util
     /// </summary>
     //  throws CycleInTopoSortException in case of cyclic graph topology  
     [NotNull, MustUseReturnValue]
-    public static List<T> SparseTopoSort<T>(IEnumerable<T> items, Func<T, IEnumerable<T>> dependencyProvider)
+    public static List<T> SparseTopoSort<T>(this IEnumerable<T> items, Func<T, IEnumerable<T>> dependencyProvider)
     {
       // Dependencies end up after their dependents, e.g. if A depends on B, the result is [A, B].
       return new SparseTopoSorter<T>(items, dependencyProvider).Run();
