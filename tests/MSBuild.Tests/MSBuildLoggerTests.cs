@@ -27,7 +27,7 @@ namespace MSBuild.Tests
 
       Assert.NotEqual(0, exitCode);
       Assert.Contains(string.Join("\n",
-        "##synelio[blockOpened name='WarningAndError.proj' description='Build default targets' blockType='TARGET']",
+        "##synelio[blockOpened name='tests/MSBuild/WarningAndError.proj' description='Build default targets' blockType='TARGET']",
         "##synelio[blockOpened name='Build' blockType='TARGET']",
         "##synelio[blockOpened name='Warning' blockType='TARGET_NODE']",
         "##synelio[message text='a.cs warning CS0168: unused variable' status='WARNING']",
@@ -36,8 +36,8 @@ namespace MSBuild.Tests
         "##synelio[message text='b.cs error CS1002: missing semicolon' status='FAILURE']",
         "##synelio[blockClosed name='Error' blockType='TARGET_NODE']",
         "##synelio[blockClosed name='Build' blockType='TARGET']",
-        "##synelio[message text='Project WarningAndError.proj failed.' errorDetails='' status='ERROR']",
-        "##synelio[blockClosed name='WarningAndError.proj' blockType='TARGET']"), output);
+        "##synelio[message text='Project tests/MSBuild/WarningAndError.proj failed.' errorDetails='' status='ERROR']",
+        "##synelio[blockClosed name='tests/MSBuild/WarningAndError.proj' blockType='TARGET']"), output);
       // the Prepare target logs nothing at xbuild's verbosity: its empty block is left out
       Assert.DoesNotContain("name='Prepare'", output);
     }
@@ -49,7 +49,7 @@ namespace MSBuild.Tests
       string output = Build("WarningAndError.proj", null, out exitCode);
 
       Assert.Contains(string.Join("\n",
-        "##synelio[blockOpened name='WarningAndError.proj' description='Build default targets' blockType='TARGET']",
+        "##synelio[blockOpened name='tests/MSBuild/WarningAndError.proj' description='Build default targets' blockType='TARGET']",
         "##synelio[message text='a.cs warning CS0168: unused variable' status='WARNING']",
         "##synelio[message text='b.cs error CS1002: missing semicolon' status='FAILURE']"), output);
       Assert.DoesNotContain("name='Build'", output);

@@ -25,7 +25,7 @@ namespace MSBuild.Tests
         UseShellExecute = false,
         RedirectStandardOutput = true,
         RedirectStandardError = true,
-        WorkingDirectory = Path.Combine(Root, "tests/MSBuild"),
+        WorkingDirectory = Root,
       };
       start.EnvironmentVariables["SYNELIO_CONFIGURATION_PROPERTIES_FILE"] =
         configuration == null ? "" : Path.Combine(Root, "tests/MSBuild/" + configuration);

@@ -12,7 +12,8 @@ namespace JetBrains.BuildServer.CommonLoggers.Impl
   /// variables (build parameters, configuration parameters, runner parameters), read once.
   /// A build parameter "env.NAME" is the environment variable NAME. The checkout and working
   /// directories are the build parameters <see cref="CHECKOUT_DIR"/> and <see cref="WORKING_DIR"/>,
-  /// the current directory when unset.
+  /// the current directory at construction when unset (a host such as MSBuild moves the current
+  /// directory to each project's folder while building it).
   /// </summary>
   [ComponentImplementation]
   public class AgentParameters : IAgentUtil
@@ -28,6 +29,7 @@ namespace JetBrains.BuildServer.CommonLoggers.Impl
     private readonly IDictionary myBuild;
     private readonly IDictionary myConfig;
     private readonly IDictionary myRunner;
+    private readonly string myCurrentDirectory = Environment.CurrentDirectory;
 
     public AgentParameters()
     {
@@ -55,12 +57,12 @@ namespace JetBrains.BuildServer.CommonLoggers.Impl
 
     public string CheckoutDirectory
     {
-      get { return GetBuildParameter(CHECKOUT_DIR) ?? Environment.CurrentDirectory; }
+      get { return GetBuildParameter(CHECKOUT_DIR) ?? myCurrentDirectory; }
     }
 
     public string WorkingDirectory
     {
-      get { return GetBuildParameter(WORKING_DIR) ?? Environment.CurrentDirectory; }
+      get { return GetBuildParameter(WORKING_DIR) ?? myCurrentDirectory; }
     }
 
     private static IDictionary Load(string variable)
