@@ -1,4 +1,5 @@
 using JetBrains.Metadata.Reader.API;
+using JetBrains.Util;
 
 namespace JetBrains.Metadata.Reader.Impl
 {
@@ -19,7 +20,7 @@ namespace JetBrains.Metadata.Reader.Impl
 
     /// <summary>Only the type's generic parameters are known; method ones stay unresolved.</summary>
     public MetadataMethodSignatureBuilder(IMetadataAssembly assembly, IMetadataGenericArgument[] typeArguments)
-      : this(assembly, new TypeDecodeContext(typeArguments))
+      : this(assembly, new TypeDecodeContext(typeArguments, EmptyArray<IMetadataGenericArgument>.Instance))
     {
     }
 
