@@ -2,7 +2,6 @@ using JetBrains.Application.Env;
 using JetBrains.DataFlow;
 using JetBrains.Threading;
 using JetBrains.Util;
-using JetBrains.Util.Threading;
 
 namespace JetBrains.Application
 {

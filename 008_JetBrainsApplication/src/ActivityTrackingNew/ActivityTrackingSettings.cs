@@ -1,7 +1,7 @@
 namespace JetBrains.Application.ActivityTrackingNew
 {
   using System.Net;
-  using ActivityTracking;
+  using JetBrains.ActivityTracking;
   using Communication;
   using DataFlow;
   using Env;

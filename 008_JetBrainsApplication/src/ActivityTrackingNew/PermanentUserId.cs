@@ -4,7 +4,6 @@ namespace JetBrains.Application.ActivityTrackingNew
   using Microsoft.Win32;
   using Util;
   using Util.Interop;
-  using Util.Logging;
 
   /// <summary>
   /// Provides an operation with an identifier of installtion.

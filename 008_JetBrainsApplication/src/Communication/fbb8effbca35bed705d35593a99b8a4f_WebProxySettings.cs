@@ -11,26 +11,26 @@ namespace JetBrains.Application.Communication
   [SettingsKey(typeof(InternetSettings), "Governs the use of a proxy server when downloading from Internet.")]
   public class WebProxySettings
   {
-    [SettingsEntry(defaultValue: false, comment: "Whether to use user-defined proxy settings instead of the system-wide proxy settings.")]
+    [SettingsEntry(DefaultValue: false, Description: "Whether to use user-defined proxy settings instead of the system-wide proxy settings.")]
     public readonly bool IsCustomProxy;
 
-    [SettingsEntry(defaultValue: "", comment: "If IsCustomProxy, use this proxy hostname.")]
+    [SettingsEntry(DefaultValue: "", Description: "If IsCustomProxy, use this proxy hostname.")]
     public readonly string Hostname;
 
-    [SettingsEntry(defaultValue: 0, comment: "If IsCustomProxy, use this proxy port.")]
+    [SettingsEntry(DefaultValue: 0, Description: "If IsCustomProxy, use this proxy port.")]
     public readonly int Port;
 
-    [SettingsEntry(defaultValue: "", comment: "If IsCustomProxy, use this proxy username (for password-protected proxies only).")]
+    [SettingsEntry(DefaultValue: "", Description: "If IsCustomProxy, use this proxy username (for password-protected proxies only).")]
     public readonly string Username;
 
-    [SettingsEntry(defaultValue: "", comment: "If IsCustomProxy, use this proxy password (for password-protected proxies only, ignored if username is empty).")]
+    [SettingsEntry(DefaultValue: "", Description: "If IsCustomProxy, use this proxy password (for password-protected proxies only, ignored if username is empty).")]
     public readonly string Password;
 
     /// <summary>
     /// The error is kept in the global context even when the other settings are read from a
     /// narrower one.
     /// </summary>
-    [SettingsEntry(defaultValue: "", comment: "If IsCustomProxy, and creating custom proxy from the provided settings failed, reports the error. An empty string if last proxy use was successful. This error won't be exposed as a download exception because on this error proxy settings silently fall back to default. Always set on the global context.")]
+    [SettingsEntry(DefaultValue: "", Description: "If IsCustomProxy, and creating custom proxy from the provided settings failed, reports the error. An empty string if last proxy use was successful. This error won't be exposed as a download exception because on this error proxy settings silently fall back to default. Always set on the global context.")]
     public readonly string LastProxyCreationError;
   }
 

@@ -10,7 +10,6 @@ using JetBrains.DataFlow;
 using JetBrains.Threading;
 using JetBrains.UI.Application;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.Application.ExceptionReport
 {

@@ -13,7 +13,6 @@ using JetBrains.DataFlow;
 using JetBrains.Metadata.Utils;
 using JetBrains.Util;
 using JetBrains.Util.Lazy;
-using JetBrains.Util.Logging;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.Metadata.Access;
 
@@ -272,7 +271,7 @@ namespace JetBrains.Application.Install
     public readonly ISignal<InstallationData.InstallationData> BeforeInstallationDataHarvestComplete =
       new JetBrains.DataFlow.Signal<InstallationData.InstallationData>("BeforeInstallationDataHarvestComplete");
 
-    private Lazy<IPartsCatalogue> myLazyPartsCatalog;
+    private JetBrains.Util.Lazy.Lazy<IPartsCatalogue> myLazyPartsCatalog;
 
     #endregion
 

@@ -2,7 +2,6 @@ using System;
 using JetBrains.Annotations;
 using JetBrains.Application.Install;
 using JetBrains.Util;
-using JetBrains.Util.Console;
 using JetBrains.Util.DataStructures;
 using JetBrains.Util.dataStructures.TypedIntrinsics;
 

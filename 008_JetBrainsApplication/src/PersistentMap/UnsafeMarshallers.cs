@@ -85,6 +85,23 @@ namespace JetBrains.Application.PersistentMap
     {
       get { return sizeof (Int32); }
     }
+
+    // Big-endian with the sign bit flipped, so the bytes compare as the numbers do.
+    public override unsafe int Marshal(int arg, byte* buffer, int maxlen)
+    {
+      uint u = unchecked((uint) arg ^ 0x80000000u);
+      buffer[0] = (byte) (u >> 24);
+      buffer[1] = (byte) (u >> 16);
+      buffer[2] = (byte) (u >> 8);
+      buffer[3] = (byte) u;
+      return sizeof (int);
+    }
+
+    public override unsafe int Unmarshal(byte* serializedData, int len)
+    {
+      uint u = ((uint) serializedData[0] << 24) | ((uint) serializedData[1] << 16) | ((uint) serializedData[2] << 8) | serializedData[3];
+      return unchecked((int) (u ^ 0x80000000u));
+    }
   }
 
   public sealed class UnsafeIntMarshaller : UnsafeFixedSizeMarshaler<int>
@@ -180,6 +197,25 @@ namespace JetBrains.Application.PersistentMap
       foreach (var elem in arg)
         size += 4 + myElemMarshaller.GetMarshalledSize(elem);
       return size;
+    }
+
+    public override unsafe int Marshal(TCol arg, byte* buffer, int maxlen)
+    {
+      *(int*) buffer = arg.Count;
+      var offset = 4;
+      var elemFixedSize = myElemMarshaller.FixedSize;
+      foreach (var elem in arg)
+      {
+        if (elemFixedSize > 0)
+          offset += myElemMarshaller.Marshal(elem, buffer + offset, maxlen - offset);
+        else
+        {
+          var elemLen = myElemMarshaller.Marshal(elem, buffer + offset + 4, maxlen - offset - 4);
+          *(int*) (buffer + offset) = elemLen;
+          offset += 4 + elemLen;
+        }
+      }
+      return offset;
     }
 
     public override unsafe TCol Unmarshal(byte* serializedData, int len)

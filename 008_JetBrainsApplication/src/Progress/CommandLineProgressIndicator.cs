@@ -1,7 +1,5 @@
 using System;
 using System.Threading;
-using JetBrains.Util.Console;
-using JetBrains.Util.Logging;
 using Math=System.Math;
 using Timer = System.Timers.Timer;
 

@@ -1,6 +1,5 @@
 using System;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.Application.Progress
 {

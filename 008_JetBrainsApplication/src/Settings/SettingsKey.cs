@@ -81,7 +81,7 @@ namespace JetBrains.Application.Settings
         }
 
         [NotNull]
-        public ReadOnlyCollection<SettingsKey> Children
+        public System.Collections.ObjectModel.ReadOnlyCollection<SettingsKey> Children
             { get { return myChildren.AsReadOnly();  } }
 
         public virtual bool IsIndexed { get { return false; } }

@@ -5,8 +5,6 @@ using System.Linq.Expressions;
 using System.Reflection;
 using JetBrains.Annotations;
 using JetBrains.Application.Parts;
-using JetBrains.Diagnostics;
-using JetBrains.ImplementationExamples.TypeTypePairing;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.Reflection;
 using JetBrains.Util;

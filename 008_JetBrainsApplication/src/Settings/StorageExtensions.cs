@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using JetBrains.Annotations;
 using JetBrains.Application.Settings.Storage;
-using JetBrains.Application.Settings.Store.Implementation.StoreToStorageTranslation;
+using static JetBrains.Application.Settings.Store.Implementation.StoreToStorageTranslation;
 using JetBrains.Util;
 
 namespace JetBrains.Application.Settings

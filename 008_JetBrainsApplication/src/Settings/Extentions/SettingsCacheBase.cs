@@ -2,7 +2,6 @@ using System;
 using JetBrains.Annotations;
 using JetBrains.Application.DataContext;
 using JetBrains.DataFlow;
-using JetBrains.DataFlow.Collections;
 using JetBrains.Util;
 using JetBrains.Util.dataStructures;
 

@@ -6,10 +6,7 @@ using JetBrains.Application.Settings.Logging;
 using JetBrains.Application.Settings.Storage;
 using JetBrains.Application.Settings.Store.Implementation;
 using JetBrains.Application.Threading;
-using JetBrains.Component;
-using JetBrains.ComponentModel;
 using JetBrains.DataFlow;
-using JetBrains.DataFlow.RunMixin;
 using JetBrains.Threading;
 using JetBrains.Util;
 

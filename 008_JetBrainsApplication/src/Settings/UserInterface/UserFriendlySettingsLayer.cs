@@ -6,7 +6,6 @@ using JetBrains.Application.Settings.Store.Implementation;
 using JetBrains.DataFlow;
 using JetBrains.Util;
 using JetBrains.Util.Extension;
-using JetBrains.Util.Logging;
 
 // ReSharper disable CheckNamespace
 namespace JetBrains.Application.Settings.UserInterface

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Windows.Media;
 using JetBrains.Annotations;
-using JetBrains.Component;
 using JetBrains.DataFlow;
 using JetBrains.Util;
 

@@ -11,7 +11,6 @@ namespace JetBrains.Build.AllAssemblies
   using JetBrains.Annotations;
   using JetBrains.Metadata.Utils;
   using Util;
-  using Util.Logging;
   using Util.Reflection;
 
   /// <summary>

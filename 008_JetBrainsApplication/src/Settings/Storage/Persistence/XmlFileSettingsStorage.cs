@@ -3,10 +3,8 @@ using System.Diagnostics.CodeAnalysis;
 using JetBrains.Annotations;
 using JetBrains.Application.FileSystemTracker;
 using JetBrains.DataFlow;
-using JetBrains.DataFlow.Properties;
 using JetBrains.Threading;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.Application.Settings.Storage.Persistence
 {

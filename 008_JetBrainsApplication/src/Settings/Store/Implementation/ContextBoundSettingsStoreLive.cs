@@ -8,7 +8,6 @@ using JetBrains.DataFlow;
 using JetBrains.Threading;
 using JetBrains.Util;
 using JetBrains.Util.Concurrency;
-using JetBrains.Util.Diff;
 
 namespace JetBrains.Application.Settings.Store.Implementation
 {
