@@ -16,4 +16,4 @@ xvfb-run -a dotnet test Program.sln --no-build -nologo
 # 027's NUnit tests under Debian's NUnit 2.6 console. Left out of the run: the fixtures over FileSystemPath and
 # FileSystemDefinition (their Win32 file API, kernel32, is not there under Mono on Linux).
 nunit-console -nologo -noresult tests/PlatformUtil.NUnit/bin/JetBrains.Platform.Util.Tests.dll tests/PlatformUtil.NUnit/bin/JetBrains.Application.Test.dll \
-  -run:JetBrains.TestImmutableArray,JetBrains.Util.TestAntPatternState,JetBrains.Util.TestAntPatternUtil,JetBrains.Util.TestBinarySerializers,JetBrains.Util.TestCultureCookie,JetBrains.Util.StringUtilTest,JetBrains.Util.Graphs.BipartiteGraphTest,JetBrains.Util.TestWildcard
+  -run:JetBrains.TestImmutableArray,JetBrains.Util.TestAntPatternState,JetBrains.Util.TestAntPatternUtil,JetBrains.Util.TestBinarySerializers,JetBrains.Util.TestCultureCookie,JetBrains.Util.StringUtilTest,JetBrains.Util.Graphs.BipartiteGraphTest,JetBrains.Util.TestWildcard,JetBrains.Util.Text.IdentifierMatcherTests
