@@ -12,7 +12,11 @@ namespace JetBrains.Threading
     /// <summary>Invariant members never require structural write access be performed atomically. In other words, there is not operation which should always be performed together with this member to preserve a valid structural state invariant.</summary>
     Invariant = 1,
     /// <summary>Special members are allowed to break state invariant (that's what atomicity is about) or do something unusual with guard. See the method description.</summary>
-    Special = 2
+    Special = 2,
+    /// <summary>Invalid members must not run under the guard at all: they do their own locking or run outside of the guarded model.</summary>
+    Invalid = 4,
+    /// <summary>Shell members run under the shell's own locks (and may release them), not under a model guard.</summary>
+    Shell = 8
   }
 
   /// <summary>
