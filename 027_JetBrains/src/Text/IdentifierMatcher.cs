@@ -1,56 +1,36 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using JetBrains.Annotations;
 
 namespace JetBrains.Text
 {
   /// <summary>
-  /// Where in an identifier a filter may match: from its first word, from any word, or covering it all.
-  /// </summary>
-  public enum IdentifierMatchingStyle
-  {
-    BeginingOfIdentifier,
-    MiddleOfIdentifier,
-    EntireIdentifier,
-  }
-
-  [Flags]
-  public enum IdentifierMatchingFlags
-  {
-    None = 0,
-    /// <summary>
-    /// The filter also matches when the identifier (or, in the middle style, one of its words onward) starts with it ignoring case.
-    /// </summary>
-    MatchPrefixCaseInsensitive = 1,
-    /// <summary>
-    /// In the middle style, the match may also begin inside a word, its first character compared ignoring case.
-    /// </summary>
-    MatchInsideCaseInsensitive = 2,
-  }
-
-  /// <summary>
-  /// A filter character and the identifier character it matched.
-  /// </summary>
-  public struct MatchingIndex
-  {
-    public readonly int FilterIndex;
-    public readonly int TextIndex;
-
-    public MatchingIndex(int filterIndex, int textIndex)
-    {
-      FilterIndex = filterIndex;
-      TextIndex = textIndex;
-    }
-  }
-
-  /// <summary>
-  /// Matches identifiers by their words (humps): a word begins at the start, at each capital letter and after a separator such as
-  /// '_' or '.'. A capital in the filter must begin a word; a lowercase letter either continues the current word or begins the next
-  /// one (ignoring case). The rest of a word may be passed over, but never a whole word. '*' passes over anything.
+  /// Matches a filter against identifiers by their words ("camel humps"): a word begins at the start,
+  /// at a capital after a small letter or digit, at the last capital of a run followed by a small
+  /// letter ("IObject" is I + Object), and after a non-alphanumeric character. Each filter character
+  /// either continues the current word with its next character, or starts the next word (the rest of
+  /// the current word may be left out, but no word may be skipped). Small filter letters ignore case;
+  /// capitals match capitals. A '*' stands for any run of characters; other characters match themselves.
   /// </summary>
   public class IdentifierMatcher
   {
-    private readonly string myFilter;
+    /// <summary>
+    /// A filter character and the identifier character it matched.
+    /// </summary>
+    public struct MatchingIndex
+    {
+      public readonly int FilterIndex;
+      public readonly int TextIndex;
+
+      public MatchingIndex(int filterIndex, int textIndex)
+      {
+        FilterIndex = filterIndex;
+        TextIndex = textIndex;
+      }
+    }
+
+    [NotNull] private readonly string myFilter;
     private readonly IdentifierMatchingStyle myStyle;
     private readonly IdentifierMatchingFlags myFlags;
 
@@ -66,8 +46,7 @@ namespace JetBrains.Text
 
     public IdentifierMatcher([NotNull] string filter, IdentifierMatchingStyle style, IdentifierMatchingFlags flags)
     {
-      if (filter == null)
-        throw new ArgumentNullException("filter");
+      if (filter == null) throw new ArgumentNullException("filter");
       myFilter = filter;
       myStyle = style;
       myFlags = flags;
@@ -79,184 +58,157 @@ namespace JetBrains.Text
       get { return myFilter; }
     }
 
-    public bool Matches([NotNull] string identifier)
+    public bool Matches([NotNull] string text)
     {
-      return MatchingIndicies(identifier) != null;
+      return MatchingIndicies(text) != null;
     }
 
     /// <summary>
-    /// The identifier characters the filter characters matched, in order ('*' matches none of its own); null when the filter does
-    /// not match.
+    /// Which identifier character each filter character matched (wildcards have none), or null when
+    /// the identifier does not match.
     /// </summary>
     [CanBeNull]
-    public IList<MatchingIndex> MatchingIndicies([NotNull] string identifier)
+    public IEnumerable<MatchingIndex> MatchingIndicies([NotNull] string text)
     {
-      if (identifier == null)
-        throw new ArgumentNullException("identifier");
-
-      var result = new List<MatchingIndex>();
-      if (myFilter.Length == 0)
-        return result;
-
-      bool middle = myStyle == IdentifierMatchingStyle.MiddleOfIdentifier;
-      bool inside = middle && (myFlags & IdentifierMatchingFlags.MatchInsideCaseInsensitive) != 0;
-      int lastStart = middle ? identifier.Length - 1 : 0;
-      for (int start = 0; start <= lastStart; start++)
+      if (text == null) throw new ArgumentNullException("text");
+      switch (myStyle)
       {
-        if (start > 0 && !inside && !IsWordStart(identifier, start) && char.IsLetterOrDigit(identifier[start]))
-          continue;
-
-        if (MatchFrom(identifier, 0, start, false, false, result))
-          return result;
-        result.Clear();
-
-        if (inside && start < identifier.Length && myFilter[0] != '*' &&
-            char.ToLowerInvariant(identifier[start]) == char.ToLowerInvariant(myFilter[0]))
-        {
-          result.Add(new MatchingIndex(0, start));
-          if (MatchFrom(identifier, 1, start + 1, IsWordStart(identifier, start), false, result))
-            return result;
-          result.Clear();
-        }
-
-        if ((myFlags & IdentifierMatchingFlags.MatchPrefixCaseInsensitive) != 0 && MatchesPrefix(identifier, start))
-        {
-          for (int i = 0; i < myFilter.Length; i++)
-            result.Add(new MatchingIndex(i, start + i));
-          return result;
-        }
+        case IdentifierMatchingStyle.ContainsEachParticle:
+          return MatchParticles(text);
+        case IdentifierMatchingStyle.WILDCARDS:
+          return MatchMask(text, 0, 0) ? new MatchingIndex[0] : null;
       }
-      return null;
+
+      if (myFilter.Length == 0) return new MatchingIndex[0];
+      var matched = new List<MatchingIndex>();
+      if (myStyle == IdentifierMatchingStyle.MiddleOfIdentifier)
+      {
+        for (var start = 0; start < text.Length; start++)
+          if (IsStartCandidate(text, start) && MatchFirst(text, start, matched))
+            return matched;
+        return null;
+      }
+      return MatchFirst(text, 0, matched) ? matched : null;
     }
 
-    private bool MatchesPrefix(string identifier, int start)
+    private bool IsStartCandidate([NotNull] string text, int index)
     {
-      if (myFilter.IndexOf('*') >= 0 || identifier.Length - start < myFilter.Length)
-        return false;
-      if (string.Compare(identifier, start, myFilter, 0, myFilter.Length, StringComparison.OrdinalIgnoreCase) != 0)
-        return false;
-      return MatchesEnd(identifier, start + myFilter.Length, true);
+      return myFilter[0] == '*' || !char.IsLetterOrDigit(myFilter[0]) || IsWordStart(text, index) ||
+             (myFlags & IdentifierMatchingFlags.MatchInsideCaseInsensitive) != 0;
+    }
+
+    /// <summary>Matches the first filter character at the position, then the rest.</summary>
+    private bool MatchFirst([NotNull] string text, int start, [NotNull] List<MatchingIndex> matched)
+    {
+      if (myFilter[0] == '*') return MatchFrom(text, 0, start, true, matched);
+      if (start >= text.Length || !CharMatches(myFilter[0], text[start], true)) return false;
+      matched.Add(new MatchingIndex(0, start));
+      if (MatchFrom(text, 1, start + 1, false, matched)) return true;
+      matched.RemoveAt(matched.Count - 1);
+      return false;
     }
 
     /// <summary>
-    /// Matches the filter from filterIndex against the identifier from textIndex. lastWasWordStart tells whether the last filter
-    /// character began a word; afterStar whether a '*' lets the next one match anywhere further on.
+    /// Matches filter[filterIndex..] from text position <paramref name="position"/>, the one after the last matched character.
     /// </summary>
-    private bool MatchFrom(string text, int filterIndex, int textIndex, bool lastWasWordStart, bool afterStar, List<MatchingIndex> result)
+    private bool MatchFrom([NotNull] string text, int filterIndex, int position, bool afterWildcard, [NotNull] List<MatchingIndex> matched)
     {
       if (filterIndex == myFilter.Length)
-        return afterStar || MatchesEnd(text, textIndex, lastWasWordStart);
+        return myStyle != IdentifierMatchingStyle.EntireIdentifier || IsEntireTail(text, position, matched);
 
-      char c = myFilter[filterIndex];
+      var c = myFilter[filterIndex];
       if (c == '*')
-        return MatchFrom(text, filterIndex + 1, textIndex, lastWasWordStart, true, result);
+        return MatchFrom(text, filterIndex + 1, position, true, matched);
 
-      if (afterStar)
+      foreach (var candidate in Candidates(text, c, position, afterWildcard))
       {
-        for (int i = textIndex; i < text.Length; i++)
-        {
-          bool wordStart = IsWordStart(text, i);
-          if (text[i] == c || (wordStart && MatchesWordStart(c, text[i])))
-          {
-            if (TryNext(text, filterIndex, i, wordStart, result))
-              return true;
-          }
-        }
-        return false;
-      }
-
-      // The next word begins at the first word start on, so the rest of the current word (and separators) may be passed over.
-      int next = NextWordStart(text, textIndex);
-      if (next >= 0 && MatchesWordStart(c, text[next]) && TryNext(text, filterIndex, next, true, result))
-        return true;
-
-      if (textIndex < text.Length && !char.IsUpper(c) && text[textIndex] == c && TryNext(text, filterIndex, textIndex, false, result))
-        return true;
-
-      // A separator in the filter may also end the current word at that separator.
-      if (!char.IsLetterOrDigit(c))
-      {
-        for (int i = textIndex; i < text.Length && !(i > textIndex && IsWordStart(text, i)); i++)
-        {
-          if (text[i] == c)
-            return TryNext(text, filterIndex, i, false, result);
-          if (!char.IsLetterOrDigit(text[i]))
-            break;
-        }
+        matched.Add(new MatchingIndex(filterIndex, candidate));
+        if (MatchFrom(text, filterIndex + 1, candidate + 1, false, matched)) return true;
+        matched.RemoveAt(matched.Count - 1);
       }
       return false;
     }
 
-    private bool TryNext(string text, int filterIndex, int textIndex, bool wordStart, List<MatchingIndex> result)
+    /// <summary>Where the filter character may match, in the order they are tried.</summary>
+    private IEnumerable<int> Candidates([NotNull] string text, char c, int position, bool afterWildcard)
     {
-      result.Add(new MatchingIndex(filterIndex, textIndex));
-      if (MatchFrom(text, filterIndex + 1, textIndex + 1, wordStart, false, result))
-        return true;
-      result.RemoveAt(result.Count - 1);
-      return false;
+      if (afterWildcard)
+      {
+        for (var i = position; i < text.Length; i++)
+          if (CharMatches(c, text[i], false) || (IsWordStart(text, i) && CharMatches(c, text[i], true)))
+            yield return i;
+        yield break;
+      }
+      if (position >= text.Length) yield break;
+
+      // Continue the current word with its next character.
+      if (!IsWordStart(text, position) && CharMatches(c, text[position], false))
+        yield return position;
+
+      // Or start the next word: the rest of the current word is left out, no whole word is.
+      var next = position;
+      while (next < text.Length && !IsWordStart(text, next) && (char.IsLetterOrDigit(c) || char.IsLetterOrDigit(text[next])))
+        next++;
+      if (next < text.Length && CharMatches(c, text[next], true))
+        yield return next;
+    }
+
+    private bool CharMatches(char filterChar, char textChar, bool atWordStart)
+    {
+      if (filterChar == textChar) return true;
+      var ignoreCase = char.IsLower(filterChar) || (myFlags & IdentifierMatchingFlags.MatchPrefixCaseInsensitive) != 0;
+      return ignoreCase && char.ToUpperInvariant(filterChar) == char.ToUpperInvariant(textChar);
     }
 
     /// <summary>
-    /// Only the entire style has a say about what follows the match: nothing, or the lowercase rest of a word the last filter
-    /// character began.
+    /// In the entire style, after the last filter character only the small letters of the word it
+    /// began may remain.
     /// </summary>
-    private bool MatchesEnd(string text, int textIndex, bool lastWasWordStart)
+    private static bool IsEntireTail([NotNull] string text, int position, [NotNull] List<MatchingIndex> matched)
     {
-      if (myStyle != IdentifierMatchingStyle.EntireIdentifier || textIndex >= text.Length)
-        return true;
-      if (!lastWasWordStart)
-        return false;
-      for (int i = textIndex; i < text.Length; i++)
-        if (IsWordStart(text, i))
+      if (position == text.Length) return true;
+      if (matched.Count == 0 || !IsWordStart(text, matched[matched.Count - 1].TextIndex)) return false;
+      for (var i = position; i < text.Length; i++)
+        if (!char.IsLower(text[i]) && !char.IsDigit(text[i]))
           return false;
       return true;
     }
 
-    /// <summary>
-    /// A capital in the filter must be that capital; any other character is compared ignoring case.
-    /// </summary>
-    private static bool MatchesWordStart(char filterChar, char textChar)
+    public static bool IsWordStart([NotNull] string text, int index)
     {
-      if (char.IsUpper(filterChar))
-        return filterChar == textChar;
-      return char.ToLowerInvariant(filterChar) == char.ToLowerInvariant(textChar);
+      var c = text[index];
+      if (!char.IsLetterOrDigit(c)) return false;
+      if (index == 0) return true;
+      var previous = text[index - 1];
+      if (!char.IsLetterOrDigit(previous)) return true;
+      if (!char.IsUpper(c)) return false;
+      if (!char.IsUpper(previous)) return true;
+      return index + 1 < text.Length && char.IsLower(text[index + 1]);
     }
 
-    private static int NextWordStart(string text, int index)
+    [CanBeNull]
+    private IEnumerable<MatchingIndex> MatchParticles([NotNull] string text)
     {
-      for (int i = index; i < text.Length; i++)
-        if (IsWordStart(text, i))
-          return i;
-      return -1;
+      var particles = myFilter.Split(new[] {' ', '\t', '*'}, StringSplitOptions.RemoveEmptyEntries);
+      return particles.All(particle => text.IndexOf(particle, StringComparison.OrdinalIgnoreCase) >= 0)
+        ? new MatchingIndex[0]
+        : null;
     }
 
-    private static bool IsWordStart(string text, int index)
+    /// <summary>The mask matches the start of the text: "*" any run, "?" any one character.</summary>
+    private bool MatchMask([NotNull] string text, int filterIndex, int textIndex)
     {
-      char c = text[index];
-      if (!char.IsLetterOrDigit(c))
+      if (filterIndex == myFilter.Length) return true;
+      var c = myFilter[filterIndex];
+      if (c == '*')
+      {
+        for (var i = textIndex; i <= text.Length; i++)
+          if (MatchMask(text, filterIndex + 1, i)) return true;
         return false;
-      return index == 0 || char.IsUpper(c) || !char.IsLetterOrDigit(text[index - 1]);
-    }
-  }
-
-  public static class IdentifierMatcherUtils
-  {
-    /// <summary>
-    /// How far the identifier is from the filter, lower being closer: one for each identifier character the filter did not match
-    /// and for each matched character of another case; <see cref="int.MaxValue"/> when the filter does not match.
-    /// </summary>
-    public static int CalculateScore([NotNull] IdentifierMatcher matcher, [NotNull] string identifier)
-    {
-      if (matcher == null)
-        throw new ArgumentNullException("matcher");
-      IList<MatchingIndex> indices = matcher.MatchingIndicies(identifier);
-      if (indices == null)
-        return int.MaxValue;
-      int score = identifier.Length - indices.Count;
-      foreach (MatchingIndex index in indices)
-        if (identifier[index.TextIndex] != matcher.Filter[index.FilterIndex])
-          score++;
-      return score;
+      }
+      return textIndex < text.Length &&
+             (c == '?' || char.ToUpperInvariant(c) == char.ToUpperInvariant(text[textIndex])) &&
+             MatchMask(text, filterIndex + 1, textIndex + 1);
     }
   }
 }
