@@ -30,7 +30,7 @@ namespace JetBrains.Util
       {
         StackTraceLexer stackTraceLexer = new StackTraceLexer(new StringBuffer(StackTraceLexer.Normalize(reader.ReadToEnd())));
 
-        StackTraceParser stackTraceParser = new StackTraceParser(stackTraceLexer);
+        StackTraceParser.StackTraceParser stackTraceParser = new StackTraceParser.StackTraceParser(stackTraceLexer);
         stackTraceParser.Parse();
 
         string dumpedFileName = GetTestDataFilePath(fileName + ".parser.tmp");
