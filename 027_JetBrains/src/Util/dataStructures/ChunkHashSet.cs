@@ -373,7 +373,7 @@ namespace JetBrains.Util.DataStructures
         }
         if (otherCollection is JetHashSet<T>)
         {
-          IntersectWith(otherCollection);
+          RemoveWhere(element => !otherCollection.Contains(element));
           return;
         }
       }
@@ -531,7 +531,7 @@ namespace JetBrains.Util.DataStructures
 
       var jetHashSet = other as JetHashSet<T>;
       if (jetHashSet != null && Equals(jetHashSet.Comparer, Comparer))
-        return Count <= jetHashSet.Count && IsSubsetOf(jetHashSet);
+        return Count <= jetHashSet.Count && jetHashSet.IsSupersetOf((ChunkHashSet<T>) this);
 
       var bitArray = new BitArray(myEntriesUsed, false);
       foreach (T element in other)
