@@ -47,6 +47,14 @@ public static class Viewable
     return values;
   }
 
+  /// <summary>
+  /// The live items themselves: each stays in the collection until its lifetime ends.
+  /// </summary>
+  public static ICollection<TValue> ToLiveEnumerable<TValue>([NotNull] this IViewable<TValue> viewable, Lifetime lifetime)
+  {
+    return viewable.ToLiveEnumerable(lifetime, value => value);
+  }
+
 
   /// <summary>
   /// A second item with an equal key while the first is still alive makes Add throw, since the
