@@ -1,11 +1,11 @@
 namespace JetBrains.Application.Components
 {
   /// <summary>
-  /// Initial is zero, so a default value means Initial.
+  /// Null is zero, so a default value means Null: not composed yet.
   /// </summary>
   public enum ComponentContainerState
   {
-    Initial,
+    Null,
     Initialized,
     Disposing,
     Disposed

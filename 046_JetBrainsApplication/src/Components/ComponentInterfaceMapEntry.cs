@@ -30,7 +30,7 @@ namespace JetBrains.Application.Components
     {
       if (myDescriptors == null)
       {
-        return DataStructures.EmptyEnumerator<IComponentDescriptor>.INSTANCE;
+        return JetBrains.Util.DataStructures.EmptyEnumerator<IComponentDescriptor>.INSTANCE;
       }
 
       var singleDescriptor = myDescriptors as IComponentDescriptor;

@@ -26,7 +26,7 @@ namespace JetBrains.Application.Components
         throw new ArgumentNullException("parts");
       }
       // Для всех парт-типов, заявленных в этом каталоге строим множество наследников, которые тоже заявлены в каталоге.
-      var loadedParts = parts.ToHashSet();
+      var loadedParts = EnumerableExJet.ToHashSet(parts);
       var inheritors = new OneToSetMap<PartCatalogueType, PartCatalogueType>();
       foreach (var inheritor in loadedParts)
       {

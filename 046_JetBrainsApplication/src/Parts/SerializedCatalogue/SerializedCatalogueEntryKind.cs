@@ -3,7 +3,7 @@ namespace JetBrains.Application.Parts.SerializedCatalogue {
     /// Values are implicit from zero; reordering changes saved record kinds.
     /// </summary>
     public enum SerializedCatalogueEntryKind {
-        EOF,
+        END_OF_FILE,
         ASSEMBLY,
         TYPE,
         ATTRIBUTE,
