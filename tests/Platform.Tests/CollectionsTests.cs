@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using JetBrains.Util;
 using Xunit;
 
 namespace Platform.Tests
@@ -16,6 +18,16 @@ namespace Platform.Tests
       Assert.Equal(new[] {2, 4}, set.ToArray());
       Assert.True(set.IsSubsetOf(other));
       Assert.False(other.IsSubsetOf(set));
+    }
+
+    [Fact]
+    public void APathIsKeptInCanonicalForm()
+    {
+      var sep = Path.DirectorySeparatorChar;
+      var path = new FileSystemPath("a/./b//../c" + sep);
+
+      Assert.Equal("a" + sep + "c", path.FullPath);
+      Assert.Equal("a" + sep + "c.txt", path.ChangeExtension("txt").FullPath);
     }
   }
 }

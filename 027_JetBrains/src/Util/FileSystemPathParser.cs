@@ -34,7 +34,7 @@ namespace JetBrains.Util
         root = share < 0 ? path + separator : path.Substring(0, share + 1);
         path = share < 0 ? "" : path.Substring(share + 1);
       }
-      else if (path.Length >= 2 && path[1] == FileSystemDefinition.VolumeSeparatorChar && char.IsLetter(path[0]))
+      else if (path.Length >= 2 && path[1] == FileSystemDefinition.VolumeSeparatorChar && FileSystemDefinition.VolumeSeparatorChar != separator && char.IsLetter(path[0]))
       {
         var isRooted = path.Length > 2 && path[2] == separator;
         root = path.Substring(0, isRooted ? 3 : 2);
