@@ -947,7 +947,7 @@ namespace JetBrains.Metadata.Access.ILReader
 
     private ReadOnlyDictionary<string, MetadataToken> LoadTypeNamesMap()
     {
-      var typeName2Token = new BidirectionalMap<string, MetadataToken>(StringComparer.Ordinal);
+      var typeName2Token = new BidirectionalMap<string, MetadataToken>(StringComparer.Ordinal, EqualityComparer<MetadataToken>.Default);
       int ptr = myTables.TableOffsets[(int)ILReaderBaseDefinitions.GetMetadataTableIndex(MetadataTableId.TypeDef)];
       int count = myTables.TableRows[(int)ILReaderBaseDefinitions.GetMetadataTableIndex(MetadataTableId.TypeDef)];
       int rowLen = myTables.TableRowSize[(int)ILReaderBaseDefinitions.GetMetadataTableIndex(MetadataTableId.TypeDef)];
@@ -975,7 +975,7 @@ namespace JetBrains.Metadata.Access.ILReader
           typeFullName = encloserTypeName + "+" + typeFullName;
         }
 
-        typeName2Token.SetMapping(typeFullName, token, checkRight: true /* Left token will be unique if passed from load method */ );
+        typeName2Token.SetMapping(typeFullName, token, bIgnoreConflicts: true /* Left token will be unique if passed from load method */ );
 
         ptr += rowLen;
       }

@@ -11,7 +11,7 @@ namespace JetBrains.Metadata.Reader.Impl
     private readonly ITypeInfoByNameProvider myTypeInfoByNameProvider;
 
     /// <summary>
-    /// Uses MSIL rank order, so array suffixes are wrapped without reversal.
+    /// Uses MSIL rank order, so the last array suffix is the outermost array.
     /// </summary>
     public MetadataSpecificTypeNameParser(string typeName, ITypeInfoByNameProvider typeInfoByNameProvider, bool searchReferencedAssemblies)
       : base(typeName, TypeNameParserArrayRanksOrder.MSIL)

@@ -236,7 +236,7 @@ namespace JetBrains.Metadata.Reader.Impl
 
     public override string ToString()
     {
-      return "UnresolvedParameter({0} of {1})".FormatWith(myName, myDeclaringMethod);
+      return "UnresolvedParameter({0} of {1})".FormatEx(myName, myDeclaringMethod);
     }
   }
 }

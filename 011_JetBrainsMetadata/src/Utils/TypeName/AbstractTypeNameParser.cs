@@ -105,9 +105,10 @@ namespace JetBrains.Metadata.Utils.TypeName
           parsed = parsed.ElementType;
         }
 
-        // CSHARP order reverses the collected ranks before wrapping, MSIL order keeps them, so
-        // "int[][,]" ends up with a different outer array kind in each mode.
-        if (myArrayRanksOrder == TypeNameParserArrayRanksOrder.CSHARP)
+        // MSIL order (the last suffix is the outermost array) reverses the collected ranks before
+        // wrapping, CSHARP order keeps them, so "int[][,]" ends up with a different outer array kind
+        // in each mode.
+        if (myArrayRanksOrder == TypeNameParserArrayRanksOrder.MSIL)
         {
           qualifiers.Reverse();
         }
