@@ -7,11 +7,9 @@ namespace JetBrains.Metadata.Reader.API
   /// <summary>
   /// An event (Event row) with its accessors.
   /// </summary>
-  public interface IMetadataEvent : IMetadataEntity
+  public interface IMetadataEvent : IMetadataTypeMember
   {
-    string Name { get; }
     IMetadataType Type { get; }
-    IMetadataTypeInfo DeclaringType { get; }
     IMetadataMethod Adder { get; }
     IMetadataMethod Remover { get; }
     IMetadataMethod Raiser { get; }

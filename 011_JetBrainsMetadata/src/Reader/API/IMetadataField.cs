@@ -7,11 +7,9 @@ namespace JetBrains.Metadata.Reader.API
   /// <summary>
   /// A field definition (Field row).
   /// </summary>
-  public interface IMetadataField : IMetadataEntity
+  public interface IMetadataField : IMetadataTypeMember
   {
-    string Name { get; }
     IMetadataType Type { get; }
-    IMetadataTypeInfo DeclaringType { get; }
     IBlob MarshalSpec { get; }
     object GetLiteralValue();
     IBlob GetLiteralValueBlob();

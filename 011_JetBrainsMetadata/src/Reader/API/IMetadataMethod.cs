@@ -7,10 +7,8 @@ namespace JetBrains.Metadata.Reader.API
   /// <summary>
   /// A method definition (MethodDef row).
   /// </summary>
-  public interface IMetadataMethod : IMetadataEntity
+  public interface IMetadataMethod : IMetadataTypeMember
   {
-    string Name { get; }
-    IMetadataTypeInfo DeclaringType { get; }
     IMetadataParameter[] Parameters { get; }
     IMetadataReturnValue ReturnValue { get; }
     IMetadataGenericArgument[] GenericArguments { get; }

@@ -7,11 +7,9 @@ namespace JetBrains.Metadata.Reader.API
   /// <summary>
   /// A property (Property row) with its accessors.
   /// </summary>
-  public interface IMetadataProperty : IMetadataEntity
+  public interface IMetadataProperty : IMetadataTypeMember
   {
-    string Name { get; }
     IMetadataType Type { get; }
-    IMetadataTypeInfo DeclaringType { get; }
     IMetadataMethod Getter { get; }
     IMetadataMethod Setter { get; }
     IMetadataMethod[] OtherAccessors { get; }
