@@ -61,13 +61,17 @@ namespace JetBrains.UI.RichText
     }
 
     /// <summary>
-    /// Adds a run at the end; an empty or null string adds nothing.
+    /// Adds a run at the end, joined to the last one when the style is the same; an empty or null string adds nothing.
     /// </summary>
     public RichText Append(string text, TextStyle style)
     {
       if (string.IsNullOrEmpty(text))
         return this;
-      myParts.Add(new RichString(text, style));
+      int last = myParts.Count - 1;
+      if (last >= 0 && myParts[last].Style == style)
+        myParts[last] = new RichString(myParts[last].Text + text, style);
+      else
+        myParts.Add(new RichString(text, style));
       myText.Append(text);
       return this;
     }
@@ -226,6 +230,25 @@ namespace JetBrains.UI.RichText
       using (XmlWriter writer = XmlWriter.Create(builder, JetBrains.Util.XmlWriterEx.WriterSettings))
         Dump(writer);
       return builder.ToString();
+    }
+
+    /// <summary>
+    /// Equal when the runs are equal: the same pieces of text in the same styles.
+    /// </summary>
+    public override bool Equals(object obj)
+    {
+      var other = obj as RichText;
+      if (other == null || other.myParts.Count != myParts.Count)
+        return false;
+      for (int i = 0; i < myParts.Count; i++)
+        if (myParts[i].Text != other.myParts[i].Text || myParts[i].Style != other.myParts[i].Style)
+          return false;
+      return true;
+    }
+
+    public override int GetHashCode()
+    {
+      return Text.GetHashCode();
     }
 
     public override string ToString()
