@@ -9,7 +9,7 @@ namespace JetBrains.DataFlow
     IUntypedPropertyBag AsUntyped { get; }
     bool Contains<T>(PropertyId<T> id);
     T Get<T>(PropertyId<T> id);
-    IProperty<T> GetOrCreateProperty<T>(PropertyId<T> id, T defaultvalue, bool? isNullValueAllowed);
+    IProperty<T> GetOrCreateProperty<T>(PropertyId<T> id, T defaultvalue = default(T), bool? isNullValueAllowed = null);
     IProperty<T> GetProperty<T>(PropertyId<T> id);
     bool Remove<T>(PropertyId<T> id);
     void Set<T>(PropertyId<T> id, T value);

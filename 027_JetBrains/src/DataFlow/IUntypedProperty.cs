@@ -13,6 +13,6 @@ namespace JetBrains.DataFlow
     Type PropertyType { get; }
     object AsTyped { get; }
     object GetValue(object cookie = null);
-    bool SetValue(object value, object cookie);
+    bool SetValue(object value, object cookie = null);
   }
 }

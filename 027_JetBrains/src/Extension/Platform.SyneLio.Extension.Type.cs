@@ -85,7 +85,7 @@ namespace JetBrains.Extension
 		}
 
 
-        public static object CoercePrimitiveValueToType([CanBeNull] object primitive, [NotNull] Type typeTarget,
+        public static object CoercePrimitiveValueToType([CanBeNull] this object primitive, [NotNull] Type typeTarget,
             ILogger logger = null)
 		{
             if (typeTarget == null)

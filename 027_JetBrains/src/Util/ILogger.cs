@@ -10,6 +10,6 @@ namespace JetBrains.Util
     void LogException(Exception ex, ExceptionOrigin origin);
     /// <summary>Logs the exception, or throws it where the logger lets errors through.</summary>
     void LogOrThrowException(Exception ex, ExceptionOrigin origin);
-    void LogMessage(string message, LoggingLevel level);
+    void LogMessage(string message, LoggingLevel level = LoggingLevel.NORMAL);
   }
 }
