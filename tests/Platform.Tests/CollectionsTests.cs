@@ -21,6 +21,22 @@ namespace Platform.Tests
     }
 
     [Fact]
+    public void ABidirectionalMapFindsBothWaysAfterGrowingAndRemovingAndRefusesADuplicateKey()
+    {
+      var map = new BidirectionalMap<int, string>();
+      for (var i = 0; i < 1000; i++)
+        map.Add(i, "v" + i);
+      for (var i = 0; i < 1000; i += 2)
+        map.RemoveLeft(i);
+
+      Assert.Equal(500, map.Count);
+      Assert.Equal("v999", map.GetRightByLeft(999));
+      Assert.Equal(501, map.GetLeftByRight("v501"));
+      Assert.False(map.ContainsRight("v500"));
+      Assert.Throws<System.ArgumentException>(() => map.Add(1, "other"));
+    }
+
+    [Fact]
     public void APathIsKeptInCanonicalForm()
     {
       var sep = Path.DirectorySeparatorChar;
