@@ -55,6 +55,38 @@ public static class Viewable
     return viewable.ToLiveEnumerable(lifetime, value => value);
   }
 
+  /// <summary>
+  /// The live items in the order of the comparison, an item after those it compares equal to; each stays until its
+  /// lifetime ends.
+  /// </summary>
+  public static IEnumerable<TValue> ToLiveOrderedEnumerable<TValue>([NotNull] this IViewable<TValue> viewable, Lifetime lifetime, [NotNull] Comparison<TValue> comparison)
+  {
+    var values = new List<TValue>();
+    viewable.View(lifetime, (valueLifetime, value) =>
+      {
+        values.Insert(values.FindLastIndex(other => comparison(other, value) <= 0) + 1, value);
+        valueLifetime.AddAction(() => values.Remove(value));
+      });
+    return values;
+  }
+
+  /// <summary>
+  /// The live items in the order of the <typeparamref name="TAttribute"/> attributes on their classes (as components
+  /// are ordered by the priority of their export attribute); items whose class has none come last.
+  /// </summary>
+  public static IEnumerable<TValue> ToLiveOrderedEnumerable<TValue, TAttribute>([NotNull] this IViewable<TValue> viewable, Lifetime lifetime, [NotNull] Comparison<TAttribute> comparison)
+    where TAttribute : Attribute
+  {
+    Func<TValue, TAttribute> attribute = value => value.GetType().GetCustomAttributes(typeof(TAttribute), true).OfType<TAttribute>().FirstOrDefault();
+    return viewable.ToLiveOrderedEnumerable(lifetime, (first, second) =>
+      {
+        TAttribute firstAttribute = attribute(first), secondAttribute = attribute(second);
+        if (firstAttribute == null || secondAttribute == null)
+          return (firstAttribute == null ? 1 : 0) - (secondAttribute == null ? 1 : 0);
+        return comparison(firstAttribute, secondAttribute);
+      });
+  }
+
 
   /// <summary>
   /// A second item with an equal key while the first is still alive makes Add throw, since the
