@@ -40,7 +40,7 @@ namespace JetBrains.Application
       if (assemblyconfigurations == null) throw new ArgumentNullException("assemblyconfigurations");
       // Configuration values go into a set, so duplicates in the list collapse and the lookup is
       // by value rather than by position.
-      var configs = assemblyconfigurations.Select(cfg => cfg.Value).ToHashSet();
+      var configs = EnumerableExJet.ToHashSet(assemblyconfigurations.Select(cfg => cfg.Value));
       // The result is lazy: the expression is evaluated each time the sequence is enumerated,
       // against the assembly list of that moment.
       return descriptor.AllAssembliesXml.Assemblies.Where(
@@ -130,7 +130,7 @@ namespace JetBrains.Application
       // The filter excludes by name: listed assemblies outside the configuration. Any part from an
       // assembly not in the list at all still passes.
       var hashAssembliesExcluded =
-        product.AllAssembliesXml.Assemblies.Select(ass => ass.Name).Except(product.GetProductAssembliesXml(configurations).Select(ass => ass.Name)).ToHashSet();
+        EnumerableExJet.ToHashSet(product.AllAssembliesXml.Assemblies.Select(ass => ass.Name).Except(product.GetProductAssembliesXml(configurations).Select(ass => ass.Name)));
       return new CataloguePredicateFilter(parttype => !hashAssembliesExcluded.Contains(parttype.Assembly.AssemblyName.Name));
     }
 

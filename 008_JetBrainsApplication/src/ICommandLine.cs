@@ -13,8 +13,8 @@ namespace JetBrains.Application
     [NotNull] IList<string> NonKeyedParameters { get; }
     [NotNull] IListEvents<CommandLineParameter> Parameters { get; }
 
-    bool IsKeyDefined([NotNull] string key, bool isCaseSensitive);
-    [CanBeNull] string TryGetKeyValue([NotNull] string key, bool isCaseSensitive);
+    bool IsKeyDefined([NotNull] string key, bool isCaseSensitive = false);
+    [CanBeNull] string TryGetKeyValue([NotNull] string key, bool isCaseSensitive = false);
     [NotNull] IList<string> GetKeyValues([NotNull] string key, bool isCaseSensitive = false);
   }
 

@@ -85,14 +85,14 @@ namespace JetBrains.Application
       if (valuename.Length == 0)
       {
         if (!IsUniversalAllowed)
-          throw new InvalidOperationException("The universal value is not allowed for this collection.".FormattedWith());
+          throw new InvalidOperationException("The universal value is not allowed for this collection.".FormatEx());
       }
       else
       {
         var valuesCollection = GetKnownValuesCollection();
 
         if (valuesCollection == null)
-          throw new InvalidOperationException("The values collection is Null.".FormattedWith());
+          throw new InvalidOperationException("The values collection is Null.".FormatEx());
 
         // Uses ordinal, case-sensitive comparison. Duplicate names in the collection still pass.
         if (!valuesCollection.Any(valuexml => valuexml.Name == valuename))

@@ -28,7 +28,7 @@ namespace JetBrains.Application.Env
 
       // Turning the checks into a set drops duplicate instances, so a validator registered twice
       // is counted only once.
-      var productvalidators = new CollectionEvents<IProductCanBeStarted>(lifetime, "JetEnvironment::IProductCanBeStarted[]", canstart.ToHashSet(), true);
+      var productvalidators = new CollectionEvents<IProductCanBeStarted>(lifetime, "JetEnvironment::IProductCanBeStarted[]", EnumerableExJet.ToHashSet(canstart), true);
       productvalidators.LogChanges(lifetime, this);
 
       IsProductAllowedToRun = Init_ComposeProperty(lifetime, productvalidators, threading);

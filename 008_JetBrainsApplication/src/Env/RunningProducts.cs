@@ -5,6 +5,7 @@ using JetBrains.Application.Components;
 using JetBrains.Application.Env.Components;
 using JetBrains.Application.Parts;
 using JetBrains.DataFlow;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.Util;
 using JetBrains.Threading;
 using JetBrains.Annotations;
@@ -187,8 +188,8 @@ namespace JetBrains.Application.Env
       // Opening runs the callback under the locks; closing terminates the nested lifetime under
       // the same locks, so per-product teardown is also locked.
       Lifetimes.Define(lifetime, null, (lifetimeRWLockedDefinition, lifetimeRWLocked) => lifetime.AddBracket(
-      bracketOpen: () => FExecLocked(() => FInRWLockedLifetime(lifetimeRWLocked)),
-      bracketClose: () => FExecLocked(lifetimeRWLockedDefinition.Terminate)));
+      FOpening: () => FExecLocked(() => FInRWLockedLifetime(lifetimeRWLocked)),
+      FClosing: () => FExecLocked(lifetimeRWLockedDefinition.Terminate)));
     }
 
 
@@ -313,8 +314,8 @@ namespace JetBrains.Application.Env
       // Each hook is wrapped in Logger.Catch, so one failing hook doesn't stop the others;
       // shutdown hooks run when the product lifetime ends.
       lifetimeProduct.AddBracket(
-        bracketOpen: () => containerProduct.GetComponents<IComponentStartupShutdown>().ForEach(css => Logger.Catch(css.OnAfterStartup)),
-        bracketClose: () => containerProduct.GetComponents<IComponentStartupShutdown>().ForEach(css => Logger.Catch(css.OnBeforeShutdown)));
+        FOpening: () => containerProduct.GetComponents<IComponentStartupShutdown>().ForEach(css => Logger.Catch(css.OnAfterStartup)),
+        FClosing: () => containerProduct.GetComponents<IComponentStartupShutdown>().ForEach(css => Logger.Catch(css.OnBeforeShutdown)));
     }
 
     #endregion

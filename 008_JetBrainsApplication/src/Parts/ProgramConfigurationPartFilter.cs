@@ -32,7 +32,7 @@ namespace JetBrains.Application.Parts
       {
         ProgramConfigurations config;
         // The test is a bitwise AND, so a filter of TEST|STANDALONE accepts any part marked TEST.
-        if (attribute.TryGetProperty((ComponentAttribute _ ) => _.ProgramConfigurations, out config) && config != ProgramConfigurations.ALL )
+        if (attribute.TryGetProperty<ComponentAttribute, ProgramConfigurations>(_ => _.ProgramConfigurations, out config) && config != ProgramConfigurations.ALL )
         {
           if ((config & myProgramConfigurations) == 0)
             return false;

@@ -11,7 +11,7 @@ namespace JetBrains.Application.Components
   /// <summary>
   /// Represents avaliable (resolved) component
   /// </summary>
-  public class TypeComponentDescriptor : IComponentDescriptor
+  public class TypeComponentDescriptor : IComponentDescriptor, IDisposable
   {
     [CanBeNull]
     private object myInstance;

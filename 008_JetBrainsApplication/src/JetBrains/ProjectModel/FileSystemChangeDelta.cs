@@ -42,7 +42,7 @@ namespace JetBrains.ProjectModel
 
     public override string ToString()
     {
-      return "OldPath:{0} NewPath:{1} ChangeType:{2}".FormattedWith(OldPath, NewPath, ChangeType);
+      return "OldPath:{0} NewPath:{1} ChangeType:{2}".FormatEx(OldPath, NewPath, ChangeType);
     }
 
     public IList<FileSystemChangeDelta> GetChildren()
@@ -70,7 +70,7 @@ namespace JetBrains.ProjectModel
       {
         writer.Write(new string(' ', level*2));
         // Only the last path component is printed, indented two spaces per level.
-        writer.WriteLine("Type:{0} OldPath:{1} NewPath:{2}".FormattedWith(myChangeType, myOldPath.Name, myNewPath.Name));
+        writer.WriteLine("Type:{0} OldPath:{1} NewPath:{2}".FormatEx(myChangeType, myOldPath.Name, myNewPath.Name));
       }
 
       // Sorting by old path keeps the output stable. The level grows only under printed nodes, so

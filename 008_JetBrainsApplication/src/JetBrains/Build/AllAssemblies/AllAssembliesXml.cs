@@ -441,7 +441,7 @@ namespace JetBrains.Build.AllAssemblies {
             });
 
             myMapProductEditionToAssemblyConfigurations = new Dictionary<ProductEdition, JetHashSet<AssemblyConfiguration>>(ProductEditions.Length);
-            ProductEditions.ForEach(ped => myMapProductEditionToAssemblyConfigurations.Add(ParseProductEdition(ped.Name), (from cfgref in ped.AssemblyConfigurationRef select ParseAssemblyConfiguration(cfgref.Name)).ToHashSet()));
+            ProductEditions.ForEach(ped => myMapProductEditionToAssemblyConfigurations.Add(ParseProductEdition(ped.Name), EnumerableExJet.ToHashSet(from cfgref in ped.AssemblyConfigurationRef select ParseAssemblyConfiguration(cfgref.Name))));
 
             myMapAssemblyConfigurationsToProductEdition = new Dictionary<string, ProductEdition>(ProductEditions.Length);
             ProductEditions.ForEach(ped => myMapAssemblyConfigurationsToProductEdition.Add((from cfgref in ped.AssemblyConfigurationRef select cfgref.Name).OrderBy(JetFunc<string>.Identity).AggregateString(" "), ParseProductEdition(ped.Name)));

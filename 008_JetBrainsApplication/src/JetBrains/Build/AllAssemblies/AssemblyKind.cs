@@ -299,7 +299,7 @@ namespace JetBrains.Build.AllAssemblies
       }
 
       // The configuration values go into a hash set, so duplicate configurations count once.
-      return this.GetAssembliesInConfiguration(descriptor, assemblyconfigurations.Select(cfg => cfg.Value).ToHashSet());
+      return this.GetAssembliesInConfiguration(descriptor, EnumerableExJet.ToHashSet(assemblyconfigurations.Select(cfg => cfg.Value)));
     }
 
     /// <summary>

@@ -5,6 +5,7 @@ using System.Threading;
 using JetBrains.Application.Settings.Storage;
 using JetBrains.Annotations;
 using JetBrains.DataFlow;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.Threading;
 using JetBrains.Util;
 using JetBrains.Util.Concurrency;
