@@ -751,28 +751,28 @@ namespace JetBrains.Application.Settings
         /// keyIndices is CanBeNull on the reading and writing members. Only CreateIndexedKey and
         /// DeleteIndexedKey require it to be non-null.
         /// </summary>
-        [JetBrains.Annotations.Pure()] object GetValue([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsScalarEntry entry, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices);
-        [JetBrains.Annotations.Pure()][JetBrains.Annotations.NotNull()] object[] GetValues([JetBrains.Annotations.NotNull()] System.Collections.Generic.IList<JetBrains.Application.Settings.SettingsScalarEntry> entries, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices);
+        [JetBrains.Annotations.Pure()] object GetValue([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsScalarEntry entry, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices = null);
+        [JetBrains.Annotations.Pure()][JetBrains.Annotations.NotNull()] object[] GetValues([JetBrains.Annotations.NotNull()] System.Collections.Generic.IList<JetBrains.Application.Settings.SettingsScalarEntry> entries, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices = null);
         /// <summary>
         /// The value is declared NotNull, so clearing an entry goes through ResetValue instead of
         /// passing null here.
         /// </summary>
-        void SetValue([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsScalarEntry entry, [JetBrains.Annotations.NotNull()] object value, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices);
-        void ResetValue([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsScalarEntry entry, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices);
-        [JetBrains.Annotations.Pure()][JetBrains.Annotations.CanBeNull()] object GetIndexedValue([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsIndexedEntry entry, [JetBrains.Annotations.NotNull()] object entryIndex, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices);
+        void SetValue([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsScalarEntry entry, [JetBrains.Annotations.NotNull()] object value, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices = null);
+        void ResetValue([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsScalarEntry entry, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices = null);
+        [JetBrains.Annotations.Pure()][JetBrains.Annotations.CanBeNull()] object GetIndexedValue([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsIndexedEntry entry, [JetBrains.Annotations.NotNull()] object entryIndex, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices = null);
 
         /// <summary>
         /// Unlike SetValue, the value comes last here, after keyIndices. Positional callers must
         /// keep that order.
         /// </summary>
         void SetIndexedValue([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsIndexedEntry entry, [JetBrains.Annotations.NotNull()] object entryIndex, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices, [JetBrains.Annotations.NotNull()] object value);
-        void RemoveIndexedValue([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsIndexedEntry entry, [JetBrains.Annotations.NotNull()] object entryIndex, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices);
+        void RemoveIndexedValue([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsIndexedEntry entry, [JetBrains.Annotations.NotNull()] object entryIndex, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices = null);
         /// <summary>
         /// keyIndices is NotNull here, unlike the getters.
         /// </summary>
-        void CreateIndexedKey([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsIndexedKey key, [JetBrains.Annotations.NotNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices);
-        void DeleteIndexedKey([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsIndexedKey key, [JetBrains.Annotations.NotNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices);
-        [JetBrains.Annotations.Pure()] bool IsIndexedKeyDefined([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsKey key, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices);
+        void CreateIndexedKey([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsIndexedKey key, [JetBrains.Annotations.NotNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices = null);
+        void DeleteIndexedKey([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsIndexedKey key, [JetBrains.Annotations.NotNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices = null);
+        [JetBrains.Annotations.Pure()] bool IsIndexedKeyDefined([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsKey key, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices = null);
 
         [JetBrains.Annotations.NotNull()] System.Collections.Generic.IEnumerable<JetBrains.Application.Settings.ISettingsStorageMountPoint> InvolvedMountPoints { get; }
 
@@ -784,9 +784,9 @@ namespace JetBrains.Application.Settings
         bool IsIgnoringReadonlyFlag { get; set; }
         [JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.ISettingsStore SettingsStore { get; }
         [JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.ISettingsSchema Schema { get; }
-        [JetBrains.Annotations.Pure()][JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsStoreChangeArgs GetSnapshot([JetBrains.Annotations.CanBeNull()] JetBrains.Application.Settings.SettingsKey keyRoot, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices);
+        [JetBrains.Annotations.Pure()][JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsStoreChangeArgs GetSnapshot([JetBrains.Annotations.CanBeNull()] JetBrains.Application.Settings.SettingsKey keyRoot, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices = null);
         [JetBrains.Annotations.NotNull()]
-        [JetBrains.Annotations.Pure()] System.Collections.Generic.IDictionary<object, object> EnumIndexedValues([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsIndexedEntry entry, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices);
+        [JetBrains.Annotations.Pure()] System.Collections.Generic.IDictionary<object, object> EnumIndexedValues([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsIndexedEntry entry, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices = null);
         [JetBrains.Annotations.Pure()][JetBrains.Annotations.NotNull()] System.Collections.Generic.IEnumerable<object /* object */> EnumIndexedKey([JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsIndexedKey key, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> parentKeyIndices);
     }
 
@@ -796,7 +796,7 @@ namespace JetBrains.Application.Settings
          /// <summary>
          /// The returned property lives for the lifetime passed in.
          /// </summary>
-         JetBrains.DataFlow.IProperty<TValue> GetValueProperty<TValue>([JetBrains.Annotations.NotNull()] JetBrains.DataFlow.Lifetime lifetime, [JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsScalarEntry entry, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices);
+         JetBrains.DataFlow.IProperty<TValue> GetValueProperty<TValue>([JetBrains.Annotations.NotNull()] JetBrains.DataFlow.Lifetime lifetime, [JetBrains.Annotations.NotNull()] JetBrains.Application.Settings.SettingsScalarEntry entry, [JetBrains.Annotations.CanBeNull()] System.Collections.Generic.IDictionary<JetBrains.Application.Settings.SettingsKey, object /* object */> keyIndices = null);
 
         /// <summary>
         /// This is the live counterpart of InvolvedMountPoints, raising events as the list changes.

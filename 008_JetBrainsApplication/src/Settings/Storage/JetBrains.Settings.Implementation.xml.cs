@@ -20,7 +20,15 @@ namespace JetBrains.Application.Settings.Storage
 		/// Second time when settings store loads storages, currently only used by holders of
 		/// ISettingsStorageExportableUnderKey since they are loaded on demand
 		/// </summary>
-		SecondTime
+		SecondTime,
+		/// <summary>The first load of a storage file.</summary>
+		Initial,
+		/// <summary>A reload: the loaded entries replace the storage's entries, and the changes are reported.</summary>
+		Override,
+		/// <summary>A load of all the entries.</summary>
+		Full,
+		/// <summary>The loaded entries are the storage's default content: they replace it and no change is reported.</summary>
+		LoadDefaultContent
 	}
 
 	public interface ISettingsStorage
@@ -339,6 +347,7 @@ namespace JetBrains.Application.Settings
 	[Flags]
 	public enum MountPointFlags
 	{
+		None = 0,
 		IsDefaultValues = 1,
 		IsWritable = 2
 	}

@@ -318,12 +318,12 @@ namespace JetBrains.Application.Settings.Storage
 
     object ISettingsStorage.Get(KeyPathComponents key, ISettingsStorageTransactionContext transaction)
     {
-      return Get(key.RenderToStringSlow(useDelimiter: true), transaction);
+      return Get(key.RenderToStringSlow(true), transaction);
     }
 
     void ISettingsStorage.Set(KeyPathComponents key, object value, ISettingsStorageTransactionContext transaction)
     {
-      Set(key.RenderToStringSlow(useDelimiter: true), value, transaction);
+      Set(key.RenderToStringSlow(true), value, transaction);
     }
 
     /// <summary>
@@ -394,7 +394,7 @@ namespace JetBrains.Application.Settings.Storage
       }
 
       int componentsCount = root.Components.Count;
-      ICollection<string> childrenKeys = EnumStringKeysCore(root.RenderToStringSlow(useDelimiter: true), transaction);
+      ICollection<string> childrenKeys = EnumStringKeysCore(root.RenderToStringSlow(true), transaction);
 
       foreach (var keyStr in childrenKeys)
       {
@@ -449,7 +449,7 @@ namespace JetBrains.Application.Settings.Storage
         ((ISettingsStorage)transaction.GetTransactionData<TransactionData>(this).InTransactionStorage).EraseSubtree(root, null);
       else
       {
-        string rootStr = root.RenderToStringSlow(useDelimiter: true);
+        string rootStr = root.RenderToStringSlow(true);
         // Erasing writes a null per key into the diff, so the deletions reach the stream on the
         // next save and each key raises its own change event.
         foreach (var keyString in EnumStringKeysCore(rootStr, null))

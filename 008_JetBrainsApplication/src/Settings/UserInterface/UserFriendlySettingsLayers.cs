@@ -104,6 +104,7 @@ namespace JetBrains.Application.Settings.UserInterface
     [Flags]
     public enum Flags
     {
+      None = 0,
       /// <summary>For security purposes, <see cref="UserFriendlySettingsLayers"/>
       /// hides all layers which has <see cref="IsHiddenFromUserFriendlyLayers"/> = true by default.
       /// This behavior can be overridden to show all layers with this flag.

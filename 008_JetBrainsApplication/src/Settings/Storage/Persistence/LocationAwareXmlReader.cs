@@ -379,7 +379,7 @@ namespace JetBrains.Application.Settings.Storage.Persistence
         }
       }
 
-      public enum ElementTagKinds { Opening, Closing, EmptyElement }
+      public enum ElementTagKinds { None, Opening, Closing, EmptyElement }
 
       public NodePosition Clone()
       {

@@ -945,6 +945,43 @@ namespace JetBrains.Application.Settings.Store.Implementation
                                                                                array[i] = 1;
                                                                              return array;
                                                                            }).Invoke();
+
+        // Letters and digits pass as they are; any other char, the escape char included, is
+        // written as the escape char and four hex digits of its code, so the result is a valid
+        // local name.
+        [NotNull]
+        public static string Serialize([NotNull] string value)
+        {
+          if (value == null) throw new ArgumentNullException("value");
+          var sb = new System.Text.StringBuilder(value.Length);
+          foreach (char ch in value)
+          {
+            if (ch < myIsLetThruChars.Length && ch != 0 && myIsLetThruChars[ch] != 0)
+              sb.Append(ch);
+            else
+              sb.Append(EscapeCharacter).Append(((int) ch).ToString("X4", CultureInfo.InvariantCulture));
+          }
+          return sb.ToString();
+        }
+
+        [NotNull]
+        public static string Deserialize([NotNull] string value)
+        {
+          if (value == null) throw new ArgumentNullException("value");
+          var sb = new System.Text.StringBuilder(value.Length);
+          for (int i = 0; i < value.Length; i++)
+          {
+            char ch = value[i];
+            if (ch == EscapeCharacter && i + 4 < value.Length)
+            {
+              sb.Append((char) int.Parse(value.Substring(i + 1, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture));
+              i += 4;
+            }
+            else
+              sb.Append(ch);
+          }
+          return sb.ToString();
+        }
       }
     }
   }

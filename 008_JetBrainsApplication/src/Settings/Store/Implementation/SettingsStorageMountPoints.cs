@@ -7,6 +7,7 @@ namespace JetBrains.Application.Settings.Store.Implementation {
   using JetBrains.Application.Settings.Logging;
   using JetBrains.Application.Settings.Store;
   using JetBrains.DataFlow;
+  using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
   using JetBrains.Threading;
   using JetBrains.Util;
   using JetBrains.Util.Concurrency;

@@ -503,7 +503,9 @@ namespace JetBrains.Application.Settings.Store.Implementation
     {
       IgnoreReadonlyFlag = 1,
       IsNullValueOk = 2,
-      IsSecondaryNullValueOk = 4
+      IsSecondaryNullValueOk = 4,
+      Soft = 8,
+      ExceptionAlrightResetsOnSetSmartRawCoveracyAllowed = 16
     }
 
     public struct ValueFromMount

@@ -126,7 +126,7 @@ namespace JetBrains.Application.Settings.Store.Implementation
       {
         // Attach failures are logged rather than thrown, so a nested store is still returned even
         // when some storages could not join the transaction.
-        nestedTransactionContext.AttachStorages(myMountPoints.EnumMountPointsLiveOrdered.Select(mount => mount.Storage));
+        ((ISettingsStorageTransactionContext) nestedTransactionContext).AttachStorages(myMountPoints.EnumMountPointsLiveOrdered.Select(mount => mount.Storage));
       }
       catch (Exception ex)
       {
