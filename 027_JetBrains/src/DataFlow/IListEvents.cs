@@ -14,6 +14,7 @@ namespace JetBrains.DataFlow
     new ISignal<BeforeAddRemoveIndexEventArgs<TValue>> BeforeAddRemove { get; }
     new TValue this[int index] { get; set; }
     new int Count { get; }
+    new bool IsReadOnly { get; }
     new void Clear();
     new void RemoveAt(int index);
     bool Modify(AddRemove action, TValue item, int index, object cookie);
