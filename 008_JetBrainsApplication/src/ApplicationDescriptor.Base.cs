@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using JetBrains.Annotations;
 using JetBrains.Application.ExceptionReport;
 using JetBrains.Application.License;
 using JetBrains.Build.AllAssemblies;
@@ -31,6 +34,25 @@ namespace JetBrains.Application
     public abstract Icon ProductIcon { get; }
     public abstract string ProductName { get; }
     public abstract Uri ProductURL { get; }
+
+    /// <summary>
+    /// Creates the product descriptor that one of the assemblies names with its
+    /// ApplicationDescriptorAttribute; there must be exactly one such assembly.
+    /// </summary>
+    [NotNull]
+    public static IApplicationDescriptor CreateInstance([NotNull] IEnumerable<Assembly> assemblies)
+    {
+      if (assemblies == null) throw new ArgumentNullException("assemblies");
+      var types = assemblies
+        .Where(assembly => !assembly.IsDynamic)
+        .SelectMany(assembly => assembly.GetCustomAttributes(typeof(ApplicationDescriptorAttribute), false).Cast<ApplicationDescriptorAttribute>())
+        .Select(attribute => attribute.ApplicationDescriptorType)
+        .Distinct()
+        .ToList();
+      if (types.Count != 1)
+        throw new InvalidOperationException(string.Format("Exactly one assembly must name the product descriptor with ApplicationDescriptorAttribute; {0} do.", types.Count));
+      return (IApplicationDescriptor) Activator.CreateInstance(types[0]);
+    }
 
     public AllAssembliesXml AllAssembliesXml
     {

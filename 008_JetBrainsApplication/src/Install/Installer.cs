@@ -293,7 +293,7 @@ namespace JetBrains.Application.Install
       lifetime.AddDispose(MetadataLoader);
 
       // Initialize the application descriptor
-      myApplicationDescriptor = ApplicationDescriptor.CreateInstance(AppDomain.CurrentDomain.GetAssemblies());
+      myApplicationDescriptor = JetBrains.Application.ApplicationDescriptor.CreateInstance(AppDomain.CurrentDomain.GetAssemblies());
       // The configuration string is resolved once here. All assembly enumeration below uses the
       // resulting list.
       this.AssemblyConfigurations = myApplicationDescriptor.AllAssembliesXml.ResolveConfigurations(this.AssemblyConfigurationsString);
@@ -308,7 +308,7 @@ namespace JetBrains.Application.Install
       this.SourceFoldersResolver = new InstallerSourceFoldersResolver(basefolders, myApplicationDescriptor.AllAssembliesXml);
 
       // Initialize the parts catalogue
-      this.myLazyPartsCatalog = Lazy.Of(()=> myApplicationDescriptor.CreatePartCatalogForConfiguration(this.AssemblyConfigurations));
+      this.myLazyPartsCatalog = Lazy.Of<IPartsCatalogue>(()=> myApplicationDescriptor.CreatePartCatalogForConfiguration(this.AssemblyConfigurations));
     }
 
     #endregion
