@@ -36,8 +36,6 @@ namespace JetBrains.Util
       // This is the default workaround for removable media. From Microsoft's website for SetErrorMode
       // (//msdn.microsoft.com/library/default.asp?url=/library/en-us/dllproc/base/seterrormode.asp)
       // Particularly, the section on not displaying critical errors.
-      // Windows only: other hosts (Mono on Linux) have no kernel32 error mode to set.
-      if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
       Win32ErrorMode oldMode = Kernel32Dll.SetErrorMode(Win32ErrorMode.SEM_FAILCRITICALERRORS | Win32ErrorMode.SEM_NOOPENFILEERRORBOX);
       // The first call only reads the current mode; the second merges the two flags into it so
       // flags set elsewhere in the process are kept rather than overwritten.
