@@ -10,13 +10,16 @@
  * nothing else of a path is changed. Wildcards of FindFirstFileW are matched without case, as
  * Windows does; *.* matches every name.
  * CreateFileW opens through Mono's own file layer (System.IO.MonoIO.Open, through the embedding
- * API), because Mono's FileStream takes only handles that layer made; its handles are the
- * descriptors themselves.
+ * API), because Mono's FileStream takes only handles that layer made. It opens with every
+ * sharing allowed: Mono's FileStream does not own a handle it is given, so the handle stays open
+ * after the stream is disposed until it is collected, and the requested sharing would refuse
+ * later opens of the file that Windows allows.
  */
 #define _GNU_SOURCE
 #include <dirent.h>
 #include <dlfcn.h>
 #include <errno.h>
+#include <fcntl.h>
 #include <fnmatch.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -62,6 +65,7 @@ typedef struct
 #define ERROR_GEN_FAILURE 31
 #define ERROR_SHARING_VIOLATION 32
 #define ERROR_DISK_FULL 112
+#define ERROR_FILE_EXISTS 80
 #define ERROR_DIR_NOT_EMPTY 145
 #define ERROR_ALREADY_EXISTS 183
 #define ERROR_FILENAME_EXCED_RANGE 206
@@ -420,6 +424,49 @@ BOOL RemoveDirectoryW(const WCHAR *pathName)
   return ok;
 }
 
+/* Copies the content, the permission bits and the times; with failIfExists an existing
+   destination gives ERROR_FILE_EXISTS. */
+BOOL CopyFileW(const WCHAR *existingFileName, const WCHAR *newFileName, BOOL failIfExists)
+{
+  char *from = to_utf8(existingFileName), *to = to_utf8(newFileName);
+  int in = -1, out = -1;
+  struct stat st;
+  DWORD error = 0;
+  if (from == NULL || to == NULL)
+    error = ERROR_NOT_ENOUGH_MEMORY;
+  else if ((in = open(from, O_RDONLY)) < 0 || fstat(in, &st) != 0)
+    error = error_of(errno, from);
+  else if (S_ISDIR(st.st_mode))
+    error = ERROR_ACCESS_DENIED;
+  else if ((out = open(to, O_WRONLY | O_CREAT | O_TRUNC | (failIfExists ? O_EXCL : 0), st.st_mode & 0777)) < 0)
+    error = errno == EEXIST ? ERROR_FILE_EXISTS : error_of(errno, to);
+  else
+  {
+    char buffer[65536];
+    ssize_t n, done, w = 0;
+    while (!error && (n = read(in, buffer, sizeof buffer)) != 0)
+    {
+      if (n < 0)
+        error = error_of(errno, from);
+      for (done = 0; !error && done < n; done += w)
+        if ((w = write(out, buffer + done, (size_t) (n - done))) < 0)
+          error = error_of(errno, to);
+    }
+    if (!error)
+    {
+      struct timespec times[2] = { st.st_atim, st.st_mtim };
+      futimens(out, times);
+    }
+  }
+  if (in >= 0)
+    close(in);
+  if (out >= 0)
+    close(out);
+  free(from);
+  free(to);
+  return error ? fail(error) : 1;
+}
+
 /* Mono's embedding API, looked up in the running runtime. */
 typedef void *(*GetCorlibFn)(void);
 typedef void *(*ClassFromNameFn)(void *image, const char *nameSpace, const char *name);
@@ -476,7 +523,7 @@ void *CreateFileW(const WCHAR *fileName, DWORD desiredAccess, DWORD shareMode, v
   RuntimeInvokeFn invoke = (RuntimeInvokeFn) mono_function("mono_runtime_invoke");
   ObjectUnboxFn unbox = (ObjectUnboxFn) mono_function("mono_object_unbox");
   static const WCHAR prefix[] = { '\\', '\\', '?', '\\' };
-  int32_t mode = (int32_t) creationDisposition, share = (int32_t) shareMode, error = 0;
+  int32_t mode = (int32_t) creationDisposition, share = 7 /* FileShare.ReadWrite | FileShare.Delete */, error = 0;
   int32_t access = (desiredAccess & GENERIC_READ ? 1 : 0) | (desiredAccess & GENERIC_WRITE ? 2 : 0);
   int32_t options = (int32_t) (flagsAndAttributes & FILE_FLAG_OVERLAPPED);
   void *args[6], *exception = NULL, *result;
