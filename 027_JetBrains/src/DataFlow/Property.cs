@@ -78,6 +78,16 @@ namespace JetBrains.DataFlow
     {
     }
 
+    /// <summary>
+    /// Creates a new property that, with <paramref name="fireWithSameValue"/>, signals a change even when set to an equal value.
+    /// </summary>
+    [DebuggerStepThrough]
+    public Property([NotNull] Lifetime lifetime, [Localizable(false), NotNull] string id, TValue value, [CanBeNull] ILogger logger = null, bool fireWithSameValue = false)
+      : this(lifetime, new PropertyId<TValue>(id), value, null, logger)
+    {
+      myFireWithSameValue = fireWithSameValue;
+    }
+
     private readonly List<EventHandler> myHandlersDisposed = new List<EventHandler>();
     private readonly ILogger myLogger = Logger.Interface;
 
@@ -431,8 +441,8 @@ namespace JetBrains.DataFlow
         property.myLock.Exit();
       }
 
-      // Setting an equal value is reported as success and fires no events.
-      if (Equals(value, oldValue))
+      // Setting an equal value is reported as success and fires no events, unless the property fires with the same value.
+      if (Equals(value, oldValue) && !myFireWithSameValue)
         return true;
 
       // The lock is not held during notification, so handlers may read the property. Another
@@ -539,6 +549,7 @@ namespace JetBrains.DataFlow
     [NotNull]
     private readonly PropertyId<TValue> myId;
     private readonly bool myIsNullValueAllowed;
+    private readonly bool myFireWithSameValue;
     private SpinWaitLock myLock;
     [NotNull]
     private readonly PropertyBeforeChangeSignal mySignalBeforeChange;

@@ -116,7 +116,7 @@ namespace JetBrains.Util {
     }
 
     [Pure]
-    public static T[] Add<T> (T[] array, T element) {
+    public static T[] Add<T> (this T[] array, T element) {
       T[] result = new T[array.Length + 1];
       Array.Copy (array, result, array.Length);
       result[array.Length] = element;
@@ -151,7 +151,7 @@ namespace JetBrains.Util {
     }
 
     [Pure]
-    public static T[] Remove<T> (T[] array, T element) {
+    public static T[] Remove<T> (this T[] array, T element) {
       // Only the first occurrence is removed; if nothing matches, the same array instance is
       // returned.
       int index = Array.IndexOf(array, element);
@@ -224,7 +224,7 @@ namespace JetBrains.Util {
     }
 
     [NotNull]
-    public static unsafe string ToHexString( [NotNull] byte[] buffer )
+    public static unsafe string ToHexString( [NotNull] this byte[] buffer )
     {
       if ( buffer == null )
         throw new ArgumentNullException( "buffer" );
@@ -249,7 +249,7 @@ namespace JetBrains.Util {
 
     private const int hexcharsPerByte = 2;
     [NotNull]
-    public static byte[] FromHexString([NotNull] string hex)
+    public static byte[] FromHexString([NotNull] this string hex)
     {
       if ( hex == null )
         throw new ArgumentNullException( "hex" );

@@ -1159,7 +1159,7 @@ namespace JetBrains.Util
     /// <param name="root">Root node</param>
     /// <param name="FGetChildren">This function should'not use method calls, thus enumerator can throws exception via a long way</param>
     /// <typeparam name="T">Type of an element of tree</typeparam>
-    public static JetHashSet<T> EnumerateRecursivelyBfsDistinct<T>(T root, [NotNull] Func<T, IEnumerable<T>> FGetChildren)
+    public static JetHashSet<T> EnumerateRecursivelyBfsDistinct<T>(this T root, [NotNull] Func<T, IEnumerable<T>> FGetChildren)
     {
       if (FGetChildren == null)
         throw new ArgumentNullException("FGetChildren");
@@ -1399,7 +1399,7 @@ namespace JetBrains.Util
     }
 
     [NotNull]
-    public static string AggregateString<TSource>([NotNull] this IEnumerable<TSource> source, [CanBeNull] string separator, [InstantHandle, CanBeNull] Func<StringBuilder, TSource, StringBuilder> funcAppend = null)
+    public static string AggregateString<TSource>([NotNull] this IEnumerable<TSource> source, [CanBeNull] string separator = ", ", [InstantHandle, CanBeNull] Func<StringBuilder, TSource, StringBuilder> funcAppend = null)
     {
       return source.AggregateString<TSource, string>(new StringBuilder(), separator, funcAppend, sb => sb.ToString());
     }

@@ -37,6 +37,38 @@ namespace JetBrains.Util
     }
 
     /// <summary>
+    /// The integer value of an enum value.
+    /// </summary>
+    public static int ToInt<T>(this T value)
+    {
+      return Convert.ToInt32(value, System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
+    /// The value of enum <typeparamref name="T"/> with this integer value, whether or not a member has it.
+    /// </summary>
+    public static T ToEnum<T>(this int value)
+    {
+      return (T) Enum.ToObject(typeof(T), value);
+    }
+
+    /// <summary>
+    /// The value itself when it is a member of its enum (or, for a flags enum, made of members' bits); otherwise the
+    /// member with the lowest value. Slow: goes through reflection.
+    /// </summary>
+    public static T CoerceEnumValueSlow<T>(this T value)
+    {
+      var type = typeof(T);
+      if (Enum.IsDefined(type, value))
+        return value;
+      var members = Enum.GetValues(type).Cast<object>().Select(ToBits).ToArray();
+      ulong bits = ToBits(value);
+      if (type.IsDefined(typeof(FlagsAttribute), false) && (bits & ~members.Aggregate(0UL, (all, member) => all | member)) == 0)
+        return value;
+      return members.Length == 0 ? value : (T) Enum.ToObject(type, members.Min());
+    }
+
+    /// <summary>
     /// The names of the members of <paramref name="enumType"/> whose value is <paramref name="value"/>.
     /// </summary>
     [NotNull]
