@@ -280,7 +280,7 @@ namespace JetBrains.Util
     }
 
     [CanBeNull]
-    public static string ReadLeafElementValue([CanBeNull] XmlElement parent, [NotNull] string tagName)
+    public static string ReadLeafElementValue([CanBeNull] this XmlElement parent, [NotNull] string tagName)
     {
       if (parent == null)
       {
