@@ -94,10 +94,10 @@ namespace JetBrains.Application.PluginSupport
         Logger.Catch(() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Error, CollectPluginsOnCommandLine.InfoRecordSenderId, (RichText)"None of the plugin files could be loaded as a .NET assembly.", null)));
         return EmptyList<Plugin>.InstanceList;
       }
-      // All files in a group go into a single Plugin. The Version is left null.
+      // All files in a group go into a single Plugin. The presentation is left null.
       Func<IEnumerable<JetTuple<string, FileSystemPath, string>>, Plugin> FCreatePlugin =
         (Func<IEnumerable<JetTuple<string, FileSystemPath, string>>, Plugin>) (assemblies =>
-          new Plugin(lifetime, (IEnumerable<FileSystemPath>) assemblies.Select<JetTuple<string, FileSystemPath, string>, FileSystemPath>((Func<JetTuple<string, FileSystemPath, string>, FileSystemPath>)(tuple => tuple.B)), product, (Version) null, loader));
+          new Plugin(lifetime, (IEnumerable<FileSystemPath>) assemblies.Select<JetTuple<string, FileSystemPath, string>, FileSystemPath>((Func<JetTuple<string, FileSystemPath, string>, FileSystemPath>)(tuple => tuple.B)), product, (PluginPresentation) null, loader));
       // GroupBy is lazy, but it runs over the materialized titled list. Re-counting the groups
       // therefore never reloads any files.
       IEnumerable<IGrouping<string, JetTuple<string, FileSystemPath, string>>> groupedByTitle =

@@ -94,7 +94,7 @@ namespace JetBrains.Application.PluginSupport
             var sSenderId = InfoRecordSenderId_PluginInfoReader;
             // The same failure message from the same sender is recorded only once. Repeated loads
             // of one plugin therefore do not flood the record list.
-            if (!records.Any(rec => rec.Sender == sSenderId && (string)rec.Message == message))
+            if (!records.Any(rec => rec.Sender == sSenderId && rec.Message.Text == message))
             {
               records.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Error, sSenderId, new RichText(message), ex));
             }

@@ -25,6 +25,13 @@ namespace JetBrains.Application.Install.InstallationData
       myRegistry.MergeWith(registry);
     }
 
+    public InstallationData([NotNull] InstalledRegistry registry, [NotNull] IEnumerable<InstalledFolder> folders)
+      : this(registry)
+    {
+      if (folders == null) throw new ArgumentNullException("folders");
+      myFolders.AddRange(folders);
+    }
+
     public InstallationData([NotNull] InstalledFolder folder)
     {
       if (folder == null) throw new ArgumentNullException("folder");

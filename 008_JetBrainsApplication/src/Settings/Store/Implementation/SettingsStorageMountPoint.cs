@@ -78,7 +78,7 @@ namespace JetBrains.Application.Settings.Store.Implementation {
       get {return myFlags;}
     }
 
-    IPropertyBag ISettingsStorageMountPoint.Metadata {
+    public IPropertyBag Metadata {
       get {return myMetadata;}
     }
 

@@ -529,7 +529,7 @@ namespace JetBrains.Application.Settings.Store.Implementation
     ///   <para> The runtime type of an index value provided for an indexed key is not compatible with the index type declared for the key.</para>
     /// </exception>
     public static bool FillKeyPathComponents(KeyPathComponents keyPathComponents, [NotNull] SettingsKey key, [CanBeNull] IDictionary<SettingsKey, object> keyIndices,
-      [NotNull] ILogger logger, [CanBeNull] Func<KeyPathComponents, bool> FCallAfterEachIndexedKey)
+      [NotNull] ILogger logger, [CanBeNull] Func<KeyPathComponents, bool> FCallAfterEachIndexedKey = null)
     {
       if (key == null)
         throw new ArgumentNullException("key");
