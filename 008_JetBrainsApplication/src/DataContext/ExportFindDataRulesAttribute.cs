@@ -55,7 +55,7 @@ namespace JetBrains.Application.DataContext
     {
       // The screen-point rule comes first, so it wins ties against finder rules of the same
       // priority.
-      return new[] { new DataRule<Boxed<Point>>("FindDataRulesAtThisPoint", DataConstants.ScreenPoint, ptScreen) }
+      return new[] { new DataRule<Boxed<Point>>("FindDataRulesAtThisPoint", DataConstants.ScreenPoint, new Boxed<Point>(ptScreen)) }
         .Concat(myFinders.SelectMany(finder => finder.FindDataRulesAtPoint(ptScreen)));
     }
 

@@ -557,7 +557,7 @@ namespace JetBrains.Build.AllAssemblies
       /// Initializes a new instance of the <see cref="AssemblyKindConverter"/> class.
       /// </summary>
       public AssemblyKindConverter()
-        : base((ctx, culture, value) => value.ConvertToString(ctx, culture), (ctx, culture, text) => ConvertFromString(ctx, culture, text))
+        : base((ctx, culture, value) => value.ConvertToString(ctx, culture), (ctx, culture, text) => AssemblyKind.ConvertFromString(ctx, culture, text))
       {
       }
     }

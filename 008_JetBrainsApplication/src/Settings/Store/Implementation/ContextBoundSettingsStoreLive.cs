@@ -9,6 +9,7 @@ using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.Threading;
 using JetBrains.Util;
 using JetBrains.Util.Concurrency;
+using JetBrains.Util.Diff;
 
 namespace JetBrains.Application.Settings.Store.Implementation
 {
