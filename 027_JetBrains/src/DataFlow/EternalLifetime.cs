@@ -298,7 +298,7 @@ namespace JetBrains.DataFlow
     }
   }
 
-  public sealed class LifetimeDefinition
+  public sealed class LifetimeDefinition : IDisposable
   {
     internal static readonly LifetimeDefinition Eternal = new LifetimeDefinition("Eternal", Lifetime.LifetimeFlags.IsEternal, Logger.Interface);
 
@@ -316,6 +316,14 @@ namespace JetBrains.DataFlow
     public void Terminate()
     {
       myLifetime.Terminate();
+    }
+
+    /// <summary>
+    /// Disposing a definition terminates its lifetime.
+    /// </summary>
+    public void Dispose()
+    {
+      Terminate();
     }
 
     public bool IsTerminated { get { return myLifetime.IsTerminated; } }

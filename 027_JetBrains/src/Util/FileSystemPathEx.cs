@@ -108,6 +108,12 @@ namespace JetBrains.Util
       return path == null || path.IsEmpty;
     }
 
+    [ContractAnnotation("path:null => false")]
+    public static bool IsNotNullOrEmpty([CanBeNull] this FileSystemPath path)
+    {
+      return !path.IsNullOrEmpty();
+    }
+
     /// <summary>
     /// Determines whether the specified path is relative to a drive root. E.g. \Folder\File.ext.
     /// </summary>
