@@ -7,6 +7,7 @@ using System.Windows;
 using System.Linq.Expressions;
 using JetBrains.Application.Settings.Store.Implementation;
 using JetBrains.Util;
+using JetBrains.Threading;
 using JetBrains.Application.src.Settings;
 using JetBrains.Application.Settings.Storage;
 
