@@ -8,6 +8,7 @@ using System.Linq.Expressions;
 using JetBrains.Application.Settings.Store.Implementation;
 using JetBrains.Util;
 using JetBrains.Threading;
+using JetBrains.DataFlow;
 using JetBrains.Application.src.Settings;
 using JetBrains.Application.Settings.Storage;
 

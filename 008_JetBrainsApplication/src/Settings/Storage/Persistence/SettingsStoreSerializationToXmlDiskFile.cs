@@ -166,8 +166,8 @@ namespace JetBrains.Application.Settings.Storage.Persistence
             // Bursts of dirty changes are grouped and saved once per OptionSaveWhenDirtyInterval.
             // The store is checked again at fire time because another save may already have
             // cleaned it.
-            var eventSaveWhenDirty = threading.GroupingEvents[GroupingEvent.ApartmentCheckModes.Ignore].CreateEvent(lifeCanSave,
-              "SaveSettingsStorageWhenDirty", OptionSaveWhenDirtyInterval, () =>
+            var eventSaveWhenDirty = threading.GroupingEvents.CreateEvent(lifeCanSave,
+              "SaveSettingsStorageWhenDirty", OptionSaveWhenDirtyInterval, Rgc.Guarded, () =>
               {
                 if (!myStorage.IsDirty.Value)
                   return;

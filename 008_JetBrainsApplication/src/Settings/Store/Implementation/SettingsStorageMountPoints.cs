@@ -53,7 +53,7 @@ namespace JetBrains.Application.Settings.Store.Implementation {
       myLifetimeComponent = lifetime;
       mySelfCheckControl = selfCheckControl;
       myLogger = logging.Logger;
-      MountPoints = new CollectionEvents<ISettingsStorageMountPoint>(lifetime, "MountPoints", new JetHashSet<ISettingsStorageMountPoint>(), logger: myLogger);
+      MountPoints = new CollectionEvents<ISettingsStorageMountPoint>(lifetime, new PropertyId<ISettingsStorageMountPoint>("MountPoints"), new JetHashSet<ISettingsStorageMountPoint>(), true, myLogger);
       // Items of every provider flow into one set, so a mount offered twice is held only once.
       mounts.View(lifetime, delegate(Lifetime lifeProvider, IProvider<ISettingsStorageMountPoint> provider) {
         provider.Items.FlowInto(lifetime, MountPoints);
