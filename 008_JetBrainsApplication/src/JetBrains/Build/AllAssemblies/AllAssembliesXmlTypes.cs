@@ -44,13 +44,12 @@ namespace JetBrains.Build.AllAssemblies {
         public string Name { get; set; }
     }
 
-    /// <summary>An assembly that belongs to the configurations its expression holds for; an empty expression holds always.</summary>
+    /// <summary>An assembly that belongs to the configurations its expression (over the known configurations and aliases) holds for.</summary>
     [Serializable]
     [XmlType(Namespace="urn:shemas-jetbrains-com:all-assemblies-xml")]
     public class ConfiguredAssemblyXml : AssemblyNameXml {
         [XmlAttribute]
-        [DefaultValue("")]
-        public string Configurations { get; set; } = "";
+        public string Configurations { get; set; }
     }
 
     /// <summary>An assembly copied on install, with the files that go beside it.</summary>
