@@ -14,6 +14,9 @@
  * sharing allowed: Mono's FileStream does not own a handle it is given, so the handle stays open
  * after the stream is disposed until it is collected, and the requested sharing would refuse
  * later opens of the file that Windows allows.
+ * Unnamed events (CreateEvent, SetEvent, ResetEvent, WaitForSingleObject, CloseHandle), as 027's
+ * NativeEvent calls them for the shell's read/write lock, are a mutex, a condition and a flag;
+ * CloseHandle closes only handles of such events.
  */
 #define _GNU_SOURCE
 #include <dirent.h>
@@ -21,10 +24,12 @@
 #include <errno.h>
 #include <fcntl.h>
 #include <fnmatch.h>
+#include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
+#include <time.h>
 #include <unistd.h>
 
 typedef uint16_t WCHAR;
@@ -550,4 +555,138 @@ void *CreateFileW(const WCHAR *fileName, DWORD desiredAccess, DWORD shareMode, v
   if (handle == -1)
     return fail((DWORD) error), INVALID_HANDLE_VALUE;
   return (void *) handle;
+}
+
+/* Unnamed events. */
+
+#define ERROR_INVALID_HANDLE 6
+#define ERROR_NOT_SUPPORTED 50
+#define INFINITE 0xFFFFFFFFu
+#define WAIT_OBJECT_0 0u
+#define WAIT_TIMEOUT 258u
+#define WAIT_FAILED 0xFFFFFFFFu
+
+typedef struct Event
+{
+  pthread_mutex_t mutex;
+  pthread_cond_t cond;
+  int manualReset;
+  int signaled;
+  struct Event *next;
+} Event;
+
+/* The events alive, so that a handle is known to be an event before it is used. */
+static Event *events;
+static pthread_mutex_t eventsLock = PTHREAD_MUTEX_INITIALIZER;
+
+static Event *find_event(void *handle)
+{
+  Event *e;
+  pthread_mutex_lock(&eventsLock);
+  for (e = events; e != NULL && e != handle; e = e->next)
+    ;
+  pthread_mutex_unlock(&eventsLock);
+  return e;
+}
+
+void *CreateEvent(void *eventAttributes, BOOL manualReset, BOOL initialState, const char *name)
+{
+  Event *e;
+  if (name != NULL)
+    return fail(ERROR_NOT_SUPPORTED), NULL;
+  e = calloc(1, sizeof(Event));
+  if (e == NULL)
+    return fail(ERROR_NOT_ENOUGH_MEMORY), NULL;
+  pthread_mutex_init(&e->mutex, NULL);
+  pthread_cond_init(&e->cond, NULL);
+  e->manualReset = manualReset;
+  e->signaled = initialState;
+  pthread_mutex_lock(&eventsLock);
+  e->next = events;
+  events = e;
+  pthread_mutex_unlock(&eventsLock);
+  return e;
+}
+
+/* A manual-reset event releases every waiter and stays set; an auto-reset one releases one waiter. */
+BOOL SetEvent(void *handle)
+{
+  Event *e = find_event(handle);
+  if (e == NULL)
+    return fail(ERROR_INVALID_HANDLE);
+  pthread_mutex_lock(&e->mutex);
+  e->signaled = 1;
+  if (e->manualReset)
+    pthread_cond_broadcast(&e->cond);
+  else
+    pthread_cond_signal(&e->cond);
+  pthread_mutex_unlock(&e->mutex);
+  return 1;
+}
+
+BOOL ResetEvent(void *handle)
+{
+  Event *e = find_event(handle);
+  if (e == NULL)
+    return fail(ERROR_INVALID_HANDLE);
+  pthread_mutex_lock(&e->mutex);
+  e->signaled = 0;
+  pthread_mutex_unlock(&e->mutex);
+  return 1;
+}
+
+/* Waits until the event is set or the milliseconds pass (INFINITE: no limit; 0: only looks);
+   a wait that an auto-reset event ends resets it. */
+DWORD WaitForSingleObject(void *handle, DWORD milliseconds)
+{
+  Event *e = find_event(handle);
+  DWORD result;
+  if (e == NULL)
+    return fail(ERROR_INVALID_HANDLE), WAIT_FAILED;
+  pthread_mutex_lock(&e->mutex);
+  if (milliseconds == INFINITE)
+  {
+    while (!e->signaled)
+      pthread_cond_wait(&e->cond, &e->mutex);
+  }
+  else if (!e->signaled && milliseconds > 0)
+  {
+    struct timespec deadline;
+    clock_gettime(CLOCK_REALTIME, &deadline);
+    deadline.tv_sec += milliseconds / 1000;
+    deadline.tv_nsec += (long) (milliseconds % 1000) * 1000000L;
+    if (deadline.tv_nsec >= 1000000000L)
+    {
+      deadline.tv_sec++;
+      deadline.tv_nsec -= 1000000000L;
+    }
+    while (!e->signaled && pthread_cond_timedwait(&e->cond, &e->mutex, &deadline) != ETIMEDOUT)
+      ;
+  }
+  result = e->signaled ? WAIT_OBJECT_0 : WAIT_TIMEOUT;
+  if (e->signaled && !e->manualReset)
+    e->signaled = 0;
+  pthread_mutex_unlock(&e->mutex);
+  return result;
+}
+
+BOOL CloseHandle(void *handle)
+{
+  Event **link;
+  Event *e = NULL;
+  pthread_mutex_lock(&eventsLock);
+  for (link = &events; *link != NULL; link = &(*link)->next)
+    if (*link == handle)
+    {
+      e = *link;
+      *link = e->next;
+      break;
+    }
+  pthread_mutex_unlock(&eventsLock);
+  if (e == NULL)
+    return fail(ERROR_INVALID_HANDLE);
+  pthread_cond_destroy(&e->cond);
+  pthread_mutex_destroy(&e->mutex);
+  free(e);
+  return 1;
 }
