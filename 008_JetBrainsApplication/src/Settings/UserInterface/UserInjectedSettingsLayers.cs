@@ -177,9 +177,9 @@ public class UserInjectedSettingsLayers
         descriptor.InitialMetadata.Properties.Values.ForEach(propSource =>
           logger.CatchAsAlgorithmError(() =>
           {
-              // incompatibleUntypedOkay lets the target property be created even when a property
-              // with this id already exists in the mount's metadata under a different type.
-              var propTarget = mount.Metadata.AsUntyped.GetOrCreateProperty(propSource.Id, propSource.GetValue(), incompatibleUntypedOkay: true);
+              // The untyped bag hands back the property under this id whatever value type it was
+              // created with, so a property of another type in the mount's metadata is taken too.
+              var propTarget = mount.Metadata.AsUntyped.GetOrCreateProperty(propSource.Id, propSource.GetValue(), null);
               // The reentrancy guard stops an endless echo: a source change sets the target, and
               // the target's change handler would otherwise set the source again.
               var noreenter = new LocalReentrancyGuard();
