@@ -21,7 +21,7 @@ namespace JetBrains.Metadata
             // Types from outside the test data folder are resolved from the fixed framework folder
             // given here. The predicate accepts every referenced assembly.
             var loader = new MetadataLoader(metadataProvider, TestDataPath2, new FileSystemPath(@"C:\WINDOWS\Microsoft.NET\Framework\v2.0.50727"));
-            IMetadataAssembly assembly = loader.LoadFrom(GetTestDataFilePath(assemblyName), m => true);
+            IMetadataAssembly assembly = loader.LoadFrom(GetTestDataFilePath2(assemblyName), m => true);
             Logger.Assert(assembly != null, "Can't load assembly " + assemblyName);
 
             // Every kind of entity that can carry custom attributes is visited: types, events,
@@ -63,10 +63,10 @@ namespace JetBrains.Metadata
                     var typeName = ca.UsedConstructor.DeclaringType.FullyQualifiedName;
                     // CustomAttributesTypeName is indexed in step with CustomAttributes, so
                     // position i has to describe the same attribute.
-                    Assert.AreEqual(typeName, entity.CustomAttributesTypeName[i],
+                    Assert.AreEqual(typeName, entity.CustomAttributesTypeNames[i].FullName.ToString(),
                                     "CustomAttributesTypeName inconsistency on " + entity);
                     Assert.AreEqual(ca.UsedConstructor.DeclaringType.FullyQualifiedName,
-                                    assembly.MetadataAccess.GetCustomAttributeTypeName(ca.Token),
+                                    assembly.MetadataAccess.GetCustomAttributeTypeName(ca.Token).FullName.ToString(),
                                     "inconsistency on " + entity);
                 }
             }

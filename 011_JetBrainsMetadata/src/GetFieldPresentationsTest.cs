@@ -37,8 +37,8 @@ namespace JetBrains.Metadata
         public override void SetUp()
         {
             myLoader = new MetadataLoader(Access.MetadataProviderFactory.DefaultProvider, TestDataPath2);
-            myAssembly1 = (MetadataAssembly)myLoader.LoadFrom(GetTestDataFilePath("1.dll"), Predicate.True<AssemblyNameInfo>);
-            myAssembly2 = (MetadataAssembly)myLoader.LoadFrom(GetTestDataFilePath("2.dll"), Predicate.True<AssemblyNameInfo>);
+            myAssembly1 = (MetadataAssembly)myLoader.LoadFrom(GetTestDataFilePath2("1.dll"), Predicate.True<AssemblyNameInfo>);
+            myAssembly2 = (MetadataAssembly)myLoader.LoadFrom(GetTestDataFilePath2("2.dll"), Predicate.True<AssemblyNameInfo>);
         }
 
         [Test]

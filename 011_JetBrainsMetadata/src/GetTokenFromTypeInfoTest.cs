@@ -7,7 +7,6 @@ using JetBrains.Metadata.Utils;
 using JetBrains.Util;
 using NUnit.Framework;
 using JetBrains.Application.Test;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.Metadata
 {
@@ -49,8 +48,8 @@ namespace JetBrains.Metadata
       // The test data folder is a search path, so references from 1.dll to 2.dll resolve when
       // tokens are looked up.
       myLoader = new MetadataLoader(MetadataProviderFactory.DefaultProvider, new[] { TestDataPath2 });
-      myAssembly1 = (MetadataAssembly) myLoader.LoadFrom(GetTestDataFilePath("1.dll"), Predicate.True<AssemblyNameInfo>);
-      myAssembly2 = (MetadataAssembly) myLoader.LoadFrom(GetTestDataFilePath("2.dll"), Predicate.True<AssemblyNameInfo>);
+      myAssembly1 = (MetadataAssembly) myLoader.LoadFrom(GetTestDataFilePath2("1.dll"), Predicate.True<AssemblyNameInfo>);
+      myAssembly2 = (MetadataAssembly) myLoader.LoadFrom(GetTestDataFilePath2("2.dll"), Predicate.True<AssemblyNameInfo>);
     }
 
 
@@ -73,7 +72,7 @@ namespace JetBrains.Metadata
       // a row.
       var notReferencedFrom1 = myAssembly2.GetTypeInfoFromQualifiedName("NotReferencedFrom1", false);
 
-      Assert.IsTrue(notReferencedFrom1 is MetadataType);
+      Assert.IsTrue(notReferencedFrom1 is MetadataTypeInfo);
 
       var token2 = myAssembly1.EntityPresentations.GetTokenFromTypeInfo(notReferencedFrom1);
       // When no row exists, the result is a nil token that still carries the TypeRef table id. It
@@ -115,7 +114,7 @@ namespace JetBrains.Metadata
     /// </summary>
     private void CheckType(IMetadataTypeInfo typeInfo, MetadataTableId requiredTable)
     {
-      Assert.IsTrue(typeInfo is MetadataType);
+      Assert.IsTrue(typeInfo is MetadataTypeInfo);
       var token = myAssembly1.EntityPresentations.GetTokenFromTypeInfo(typeInfo);
 
       Assert.AreEqual(requiredTable, token.TableId);

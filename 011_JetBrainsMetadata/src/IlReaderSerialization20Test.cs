@@ -1,12 +1,10 @@
 using JetBrains.Metadata;
 using JetBrains.Metadata.Reader.API;
-using JetBrains.Metadata.Reader.API.Umbra;
 using JetBrains.Metadata.Utils;
 using JetBrains.Util;
 using JetBrains.Util.dataStructures.TypedIntrinsics;
 using NUnit.Framework;
 using JetBrains.Application.Test;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.Metadata
 {

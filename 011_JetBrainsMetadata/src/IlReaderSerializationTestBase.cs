@@ -7,7 +7,6 @@ using JetBrains.Metadata.Reader.API;
 using JetBrains.Metadata.Utils;
 using JetBrains.Util;
 using JetBrains.Application.Test;
-using JetBrains.Util.Logging;
 using NUnit.Framework;
 
 namespace JetBrains.Metadata
@@ -43,7 +42,7 @@ namespace JetBrains.Metadata
       MetadataLoader metadataLoader = new MetadataLoader(new[] { TestDataPath2, new FileSystemPath(@"C:\WINDOWS\Microsoft.NET\Framework\v2.0.50727") });
 
       // Accepts every assembly name that resolution offers.
-      IMetadataAssembly metadataAssembly = metadataLoader.LoadFrom(GetTestDataFilePath(assemblyName), delegate(AssemblyNameInfo ai)
+      IMetadataAssembly metadataAssembly = metadataLoader.LoadFrom(GetTestDataFilePath2(assemblyName), delegate(AssemblyNameInfo ai)
 {
   return true;
 });

@@ -7,7 +7,6 @@ using JetBrains.Metadata.Reader.API;
 using JetBrains.Metadata.Utils;
 using JetBrains.Util;
 using JetBrains.Application.Test;
-using JetBrains.Util.Logging;
 using NUnit.Framework;
 
 namespace JetBrains.Metadata
@@ -39,7 +38,7 @@ namespace JetBrains.Metadata
         assemblyPath.Directory, 
         new FileSystemPath(RuntimeEnvironment.GetRuntimeDirectory()) });
 
-      var metadataAssembly = metadataLoader.LoadFrom(assemblyPath.FullPath, Predicate.True<AssemblyNameInfo>);
+      var metadataAssembly = metadataLoader.LoadFrom(assemblyPath, Predicate.True<AssemblyNameInfo>);
       
       Logger.Assert(metadataAssembly != null, "Can't load assembly from " + assemblyPath);
 

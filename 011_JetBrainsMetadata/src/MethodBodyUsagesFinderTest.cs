@@ -6,7 +6,6 @@ using JetBrains.Application.Test;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.Metadata.Utils;
 using JetBrains.Util;
-using JetBrains.Util.dataStructures.Collections;
 using NUnit.Framework;           
 
 namespace JetBrains.Metadata
@@ -105,7 +104,7 @@ namespace JetBrains.Metadata
     {
       // Loads by simple name through the search paths. The name is matched as given, for example
       // "system" in lower case.
-      var asm = myLoader.Load(new AssemblyNameInfo(name), Predicate.True<AssemblyNameInfo>);
+      var asm = myLoader.TryLoad(new AssemblyNameInfo(name), Predicate.True<AssemblyNameInfo>);
       Assert.IsNotNull(asm, "Can't load " + name);
       return asm;
     }

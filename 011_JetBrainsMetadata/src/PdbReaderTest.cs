@@ -10,10 +10,10 @@ namespace JetBrains.Metadata {
 		protected override void DoOneTest(string testName) {
 			// Reads through the file-path entry point rather than a stream, covering the
 			// higher-level parse.
-			ParsedPdb pdb = PdbReader.ReadPdb(new FileSystemPath(GetTestDataFilePath(testName + ".pdb")));
+			ParsedPdb pdb = PdbReader.ReadPdb(new FileSystemPath(GetTestDataFilePath(testName + ".pdb")), PdbParseLevel.None);
 			Assert.IsNotNull(pdb);
 			var builder = new StringBuilder();
-			pdb.DumpSelf(builder);
+			pdb.DumpSelf(new System.IO.StringWriter(builder));
 			// The expected result uses the bare test name, unlike the ".pdbfile" results of the
 			// file-level test.
 			Check(testName, builder.ToString(), "Content differs");

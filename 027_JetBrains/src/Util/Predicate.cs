@@ -12,6 +12,11 @@ namespace JetBrains.Util
             return true;
         }
 
+        public static bool True<T>(T value)
+        {
+            return true;
+        }
+
         public static bool False()
         {
             return false;
