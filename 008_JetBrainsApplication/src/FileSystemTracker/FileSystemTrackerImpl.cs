@@ -122,8 +122,8 @@ namespace JetBrains.Application.FileSystemTracker
         myCommitThreadInvocator.IsRecurringActivityAllowed);
       myCommitThreadInvocator.QueueRecurring(myCommitThreadLifetime, "ProcessPendingWatchers",
         TimeSpan.FromSeconds(5), ProcessPendingWatchers);
-      myCommitEvent = myCommitThreadInvocator.GroupingEvents[Rgc.Low].CreateEvent(myCommitThreadLifetime,
-        "FileSystemTracker.AutoCommitChanges", TimeSpan.FromSeconds(2), AutoCommit);
+      myCommitEvent = myCommitThreadInvocator.GroupingEvents.CreateEvent(myCommitThreadLifetime,
+        "FileSystemTracker.AutoCommitChanges", TimeSpan.FromSeconds(2), Rgc.Guarded, AutoCommit);
       // Each time auto commit becomes allowed again, held-back changes are committed on the next
       // grouping tick.
       myAutoCommitAllowed.WhenTrue(myCommitThreadLifetime, _ => myCommitEvent.FireIncomingDontProlongate());
@@ -277,7 +277,7 @@ namespace JetBrains.Application.FileSystemTracker
           {
             fsw = JetFileSystemWatcher.Create(data.Path, data.Filter,
               NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Attributes | NotifyFilters.LastWrite,
-              data.IsRecursive, this, ref error);
+              data.IsRecursive, this, out error);
             if (fsw == null)
               Logger.LogMessage(LoggingLevel.CALL, "[FST] TryInitFileSystemWatcher - can't create fsw for {0}: {1}",
                 watcher.WatcherData.Path, error);

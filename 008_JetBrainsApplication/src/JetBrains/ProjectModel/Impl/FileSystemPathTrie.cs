@@ -13,6 +13,13 @@ namespace JetBrains.ProjectModel.Impl
     {
     }
 
+    /// <summary>The data at the path; setting replaces what is there.</summary>
+    public T this[[NotNull] FileSystemPath path]
+    {
+      get { return Find(path.FullPath); }
+      set { base[path.FullPath] = value; }
+    }
+
     public bool Add([NotNull] FileSystemPath path, T data)
     {
       return Add(path.FullPath, data);
@@ -21,6 +28,12 @@ namespace JetBrains.ProjectModel.Impl
     public T Find([NotNull] FileSystemPath path)
     {
       return Find(path.FullPath);
+    }
+
+    /// <summary>The data of the path or of its nearest ancestor that has data.</summary>
+    public T FindLongestPrefix([NotNull] FileSystemPath path)
+    {
+      return FindLongestPrefix(path.FullPath);
     }
 
     public bool Remove([NotNull] FileSystemPath path)
