@@ -47,6 +47,13 @@ namespace JetBrains.Interop.WinApi
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
     public static extern unsafe int MessageBoxW(void* hWnd, string lpText, string lpCaption, uint uType);
 
+    /// <summary>
+    /// Waits for one of the handles or for input in the thread's queue (the wake mask); returns the index of the signalled
+    /// handle, or nCount when input arrived.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe uint MsgWaitForMultipleObjectsEx(uint nCount, void** pHandles, uint dwMilliseconds, uint dwWakeMask, uint dwFlags);
+
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     public static extern unsafe int PeekMessageW(MSG* lpMsg, void* hWnd, uint wMsgFilterMin, uint wMsgFilterMax, uint wRemoveMsg);
 
