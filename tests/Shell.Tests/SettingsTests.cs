@@ -38,9 +38,8 @@ namespace Shell.Tests
       }
     }
 
-    // Needs a composed product (see EnvironmentTests) and the per-user storage, which takes the
-    // file system tracker that is not built yet.
-    [Fact(Skip = "Under Mono a product start waits on JetDispatcher's Win32 message pump (see README).")]
+    // Needs a composed product (see EnvironmentTests) and the per-user storage.
+    [Fact(Skip = "Under Mono a cross-thread JetDispatcher.Invoke waits on the WindowsBase dispatcher queue, which the Win32 pump does not run (see README).")]
     public void ASettingWrittenToTheStoreIsReadBackByANewStoreOnTheSameFile()
     {
       // The per-user settings files go under the application data folder, here a fresh one.
