@@ -129,12 +129,6 @@ namespace JetBrains.Util
     }
 
     [Pure]
-    public bool IntersectsOrContacts(TextRange range)
-    {
-      return myStartOffset <= range.myEndOffset && range.myStartOffset <= myEndOffset;
-    }
-
-    [Pure]
     public TextRange Intersect(TextRange range)
     {
       var start = Math.Max(myStartOffset, range.myStartOffset);
