@@ -17,7 +17,6 @@ namespace JetBrains.ActivityTracking
   public class ActivityTrackingOld
   {
     [NotNull] private readonly FileSystemPath myLogsDir;
-    [NotNull] private readonly ActivityTrackingDefaultSettings mySettings;
     private readonly object myLock = new object();
     [CanBeNull] private ActivityLog myLog;
     private DateTime mySessionStart;
@@ -30,19 +29,7 @@ namespace JetBrains.ActivityTracking
       if (logsDir == null) throw new ArgumentNullException("logsDir");
       if (settings == null) throw new ArgumentNullException("settings");
       myLogsDir = logsDir;
-      mySettings = settings;
       lifetime.AddAction(StopSession);
-    }
-
-    [NotNull]
-    public ActivityTrackingDefaultSettings Settings
-    {
-      get { return mySettings; }
-    }
-
-    public bool IsSessionStarted
-    {
-      get { lock (myLock) return myLog != null; }
     }
 
     /// <summary>Starts a new log; does nothing while a session is on.</summary>
