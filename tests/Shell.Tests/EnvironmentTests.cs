@@ -65,10 +65,7 @@ namespace Shell.Tests
   [Collection("Environment")]
   public class EnvironmentTests
   {
-    // Composing the product creates SettingsChangeDispatch, which invokes on its JetDispatcher
-    // thread; under Mono that thread pumps Win32 messages (stubs/user32), but Mono's WindowsBase
-    // Dispatcher queues the call where only its own PushFrame runs it: the start would not return.
-    [Fact(Skip = "Under Mono a cross-thread JetDispatcher.Invoke waits on the WindowsBase dispatcher queue, which the Win32 pump does not run (see README).")]
+    [Fact]
     public void AProductAllowedByEveryStartCheckIsComposedFromItsCatalogue()
     {
       TestStartCheck.Verdict = ProductCanBeStartedVerdict.Affirmative();

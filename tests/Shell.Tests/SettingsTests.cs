@@ -39,7 +39,7 @@ namespace Shell.Tests
     }
 
     // Needs a composed product (see EnvironmentTests) and the per-user storage.
-    [Fact(Skip = "Under Mono a cross-thread JetDispatcher.Invoke waits on the WindowsBase dispatcher queue, which the Win32 pump does not run (see README).")]
+    [Fact]
     public void ASettingWrittenToTheStoreIsReadBackByANewStoreOnTheSameFile()
     {
       // The per-user settings files go under the application data folder, here a fresh one.

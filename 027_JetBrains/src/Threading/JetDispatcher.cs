@@ -67,6 +67,16 @@ namespace JetBrains.Threading
     [NotNull]
     private readonly Action myDelegateProcessQueue;
 
+    /// <summary>
+    /// Mono's WindowsBase dispatcher runs posted operations only inside its own frames, which no Win32
+    /// message announces, and throws from its synchronous Invoke; under Mono the pump and the waits run
+    /// the queue below themselves, signalled by <see cref="myQueuePosted"/>.
+    /// </summary>
+    private static readonly bool myRunsQueueWithoutMarshaller = Type.GetType("Mono.Runtime") != null;
+
+    [NotNull]
+    private readonly AutoResetEvent myQueuePosted = new AutoResetEvent(false);
+
     #endregion
 
     #region .ctor
@@ -374,6 +384,11 @@ namespace JetBrains.Threading
         throw new ArgumentNullException("action");
       if (!CheckAccess())
         AssertAsyncBehaviorSupported();
+      if (myRunsQueueWithoutMarshaller)
+      {
+        InvokeThroughQueue(name, action);
+        return;
+      }
       // Send priority runs the action synchronously ahead of queued work; on the owning thread the
       // marshaller runs it directly.
       myMarshaller.Invoke(Threading.DispatcherPriority.Send, new Action(new Closure(EternalLifetime.Instance, name, action, this, myGeneration).Execute));
@@ -411,12 +426,48 @@ namespace JetBrains.Threading
         }
         count++;
       }
+
+      var dispatcher = myRunsQueueWithoutMarshaller ? FromThread(Thread.CurrentThread) : null;
+      if (dispatcher != null)
+        dispatcher.ProcessQueue();
       return count;
     }
 
     private static void InternalWaitForMessages(int timeout)
     {
-      Win32Declarations.MsgWaitForMultipleObjects(0, 0, false, timeout, QS.All);
+      var dispatcher = myRunsQueueWithoutMarshaller ? FromThread(Thread.CurrentThread) : null;
+      if (dispatcher != null)
+        dispatcher.myQueuePosted.WaitOne(timeout);
+      else
+        Win32Declarations.MsgWaitForMultipleObjects(0, 0, false, timeout, QS.All);
+    }
+
+    /// <summary>
+    /// Invoke without the marshaller (Mono): on the owning thread the action runs at once, from
+    /// another thread it is queued and the caller waits until it has run.
+    /// </summary>
+    private void InvokeThroughQueue([NotNull] string name, [NotNull] Action action)
+    {
+      if (CheckAccess())
+      {
+        new Closure(EternalLifetime.Instance, name, action, this, myGeneration).Execute();
+        return;
+      }
+      using (var done = new ManualResetEvent(false))
+      {
+        BeginInvokeCore(new Closure(EternalLifetime.Instance, name, () =>
+        {
+          try
+          {
+            action();
+          }
+          finally
+          {
+            done.Set();
+          }
+        }, this, myGeneration));
+        done.WaitOne();
+      }
     }
 
     private static unsafe bool PreProcessMessage(MSG* msg)
@@ -474,7 +525,10 @@ namespace JetBrains.Threading
       {
         if (JetDispatcher.OptionTrace)
           Logger.LogMessage("[JetDispatcher] BeginInvokeCore: calling Marshaller.BeginInvoke " + "after enqueueing {3} to schedulle processing of {2:N0} items in queue ({4:N0} queued since last execution). " + "Conditions: ({0})({1}).", itemsQueuedSinceLastExecution <= OptionCallNativeMarshallerForFirstItems, itemsQueuedSinceLastExecution % OptionCallNativeMarshallerEveryItems == 0, queueSize, closure.Name.QuoteIfNeeded(), itemsQueuedSinceLastExecution);
-        myMarshaller.BeginInvoke(Threading.DispatcherPriority.Normal, myDelegateProcessQueue);
+        if (myRunsQueueWithoutMarshaller)
+          myQueuePosted.Set();
+        else
+          myMarshaller.BeginInvoke(Threading.DispatcherPriority.Normal, myDelegateProcessQueue);
       }
       else if (JetDispatcher.OptionTrace)
         Logger.LogMessage("[JetDispatcher] BeginInvokeCore: skipping Marshaller.BeginInvoke " + "after enqueueing {3} because processing of {2:N0} items in queue has already been schedulled ({4:N0} queued since last execution). " + "Conditions: ({0})({1}).", itemsQueuedSinceLastExecution <= OptionCallNativeMarshallerForFirstItems, itemsQueuedSinceLastExecution % OptionCallNativeMarshallerEveryItems == 0, queueSize, closure.Name.QuoteIfNeeded(), itemsQueuedSinceLastExecution);

@@ -25,9 +25,10 @@ namespace JetBrains.Metadata.Reader.API
     IMetadataTypeInfo GetTypeInfoFromToken(MetadataToken token);
     /// <summary>
     /// The type of this assembly with that name ("Ns.Outer+Inner"), following type forwarders, and
-    /// then, if asked, of the referenced assemblies; an unresolved placeholder when there is none.
+    /// then, unless told not to, of the referenced assemblies (so the loader finds the core library's
+    /// well-known types through the first assembly it registers); an unresolved placeholder when there is none.
     /// </summary>
-    IMetadataTypeInfo GetTypeInfoFromQualifiedName(string qualifiedName, bool searchReferencedAssemblies = false);
+    IMetadataTypeInfo GetTypeInfoFromQualifiedName(string qualifiedName, bool searchReferencedAssemblies = true);
     /// <summary>Parses a type name as custom attribute blobs write it (II.23.3), assembly-qualified or not.</summary>
     IMetadataType GetTypeFromQualifiedName(string qualifiedName, bool searchInReferencedAssemblies);
 

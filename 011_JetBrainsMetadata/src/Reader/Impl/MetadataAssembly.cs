@@ -162,23 +162,23 @@ namespace JetBrains.Metadata.Reader.Impl
         case MetadataTableId.AssemblyRef:
           IMetadataAssembly referencedAssembly = GetReferencedAssembly(scope);
           return referencedAssembly != null
-                   ? referencedAssembly.GetTypeInfoFromQualifiedName(properties.FullName)
+                   ? referencedAssembly.GetTypeInfoFromQualifiedName(properties.FullName, false)
                    : new UnresolvedTypeInfo(properties.FullName);
 
         case MetadataTableId.TypeRef:
           IMetadataTypeInfo enclosingType = GetTypeInfoFromToken(scope);
           string nestedName = enclosingType.FullyQualifiedName + "+" + properties.TypeName;
           return enclosingType.Assembly != null
-                   ? enclosingType.Assembly.GetTypeInfoFromQualifiedName(nestedName)
+                   ? enclosingType.Assembly.GetTypeInfoFromQualifiedName(nestedName, false)
                    : new UnresolvedTypeInfo(nestedName);
 
         default:
           // This module (or another module of this assembly).
-          return GetTypeInfoFromQualifiedName(properties.FullName);
+          return GetTypeInfoFromQualifiedName(properties.FullName, false);
       }
     }
 
-    public IMetadataTypeInfo GetTypeInfoFromQualifiedName(string qualifiedName, bool searchReferencedAssemblies = false)
+    public IMetadataTypeInfo GetTypeInfoFromQualifiedName(string qualifiedName, bool searchReferencedAssemblies = true)
     {
       return GetTypeInfoFromQualifiedName(qualifiedName, null, searchReferencedAssemblies);
     }
@@ -199,13 +199,13 @@ namespace JetBrains.Metadata.Reader.Impl
         {
           IMetadataAssembly target = GetReferencedAssembly(implementation);
           if (target != null)
-            return target.GetTypeInfoFromQualifiedName(qualifiedName);
+            return target.GetTypeInfoFromQualifiedName(qualifiedName, false);
         }
         else if (implementation.TableId == MetadataTableId.File)
         {
           IMetadataAssembly module = GetModule(implementation);
           if (module != null)
-            return module.GetTypeInfoFromQualifiedName(qualifiedName);
+            return module.GetTypeInfoFromQualifiedName(qualifiedName, false);
         }
       }
 
@@ -218,7 +218,7 @@ namespace JetBrains.Metadata.Reader.Impl
       if (assemblyName != null && !assemblyName.CompareNameAndVersion(AssemblyName))
       {
         IMetadataAssembly assembly = myPredicate(assemblyName) ? myLoader.TryLoad(assemblyName, myPredicate) : null;
-        return assembly != null ? assembly.GetTypeInfoFromQualifiedName(name) : new UnresolvedTypeInfo(name, assemblyName);
+        return assembly != null ? assembly.GetTypeInfoFromQualifiedName(name, false) : new UnresolvedTypeInfo(name, assemblyName);
       }
 
       IMetadataTypeInfo typeInfo = GetOwnTypeInfo(name);
@@ -232,7 +232,7 @@ namespace JetBrains.Metadata.Reader.Impl
         IMetadataAssembly referencedAssembly = GetReferencedAssembly(reference);
         if (referencedAssembly == null)
           continue;
-        IMetadataTypeInfo referencedType = referencedAssembly.GetTypeInfoFromQualifiedName(name);
+        IMetadataTypeInfo referencedType = referencedAssembly.GetTypeInfoFromQualifiedName(name, false);
         if (referencedType.IsResolved)
           return referencedType;
       }
@@ -277,7 +277,7 @@ namespace JetBrains.Metadata.Reader.Impl
           continue;
         IMetadataAssembly module = GetModule(exportedType.Implementation);
         yield return module != null
-                       ? module.GetTypeInfoFromQualifiedName(exportedType.ClrName)
+                       ? module.GetTypeInfoFromQualifiedName(exportedType.ClrName, false)
                        : new UnresolvedTypeInfo(exportedType.ClrName);
       }
     }
