@@ -79,7 +79,7 @@ namespace JetBrains.Metadata
       root.SetAttribute("platform", assembly.MetadataAccess.TargetPlatform.ToString());
 
       // references
-      root.AppendChild(SerializeAssemblyReferences(assembly.ReferencedAssembliesNames));
+      root.AppendChild(SerializeAssemblyReferences(assembly.Internals.ReferencedAssemblies));
 
       // exported types
       root.AppendChild(SerializeTypes("exportedTypes", assembly.GetExportedTypes()));

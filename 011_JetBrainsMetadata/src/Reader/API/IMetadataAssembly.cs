@@ -19,7 +19,8 @@ namespace JetBrains.Metadata.Reader.API
     AssemblyNameInfo AssemblyName { get; }
     /// <summary>The file the assembly was read from; null for an image in memory.</summary>
     FileSystemPath Location { get; }
-    IEnumerable<AssemblyReference> ReferencedAssembliesNames { get; }
+    /// <summary>The names of the assemblies this one references (the references with their tokens are in <see cref="IMetadataAssemblyInternals.ReferencedAssemblies"/>).</summary>
+    IEnumerable<AssemblyNameInfo> ReferencedAssembliesNames { get; }
 
     /// <summary>A TypeDef, or the type a TypeRef points to; an unresolved placeholder when it cannot be found.</summary>
     IMetadataTypeInfo GetTypeInfoFromToken(MetadataToken token);

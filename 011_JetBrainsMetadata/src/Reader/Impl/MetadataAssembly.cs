@@ -66,9 +66,9 @@ namespace JetBrains.Metadata.Reader.Impl
       get { return myEntityPresentations ?? (myEntityPresentations = new EntityPresentations(this)); }
     }
 
-    public IEnumerable<AssemblyReference> ReferencedAssembliesNames
+    public IEnumerable<AssemblyNameInfo> ReferencedAssembliesNames
     {
-      get { return ReferencedAssemblies; }
+      get { return ReferencedAssemblies.Select(reference => reference.AssemblyName); }
     }
 
     public IEnumerable<AssemblyReference> ReferencedAssemblies
