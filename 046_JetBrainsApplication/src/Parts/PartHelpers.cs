@@ -137,16 +137,11 @@ namespace JetBrains.Application.Parts
     {
       if (type == null) throw new ArgumentNullException("type");
       if (typeFactory == null) throw new ArgumentNullException("typeFactory");
-      return CreateType(type, typeFactory, true);
-    }
-
-    private static PartCatalogueType CreateType(IMetadataTypeInfo type, IPartCatalogueFactory typeFactory, bool withAttributes)
-    {
+      // The factory hands out one object per type, so a type met first as a base type or an
+      // attribute argument must get its part attributes then too, as the reflection path does.
       return typeFactory.CreateType(type.FullyQualifiedName, CreateAssembly(type, typeFactory),
-        () => GetBaseTypes(type).Select(baseType => CreateType(baseType, typeFactory, false)).ToList(),
-        () => withAttributes
-          ? type.CustomAttributes.Where(attribute => IsPartAttributeType(GetAttributeType(attribute))).Select(attribute => CreatePartAttribute(attribute, typeFactory)).ToList()
-          : new List<PartCatalogueAttribute>());
+        () => GetBaseTypes(type).Select(baseType => CreateType(baseType, typeFactory)).ToList(),
+        () => type.CustomAttributes.Where(attribute => IsPartAttributeType(GetAttributeType(attribute))).Select(attribute => CreatePartAttribute(attribute, typeFactory)).ToList());
     }
 
     private static PartCatalogueAssembly CreateAssembly(IMetadataTypeInfo type, IPartCatalogueFactory typeFactory)
@@ -185,7 +180,7 @@ namespace JetBrains.Application.Parts
         properties.Add(Pair.Of(property.Property.Name, ToPartValue(property.Value, typeFactory)));
       foreach (IMetadataCustomAttributeFieldInitialization field in attribute.InitializedFields)
         properties.Add(Pair.Of(field.Field.Name, ToPartValue(field.Value, typeFactory)));
-      return typeFactory.CreateAttribute(CreateType(attributeType, typeFactory, false), properties);
+      return typeFactory.CreateAttribute(CreateType(attributeType, typeFactory), properties);
     }
 
     private static object ToPartValue(MetadataAttributeValue value, IPartCatalogueFactory typeFactory)
@@ -197,10 +192,10 @@ namespace JetBrains.Application.Parts
       // A System.Type argument comes as the metadata type it names.
       var classType = value.Value as IMetadataClassType;
       if (classType != null)
-        return classType.Type == null ? null : CreateType(classType.Type, typeFactory, false);
+        return classType.Type == null ? null : CreateType(classType.Type, typeFactory);
       var typeInfo = value.Value as IMetadataTypeInfo;
       if (typeInfo != null)
-        return CreateType(typeInfo, typeFactory, false);
+        return CreateType(typeInfo, typeFactory);
       return value.Value;
     }
 
