@@ -95,7 +95,7 @@ namespace MSpecStandIn
     {
       var result = new List<FieldInfo>();
       foreach (var field in type.GetFields(Fields))
-        if (field.FieldType == delegateType) result.Add(field);
+        if (field.FieldType == delegateType && !field.IsDefined(typeof(CompilerGeneratedAttribute), false)) result.Add(field);
       return result;
     }
 
