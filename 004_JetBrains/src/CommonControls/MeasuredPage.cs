@@ -6,9 +6,7 @@ namespace JetBrains.CommonControls
   using System.Windows.Forms;
 
   using JetBrains.UI.Icons;
-  using JetBrains.UI.ThreadUtils;
   using JetBrains.Util;
-  using JetBrains.Util.Draw;
 
   /// <summary>
   /// Layout record for one tab-strip page: its position, its measured size and whether that size

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using DevExpress.Utils.Drawing;
 using DevExpress.XtraEditors;
 using JetBrains.Annotations;
-using JetBrains.UI.Components.Shortcuts;
 using JetBrains.UI.Icons;
 
 namespace JetBrains.CommonControls

@@ -4,7 +4,6 @@ using DevExpress.Utils.Drawing;
 using DevExpress.XtraEditors;
 using System.Windows.Forms;
 using JetBrains.UI;
-using JetBrains.UI.Controls.HyperLinks;
 using JetBrains.UI.Icons;
 
 namespace JetBrains.CommonControls

@@ -11,7 +11,7 @@ using JetBrains.UI.Application;
 using JetBrains.UI.CommonControls;
 using JetBrains.UI.CommonDialogs;
 using JetBrains.UI.Icons;
-using JetBrains.UI.Options.Helpers.Controls;
+using static JetBrains.UI.Options.Helpers.Controls;
 using JetBrains.UI.Resources;
 using JetBrains.Util;
 

@@ -7,7 +7,6 @@ using JetBrains.DataFlow;
 using JetBrains.UI.Icons;
 using JetBrains.UI.RichText;
 using JetBrains.UI.Tooltips;
-using JetBrains.UI.Util;
 using JetBrains.Util;
 using JetBrains.Util.Interop;
 

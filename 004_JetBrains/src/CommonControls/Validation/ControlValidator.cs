@@ -8,7 +8,7 @@ using JetBrains.UI;
 using JetBrains.UI.Application;
 using JetBrains.UI.Icons;
 using JetBrains.UI.RichText;
-using JetBrains.UI.Resources.CommonThemedIcons;
+using static JetBrains.UI.Resources.CommonThemedIcons;
 using JetBrains.Util;
 
 namespace JetBrains.CommonControls.Validation

@@ -6,7 +6,7 @@ using JetBrains.DataFlow;
 using JetBrains.Threading;
 using JetBrains.Util;
 using JetBrains.Interop.WinApi;
-using JetBrains.UI.Options.Helpers.Controls;
+using static JetBrains.UI.Options.Helpers.Controls;
 
 namespace JetBrains.UI.CommonControls
 {

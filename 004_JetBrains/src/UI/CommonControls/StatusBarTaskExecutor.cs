@@ -9,9 +9,8 @@ using JetBrains.Util;
 using JetBrains.Application.Progress;
 using JetBrains.Threading;
 using JetBrains.UI.Application.Progress;
-using JetBrains.UI.Options.Helpers.Controls;
+using static JetBrains.UI.Options.Helpers.Controls;
 using JetBrains.UI.Icons;
-using JetBrains.UI.ManagedProfiler;
 using JetBrains.UI.StatusBar;
 using WindowsFormsIntegration=System.Windows.Forms.Integration;
 

@@ -3,9 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using JetBrains.Interop.WinApi;
 using JetBrains.UI.Components.CustomListBox;
-using JetBrains.UI.Controls.CustomListBox;
 using JetBrains.UI.Resources;
-using JetBrains.UI.Resources.Skinned.CustomListBox;
 using JetBrains.Util;
 
 namespace JetBrains.UI.Controls

@@ -7,17 +7,12 @@ using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.DataFlow;
 using JetBrains.DataFlow.StandardPreconditions;
-using JetBrains.ExtensionManager;
 using JetBrains.Threading;
-using JetBrains.UI.Actions;
-using JetBrains.UI.BindableStatus.BooleanState;
-using JetBrains.UI.Commands;
 using JetBrains.UI.Controls.GotoByName;
 using JetBrains.UI.Icons;
 using JetBrains.UI.PopupMenu;
 using JetBrains.UI.PopupMenu.Impl;
 using JetBrains.UI.RichText;
-using JetBrains.UI.Windowing;
 using JetBrains.Util;
 using System.Drawing;
 

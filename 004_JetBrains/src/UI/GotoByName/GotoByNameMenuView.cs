@@ -7,7 +7,6 @@ using JetBrains.Annotations;
 using JetBrains.Application.DataContext;
 using JetBrains.UI.ActionSystem.ActionManager;
 using JetBrains.UI.Application;
-using JetBrains.UI.BindableControls.ByName;
 using JetBrains.UI.Controls.GotoByName;
 using JetBrains.UI.PopupMenu.Impl;
 using JetBrains.UI.Tooltips;

@@ -1,5 +1,4 @@
 using JetBrains.UI.WindowManagement;
-using JetBrains.UI.WindowManagement.Impl;
 
 namespace JetBrains.UI.PersistableDocument
 {

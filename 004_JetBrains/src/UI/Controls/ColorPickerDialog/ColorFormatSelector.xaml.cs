@@ -15,7 +15,6 @@ using JetBrains.UI.Avalon.Controls.ColorPickerDialog;
 using JetBrains.UI.Avalon.TreeListView;
 using JetBrains.Util;
 using JetBrains.Util.Colors;
-using JetBrains.Util.Logging;
 using JetBrains.Util.Special;
 using KeyEventArgs=System.Windows.Input.KeyEventArgs;
 

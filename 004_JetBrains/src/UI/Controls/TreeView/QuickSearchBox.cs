@@ -6,7 +6,6 @@ using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.Upgrade;
 using JetBrains.CommonControls;
 using JetBrains.DataFlow;
-using JetBrains.DataFlow.PropertyBindings;
 using JetBrains.UI.Components.Theming;
 using JetBrains.UI.CommonControls;
 using JetBrains.UI.Controls.TreeView;
