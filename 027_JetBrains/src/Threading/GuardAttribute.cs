@@ -16,7 +16,9 @@ namespace JetBrains.Threading
     /// <summary>Invalid members must not run under the guard at all: they do their own locking or run outside of the guarded model.</summary>
     Invalid = 4,
     /// <summary>Shell members run under the shell's own locks (and may release them), not under a model guard.</summary>
-    Shell = 8
+    Shell = 8,
+    /// <summary>Any members may be called both inside and outside the guard: they hand the guarded work on to be run later in the guarded context.</summary>
+    Any = 16
   }
 
   /// <summary>
