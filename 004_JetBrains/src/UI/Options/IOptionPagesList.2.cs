@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using JetBrains.Annotations;
 using JetBrains.DataFlow;
-using JetBrains.UI.PluginSupport.Help;
-using JetBrains.UI.PluginSupport.WindowManagement;
 using JetBrains.Util;
 
 namespace JetBrains.UI.Options

@@ -1,12 +1,10 @@
 using JetBrains.Application;
 using JetBrains.Application.Settings;
-using JetBrains.Application.Settings.WellKnownRoots;
 using JetBrains.Threading;
 using System.Windows.Forms;
 using JetBrains.UI.CrossFramework;
 using JetBrains.Annotations;
 using JetBrains.UI.WindowManagement;
-using JetBrains.UI.WindowManagement.Impl;
 
 namespace JetBrains.UI.Options
 {

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.DataContext;
-using JetBrains.Application.Env.ProductConfigurationsEx;
+using static JetBrains.Application.Env.ProductConfigurationsEx;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.Store.Implementation;
 using JetBrains.DataFlow;

@@ -2,9 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Controls;
 using JetBrains.DataFlow;
-using JetBrains.UI.PluginSupport.WindowManagement;
-using JetBrains.UI.PluginSupport.WindowManagement.Controls;
-using JetBrains.UI.Stacks;
 using JetBrains.UI.Wpf;
 using JetBrains.Util;
 

@@ -12,7 +12,7 @@ using JetBrains.UI.CommonControls.Fonts;
 using JetBrains.UI.Components.Theming;
 using JetBrains.ActionManagement;
 using JetBrains.Application.Settings.UserInterface;
-using JetBrains.UI.Icons.ThemedIconManager;
+using static JetBrains.UI.Icons.ThemedIconManager;
 using JetBrains.CommonControls.Validation;
 using JetBrains.Application;
 using JetBrains.UI.Options.OptionsDialog2;

@@ -26,7 +26,6 @@ using Forms = System.Windows.Forms;
 using Drawing = System.Drawing;
 using Media = System.Windows.Media;
 using Controls = System.Windows.Controls;
-using IAction = global::JetBrains.ActionManagement.IAction;
 using MessageBox = JetBrains.Util.MessageBox;
 
 namespace JetBrains.UI.Settings

@@ -1,4 +1,3 @@
-using JetBrains.Application.Platform;
 using JetBrains.Annotations;
 using JetBrains.Application.Settings.Storage.DefaultFileStorages;
 using JetBrains.Application.Settings.UserInterface;

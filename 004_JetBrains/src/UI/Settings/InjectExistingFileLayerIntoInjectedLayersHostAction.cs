@@ -1,10 +1,9 @@
 using JetBrains.ActionManagement;
 using JetBrains.Application;
 using JetBrains.Application.DataContext;
-using JetBrains.Application.Settings.StoreUi.SettingsStoreLayers;
 using JetBrains.Application.Settings.UserInterface;
 using JetBrains.Application.Settings.UserInterface.FileInjectedLayers;
-using JetBrains.Application.Settings.UserInterface.UserFriendlySettingsLayer;
+using static JetBrains.Application.Settings.UserInterface.UserFriendlySettingsLayer;
 using JetBrains.Util;
 using Microsoft.Win32;
 

@@ -13,7 +13,7 @@ using JetBrains.DataFlow;
 using JetBrains.UI.Avalon;
 using JetBrains.UI.Options;
 using JetBrains.UI.Options.Helpers;
-using JetBrains.UI.Resources.OptionsThemedIcons;
+using static JetBrains.UI.Resources.OptionsThemedIcons;
 using JetBrains.Util;
 using JetBrains.Annotations;
 using Microsoft.Win32;

@@ -17,6 +17,7 @@ using JetBrains.UI.CommonControls.Fonts;
 using JetBrains.UI.CrossFramework;
 using JetBrains.UI.Extensions.Commands;
 using JetBrains.UI.Icons;
+using JetBrains.UI.Settings;
 using JetBrains.UI.Wpf;
 using JetBrains.Util;
 

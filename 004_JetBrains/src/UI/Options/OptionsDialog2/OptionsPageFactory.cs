@@ -114,7 +114,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
         /// Placeholder store whose every member throws, so any use of it by a page fails at once
         /// instead of touching real settings.
         /// </summary>
-        class PreventImportingInterfaces : ISettingsStoreInTransaction
+        class PreventImportingInterfaces : ISettingsStoreInTransaction, IContextBoundSettingsStore
         {
             ISettingsSchema ISettingsStore.Schema
             {

@@ -12,10 +12,7 @@ using JetBrains.Application.Settings.UserInterface;
 using JetBrains.DataFlow;
 using JetBrains.UI;
 using JetBrains.UI.Avalon;
-using JetBrains.UI.BindingEx;
-using JetBrains.UI.BindingEx.BindingSources;
 using JetBrains.UI.Icons;
-using JetBrains.UI.ObjectModelEx;
 using JetBrains.Util;
 using JetBrains.Threading;
 

@@ -3,11 +3,10 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using JetBrains.Annotations;
-using JetBrains.Application.Env.ProductConfigurationsEx;
+using static JetBrains.Application.Env.ProductConfigurationsEx;
 using JetBrains.DataFlow;
 using JetBrains.UI;
 using JetBrains.UI.Icons;
-using JetBrains.UI.ObjectModelEx;
 using JetBrains.Util;
 using JetBrains.Util.Lazy;
 

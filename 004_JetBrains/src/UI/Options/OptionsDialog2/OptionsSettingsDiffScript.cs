@@ -2,14 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using JetBrains.Application.Settings;
-using JetBrains.Application.Settings.Metadata;
 using JetBrains.Application.Settings.Store.Implementation;
 using JetBrains.Application.Settings.Storage;
 using JetBrains.Util.Special;
-using JetBrains.Application.Settings.Implementation.Query;
 using JetBrains.Annotations;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 using SettingsKeyInstance = JetBrains.Application.Settings.SettingsStoreChangeArgs.SettingsKeyInstance;
 using SettingsEntryInstance = JetBrains.Application.Settings.SettingsStoreChangeArgs.SettingsEntryInstance;
 

@@ -10,6 +10,7 @@ using JetBrains.DataFlow;
 using JetBrains.Threading;
 using JetBrains.UI.Extensions.Commands;
 using JetBrains.UI.Icons;
+using JetBrains.UI.Settings;
 using JetBrains.Util;
 using JetBrains.Util.Special;
 

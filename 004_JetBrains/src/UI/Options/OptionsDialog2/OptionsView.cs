@@ -18,6 +18,7 @@ using JetBrains.UI.Controls.Misc;
 using JetBrains.UI.Controls.TreeListView;
 using JetBrains.UI.Extensions;
 using JetBrains.UI.RichText;
+using JetBrains.UI.Settings;
 using JetBrains.Util.Special;
 
 namespace JetBrains.UI.Options.OptionsDialog2

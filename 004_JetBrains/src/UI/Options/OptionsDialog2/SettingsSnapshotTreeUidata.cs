@@ -9,8 +9,6 @@ using JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.Metadata;
 using JetBrains.UI.Avalon.TreeListView;
 using JetBrains.UI.Avalon.TreeListView.Contracts;
-using JetBrains.UI.Avalon.TreeListView.Converter;
-using JetBrains.UI.Avalon.TreeListView.Impl;
 using JetBrains.UI.Controls.Misc;
 using JetBrains.UI.Wpf;
 using JetBrains.Util;
@@ -20,7 +18,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
 {
   using ItemModel = SettingsSnapshotTreeModel.ItemModel;
 
-  public class SettingsSnapshotTreeUidata : IAutomation
+  public class SettingsSnapshotTreeUidata : IAutomation, INotifyPropertyChanged
   {
     public class ItemUidata : INotifyPropertyChanged
     {

@@ -5,8 +5,8 @@ using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.Storage;
 using JetBrains.Application.Settings.Store.Implementation;
 using JetBrains.DataFlow;
-using JetBrains.ReSharper.VSI.Misc.SettingsSchemaView;
-using JetBrains.ReSharper.VSI.Misc.StorageView;
+using static JetBrains.ReSharper.VSI.Misc.SettingsSchemaView;
+using static JetBrains.ReSharper.VSI.Misc.StorageView;
 using JetBrains.Threading;
 using JetBrains.Util;
 

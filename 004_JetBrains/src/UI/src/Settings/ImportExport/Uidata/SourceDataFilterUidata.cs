@@ -1,13 +1,12 @@
 using System;
 using System.ComponentModel;
 using JetBrains.ActionManagement;
-using JetBrains.ActionManagement.Plugins.VisualStudio;
 using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.Settings;
 using JetBrains.DataFlow;
-using JetBrains.ReSharper.VSI.Misc.SettingsSchemaView;
-using JetBrains.ReSharper.VSI.Misc.StorageView;
+using static JetBrains.ReSharper.VSI.Misc.SettingsSchemaView;
+using static JetBrains.ReSharper.VSI.Misc.StorageView;
 using JetBrains.UI.src.Settings.ImportExport.Model;
 using JetBrains.UI.Wpf;
 

@@ -11,7 +11,6 @@ using JetBrains.DataFlow;
 using JetBrains.UI.Extensions.Commands;
 using JetBrains.UI.src.Settings.ImportExport.Model;
 using JetBrains.UI.Wpf;
-using JetBrains.UI.Wpf.PropertyGrid;
 using JetBrains.Util;
 using Microsoft.Win32;
 

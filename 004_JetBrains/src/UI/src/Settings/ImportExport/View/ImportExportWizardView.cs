@@ -1,24 +1,17 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using JetBrains.Core.Src;
 using JetBrains.DataFlow;
 using JetBrains.ReSharper.VSI.Misc;
 using JetBrains.UI.Avalon;
 using JetBrains.UI.Avalon.Controls;
-using JetBrains.UI.NoResharper;
-using JetBrains.UI.NoResharper.ToolWindows.Implementation;
-using JetBrains.UI.src.Settings.ImportExport.Pages;
 using JetBrains.UI.src.Settings.ImportExport.Uidata;
 using JetBrains.UI.Wpf;
-using JetBrains.UI.Wpf.NoResharper;
-using JetBrains.UI.Wpf.PropertyGrid;
 using JetBrains.Util;
-using JetBrains.Util.DataStructures.Collections;
 
 namespace JetBrains.UI.src.Settings.ImportExport.View
 {
-  [View(ViewKind.Wpf)]
+  [ViewAttribute(ViewKind.Wpf)]
   public class ImportExportWizardView : Control, IView<ImportExportWizardUidata>
   {
 

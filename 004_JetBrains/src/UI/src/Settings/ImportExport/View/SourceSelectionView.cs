@@ -8,11 +8,8 @@ using JetBrains.UI.Avalon;
 using JetBrains.UI.Extensions;
 using JetBrains.Annotations;
 using JetBrains.UI.src.Settings.ImportExport.Uidata;
-using JetBrains.Application.Settings.UserInterface.UserFriendlySettingsLayer;
-using JetBrains.Application.Settings.PersistentMap;
+using static JetBrains.Application.Settings.UserInterface.UserFriendlySettingsLayer;
 using JetBrains.Application.Settings.Store;
-using JetBrains.Application.Settings.StoreUi.SettingsStoreLayers;
-using JetBrains.Application.Settings.StoreUi.SettingsStores;
 using JetBrains.UI.Controls.TreeListView;
 using JetBrains.UI.Wpf;
 using JetBrains.UI.Avalon.TreeListView;
@@ -24,7 +21,7 @@ namespace JetBrains.UI.src.Settings.ImportExport.View
   /// WPF view for SourceSelectionUidata: one tab per source kind, with the selected tab index kept
   /// in sync with the uidata.
   /// </summary>
-  [View(ViewKind.Wpf)]
+  [ViewAttribute(ViewKind.Wpf)]
   public class SourceSelectionView : Control, IView<SourceSelectionUidata>
   {
     static SourceSelectionView()

@@ -18,7 +18,7 @@ namespace JetBrains.UI.src.Settings.ImportExport.View
   /// WPF view reporting the write result. It shows exactly one of ready, busy or error, according
   /// to the uidata state flags.
   /// </summary>
-  [View(ViewKind.Wpf)]
+  [ViewAttribute(ViewKind.Wpf)]
   public class WriteToTargetView : Decorator, IView<WriteToTargetUidata>
   {
     public WriteToTargetView()
