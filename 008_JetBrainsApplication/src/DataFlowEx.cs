@@ -158,7 +158,7 @@ namespace JetBrains.Application
 
         public static void FlowIntoGuarded_NoReplay<TValue>([NotNull] this IProperty<TValue> source,
             [NotNull] Lifetime lifetime, [NotNull] IProperty<TValue> target,
-            [NotNull] ReentrancyGuard guard, [CanBeNull] object cookie, bool bPushInitialValuesImmediately)
+            [NotNull] ReentrancyGuard guard, [CanBeNull] object cookie = null, bool bPushInitialValuesImmediately = false)
         {
             if (lifetime == null)
                 throw new ArgumentNullException("lifetime");

@@ -22,6 +22,17 @@ namespace JetBrains.UI.RichText
       myParameters = parameters;
     }
 
+    public RichTextBlock(RichText line)
+      : this(line, RichTextBlockParameters.Default)
+    {
+    }
+
+    public RichTextBlock(RichText line, RichTextBlockParameters parameters)
+      : this(parameters)
+    {
+      Add(line);
+    }
+
     public RichTextBlockParameters Parameters
     {
       get { return myParameters; }

@@ -30,6 +30,11 @@ namespace JetBrains.UI.RichText
     {
     }
 
+    public TextStyle(FontStyle fontStyle, Color foregroundColor)
+      : this(fontStyle, foregroundColor, Color.Empty, EffectStyle.NoEffect, Color.Empty)
+    {
+    }
+
     public TextStyle(FontStyle fontStyle, Color foregroundColor, Color backgroundColor, EffectStyle effect, Color effectColor)
     {
       myFontStyle = fontStyle;
