@@ -2,8 +2,6 @@ using System.Drawing;
 using System.Windows.Media;
 using JetBrains.Annotations;
 using JetBrains.DataFlow;
-using JetBrains.UI.PluginSupport.ActivityTracking;
-using JetBrains.UI.PluginSupport.WindowManagement;
 using JetBrains.Util;
 
 namespace JetBrains.UI.Icons

@@ -5,7 +5,6 @@ using JetBrains.DataFlow;
 using JetBrains.Annotations;
 using JetBrains.UI.CommonControls.Fonts;
 using JetBrains.UI.Icons;
-using JetBrains.UI.Icons.Compound;
 using JetBrains.UI.RichText;
 
 namespace JetBrains.UI.Theming

@@ -14,7 +14,7 @@ using JetBrains.DataFlow;
 using JetBrains.UI.Application;
 using JetBrains.UI.Avalon.Tooltips;
 using JetBrains.UI.CrossFramework;
-using JetBrains.UI.CrossFramework.AvalonBitmapInterop;
+using static JetBrains.UI.CrossFramework.AvalonBitmapInterop;
 using JetBrains.UI.Components.Theming;
 using JetBrains.UI.PopupMenu;
 using JetBrains.UI.PopupWindowManager;
@@ -414,7 +414,7 @@ namespace JetBrains.UI.Avalon.Controls
           });
       }
 
-      protected override void OnContextMenuOpening(ContextMenuEventArgs e)
+      protected override void OnContextMenuOpening(System.Windows.Controls.ContextMenuEventArgs e)
       {
         // Handled, Avalon stops processing and does open no menu
         e.Handled = true;

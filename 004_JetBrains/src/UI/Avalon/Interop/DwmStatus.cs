@@ -53,7 +53,7 @@ namespace JetBrains.UI.Avalon.Interop
 
     private static class ReadonlyToken
     {
-      public static readonly StandardPreconditions.ReadonlyToken Value = new StandardPreconditions.ReadonlyToken("DWM Status Monitor");
+      public static readonly DataFlow.StandardPreconditions.ReadonlyToken Value = new DataFlow.StandardPreconditions.ReadonlyToken("DWM Status Monitor");
     }
 
     private class MessageWindow : NativeWindow

@@ -4,7 +4,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using JetBrains.Annotations;
 using JetBrains.Application;
-using JetBrains.ComponentModel;
 using JetBrains.DataFlow;
 using JetBrains.Interop.WinApi;
 using JetBrains.UI.CrossFramework;

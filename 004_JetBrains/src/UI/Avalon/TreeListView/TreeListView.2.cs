@@ -1098,7 +1098,7 @@ namespace JetBrains.UI.Avalon.TreeListView
       OnContextMenuRequested(new ContextMenuRequestArgs(e.GetPosition(this)));
     }
 
-    protected override void OnContextMenuOpening(ContextMenuEventArgs e)
+    protected override void OnContextMenuOpening(System.Windows.Controls.ContextMenuEventArgs e)
     {
       base.OnContextMenuOpening(e);
       // The built-in context menu is suppressed when nothing is selected.
@@ -1522,7 +1522,7 @@ namespace JetBrains.UI.Avalon.TreeListView
     public static readonly DependencyProperty SelectedItemsDependencyProperty =
       DependencyProperty.Register("SelectedItems", typeof (IList<object>), typeof (TreeListView), new PropertyMetadata(null));
 
-    private static readonly StandardPreconditions.ReadonlyToken myTokenArtificialChange = new StandardPreconditions.ReadonlyToken("ArtificialChange");
+    private static readonly DataFlow.StandardPreconditions.ReadonlyToken myTokenArtificialChange = new DataFlow.StandardPreconditions.ReadonlyToken("ArtificialChange");
 
     #endregion
 

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Automation.Peers;
 using System.Windows.Automation.Provider;
-using JetBrains.Application.Threading.Dispatcher;
-using JetBrains.Diagnostics;
 using JetBrains.UI.Avalon.TreeListView.Contracts;
 using JetBrains.Util;
 

@@ -10,6 +10,7 @@ namespace JetBrains.UI.Avalon.Controls.ColorPickerDialog
   /// <summary>
   /// Interaction logic for ContentSlider.xaml
   /// </summary>
+  [System.Windows.Markup.ContentProperty("Content")]
   public partial class ContentSlider
   {
     public static readonly DependencyProperty ContentProperty = DependencyProperty.Register(

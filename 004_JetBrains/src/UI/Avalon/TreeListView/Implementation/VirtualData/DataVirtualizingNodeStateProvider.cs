@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using JetBrains.UI.Avalon.TreeListView.Contracts;
-using JetBrains.UI.Avalon.TreeListView.Engine;
 using JetBrains.Util;
 using JetBrains.Util.dataStructures;
 using JetBrains.Util.Special;
