@@ -19,7 +19,7 @@ namespace JetBrains.ActionManagement {
   /// Base action registry; IDs are unique, and a second registration under an existing ID is
   /// ignored rather than replacing the first.
   /// </summary>
-  public abstract class ActionManager : IActionManagerImpl {
+  public abstract class ActionManager : IActionManagerImpl, IActionCollection {
     protected readonly Lifetime myLifetime;
     readonly ProductConfigurations myProductConfigurations;
     readonly DataContexts myDataContexts;

@@ -7,7 +7,7 @@ using JetBrains.Application.DataContext;
 using JetBrains.DataFlow;
 using JetBrains.Threading;
 using JetBrains.UI.ActionSystem.ActionManager;
-using JetBrains.UI.ActionsRevised.Utils;
+using JetBrains.Annotations;
 using JetBrains.UI.Icons;
 using JetBrains.Util;
 

@@ -1,5 +1,4 @@
 using JetBrains.Annotations;
-using Nullable = JetBrains.Util.Nullable;
 using System;
 using System.Windows;
 using System.Windows.Forms;

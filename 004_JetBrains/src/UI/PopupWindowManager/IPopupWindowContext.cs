@@ -1,7 +1,6 @@
 using System;
 using JetBrains.Annotations;
 using JetBrains.DataFlow;
-using JetBrains.UI.Tooltips.Impl;
 
 namespace JetBrains.UI.PopupWindowManager
 {

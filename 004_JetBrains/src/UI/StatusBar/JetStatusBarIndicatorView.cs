@@ -13,7 +13,7 @@ using JetBrains.UI.CrossFramework;
 using JetBrains.UI.Services;
 using JetBrains.UI.Tooltips;
 using JetBrains.UI.Interop;
-using JetBrains.UI.Options.Helpers.Controls;
+using static JetBrains.UI.Options.Helpers.Controls;
 using JetBrains.UI.Application;
 using JetBrains.Util;
 using Timer = JetBrains.UI.Options.Helpers.Controls.Timer;

@@ -8,13 +8,12 @@ using System.Windows.Forms;
 using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.DataFlow;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.Interop.WinApi;
 using JetBrains.Threading;
-using JetBrains.UI.Interop.WinApi;
 using JetBrains.UI.PopupWindowManager;
 using JetBrains.Util;
 using JetBrains.Util.Interop;
-using JetBrains.Util.Logging;
 using InternalMode = JetBrains.Application.Env.ProductConfigurationsEx.InternalMode;
 
 namespace JetBrains.UI.StatusBar

@@ -11,11 +11,9 @@ using JetBrains.DataFlow;
 using JetBrains.DataStructures;
 using JetBrains.Threading;
 using JetBrains.UI.ActionSystem;
-using JetBrains.UI.ActionSystem.ActionsRevised.CustomHandlers;
 using JetBrains.UI.ActionSystem.Actions.CloseAll;
 using JetBrains.UI.CommonControls.Fonts;
 using JetBrains.UI.Components.Theming;
-using JetBrains.UI.Components.Utils;
 using JetBrains.UI.CrossFramework;
 using JetBrains.UI.Extensions;
 using JetBrains.UI.Icons;
@@ -87,7 +85,7 @@ namespace JetBrains.UI.ToolWindowManagement
         myClass = @class;
       }
 
-      public JetBrains.DataStructures.IReadOnlyList<ICloseAllItem> Items
+      public IReadOnlyList<ICloseAllItem> Items
       {
         get { return myClass.Instances
                             .Select(x => (ICloseAllItem) new TabbedToolWindowInstanceCloseAllItem(x))

@@ -3,7 +3,7 @@ using JetBrains.DataFlow;
 
 namespace JetBrains.UI.Tooltips
 {
-  using Interop.WinApi;
+  using JetBrains.Interop.WinApi;
 
   public interface IFindTooltipElementsAtCursor
   {

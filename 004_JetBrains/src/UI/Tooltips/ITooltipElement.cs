@@ -1,5 +1,4 @@
 using JetBrains.Annotations;
-using JetBrains.UI.Tooltips.Impl;
 
 namespace JetBrains.UI.Tooltips
 {

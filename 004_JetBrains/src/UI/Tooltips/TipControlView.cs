@@ -10,7 +10,7 @@ namespace JetBrains.UI.Tooltips
   using JetBrains.CommonControls;
   using CrossFramework;
   using DataFlow;
-  using Interop.WinApi;
+  using JetBrains.Interop.WinApi;
   using Util;
 
   /// <summary>

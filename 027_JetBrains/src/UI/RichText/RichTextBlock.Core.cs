@@ -44,6 +44,22 @@ namespace JetBrains.UI.RichText
       get { return myLines; }
     }
 
+    /// <summary>
+    /// The plain text of the lines, joined by line breaks.
+    /// </summary>
+    public string Text
+    {
+      get { return string.Join("\n", myLines.ConvertAll(line => line.Text).ToArray()); }
+    }
+
+    /// <summary>
+    /// A block of the one line.
+    /// </summary>
+    public static implicit operator RichTextBlock(RichText line)
+    {
+      return new RichTextBlock(line);
+    }
+
     public void Add(RichText line)
     {
       if (line == null)

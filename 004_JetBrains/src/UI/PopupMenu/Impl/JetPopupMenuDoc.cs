@@ -6,6 +6,7 @@ using System.Xml;
 using JetBrains.Annotations;
 using JetBrains.Application.Settings;
 using JetBrains.DataFlow;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.Util;
 
 namespace JetBrains.UI.PopupMenu.Impl

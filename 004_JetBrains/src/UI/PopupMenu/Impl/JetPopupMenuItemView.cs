@@ -3,12 +3,10 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using JetBrains.Annotations;
-using JetBrains.SyneLio.Util;
 using JetBrains.UI.Icons;
 using JetBrains.UI.Options.Helpers;
 using JetBrains.UI.Resources;
 using JetBrains.UI.RichText;
-using JetBrains.UI.RichText.Rendering;
 using JetBrains.Util;
 using JetBrains.Util.dataStructures.TypedIntrinsics;
 

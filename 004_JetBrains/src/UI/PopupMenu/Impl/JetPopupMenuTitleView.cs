@@ -9,7 +9,6 @@ using JetBrains.Interop.WinApi;
 using JetBrains.UI.CommonControls;
 using JetBrains.UI.Icons;
 using JetBrains.UI.Options.Helpers;
-using JetBrains.UI.PopupMenu.Legacy;
 using JetBrains.UI.Resources;
 using JetBrains.UI.Theming;
 using JetBrains.UI.Tooltips;

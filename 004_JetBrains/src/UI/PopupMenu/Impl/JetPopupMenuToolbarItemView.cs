@@ -14,6 +14,8 @@ using JetBrains.UI.Theming;
 using JetBrains.Util;
 namespace JetBrains.UI.PopupMenu.Impl
 {
+  using RichText = JetBrains.UI.RichText.RichText;
+
   /// <summary>
   /// Windowless view of one toolbar button. Every rectangle computed here is relative to the
   /// button's own top-left corner, and Paint shifts the origin to Bounds.Location before drawing.

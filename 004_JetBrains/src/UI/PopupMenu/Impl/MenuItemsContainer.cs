@@ -3,8 +3,6 @@ using System.Linq;
 using JetBrains.Annotations;
 using JetBrains.DataFlow;
 using JetBrains.UI.Icons;
-using JetBrains.UI.PopupMenu.Dataflow;
-using JetBrains.UI.PopupMenu.Dataflow.PopupWindow;
 
 namespace JetBrains.UI.PopupMenu.Impl
 {

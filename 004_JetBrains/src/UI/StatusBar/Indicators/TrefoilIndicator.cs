@@ -6,7 +6,7 @@ using JetBrains.CommonControls;
 using JetBrains.DataFlow;
 using JetBrains.Interop.WinApi;
 using JetBrains.UI.Icons;
-using JetBrains.UI.Options.Helpers.Controls;
+using static JetBrains.UI.Options.Helpers.Controls;
 using JetBrains.UI.PopupMenu;
 using JetBrains.UI.RichText;
 using JetBrains.UI.Tooltips;

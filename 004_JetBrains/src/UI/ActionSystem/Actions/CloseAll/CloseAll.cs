@@ -11,7 +11,7 @@ namespace JetBrains.UI.ActionSystem.Actions.CloseAll {
     public static readonly ICloseAllItems EmptyItemsList = new EmptyCloseAllItems();
 
     private class EmptyCloseAllItems : ICloseAllItems {
-      public JetBrains.DataStructures.IReadOnlyList<ICloseAllItem> Items {
+      public IReadOnlyList<ICloseAllItem> Items {
         get { return ImmutableArray<ICloseAllItem>.Empty; }
       }
 

@@ -1,0 +1,9 @@
+namespace JetBrains.ActionManagement
+{
+  /// <summary>
+  /// Returned by IActionBar.InsertSplitter.
+  /// </summary>
+  public interface ICustomStripSeparator : ICustomStripItem
+  {
+  }
+}
