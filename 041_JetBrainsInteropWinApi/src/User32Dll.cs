@@ -23,6 +23,18 @@ namespace JetBrains.Interop.WinApi
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     public static extern unsafe int EnumWindows(EnumWindowsProc lpEnumFunc, IntPtr lParam);
 
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe void* GetFocus();
+
+    /// <summary>
+    /// The high bit of the result is set while the key is down.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern short GetKeyState(int nVirtKey);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe void* GetParent(void* hWnd);
+
     /// <summary>
     /// Exists in 64-bit user32 only; a 32-bit process gets EntryPointNotFoundException.
     /// </summary>
@@ -34,6 +46,9 @@ namespace JetBrains.Interop.WinApi
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     public static extern unsafe uint GetWindowThreadProcessId(void* hWnd, uint* lpdwProcessId);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe int IsChild(void* hWndParent, void* hWnd);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     public static extern unsafe int IsWindow(void* hWnd);
@@ -63,6 +78,12 @@ namespace JetBrains.Interop.WinApi
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     public static extern unsafe IntPtr SendMessageW(void* hWnd, WindowsMessages Msg, IntPtr wParam, IntPtr lParam);
 
+    /// <summary>
+    /// Takes effect only on a window with WS_EX_LAYERED; bAlpha 0 is transparent, 255 opaque.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe int SetLayeredWindowAttributes(void* hwnd, uint crKey, byte bAlpha, SetLayeredWindowAttributesFlags dwFlags);
+
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     public static extern unsafe int TranslateMessage(MSG* lpMsg);
 
@@ -77,6 +98,9 @@ namespace JetBrains.Interop.WinApi
     /// </summary>
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     public static extern unsafe int ValidateRect(void* hWnd, RECT* lpRect);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe void* WindowFromPoint(POINT Point);
 
     public delegate int EnumWindowsProc(IntPtr hwnd, IntPtr lParam);
 

@@ -10,6 +10,12 @@ namespace JetBrains.Interop.WinApi
   public static class Win32Declarations
   {
     /// <summary>
+    /// The hWndInsertAfter values of SetWindowPos that put a window above, or back below, all topmost windows.
+    /// </summary>
+    public const int HWND_TOPMOST = -1;
+    public const int HWND_NOTOPMOST = -2;
+
+    /// <summary>
     /// A hook procedure; a negative code must be passed on to CallNextHookEx untouched.
     /// </summary>
     public delegate int HookProc(int code, IntPtr wParam, IntPtr lParam);
@@ -49,6 +55,9 @@ namespace JetBrains.Interop.WinApi
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     public static extern IntPtr GetDC(IntPtr hWnd);
 
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern IntPtr GetParent(IntPtr hWnd);
+
     [DllImport("user32.dll", EntryPoint = "GetWindowRect", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
     private static extern bool GetWindowRect(IntPtr hWnd, out RECT lpRect);
 
@@ -76,6 +85,9 @@ namespace JetBrains.Interop.WinApi
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     public static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern IntPtr SetFocus(IntPtr hWnd);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
     public static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int X, int Y, int cx, int cy, SetWindowPosFlags uFlags);

@@ -14,5 +14,8 @@ namespace JetBrains.Interop.WinApi
     ERROR_NOT_READY = 21,
     ERROR_ALREADY_EXISTS = 183,
     ERROR_MORE_DATA = 234,
+    // The COM results that winerror.h defines beside the system error codes.
+    S_OK = 0,
+    E_NOINTERFACE = unchecked((int)0x80004002),
   }
 }

@@ -167,7 +167,7 @@ namespace JetBrains.UI.CommonControls
 
           // Opacity 0..1 maps to alpha 0..255, e.g. 0.2 gives 51.
           User32Dll.SetLayeredWindowAttributes(hwnd, 0 /* crKey */, (byte)(newOpacity * 255.0),
-            User32Doc.LWA_ALPHA);
+            SetLayeredWindowAttributesFlags.LWA_ALPHA);
         };
       OpacityActual.Change.Advise(lifetime, layeredAttributesChanged);
     }
