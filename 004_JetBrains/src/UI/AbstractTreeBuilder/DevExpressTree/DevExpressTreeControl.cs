@@ -8,11 +8,9 @@ namespace JetBrains.UI.AbstractTreeBuilder.DevExpressTree
   using System.Reflection;
   using DevExpress.XtraTreeList;
   using DevExpress.Utils;
-  using DevExpress.Utils.ToolTip;
   using DevExpress.XtraTreeList.ViewInfo;
   using DevExpress.XtraTreeList.Columns;
   using DevExpress.XtraTreeList.Nodes;
-  using DevExpress.XtraTreeList.StyleFormatConditions;
   using DevExpress.XtraEditors;
   using DevExpress.Utils.Drawing;
   using JetBrains.CommonControls;
