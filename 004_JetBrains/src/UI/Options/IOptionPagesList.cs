@@ -40,7 +40,7 @@ namespace JetBrains.UI.Options
       var pages = new List<OptionsPageEntity>();
 
       var filter = new CatalogueAttributeFilter<OptionsPageAttribute>();
-      foreach (IPartsCatalogue catalog in myCatalogSet)
+      foreach (IPartsCatalogue catalog in Lifetimes.Using(lifetime => myCatalogSet.Catalogues.ToLiveEnumerable(lifetime).ToList()))
       {
         // A catalogue that fails to enumerate is logged and skipped, so one broken catalogue does
         // not hide the pages of the others.

@@ -31,7 +31,7 @@ namespace JetBrains.UI.Options
       myContent = content;
 
       myIndicator = new SettingsStateIndicatorAutomation(this);
-      myChildren = new CollectionEvents<IOptionsAutomation2>(lifetime, "Children", new List<IOptionsAutomation2>());
+      myChildren = new CollectionEvents<IOptionsAutomation2>(lifetime, "Children", new List<IOptionsAutomation2>(), true);
       myCompositeState = new Property<DependentSettingsState>(lifetime, "CompositeState", DependentSettingsState.Empty);
       // Must run after the children collection and the state property exist, because the initial
       // renew reads the first and writes the second.

@@ -97,7 +97,7 @@ namespace JetBrains.UI.Options
       myLifetimeDefinition = lifetimeDefinition;
       myLifetime = lifetimeDefinition.Lifetime;
       myDisposablesTreeViewVisible = myLifetime.Define();
-      OptionNavigation = (myIsInInternalMode = isInternalMode) == InternalMode.Internal;
+      OptionNavigation = (myIsInInternalMode = isInternalMode) == InternalMode.InternalMode;
 
       myInvocator = invocator;
       myProduct = product;
@@ -107,7 +107,7 @@ namespace JetBrains.UI.Options
       myPagesTree = pagestree;
       myOptionsDialogSettings = optionsDialogSettings;
       myTransactionMerger = new UnguardedCallbackMerger(myLifetime, invocator.ReentrancyGuard,
-        UnguardedCallbackMerger.BehaviorFlags.UnguardedRequired | UnguardedCallbackMerger.BehaviorFlags.MergeDuplicates);
+        UnguardedCallbackMerger.BehaviorFlags.DropPendingLeftovers);
       myHistory = new History(myLifetime);
 
       // Page edits go into this nested transaction and reach the parent store only through
@@ -319,9 +319,9 @@ namespace JetBrains.UI.Options
                                                                                              {
                                                                                                try
                                                                                                {
-                                                                                                 Clipboard
+                                                                                                 System.Windows.Forms.Clipboard
                                                                                                    .Clear();
-                                                                                                 Clipboard
+                                                                                                 System.Windows.Forms.Clipboard
                                                                                                    .SetText(myPagesTree.GetElementByID(CurrentPage.Id).GetFullPath());
                                                                                                }
                                                                                                catch (Exception
@@ -406,7 +406,7 @@ namespace JetBrains.UI.Options
           myLabelNoContent.Dock = DockStyle.Fill;
           myLabelNoContent.RichTextBlock = new RichTextBlock(new RichText.RichText("There are no items to show in this view."
                                                                           , new TextStyle(FontStyle.Italic))
-                                                             , new RichTextBlockParameters(Alignment: ContentAlignment.MiddleCenter));
+                                                             , new RichTextBlockParameters(0, ContentAlignment.MiddleCenter));
         }
         {
           myLabelOptionsPageTitle.Dock = DockStyle.Fill;
@@ -690,7 +690,7 @@ namespace JetBrains.UI.Options
     {
       var richText = new RichText.RichText(descriptor.Attribute.Name, new TextStyle(FontStyle.Bold, SystemColors.ControlLightLight));
       // The internal flag, editions and help keyword are shown in the title only in internal mode.
-      if (myIsInInternalMode == InternalMode.Internal)
+      if (myIsInInternalMode == InternalMode.InternalMode)
       {
         if (descriptor.Attribute.Internal)
         {

@@ -95,7 +95,7 @@ namespace JetBrains.UI.Options
       // The factoring container is looked up through a data context that exists only for this call
       // and is dropped right after the lookup.
       ComponentContainerForFactoring containerForFactoring = Lifetimes.Using<ComponentContainerForFactoring>(
-        lifeDC => datacontexts.CreateOnApplicationWideState(lifeDC, null).GetData<ComponentContainerForFactoring>(DataConstants.ComponentContainerForFactoring));
+        lifeDC => datacontexts.CreateOnApplicationWideState(lifeDC, null).GetData<ComponentContainerForFactoring>(JetBrains.Application.DataContext.DataConstants.ComponentContainerForFactoring));
       // Without the container the option pages have nothing to be built from, so the dialog fails
       // fast instead of opening empty.
       if (containerForFactoring == null)

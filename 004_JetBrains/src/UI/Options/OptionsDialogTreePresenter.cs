@@ -69,7 +69,7 @@ namespace JetBrains.UI.Options
 
       // Only in internal mode are markers added: a dot for internal-only pages and one colored bar
       // per supported edition.
-      if (this.myIsInternalMode == ProductConfigurationsEx.InternalMode.Internal)
+      if (this.myIsInternalMode == ProductConfigurationsEx.InternalMode.InternalMode)
       {
         if (value.Attribute.Internal)
         {

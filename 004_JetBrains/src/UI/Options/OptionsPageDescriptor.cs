@@ -129,7 +129,7 @@ namespace JetBrains.UI.Options
       // mode so the gap is noticed.
       if (icon == null)
       {
-        if (internalmode != ProductConfigurationsEx.InternalMode.Internal)
+        if (internalmode != ProductConfigurationsEx.InternalMode.InternalMode)
         {
           return OptionsThemedIcons.Options.Id;
         }

@@ -25,11 +25,11 @@ using JetBrains.Util;
 using Forms = System.Windows.Forms;
 using Drawing = System.Drawing;
 using Media = System.Windows.Media;
-using Controls = System.Windows.Controls;
 using MessageBox = JetBrains.Util.MessageBox;
 
 namespace JetBrains.UI.Settings
 {
+  using Controls = System.Windows.Controls;
   [ActionHandler(new[]
   {
     "CopyLayerToLayer.Item.00", "CopyLayerToLayer.Item.01", "CopyLayerToLayer.Item.02", "CopyLayerToLayer.Item.03",

@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms.Integration;
 using System.Windows.Input;
+using Key = System.Windows.Input.Key;
 using System.Windows.Markup;
 using JetBrains.ActionManagement;
 using JetBrains.Annotations;

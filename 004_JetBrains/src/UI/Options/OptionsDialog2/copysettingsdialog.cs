@@ -19,8 +19,8 @@ namespace JetBrains.UI.Options.OptionsDialog2
         {
           // Template registration follows InitializeComponent so the tree view is resolved from
           // this window's resources.
-          this.SetCanMaximize(false);
-          this.SetCanMinimize(false);
+          WindowStyles.SetCanMaximize(this, false);
+          WindowStyles.SetCanMinimize(this, false);
           InitializeComponent();
           AvalonTemplates.RegisterView<SettingsSnapshotTreeUidata, SettingsSnapshotTreeView>(Resources);
         }

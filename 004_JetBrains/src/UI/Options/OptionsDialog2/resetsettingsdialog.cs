@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
+using MessageBox = System.Windows.MessageBox;
 using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.Settings;
@@ -102,8 +103,8 @@ namespace JetBrains.UI.Options.OptionsDialog2
         {
             // Template registration comes after InitializeComponent so the tree view is resolved
             // from this window's resources.
-            this.SetCanMaximize(false);
-            this.SetCanMinimize(false);
+            WindowStyles.SetCanMaximize(this, false);
+            WindowStyles.SetCanMinimize(this, false);
             InitializeComponent();
             AvalonTemplates.RegisterView<SettingsSnapshotTreeUidata, SettingsSnapshotTreeView>(Resources);
         }
