@@ -128,6 +128,33 @@ namespace JetBrains.Util
       return myStartOffset <= range.myStartOffset && range.myEndOffset <= myEndOffset;
     }
 
+    /// <summary>
+    /// Whether the ranges overlap or touch: [0,3) and [3,5) intersect.
+    /// </summary>
+    [Pure]
+    public bool Intersects(TextRange range)
+    {
+      return myStartOffset <= range.myEndOffset && range.myStartOffset <= myEndOffset;
+    }
+
+    /// <summary>
+    /// Whether the ranges share at least one character: [0,3) and [3,5) do not.
+    /// </summary>
+    [Pure]
+    public bool StrictIntersects(TextRange range)
+    {
+      return myStartOffset < range.myEndOffset && range.myStartOffset < myEndOffset;
+    }
+
+    /// <summary>
+    /// The range with its end moved right by <paramref name="delta"/>.
+    /// </summary>
+    [Pure]
+    public TextRange ExtendRight(int delta)
+    {
+      return new TextRange(myStartOffset, myEndOffset + delta);
+    }
+
     [Pure]
     public TextRange Intersect(TextRange range)
     {
