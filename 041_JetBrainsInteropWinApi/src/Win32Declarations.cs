@@ -16,6 +16,18 @@ namespace JetBrains.Interop.WinApi
     public const int HWND_NOTOPMOST = -2;
 
     /// <summary>
+    /// The class context of CoCreateInstance that loads the server's DLL into this process.
+    /// </summary>
+    public const uint CLSCTX_INPROC_SERVER = 0x1;
+
+    /// <summary>
+    /// Creates the COM object of the class and returns its interface; a failing HRESULT is thrown.
+    /// </summary>
+    [DllImport("ole32.dll", ExactSpelling = true, PreserveSig = false)]
+    [return: MarshalAs(UnmanagedType.Interface)]
+    public static extern object CoCreateInstance([In] ref Guid rclsid, [MarshalAs(UnmanagedType.IUnknown)] object pUnkOuter, uint dwClsContext, [In] ref Guid riid);
+
+    /// <summary>
     /// A hook procedure; a negative code must be passed on to CallNextHookEx untouched.
     /// </summary>
     public delegate int HookProc(int code, IntPtr wParam, IntPtr lParam);
@@ -41,6 +53,48 @@ namespace JetBrains.Interop.WinApi
     {
       int enabled;
       return DwmIsCompositionEnabled(out enabled) >= 0 && enabled != 0;
+    }
+
+    /// <summary>
+    /// Widths of the window frame extended into the client area by <see cref="DwmExtendFrameIntoClientArea(IntPtr, MARGINS)"/>;
+    /// a negative width extends it over the whole surface.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MARGINS
+    {
+      public int cxLeftWidth;
+      public int cxRightWidth;
+      public int cyTopHeight;
+      public int cyBottomHeight;
+
+      public MARGINS(int left, int right, int top, int bottom)
+      {
+        cxLeftWidth = left;
+        cxRightWidth = right;
+        cyTopHeight = top;
+        cyBottomHeight = bottom;
+      }
+
+      /// <summary>
+      /// The frame covers the whole client area.
+      /// </summary>
+      public static readonly MARGINS WholeSurface = new MARGINS(-1, -1, -1, -1);
+
+      /// <summary>
+      /// No frame in the client area.
+      /// </summary>
+      public static readonly MARGINS Null = new MARGINS(0, 0, 0, 0);
+    }
+
+    [DllImport("dwmapi.dll", EntryPoint = "DwmExtendFrameIntoClientArea", ExactSpelling = true)]
+    private static extern int DwmExtendFrameIntoClientArea(IntPtr hwnd, ref MARGINS pMarInset);
+
+    /// <summary>
+    /// Extends the window frame into the client area; returns the HRESULT (negative on failure).
+    /// </summary>
+    public static int DwmExtendFrameIntoClientArea(IntPtr hwnd, MARGINS margins)
+    {
+      return DwmExtendFrameIntoClientArea(hwnd, ref margins);
     }
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]

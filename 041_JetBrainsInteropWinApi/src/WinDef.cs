@@ -13,5 +13,10 @@ namespace JetBrains.Interop.WinApi
     /// The largest timer interval, in milliseconds, that SetTimer accepts (0x7FFFFFFF).
     /// </summary>
     public const int USER_TIMER_MAXIMUM = 0x7FFFFFFF;
+
+    /// <summary>
+    /// The fdwInit flag of CreateDIBitmap: initialize the bitmap with the given bits.
+    /// </summary>
+    public const uint CBM_INIT = 0x04;
   }
 }
