@@ -1136,7 +1136,7 @@ namespace JetBrains.Util
     /// <param name="root">Root node</param>
     /// <param name="getChildren">This function should'not use method calls, thus enumerator can throws exception via a long way</param>
     /// <typeparam name="T">Type of an element of tree</typeparam>
-    public static IEnumerable<T> EnumerateRecursivelyBfs<T>(T root, [NotNull] Func<T, IEnumerable<T>> getChildren)
+    public static IEnumerable<T> EnumerateRecursivelyBfs<T>(this T root, [NotNull] Func<T, IEnumerable<T>> getChildren)
     {
       if (getChildren == null)
         throw new ArgumentNullException("getChildren");

@@ -791,7 +791,7 @@ namespace JetBrains.Util
         }
 
         [CanBeNull]
-        public static string ToStringIfNonDefault([CanBeNull] object o)
+        public static string ToStringIfNonDefault([CanBeNull] this object o)
         {
             if (o == null)
                 return null;
