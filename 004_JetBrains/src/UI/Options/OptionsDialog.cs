@@ -1035,7 +1035,7 @@ namespace JetBrains.UI.Options
         throw new ArgumentNullException("page");
       }
       // ReSharper disable ImplicitlyCapturedClosure
-      return myMapPageWindowFrames.GetOrCreateValue(page, delegate
+      return myMapPageWindowFrames.GetOrCreateValue(page, delegate()
       {
         var windowFrame = new WindowFrame();
         if (page.Control != null)

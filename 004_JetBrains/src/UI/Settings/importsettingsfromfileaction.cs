@@ -62,7 +62,7 @@ namespace JetBrains.UI.Settings
                                     model.SelectedSource.Value = SettingsSourceModel.SourceKind.FileStorage;
                                     model.FileStorage.FileStorageFilename.Value = fileUri.OriginalString;
 
-                                    var copyModel = new CopySettingsDialogModel(lifetime, model, isCopyTarget: true,
+                                    var copyModel = new CopySettingsDialogModel(lifetime, model, isAllSelectedInitially: true,
                                                                                 threading: myThreading,
                                                                                 webProxySettingsReader:
                                                                                     myWebProxySettingsReader);

@@ -87,7 +87,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
       {
         IList<SettingsSnapshotTreeModel.ItemModel> rootitems = null;
 
-        RecordingLogger logger = new RecordingLogger(RecordingLogger.LogOrThrowExceptions.DontLogOrThrowAnyOfLoggedExceptions, RecordingLogger.RecordOrPassMessages.PassMessagesToExternalLogger, JetBrains.Util.Logger.Interface, null, new[] { typeof(OuterWorldExorigin) });
+        RecordingLogger logger = new RecordingLogger(RecordingLogger.LogOrThrowExceptions.Log, RecordingLogger.RecordOrPassMessages.Pass, JetBrains.Util.Logger.Interface, null, new[] { typeof(OuterWorldExorigin) });
 
         // This is cleared before the next sequential lifetime is started, so a write issued
         // meanwhile sees "not loaded" rather than a mount from a previous read that is being torn
@@ -98,7 +98,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
           mySequenceMountWithData.Next(lifeMountWithData =>
           {
             ISettingsStorageSerializable storage = SettingsStorageFactory.CreateStorage(lifeMountWithData, "ImportedFromSource", logger);
-            myMountWithData = new SettingsStorageMountPoint(storage, SettingsStorageMountPoint.MountPath.Default, MountPointFlags.ReadonlyFinal, 0, IsAvailable.Always);
+            myMountWithData = new SettingsStorageMountPoint(storage, SettingsStorageMountPoint.MountPath.Default, MountPointFlags.None, 0, IsAvailable.Always);
           });
           // This runs even if mounting failed, which leaves myMountWithData null. Errors are only
           // recorded by the logger, so a partial read still reaches the tree below.
@@ -120,7 +120,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
             {
               // Binding only to the imported mount makes the snapshot contain just the data read
               // from the source, not the values already in the live store.
-              IContextBoundSettingsStore storeWithFixedRegistryContext = source.SettingsStore.BindToMountPoints(new[] { mountWithData }, null, BindToContextFlags.Empty);
+              IContextBoundSettingsStore storeWithFixedRegistryContext = source.SettingsStore.BindToMountPoints(new[] { mountWithData }, null, BindToContextFlags.Normal);
 
               rootitems = SettingsSnapshotTreeModel.ItemModel.FetchItemsFromSnapshot(lifetime, storeWithFixedRegistryContext.GetSnapshot(null), isAllSelectedInitially);
             }
@@ -185,7 +185,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
         SettingsSourceModel targetModel = new SettingsSourceModel(lifetime, mySettingsStore, myWebProxySettingsReader);
         FSetTarget(targetModel);
 
-        RecordingLogger logger = new RecordingLogger(RecordingLogger.LogOrThrowExceptions.DontLogOrThrowAnyOfLoggedExceptions, RecordingLogger.RecordOrPassMessages.PassMessagesToExternalLogger, JetBrains.Util.Logger.Interface, null, new[] { typeof(OuterWorldExorigin) });
+        RecordingLogger logger = new RecordingLogger(RecordingLogger.LogOrThrowExceptions.Log, RecordingLogger.RecordOrPassMessages.Pass, JetBrains.Util.Logger.Interface, null, new[] { typeof(OuterWorldExorigin) });
         try
         {
           IList<SettingsSnapshotTreeModel.ItemModel> rootitems = Tree.RootItems.Value;
@@ -202,7 +202,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
             // Checked keys are gathered into a fresh temporary storage first, so the target source
             // receives only the filtered set in one write.
             ISettingsStorageSerializable storageTarget = SettingsStorageFactory.CreateStorage(lifetime, "FilteredData", logger);
-            ISettingsStorageMountPoint mountTarget = new SettingsStorageMountPoint(storageTarget, SettingsStorageMountPoint.MountPath.Default, MountPointFlags.ReadonlyFinal, 0, IsAvailable.Always);
+            ISettingsStorageMountPoint mountTarget = new SettingsStorageMountPoint(storageTarget, SettingsStorageMountPoint.MountPath.Default, MountPointFlags.None, 0, IsAvailable.Always);
 
             CopySelectedKeys(rootitems, mountSource, mountTarget, logger);
 

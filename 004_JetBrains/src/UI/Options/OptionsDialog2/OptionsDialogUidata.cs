@@ -81,7 +81,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
                 {
                     // Args without a layer; a listener sets Cancel when applying fails, and the
                     // dialog then stays open with the edits intact.
-                    var context = new CancelEventArgs<UserFriendlySettingsLayerUidata>();
+                    var context = new CancelEventArgs<UserFriendlySettingsLayerUidata>(null);
                     uidata.ApplyRequested.Fire(context);
                     if (!context.Cancel)
                         CloseRequested.Fire();
@@ -90,7 +90,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
             // Apply fires the same request as Save but never closes, so its cancel result is
             // ignored.
             CommandApply = new DelegateCommand(
-                () => threading.ExecuteOrQueue(lifetime, "CommandApply", () => uidata.ApplyRequested.Fire(new CancelEventArgs<UserFriendlySettingsLayerUidata>())));
+                () => threading.ExecuteOrQueue(lifetime, "CommandApply", () => uidata.ApplyRequested.Fire(new CancelEventArgs<UserFriendlySettingsLayerUidata>(null))));
 
             CommandSaveTo = new DelegateCommand<UserFriendlySettingsLayerUidata>(
                 context => threading.ExecuteOrQueue(lifetime, "CommandSaveTo", () =>
@@ -233,7 +233,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
             if (result == true)
             {
                 // Apply
-                var context = new CancelEventArgs<UserFriendlySettingsLayerUidata>();
+                var context = new CancelEventArgs<UserFriendlySettingsLayerUidata>(null);
                 OptionsUidata.ApplyRequested.Fire(context);
                 // A failed apply shows a notice and returns false without firing CloseRequested,
                 // so the window stays open and OnManage still opens layer management.

@@ -187,9 +187,9 @@ namespace JetBrains.UI.Options.OptionsDialog2
       else
       {
         storeNow = mySettingsStoreTransactionForChanges.BindToMountPoints(new[] {selectedLayer},
-          null, BindToContextFlags.KeepOnUpdateLive);
+          null, BindToContextFlags.Normal);
         storeAtTransactionStart = mySettingsStoreTransactionCleanSnapshot.Value.BindToMountPoints(new[] {selectedLayer},
-          null, BindToContextFlags.None);
+          null, BindToContextFlags.Normal);
       }
 
       var diff = OptionsSettingsDiffScript.Emit(storeAtTransactionStart, storeNow, myLogger);
@@ -280,12 +280,12 @@ namespace JetBrains.UI.Options.OptionsDialog2
           // Single throws unless exactly one mount has no PhysicalMountForFixedContext flag. The
           // code relies on each layer having exactly one such writable mount.
           ISettingsStorageMountPoint mountTarget = storeTarget.InvolvedMountPoints
-                                                              .Single(mount => (mount.Flags & SettingsStorageMountFlags.PhysicalMountForFixedContext) == SettingsStorageMountFlags.None);
+                                                              .Single(mount => (mount.Flags & MountPointFlags.IsWritable) != MountPointFlags.None);
 
           // Each action is run through the logger's error catch, so one failing action is logged
           // and the rest are still applied.
           diff.ForEach(action => myLogger.CatchAsOuterDataError(
-            () => action.Execute(mountTarget, forDefaultValuesWriteProtection: true, scheme: storeTarget.SettingsStore.MountingPointsTransaction, logger: myLogger)
+            () => action.Execute(mountTarget, isForcingWriting: true, transaction: storeTarget.SettingsStore.MountingPointsTransaction, logger: myLogger)
               ));
         }
         else

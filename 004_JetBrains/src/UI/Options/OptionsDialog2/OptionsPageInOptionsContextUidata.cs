@@ -134,7 +134,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
 
             CreatedPageInContextAutomationObjects =
                 new CollectionEvents<OptionsPageInOptionsContextUidata>(lifetime, "CreatedPageInContextAutomationObjects",
-                                                                        new List<OptionsPageInOptionsContextUidata>());
+                                                                        new List<OptionsPageInOptionsContextUidata>(), true);
         }
 
         /// <summary>

@@ -55,7 +55,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
       if (injector == null) throw new ArgumentNullException("injector");
       if (iconman == null) throw new ArgumentNullException("iconman");
 
-      var groupSelectionChanges = threading.GroupingEvents.ForUi.CreateEvent(
+      var groupSelectionChanges = threading.GroupingEvents[Rgc.Guarded].CreateEvent(
         lifetime, "GroupSelectionChanges", TimeSpan.FromSeconds(0.1), null);
 
       // NOTE: Delay selections from the user. It is bad when we try to update the UI while it is not finished creating.
@@ -113,7 +113,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
 
       bridgeOptionsContexts = model.SettingsLayers.AvailableLayers.BridgeInto(lifetime, SettingsLayersAllAvailable, 
         ocm => new UserFriendlySettingsLayerUidata(lifetime, ocm, injector, iconman),
-        null, ListBridge.MappingInfo.Store);
+        null, ListBridge.MappingInfo.TwoWay);
 
       // Read the mapping only after the bridge is built, since the bridge is what fills
       // MapSourceToTarget for the layers present at construction.
@@ -150,7 +150,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
       // Default layers are left out of the save targets, which are then kept sorted by ascending
       // Priority.
       SettingsLayersAllAvailable.BridgeInto(lifetime, unsorted,
-        filter: uidataLayer => !uidataLayer.IsDefault);
+        funcFilter: uidataLayer => !uidataLayer.IsDefault);
 
       unsorted.FlowIntoSorted(lifetime, SaveToLayers, 
         Comparer.Create<UserFriendlySettingsLayerUidata>(

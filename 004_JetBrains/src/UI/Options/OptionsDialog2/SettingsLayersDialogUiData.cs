@@ -99,7 +99,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
       model.UserLayers.AvailableLayers.BridgeInto(lifetime, 
         SettingsLayers, 
         ocm => new UserFriendlySettingsLayerForLayersDialogUidata(lifetime, threading, ocm, injector, actionManager, actionBarManager, thicman),
-        OnFuncFilter, ListBridge.MappingInfo.WithoutInvokeFromScope);
+        OnFuncFilter, ListBridge.MappingInfo.None);
 
       // Each newly added layer becomes the selection, so a layer appearing while the dialog is
       // open is selected at once.
@@ -143,7 +143,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
       // Publishes the selected layer's id as a one-element array, or null with no selection, plus
       // this instance under UidataConstant, which OnExecuteRenameInjectedLayer looks for.
       GetLayersListDataRules = (sender, args) =>
-        args.DataRules.AddRule("ListBoxSelectedLayers", DataConstants.SelectedUserFriendlySettingsLayers,
+        args.DataRules.AddRule("ListBoxSelectedLayers", Settings.DataConstants.SelectedUserFriendlySettingsLayers,
           dc => SelectedSettingsLayer.Value == null ? null : new[] { SelectedSettingsLayer.Value.Model.Id }).AddRule("UI Data", UidataConstant, this);
 
       ActionManagerCommandBindings = new ActionManagerCommandBindings(lifetime, shortcutman, actionManager, threading);
@@ -172,7 +172,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
     /// </summary>
     private void OnExecuteRenameInjectedLayer(IDataContext context, DelegateExecute FNext)
     {
-      var layerid = context.GetData(DataConstants.SingleSelectedUserInjectedSettingsLayer).IfNotNull(box => box.Value);
+      var layerid = context.GetData(Settings.DataConstants.SingleSelectedUserInjectedSettingsLayer).IfNotNull(box => box.Value);
 
       var uidata = context.GetData(UidataConstant);
       if (layerid != null && uidata != null)
@@ -244,7 +244,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
     private void OnBackToOptions()
     {
       CloseRequested.Fire();
-      myThreading.Queue("ShowOptions", () => myActionManager.ExecuteAction<ShowOptionsAction>(null));
+      myThreading.Queue("ShowOptions", () => myActionManager.ExecuteAction<ShowOptionsAction>((IDataContext)null));
     }
 
     /// <summary>

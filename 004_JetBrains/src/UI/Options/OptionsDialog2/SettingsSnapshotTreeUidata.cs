@@ -172,7 +172,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
       // Null or empty banner text hides the banner.
       CueBannerVisibility = CueBannerText.Select(lifetime, "ToVisibility", s => s.IsEmpty()? Visibility.Collapsed : Visibility.Visible );
 
-      RootItems = model.RootItems.Select(lifetime, "ToViewModel", rootitems => rootitems == null ? null : rootitems.Select(x => new ItemUidata(lifetime, null, x)).ToList());
+      RootItems = model.RootItems.Select(lifetime, "ToViewModel", rootitems => rootitems == null ? null : (IList<ItemUidata>)rootitems.Select(x => new ItemUidata(lifetime, null, x)).ToList());
       IsItemsAssigned = new Property<bool>(lifetime, "IsItemsAssigned", true);
       IsAnythingChecked = new Property<bool>(lifetime, "IsAnythingChecked", false);
 

@@ -155,7 +155,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
 
             Tree = new SettingsSnapshotTreeModel(lifetime);
             // The tree is read-only; it only lets the user pick keys and never edits values.
-            Tree.RootItems.Value = SettingsSnapshotTreeModel.ItemModel.FetchItemsFromSnapshot(lifetime, combinedStateSnapshot, isWritable: false);
+            Tree.RootItems.Value = SettingsSnapshotTreeModel.ItemModel.FetchItemsFromSnapshot(lifetime, combinedStateSnapshot, isAllSelectedInitially: false);
         }
 
         private static SettingsStoreChangeArgs PrepareMergedSnapshot(IList<UserFriendlySettingsLayer.Identity> layersToReset, UserFriendlySettingsLayers alllayers, ISettingsLogger logging)
@@ -165,11 +165,11 @@ namespace JetBrains.UI.Options.OptionsDialog2
             var involvedMounts = layersToReset
                     .Select(layerid => alllayers.GetLayerById(layerid))
                     .SelectMany(layer => layer.SettingsStoreContext.InvolvedMountPoints
-                                                .Where(mount => (mount.Flags & SettingsStorageMountFlags.IsReadOnly) == 0))
+                                                .Where(mount => (mount.Flags & MountPointFlags.IsWritable) != 0))
                     .ToList();
 
             var storeContextWithOnlyInvolvedMounts = alllayers.SettingsStore.BindToMountPoints(involvedMounts,null);
-            var combinedStateSnapshot = storeContextWithOnlyInvolvedMounts.GetSnapshot();
+            var combinedStateSnapshot = storeContextWithOnlyInvolvedMounts.GetSnapshot(null);
             return combinedStateSnapshot;
         }
 

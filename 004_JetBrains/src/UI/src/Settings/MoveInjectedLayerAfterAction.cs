@@ -8,6 +8,8 @@ using JetBrains.UI.Settings;
 
 namespace JetBrains.UI.src.Settings
 {
+  using DataConstants = JetBrains.UI.Settings.DataConstants;
+
   [ActionHandler]
   public class MoveInjectedLayerAfterAction : IActionHandler
   {
@@ -48,8 +50,7 @@ namespace JetBrains.UI.src.Settings
       foreach (var layer in dataLayers.OrderBy(layer => userlayers.GetLayerById(layer).Priority))
       {
         userinj.ReorderInjectedLayers(layer, 
-          UserInjectedSettingsLayers.ReorderInjectedLayersFlags.Move |
-          UserInjectedSettingsLayers.ReorderInjectedLayersFlags.AnchorAfter, 
+          UserInjectedSettingsLayers.ReorderInjectedLayersFlags.PutAfter, 
           anchor.Value);
       }
     }

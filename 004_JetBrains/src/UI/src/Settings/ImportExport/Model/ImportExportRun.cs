@@ -24,7 +24,7 @@ namespace JetBrains.UI.src.Settings.ImportExport.Model
         var storage = SettingsStorageFactory.CreateStorage(lifetime, "ImportExportRunIntermediate", logger);
         var mountPoint = new SettingsStorageMountPoint(
           storage,
-          SettingsStorageMountPoint.MountPath.Default, MountPointFlags.AllowWriteThrough,
+          SettingsStorageMountPoint.MountPath.Default, MountPointFlags.IsWritable,
           0d, IsAvailable.Always, null);
         from.ReadFromSelectedSource(mountPoint, logger);
         try

@@ -172,7 +172,7 @@ namespace JetBrains.UI.src.Settings.ImportExport.Model
         // every mount point of the selected context whose readonly flag is set is added as a copy
         // target too.
         var additionalMounts = IsReadingDefaultsFromSource.Value ? EmptyArray<ISettingsStorageMountPoint>.Instance 
-          : selectedStoreContext.SettingsStore.MountPoints.EnumMountPointsLiveOrdered.Where(mount => !((mount.Flags & MountPointFlags.IsReadonly) == 0));
+          : selectedStoreContext.SettingsStore.MountPoints.EnumMountPointsLiveOrdered.Where(mount => (mount.Flags & MountPointFlags.IsWritable) == 0);
 
         // We copy from the mount point parameter to absolutely all mount points, ignoring the selection, since the exporter doesn't have an eye for particular mounts.
         var bindTo = selectedStoreContext.SettingsStore.BindToMountPoints(new [] { mountReadInto } .Concat(additionalMounts));
@@ -380,7 +380,7 @@ namespace JetBrains.UI.src.Settings.ImportExport.Model
           // The temporary mount uses the chosen mount path so the copied values land under the
           // same path in mountReadInto.
           var mountRead = new SettingsStorageMountPoint(storageRead, mountpath, default(MountPointFlags), 0, IsAvailable.Always, null);
-          var serializationLoad = new SettingsStorageXmlStreamSerialization(lifeLoad, storageRead);
+          ISettingsStorageStreamSerialization serializationLoad = new SettingsStorageXmlStreamSerialization(lifeLoad, storageRead);
           serializationLoad.Load(default(SettingsStorageLoadFlag), (F) => F(stream), logger);
 
           var keyPrefilter = myAllModesCommon.PrefilterKey != null ?
@@ -418,7 +418,7 @@ namespace JetBrains.UI.src.Settings.ImportExport.Model
           var storageWrite = SettingsStorageFactory.CreateStorage(lifeLoad, "Temporary Storage for Saving to a Path", logger);
           // NewStore marks the temporary mount as fresh storage that starts empty before
           // mountWriteFrom is copied into it.
-          var mountWrite = new SettingsStorageMountPoint(storageWrite, mountpath, MountPointFlags.NewStore, 0, IsAvailable.Always, null);
+          var mountWrite = new SettingsStorageMountPoint(storageWrite, mountpath, MountPointFlags.IsWritable, 0, IsAvailable.Always, null);
 
           mountWriteFrom.MountCopyTo(mountWrite, myTransaction, null, logger, null);
 
@@ -448,7 +448,7 @@ namespace JetBrains.UI.src.Settings.ImportExport.Model
             MakeReadPreviousFileCallback = F => F(null);
           }
 
-          var serializationSave = new SettingsStorageXmlStreamSerialization(lifeLoad, storageWrite);
+          ISettingsStorageStreamSerialization serializationSave = new SettingsStorageXmlStreamSerialization(lifeLoad, storageWrite);
           // Save merges the previous file contents supplied by the callback with the new values
           // and writes the result through an exclusive file stream.
           logger.CatchAsOuterDataError(() => serializationSave.Save(MakeReadPreviousFileCallback, action => logger.CatchAsOuterDataError(() => pathFileStorage.WriteStreamExclusive(action)), logger, logger));

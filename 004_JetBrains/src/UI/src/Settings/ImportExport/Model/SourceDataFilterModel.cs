@@ -62,11 +62,11 @@ namespace JetBrains.UI.src.Settings.ImportExport.Model
               // the whole load; messages still go straight to the main logger, and
               // OuterWorldExorigin types are kept out of the log.
               var logger =
-                new RecordingLogger(mode: RecordingLogger.LogOrThrowExceptions.RecordAndLogInstead,
-                  recordMessages: RecordingLogger.RecordOrPassMessages.PassToLoggerRightAway,
-                  loggerToPassMessagesTo: Logger.Interface,
-                  typesToIgnoreInExceptions: null,
-                  typesToIgnoreInLogging: new[] { typeof(OuterWorldExorigin) });
+                new RecordingLogger(RecordingLogger.LogOrThrowExceptions.Log,
+                  RecordingLogger.RecordOrPassMessages.Pass,
+                  Logger.Interface,
+                  null,
+                  new[] { typeof(OuterWorldExorigin) });
 
               try
               {
@@ -76,11 +76,11 @@ namespace JetBrains.UI.src.Settings.ImportExport.Model
                   logger);
 
                 var mount = new SettingsStorageMountPoint(storage,
-                  mountPath: SettingsStorageMountPoint.MountPath.Default,
-                  writeToStoragesMask: MountPointFlags.IsWritable,
-                  weight: default(double),
+                  pathInStorage: SettingsStorageMountPoint.MountPath.Default,
+                  flags: MountPointFlags.IsWritable,
+                  priority: default(double),
                   isAvailable: IsAvailable.Always,
-                  descriptionForLogging: null);
+                  name: null);
 
                 mySource.ReadFromSelectedSource(mount, logger);
 

@@ -60,11 +60,11 @@ namespace JetBrains.UI.src.Settings.ImportExport.Model
             () =>
             {
               var logger =
-                new RecordingLogger(mode: RecordingLogger.LogOrThrowExceptions.RecordAndLogInstead,
-                  recordMessages: RecordingLogger.RecordOrPassMessages.PassToLoggerRightAway,
-                  loggerToPassMessagesTo: Logger.Interface,
-                  typesToIgnoreInExceptions: null,
-                  typesToIgnoreInLogging: new[] { typeof(OuterWorldExorigin) });
+                new RecordingLogger(RecordingLogger.LogOrThrowExceptions.Log,
+                  RecordingLogger.RecordOrPassMessages.Pass,
+                  Logger.Interface,
+                  null,
+                  new[] { typeof(OuterWorldExorigin) });
               try
               {
                 // The source value is read when the queued work runs, not when the write was

@@ -158,7 +158,7 @@ namespace JetBrains.UI.src.Settings.ImportExport.Uidata
 
         // This cookie tags changes that one side of the sync makes to the other. Both handlers
         // skip tagged changes, so an edit is never echoed back into a loop.
-        StandardPreconditions.ReadonlyToken tokenArtificialChange = new StandardPreconditions.ReadonlyToken("ArtificialChange");
+        DataFlow.StandardPreconditions.ReadonlyToken tokenArtificialChange = new DataFlow.StandardPreconditions.ReadonlyToken("ArtificialChange");
         model.SelectedMountPoints.AddRemove.Advise(lifetime, args =>
         {
           if (args.Cookie == tokenArtificialChange)
