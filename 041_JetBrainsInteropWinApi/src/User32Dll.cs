@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using JetBrains.Interop.WinApi.Declarations.Structures;
+using JetBrains.Interop.WinApi.Interfaces;
 
 namespace JetBrains.Interop.WinApi
 {
@@ -25,6 +26,30 @@ namespace JetBrains.Interop.WinApi
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     public static extern unsafe void* GetFocus();
+
+    /// <summary>
+    /// idThread 0 asks for the foreground thread; pgui->cbSize must be set. Returns nonzero on success.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe int GetGUIThreadInfo(uint idThread, GUITHREADINFO* pgui);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe int IsWindowEnabled(void* hWnd);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe int SetForegroundWindow(void* hWnd);
+
+    /// <summary>
+    /// Returns the window that had the focus before.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe void* SetFocus(void* hWnd);
+
+    /// <summary>
+    /// Returns nonzero if the window was visible before the call.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe int ShowWindow(void* hWnd, ShowWindowCommands nCmdShow);
 
     /// <summary>
     /// The high bit of the result is set while the key is down.
@@ -145,6 +170,25 @@ namespace JetBrains.Interop.WinApi
       public static unsafe bool PostMessage(IntPtr hwnd, WindowsMessages message, IntPtr wParam, IntPtr lParam)
       {
         return PostMessageW((void*)hwnd, message, wParam, lParam) != 0;
+      }
+
+      public static unsafe bool ShowWindow(IntPtr hwnd, ShowWindowCommands command)
+      {
+        return User32Dll.ShowWindow((void*)hwnd, command) != 0;
+      }
+
+      /// <summary>
+      /// The focused window of the foreground thread when that window belongs to this process (the
+      /// focus may be on another thread of it than the caller's); null otherwise.
+      /// </summary>
+      public static unsafe void* GetFocusOnAnyThreadInOurProcess()
+      {
+        var gui = GUITHREADINFO.NewWithSize();
+        if (GetGUIThreadInfo(0, &gui) == 0 || gui.hwndFocus == null)
+          return null;
+        uint processId = 0;
+        GetWindowThreadProcessId(gui.hwndFocus, &processId);
+        return processId == (uint)System.Diagnostics.Process.GetCurrentProcess().Id ? gui.hwndFocus : null;
       }
 
       /// <summary>
