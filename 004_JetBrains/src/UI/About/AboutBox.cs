@@ -19,6 +19,7 @@ namespace JetBrains.UI.About
   /// Opens the modal About dialog; other components can subscribe to Populate to add their own
   /// controls and clipboard text.
   /// </summary>
+  [ShellComponent]
   public class AboutBox
   {
     private readonly Lifetime myLifetime;

@@ -1,4 +1,4 @@
-using JetBrains.UI.Application.HelpSystem;
+using static JetBrains.UI.Application.HelpSystem;
 
 namespace JetBrains.UI.Application
 {

@@ -4,6 +4,7 @@ using System;
 using System.Windows.Forms;
 using JetBrains.Application;
 using JetBrains.DataFlow;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.Interop.WinApi;
 using JetBrains.UI.Interop;
 using JetBrains.Annotations;

@@ -6,7 +6,7 @@ using JetBrains.Util;
 
 namespace JetBrains.UI.Application
 {
-	[EnvironmentComponent(Sharing.PER_SYMBOL)]
+	[EnvironmentComponent(Sharing.Product)]
 	public class UIEditionProductConfigurationProvider : EditionProductConfigurationProvider
 	{
 		private readonly ILicenseCheckerComponent myLicenseCheckerComponent;

@@ -25,7 +25,7 @@ namespace JetBrains.UI.Application
   /// Broadcasts the current endless license over multicast and watches for the same license in use
   /// under a different Windows user.
   /// </summary>
-  [EnvironmentComponent(Sharing.PER_SYMBOL)]
+  [EnvironmentComponent(Sharing.Product)]
   public class UserLicenseConflictCheckerComponent : IPortListener
   {
     protected const string UNKNOWN_USER = "<UNKNOWN USER>";
@@ -48,7 +48,7 @@ namespace JetBrains.UI.Application
     [NotNull] private readonly SocketManager mySocketManager;
     [NotNull] private readonly IThreading myInvocator;
 
-    [CanBeNull] private readonly Lazy<IMainWindow> myMainWindow;
+    [CanBeNull] private readonly JetBrains.Util.Lazy.Lazy<IMainWindow> myMainWindow;
     protected IMainWindow MainWindow
     {
       get
@@ -73,7 +73,7 @@ namespace JetBrains.UI.Application
       mySocketManager.Send(CreateLicensePackage(myCurrentLicenseData));
     }
 
-    public UserLicenseConflictCheckerComponent(Lifetime componentLifetime, ILicenseCheckerComponent licenseChecker, IApplicationDescriptor descriptor, SocketManager socketManager, IThreading invocator, [Optional] Lazy<IMainWindow> mainWindow)
+    public UserLicenseConflictCheckerComponent(Lifetime componentLifetime, ILicenseCheckerComponent licenseChecker, IApplicationDescriptor descriptor, SocketManager socketManager, IThreading invocator, [Optional] JetBrains.Util.Lazy.Lazy<IMainWindow> mainWindow)
     {
       myLicenseChecker = licenseChecker;
       myDescriptor = descriptor;
@@ -93,7 +93,7 @@ namespace JetBrains.UI.Application
         // Listening and broadcasting only happen for an endless license key when the descriptor
         // turns on network reuse checks. The listener is tied to the license's lifetime and stops
         // when it ends.
-        if (licenseInformation.LicenseMode == LicenseMode.LicenseKey)
+        if (licenseInformation.LicenseMode == LicenseMode.LOCAL)
         {
           myCurrentLicenseData = licenseInformation.UserLicense;
           if (myCurrentLicenseData != null &&

@@ -1,7 +1,6 @@
 using JetBrains.Application;
 using JetBrains.DataFlow;
 using JetBrains.UI.Avalon.Interop;
-using JetBrains.DocumentModel;
 using JetBrains.Util;
 
 namespace JetBrains.UI.Hooks

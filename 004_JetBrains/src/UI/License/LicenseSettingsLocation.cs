@@ -7,7 +7,7 @@ using JetBrains.Util;
 namespace JetBrains.UI.License
 {
 
-  [EnvironmentComponent(Sharing.PerSolutionSession)]
+  [EnvironmentComponent(Sharing.Product)]
   public class LicenseSettingsLocation
   {
     private readonly ProductSettingsLocation myProductSettingsLocation;

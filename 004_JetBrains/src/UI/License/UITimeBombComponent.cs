@@ -19,7 +19,7 @@ using JetBrains.Util.Lazy;
 
 namespace JetBrains.UI.License
 {
-  [EnvironmentComponent(Sharing.PER_SYMBOL)]
+  [EnvironmentComponent(Sharing.Product)]
   public class UITimeBombComponent : TimeBombComponent
   {
     private readonly Lifetime myLifetime;

@@ -12,13 +12,10 @@ using JetBrains.UI.Icons;
 using JetBrains.UI.Options;
 using JetBrains.UI.Options.Helpers;
 using JetBrains.UI.PopupMenu;
-using JetBrains.UI.Resources.OptionsThemedIcons;
+using static JetBrains.UI.Resources.OptionsThemedIcons;
 using JetBrains.UI.resources;
 using JetBrains.Util;
 using JetBrains.UI.CrossFramework;
-using JetBrains.UI.Options.Helpers.ElementLocationService;
-using JetBrains.UI.Options.Helpers.OptionsDialog;
-using JetBrains.UI.Options.Helpers.Validation;
 using JetBrains.UI.Application;
 using DialogResult = System.Windows.Forms.DialogResult;
 

@@ -21,8 +21,6 @@ namespace JetBrains.ReSharper.VSI.Misc
   using JetBrains.Application.Settings;
   using JetBrains.Application.Settings.Store.Implementation;
   using JetBrains.Application.Settings.Storage;
-  using JetBrains.Application.Settings.WellKnownRootKeys;
-  using JetBrains.Core;
   using JetBrains.DataFlow;
   using JetBrains.Extension;
   using JetBrains.Threading;
@@ -37,7 +35,6 @@ namespace JetBrains.ReSharper.VSI.Misc
   using JetBrains.Util;
   using JetBrains.Util.Special;
   using JetBrains.Util.dataStructures;
-  using JetBrains.Util.dataStructures.ValuesEx;
 
   using Brush = System.Windows.Media.Brush;
   using Color = System.Windows.Media.Color;
@@ -558,7 +555,7 @@ namespace JetBrains.ReSharper.VSI.Misc
       }
 
       [CanBeNull]
-      private WeakReference<ListEvents<SchemaTreeNode>> myLastReturnedSubkeysAndEntriesChildren;
+      private JetBrains.Util.WeakReference<ListEvents<SchemaTreeNode>> myLastReturnedSubkeysAndEntriesChildren;
 
       /// <summary>
       /// Subkeys are listed before entries, each in schema order, and both share this node's path
@@ -587,7 +584,7 @@ namespace JetBrains.ReSharper.VSI.Misc
         if (res == null)
         {
           res = new ListEvents<SchemaTreeNode>(EternalLifetime.Instance, "KeyChildren", EnumSubkeysAndEntriesChildren().ToList(), false);
-          myLastReturnedSubkeysAndEntriesChildren = new WeakReference<ListEvents<SchemaTreeNode>>(res);
+          myLastReturnedSubkeysAndEntriesChildren = new JetBrains.Util.WeakReference<ListEvents<SchemaTreeNode>>(res);
         }
 
         return res;
@@ -735,7 +732,7 @@ namespace JetBrains.ReSharper.VSI.Misc
 
 
       [CanBeNull]
-      private WeakReference<ListEvents<SchemaTreeNode>> myMruChildren;
+      private JetBrains.Util.WeakReference<ListEvents<SchemaTreeNode>> myMruChildren;
 
       [NotNull]
       private IList<SchemaTreeNode> EnumCurrentChildren()
@@ -781,7 +778,7 @@ namespace JetBrains.ReSharper.VSI.Misc
           if (res == null)
           {
             res = new ListEvents<SchemaTreeNode>("SchemaTreeKeyIndexedRootChildren", EnumCurrentChildren(), false);
-            myMruChildren = new WeakReference<ListEvents<SchemaTreeNode>>(res);
+            myMruChildren = new JetBrains.Util.WeakReference<ListEvents<SchemaTreeNode>>(res);
           }
           return res;
         }
@@ -1232,7 +1229,7 @@ namespace JetBrains.ReSharper.VSI.Misc
       public override string Description { get { return myEntry.Description; } }
 
       [CanBeNull]
-      private WeakReference<ListEvents<SchemaTreeNode>> myMruChildren;
+      private JetBrains.Util.WeakReference<ListEvents<SchemaTreeNode>> myMruChildren;
 
       [NotNull]
       private IList<SchemaTreeNode> EnumCurrentChildren()
@@ -1264,7 +1261,7 @@ namespace JetBrains.ReSharper.VSI.Misc
           if (res == null)
           {
             res = new ListEvents<SchemaTreeNode>("SchemaTreeIndexedEntryRootChildren", EnumCurrentChildren(), false);
-            myMruChildren = new WeakReference<ListEvents<SchemaTreeNode>>(res);
+            myMruChildren = new JetBrains.Util.WeakReference<ListEvents<SchemaTreeNode>>(res);
           }
           return res;
         }

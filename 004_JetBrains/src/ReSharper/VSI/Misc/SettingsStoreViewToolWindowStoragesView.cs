@@ -13,7 +13,6 @@ using JetBrains.UI.src.Settings.ImportExport.Uidata;
 using JetBrains.UI.src.Settings.ImportExport.View;
 using JetBrains.UI.ToolWindowManagement;
 using JetBrains.Util;
-using NotNull = JetBrains.Annotations.NotNullAttribute;
 
 namespace JetBrains.ReSharper.VSI.Misc
 {

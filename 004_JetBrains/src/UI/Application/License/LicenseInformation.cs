@@ -94,15 +94,15 @@ namespace JetBrains.UI.Application.License
       // switching on this one's.
       switch (other.LicenseMode)
       {
-        case LicenseMode.USER:
+        case LicenseMode.LOCAL:
           return (myUserLicense == null && other.UserLicense == null) ||
                  (myUserLicense != null && myUserLicense.Equals(other.UserLicense));
 
-        case LicenseMode.SERVER:
+        case LicenseMode.FLOATING:
           return myUseCustomLicenseServerUrl == other.UseCustomLicenseServerUrl &&
                  myCustomLicenseServerUrl == other.CustomLicenseServerUrl;
 
-        case LicenseMode.PERMANENT:
+        case LicenseMode.PERMANENT_TICKET:
           // The email compares ignoring case; the ticket compares exactly.
           return string.Equals(PermanentTicketEmail, other.PermanentTicketEmail, StringComparison.OrdinalIgnoreCase) &&
             string.Equals(PermanentTicket, other.PermanentTicket);
@@ -182,7 +182,7 @@ namespace JetBrains.UI.Application.License
           string evalMessage = "Free evaluation " + licenseInfo.GetEvaluationLicenseInfo();
           return evalMessage;
 
-        case LicenseMode.USER:
+        case LicenseMode.LOCAL:
           JetBrains.Application.License.LicenseData userLicense = licenseInfo.UserLicense;
           if (userLicense != null)
           {
@@ -200,13 +200,13 @@ namespace JetBrains.UI.Application.License
           // Shown instead of failing when USER mode has no license data attached.
           return "<License Data is NULL>";
 
-        case LicenseMode.SERVER:
+        case LicenseMode.FLOATING:
           return licenseInfo.LicenseServerInfo;
 
-        case LicenseMode.PERMANENT:
+        case LicenseMode.PERMANENT_TICKET:
           return string.Format("Using permanent license issued for {0}", licenseInfo.PermanentTicketEmail);
 
-        case LicenseMode.NOT_CHECKED:
+        case LicenseMode.NONE:
           return "License has not been checked yet";
 
         default:

@@ -3,7 +3,7 @@ using System.Windows;
 using JetBrains.Annotations;
 using JetBrains.Application.PluginSupport;
 using JetBrains.DataFlow;
-using JetBrains.DataFlow.PropertyBinding;
+using static JetBrains.DataFlow.PropertyBinding;
 using JetBrains.UI.CrossFramework;
 using JetBrains.UI.Options;
 using JetBrains.UI.Options.Helpers;

@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.DataFlow;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 
 
 namespace JetBrains.UI.Application.Progress

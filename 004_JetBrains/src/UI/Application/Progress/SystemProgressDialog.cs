@@ -3,10 +3,11 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using JetBrains.Annotations;
 using JetBrains.DataFlow;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.Extension;
 using JetBrains.Interop.WinApi;
 using JetBrains.Interop.WinApi.Interfaces;
-using JetBrains.UI.Options.Helpers.Controls;
+using static JetBrains.UI.Options.Helpers.Controls;
 using JetBrains.Util;
 
 namespace JetBrains.UI.Application.Progress

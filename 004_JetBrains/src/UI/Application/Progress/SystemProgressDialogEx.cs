@@ -1,4 +1,5 @@
 using JetBrains.Annotations;
+using JetBrains.Application.Progress;
 using JetBrains.DataFlow;
 using JetBrains.Threading;
 

@@ -6,6 +6,7 @@ using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.Progress;
 using JetBrains.DataFlow;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.Interop.WinApi;
 using JetBrains.UI.Interop;
 using JetBrains.Threading;
