@@ -50,6 +50,16 @@ namespace JetBrains.UI.TreeView
       return null;
     }
 
+    public Rectangle GetToolTipRectangle(Graphics graphics, Rectangle bounds, object data, RenderParams renderParams)
+    {
+      return GetTextBounds(graphics, bounds, data, renderParams);
+    }
+
+    public IWindowlessControl GetToolTipPainter(object data, RenderParams renderParams)
+    {
+      return WindowlessControl.Create(new RichTextBlock((RichText) data), renderParams.Clone());
+    }
+
         public string GetText(object data)
         {
             var richText = (RichText) data;

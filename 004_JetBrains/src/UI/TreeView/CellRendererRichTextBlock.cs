@@ -49,6 +49,16 @@ namespace JetBrains.UI.TreeView
       return null;
     }
 
+    public Rectangle GetToolTipRectangle(Graphics graphics, Rectangle bounds, object data, RenderParams renderParams)
+    {
+      return GetTextBounds(graphics, bounds, data, renderParams);
+    }
+
+    public IWindowlessControl GetToolTipPainter(object data, RenderParams renderParams)
+    {
+      return WindowlessControl.Create((RichTextBlock) data, renderParams.Clone());
+    }
+
         public string GetText(object data)
         {
             var richTextBlock = (RichTextBlock) data;

@@ -1,5 +1,4 @@
 using JetBrains.DataFlow;
-using JetBrains.UI.Highlighters;
 
 namespace JetBrains.UI.TreeView
 {

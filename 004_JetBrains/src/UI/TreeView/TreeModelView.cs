@@ -2806,7 +2806,7 @@ namespace JetBrains.UI.TreeView
     /// <summary>
     /// Executes the specified <paramref name="action" /> within a <see cref="ReentrancyGuard" />.
     /// </summary>
-    public void ExecuteWithGuard([Localizable(false)] string id, Action action)
+    public void ExecuteWithGuard([Localizable(false)] string id, System.Action action)
     {
       // When the controller disables guarding, the action runs straight away. Otherwise it runs
       // under the reentrancy guard, and if the guard will not take it, it still runs directly.

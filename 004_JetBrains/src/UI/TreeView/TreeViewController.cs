@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows.Forms;
 using JetBrains.Application;
 using static JetBrains.Application.Env.RunsProducts;
-using JetBrains.Application.Env.Util;
 using JetBrains.TreeModels;
 using JetBrains.UI.Application;
 using JetBrains.UI.RichText;

@@ -541,6 +541,8 @@ namespace DevExpress.XtraTreeList
     {
       foreach (TreeListNode node in nodes)
       {
+        if (!node.Visible)
+          continue;
         myVisibleNodes.Add(node);
         if (node.Expanded && node.Nodes.Count > 0)
           AddVisible(node.Nodes);

@@ -12,6 +12,7 @@ namespace DevExpress.XtraTreeList.Nodes
     private TreeListNodes myNodes;
     private bool myExpanded;
     private bool myHasChildren;
+    private bool myVisible = true;
     private readonly Hashtable myValues = new Hashtable();
 
     public TreeListNode(int id, TreeListNodes owner)
@@ -98,6 +99,20 @@ namespace DevExpress.XtraTreeList.Nodes
         for (TreeListNode parent = ParentNode; parent != null; parent = parent.ParentNode)
           level++;
         return level;
+      }
+    }
+
+    /// <summary>A hidden node is shown as no row (nor are its children).</summary>
+    public bool Visible
+    {
+      get { return myVisible; }
+      set
+      {
+        if (myVisible == value)
+          return;
+        myVisible = value;
+        if (TreeList != null)
+          TreeList.LayoutChanged();
       }
     }
 
