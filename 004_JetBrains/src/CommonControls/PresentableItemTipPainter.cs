@@ -19,7 +19,7 @@ namespace JetBrains.CommonControls
         protected readonly IProperty<IPresentableItem> myPresentableItem = new Property<IPresentableItem>("PresentableItem", null);
 
         [NotNull]
-        protected readonly IProperty<RenderParams> myRenderParams = new Property<RenderParams>("RenderParams", RenderParams.Empty);
+        protected readonly IProperty<RenderParams> myRenderParams = new Property<RenderParams>("RenderParams", JetBrains.UI.RenderParams.Empty);
 
         protected Rectangle myBounds;
 

@@ -71,7 +71,7 @@ namespace JetBrains.Util
 
     public static Rectangle AlignCenterAndDownscale(Rectangle source, Rectangle bounds) { return AlignCenterAndDownscale(source.Size, bounds); }
     public static Rect AlignCenterAndDownscale(Rect source, Rect bounds) { return AlignCenterAndDownscale(source.Size, bounds); }
-    public static Rectangle AlignCenterAndDownscale(Size source, Rectangle bounds)
+    public static Rectangle AlignCenterAndDownscale(this Size source, Rectangle bounds)
     {
       // Min builds its result through Size(int,int), so a bounds size with a non-positive
       // dimension turns source into Size.Empty.

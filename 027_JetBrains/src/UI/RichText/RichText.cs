@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml;
@@ -58,6 +59,19 @@ namespace JetBrains.UI.RichText
     public static implicit operator RichText(string text)
     {
       return new RichText(text);
+    }
+
+    public static bool IsNullOrEmpty(RichText text)
+    {
+      return text == null || text.IsEmpty;
+    }
+
+    /// <summary>
+    /// A copy with the same runs; appending to it leaves this instance as it is.
+    /// </summary>
+    public RichText Clone()
+    {
+      return new RichText().Append(this);
     }
 
     /// <summary>
@@ -189,6 +203,100 @@ namespace JetBrains.UI.RichText
         return index + part.Text.Length;
       }
       return index;
+    }
+
+    /// <summary>
+    /// Paints the text on one line from the top-left corner of the rectangle, clipped to it; each run in its own style, with the
+    /// render parameters' override colours taking precedence over the run's and its neutral colours standing in for missing ones.
+    /// </summary>
+    public void Draw(Graphics g, Rectangle rect, RenderParams renderParams)
+    {
+      if (g == null)
+        throw new ArgumentNullException("g");
+      if (renderParams == null)
+        throw new ArgumentNullException("renderParams");
+
+      GraphicsState state = g.Save();
+      try
+      {
+        g.SetClip(rect, CombineMode.Intersect);
+        int height = GetSize(g, renderParams).Height;
+        int x = rect.Left;
+        foreach (RichString part in myParts)
+        {
+          if (x >= rect.Right)
+            break;
+          x += DrawPart(g, renderParams, part, new Point(x, rect.Top), height);
+        }
+      }
+      finally
+      {
+        g.Restore(state);
+      }
+    }
+
+    /// <summary>
+    /// Paints one run at the point and returns its width.
+    /// </summary>
+    private static int DrawPart(Graphics g, RenderParams renderParams, RichString part, Point location, int height)
+    {
+      if (part.Text.Length == 0)
+        return 0;
+      TextStyle style = part.Style;
+      Size size = MeasurePart(g, renderParams, part.Text, style);
+      var bounds = new Rectangle(location, new Size(size.Width, height));
+
+      Color background = FirstColor(renderParams.OverrideBackgroundColor, style.BackgroundColor, renderParams.NeutralBackgroundColor);
+      if (!background.IsEmpty)
+      {
+        using (var brush = new SolidBrush(background))
+          g.FillRectangle(brush, bounds);
+      }
+
+      Color foreground = FirstColor(renderParams.OverrideForegroundColor, style.ForegroundColor, renderParams.NeutralForegroundColor);
+      if (foreground.IsEmpty)
+        foreground = SystemColors.ControlText;
+      using (var font = new Font(renderParams.Font, renderParams.Font.Style | renderParams.FontStyle | style.FontStyle))
+      {
+        if (renderParams.TextRenderingMethod == TextRenderingMethod.Gdi)
+          TextRenderer.DrawText(g, part.Text, font, location, foreground, ourFormatFlags);
+        else
+        {
+          using (var format = (StringFormat)StringFormat.GenericTypographic.Clone())
+          using (var brush = new SolidBrush(foreground))
+          {
+            format.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces | StringFormatFlags.NoWrap;
+            g.DrawString(part.Text, font, brush, location, format);
+          }
+        }
+      }
+
+      TextStyle.EffectStyle effect = style.Effect != TextStyle.EffectStyle.NoEffect ? style.Effect : renderParams.Effect;
+      if (effect != TextStyle.EffectStyle.NoEffect)
+      {
+        Color effectColor = FirstColor(style.EffectColor, renderParams.EffectColor, foreground);
+        using (var pen = new Pen(effectColor))
+        {
+          int y = effect == TextStyle.EffectStyle.StrikeOut ? bounds.Top + height / 2 : bounds.Bottom - 1;
+          if (effect == TextStyle.EffectStyle.WeavyUnderline)
+          {
+            // A zigzag two pixels high, one step every two pixels.
+            for (int x = bounds.Left; x < bounds.Right - 1; x += 2)
+            {
+              bool up = (x - bounds.Left) / 2 % 2 == 0;
+              g.DrawLine(pen, x, up ? y : y - 1, x + 2, up ? y - 1 : y);
+            }
+          }
+          else
+            g.DrawLine(pen, bounds.Left, y, bounds.Right - 1, y);
+        }
+      }
+      return size.Width;
+    }
+
+    private static Color FirstColor(Color first, Color second, Color third)
+    {
+      return !first.IsEmpty ? first : !second.IsEmpty ? second : third;
     }
 
     private static Size MeasurePart(Graphics g, RenderParams renderParams, string text, TextStyle style)
