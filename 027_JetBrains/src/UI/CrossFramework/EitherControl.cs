@@ -6,13 +6,15 @@ using Control = System.Windows.Forms.Control;
 namespace JetBrains.UI.CrossFramework
 {
   /// <summary>
-  /// A piece of UI that is either a Windows Forms control or a WPF element, for the places that host both kinds.
-  /// Exactly one of <see cref="Control"/> and <see cref="Element"/> is set.
+  /// A piece of UI that is either a Windows Forms control or a WPF element, for the places that host both kinds,
+  /// or an automation object (a view model) whose view the host makes.
+  /// Exactly one of <see cref="Control"/>, <see cref="Element"/> and <see cref="Automation"/> is set.
   /// </summary>
   public sealed class EitherControl
   {
     [CanBeNull] private readonly Control myControl;
     [CanBeNull] private readonly UIElement myElement;
+    [CanBeNull] private readonly object myAutomation;
 
     public EitherControl([NotNull] Control control)
     {
@@ -26,6 +28,13 @@ namespace JetBrains.UI.CrossFramework
       if (element == null)
         throw new ArgumentNullException("element");
       myElement = element;
+    }
+
+    public EitherControl([NotNull] object automation)
+    {
+      if (automation == null)
+        throw new ArgumentNullException("automation");
+      myAutomation = automation;
     }
 
     public bool IsWinForms
@@ -56,6 +65,15 @@ namespace JetBrains.UI.CrossFramework
       get { return myElement; }
     }
 
+    /// <summary>
+    /// The automation object, or null when this is a control or an element.
+    /// </summary>
+    [CanBeNull]
+    public object Automation
+    {
+      get { return myAutomation; }
+    }
+
     public static implicit operator EitherControl([CanBeNull] Control control)
     {
       return control == null ? null : new EitherControl(control);
@@ -67,39 +85,39 @@ namespace JetBrains.UI.CrossFramework
     }
 
     /// <summary>
-    /// Throws <see cref="InvalidCastException"/> when this is a WPF element.
+    /// Throws <see cref="InvalidCastException"/> when this is not a Windows Forms control.
     /// </summary>
     public static explicit operator Control([NotNull] EitherControl either)
     {
       if (either.myControl == null)
-        throw new InvalidCastException("The control is a WPF element, not a Windows Forms control.");
+        throw new InvalidCastException("The control is not a Windows Forms control.");
       return either.myControl;
     }
 
     /// <summary>
-    /// Throws <see cref="InvalidCastException"/> when this is a Windows Forms control.
+    /// Throws <see cref="InvalidCastException"/> when this is not a WPF element.
     /// </summary>
     public static explicit operator UIElement([NotNull] EitherControl either)
     {
       if (either.myElement == null)
-        throw new InvalidCastException("The control is a Windows Forms control, not a WPF element.");
+        throw new InvalidCastException("The control is not a WPF element.");
       return either.myElement;
     }
 
     public override bool Equals(object obj)
     {
       var other = obj as EitherControl;
-      return other != null && Equals(myControl, other.myControl) && Equals(myElement, other.myElement);
+      return other != null && Equals(myControl, other.myControl) && Equals(myElement, other.myElement) && Equals(myAutomation, other.myAutomation);
     }
 
     public override int GetHashCode()
     {
-      return myControl != null ? myControl.GetHashCode() : myElement.GetHashCode();
+      return myControl != null ? myControl.GetHashCode() : myElement != null ? myElement.GetHashCode() : myAutomation.GetHashCode();
     }
 
     public override string ToString()
     {
-      return myControl != null ? myControl.ToString() : myElement.ToString();
+      return myControl != null ? myControl.ToString() : myElement != null ? myElement.ToString() : myAutomation.ToString();
     }
   }
 }

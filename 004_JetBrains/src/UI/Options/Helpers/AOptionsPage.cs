@@ -39,7 +39,7 @@ namespace JetBrains.UI.Options.Helpers
       {
         if ( Control == null )
           return null;
-        return Control.Automation;
+        return (IAutomation)Control.Automation;
       }
       set
       {

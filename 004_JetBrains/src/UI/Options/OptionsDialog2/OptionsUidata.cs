@@ -284,6 +284,15 @@ namespace JetBrains.UI.Options.OptionsDialog2
       return root;
     }
 
+    /// <summary>
+    /// Shows the settings layers ("settings files") dialog modally, through the shell's dialog
+    /// owner as the show-layers action does; the options stay open behind it.
+    /// </summary>
+    private static void ShowManageSettingsFiles([NotNull] Lifetime lifeWnd, [NotNull] Lifetime lifetime, [NotNull] OptionsModel model)
+    {
+      JetBrains.Application.PlatformObsoleteStatics.Instance.GetComponent<SettingsLayersDialogOwner>().Show(JetBrains.UI.Application.WindowUtil.Modality.Modal);
+    }
+
     private void OnBeforeCommit(
       IThreading threading, OptionsModel.BeforeCommitEventArgs args, 
       IProperty<OptionsPageInOptionsContextUidataFactory> propFactoryPagesInContext)
