@@ -61,6 +61,14 @@ namespace JetBrains.UI.RichText
       return new RichText(text);
     }
 
+    /// <summary>
+    /// The plain text; null for null.
+    /// </summary>
+    public static implicit operator string(RichText text)
+    {
+      return text == null ? null : text.Text;
+    }
+
     public static bool IsNullOrEmpty(RichText text)
     {
       return text == null || text.IsEmpty;
