@@ -90,7 +90,7 @@ namespace JetBrains.ActionManagement
     /// <param name="pattern">Can contain generic modifiers (shift, alt and KeyboardModifiers.Held.</param>
     /// <param name="modifiers">must not contain generic modifiers (only specific) and not the KeyboardModifiers.Held</param>
     /// <returns>true if modifiers matches to pattern</returns>
-    public static bool Match(KeyboardModifiers pattern, KeyboardModifiers modifiers)
+    public static bool Match(this KeyboardModifiers pattern, KeyboardModifiers modifiers)
     {
       if ((pattern & KeyboardModifiers.Alt) != 0)
       {

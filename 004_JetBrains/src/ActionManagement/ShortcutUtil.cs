@@ -94,7 +94,7 @@ namespace JetBrains.ActionManagement
 
 
     [NotNull]
-    public static string GetBindingsString([NotNull] ActionShortcut shortcut)
+    public static string GetBindingsString([NotNull] this ActionShortcut shortcut)
     {
       // Modifiers are always written in the order Control, Shift, Alt. Chords are joined with ", "
       // after each name has been mapped, so "Control+Shift+D1" becomes "Ctrl+Shift+1".

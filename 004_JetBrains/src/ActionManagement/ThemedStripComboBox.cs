@@ -46,6 +46,8 @@ namespace JetBrains.ActionManagement
 
     private class InternalCustomComboBox : ComboBox
     {
+      private ColorTheme myColorTheme;
+
       public InternalCustomComboBox(ColorTheme colorTheme)
         : base()
       {

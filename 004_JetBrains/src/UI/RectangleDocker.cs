@@ -272,7 +272,7 @@ namespace JetBrains.UI
           goto case Anchoring.Middle;
 
         case Anchoring.Right:
-          insideDisposition.Horizontal = Anchoring.Left;
+          insideDisposition.Horizontal = Anchoring.NearWithout;
           rectAnchor.X += rectAnchor.Width;
           goto case Anchoring.Middle;
 
@@ -285,7 +285,7 @@ namespace JetBrains.UI
               goto case Anchoring.Middle;
 
             case Anchoring.Bottom:
-              insideDisposition.Vertical = Anchoring.Top;
+              insideDisposition.Vertical = Anchoring.NearWithout;
               rectAnchor.Y += rectAnchor.Height;
               goto case Anchoring.Middle;
 
@@ -341,7 +341,7 @@ namespace JetBrains.UI
 
       switch (dispositionAttachment.Horizontal)
       {
-        case Anchoring.Left:
+        case Anchoring.NearWithout:
           rectCandidate.X = rectAnchor.Left - mySize.Width;
           // The room is the part of the screen on the side where the candidate is placed; a Middle
           // axis keeps the full screen extent for that axis.
@@ -374,7 +374,7 @@ namespace JetBrains.UI
 
       switch (dispositionAttachment.Vertical)
       {
-        case Anchoring.Top:
+        case Anchoring.NearWithout:
           rectCandidate.Y = rectAnchor.Top - mySize.Height;
           Rects.SetBottom(ref rectRoom, rectAnchor.Top);
           break;

@@ -12,5 +12,29 @@ namespace JetBrains.UI
     MiddleWithin = 3,
     FarWithin = 4,
     FarWithout = 5,
+
+    // The same positions under the names other callers give them: a plain side name (Near, Left,
+    // Top, West, ...) is the edge inside the anchor; Outside, TopOrLeft, Opposite and the Extreme
+    // far sides are out of it.
+    Near = NearWithin,
+    NearInside = NearWithin,
+    Left = NearWithin,
+    Top = NearWithin,
+    West = NearWithin,
+    ExtremeLeft = NearWithin,
+    ExtremeTop = NearWithin,
+    Center = MiddleWithin,
+    Middle = MiddleWithin,
+    Far = FarWithin,
+    FarInside = FarWithin,
+    Right = FarWithin,
+    Bottom = FarWithin,
+    East = FarWithin,
+    NearOutside = NearWithout,
+    TopOrLeft = NearWithout,
+    FarOutside = FarWithout,
+    Opposite = FarWithout,
+    ExtremeRight = FarWithout,
+    ExtremeBottom = FarWithout,
   }
 }

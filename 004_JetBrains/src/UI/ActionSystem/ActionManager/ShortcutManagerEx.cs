@@ -46,7 +46,7 @@ namespace JetBrains.UI.ActionSystem.ActionManager {
         if ((ks.Modifiers & KeyboardModifiers.ControlsMask) != 0) mod |= ModifierKeys.Control;
         if ((ks.Modifiers & KeyboardModifiers.ShiftMask) != 0) mod |= ModifierKeys.Shift;
         // Assumes the key values match the WPF Key enumeration.
-        return new KeyGesture((Key)ks.Key, mod, sh.ToString());
+        return new KeyGesture((System.Windows.Input.Key)ks.Key, mod, sh.ToString());
       }).ToList();
       return new InputGestureCollection(ls);
     }

@@ -19,7 +19,7 @@ namespace JetBrains.UI.ActionSystem.Actions
 
       var licenseInformation = licenseChecker.LicenseInformation.Value;
       // hide action in other modes expect permanent
-      if (licenseInformation.LicenseMode != JetBrains.Application.License.LicenseMode.Permanent)
+      if (licenseInformation.LicenseMode != JetBrains.Application.License.LicenseMode.PERMANENT_TICKET)
       {
         presentation.Visible = false;
         return false;
