@@ -15,6 +15,11 @@ namespace JetBrains.UI.Application.LicenseServerSupport
       Message = message;
     }
 
+    public static LicenseServerResult Ok(string message)
+    {
+      return new LicenseServerResult(true, message);
+    }
+
     public static LicenseServerResult Error(string message)
     {
       return new LicenseServerResult(false, message);
