@@ -1114,6 +1114,14 @@ namespace JetBrains.Util
       return default(T);
     }
 
+    /// <summary>
+    /// A sequence of the one item (null included).
+    /// </summary>
+    public static IEnumerable<T> AsEnumerableSingle<T>(this T item)
+    {
+      yield return item;
+    }
+
     /// <param name="t">Root node</param>
     /// <param name="getChildren">This function should'not use method calls, thus enumerator can throws exception via a long way</param>
     /// <typeparam name="T">Type of an element of tree</typeparam>
