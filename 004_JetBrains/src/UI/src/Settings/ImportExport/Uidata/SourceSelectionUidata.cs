@@ -87,8 +87,8 @@ namespace JetBrains.UI.src.Settings.ImportExport.Uidata
         if (model == null)
           throw new ArgumentNullException("model");
         AvailableStores = new ListEvents<AvailableStore>(lifetime, "AvailableStores");
-        var bridge = model.AvailableStores.BridgeInto(
-          lifetime, AvailableStores, (m) => new AvailableStore(m));
+        var bridge = model.AvailableStores.AvailableLayers.BridgeInto(
+          lifetime, AvailableStores, (m) => new AvailableStore(m), mappinginfo: ListBridge.MappingInfo.TwoWay);
 
         SelectedStore = new Property<object>(lifetime, "SelectedStore");
         // A layer with no wrapper maps to null. Any UI value that is not an AvailableStore, null

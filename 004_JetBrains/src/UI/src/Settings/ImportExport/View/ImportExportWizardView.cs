@@ -20,7 +20,7 @@ namespace JetBrains.UI.src.Settings.ImportExport.View
       // Every instance gets a template built by CreateTemplate, which receives the lifetime, the
       // uidata and the view.
       Control.TemplateProperty.OverrideMetadata(typeof(ImportExportWizardView),
-        new FrameworkPropertyMetadata(AvalonTemplates.SetTemplate(new ControlTemplate(), CreateTemplate)));
+        new FrameworkPropertyMetadata(AvalonTemplates.SetTemplate<ImportExportWizardUidata, ImportExportWizardView>(new ControlTemplate(), CreateTemplate)));
     }
 
 

@@ -47,7 +47,7 @@ namespace JetBrains.UI.src.Settings.ImportExport.View
 					AddChild(Create_Error().Bind(VisibilityProperty, new Binding { Converter = new BooleanToVisibilityConverter() }.Path((SourceDataFilterUidata sd) => sd.IsStateError.Value)));
 		}
 
-		static UIElement Create_Ready()
+		static FrameworkElement Create_Ready()
 		{
 			// Two-way binding: switching tabs writes the tab index back to FilteringModeIndex, and
 			// setting that value selects the tab. Index 0 is the physical storage tab and 1 the
@@ -58,7 +58,7 @@ namespace JetBrains.UI.src.Settings.ImportExport.View
 				                  .Mode(BindingMode.TwoWay));
 
 			var storageTree = new TreeListViewWithDataContext();
-			storageTree.SetTreeStyle();
+			StorageView.SetTreeStyle(storageTree);
 			// The binding path goes through LoadedFromSource.Value, so while no source has loaded
 			// the path does not resolve and the tree shows no items; the ready panel is hidden
 			// then anyway.
@@ -85,7 +85,7 @@ namespace JetBrains.UI.src.Settings.ImportExport.View
 				});
 
 			var schemaTree = new TreeListViewWithDataContext();
-			schemaTree.SetSchemaNodesTreeStyle();
+			SettingsSchemaView.SetSchemaNodesTreeStyle(schemaTree);
 			schemaTree.Bind(TreeListView.ItemsSourceProperty,
 			                new Binding().Path((SourceDataFilterUidata sd) => sd.LoadedFromSource.Value.SchemaTreeNodeFactory.RootNodes));
 
@@ -108,13 +108,13 @@ namespace JetBrains.UI.src.Settings.ImportExport.View
 					AddRowChild("*", tabControl);
 		}
 
-		static UIElement Create_Busy()
+		static FrameworkElement Create_Busy()
 		{
 			return new TextBlock { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
 				.Append("Loading data from the selected source, please wait …");
 		}
 
-		static UIElement Create_Error()
+		static FrameworkElement Create_Error()
 		{
 			// The message row and the details expander both render the same Error value, once as
 			// the short message and once as the full text.

@@ -32,7 +32,7 @@ namespace JetBrains.UI.src.Settings.ImportExport.View
       Child = grid;
     }
 
-    private static UIElement Create_Ready()
+    private static FrameworkElement Create_Ready()
     {
       var grid = new Grid();
       grid.AddRowChild(null,
@@ -43,7 +43,7 @@ namespace JetBrains.UI.src.Settings.ImportExport.View
       return grid;
     }
 
-    private static UIElement Create_Busy()
+    private static FrameworkElement Create_Busy()
     {
       return new TextBlock {
         HorizontalAlignment = HorizontalAlignment.Center, 
@@ -55,7 +55,7 @@ namespace JetBrains.UI.src.Settings.ImportExport.View
     /// Error panel: a heading, the short exception message, a hint to go back, and an expandable
     /// full rendering of the exception.
     /// </summary>
-    private static UIElement Create_Error()
+    private static FrameworkElement Create_Error()
     {
                     var grid = new Grid();
                     grid.AddRowChild(null, 
