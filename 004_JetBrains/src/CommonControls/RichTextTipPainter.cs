@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using JetBrains.Annotations;
 using JetBrains.DataFlow;
 using JetBrains.UI;
+using JetBrains.UI.Components.Theming;
 using JetBrains.UI.RichText;
 using JetBrains.Util;
 
@@ -21,7 +22,7 @@ namespace JetBrains.CommonControls
     private readonly IProperty<RichTextBlock> myRichTextBlock = new Property<RichTextBlock>("RichTextBlock", new RichTextBlock());
 
     [NotNull]
-    private readonly IProperty<RenderParams> myRenderParams = new Property<RenderParams>("RenderParams", RenderParams.Empty);
+    private readonly IProperty<RenderParams> myRenderParams = new Property<RenderParams>("RenderParams", JetBrains.UI.RenderParams.Empty);
 
     private Rectangle myBounds;
     private readonly SimpleSignal myGottenDirty = new SimpleSignal("GottenDirty");
@@ -40,8 +41,28 @@ namespace JetBrains.CommonControls
     }
 
     public RichTextTipPainter([NotNull] string text)
-      : this(new RichTextBlock(text), RenderParams.Empty)
+      : this(new RichTextBlock(text), JetBrains.UI.RenderParams.Empty)
     {
+    }
+
+    public RichTextTipPainter([NotNull] RichTextBlock richtextblock)
+      : this(richtextblock, JetBrains.UI.RenderParams.Empty)
+    {
+    }
+
+    /// <summary>
+    /// The text takes the tooltip colour of the theme current at creation.
+    /// </summary>
+    public RichTextTipPainter([NotNull] RichTextBlock richtextblock, [NotNull] IColorThemeManager themeManager)
+      : this(richtextblock, CreateRenderParams(themeManager))
+    {
+    }
+
+    [NotNull]
+    private static RenderParams CreateRenderParams([NotNull] IColorThemeManager themeManager)
+    {
+      if (themeManager == null) throw new ArgumentNullException("themeManager");
+      return new RenderParams { NeutralForegroundColor = themeManager.GetCurrentColorTheme().GetGDIColor(ThemeColor.TooltipForeground) };
     }
 
     [NotNull]

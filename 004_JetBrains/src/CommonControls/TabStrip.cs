@@ -246,7 +246,7 @@ namespace JetBrains.CommonControls
         // Hit-tests at 96 dpi to match the 96-dpi close bitmap used in layout.
         var hitTest = PresentableItemRenderer.HitTest(graphics.Graphics, point, drawingRectangle, page.Page, renderParams, myThemedIconManager, out hitRectangle, RasterizationResolution.DeviceIndependent96dpi);
         var image = hitTest as PresentableItemImage;
-        if (image != null && !string.IsNullOrEmpty(image.ToolTipText))
+        if (image != null && !RichText.IsNullOrEmpty(image.ToolTipText))
           return new TooltipInfo(image.ToolTipText, hitRectangle);
 
         var richText = hitTest as RichText;

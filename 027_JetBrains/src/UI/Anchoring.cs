@@ -25,6 +25,7 @@ namespace JetBrains.UI
     ExtremeTop = NearWithin,
     Center = MiddleWithin,
     Middle = MiddleWithin,
+    MIDDLE = MiddleWithin,
     Far = FarWithin,
     FarInside = FarWithin,
     Right = FarWithin,

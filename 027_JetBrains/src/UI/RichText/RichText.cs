@@ -64,7 +64,7 @@ namespace JetBrains.UI.RichText
     /// <summary>
     /// The plain text; null for null.
     /// </summary>
-    public static implicit operator string(RichText text)
+    public static explicit operator string(RichText text)
     {
       return text == null ? null : text.Text;
     }
@@ -215,7 +215,7 @@ namespace JetBrains.UI.RichText
 
     /// <summary>
     /// Paints the text on one line from the top-left corner of the rectangle, clipped to it; each run in its own style, with the
-    /// render parameters' override colours taking precedence over the run's and its neutral colours standing in for missing ones.
+    /// render parameters' override colours taking precedence over the run's and the neutral foreground standing in for a missing one.
     /// </summary>
     public void Draw(Graphics g, Rectangle rect, RenderParams renderParams)
     {
@@ -254,7 +254,7 @@ namespace JetBrains.UI.RichText
       Size size = MeasurePart(g, renderParams, part.Text, style);
       var bounds = new Rectangle(location, new Size(size.Width, height));
 
-      Color background = FirstColor(renderParams.OverrideBackgroundColor, style.BackgroundColor, renderParams.NeutralBackgroundColor);
+      Color background = FirstColor(renderParams.OverrideBackgroundColor, style.BackgroundColor, Color.Empty);
       if (!background.IsEmpty)
       {
         using (var brush = new SolidBrush(background))
