@@ -297,6 +297,7 @@ namespace JetBrains.Application.ExceptionReport
     {
         NewIssue, 
         Comment, 
+        Unspecified, 
     }
 
     // JetBrains.Application.ExceptionReport.ExceptionSubmissionStatus

@@ -338,7 +338,7 @@ namespace JetBrains.Application.ExceptionReport
         exception.ServerActionProperty.Value =
           ExceptionSubmissionResult.CreateSuccess(issueID,
                                                   string.Format(foundExisting ? "Updated issue {0}" : "Created issue {0}", issueID),
-                                                  foundExisting ? ExceptionSubmissionAction.UpdatedExistingIssue : ExceptionSubmissionAction.FiledNewIssue,
+                                                  foundExisting ? ExceptionSubmissionAction.Comment : ExceptionSubmissionAction.NewIssue,
                                                   new Uri(myJiraUrl + "/browse/" + issueID));
       }
       catch (Exception e)
@@ -376,11 +376,11 @@ namespace JetBrains.Application.ExceptionReport
           () => jiraService.BeginLogin(loginInformation.UserName,
                                        loginInformation.Password, null, null),
           ar => jiraService.EndLogin(ar), () => false, TimeSpan.FromSeconds(10));
-        return CredentialsVerificationResult.Success;
+        return CredentialsVerificationResult.Ok;
       }
       catch (Exception)
       {
-        return CredentialsVerificationResult.UserDoesNotExist;
+        return CredentialsVerificationResult.UserNameProblem;
       }
     }
 

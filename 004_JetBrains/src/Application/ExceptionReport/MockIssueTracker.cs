@@ -25,7 +25,7 @@ namespace JetBrains.Application.ExceptionReport
         // Two submits can get the same id, since the range is only 100 values.
         int r = new Random().Next(100);
         exception.ServerActionProperty.Value = ExceptionSubmissionResult.CreateSuccess(
-          string.Format("MOCK-{0}", r), "Created issue", ExceptionSubmissionAction.Created,
+          string.Format("MOCK-{0}", r), "Created issue", ExceptionSubmissionAction.NewIssue,
           new Uri(string.Format("http://localhost/issues/MOCK-{0}", r)));
       } else
         exception.ServerActionProperty.Value = ExceptionSubmissionResult.CreateLoginProblem("Could not login");
@@ -41,7 +41,7 @@ namespace JetBrains.Application.ExceptionReport
     public CredentialsVerificationResult VerifyCredentials(LoginInformation loginInformation, IWebProxy proxy)
     {
       // Every login passes, without checking anything.
-      return CredentialsVerificationResult.Verified;
+      return CredentialsVerificationResult.Ok;
     }
   }
 }

@@ -3,7 +3,6 @@ using JetBrains.Application.Configuration.Upgrade;
 using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.Upgrade;
-using JetBrains.Application.Settings.WellKnownRootKeys;
 using JetBrains.DataFlow;
 using JetBrains.Util;
 

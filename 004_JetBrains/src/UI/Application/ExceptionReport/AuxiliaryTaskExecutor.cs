@@ -9,6 +9,7 @@ namespace JetBrains.UI.Application.ExceptionReport
   using JetBrains.Annotations;
   using JetBrains.Application.Progress;
   using JetBrains.UI.Application.Progress;
+  using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 
   public class AuxiliaryTaskExecutor : ITaskExecutor, IDisposable
   {

@@ -12,7 +12,7 @@ using JetBrains.Extension;
 using JetBrains.Interop.WinApi;
 using JetBrains.UI.Icons;
 using JetBrains.UI.PopupWindowManager;
-using JetBrains.UI.Resources.CommonThemedIcons;
+using static JetBrains.UI.Resources.CommonThemedIcons;
 using JetBrains.Util;
 using JetBrains.Util.Special;
 

@@ -166,7 +166,7 @@ namespace JetBrains.UI.Application.ExceptionReport
                 mySubmitInfoControl.Visible = true;
 
                 // AFTER SubmitException call, cause we need to know the SubmissionStatus
-                topPanel.Enabled = submitButton.Enabled = Exception.ServerActionProperty.Value == null || Exception.ServerActionProperty.Value.Status != ExceptionSubmissionStatus.Complete;
+                topPanel.Enabled = submitButton.Enabled = Exception.ServerActionProperty.Value == null || Exception.ServerActionProperty.Value.Status != ExceptionSubmissionStatus.Success;
               }
               catch(Exception ex)
               {
@@ -254,7 +254,7 @@ namespace JetBrains.UI.Application.ExceptionReport
 
           // The exception is only marked as submitted when the tracker reports a Complete server
           // action; any other status leaves it as it was, so it can be submitted again.
-          if (Exception.ServerActionProperty.Value != null && Exception.ServerActionProperty.Value.Status == ExceptionSubmissionStatus.Complete)
+          if (Exception.ServerActionProperty.Value != null && Exception.ServerActionProperty.Value.Status == ExceptionSubmissionStatus.Success)
             Exception.StatusProperty.Value = ExceptionDataStatus.Submited;
         });
     }

@@ -125,8 +125,8 @@ namespace JetBrains.UI.Application.ExceptionReport
                 }
                 else
                 {
-                  var createdIssues = actions.Where(sa => sa.Action == ExceptionSubmissionAction.Created).ToArray();
-                  var commentedIssues = actions.Where(sa => sa.Action == ExceptionSubmissionAction.Commented).ToArray();
+                  var createdIssues = actions.Where(sa => sa.Action == ExceptionSubmissionAction.NewIssue).ToArray();
+                  var commentedIssues = actions.Where(sa => sa.Action == ExceptionSubmissionAction.Comment).ToArray();
                   // Adds the plural "s" only for counts above one, e.g. 1 gives "issue", 3 gives
                   // "issues".
                   string cs = createdIssues.Length > 1 ? "s" : string.Empty;

@@ -13,7 +13,6 @@ using JetBrains.Application.ExceptionReport;
 using JetBrains.Application.FileSystemTracker;
 using JetBrains.Application.Progress;
 using JetBrains.Application.Settings;
-using JetBrains.ComponentModel;
 using JetBrains.DataFlow;
 using JetBrains.UI.Application.Progress;
 using JetBrains.UI.CommonControls;
@@ -23,7 +22,6 @@ using JetBrains.UI.PopupWindowManager;
 using JetBrains.UI.StatusBar;
 using JetBrains.Util;
 using JetBrains.Util.Special;
-using JetBrains.Util.Logging;
 using JetBrains.UI;
 using JetBrains.Threading;
 
@@ -306,7 +304,7 @@ namespace JetBrains.UI.Application.ExceptionReport
                        {
                          // Only exceptions that the server accepted are counted and announced.
                          // Failed ones stay out of the popup and the signal.
-                         List<ExceptionData> submitted = datas.Where(d => (d != null) && (d.ServerActionProperty.Value != null) && d.ServerActionProperty.Value.Status == ExceptionSubmissionStatus.Ok).ToList();
+                         List<ExceptionData> submitted = datas.Where(d => (d != null) && (d.ServerActionProperty.Value != null) && d.ServerActionProperty.Value.Status == ExceptionSubmissionStatus.Success).ToList();
                          myLifetime.AddDispose( new ExceptionNotifierPopupWindow(this, myProduct, myMainWindow, myIsApplicationActiveState, myWindowsMessageHookManager, myPopupWindowManager, submitted, myIconman));
                          ExceptionsSubmittedSignal.Fire(submitted);
                          myStatusBarIndicator.SetSubmissionSuccessfulState(submitted.Count);
@@ -419,7 +417,7 @@ namespace JetBrains.UI.Application.ExceptionReport
                                                              // The progress display is ended before the lifetime
                                                              // check, so it never stays visible after shutdown.
                                                              lifetimeDefinition.Terminate();
-                                                             List<ExceptionData> submitted = datas.Where(d => (d != null) && (d.ServerActionProperty.Value != null) && d.ServerActionProperty.Value.Status == ExceptionSubmissionStatus.Ok).ToList();
+                                                             List<ExceptionData> submitted = datas.Where(d => (d != null) && (d.ServerActionProperty.Value != null) && d.ServerActionProperty.Value.Status == ExceptionSubmissionStatus.Success).ToList();
 
                                                              // If the component has shut down, the popup, signal
                                                              // and caller continuation are all skipped. The
@@ -462,7 +460,7 @@ namespace JetBrains.UI.Application.ExceptionReport
                                                // SubmissionInProgress, which is not one of the
                                                // pending states, so the automatic check will not
                                                // retry it.
-                                               if (exceptionData.ServerActionProperty.Value != null && exceptionData.ServerActionProperty.Value.Status == ExceptionSubmissionStatus.Ok)
+                                               if (exceptionData.ServerActionProperty.Value != null && exceptionData.ServerActionProperty.Value.Status == ExceptionSubmissionStatus.Success)
                                                  exceptionData.StatusProperty.Value = exceptionData.StatusProperty.Value == ExceptionDataStatus.Muted ? ExceptionDataStatus.SubmittedMuted : ExceptionDataStatus.Submited;
                                              }
 

@@ -139,19 +139,19 @@ namespace JetBrains.UI.Application.ExceptionReport
     {
       switch (result)
       {
-        case CredentialsVerificationResult.Success:
+        case CredentialsVerificationResult.Ok:
           ShowVerificationSuccess();
           break;
-        case CredentialsVerificationResult.UserNameNotCorrect:
+        case CredentialsVerificationResult.UserNameProblem:
           ShowVerificationProblem("User name is not correct", myIconSet.Error, myUserNameBackPanel);
           break;
-        case CredentialsVerificationResult.PasswordIsNotCorrect:
+        case CredentialsVerificationResult.PasswordProblem:
           ShowVerificationProblem("Password is not correct", myIconSet.Error, myPasswordBackPanel);
           break;
-        case CredentialsVerificationResult.EitherUserNameOrPasswordIsNotCorrect:
+        case CredentialsVerificationResult.UserNameOrPasswordProblem:
           ShowVerificationProblem("Either user name or password is not correct", myIconSet.Error);
           break;
-        case CredentialsVerificationResult.FailedToVerifyCredentials:
+        case CredentialsVerificationResult.OtherProblem:
           ShowVerificationProblem("Failed to verify credentials", myIconSet.Error);
           break;
         default:

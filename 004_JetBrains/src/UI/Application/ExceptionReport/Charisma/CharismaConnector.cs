@@ -11,7 +11,6 @@ using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.ExceptionReport;
 using JetBrains.Application.Progress;
-using JetBrains.IDE;
 using JetBrains.Util;
 using JetBrains.Application.XmlRpc;
 
@@ -199,7 +198,7 @@ namespace JetBrains.UI.Application.ExceptionReport.Charisma
         // the failure branch below is a fallback.
         if(commentResult.First.StatusCode == HttpStatusCode.OK)
         {
-          exception.ServerActionProperty.Value = ExceptionSubmissionResult.CreateSuccess(duplictingChat, "Added comment to {0}".FormatEx(duplictingChat), ExceptionSubmissionAction.Commented, new Uri(myGotoIssue + duplictingChat));
+          exception.ServerActionProperty.Value = ExceptionSubmissionResult.CreateSuccess(duplictingChat, "Added comment to {0}".FormatEx(duplictingChat), ExceptionSubmissionAction.Comment, new Uri(myGotoIssue + duplictingChat));
           return;
         }
 
@@ -240,7 +239,7 @@ namespace JetBrains.UI.Application.ExceptionReport.Charisma
         exception.ServerActionProperty.Value = ExceptionSubmissionResult.CreateConnectionProblem("Failed to post issue");
         return;
       }
-      exception.ServerActionProperty.Value = ExceptionSubmissionResult.CreateSuccess(nodeForTest.Value, "Created issue {0}".FormatEx(nodeForTest.Value), ExceptionSubmissionAction.New,
+      exception.ServerActionProperty.Value = ExceptionSubmissionResult.CreateSuccess(nodeForTest.Value, "Created issue {0}".FormatEx(nodeForTest.Value), ExceptionSubmissionAction.NewIssue,
                                                                                      new Uri(myGotoIssue + nodeForTest.Value));
     }
 
@@ -258,10 +257,10 @@ namespace JetBrains.UI.Application.ExceptionReport.Charisma
       }
       catch
       {
-        return CredentialsVerificationResult.Failure;
+        return CredentialsVerificationResult.OtherProblem;
       }
 
-      return CredentialsVerificationResult.Success;
+      return CredentialsVerificationResult.Ok;
     }
 
     private static void CheckLogin(Pair<HttpWebResponse, string> responce)

@@ -6,7 +6,6 @@ using JetBrains.Application;
 using JetBrains.Application.ExceptionReport;
 using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Progress;
-using JetBrains.IDE;
 using JetBrains.Util;
 
 namespace JetBrains.UI.Application.ExceptionReport.Charisma

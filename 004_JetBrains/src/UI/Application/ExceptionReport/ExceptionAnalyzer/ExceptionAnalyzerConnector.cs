@@ -252,7 +252,7 @@ namespace JetBrains.UI.Application.ExceptionReport.ExceptionAnalyzer
           }, () => false, TimeSpan.FromSeconds(10));
         if (string.IsNullOrEmpty(result))
         {
-          return CredentialsVerificationResult.ServiceUnavailable;
+          return CredentialsVerificationResult.OtherProblem;
         }
         // The server's reply must be the exact name of a CredentialsVerificationResult member;
         // anything else throws and ends up as ServiceUnavailable.
@@ -262,7 +262,7 @@ namespace JetBrains.UI.Application.ExceptionReport.ExceptionAnalyzer
       {
         Logger.LogExceptionSilently(ex);
       }
-      return CredentialsVerificationResult.ServiceUnavailable;
+      return CredentialsVerificationResult.OtherProblem;
     }
 
     private string ExtractErrorMessage(Exception ex)

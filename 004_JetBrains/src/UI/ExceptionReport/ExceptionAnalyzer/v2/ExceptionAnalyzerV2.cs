@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
-using JetBrains.Util.Conditions;
 using JetBrains.Application;
 using JetBrains.Application.ExceptionReport;
 using JetBrains.DataFlow;
