@@ -599,7 +599,7 @@ namespace JetBrains.VsIntegration.DocumentModel
       // Our document is rewritten only when its text actually differs.
       if (myVsDocument.GetText() != newText)
       {
-        myVsDocument.ExpectCallbacksFromUnderlyingStore (() => myVsDocument.HandleExternalDocumentChange (new DocumentChange (myVsDocument, 0, myVsDocument.GetTextLength(), newText, myVsDocument.LastModificationStamp, TextModificationSide.NotSpecified), false, TimeStamp.NextValue));
+        myVsDocument.ExpectCallbacksFromUnderlyingStore (() => myVsDocument.HandleExternalChange (new DocumentChange (myVsDocument, 0, myVsDocument.GetTextLength(), newText, myVsDocument.LastModificationStamp, TextModificationSide.NotSpecified), TimeStamp.NextValue, false));
       }
       // ReSharper restore PossibleMultipleEnumeration
     }

@@ -80,7 +80,7 @@ namespace JetBrains.VsIntegration.Whidbey.DocumentModel
       {
         // Edits are applied as an external change under the write lock, stamped against the
         // document's last modification stamp.
-        myDocumentBase.HandleExternalChange(new DocumentChange((IDocument)myDocumentBase,  range.StartOffset, range.Length, newText, myDocumentBase.LastModificationStamp,  TextModificationSide.NONE), TimeStamp.NextValue, true);
+        myDocumentBase.HandleExternalChange(new DocumentChange((IDocument)myDocumentBase,  range.StartOffset, range.Length, newText, myDocumentBase.LastModificationStamp,  TextModificationSide.NotSpecified), TimeStamp.NextValue, true);
       }
     }
 

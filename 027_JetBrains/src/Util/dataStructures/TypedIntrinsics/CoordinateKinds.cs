@@ -1,23 +1,8 @@
 namespace JetBrains.Util.dataStructures.TypedIntrinsics
 {
-  // The kinds of line and column numbers, used only as the type parameter of Int32<TType> so that
-  // document and text-control coordinates cannot be mixed up; never instantiated.
-
-  /// <summary>A line number in a document.</summary>
-  public sealed class DocLine
-  {
-    private DocLine()
-    {
-    }
-  }
-
-  /// <summary>A column number in a document line.</summary>
-  public sealed class DocColumn
-  {
-    private DocColumn()
-    {
-    }
-  }
+  // The kinds of text-control line and column numbers, used only as the type parameter of
+  // Int32<TType> so that they cannot be mixed up with document coordinates (DocLine and DocColumn,
+  // in JetBrains.DocumentModel); never instantiated.
 
   /// <summary>A visual line number in a text control (folding and wrapping applied).</summary>
   public sealed class TextControlLine
