@@ -981,7 +981,7 @@ namespace JetBrains.Util
         }
 
         [NotNull, Pure]
-        public static string ToStringWithLeading(int value, int maxvalue, CultureInfo culture)
+        public static string ToStringWithLeading(this int value, int maxvalue, CultureInfo culture)
         {
             if (value >= maxvalue)
             {

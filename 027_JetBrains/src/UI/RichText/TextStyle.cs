@@ -35,6 +35,14 @@ namespace JetBrains.UI.RichText
     {
     }
 
+    /// <summary>
+    /// A regular style in the given text colour.
+    /// </summary>
+    public static TextStyle FromForeColor(Color foregroundColor)
+    {
+      return new TextStyle(FontStyle.Regular, foregroundColor);
+    }
+
     public TextStyle(FontStyle fontStyle, Color foregroundColor, Color backgroundColor, EffectStyle effect, Color effectColor)
     {
       myFontStyle = fontStyle;
