@@ -19,6 +19,7 @@ namespace JetBrains.UI
     Near = NearWithin,
     NearInside = NearWithin,
     Left = NearWithin,
+    LEFT = NearWithin,
     Top = NearWithin,
     West = NearWithin,
     ExtremeLeft = NearWithin,
@@ -33,8 +34,10 @@ namespace JetBrains.UI
     East = FarWithin,
     NearOutside = NearWithout,
     TopOrLeft = NearWithout,
+    BEFORE = NearWithout,
     FarOutside = FarWithout,
     Opposite = FarWithout,
+    AFTER = FarWithout,
     ExtremeRight = FarWithout,
     ExtremeBottom = FarWithout,
   }
