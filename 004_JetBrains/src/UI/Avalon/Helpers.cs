@@ -34,7 +34,7 @@ namespace JetBrains.UI.Avalon
           throw new ArgumentOutOfRangeException("action");
         }
       
-      if (!Interop.Helpers.CanGlassify(handle))
+      if (!UI.Interop.Helpers.CanGlassify(handle))
       {
         return false;
       }

@@ -80,7 +80,7 @@ namespace JetBrains.UI.Avalon
         var lifetimeId = GetPersistenceId(window) + "-TrackSizeLifetime";
         var trackingLifetime = (ObsoleteLifetimeAndDefinitionAtTheSameTime)Lifetimes.Define(EternalLifetime.Instance, lifetimeId).EnsureEverTerminated_FreeThreaded(lifetimeId);
 
-        var biStore = settingsStore.BindToContextLive(trackingLifetime, ContextRange.ApplicationWide, BindToContextFlags.Default);
+        var biStore = settingsStore.BindToContextLive(trackingLifetime, ContextRange.ApplicationWide, BindToContextFlags.Normal);
 
         // The order Top, Left, Width, Height fixes the layout of the stored string, such as
         // "100;200;800;600", which RestoreSize reads back by position.

@@ -49,7 +49,7 @@ namespace JetBrains.UI.CrossFramework
                 var lt = ltdef;
 
                 #region Create BitmapInfo
-                var bminfo = new Interop.WinApi.Declarations.Structures.BITMAPINFO();
+                var bminfo = new JetBrains.Interop.WinApi.Declarations.Structures.BITMAPINFO();
                 bminfo.bmiColors = null;
                 bminfo.bmiHeader.biSize = (uint)Marshal.SizeOf(bminfo.bmiHeader);
                 bminfo.bmiHeader.biWidth = +cx;
@@ -166,7 +166,7 @@ namespace JetBrains.UI.CrossFramework
             try
             {
                 hdcBack = Gdi32Dll.CreateCompatibleDC(null);
-                var bminfo = new Interop.WinApi.Declarations.Structures.BITMAPINFOHEADER
+                var bminfo = new JetBrains.Interop.WinApi.Declarations.Structures.BITMAPINFOHEADER
                 {
                     biWidth = 32,
                     biHeight = 32,
@@ -180,7 +180,7 @@ namespace JetBrains.UI.CrossFramework
                     biClrImportant = 0,
                 };
                 bminfo.biSize = (uint)Marshal.SizeOf(bminfo);
-                var bmpinfo = new Interop.WinApi.Declarations.Structures.BITMAPINFO { bmiHeader = bminfo };
+                var bmpinfo = new JetBrains.Interop.WinApi.Declarations.Structures.BITMAPINFO { bmiHeader = bminfo };
                 void* pvBits;
                 // A null DC with usage 0 means DIB_RGB_COLORS with no palette DC.
                 hbmpBack = Gdi32Dll.CreateDIBSection(null, &bmpinfo, 0, &pvBits, null, 0);
@@ -224,7 +224,7 @@ namespace JetBrains.UI.CrossFramework
             {
                 var lt = ltdef;
                 #region Create BitmapInfo
-                var bminfo = new Interop.WinApi.Declarations.Structures.BITMAPINFO();
+                var bminfo = new JetBrains.Interop.WinApi.Declarations.Structures.BITMAPINFO();
                 bminfo.bmiColors = null;
                 bminfo.bmiHeader.biSize = (uint)Marshal.SizeOf(bminfo.bmiHeader);
                 bminfo.bmiHeader.biWidth = +cx;
@@ -247,7 +247,7 @@ namespace JetBrains.UI.CrossFramework
                     throw new Win32Exception("Getting screen-compatible DC FAIL.");
                 void* hbmpBack = null; void* pBitsBack = null;
                 void** ppBitsBack = &pBitsBack;
-                Interop.WinApi.Declarations.Structures.BITMAPINFO* pbmpinfo = &bminfo;
+                JetBrains.Interop.WinApi.Declarations.Structures.BITMAPINFO* pbmpinfo = &bminfo;
                 // pBitsBack receives the DIB section's own pixel memory. It stays valid only until
                 // the release step deletes the bitmap, so the read below must happen inside this
                 // using block.

@@ -88,7 +88,7 @@ namespace JetBrains.UI.CrossFramework
                 var lt = ltdef;
 
                 #region Create BitmapInfo
-                var bminfo = new Interop.WinApi.Declarations.Structures.BITMAPINFO();
+                var bminfo = new JetBrains.Interop.WinApi.Declarations.Structures.BITMAPINFO();
                 bminfo.bmiColors = null;
                 bminfo.bmiHeader.biSize = (uint)Marshal.SizeOf(bminfo.bmiHeader);
                 bminfo.bmiHeader.biWidth = +cx;
@@ -100,21 +100,21 @@ namespace JetBrains.UI.CrossFramework
 
                 #region Create DC and back bitmap
                 void* hdcScreen = null;
-                lt.AddBracket(() => { hdcScreen = Interop.WinApi.Gdi32Dll.CreateDCW("DISPLAY", null, null, null); }, () => { Interop.WinApi.Gdi32Dll.DeleteDC(hdcScreen); });
+                lt.AddBracket(() => { hdcScreen = JetBrains.Interop.WinApi.Gdi32Dll.CreateDCW("DISPLAY", null, null, null); }, () => { JetBrains.Interop.WinApi.Gdi32Dll.DeleteDC(hdcScreen); });
                 if (hdcScreen == null)
                     throw new Win32Exception("Getting DISPLAY DC FAIL.");
                 void* hdcBack = null;
-                lt.AddBracket(() => { hdcBack = Interop.WinApi.Gdi32Dll.CreateCompatibleDC(hdcScreen); }, () => { Interop.WinApi.Gdi32Dll.DeleteDC(hdcBack); });
+                lt.AddBracket(() => { hdcBack = JetBrains.Interop.WinApi.Gdi32Dll.CreateCompatibleDC(hdcScreen); }, () => { JetBrains.Interop.WinApi.Gdi32Dll.DeleteDC(hdcBack); });
                 if (hdcBack == null)
                     throw new Win32Exception("Getting screen-compatible DC FAIL.");
                 void* hbmpBack = null; void* pBitsBack = null;
                 void** ppBitsBack = &pBitsBack;
-                Interop.WinApi.Declarations.Structures.BITMAPINFO* pbmpinfo = &bminfo;
-                lt.AddBracket(() => { hbmpBack = Interop.WinApi.Gdi32Dll.CreateDIBSection(hdcBack, pbmpinfo, 0, ppBitsBack, null, 0); }, () => { Interop.WinApi.Gdi32Dll.DeleteObject(hbmpBack); });
+                JetBrains.Interop.WinApi.Declarations.Structures.BITMAPINFO* pbmpinfo = &bminfo;
+                lt.AddBracket(() => { hbmpBack = JetBrains.Interop.WinApi.Gdi32Dll.CreateDIBSection(hdcBack, pbmpinfo, 0, ppBitsBack, null, 0); }, () => { JetBrains.Interop.WinApi.Gdi32Dll.DeleteObject(hbmpBack); });
                 if (hbmpBack == null)
                     throw new Win32Exception("The back bitmap DIB Section could not be created.");
                 void* hbmpBackOld = null;
-                lt.AddBracket(() => { hbmpBackOld = Interop.WinApi.Gdi32Dll.SelectObject(hdcBack, hbmpBack); }, () => Interop.WinApi.Gdi32Dll.SelectObject(hdcBack, hbmpBackOld));
+                lt.AddBracket(() => { hbmpBackOld = JetBrains.Interop.WinApi.Gdi32Dll.SelectObject(hdcBack, hbmpBack); }, () => JetBrains.Interop.WinApi.Gdi32Dll.SelectObject(hdcBack, hbmpBackOld));
                 if (hbmpBackOld == null)
                     throw new Win32Exception("The back bitmap could not be selected in to the DC.");
                 #endregion
@@ -127,7 +127,7 @@ namespace JetBrains.UI.CrossFramework
                         FRender(g);
                         g.Flush(FlushIntention.Flush);
                     }
-                    Interop.WinApi.Gdi32Dll.GdiFlush();
+                    JetBrains.Interop.WinApi.Gdi32Dll.GdiFlush();
                     #endregion
                 }
 

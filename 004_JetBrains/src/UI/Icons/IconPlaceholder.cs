@@ -61,8 +61,8 @@ namespace JetBrains.UI.Icons
 
           foreach (var rc in warCrosses)
           {
-            gr.DrawLine(Pens.Red, Rects.Collapse(rc, new Anchoring2D(Anchoring.NearInside, Anchoring.NearInside)), Rects.Collapse(rc, new Anchoring2D(Anchoring.FarInside, Anchoring.FarInside)));
-            gr.DrawLine(Pens.Red, Rects.Collapse(rc, new Anchoring2D(Anchoring.NearInside, Anchoring.FarInside)), Rects.Collapse(rc, new Anchoring2D(Anchoring.FarInside, Anchoring.NearInside)));
+            gr.DrawLine(Pens.Red, Rects.Collapse(rc, new Anchoring2D(Anchoring.NearWithin, Anchoring.NearWithin)), Rects.Collapse(rc, new Anchoring2D(Anchoring.FarWithin, Anchoring.FarWithin)));
+            gr.DrawLine(Pens.Red, Rects.Collapse(rc, new Anchoring2D(Anchoring.NearWithin, Anchoring.FarWithin)), Rects.Collapse(rc, new Anchoring2D(Anchoring.FarWithin, Anchoring.NearWithin)));
           }
         }
 
@@ -100,8 +100,8 @@ namespace JetBrains.UI.Icons
 
         var rcCross = Rects.AlignCenter(new Size(5, 5), rcPlate);
         var pg = new PathGeometry();
-        pg.Figures.Add(new PathFigure(Rects.Collapse(rcCross, new Anchoring2D(Anchoring.NearInside, Anchoring.NearInside)), new[] { new LineSegment(Rects.Collapse(rcCross, new Anchoring2D(Anchoring.FarInside, Anchoring.FarInside)), true) }, false));
-        pg.Figures.Add(new PathFigure(Rects.Collapse(rcCross, new Anchoring2D(Anchoring.NearInside, Anchoring.FarInside)), new[] { new LineSegment(Rects.Collapse(rcCross, new Anchoring2D(Anchoring.FarInside, Anchoring.NearInside)), true) }, false));
+        pg.Figures.Add(new PathFigure(Rects.Collapse(rcCross, new Anchoring2D(Anchoring.NearWithin, Anchoring.NearWithin)), new[] { new LineSegment(Rects.Collapse(rcCross, new Anchoring2D(Anchoring.FarWithin, Anchoring.FarWithin)), true) }, false));
+        pg.Figures.Add(new PathFigure(Rects.Collapse(rcCross, new Anchoring2D(Anchoring.NearWithin, Anchoring.FarWithin)), new[] { new LineSegment(Rects.Collapse(rcCross, new Anchoring2D(Anchoring.FarWithin, Anchoring.NearWithin)), true) }, false));
         // A two-unit pen gives the same cross thickness as the doubled lines in the bitmap
         // version.
         dg.Children.Add(new GeometryDrawing(null, new Pen(Brushes.Red, 2), pg));

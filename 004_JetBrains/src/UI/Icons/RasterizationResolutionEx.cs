@@ -11,7 +11,7 @@ namespace JetBrains.UI.Icons
       // current screen DPI.
       switch( thіs )
       {
-        case RasterizationResolution.DeviceIndependent:
+        case RasterizationResolution.DeviceIndependent96dpi:
           return DpiResolution.DeviceIndependent96Dpi;
         default:
           return DpiResolution.CurrentScreenDpi;

@@ -123,7 +123,13 @@ namespace JetBrains.UI.Icons
 
       // Sets the binding directly, for use from code where no markup service provider exists; the
       // at-most-one-property rule still applies.
-      elemTarget.SetValue(propTarget, ProvideValue(iconid, elemTarget, propTarget, serviceProvider));
+      // Without a service provider the binding comes back as is, and is set as a binding.
+      object value = ProvideValue(iconid, elemTarget, propTarget, serviceProvider);
+      var binding = value as BindingBase;
+      if (binding != null)
+        elemTarget.SetBinding(propTarget, binding);
+      else
+        elemTarget.SetValue(propTarget, value);
     }
   }
 }

@@ -21,7 +21,7 @@ namespace JetBrains.UI.Wpf
       if (platformResourceDictionary == null)
         throw new ArgumentNullException("platformResourceDictionary");
 
-      Application application = AvalonEx.GetCurrentApplicationOrCreate();
+      System.Windows.Application application = AvalonEx.GetCurrentApplicationOrCreate();
       ResourceDictionary mergedDictionaries = application.Resources;
       // The same platform instance is merged here and by PlatformResourcesBehavior, so both paths
       // resolve identical resources.

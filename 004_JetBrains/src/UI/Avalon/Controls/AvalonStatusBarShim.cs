@@ -437,10 +437,10 @@ namespace JetBrains.UI.Avalon.Controls
               {
                 // Create a popup window context which docks the menu to the indicator
                 var anchorings = new[] {
-                  new Anchoring2D(Anchoring.Near, Anchoring.Near),
-                  new Anchoring2D(Anchoring.Far, Anchoring.Near),
-                  new Anchoring2D(Anchoring.Near, Anchoring.Far),
-                  new Anchoring2D(Anchoring.Far, Anchoring.Far),
+                  new Anchoring2D(Anchoring.NearWithin, Anchoring.NearWithout),
+                  new Anchoring2D(Anchoring.FarWithin, Anchoring.NearWithout),
+                  new Anchoring2D(Anchoring.NearWithin, Anchoring.FarWithout),
+                  new Anchoring2D(Anchoring.FarWithin, Anchoring.FarWithout),
                 };
                 // The four anchorings try each combination of near and far edges on both axes. The
                 // negative caption X offset lines the menu caption up with the indicator.

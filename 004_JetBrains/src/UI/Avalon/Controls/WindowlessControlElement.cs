@@ -84,9 +84,9 @@ namespace JetBrains.UI.Avalon.Controls
             }
 
             rectClient = new System.Drawing.Rectangle(new System.Drawing.Point(), limit); // We always paint this size, even if unused.
-            var rect = sizeDesired.AlignCenter(rectClient);
+            var rect = Rects.AlignCenter(sizeDesired, rectClient);
             wc.SetBounds(gc, rect);
-            wc.SetLayout(new LayoutResult(rectClient, rect, rectClient, new Anchoring2D(Anchoring.Center, Anchoring.Center)));
+            wc.SetLayout(new LayoutResult(rectClient, rect, rectClient, new Anchoring2D(Anchoring.MiddleWithin, Anchoring.MiddleWithin)));
 
             return sizeDesired.ToAvalonSize(DpiResolution.NotSure);
           });

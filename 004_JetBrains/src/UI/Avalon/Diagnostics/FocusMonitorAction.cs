@@ -114,12 +114,12 @@ namespace JetBrains.UI.Avalon.Diagnostics
             };
         }
 
-        private static TabItem CreateDetailView_Tree(IProperty<TrackFocus.LogEntry> propSelEntry)
+        private static unsafe TabItem CreateDetailView_Tree(IProperty<TrackFocus.LogEntry> propSelEntry)
         {
             var document = new FlowDocument().SetSystemFont();
             Func<TrackFocus.LogEntry.WindowRecord, Paragraph> FFormatWindow = winrec => 
                 new Paragraph(new Run(string.Format("{0} “{1}” {2} {3}", 
-                    winrec.Hwnd.ToHexString(), winrec.Title, winrec.ManagedClassName, winrec.WndClassName)));
+                    ((IntPtr)winrec.Hwnd).ToHexString(), winrec.Title, winrec.ManagedClassName, winrec.WndClassName)));
             // Same bracket pattern as the stack trace tab: one paragraph per window record while
             // the entry is selected, cleared when it is replaced.
             propSelEntry.ForEachValue_NotNull(EternalLifetime.Instance, (lifeLentry, lentry) => lifeLentry.AddBracket(

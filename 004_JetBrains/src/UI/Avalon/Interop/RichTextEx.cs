@@ -22,7 +22,7 @@ namespace JetBrains.UI.Avalon.Interop
       foreach (var fragment in richtext.GetFormattedParts())
       {
         // aquire fragment text
-        var s = text.Substring(fragment.Offset, fragment.Length);
+        var s = fragment.Text;
         Inline inline = null;
         // Empty parts are skipped so they never use up the one-time '_' search.
         if (handleAccessKeyCharacter && s.Length != 0)
@@ -81,18 +81,18 @@ namespace JetBrains.UI.Avalon.Interop
         TextStyle style2 = fragment.Style;
         switch (style2.Effect)
         {
-          case TextStyle.EffectStyle.Underline:
+          case TextStyle.EffectStyle.StraightUnderline:
             run.TextDecorations.Add(new TextDecoration { Location = TextDecorationLocation.Underline, Pen = pen });
             break;
           // Squiggly is drawn as a plain underline here.
-          case TextStyle.EffectStyle.Squiggly:
+          case TextStyle.EffectStyle.WeavyUnderline:
             run.TextDecorations.Add(new TextDecoration { Location = TextDecorationLocation.Underline, Pen = pen });
             break;
-          case TextStyle.EffectStyle.Strikeout:
+          case TextStyle.EffectStyle.StrikeOut:
             run.TextDecorations
               .Add(new TextDecoration { Location = TextDecorationLocation.Strikethrough, Pen = pen });
             break;
-          case TextStyle.EffectStyle.None:
+          case TextStyle.EffectStyle.NoEffect:
             break;
           default:
             // An effect value with no mapping fails loudly instead of being dropped.

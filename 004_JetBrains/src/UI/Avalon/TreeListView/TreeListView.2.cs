@@ -19,6 +19,7 @@ using JetBrains.Util;
 using DispatcherPriority = System.Windows.Threading.DispatcherPriority;
 using JetBrains.Util.Special;
 using JetBrains.UI.Avalon.TreeListView.Implementation.VirtualData;
+using Key = System.Windows.Input.Key;
 
 
 namespace JetBrains.UI.Avalon.TreeListView
@@ -1163,7 +1164,7 @@ namespace JetBrains.UI.Avalon.TreeListView
           if (IsShiftPresssed() && mySelectionAnchor != null)
             to = FindNearestVisible(mySelectionAnchor);
           if (IsCtrlPressed())
-            op = IsShiftPresssed() ? SelectionOperation.AddRange : SelectionOperation.Add;
+            op = IsShiftPresssed() ? SelectionOperation.Add : SelectionOperation.Add;
         }
 
         SelectionManager.SetSelection(to, from, op);

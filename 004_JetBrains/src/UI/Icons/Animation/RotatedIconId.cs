@@ -109,7 +109,7 @@ namespace JetBrains.UI.Icons.Animation
 
         switch (resolution)
         {
-          case RasterizationResolution._96dpi:
+          case RasterizationResolution.DeviceIndependent96dpi:
             if (myFrameCache96 != null && myFrameCache96.A != themedIconManager.CurrentIconTheme.Value)
               myFrameCache96 = null;
             frameCache = (myFrameCache96 ?? (myFrameCache96 = new JetTuple<IconTheme, System.Collections.Generic.IDictionary<IconId, System.Drawing.Bitmap[]>>(themedIconManager.CurrentIconTheme.Value, new System.Collections.Generic.Dictionary<IconId, System.Drawing.Bitmap[]>()))).B;

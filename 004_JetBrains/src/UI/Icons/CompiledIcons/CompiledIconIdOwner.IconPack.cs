@@ -294,7 +294,7 @@ namespace JetBrains.UI.Icons.CompiledIcons
                 catch (System.Exception ex)
                 {
                     myLogger.LogAssertion(
-                        new LoggerException("The icon pack {0} could not be loaded.".FormatEx(this.PackIdentity.QuoteIfNeeded()), ex));
+                        new LoggerException("The icon pack {0} could not be loaded.".FormatEx(this.PackIdentity.ToString().QuoteIfNeeded()), ex));
                 }
 
                 // On load failure every icon gets the placeholder, so a missing pack yields

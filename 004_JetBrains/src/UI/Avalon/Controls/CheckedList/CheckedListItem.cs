@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using JetBrains.Util;
+using Key = System.Windows.Input.Key;
 
 namespace JetBrains.UI.Avalon.Controls.CheckedList
 {

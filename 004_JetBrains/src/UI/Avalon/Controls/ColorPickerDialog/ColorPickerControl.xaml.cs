@@ -9,6 +9,7 @@ using JetBrains.DataFlow;
 using JetBrains.UI.Controls.ColorPickerDialog;
 using JetBrains.Util;
 using JetBrains.Interop.WinApi;
+using Key = System.Windows.Input.Key;
 
 namespace JetBrains.UI.Avalon.Controls.ColorPickerDialog
 {

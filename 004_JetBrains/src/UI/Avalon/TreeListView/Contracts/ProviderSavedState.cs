@@ -153,8 +153,7 @@ namespace JetBrains.UI.Avalon.TreeListView.Contracts
         stateProvider.SelectionManager.Clear();
         if (treeState == null || stateAdvanced == null)
         {
-          var ids = items.SelectNotNull(x => x.myDataPath.FirstOrDefault().Second)
-            .ToHashSet();
+          var ids = EnumerableExJet.ToHashSet(items.SelectNotNull(x => x.myDataPath.FirstOrDefault().Second));
 
           // fall-back branch, selected object implementation is incapable to comply to
           // StateRestoreSupport design

@@ -195,13 +195,13 @@ namespace JetBrains.UI.Avalon.Controls.Automation.Providers
 
           // The name joins the presentation text and the tooltip, skipping whichever is null or
           // empty.
-          if (ItemView.ExternalInfo.Presentation.Value != null && !RichText.IsNullOrEmpty(ItemView.ExternalInfo.Presentation.Value.RichText))
+          if (ItemView.ExternalInfo.Presentation.Value != null && !RichText.RichText.IsNullOrEmpty(ItemView.ExternalInfo.Presentation.Value.RichText))
           {
             builder.Append(" ");
             builder.Append(ItemView.ExternalInfo.Presentation.Value.RichText.Text);
           }
 
-          if (!RichText.IsNullOrEmpty(ItemView.ExternalInfo.TooltipText))
+          if (!RichText.RichText.IsNullOrEmpty(ItemView.ExternalInfo.TooltipText))
           {
             builder.Append(" ");
             builder.Append(ItemView.ExternalInfo.TooltipText.Text);

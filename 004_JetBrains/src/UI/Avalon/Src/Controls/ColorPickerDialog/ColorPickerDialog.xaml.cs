@@ -25,7 +25,7 @@ namespace JetBrains.UI.Avalon.Src.Controls.ColorPickerDialog
     {
       InitializeComponent();
       // Uses the application's main window as owner when one exists.
-      var owner = GeneralUtil.IfNotNull(Application.Current, a => a.MainWindow);
+      var owner = GeneralUtil.IfNotNull(System.Windows.Application.Current, a => a.MainWindow);
       if (!Equals(owner))
       {
         Owner = owner;

@@ -30,7 +30,7 @@ namespace JetBrains.UI.Avalon.TreeListView.Implementation.Default {
     private readonly CookieHelper myCookieHelper;
 
     public NodeStateProvider(ITreeModelProvider treeProvider) {
-      Options = new TreeNodeStateProviderOptions();
+      Options = new TreeNodeStateProviderOptions(false, null);
       myCookieHelper = new CookieHelper(BeginTransaction, EndTransaction);
       mySelectionManager = new SelectionManager();
       Model = treeProvider;
