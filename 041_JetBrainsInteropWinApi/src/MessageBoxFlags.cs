@@ -14,6 +14,9 @@ namespace JetBrains.Interop.WinApi
     Question = 0x00000020,
     Exclamation = 0x00000030,
     Information = 0x00000040,
+    IconExclamation = Exclamation,
+    // MB_DEFBUTTON2: the second button (No of Yes/No) is the default.
+    DefaultNo = 0x00000100,
   }
 
   /// <summary>
@@ -52,5 +55,8 @@ namespace JetBrains.Interop.WinApi
     IDYES = 6,
     IDNO = 7,
     IDCLOSE = 8,
+    Ok = IDOK,
+    Yes = IDYES,
+    No = IDNO,
   }
 }

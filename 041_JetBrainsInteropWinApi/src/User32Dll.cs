@@ -201,6 +201,16 @@ namespace JetBrains.Interop.WinApi
         if (updated != old)
           SetWindowLongPtrW(hwnd, GetWindowLongOffsets.GWL_EXSTYLE, (IntPtr)(long)(ulong)updated);
       }
+
+      /// <summary>
+      /// The same for a window given by its WinForms wrapper.
+      /// </summary>
+      public static unsafe void SetWindowExStyle(System.Windows.Forms.IWin32Window window, WindowExStyles style, bool set)
+      {
+        if (window == null)
+          throw new ArgumentNullException("window");
+        SetWindowExStyle((void*)window.Handle, style, set);
+      }
     }
   }
 }

@@ -108,7 +108,7 @@ namespace JetBrains.Util {
     /// With true, clashing pairs are dropped first, keeping the map one-to-one. For example, {a↔1,
     /// b↔2} with SetMapping(a, 2, true) leaves only a↔2.
     /// </summary>
-    public void SetMapping(TLeft left, TRight right, bool bIgnoreConflicts) {
+    public void SetMapping(TLeft left, TRight right, bool bIgnoreConflicts = false) {
       TRight oldRight;
       if (myLeftToRightMap.TryGetValue(left, out oldRight)) {
         if (!bIgnoreConflicts)

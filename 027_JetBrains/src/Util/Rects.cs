@@ -46,7 +46,7 @@ namespace JetBrains.Util
       return source;
     }
     public static Rect AlignCenter(Rect source, Rect bounds) { return new Rect(bounds.Location + new Vector((bounds.Width - source.Width) / 2, (bounds.Height - source.Height) / 2), source.Size); }
-    public static Rectangle AlignCenter(Size source, Rectangle bounds)
+    public static Rectangle AlignCenter(this Size source, Rectangle bounds)
     {
       return new Rectangle( // overflow of centering calculated rectangle and source means chopping off
         bounds.Location + new Size((bounds.Width - source.Width) / 2, (bounds.Height - source.Height) / 2),
@@ -60,7 +60,7 @@ namespace JetBrains.Util
     }
 
     public static Rectangle AlignCenterAndCrop(Rectangle source, Rectangle bounds) { return AlignCenterAndCrop(source.Size, bounds); }
-    public static Rectangle AlignCenterAndCrop(Size source, Rectangle bounds)
+    public static Rectangle AlignCenterAndCrop(this Size source, Rectangle bounds)
     {
       // Cropping before centring keeps the result inside bounds.
       source = Min(source, bounds.Size); // cropping overflows too.

@@ -207,7 +207,7 @@ namespace JetBrains.UI.Interop
 
     #endregion
 
-    public static unsafe WindowExStyles GetWindowExStyle([NotNull] IntPtr hwnd)
+    public static unsafe WindowExStyles GetWindowExStyle([NotNull] this IntPtr hwnd)
     {
       return (WindowExStyles) (ulong) User32Dll.GetWindowLongPtrW(hwnd.Instance(), GetWindowLongOffsets.GWL_EXSTYLE);
     }
