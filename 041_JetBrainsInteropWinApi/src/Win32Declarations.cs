@@ -28,6 +28,28 @@ namespace JetBrains.Interop.WinApi
     public static extern object CoCreateInstance([In] ref Guid rclsid, [MarshalAs(UnmanagedType.IUnknown)] object pUnkOuter, uint dwClsContext, [In] ref Guid riid);
 
     /// <summary>
+    /// The low-order word of a message parameter, unsigned.
+    /// </summary>
+    public static ushort LOWORD(uint value)
+    {
+      return (ushort)(value & 0xFFFF);
+    }
+
+    /// <summary>
+    /// The low-order and high-order words of a message parameter as signed values (GET_X_LPARAM, GET_Y_LPARAM): screen
+    /// coordinates left of or above the primary monitor are negative.
+    /// </summary>
+    public static int SignedLOWORD(IntPtr value)
+    {
+      return unchecked((short)value.ToInt64());
+    }
+
+    public static int SignedHIWORD(IntPtr value)
+    {
+      return unchecked((short)(value.ToInt64() >> 16));
+    }
+
+    /// <summary>
     /// A hook procedure; a negative code must be passed on to CallNextHookEx untouched.
     /// </summary>
     public delegate int HookProc(int code, IntPtr wParam, IntPtr lParam);

@@ -24,6 +24,7 @@ namespace JetBrains.Interop.WinApi
     WM_PARENTNOTIFY = 0x0210,
     WM_ENTERMENULOOP = 0x0211,
     WM_EXITMENULOOP = 0x0212,
+    WM_SIZING = 0x0214,
     WM_MOUSELEAVE = 0x02A3,
     WM_PRINT = 0x0317,
     WM_USER = 0x0400,
