@@ -16,5 +16,7 @@ namespace JetBrains.UI
   {
     Basic,
     Override,
+    /// <summary>The hint is a window-like (plain content) background, such as a tree row's.</summary>
+    IsWindowLike,
   }
 }
