@@ -125,13 +125,15 @@ namespace JetBrains.UI.Avalon
     }
 
     /// <summary>
-    /// Adds a row of the given height with the child in it, across all the columns, and returns the grid.
+    /// Adds a row of the given height (the default one if null) with the child in it, across all the columns, and
+    /// returns the grid.
     /// </summary>
-    public static TGrid AddRowChild<TGrid>([NotNull] this TGrid grid, [NotNull] string height, [NotNull] UIElement child) where TGrid : Grid
+    public static TGrid AddRowChild<TGrid>([NotNull] this TGrid grid, [CanBeNull] string height, [NotNull] UIElement child) where TGrid : Grid
     {
       if (grid == null) throw new ArgumentNullException("grid");
       if (child == null) throw new ArgumentNullException("child");
-      grid.RowDefinitions.Add(new RowDefinition {Height = ParseGridLength(height)});
+      // Without a height the row keeps the default one.
+      grid.RowDefinitions.Add(height != null ? new RowDefinition {Height = ParseGridLength(height)} : new RowDefinition());
       child.InGrid(0, grid.RowDefinitions.Count - 1, Math.Max(1, grid.ColumnDefinitions.Count), 1);
       grid.Children.Add(child);
       return grid;
