@@ -29,7 +29,7 @@ namespace JetBrains.Application.Env.Components
     /// Uses the local, non-roaming application data folder, meaning %LOCALAPPDATA% on Windows.
     /// </summary>
     [NotNull]
-    public FileSystemPath GetUserSettingsNonRoamingDir(ProductSettingsLocationFlag flag)
+    public FileSystemPath GetUserSettingsNonRoamingDir(ProductSettingsLocationFlag flag = ProductSettingsLocationFlag.ThisProductThisVersionThisEnvironment)
     {
       return AnyProductSettingsLocation.GetUserSettingsDir(Environment.SpecialFolder.LocalApplicationData, flag, Product);
     }
@@ -39,13 +39,13 @@ namespace JetBrains.Application.Env.Components
     /// machines.
     /// </summary>
     [NotNull]
-    public FileSystemPath GetUserSettingsRoamingDir(ProductSettingsLocationFlag flag)
+    public FileSystemPath GetUserSettingsRoamingDir(ProductSettingsLocationFlag flag = ProductSettingsLocationFlag.ThisProductThisVersionThisEnvironment)
     {
       return AnyProductSettingsLocation.GetUserSettingsDir(Environment.SpecialFolder.ApplicationData, flag, Product);
     }
 
     [NotNull]
-    public string GetProductRegistryKey(ProductSettingsLocationFlag flag)
+    public string GetProductRegistryKey(ProductSettingsLocationFlag flag = ProductSettingsLocationFlag.ThisProductThisVersionThisEnvironment)
     {
       return AnyProductSettingsLocation.GetSettingsRegistryKey(flag, Product);
     }
