@@ -56,6 +56,12 @@ namespace JetBrains.Util
       myArray[myCount++] = item;
     }
 
+    public void AddRange(IEnumerable<T> items)
+    {
+      foreach (var item in items)
+        Add(item);
+    }
+
     public void Clear()
     {
       if (myArray != null)
