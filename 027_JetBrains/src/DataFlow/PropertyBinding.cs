@@ -72,6 +72,14 @@ namespace JetBrains.DataFlow {
         : this(lifetime, source, target, DataFlowDirection.BothWays, delegateSourceToTarget, delegateTargetToSource) {
     }
 
+    /// <summary>
+    /// Binds both ways with the default conversions.
+    /// </summary>
+    [Obsolete("Use overload with lifetime.")]
+    public PropertyBinding([CanBeNull] IProperty<TSource> source, [CanBeNull] IProperty<TTarget> target)
+        : this(EternalLifetime.Instance, source, target, DataFlowDirection.BothWays, null, null) {
+    }
+
     [Obsolete("Use overload with lifetime.")]
     public PropertyBinding([CanBeNull] IProperty<TSource> source, [CanBeNull] IProperty<TTarget> target, DataFlowDirection direction)
         : this(EternalLifetime.Instance, source, target, direction, null, null) {

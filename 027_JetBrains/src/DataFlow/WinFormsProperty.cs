@@ -41,6 +41,28 @@ namespace JetBrains.DataFlow
       return Create<TValue>(EternalLifetime.Instance, source, propinfo, sinkEvents);
     }
 
+    /// <summary>
+    /// The property of <paramref name="source"/> as a data flow property that also follows the control's own
+    /// changes (<c>control.Property(_ =&gt; _.Checked)</c>); it lives until disposed.
+    /// </summary>
+    [NotNull, Obsolete("Use overload with lifetime.")]
+    public static IProperty<TValue> Property<TSource, TValue>([NotNull] this TSource source, [NotNull] Expression<Func<TSource, TValue>> propertyExpression)
+      where TSource : class
+    {
+      return Create(source, propertyExpression, true);
+    }
+
+    /// <summary>
+    /// The property of <paramref name="source"/> as a data flow property for the lifetime
+    /// (<c>lifetime.Property(control, _ =&gt; _.Enabled, false)</c>).
+    /// </summary>
+    [NotNull]
+    public static IProperty<TValue> Property<TSource, TValue>([NotNull] this Lifetime lifetime, [NotNull] TSource source, [NotNull] Expression<Func<TSource, TValue>> propertyExpression, bool sinkEvents)
+      where TSource : class
+    {
+      return Create(lifetime, source, propertyExpression, sinkEvents);
+    }
+
     [NotNull, Obsolete("Use strong-typed overload with lifetime.")]
     public static IProperty<TValue> Create<TValue>([NotNull] object source, [NotNull] string propertyName, bool sinkEvents)
     {

@@ -71,7 +71,7 @@ namespace JetBrains.UI.Options.Helpers
 			public CheckBox()
 			{
 				Disposables = (ObsoleteLifetimeAndDefinitionAtTheSameTime)EternalLifetime.Instance.Define("CheckBox").EnsureEverTerminated_FreeThreaded("CheckBox");
-				Disposables.Add(Checked = this.Property(_ => _.Checked));
+				Disposables.Add(Checked = ((System.Windows.Forms.CheckBox)this).Property(_ => _.Checked));
 
 				// Only changes made while the box is not force-disabled are remembered, so Enable
 				// can put back what the user last chose.
@@ -439,7 +439,7 @@ namespace JetBrains.UI.Options.Helpers
 			public RadioButton()
 			{
 				Disposables = (ObsoleteLifetimeAndDefinitionAtTheSameTime)EternalLifetime.Instance.Define("RadioButton").EnsureEverTerminated_FreeThreaded("RadioButton");
-				Disposables.Add(Checked = this.Property(_ => _.Checked));
+				Disposables.Add(Checked = ((System.Windows.Forms.RadioButton)this).Property(_ => _.Checked));
 			}
 
 			protected override void Dispose(bool disposing)

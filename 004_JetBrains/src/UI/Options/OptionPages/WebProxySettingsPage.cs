@@ -303,7 +303,7 @@ namespace JetBrains.UI.Options.OptionPages
                                                                                           MinHeight = 23,
                                                                                           MinWidth = 75,
                                                                                       }.OnEvent(ButtonBase.ClickEvent, OpenSystemWebProxySettings),
-                                        Margin = Controls.IndentA,
+                                        Margin = Helpers.Controls.IndentA,
                                         HorizontalAlignment = HorizontalAlignment.Left,
                                     });
         }
