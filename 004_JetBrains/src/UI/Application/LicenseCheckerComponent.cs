@@ -839,8 +839,8 @@ namespace JetBrains.UI.Application
       var cur = (LicenseInformation) myLicenseInformation.Value;
 
       // A null or empty reason means the user opened the dialog on purpose.
-      string message = StringUtil.IsNullOrEmpty(reason) ? "Modify license information": reason;
-      if (isInformational && !StringUtil.IsNullOrEmpty(message))
+      string message = string.IsNullOrEmpty(reason) ? "Modify license information": reason;
+      if (isInformational && !string.IsNullOrEmpty(message))
       {
         switch (cur.LicenseMode)
         {
