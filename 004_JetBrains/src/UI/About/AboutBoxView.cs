@@ -86,7 +86,7 @@ namespace JetBrains.UI.About
       ILicenseCheckerComponent licenseCheckerComponent)
     {
       // Only called when a license checker exists; the caller checks for null.
-      LicenseInformation licenseInformation = licenseCheckerComponent.LicenseInformation.Value;
+      ILicenseInformation licenseInformation = licenseCheckerComponent.LicenseInformation.Value;
       string sLicenseDescription = LicenseInformationEx.GetValidLicensePresentation(licenseInformation);
 
       // Copy license info also (for 'broken license' error message).
@@ -221,7 +221,7 @@ namespace JetBrains.UI.About
 
       // The focus call is queued on the dispatcher, so Copy gets the initial focus after the form
       // has shown.
-      grid.AddColumnChild(0, new Button("&Copy >>", () =>
+      grid.AddColumnChild(0, new Button("&Copy >>", (sender, args) =>
         SwitchIntoCopyClipboardMode(sAllData, fontsManager)).With(btn =>
           JetDispatcher.CurrentDispatcher.BeginInvoke("FocusInitialButton", () => btn.Focus())));
       grid.AddColumnChild(0, new Button("Close").With((Button btn) =>
@@ -378,7 +378,7 @@ namespace JetBrains.UI.About
       string sTextToCopy = firstEmpty != null ? lines.Take(firstEmpty.index).AggregateString(Environment.NewLine) + Environment.NewLine : data;
       // Clipboard errors, such as when another process holds the clipboard, are logged instead of
       // thrown.
-      Logger.Catch(() => Clipboard.SetText(sTextToCopy));
+      Logger.Catch(() => System.Windows.Forms.Clipboard.SetText(sTextToCopy));
     }
 
   }

@@ -33,7 +33,7 @@ namespace JetBrains.UI.License
         // for example "Product\\Sln1" against "Product" gives "\\Sln1". If the key is no longer,
         // the result is empty.
         string key = myProductSettingsLocation.GetProductRegistryKey();
-        string keyDs = myProductSettingsLocation.GetProductRegistryKey(ProductSettingsLocationFlag.SubvertSolutionSession);
+        string keyDs = myProductSettingsLocation.GetProductRegistryKey(ProductSettingsLocationFlag.ThisProductThisVersionAnyEnvironment);
         if (key.Length > keyDs.Length)
         {
           return key.Substring(keyDs.Length);

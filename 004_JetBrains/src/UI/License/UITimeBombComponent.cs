@@ -71,7 +71,7 @@ namespace JetBrains.UI.License
               null, null, myThreading, IWin32WindowEx.IsValidWindow(myMainWindow.Value) ? myMainWindow.Value : null,
               null, null,
               DummyThemingAggregator.CreateDummyThemingInstance(
-                myLifetime, invocator, logger, typeof(CommonThemedIcons).Assembly));
+                myLifetime, invocator, logger, new[] { typeof(CommonThemedIcons).Assembly }));
         }
 
         BetaExpiredControl.ShowModal(IWin32WindowEx.IsValidWindow(myMainWindow.Value) ? myMainWindow.Value : null, myApplicationDescriptor, myOpensUri, myJetPopupMenus);

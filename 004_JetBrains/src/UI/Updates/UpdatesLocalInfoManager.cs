@@ -15,6 +15,7 @@ using JetBrains.UI.Application;
 using JetBrains.UI.Application.License;
 using JetBrains.UI.Components.Theming;
 using JetBrains.Util;
+using JetBrains.Util.Special;
 using static JetBrains.Application.Env.RunsProducts;
 
 namespace JetBrains.UI.Updates

@@ -57,7 +57,7 @@ namespace JetBrains.UI.Updates
       if (ContainsKey(name))
       {
         throw new InvalidOperationException(
-          "An updates category named {0} is already added.".Format(name.QuoteIfNeeded()));
+          string.Format("An updates category named {0} is already added.", name.QuoteIfNeeded()));
       }
 
       UpdatesCategory category = UpdatesCategory.CreateByUser(this.UpdatesManager, name, uriUpdatesFilter);

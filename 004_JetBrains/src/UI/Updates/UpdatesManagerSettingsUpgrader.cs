@@ -27,7 +27,7 @@ namespace JetBrains.UI.Updates
         this.myStore = boundSettingsStore;
 
         // Upgrade legacy settings.
-        legacySettingsProvider.LoadSettings(this, XmlExternalizationScope.NothingExceptRuntimeType, "RuntimeType");
+        legacySettingsProvider.LoadSettings(this, XmlExternalizationScope.WorkspaceSettings, "RuntimeType");
       }
       finally
       {

@@ -67,7 +67,7 @@ namespace JetBrains.UI.Updates
     private static void InitView_Updates(TableLayoutPanel grid,
       IApplicationDescriptor product, UpdatesManager updatesman, OpensUri opensUri, JetPopupMenus jetPopupMenus)
     {
-      Controls.AddRowChild(grid, new Controls.SectionHeading(StringTable.UpdProductUpdates.Format(product.ProductName)));
+      Controls.AddRowChild(grid, new Controls.SectionHeading(string.Format(StringTable.UpdProductUpdates, product.ProductName)));
 
       // Only categories eligible for notifications contribute; all their update infos are
       // flattened into one list.
@@ -115,7 +115,7 @@ namespace JetBrains.UI.Updates
       {
         // This label is added to the outer grid, so it appears below the scrolling panel, not
         // inside it.
-        Controls.AddRowChild(grid, new Controls.Label(StringTable.UpdNoUpdatesAvailableForProduct.Format(product.ProductName), FontStyle.Italic));
+        Controls.AddRowChild(grid, new Controls.Label(string.Format(StringTable.UpdNoUpdatesAvailableForProduct, product.ProductName), FontStyle.Italic));
       }
 
       // Show plugin updates, if any are available.
