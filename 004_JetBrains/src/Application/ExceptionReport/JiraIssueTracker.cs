@@ -75,7 +75,7 @@ namespace JetBrains.Application.ExceptionReport
     public void SubmitException(ExceptionData exception, LoginInformation loginInformation, string description, IWebProxy proxy, IWin32Window parentWindow, IProgressIndicator progressIndicator)
     {
       // AppendLine returns a new string here, so the result has to be reassigned each time.
-      description = description.AppendLine(Descriptor.FormatBuildDescription(!PlatformObsoleteStatics.HasInstance ? null : PlatformObsoleteStatics.Instance.GetComponent<ProductConfigurations>().Configurations));
+      description = description.AppendLine(AddProductIdentityToLogs.FormatBuildDescription(Descriptor, !PlatformObsoleteStatics.HasInstance ? null : PlatformObsoleteStatics.Instance.GetComponent<ProductConfigurations>().Configurations));
       if (!StringUtil.IsEmpty(exception.HeaderText))
         description = description.AppendLine(exception.HeaderText);
 

@@ -30,7 +30,7 @@ namespace JetBrains.UI.ExceptionReport
       // found nothing.
       bool gotSettings = false;
 
-      legacySettingsProvider.Upgrade(XmlExternalizationScope.Personal, "ExceptionReporting",
+      legacySettingsProvider.Upgrade(XmlExternalizationScope.UserSettings, "ExceptionReporting",
         element =>
           {
             // A missing section reaches the callback as null; returning keeps the flag false so

@@ -79,7 +79,7 @@ namespace JetBrains.UI.Application.ExceptionReport
       myClipboard = clipboard;
       myOpensUri = opensUri;
 
-      var lifetime = DataFlowEx.DefineWinFormsLifetime(this);
+      var lifetime = JetBrains.DataFlow.DataFlowEx.DefineWinFormsLifetime(this);
 
       // Pending means Created, Read or Muted. Submitted means Submited or SubmittedMuted. A report
       // in any other state, such as SubmissionInProgress, is in neither view until its Changed

@@ -50,7 +50,7 @@ namespace JetBrains.UI.Application.ExceptionReport
                                                  // value must be PersistableExceptionData, or the
                                                  // cast throws.
                                                  ExceptionProperty.FlowInto(lifetime,
-                                                                            WinFormsProperty.Create(lifetime, technicalDetailsTextBox, _ => _.Text), data => data == null ? "" : ((PersistableExceptionData) data).TechnicalInformation);
+                                                                            WinFormsProperty.Create(lifetime, technicalDetailsTextBox, _ => _.Text, false), data => data == null ? "" : ((PersistableExceptionData) data).TechnicalInformation);
 
                                                  detailsPanel.Controls.Add(new Button
                                                                              {
@@ -65,7 +65,7 @@ namespace JetBrains.UI.Application.ExceptionReport
                                                                                                           {
                                                                                                             try
                                                                                                             {
-                                                                                                              Clipboard.SetText(((PersistableExceptionData) ExceptionProperty.Value).TechnicalInformation);
+                                                                                                              System.Windows.Forms.Clipboard.SetText(((PersistableExceptionData) ExceptionProperty.Value).TechnicalInformation);
                                                                                                             }
                                                                                                             catch (Exception exception)
                                                                                                             {
@@ -75,7 +75,7 @@ namespace JetBrains.UI.Application.ExceptionReport
 
                                                                                       // Copy is enabled only while an exception is set, so
                                                                                       // the click handler never reads a null value.
-                                                                                      ExceptionProperty.FlowInto(lifetime, WinFormsProperty.Create(lifetime, copyButton, _ => _.Enabled), data => data != null);
+                                                                                      ExceptionProperty.FlowInto(lifetime, WinFormsProperty.Create(lifetime, copyButton, _ => _.Enabled, false), data => data != null);
                                                                                     }), 1, 0);
                                                }), 0, 0);
             }));
@@ -94,7 +94,7 @@ namespace JetBrains.UI.Application.ExceptionReport
                               {
                                 // Disabled while no exception is set, which keeps the click
                                 // handler from casting a null value.
-                                ExceptionProperty.FlowInto(lifetime, WinFormsProperty.Create(lifetime, viewInfoLink, _ => _.Enabled), data => data != null);
+                                ExceptionProperty.FlowInto(lifetime, WinFormsProperty.Create(lifetime, viewInfoLink, _ => _.Enabled, false), data => data != null);
                                 viewInfoLink.Click += (sender, args) =>
                                                       {
                                                         // The details window is modal and disposed once

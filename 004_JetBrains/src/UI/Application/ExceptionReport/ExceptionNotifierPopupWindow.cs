@@ -56,7 +56,7 @@ namespace JetBrains.UI.Application.ExceptionReport
     [NotNull] private readonly SubmitToTrackerExceptionReportServiceComponent myOwner;
     [NotNull] private readonly ISimpleSignal myWantsResize = new SimpleSignal("WantsResize");
     private readonly IWin32Window myMainWindow;
-    [NotNull] private readonly ObsoleteLifetimeAndDefinitionAtTheSameTime myDisposables = Lifetimes.Define(EternalLifetime.Instance, "ExceptionNotifierPopupWindow").EnsureEverTerminated_FreeThreaded("ExceptionNotifierPopupWindow");
+    [NotNull] private readonly ObsoleteLifetimeAndDefinitionAtTheSameTime myDisposables = (ObsoleteLifetimeAndDefinitionAtTheSameTime)Lifetimes.Define(EternalLifetime.Instance, "ExceptionNotifierPopupWindow").EnsureEverTerminated_FreeThreaded("ExceptionNotifierPopupWindow");
 
     public bool AutoActivate { get; set; }
     [NotNull] private readonly IProperty<ExceptionData> myLastException = new Property<ExceptionData>("LastException");
@@ -455,11 +455,11 @@ namespace JetBrains.UI.Application.ExceptionReport
     {
       [NotNull] private readonly ExceptionNotifierPopupWindow myWindow;
       [NotNull] private readonly Timer myTimer;
-      [NotNull] private readonly ObsoleteLifetimeAndDefinitionAtTheSameTime myDisposables = Lifetimes.Define(EternalLifetime.Instance, "OpacityAnimation").EnsureEverTerminated_FreeThreaded("OpacityAnimation");
+      [NotNull] private readonly ObsoleteLifetimeAndDefinitionAtTheSameTime myDisposables = (ObsoleteLifetimeAndDefinitionAtTheSameTime)Lifetimes.Define(EternalLifetime.Instance, "OpacityAnimation").EnsureEverTerminated_FreeThreaded("OpacityAnimation");
       [NotNull] private readonly Stopwatch myStopwatch = new Stopwatch();
       private bool myAnimate;
       private byte myOpacity;
-      private byte Opacity
+      private unsafe byte Opacity
       {
         get { return myOpacity; }
         set
@@ -481,9 +481,9 @@ namespace JetBrains.UI.Application.ExceptionReport
             // When animation is off, the window is kept fully opaque. It then stays at full
             // strength until the opacity falls below 5 and it disappears all at once.
             if (myAnimate)
-              Win32Declarations.SetLayeredWindowAttributes(myWindow.Handle, 0, myOpacity, Win32Declarations.SetLayeredWindowAttributesFlags.LWA_ALPHA);
+              User32Dll.SetLayeredWindowAttributes((void*) myWindow.Handle, 0, myOpacity, SetLayeredWindowAttributesFlags.LWA_ALPHA);
             else
-              Win32Declarations.SetLayeredWindowAttributes(myWindow.Handle, 0, 255, Win32Declarations.SetLayeredWindowAttributesFlags.LWA_ALPHA);
+              User32Dll.SetLayeredWindowAttributes((void*) myWindow.Handle, 0, 255, SetLayeredWindowAttributesFlags.LWA_ALPHA);
           }
         }
       }
@@ -596,7 +596,7 @@ namespace JetBrains.UI.Application.ExceptionReport
         // off the taskbar.
         createParams.Style = unchecked((int) 0x80000000);
         createParams.Caption = "Exception Popup";
-        createParams.ExStyle = (int) (Win32Constants.WS_EX_LAYERED | Win32Constants.WS_EX_NOACTIVATE | Win32Constants.WS_EX_TOOLWINDOW);
+        createParams.ExStyle = (int) (WindowExStyles.WS_EX_LAYERED | WindowExStyles.WS_EX_NOACTIVATE | WindowExStyles.WS_EX_TOOLWINDOW);
         // The parent is attached only while the main window handle is still valid. Otherwise the
         // popup is created without a parent.
         if (myMainWindow != null && myMainWindow.IsValidWindow())

@@ -123,8 +123,8 @@ namespace JetBrains.UI.Application.ExceptionReport
 
         topPanel.Controls.Add(new LoginControl(this, exceptionReportingIconSet.GetTrackerLoginFormIconSet()) { AutoSize = true, Dock = DockStyle.Fill }.With(loginControl =>
         {
-          myDisposables.Add(LoginInformationProperty.TwoWayBind(loginControl.LoginInformationProperty));
-          myDisposables.Add(IssueTrackerProperty.PropagateTo(loginControl.IssueTrackerProperty));
+          myDisposables.Add(PropertyBinding.CreateBidirectional(LoginInformationProperty, loginControl.LoginInformationProperty));
+          myDisposables.Add(IssueTrackerProperty.FlowInto(loginControl.IssueTrackerProperty));
         }), 0, 5);
 
         var bottomPanel = new TableLayoutPanel { Dock = DockStyle.Fill, AutoSize = true };
@@ -204,7 +204,7 @@ namespace JetBrains.UI.Application.ExceptionReport
 
               // Server action changes can arrive from the submitting task's thread, so the button
               // text is updated through Invoke on the UI thread.
-              closeButton.Invoke(new Action(() =>
+              closeButton.Invoke(new System.Action(() =>
               {
                 closeButton.Text = "Cl&ose";
                 return;
@@ -246,7 +246,8 @@ namespace JetBrains.UI.Application.ExceptionReport
     /// </summary>
     void SubmitException()
     {
-      using(var executor = GetExecutor())
+      var executor = GetExecutor();
+      using(executor as IDisposable)
         executor.ExecuteTask("Submitting", TaskCancelable.Yes, indicator =>
         {
           indicator.TaskName = "Submitting";

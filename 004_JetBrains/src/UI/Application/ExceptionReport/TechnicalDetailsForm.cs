@@ -40,13 +40,13 @@ namespace JetBrains.UI.Application.ExceptionReport
         {
           // The property drives the text box's Text, so setting Value after construction changes
           // what is shown.
-          TechnicalInformationProperty.FlowInto(new WinFormsProperty<TextBox, string>(textBox, _ => _.Text));
+          TechnicalInformationProperty.FlowInto(WinFormsProperty.Create(textBox, _ => _.Text, false));
         }), 0, 0);
         panel.Controls.Add(new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft}.With(buttonsPanel =>
         {
           // Because Close is also the CancelButton, Escape closes the window with an OK result.
           buttonsPanel.Controls.Add(new Button {Text = "Close", AutoSize = true, DialogResult = DialogResult.OK}.With(closeButton => { this.CancelButton = closeButton; }));
-          buttonsPanel.Controls.Add(new Button {Text = "&Copy", AutoSize = true}.With(copyButton => { copyButton.Click += (sender, args) => Clipboard.SetText(TechnicalInformationProperty.Value); }));
+          buttonsPanel.Controls.Add(new Button {Text = "&Copy", AutoSize = true}.With(copyButton => { copyButton.Click += (sender, args) => System.Windows.Forms.Clipboard.SetText(TechnicalInformationProperty.Value); }));
         }), 0, 1);
       }));
     }

@@ -217,7 +217,7 @@ namespace JetBrains.UI.Application.ExceptionReport.ExceptionAnalyzer
       var message = actions.Count == 0
                       ? string.Format("Created issue {0}", key)
                       : actions.
-                          Where(a => a.Code != ActionCode.AlreadyHaveTheSameReport).
+                          Where(a => a.Code != ActionCodes.MatchedExistingException).
                           AggregateString((builder, action) => builder.Append(action.Text));
       if (string.IsNullOrEmpty(response.Info))
         return message;
