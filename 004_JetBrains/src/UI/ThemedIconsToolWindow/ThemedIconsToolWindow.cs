@@ -1,7 +1,7 @@
 using JetBrains.Application;
 using JetBrains.UI.ToolWindowManagement;
 using JetBrains.UI.Resources;
-using JetBrains.UI.Resources.CommonThemedIcons;
+using static JetBrains.UI.Resources.CommonThemedIcons;
 using JetBrains.Application.Components;
 using JetBrains.DataFlow;
 using JetBrains.UI.CrossFramework;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using JetBrains.Annotations;
-using JetBrains.Collections;
 using JetBrains.DataFlow;
 using JetBrains.UI.Icons;
 using JetBrains.UI.Icons.CompiledIcons;

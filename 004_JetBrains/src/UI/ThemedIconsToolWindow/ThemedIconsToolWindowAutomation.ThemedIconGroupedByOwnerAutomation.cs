@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using JetBrains.Collections.Viewable;
 using JetBrains.DataFlow;
 using JetBrains.UI.RichText;
 using JetBrains.UI.Wpf;

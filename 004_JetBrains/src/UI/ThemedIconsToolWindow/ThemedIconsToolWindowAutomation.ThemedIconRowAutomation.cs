@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using JetBrains.Annotations;
-using JetBrains.Collections;
-using JetBrains.Collections.Viewable;
 using JetBrains.DataFlow;
 using JetBrains.UI.Avalon;
 using JetBrains.UI.Icons;

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using System.Windows.Media;
-using JetBrains.Collections.Viewable;
 using JetBrains.DataFlow;
 using JetBrains.UI.Icons;
 using JetBrains.UI.Icons.CompiledIcons;

@@ -1,8 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Media;
-using JetBrains.Collections;
-using JetBrains.Collections.Viewable;
 using JetBrains.DataFlow;
 using JetBrains.UI.Icons;
 using JetBrains.UI.Icons.CompiledIcons;

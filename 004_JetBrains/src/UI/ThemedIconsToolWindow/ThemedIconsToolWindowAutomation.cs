@@ -12,8 +12,6 @@ using Avalon.Windows.Dialogs;
 using JetBrains.Annotations;
 using JetBrains.Application.Parts;
 using JetBrains.Application.Progress;
-using JetBrains.Collections;
-using JetBrains.Collections.Viewable;
 using JetBrains.DataFlow;
 using JetBrains.Text;
 using JetBrains.UI.Application.Progress;

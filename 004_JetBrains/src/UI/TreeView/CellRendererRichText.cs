@@ -21,7 +21,7 @@ namespace JetBrains.UI.TreeView
 
     public Rectangle GetTextBounds(Graphics graphics, Rectangle bounds, object data, RenderParams renderParams)
     {
-      RichText richText = (RichText) data;
+      RichText.RichText richText = (RichText.RichText) data;
       Size size = richText.GetSize(graphics, renderParams);
       // Keeps the measured text width but takes the cell's full height, so the text area is as
       // tall as the row.
@@ -30,13 +30,13 @@ namespace JetBrains.UI.TreeView
 
     public void Render(Graphics graphics, Rectangle bounds, object data, RenderParams renderParams, bool isAnimationSupported)
     {
-      RichText richText = (RichText) data;
+      RichText.RichText richText = (RichText.RichText) data;
       richText.Draw(graphics, bounds, renderParams);
     }
 
     public Size Measure(Graphics graphics, object data, RenderParams renderParams)
     {
-      RichText richText = (RichText) data;
+      RichText.RichText richText = (RichText.RichText) data;
       return richText.GetSize(graphics, renderParams);
     }
 
@@ -57,12 +57,12 @@ namespace JetBrains.UI.TreeView
 
     public IWindowlessControl GetToolTipPainter(object data, RenderParams renderParams)
     {
-      return WindowlessControl.Create(new RichTextBlock((RichText) data), renderParams.Clone());
+      return WindowlessControl.Create(new RichTextBlock((RichText.RichText) data), renderParams.Clone());
     }
 
         public string GetText(object data)
         {
-            var richText = (RichText) data;
+            var richText = (RichText.RichText) data;
             return richText.Text;
         }
 

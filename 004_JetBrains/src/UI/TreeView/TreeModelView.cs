@@ -104,7 +104,7 @@ namespace JetBrains.UI.TreeView
 
     #region ObsoleteApi
 
-    private readonly ObsoleteLifetimeAndDefinitionAtTheSameTime myDisposables = (ObsoleteLifetimeAndDefinitionAtTheSameTime) Lifetimes.Define();
+    private readonly ObsoleteLifetimeAndDefinitionAtTheSameTime myDisposables = (ObsoleteLifetimeAndDefinitionAtTheSameTime) Lifetimes.Define(EternalLifetime.Instance, null);
 
     #endregion
 
@@ -1342,7 +1342,7 @@ namespace JetBrains.UI.TreeView
       myParams.FontStyle = FontStyle.Regular;
       myParams.NeutralForegroundColor = ForeColor;
       myParams.OverrideForegroundColor = Color.Empty;
-      myParams.Effect = TextStyle.EffectStyle.None;
+      myParams.Effect = TextStyle.EffectStyle.NoEffect;
       myParams.EffectColor = Color.Empty;
 
       var nodeHighlighters = myHighlighters[viewNode];
@@ -1886,7 +1886,7 @@ namespace JetBrains.UI.TreeView
 
     protected virtual bool HandlePaste()
     {
-      string text = Clipboard.GetData(DataFormats.Text) as string;
+      string text = System.Windows.Forms.Clipboard.GetData(DataFormats.Text) as string;
       if (text != null && myQuickSearchBox != null)
       {
         myQuickSearchBox.ProcessPaste(text);

@@ -81,9 +81,9 @@ namespace JetBrains.UI.TreeView
         // A new array is built on each call, so callers may change it without affecting others.
         return new[]
                  {
-                   new Anchoring2D(Anchoring.X1Y2, Anchoring.X1Y1),
-                   new Anchoring2D(Anchoring.X1Y2, Anchoring.X1Y0),
-                   new Anchoring2D(Anchoring.X0Y0, Anchoring.X0Y0),
+                   new Anchoring2D(Anchoring.LEFT, Anchoring.AFTER),
+                   new Anchoring2D(Anchoring.LEFT, Anchoring.BEFORE),
+                   new Anchoring2D(Anchoring.MIDDLE, Anchoring.MIDDLE),
                  };
       }
     }

@@ -57,7 +57,7 @@ namespace JetBrains.UI.TreeView
     /// </summary>
     public void UpdateParams(RenderParams renderParams)
     {
-      if (myEffect != JetBrains.UI.RichText.TextStyle.EffectStyle.None)
+      if (myEffect != JetBrains.UI.RichText.TextStyle.EffectStyle.NoEffect)
       {
         renderParams.Effect = myEffect;
         renderParams.EffectColor = myEffectColor;

@@ -3,6 +3,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using DevExpress.Utils;
 using DevExpress.Utils.Drawing;
 using DevExpress.XtraEditors.Repository;
 using DevExpress.XtraEditors.ViewInfo;
@@ -47,6 +48,7 @@ namespace DevExpress.XtraEditors.ViewInfo
   {
     private readonly RepositoryItem myItem;
     private object myEditValue;
+    private AppearanceObject myPaintAppearance = new AppearanceObject();
 
     public BaseEditViewInfo(RepositoryItem item)
     {
@@ -56,6 +58,13 @@ namespace DevExpress.XtraEditors.ViewInfo
     public RepositoryItem Item
     {
       get { return myItem; }
+    }
+
+    /// <summary>Appearance the editor is painted with (the cell's row appearance while painted in a tree).</summary>
+    public AppearanceObject PaintAppearance
+    {
+      get { return myPaintAppearance; }
+      set { myPaintAppearance = value ?? new AppearanceObject(); }
     }
 
     public object EditValue

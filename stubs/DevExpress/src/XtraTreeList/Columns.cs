@@ -13,6 +13,10 @@ namespace DevExpress.XtraTreeList.Columns
     public bool AllowSort { get; set; }
     public bool AllowMove { get; set; }
     public bool AllowSize { get; set; }
+    /// <summary>Keeps the column's width when AutoWidth stretches the others.</summary>
+    public bool FixedWidth { get; set; }
+    public bool ShowInCustomizationForm { get; set; }
+    public bool AllowMoveToCustomizationForm { get; set; }
 
     public TreeListColumnOptions()
     {
@@ -21,6 +25,8 @@ namespace DevExpress.XtraTreeList.Columns
       AllowSort = true;
       AllowMove = true;
       AllowSize = true;
+      ShowInCustomizationForm = true;
+      AllowMoveToCustomizationForm = true;
     }
   }
 

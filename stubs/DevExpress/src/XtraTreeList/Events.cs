@@ -223,6 +223,8 @@ namespace DevExpress.XtraTreeList
 
   public class TreeListHitInfo
   {
+    /// <summary>Bounds of the element hit (the row for row parts, the cell for a cell).</summary>
+    public Rectangle Bounds { get; set; }
     public HitInfoType HitInfoType { get; set; }
     public TreeListNode Node { get; set; }
     public TreeListColumn Column { get; set; }

@@ -247,6 +247,15 @@ namespace DevExpress.XtraTreeList.Handler
         tree.SetFocusedNodeKeepSelection(ht.Node);
       else
         tree.SelectOnly(ht.Node);
+      if (ht.HitInfoType == HitInfoType.Cell && ht.Column != null && ht.Column.OptionsColumn.AllowFocus)
+      {
+        tree.FocusedColumn = ht.Column;
+        if (e.Button == MouseButtons.Left && ht.Column.ColumnEdit != null)
+        {
+          tree.ShowEditor();
+          return;
+        }
+      }
       Handler.SetState(TreeListState.NodePressed);
     }
 

@@ -12,8 +12,10 @@ using System.Windows.Forms.VisualStyles;
 using DevExpress.LookAndFeel;
 using DevExpress.Utils;
 using DevExpress.Utils.Drawing;
+using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraEditors.Drawing;
+using DevExpress.XtraEditors.ViewInfo;
 using DevExpress.XtraEditors.Registrator;
 using DevExpress.XtraEditors.Repository;
 using DevExpress.XtraTreeList.Columns;
@@ -54,6 +56,20 @@ namespace DevExpress.XtraTreeList
         return;
       myNodes.Add(node);
       myTreeList.SelectionChangedCore();
+    }
+
+    /// <summary>Adds all the nodes, telling the tree once.</summary>
+    public void Add(IEnumerable nodes)
+    {
+      bool changed = false;
+      foreach (TreeListNode node in nodes)
+        if (node != null && !myNodes.Contains(node))
+        {
+          myNodes.Add(node);
+          changed = true;
+        }
+      if (changed)
+        myTreeList.SelectionChangedCore();
     }
 
     public void Remove(TreeListNode node)
@@ -125,6 +141,11 @@ namespace DevExpress.XtraTreeList
     private int myLeftCoord;
     private int myTreeLevelWidth = 18;
     private BorderStyles myBorderStyle = BorderStyles.Default;
+    private int myIndicatorWidth = 12;
+    private readonly Dictionary<int, TreeListNode> myNodesById = new Dictionary<int, TreeListNode>();
+    private readonly TreeListData myData;
+    private TreeListColumn myFocusedColumn;
+    private BaseEdit myActiveEditor;
 
     public TreeList()
     {
@@ -132,6 +153,7 @@ namespace DevExpress.XtraTreeList
                ControlStyles.UserPaint | ControlStyles.Selectable, true);
       myNodes = new TreeListNodes(this, null);
       mySelection = new TreeListMultiSelection(this);
+      myData = new TreeListData(this);
       myColumns = CreateColumns();
       myAppearance.Empty.BackColor = SystemColors.Window;
       myAppearance.Row.BackColor = SystemColors.Window;
@@ -157,6 +179,7 @@ namespace DevExpress.XtraTreeList
     public event EventHandler LeftCoordChanged;
     public event EventHandler TopVisibleNodeIndexChanged;
     public event CreateCustomNodeEventHandler CreateCustomNode;
+    public event CancelEventHandler ShowingEditor;
 
     #endregion
 
@@ -229,6 +252,42 @@ namespace DevExpress.XtraTreeList
     protected TreeListHandler Handler
     {
       get { return myHandler ?? (myHandler = CreateHandler()); }
+    }
+
+    /// <summary>Store of the cell values by node id.</summary>
+    protected internal TreeListData Data
+    {
+      get { return myData; }
+    }
+
+    /// <summary>Width of the row indicator column (shown when OptionsView.ShowIndicator is set).</summary>
+    public int IndicatorWidth
+    {
+      get { return myIndicatorWidth; }
+      set
+      {
+        myIndicatorWidth = Math.Max(0, value);
+        LayoutChanged();
+      }
+    }
+
+    /// <summary>Column of the focused cell (the one last clicked).</summary>
+    public TreeListColumn FocusedColumn
+    {
+      get { return myFocusedColumn; }
+      set { myFocusedColumn = value; }
+    }
+
+    /// <summary>The in-place editor while a cell is being edited, else null.</summary>
+    public BaseEdit ActiveEditor
+    {
+      get { return myActiveEditor; }
+    }
+
+    /// <summary>Number of shown rows (nodes whose ancestors are all expanded).</summary>
+    public int VisibleNodesCount
+    {
+      get { return GetVisibleNodes().Count; }
     }
 
     public ImageList StateImageList { get; set; }
@@ -409,8 +468,15 @@ namespace DevExpress.XtraTreeList
       if (values != null)
         for (int i = 0; i < values.Count && i < myColumns.Count; i++)
           node.SetValueCore(myColumns[i], values[i]);
+      myNodesById[node.Id] = node;
       owner.Add(node);
       return node;
+    }
+
+    public TreeListNode FindNodeByID(int nodeID)
+    {
+      TreeListNode node;
+      return myNodesById.TryGetValue(nodeID, out node) ? node : null;
     }
 
     public void DeleteNode(TreeListNode node)
@@ -427,6 +493,7 @@ namespace DevExpress.XtraTreeList
 
     internal void OnNodeRemoved(TreeListNode node)
     {
+      ForgetIds(node);
       bool selectionChanged = false;
       foreach (TreeListNode selected in mySelection)
         if (IsSelfOrAncestor(node, selected))
@@ -446,6 +513,13 @@ namespace DevExpress.XtraTreeList
       if (selectionChanged)
         SelectionChangedCore();
       LayoutChanged();
+    }
+
+    private void ForgetIds(TreeListNode node)
+    {
+      myNodesById.Remove(node.Id);
+      foreach (TreeListNode child in node.Nodes)
+        ForgetIds(child);
     }
 
     private static bool IsSelfOrAncestor(TreeListNode ancestor, TreeListNode node)
@@ -615,7 +689,8 @@ namespace DevExpress.XtraTreeList
     public TreeListHitInfo CalcHitInfo(Point point)
     {
       TreeListHitTest ht = ViewInfo.GetHitTest(point);
-      return new TreeListHitInfo { HitInfoType = ht.HitInfoType, Node = ht.Node, Column = ht.Column, MousePoint = point };
+      Rectangle bounds = ht.CellInfo != null ? ht.CellInfo.Bounds : ht.RowInfo != null ? ht.RowInfo.Bounds : Rectangle.Empty;
+      return new TreeListHitInfo { HitInfoType = ht.HitInfoType, Node = ht.Node, Column = ht.Column, MousePoint = point, Bounds = bounds };
     }
 
     internal int GetRowHeight(TreeListNode node)
@@ -627,6 +702,75 @@ namespace DevExpress.XtraTreeList
       RaiseCalcNodeHeight(node, ref height);
       myRowHeights[node] = height;
       return height;
+    }
+
+    /// <summary>Repaints the node's row if it is shown.</summary>
+    public void InvalidateNode(TreeListNode node)
+    {
+      if (myViewInfo == null)
+        return;
+      RowInfo ri = myViewInfo.RowsInfo[node];
+      if (ri != null)
+        Invalidate(ri.Bounds);
+    }
+
+    #endregion
+
+    #region Editing
+
+    /// <summary>Makes a view info of the column's editor kind (null for a column without editor).</summary>
+    protected BaseEditViewInfo CreateColumnEditViewInfo(TreeListColumn column)
+    {
+      return column.ColumnEdit == null ? null : column.ColumnEdit.CreateViewInfo();
+    }
+
+    /// <summary>
+    /// Opens the editor of the focused cell unless ShowingEditor cancels it. Check editors are toggled at once: the new
+    /// value is posted and the editor closed.
+    /// </summary>
+    public void ShowEditor()
+    {
+      TreeListNode node = focusedNode;
+      TreeListColumn column = myFocusedColumn;
+      if (node == null || column == null || column.ColumnEdit == null || !myOptionsBehavior.Editable || column.OptionsColumn.ReadOnly
+          || !column.OptionsColumn.AllowEdit)
+        return;
+      var e = new CancelEventArgs();
+      if (ShowingEditor != null)
+        ShowingEditor(this, e);
+      if (e.Cancel)
+        return;
+      myActiveEditor = new BaseEdit { EditValue = node.GetValue(column) };
+      var check = column.ColumnEdit as RepositoryItemCheckEdit;
+      if (check == null)
+        return;
+      object value = myActiveEditor.EditValue;
+      myActiveEditor.EditValue = !(value is bool && (bool)value);
+      check.RaiseCheckedChanged(myActiveEditor);
+      CloseEditor();
+    }
+
+    /// <summary>Writes the editor's value into the focused cell; the editor stays open.</summary>
+    public void PostEditor()
+    {
+      if (myActiveEditor == null || focusedNode == null || myFocusedColumn == null)
+        return;
+      SetNodeValue(focusedNode, myFocusedColumn, myActiveEditor.EditValue);
+    }
+
+    /// <summary>Posts the value and closes the editor.</summary>
+    public void CloseEditor()
+    {
+      PostEditor();
+      myActiveEditor = null;
+      LayoutChanged();
+    }
+
+    /// <summary>Closes the editor without posting its value.</summary>
+    public void CancelCurrentEdit()
+    {
+      myActiveEditor = null;
+      LayoutChanged();
     }
 
     #endregion
@@ -938,6 +1082,8 @@ namespace DevExpress.XtraTreeList
           painter = info == null ? null : info.Painter;
           if (cell.EditorViewInfo == null)
             cell.CreateViewInfo();
+          if (cell.EditorViewInfo != null)
+            cell.EditorViewInfo.PaintAppearance = ri.Appearance;
         }
         var e = new CustomDrawNodeCellEventArgs(cache, cell.Bounds, ri.Appearance, painter, cell.Column, ri.Node, cell.EditorViewInfo,
                                                 ri.Focused && HasFocus);

@@ -186,6 +186,34 @@ namespace DevExpress.XtraTreeList.Nodes
       set { SetValue(columnId, value); }
     }
 
+    public TreeListNode FirstNode
+    {
+      get { return myNodes == null ? null : myNodes.FirstNode; }
+    }
+
+    public TreeListNode LastNode
+    {
+      get { return myNodes == null ? null : myNodes.LastNode; }
+    }
+
+    /// <summary>Next sibling.</summary>
+    public TreeListNode NextNode
+    {
+      get { return myOwner == null ? null : myOwner[myOwner.IndexOf(this) + 1]; }
+    }
+
+    /// <summary>Previous sibling.</summary>
+    public TreeListNode PrevNode
+    {
+      get
+      {
+        if (myOwner == null)
+          return null;
+        int index = myOwner.IndexOf(this);
+        return index > 0 ? myOwner[index - 1] : null;
+      }
+    }
+
     public void ExpandAll()
     {
       Expanded = true;

@@ -353,14 +353,26 @@ namespace DevExpress.XtraTreeList.ViewInfo
         total += column.Width;
       if (myTreeList.OptionsView.AutoWidth && total > 0 && available > 0)
       {
-        int left = available;
-        for (int i = 0; i < columns.Count; i++)
+        int fixedWidth = 0;
+        int stretched = 0;
+        foreach (var column in columns)
+          if (column.OptionsColumn.FixedWidth)
+            fixedWidth += column.Width;
+          else
+            stretched += column.Width;
+        int left = Math.Max(0, available - fixedWidth);
+        int space = left;
+        TreeListColumn last = columns.FindLast(c => !c.OptionsColumn.FixedWidth);
+        foreach (var column in columns)
         {
-          int width = i == columns.Count - 1 ? left : columns[i].Width * available / total;
-          myColumnsInfo.Add(new ColumnInfo(columns[i]) { Bounds = new Rectangle(0, 0, Math.Max(width, 0), 0) });
-          left -= width;
+          int width = column.OptionsColumn.FixedWidth ? column.Width
+            : column == last ? left
+            : stretched == 0 ? 0 : column.Width * space / stretched;
+          if (!column.OptionsColumn.FixedWidth)
+            left -= width;
+          myColumnsInfo.Add(new ColumnInfo(column) { Bounds = new Rectangle(0, 0, Math.Max(width, 0), 0) });
         }
-        total = available;
+        total = Math.Max(available, fixedWidth);
       }
       else
         foreach (var column in columns)
@@ -370,7 +382,7 @@ namespace DevExpress.XtraTreeList.ViewInfo
 
     private int IndicatorWidth
     {
-      get { return myTreeList.OptionsView.ShowIndicator ? 12 : 0; }
+      get { return myTreeList.OptionsView.ShowIndicator ? myTreeList.IndicatorWidth : 0; }
     }
 
     protected Rectangle CalcClientRect(Rectangle window)

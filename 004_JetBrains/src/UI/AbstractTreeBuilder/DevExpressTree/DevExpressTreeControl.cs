@@ -610,7 +610,7 @@ namespace JetBrains.UI.AbstractTreeBuilder.DevExpressTree
                                                                   cellInfo.Bounds,
                                                                   point,
                                                                   out itemRect);
-          if (image != null && image.ToolTipText != null && image.ToolTipText != string.Empty)
+          if (image != null && image.ToolTipText != null && image.ToolTipText.Text != string.Empty)
             return new TooltipInfo(image.ToolTipText, itemRect);
           if (myNodePainter.TextHitTest(node,
                                         cellInfo.Bounds,

@@ -148,7 +148,7 @@ namespace JetBrains.UI.AbstractTreeBuilder.DevExpressTree
       get { return myImages; }
     }
 
-    private RichText.RichText myRichText = RichText.RichText.Empty;
+    private UI.RichText.RichText myRichText = UI.RichText.RichText.Empty;
 
     public RichText.RichText RichText
     {
@@ -157,7 +157,7 @@ namespace JetBrains.UI.AbstractTreeBuilder.DevExpressTree
       {
         // Null is stored as Empty, so drawing and measuring never see null. Any assignment drops
         // the cached size.
-        myRichText = value ==null ? RichText.RichText.Empty : value;
+        myRichText = value ==null ? UI.RichText.RichText.Empty : value;
         myRichTextSize = Size.Empty;
       }
     }
@@ -165,7 +165,7 @@ namespace JetBrains.UI.AbstractTreeBuilder.DevExpressTree
     public void Clear()
     {
       myImages.Clear();
-      RichText = RichText.RichText.Empty;
+      RichText = UI.RichText.RichText.Empty;
     }
 
     #endregion
