@@ -65,7 +65,7 @@ namespace JetBrains.UI.CommonControls
           menu.SetItems(
             new SimpleMenuItem(new RichText.RichText("Open in Web Browser", new TextStyle(FontStyle.Bold)), null,
               () => LinkClicked.Fire()) {Mnemonic = "O"},
-            new SimpleMenuItem(new RichText.RichText("Copy Shortcut"), null, () => Clipboard.SetText(uri.ToString())) {Mnemonic = "t"}
+            new SimpleMenuItem(new RichText.RichText("Copy Shortcut"), null, () => System.Windows.Forms.Clipboard.SetText(uri.ToString())) {Mnemonic = "t"}
             );
         });
     }

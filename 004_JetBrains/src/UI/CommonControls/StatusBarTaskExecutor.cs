@@ -58,7 +58,7 @@ namespace JetBrains.UI.CommonControls
 
       StateProperty.Value = ExecutionState.Running;
 
-      myProgressIndicator.TaskName = name;
+      ((IProgressIndicator) myProgressIndicator).TaskName = name;
       // The indicator is built on the UI thread, which reads the marshalled model, while the task
       // runs on the calling thread.
       myThreading.Dispatcher.Invoke(

@@ -100,8 +100,8 @@ namespace JetBrains.UI.Controls
           bool mouseOverSelectedItem = e.Index == myPreviousSelectedIndex && SelectionMode != SelectionMode.None;
           bool mouseOver = e.Index == HoveredItem && (myPreviousSelectedIndex != HoveredItem || !DrawSelectionAsFocus);
           JetBrains.UI.Components.CustomListBox.DrawMode drawMode = mouseOverSelectedItem
-                                ? (DrawSelectionAsFocus ? JetBrains.UI.Components.CustomListBox.DrawMode.Focus : JetBrains.UI.Components.CustomListBox.DrawMode.Selection)
-                                : JetBrains.UI.Components.CustomListBox.DrawMode.Regular;
+                                ? (DrawSelectionAsFocus ? JetBrains.UI.Components.CustomListBox.DrawMode.Highlighted : JetBrains.UI.Components.CustomListBox.DrawMode.Selected)
+                                : JetBrains.UI.Components.CustomListBox.DrawMode.Normal;
 
           // The cast throws if an item is not a T. The catch below logs it and leaves the row
           // unpainted instead of breaking the paint cycle.

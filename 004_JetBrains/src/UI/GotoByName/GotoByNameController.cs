@@ -338,7 +338,7 @@ namespace JetBrains.UI.GotoByName
       // changes.
       FuncEtcItemExecute.ForEachValue_NotNull(lifetime,
         (lifeFExec, FExec) =>
-        Model.ToolbarButtons.Add(lifeFExec, new ToolbarItemInfo(new PresentableItem(EtcItemIcon), "Show in Find Results", Keys.Add, false, FExec)));
+        Model.ToolbarButtons.Add(lifeFExec, new ToolbarItemInfo(new PresentableItem(EtcItemIcon), "Show in Find Results", Keys.Add, false, doc => FExec())));
     }
 
     private void InitLogging([NotNull] Lifetime lifetime)

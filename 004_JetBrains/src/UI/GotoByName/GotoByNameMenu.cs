@@ -267,7 +267,7 @@ namespace JetBrains.UI.GotoByName
       view.Title.ExtensionControl = flowLayout;// leave after all bindings
 
       // HACK: restore focus on the edit box after checking/unchecking the option. 
-      itemCheckBox.CheckedLogicallyProperty.Change.Advise_NoAcknowledgement(lifetime, delegate
+      itemCheckBox.CheckedLogicallyProperty.Change.Advise_NoAcknowledgement(lifetime, delegate()
         {
           // Deferred through the dispatcher because focus moves to the checkbox while it handles
           // the click; focusing synchronously would be undone.

@@ -405,7 +405,7 @@ namespace JetBrains.UI.Controls.ColorPickerDialog
 
     private void PasteClick(object sender, RoutedEventArgs e)
     {
-      string clip = Clipboard.GetText();
+      string clip = System.Windows.Clipboard.GetText();
 
       // Selects the first tab whose notation can parse the clipboard text; if none can, the
       // current tab is kept and the paste still goes ahead.
@@ -432,7 +432,7 @@ namespace JetBrains.UI.Controls.ColorPickerDialog
       var colorFormat = ((FrameworkElement) sender).DataContext as ColorFormatItem;
       if (colorFormat != null)
       {
-        Clipboard.SetText(colorFormat.ColorText);
+        System.Windows.Clipboard.SetText(colorFormat.ColorText);
       }
     }
 
@@ -441,7 +441,7 @@ namespace JetBrains.UI.Controls.ColorPickerDialog
       var colorFormat = ((FrameworkElement)sender).DataContext as ColorFormatItem;
       if (colorFormat != null)
       {
-        Clipboard.SetText(colorFormat.ColorText);
+        System.Windows.Clipboard.SetText(colorFormat.ColorText);
       }
     }
 

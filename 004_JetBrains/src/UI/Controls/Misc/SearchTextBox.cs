@@ -9,6 +9,7 @@ namespace JetBrains.UI.Controls.Misc
 
   using JetBrains.Util;
   using JetBrains.Util.Special;
+  using Key = System.Windows.Input.Key;
 
   /// <summary>
   /// Text box that raises the bubbling Search event, either after a pause in typing (Instant mode)
