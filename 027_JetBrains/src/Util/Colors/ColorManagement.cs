@@ -12,6 +12,50 @@ namespace JetBrains.Util.Colors
   public static class ColorManagement
   {
     /// <summary>
+    /// The top of the hue, lightness and saturation scales of <see cref="RGBtoHLS"/> (the Windows
+    /// colour dialog's scale): each goes from 0 to MaxHLS.
+    /// </summary>
+    public const int MaxHLS = 240;
+
+    /// <summary>
+    /// The colour as a Win32 COLORREF: red in the low byte, then green, then blue.
+    /// </summary>
+    public static int RGB(System.Drawing.Color color)
+    {
+      return color.R | (color.G << 8) | (color.B << 16);
+    }
+
+    /// <summary>
+    /// Hue, lightness and saturation of a COLORREF on the 0..<see cref="MaxHLS"/> scale; a grey
+    /// has saturation 0 and the hue two thirds of the scale.
+    /// </summary>
+    public static void RGBtoHLS(int rgb, out byte h, out byte l, out byte s)
+    {
+      const int maxRGB = 255;
+      int r = rgb & 0xFF, g = (rgb >> 8) & 0xFF, b = (rgb >> 16) & 0xFF;
+      int max = Math.Max(r, Math.Max(g, b)), min = Math.Min(r, Math.Min(g, b));
+      int lightness = ((max + min) * MaxHLS + maxRGB) / (2 * maxRGB);
+      l = (byte) lightness;
+      if (max == min)
+      {
+        s = 0;
+        h = (byte) (MaxHLS * 2 / 3);
+        return;
+      }
+      int delta = max - min;
+      s = (byte) (lightness <= MaxHLS / 2
+        ? (delta * MaxHLS + (max + min) / 2) / (max + min)
+        : (delta * MaxHLS + (2 * maxRGB - max - min) / 2) / (2 * maxRGB - max - min));
+      int rDelta = ((max - r) * (MaxHLS / 6) + delta / 2) / delta;
+      int gDelta = ((max - g) * (MaxHLS / 6) + delta / 2) / delta;
+      int bDelta = ((max - b) * (MaxHLS / 6) + delta / 2) / delta;
+      int hue = r == max ? bDelta - gDelta : g == max ? MaxHLS / 3 + rDelta - bDelta : 2 * MaxHLS / 3 + gDelta - rDelta;
+      if (hue < 0) hue += MaxHLS;
+      if (hue >= MaxHLS) hue -= MaxHLS;
+      h = (byte) hue;
+    }
+
+    /// <summary>
     /// The colour <paramref name="factor"/> of the way from <paramref name="a"/> to <paramref name="b"/>, alpha
     /// included: factor 0 gives a, 1 gives b, 0.5 the average.
     /// </summary>
