@@ -255,7 +255,7 @@ namespace JetBrains.UI.Application.ExceptionReport.ExceptionAnalyzer
           return CredentialsVerificationResult.OtherProblem;
         }
         // The server's reply must be the exact name of a CredentialsVerificationResult member;
-        // anything else throws and ends up as ServiceUnavailable.
+        // anything else throws and ends up as OtherProblem.
         return (CredentialsVerificationResult) Enum.Parse(typeof (CredentialsVerificationResult), result);
       }
       catch (Exception ex)
