@@ -173,12 +173,12 @@ namespace JetBrains.UI.Avalon
     #region Bindings, events, fonts
 
     /// <summary>
-    /// Binds the property of the element and returns the element.
+    /// Binds the property of the element (any dependency object, e.g. a run) and returns the element.
     /// </summary>
-    public static TElement Bind<TElement>([NotNull] this TElement element, [NotNull] DependencyProperty property, [NotNull] BindingBase binding) where TElement : FrameworkElement
+    public static TElement Bind<TElement>([NotNull] this TElement element, [NotNull] DependencyProperty property, [NotNull] BindingBase binding) where TElement : DependencyObject
     {
       if (element == null) throw new ArgumentNullException("element");
-      element.SetBinding(property, binding);
+      BindingOperations.SetBinding(element, property, binding);
       return element;
     }
 
@@ -215,6 +215,43 @@ namespace JetBrains.UI.Avalon
       return element;
     }
 
+    /// <summary>
+    /// The same as <see cref="SetEditorFont{TElement}"/>, for chains on text elements.
+    /// </summary>
+    public static TElement SetEditorFontC<TElement>([NotNull] this TElement element) where TElement : DependencyObject
+    {
+      return element.SetEditorFont();
+    }
+
+    /// <summary>
+    /// Takes the property's value from the resource of the given key (as DynamicResource in XAML) and returns the
+    /// object; works for freezables such as gradient stops too.
+    /// </summary>
+    public static TObject SetDynamicResourceValue<TObject>([NotNull] this TObject o, [NotNull] DependencyProperty property, [NotNull] object resourceKey) where TObject : DependencyObject
+    {
+      if (o == null) throw new ArgumentNullException("o");
+      if (property == null) throw new ArgumentNullException("property");
+      if (resourceKey == null) throw new ArgumentNullException("resourceKey");
+
+      var fe = o as FrameworkElement;
+      if (fe != null)
+        fe.SetResourceReference(property, resourceKey);
+      else
+        o.SetValue(property, new DynamicResourceExtension(resourceKey).ProvideValue(null));
+      return o;
+    }
+
+    /// <summary>
+    /// Shows the images of the property in the image for the lifetime, and returns the image.
+    /// </summary>
+    public static TImage SetSource<TImage>([NotNull] this TImage image, [NotNull] Lifetime lifetime, [NotNull] IProperty<ImageSource> source) where TImage : Image
+    {
+      if (image == null) throw new ArgumentNullException("image");
+      if (source == null) throw new ArgumentNullException("source");
+      source.FlowInto(lifetime, image, Image.SourceProperty);
+      return image;
+    }
+
     #endregion
 
     #region Text
@@ -242,19 +279,12 @@ namespace JetBrains.UI.Avalon
     }
 
     /// <summary>
-    /// Appends the text and returns the text block.
+    /// Appends the text and returns the text block. A default style or weight and a null foreground are not set,
+    /// so the text keeps those of its parent.
     /// </summary>
-    public static TextBlock Append([NotNull] this TextBlock textblock, [NotNull] string text)
+    public static TextBlock Append([NotNull] this TextBlock textblock, [NotNull] string text, FontStyle fontStyle = default(FontStyle), FontWeight fontWeight = default(FontWeight), [CanBeNull] Brush foreground = null)
     {
-      return textblock.Append(new Run(text));
-    }
-
-    /// <summary>
-    /// Appends the text in the font style (e.g. <see cref="FontStyles.Italic"/>) and returns the text block.
-    /// </summary>
-    public static TextBlock Append([NotNull] this TextBlock textblock, [NotNull] string text, FontStyle fontstyle)
-    {
-      return textblock.Append(new Run(text) {FontStyle = fontstyle});
+      return textblock.Append(CreateRun(text, fontStyle, fontWeight, foreground));
     }
 
     /// <summary>
@@ -268,11 +298,43 @@ namespace JetBrains.UI.Avalon
     }
 
     /// <summary>
-    /// Appends the text and returns the paragraph.
+    /// Appends the text and returns the paragraph. A default style or weight and a null foreground are not set, so
+    /// the text keeps those of its parent.
     /// </summary>
-    public static Paragraph Append([NotNull] this Paragraph paragraph, [NotNull] string text)
+    public static Paragraph Append([NotNull] this Paragraph paragraph, [NotNull] string text, FontStyle fontStyle = default(FontStyle), FontWeight fontWeight = default(FontWeight), [CanBeNull] Brush foreground = null)
     {
-      return paragraph.Append(new Run(text));
+      return paragraph.Append(CreateRun(text, fontStyle, fontWeight, foreground));
+    }
+
+    /// <summary>
+    /// Appends the inline and returns the span.
+    /// </summary>
+    public static TSpan Append<TSpan>([NotNull] this TSpan span, [NotNull] Inline inline) where TSpan : Span
+    {
+      if (span == null) throw new ArgumentNullException("span");
+      span.Inlines.Add(inline);
+      return span;
+    }
+
+    /// <summary>
+    /// Appends the text and returns the span. A default style or weight and a null foreground are not set, so the
+    /// text keeps those of its parent.
+    /// </summary>
+    public static TSpan Append<TSpan>([NotNull] this TSpan span, [NotNull] string text, FontStyle fontStyle = default(FontStyle), FontWeight fontWeight = default(FontWeight), [CanBeNull] Brush foreground = null) where TSpan : Span
+    {
+      return span.Append(CreateRun(text, fontStyle, fontWeight, foreground));
+    }
+
+    private static Run CreateRun([NotNull] string text, FontStyle fontStyle, FontWeight fontWeight, [CanBeNull] Brush foreground)
+    {
+      var run = new Run(text);
+      if (fontStyle != default(FontStyle))
+        run.FontStyle = fontStyle;
+      if (fontWeight != default(FontWeight))
+        run.FontWeight = fontWeight;
+      if (foreground != null)
+        run.Foreground = foreground;
+      return run;
     }
 
     #endregion

@@ -298,6 +298,19 @@ namespace JetBrains.UI.CrossFramework
 
         #endregion
 
+        /// <summary>
+        /// A frozen WPF image of the icon.
+        /// </summary>
+        [NotNull]
+        public static BitmapSource ToAvalonImageSource([NotNull] this Icon icon)
+        {
+            if (icon == null)
+                throw new ArgumentNullException("icon");
+            BitmapSource image = Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            image.Freeze();
+            return image;
+        }
+
         public enum AlphaChannel
         {
             No = 0,
