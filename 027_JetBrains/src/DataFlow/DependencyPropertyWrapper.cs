@@ -109,6 +109,14 @@ namespace JetBrains.DataFlow
       });
     }
 
+    /// <summary>
+    /// Shows the element while the flag is true and collapses it while it is false, for the lifetime.
+    /// </summary>
+    public static void FlowIntoVisibility([NotNull] this IProperty<bool> propSource, [NotNull] Lifetime lifetime, [NotNull] UIElement element)
+    {
+      propSource.FlowInto(lifetime, element, UIElement.VisibilityProperty, visible => visible ? Visibility.Visible : Visibility.Collapsed);
+    }
+
     public static void FlowInto<TSource, TTarget>([NotNull] this IProperty<TSource> propSource, [NotNull] Lifetime lifetime, [NotNull] DependencyObject doTarget, [NotNull] DependencyProperty dpropTarget, [NotNull] Func<TSource, TTarget> FConvert)
     {
       if (propSource == null)
