@@ -37,6 +37,15 @@ namespace JetBrains.UI.CrossFramework
       myAutomation = automation;
     }
 
+    /// <summary>
+    /// The automation object, whose view the host makes.
+    /// </summary>
+    [NotNull]
+    public static EitherControl FromAutomation([NotNull] object automation)
+    {
+      return new EitherControl(automation);
+    }
+
     public bool IsWinForms
     {
       get { return myControl != null; }
