@@ -288,6 +288,14 @@ namespace JetBrains.UI.Avalon
     }
 
     /// <summary>
+    /// Appends the text in the font weight (e.g. <see cref="FontWeights.Bold"/>) and returns the text block.
+    /// </summary>
+    public static TextBlock Append([NotNull] this TextBlock textblock, [NotNull] string text, FontWeight fontWeight)
+    {
+      return textblock.Append(CreateRun(text, default(FontStyle), fontWeight, null));
+    }
+
+    /// <summary>
     /// Appends the inline and returns the paragraph.
     /// </summary>
     public static Paragraph Append([NotNull] this Paragraph paragraph, [NotNull] Inline inline)
@@ -307,6 +315,14 @@ namespace JetBrains.UI.Avalon
     }
 
     /// <summary>
+    /// Appends the text in the font weight (e.g. <see cref="FontWeights.Bold"/>) and returns the paragraph.
+    /// </summary>
+    public static Paragraph Append([NotNull] this Paragraph paragraph, [NotNull] string text, FontWeight fontWeight)
+    {
+      return paragraph.Append(CreateRun(text, default(FontStyle), fontWeight, null));
+    }
+
+    /// <summary>
     /// Appends the inline and returns the span.
     /// </summary>
     public static TSpan Append<TSpan>([NotNull] this TSpan span, [NotNull] Inline inline) where TSpan : Span
@@ -323,6 +339,14 @@ namespace JetBrains.UI.Avalon
     public static TSpan Append<TSpan>([NotNull] this TSpan span, [NotNull] string text, FontStyle fontStyle = default(FontStyle), FontWeight fontWeight = default(FontWeight), [CanBeNull] Brush foreground = null) where TSpan : Span
     {
       return span.Append(CreateRun(text, fontStyle, fontWeight, foreground));
+    }
+
+    /// <summary>
+    /// Appends the text in the font weight (e.g. <see cref="FontWeights.Bold"/>) and returns the span.
+    /// </summary>
+    public static TSpan Append<TSpan>([NotNull] this TSpan span, [NotNull] string text, FontWeight fontWeight) where TSpan : Span
+    {
+      return span.Append(CreateRun(text, default(FontStyle), fontWeight, null));
     }
 
     private static Run CreateRun([NotNull] string text, FontStyle fontStyle, FontWeight fontWeight, [CanBeNull] Brush foreground)
