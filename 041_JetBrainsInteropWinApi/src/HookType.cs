@@ -5,6 +5,9 @@ namespace JetBrains.Interop.WinApi
   /// </summary>
   public enum HookType
   {
+    WH_KEYBOARD = 2,
+    WH_GETMESSAGE = 3,
+    WH_MOUSE = 7,
     WH_CALLWNDPROCRET = 12,
     LowLevelKeyboardHook = 13,
     LowLevelMouseHook = 14,

@@ -35,6 +35,16 @@ namespace JetBrains.Interop.WinApi
       return new POINT((short)(value & 0xFFFF), (short)((value >> 16) & 0xFFFF));
     }
 
+    public static bool operator ==(POINT a, POINT b)
+    {
+      return a.x == b.x && a.y == b.y;
+    }
+
+    public static bool operator !=(POINT a, POINT b)
+    {
+      return !(a == b);
+    }
+
     public override string ToString()
     {
       return new Point(x, y).ToString();

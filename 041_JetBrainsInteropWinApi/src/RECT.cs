@@ -22,6 +22,16 @@ namespace JetBrains.Interop.WinApi
       bottom = Bottom;
     }
 
+    public RECT(Rectangle rc)
+      : this(rc.Left, rc.Top, rc.Right, rc.Bottom)
+    {
+    }
+
+    public static explicit operator System.Windows.Rect(RECT rc)
+    {
+      return new System.Windows.Rect(rc.left, rc.top, rc.right - rc.left, rc.bottom - rc.top);
+    }
+
     public static implicit operator Rectangle(RECT rc)
     {
       return Rectangle.FromLTRB(rc.left, rc.top, rc.right, rc.bottom);

@@ -28,6 +28,34 @@ namespace JetBrains.Interop.WinApi
     public static extern unsafe void* GetFocus();
 
     /// <summary>
+    /// The hook code of a message that was only peeked at, not taken from the queue.
+    /// </summary>
+    public const int HC_NOREMOVE = 3;
+
+    /// <summary>
+    /// The gaFlags value asking for the root window (<see cref="GetAncestorFlags.GA_ROOT"/>).
+    /// </summary>
+    public const uint GA_ROOT = (uint)GetAncestorFlags.GA_ROOT;
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe void* GetAncestor(void* hwnd, uint gaFlags);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe int GetCursorPos(POINT* lpPoint);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe int GetWindowRect(void* hWnd, RECT* lpRect);
+
+    /// <summary>
+    /// A null window stands for the screen. Returns the offsets packed into an int, 0 on failure.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe int MapWindowPoints(void* hWndFrom, void* hWndTo, POINT* lpPoints, uint cPoints);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe int ScreenToClient(void* hWnd, POINT* lpPoint);
+
+    /// <summary>
     /// idThread 0 asks for the foreground thread; pgui->cbSize must be set. Returns nonzero on success.
     /// </summary>
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
@@ -134,6 +162,26 @@ namespace JetBrains.Interop.WinApi
     /// </summary>
     public static class Helpers
     {
+      /// <summary>
+      /// The cursor position in screen coordinates.
+      /// </summary>
+      public static unsafe POINT GetCursorInfo()
+      {
+        POINT pt;
+        GetCursorPos(&pt);
+        return pt;
+      }
+
+      /// <summary>
+      /// The screen point in the client coordinates of the window.
+      /// </summary>
+      public static unsafe System.Drawing.Point ScreenToClient(IntPtr hwnd, System.Drawing.Point ptScreen)
+      {
+        POINT pt = ptScreen;
+        User32Dll.ScreenToClient((void*)hwnd, &pt);
+        return pt;
+      }
+
       public static unsafe bool IsWindow(IntPtr hwnd)
       {
         return User32Dll.IsWindow((void*)hwnd) != 0;

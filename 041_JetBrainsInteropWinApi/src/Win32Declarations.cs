@@ -125,6 +125,12 @@ namespace JetBrains.Interop.WinApi
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     public static extern IntPtr GetAncestor(IntPtr hwnd, GetAncestorFlags gaFlags);
 
+    /// <summary>
+    /// Grows the client rectangle to the window rectangle for the given styles; nonzero on success.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern int AdjustWindowRectEx(ref RECT lpRect, uint dwStyle, int bMenu, uint dwExStyle);
+
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     public static extern uint GetCurrentThreadId();
 
@@ -197,5 +203,19 @@ namespace JetBrains.Interop.WinApi
     SWP_HIDEWINDOW = 0x0080,
     SWP_NOCOPYBITS = 0x0100,
     SWP_NOOWNERZORDER = 0x0200,
+    // The same flags under the names other callers give them.
+    NoSize = SWP_NOSIZE,
+    IgnoreSize = SWP_NOSIZE,
+    NoMove = SWP_NOMOVE,
+    IgnoreMove = SWP_NOMOVE,
+    NoZOrder = SWP_NOZORDER,
+    IgnoreZOrder = SWP_NOZORDER,
+    DoNotRedraw = SWP_NOREDRAW,
+    NoActivate = SWP_NOACTIVATE,
+    DoNotActivate = SWP_NOACTIVATE,
+    FrameChanged = SWP_FRAMECHANGED,
+    ShowWindow = SWP_SHOWWINDOW,
+    HideWindow = SWP_HIDEWINDOW,
+    NoOwnerZOrder = SWP_NOOWNERZORDER,
   }
 }

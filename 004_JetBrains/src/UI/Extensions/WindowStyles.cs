@@ -12,8 +12,8 @@ namespace JetBrains.UI.Extensions
   /// </summary>
   public static class WindowStyles
   {
-    private const int GWL_STYLE = -16;
-    private const int GWL_EXSTYLE = -20;
+    private const GetWindowLongOffsets GWL_STYLE = GetWindowLongOffsets.GWL_STYLE;
+    private const GetWindowLongOffsets GWL_EXSTYLE = GetWindowLongOffsets.GWL_EXSTYLE;
     private const int WS_MAXIMIZEBOX = 0x10000;
     private const int WS_MINIMIZEBOX = 0x20000;
     private const int WS_EX_CONTEXTHELP = 0x400;
@@ -139,7 +139,7 @@ namespace JetBrains.UI.Extensions
 
         // The system does not repaint the caption on its own after a style change, so a visible
         // window may show the old buttons until its frame is redrawn.
-        User32Dll.SetWindowLongPtrW((void*)hWnd, GWL_STYLE, (void*)style);
+        User32Dll.SetWindowLongPtrW((void*)hWnd, GWL_STYLE, (IntPtr)style);
       }
     }
 
@@ -156,7 +156,7 @@ namespace JetBrains.UI.Extensions
         else
           style &= ~WS_EX_CONTEXTHELP;
 
-        User32Dll.SetWindowLongPtrW((void*)hWnd, GWL_EXSTYLE, (void*)style);
+        User32Dll.SetWindowLongPtrW((void*)hWnd, GWL_EXSTYLE, (IntPtr)style);
       }
     }
 
