@@ -113,6 +113,48 @@ namespace JetBrains.UI.RichText
     }
 
     /// <summary>
+    /// Colours the characters of the range; the other parts of their styles stay.
+    /// </summary>
+    public RichText SetForeColor(Color color, int start, int length)
+    {
+      return SetStyleOfRange(start, length,
+        style => new TextStyle(style.FontStyle, color, style.BackgroundColor, style.Effect, style.EffectColor));
+    }
+
+    /// <summary>
+    /// Gives the characters of the range the font style (bold, italic...); their colours stay.
+    /// </summary>
+    public RichText SetStyle(FontStyle fontStyle, int start, int length)
+    {
+      return SetStyleOfRange(start, length,
+        style => new TextStyle(fontStyle, style.ForegroundColor, style.BackgroundColor, style.Effect, style.EffectColor));
+    }
+
+    private RichText SetStyleOfRange(int start, int length, Func<TextStyle, TextStyle> change)
+    {
+      if (start < 0 || start > Length)
+        throw new ArgumentOutOfRangeException("start", start, "The start must be within the text.");
+      if (length < 0 || start + length > Length)
+        throw new ArgumentOutOfRangeException("length", length, "The range must be within the text.");
+
+      var parts = new List<RichString>(myParts);
+      myParts.Clear();
+      myText.Length = 0;
+      int offset = 0;
+      foreach (RichString part in parts)
+      {
+        int partEnd = offset + part.Text.Length;
+        int from = Math.Min(Math.Max(start, offset), partEnd);
+        int to = Math.Max(Math.Min(start + length, partEnd), from);
+        Append(part.Text.Substring(0, from - offset), part.Style);
+        Append(part.Text.Substring(from - offset, to - from), change(part.Style));
+        Append(part.Text.Substring(to - offset), part.Style);
+        offset = partEnd;
+      }
+      return this;
+    }
+
+    /// <summary>
     /// The characters from start on, with their styles.
     /// </summary>
     public RichText Substring(int start, int length)
