@@ -193,6 +193,22 @@ namespace JetBrains.Interop.WinApi
       }
 
       /// <summary>
+      /// The window that has the keyboard focus on the calling thread; zero when none.
+      /// </summary>
+      public static unsafe IntPtr GetFocus()
+      {
+        return (IntPtr)User32Dll.GetFocus();
+      }
+
+      /// <summary>
+      /// The parent or owner window; zero for a top-level window without an owner.
+      /// </summary>
+      public static unsafe IntPtr GetParent(IntPtr hwnd)
+      {
+        return (IntPtr)User32Dll.GetParent((void*)hwnd);
+      }
+
+      /// <summary>
       /// Lists the top-level windows of all processes on the current desktop, in Z order.
       /// </summary>
       public static List<IntPtr> GetTopLevelWindowHandles()
