@@ -1164,7 +1164,7 @@ namespace JetBrains.UI.Avalon.TreeListView
           if (IsShiftPresssed() && mySelectionAnchor != null)
             to = FindNearestVisible(mySelectionAnchor);
           if (IsCtrlPressed())
-            op = IsShiftPresssed() ? SelectionOperation.Add : SelectionOperation.Add;
+            op = SelectionOperation.Add;
         }
 
         SelectionManager.SetSelection(to, from, op);
