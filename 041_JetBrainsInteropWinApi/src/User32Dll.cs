@@ -65,6 +65,48 @@ namespace JetBrains.Interop.WinApi
     public static extern unsafe int IsWindowEnabled(void* hWnd);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe void* GetForegroundWindow();
+
+    /// <summary>
+    /// The active window of the calling thread's message queue; null when it has none.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe void* GetActiveWindow();
+
+    /// <summary>
+    /// Returns the window that was active before.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe void* SetActiveWindow(void* hWnd);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe int DestroyWindow(void* hWnd);
+
+    /// <summary>
+    /// Waits for a message of the thread's queue; 0 on WM_QUIT, -1 on error.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe int GetMessageW(MSG* lpMsg, void* hWnd, uint wMsgFilterMin, uint wMsgFilterMax);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe int GetCursorInfo(CURSORINFO* pci);
+
+    [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe void* SetWindowLongPtrW(void* hWnd, GetWindowLongOffsets nIndex, void* dwNewLong);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe int GetWindowTextW(void* hWnd, char* lpString, int nMaxCount);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe int GetWindowTextLengthW(void* hWnd);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe int GetClassNameW(void* hWnd, char* lpClassName, int nMaxCount);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern int EnumThreadWindows(uint dwThreadId, EnumWindowsProc lpfn, IntPtr lParam);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     public static extern unsafe int SetForegroundWindow(void* hWnd);
 
     /// <summary>
@@ -234,6 +276,71 @@ namespace JetBrains.Interop.WinApi
       public static unsafe bool PostMessage(IntPtr hwnd, WindowsMessages message, IntPtr wParam, IntPtr lParam)
       {
         return PostMessageW((void*)hwnd, message, wParam, lParam) != 0;
+      }
+
+      public static unsafe bool IsWindowEnabled(IntPtr hwnd)
+      {
+        return User32Dll.IsWindowEnabled((void*)hwnd) != 0;
+      }
+
+      public static unsafe void EnableWindow(IntPtr hwnd)
+      {
+        User32Dll.EnableWindow((void*)hwnd, 1);
+      }
+
+      public static unsafe void DisableWindow(IntPtr hwnd)
+      {
+        User32Dll.EnableWindow((void*)hwnd, 0);
+      }
+
+      /// <summary>
+      /// The top-level windows the thread has created.
+      /// </summary>
+      public static List<IntPtr> GetThreadTopLevelWindowHandles(uint threadId)
+      {
+        var result = new List<IntPtr>();
+        EnumWindowsProc callback = (hwnd, lParam) =>
+          {
+            result.Add(hwnd);
+            return 1;
+          };
+        EnumThreadWindows(threadId, callback, IntPtr.Zero);
+        GC.KeepAlive(callback);
+        return result;
+      }
+
+      /// <summary>
+      /// The window's rectangle in screen coordinates; empty when the call fails.
+      /// </summary>
+      public static unsafe System.Drawing.Rectangle GetWindowRect(IntPtr hwnd)
+      {
+        RECT rect;
+        if (User32Dll.GetWindowRect((void*)hwnd, &rect) == 0)
+          return System.Drawing.Rectangle.Empty;
+        return System.Drawing.Rectangle.FromLTRB(rect.left, rect.top, rect.right, rect.bottom);
+      }
+
+      public static unsafe string GetWindowText(IntPtr hwnd)
+      {
+        int length = GetWindowTextLengthW((void*)hwnd);
+        if (length <= 0)
+          return "";
+        var buffer = new char[length + 1];
+        fixed (char* pBuffer = buffer)
+        {
+          int copied = GetWindowTextW((void*)hwnd, pBuffer, buffer.Length);
+          return new string(pBuffer, 0, Math.Max(0, copied));
+        }
+      }
+
+      /// <summary>
+      /// The name of the window's class (at most 256 characters).
+      /// </summary>
+      public static unsafe string GetWindowClassName(IntPtr hwnd)
+      {
+        char* buffer = stackalloc char[257];
+        int copied = GetClassNameW((void*)hwnd, buffer, 257);
+        return new string(buffer, 0, Math.Max(0, copied));
       }
 
       public static unsafe bool ShowWindow(IntPtr hwnd, ShowWindowCommands command)
