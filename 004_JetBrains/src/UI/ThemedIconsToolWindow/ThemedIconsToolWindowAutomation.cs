@@ -86,7 +86,7 @@ namespace JetBrains.UI.ThemedIconsToolWindow
         (lifeIcon, icon) => icon.IfNotNull(r => new DetailsAutomation(lifeIcon, icon, iconidowner, allicons.FirstOrDefault(ic => ic.IconId == icon).IfNotNull(ic => ic.Themes))));
 
       // make rows
-      var iconsAsAutomation = new CollectionEvents<ThemedIconRowAutomation>(lifetime, "IconsAsAutomation", new JetHashSet<ThemedIconRowAutomation>());
+      var iconsAsAutomation = new CollectionEvents<ThemedIconRowAutomation>(lifetime, "IconsAsAutomation", new JetHashSet<ThemedIconRowAutomation>(), true);
 
       // Each row lives only as long as its source icon stays in the collected set.
       allicons.ForEachItem(lifetime, (lifeIcon, icon) =>
@@ -181,7 +181,7 @@ namespace JetBrains.UI.ThemedIconsToolWindow
             {
               // Binary search with insertion keeps themenames sorted. It runs only for the first
               // icon of a theme, so the name is inserted once.
-              BinarySearchResult<string> bresult = themenames.BinarySearch(theme, null);
+              BinarySearchResult<string> bresult = themenames.BinarySearch(theme, (IComparer<string>) null);
               bresult.InsertAt(theme);
             }
             mapThemeToItsIcons.Add(theme, args.Value.IconId);
@@ -245,7 +245,7 @@ namespace JetBrains.UI.ThemedIconsToolWindow
         throw new ArgumentNullException("catalogset");
       }
 
-      CollectionEvents<IconWithItsThemes> retval = new CollectionEvents<IconWithItsThemes>(lifetime, "CompiledIconIds", new JetHashSet<IconWithItsThemes>());
+      CollectionEvents<IconWithItsThemes> retval = new CollectionEvents<IconWithItsThemes>(lifetime, "CompiledIconIds", new JetHashSet<IconWithItsThemes>(), true);
 
       // собираем все ID иконок
       catalogset.Catalogues.View(lifetime, (lifeCatalog, catalog) =>
