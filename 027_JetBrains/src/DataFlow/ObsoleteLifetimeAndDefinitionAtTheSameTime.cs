@@ -102,9 +102,10 @@ namespace JetBrains.DataFlow
     }
 
     /// <summary>
-    /// Explicit, since it wraps the definition in a new compound each time it is used.
+    /// Wraps the definition in a new compound each time it is used (fields and using blocks take a
+    /// fresh definition this way).
     /// </summary>
-    public static explicit operator ObsoleteLifetimeAndDefinitionAtTheSameTime(LifetimeDefinition definition)
+    public static implicit operator ObsoleteLifetimeAndDefinitionAtTheSameTime(LifetimeDefinition definition)
     {
       return new ObsoleteLifetimeAndDefinitionAtTheSameTime(definition);
     }
