@@ -112,6 +112,25 @@ namespace DevExpress.Tests
     }
 
     [Fact]
+    public void MakingARowVisibleScrollsToIt()
+    {
+      using (var tree = new TreeList { Size = new Size(200, 100) })
+      {
+        tree.Columns.Add(new TreeListColumn { VisibleIndex = 0 });
+        TreeListNode last = null;
+        for (int i = 0; i < 50; i++)
+          last = tree.AppendNode(new object[] { "node " + i }, null);
+        tree.LayoutChanged();
+        Assert.Equal(0, tree.TopVisibleNodeIndex);
+        Assert.Null(tree.ViewInfo.RowsInfo[last]);
+        tree.FocusedNode = last;
+        Assert.True(tree.TopVisibleNodeIndex > 0);
+        Assert.NotNull(tree.ViewInfo.RowsInfo[last]);
+        Assert.True(tree.ViewInfo.ViewRects.Client.Width < 200 - 2);
+      }
+    }
+
+    [Fact]
     public void CheckColumnTogglesThroughTheEditor()
     {
       using (var tree = new TreeList { Size = new Size(200, 100) })

@@ -146,6 +146,8 @@ namespace DevExpress.XtraTreeList
     private readonly TreeListData myData;
     private TreeListColumn myFocusedColumn;
     private BaseEdit myActiveEditor;
+    private readonly VScrollBar myVScrollBar = new VScrollBar { Visible = false, TabStop = false };
+    private bool myUpdatingScrollBar;
 
     public TreeList()
     {
@@ -154,6 +156,8 @@ namespace DevExpress.XtraTreeList
       myNodes = new TreeListNodes(this, null);
       mySelection = new TreeListMultiSelection(this);
       myData = new TreeListData(this);
+      myVScrollBar.Scroll += (sender, e) => TopVisibleNodeIndex = e.NewValue;
+      Controls.Add(myVScrollBar);
       myColumns = CreateColumns();
       myAppearance.Empty.BackColor = SystemColors.Window;
       myAppearance.Row.BackColor = SystemColors.Window;
@@ -934,7 +938,52 @@ namespace DevExpress.XtraTreeList
       if (IsLockUpdate || myViewInfo == null)
         return;
       myViewInfo.CalcViewInfo();
+      UpdateScrollBar();
       Invalidate();
+    }
+
+    /// <summary>Width the vertical scroll bar takes from the client area (0 while it is hidden).</summary>
+    internal int VScrollBarWidth
+    {
+      get { return myVScrollBar.Visible ? myVScrollBar.Width : 0; }
+    }
+
+    /// <summary>Shows the vertical scroll bar at the right edge while not all rows fit, and sets its range.</summary>
+    private void UpdateScrollBar()
+    {
+      if (myUpdatingScrollBar)
+        return;
+      myUpdatingScrollBar = true;
+      try
+      {
+        int rows = RowCount;
+        int shown = Math.Max(1, myViewInfo.RowsInfo.Count - (LastRowCut() ? 1 : 0));
+        bool visible = rows > shown || TopVisibleNodeIndex > 0;
+        if (visible != myVScrollBar.Visible)
+        {
+          myVScrollBar.Visible = visible;
+          myViewInfo.CalcViewInfo();
+        }
+        if (!visible)
+          return;
+        Rectangle client = myViewInfo.ViewRects.Client;
+        int width = SystemInformation.VerticalScrollBarWidth;
+        myVScrollBar.SetBounds(client.Right, client.Top, width, client.Height);
+        myVScrollBar.Minimum = 0;
+        myVScrollBar.LargeChange = shown;
+        myVScrollBar.Maximum = Math.Max(0, rows - 1);
+        myVScrollBar.Value = Math.Min(TopVisibleNodeIndex, myVScrollBar.Maximum);
+      }
+      finally
+      {
+        myUpdatingScrollBar = false;
+      }
+    }
+
+    private bool LastRowCut()
+    {
+      var rows = myViewInfo.RowsInfo;
+      return rows.Count > 0 && rows[rows.Count - 1].Bounds.Bottom > myViewInfo.ViewRects.Rows.Bottom;
     }
 
     #endregion

@@ -347,7 +347,7 @@ namespace DevExpress.XtraTreeList.ViewInfo
     {
       myColumnsInfo.Clear();
       var columns = myTreeList.GetVisibleColumns();
-      int available = myTreeList.ClientSize.Width - BorderSize.Width - IndicatorWidth;
+      int available = myTreeList.ClientSize.Width - BorderSize.Width - myTreeList.VScrollBarWidth - IndicatorWidth;
       int total = 0;
       foreach (var column in columns)
         total += column.Width;
@@ -385,11 +385,12 @@ namespace DevExpress.XtraTreeList.ViewInfo
       get { return myTreeList.OptionsView.ShowIndicator ? myTreeList.IndicatorWidth : 0; }
     }
 
+    /// <summary>The window less the border and, while shown, the vertical scroll bar at its right.</summary>
     protected Rectangle CalcClientRect(Rectangle window)
     {
       var border = BorderSize;
       return new Rectangle(window.X + border.Width / 2, window.Y + border.Height / 2,
-                           Math.Max(0, window.Width - border.Width), Math.Max(0, window.Height - border.Height));
+                           Math.Max(0, window.Width - border.Width - myTreeList.VScrollBarWidth), Math.Max(0, window.Height - border.Height));
     }
 
     protected Rectangle CalcClipRect(Rectangle client)
