@@ -142,7 +142,7 @@ namespace JetBrains.Util
     /// <summary>
     /// The anchor is taken by value here, so the caller's rectangle is not grown.
     /// </summary>
-    public static Rectangle Attach(Rectangle anchor, DockStyle dockstyle, int size) { return Attach(ref anchor, dockstyle, size); }
+    public static Rectangle Attach(this Rectangle anchor, DockStyle dockstyle, int size) { return Attach(ref anchor, dockstyle, size); }
     public static Rectangle Attach(Rectangle anchor, DockStyle dockstyle, Size size) { return Attach(ref anchor, dockstyle, size); }
 
     /// <summary>
@@ -422,7 +422,7 @@ namespace JetBrains.Util
     public static bool IsNormalized(this Rectangle rect) { return rect.Width >= 0 && rect.Height >= 0; }
     public static bool IsNormalized(this Rect rect) { return !NumberUtil.IsNaN(rect.Width) && !NumberUtil.IsNaN(rect.Height) && rect.Width >= 0 && rect.Height >= 0; }
 
-    public static Size Max(Size α, Size β) { return Size(Math.Max(α.Width, β.Width), Math.Max(α.Height, β.Height)); }
+    public static Size Max(this Size α, Size β) { return Size(Math.Max(α.Width, β.Width), Math.Max(α.Height, β.Height)); }
     /// <summary>
     /// This is the inverse of ZerosToMaxValues, for sizes where 0 and Int32.MaxValue both mean
     /// "unbounded".
@@ -481,7 +481,7 @@ namespace JetBrains.Util
     /// <summary>
     /// Moves the bottom edge and keeps the top. Width and X are untouched.
     /// </summary>
-    public static Rectangle SetBottom(Rectangle source, int bottom)
+    public static Rectangle SetBottom(this Rectangle source, int bottom)
     {
       var σ = source;
       σ.Height += bottom - source.Bottom;
@@ -501,7 +501,7 @@ namespace JetBrains.Util
     /// Moves the left edge while keeping the right edge fixed. For example, X 10 and Width 50
     /// (right 60) with left 20 give X 20 and Width 40.
     /// </summary>
-    public static Rectangle SetLeft(Rectangle source, int left)
+    public static Rectangle SetLeft(this Rectangle source, int left)
     {
       var σ = source;
       σ.Width -= left - source.Left;
@@ -515,7 +515,7 @@ namespace JetBrains.Util
       source.X = left;
     }
 
-    public static Rectangle SetRight(Rectangle source, int right)
+    public static Rectangle SetRight(this Rectangle source, int right)
     {
       var σ = source;
       σ.Width += right - source.Right;
@@ -527,7 +527,7 @@ namespace JetBrains.Util
     /// <summary>
     /// Moves the top edge while keeping the bottom edge fixed.
     /// </summary>
-    public static Rectangle SetTop(Rectangle source, int top)
+    public static Rectangle SetTop(this Rectangle source, int top)
     {
       var σ = source;
       σ.Height -= top - source.Top;

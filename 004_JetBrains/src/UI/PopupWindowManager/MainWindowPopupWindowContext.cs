@@ -66,7 +66,7 @@ namespace JetBrains.UI.PopupWindowManager
       public SingleInstance([NotNull]Lifetime lifetime, 
         [CanBeNull]IMainWindow mainWindow, 
         [NotNull]WindowsMessageHookManager windowsMessageHookManager,
-        [CanBeNull]IActionManager actionManager)
+        [CanBeNull]IActionManager actionManager = null)
         : base(lifetime, actionManager)
       {
         if (windowsMessageHookManager == null)

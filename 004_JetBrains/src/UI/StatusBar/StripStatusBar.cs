@@ -91,7 +91,7 @@ namespace JetBrains.UI.StatusBar
     class IndicatorView : ToolStripItem
     {
       [NotNull] readonly JetStatusBarIndicator myIndicator;
-      readonly ObsoleteLifetimeAndDefinitionAtTheSameTime myDisposables = Lifetimes.Define(EternalLifetime.Instance);
+      readonly ObsoleteLifetimeAndDefinitionAtTheSameTime myDisposables = (ObsoleteLifetimeAndDefinitionAtTheSameTime)Lifetimes.Define(EternalLifetime.Instance);
 
       public IndicatorView([NotNull] JetStatusBarIndicator indicator)
       {

@@ -98,7 +98,7 @@ namespace JetBrains.UI.ToolWindowManagement
                                                                           PlatformResources
                                                                     };
                                                    }
-                                                   myPage.ContentControl = newControl;
+                                                   myPage.ContentControl = newControl == null ? null : newControl.IsAvalon ? new JetElementHost(newControl.Element) : (System.Windows.Forms.Control)newControl;
                                                  });
 
       AdjustVisibleAndActive();

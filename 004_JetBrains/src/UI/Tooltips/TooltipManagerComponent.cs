@@ -264,7 +264,7 @@ namespace JetBrains.UI.Tooltips
 
         // The view is created only after the hover delay and only if lifeNext is still alive, so
         // movement off the area before then cancels it.
-        myThreading.GroupingEvents[ReentrancyGuard.Global].QueueAtShort(lifeNext, "CreateTooltip", ((ITooltipManager) this).HoverDelay, CreateTooltipView);
+        myThreading.GroupingEvents[Rgc.Guarded].QueueAtShort(lifeNext, "CreateTooltip", ((ITooltipManager) this).HoverDelay, CreateTooltipView);
       });
     }
 
@@ -378,7 +378,7 @@ namespace JetBrains.UI.Tooltips
         {
           return new DockingLayouter(
             lifetime: lifeLay,
-            anchoringRect: StaticAnchoringRect.FromCurrentMousePosition(lifeLay, new Size(8, 8)));
+            anchor: StaticAnchoringRect.FromCurrentMousePosition(lifeLay, new Size(8, 8)));
         });
       }
 

@@ -266,7 +266,7 @@ namespace JetBrains.UI.PopupMenu.Impl
             Size sizeCaption = MenuView.Caption.Value == null ? default(Size) : MenuView.Caption.Value.GetDesiredSize(gc, Rects.MaxSize);
             Size szCaption = sizeCaption + Dim.CaptionPadding + Dim.CaptionPadding;
             Size szToolbar = myToolbar.GetDesiredSize(gc, sizeLimit);
-            Size szExtension = myControlExtension != null && myControlExtension.Visible ? myControlExtension.GetPreferredSize(Rects.MaxSize).Size() : Size.Empty;
+            Size szExtension = myControlExtension != null && myControlExtension.Visible ? myControlExtension.GetPreferredSize(Rects.MaxSize) : Size.Empty;
 
             var szItems = new List<Size>(3);
             // An empty caption is left out entirely, so no gap is reserved for it in the
@@ -341,7 +341,7 @@ namespace JetBrains.UI.PopupMenu.Impl
             // Measure.
             Size sizeCaption = MenuView.Caption.Value == null ? default(Size) : MenuView.Caption.Value.GetDesiredSize(gc, Rects.MaxSize);
             Size szToolbar = myToolbar.GetDesiredSize(gc, rectAvail.Size);
-            Size szExtension = myControlExtension != null && myControlExtension.Visible ? myControlExtension.GetPreferredSize(Rects.MaxSize).Size() : Size.Empty;
+            Size szExtension = myControlExtension != null && myControlExtension.Visible ? myControlExtension.GetPreferredSize(Rects.MaxSize) : Size.Empty;
 
             // Split and align.
             Rectangle rcToolbar = Rects.Dock(ref rectAvail, DockStyle.Right, szToolbar.Width);

@@ -146,7 +146,7 @@ namespace JetBrains.UI.StatusBar.Indicators
       /// Collection events report
 
       GroupingEvent evtRefreshCounters =
-        invocator.GroupingEvents[Rgc.Invisible].CreateEvent(lifetime, "MemoryUsageIndicator.EvtUpdateValue",
+        invocator.GroupingEvents[Rgc.Invariant].CreateEvent(lifetime, "MemoryUsageIndicator.EvtUpdateValue",
           settingsStore.GetValue<UserInterfaceSettings, TimeSpan>(
             (Lifetime l, DataContexts dcs) => dcs.CreateOnApplicationWideState(l),
             (UserInterfaceSettings s) => s.UserInputDeferTime));
