@@ -57,7 +57,7 @@ namespace JetBrains.ProjectModel.Impl
         myScheduler.EnqueueTask(
           new SolutionLoadTask(
             "AssemblyInfoCache::Save",
-            SolutionLoadTaskKinds.DoNotDisposeFilesWhileThisProcessIsRunning | SolutionLoadTaskKinds.DisallowConcurrentExecution | SolutionLoadTaskKinds.MayExecuteInParallelWithDone,
+            SolutionLoadTaskKinds.Done,
             () => SaveCache(GetCacheFilePath())));
       }
 

@@ -22,8 +22,7 @@ namespace JetBrains.ProjectModel.Impl
         IModuleReferenceResolveManager moduleReferenceResolveManager,
         Lifetime lifetime, IShellLocks locks)
     {
-      scheduler.EnqueueTask(new SolutionLoadTask("Kick off", SolutionLoadTaskKinds.AllFilesCalculated
-        | SolutionLoadTaskKinds.PartialAssemblyReferencesInvalidated, () =>
+      scheduler.EnqueueTask(new SolutionLoadTask("Kick off", SolutionLoadTaskKinds.AllFilesCalculated, () =>
       {
         using( locks.UsingWriteLock() )
         {
