@@ -393,7 +393,8 @@ namespace JetBrains.UI.Application
                 }
                 else if (ownerwindow is IWin32Window)
                 {
-                  view.Show((IWin32Window)ownerwindow);
+                  new System.Windows.Interop.WindowInteropHelper(view).Owner = ((IWin32Window)ownerwindow).Handle;
+                  view.Show();
                 }
                 else if (ownerwindow != null)
                 {
@@ -441,7 +442,8 @@ namespace JetBrains.UI.Application
               }
               else if (ownerwindow is IWin32Window)
               {
-                retval = view.ShowDialog((IWin32Window) ownerwindow);
+                new System.Windows.Interop.WindowInteropHelper(view).Owner = ((IWin32Window) ownerwindow).Handle;
+                retval = view.ShowDialog();
               }
               else if (ownerwindow != null)
               {

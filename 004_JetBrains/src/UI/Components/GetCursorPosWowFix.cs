@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using JetBrains.Application;
 using JetBrains.Interop.WinApi;
+using Declarations = JetBrains.Interop.WinApi.Declarations;
 using JetBrains.UI.Avalon.Interop;
 using JetBrains.Util;
 using JetBrains.Util.Memory;

@@ -307,7 +307,7 @@ namespace JetBrains.UI.Updates
           frag.Append(PaidUpgrade, new TextStyle(FontStyle.Bold, Color.Red));
           frag.Append(line.Substring(indexPreview + PaidUpgrade.Length), st);
         }
-        retval.InsertLine(frag, i);
+        retval.Lines.Insert(i, frag);
       }
       return retval;
     }

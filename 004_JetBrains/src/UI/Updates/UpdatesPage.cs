@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.Linq;
 using System.Windows.Forms;
 using JetBrains.Application;
+using JetBrains.Application.Settings;
 using JetBrains.DataFlow;
 using JetBrains.UI.CommonControls;
 using JetBrains.UI.CommonControls.Fonts;
@@ -12,7 +13,7 @@ using JetBrains.UI.Icons;
 using JetBrains.UI.Options;
 using JetBrains.UI.Options.Helpers;
 using JetBrains.UI.PopupMenu;
-using static JetBrains.UI.Resources.OptionsThemedIcons;
+using JetBrains.UI.Resources;
 using JetBrains.UI.resources;
 using JetBrains.Util;
 using JetBrains.UI.CrossFramework;
@@ -21,6 +22,8 @@ using DialogResult = System.Windows.Forms.DialogResult;
 
 namespace JetBrains.UI.Updates
 {
+  using Controls = JetBrains.UI.Options.Helpers.Controls;
+
   public class UpdatesPage : AOptionsPage
   {
     public const string Pid = "Updates";
@@ -54,9 +57,9 @@ namespace JetBrains.UI.Updates
     private static void InitView_Settings(Lifetime lifetime, TableLayoutPanel grid, OptionsSettingsSmartContext context)
     {
       CheckBoxDisabledNoCheck cbEnabled;
-      Controls.AddRowChild(grid, cbEnabled = new CheckBoxDisabledNoCheck(StringTable.UpdAllowDownloadCheckbox));
+      Controls.AddRowChild(grid, 0, cbEnabled = new CheckBoxDisabledNoCheck(StringTable.UpdAllowDownloadCheckbox));
       Controls.Label lblComment;
-      Controls.AddRowChild(grid, lblComment = new Controls.Label(StringTable.UpdAllowDownloadComment, FontStyle.Italic));
+      Controls.AddRowChild(grid, 0, lblComment = new Controls.Label(StringTable.UpdAllowDownloadComment, FontStyle.Italic));
       lblComment.Margin += Controls.IndentF;
 
       // The checkbox is bound straight to the settings store through the context, so it needs no
@@ -67,7 +70,7 @@ namespace JetBrains.UI.Updates
     private static void InitView_Updates(TableLayoutPanel grid,
       IApplicationDescriptor product, UpdatesManager updatesman, OpensUri opensUri, JetPopupMenus jetPopupMenus)
     {
-      Controls.AddRowChild(grid, new Controls.SectionHeading(string.Format(StringTable.UpdProductUpdates, product.ProductName)));
+      Controls.AddRowChild(grid, 0, new Controls.SectionHeading(string.Format(StringTable.UpdProductUpdates, product.ProductName)));
 
       // Only categories eligible for notifications contribute; all their update infos are
       // flattened into one list.
@@ -79,7 +82,7 @@ namespace JetBrains.UI.Updates
       // No updates at all shows one message and skips the product and plugin sections.
       if (updates.Count == 0)
       {
-        Controls.AddRowChild(grid, new Controls.Label(StringTable.UpdNoUpdatesAvailable, FontStyle.Italic));
+        Controls.AddRowChild(grid, 0, new Controls.Label(StringTable.UpdNoUpdatesAvailable, FontStyle.Italic));
         return;
       }
 
@@ -94,7 +97,7 @@ namespace JetBrains.UI.Updates
       TableLayoutPanel gridUpdates;
       // The updates panel fills the remaining height and scrolls, while the rows above keep their
       // own size.
-      Controls.AddRowChild(grid, TableLayoutGrowBehavior.FloodFill, gridUpdates = new TableLayoutPanel
+      Controls.AddRowChild(grid, 100, gridUpdates = new TableLayoutPanel
                                                               {
                                                                 AutoSize = false,
                                                                 AutoScroll = true,
@@ -104,7 +107,7 @@ namespace JetBrains.UI.Updates
 
       Action<UpdateInfoContainer> addUpdateControl = upd =>
         {
-          Controls.AddRowChild(gridUpdates, upd.CreateViewWinForms(opensUri, jetPopupMenus));
+          Controls.AddRowChild(gridUpdates, 0, upd.CreateViewWinForms(opensUri, jetPopupMenus));
         };
 
       if (updatesProduct.Count != 0)
@@ -115,7 +118,7 @@ namespace JetBrains.UI.Updates
       {
         // This label is added to the outer grid, so it appears below the scrolling panel, not
         // inside it.
-        Controls.AddRowChild(grid, new Controls.Label(string.Format(StringTable.UpdNoUpdatesAvailableForProduct, product.ProductName), FontStyle.Italic));
+        Controls.AddRowChild(grid, 0, new Controls.Label(string.Format(StringTable.UpdNoUpdatesAvailableForProduct, product.ProductName), FontStyle.Italic));
       }
 
       // Show plugin updates, if any are available.
@@ -123,13 +126,13 @@ namespace JetBrains.UI.Updates
       {
         // The plugin heading goes in the outer grid while plugin items go into gridUpdates, so the
         // heading appears below the panel holding them.
-        Controls.AddRowChild(grid, new Controls.SectionHeading(StringTable.UpdPluginUpdates));
+        Controls.AddRowChild(grid, 0, new Controls.SectionHeading(StringTable.UpdPluginUpdates));
         updatesPlugins.ForEach(addUpdateControl);
       }
 
       // Row to "hold" the updates and prevent the product versions from expanding (with children auto-sizing, the child
       // controls will be given maximum available space, then expand to their size.
-      Controls.AddRowChild(gridUpdates, TableLayoutGrowBehavior.FloodFill, new Spacer());
+      Controls.AddRowChild(gridUpdates, 100, new Spacer());
     }
 
     private void InitView_WinForms(Lifetime lifetime, FontsManager fontsman, 
@@ -144,7 +147,7 @@ namespace JetBrains.UI.Updates
 
       InitView_Settings(lifetime, grid, context);
 
-      Controls.AddRowChild(grid, Controls.Separator.DefaultHeight);
+      Controls.AddRowChild(grid, 0, Controls.Separator.DefaultHeight);
 
       InitView_Updates(grid, product, updatesman, opensUri, jetPopupMenus);
     }

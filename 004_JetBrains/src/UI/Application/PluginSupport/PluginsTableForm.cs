@@ -65,7 +65,7 @@ namespace JetBrains.UI.Application.PluginSupport
       }
 
       var plugin = (Plugin)focusedNode.Tag;
-      string pluginDescription = plugin.Presentation.Description;
+      string pluginDescription = (string) plugin.Presentation.Description;
       myDescriptionBox.Text = pluginDescription ?? "";
     }
 

@@ -21,9 +21,9 @@ namespace JetBrains.UI.Application.PluginSupport
       {
         case PluginsDirectory.RecordKind.Error:
           return Color.FromArgb(255, 255, 144, 144);
-        case PluginsDirectory.RecordKind.Ok:
+        case PluginsDirectory.RecordKind.Info:
           return Color.FromArgb(255, 226, 255, 192);
-        case PluginsDirectory.RecordKind.Trace:
+        case PluginsDirectory.RecordKind.Warning:
           return Color.FromArgb(255, 213, 213, 213);
       }
       return null;

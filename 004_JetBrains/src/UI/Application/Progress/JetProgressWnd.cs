@@ -13,8 +13,10 @@ using JetBrains.Interop.WinApi.Declarations.Structures;
 using JetBrains.UI.CommonControls;
 using static JetBrains.UI.Options.Helpers.Controls;
 using JetBrains.Util;
+using JetBrains.Util.Special;
 using JetBrains.WindowManagement;
 using WinFormsLabel = JetBrains.UI.Options.Helpers.Controls.Label;
+using Button = System.Windows.Forms.Button;
 
 
 namespace JetBrains.UI.Application.Progress
@@ -65,23 +67,23 @@ namespace JetBrains.UI.Application.Progress
           AutoSize = true,
           AutoSizeMode = AutoSizeMode.GrowAndShrink,
           Dock = DockStyle.Fill
-        }.Follow(tableLayoutPanel =>
+        }.With(tableLayoutPanel =>
           {
             tableLayoutPanel.AddRowChild(0, new WinFormsLabel("Title", FontStyle.Bold)
                 {
                   ForeColor = Color.Lime,
                   TextAlign = ContentAlignment.MiddleCenter
-                }.Follow(label => Title.FlowInto(Disposables, label.Text)));
+                }.With(label => Title.FlowInto(Disposables, label.Text)));
             tableLayoutPanel.AddRowChild(0, new WinFormsLabel("Line1")
                 {
                   ForeColor = Color.Lime,
                   TextAlign = ContentAlignment.MiddleCenter
-                }.Follow(label => DescriptionLine1.FlowInto(Disposables, label.Text)));
+                }.With(label => DescriptionLine1.FlowInto(Disposables, label.Text)));
             tableLayoutPanel.AddRowChild(0, new WinFormsLabel("Line2")
                 {
                   ForeColor = Color.Lime,
                   TextAlign = ContentAlignment.MiddleCenter
-                }.Follow(label => DescriptionLine2.FlowInto(Disposables, label.Text)));
+                }.With(label => DescriptionLine2.FlowInto(Disposables, label.Text)));
 
             var progress = tableLayoutPanel.AddRowChild(0,
                                                         new ProgressBar
@@ -107,7 +109,7 @@ namespace JetBrains.UI.Application.Progress
                 Margin = new Padding(0),
                 Padding = new Padding(0),
                 Dock = DockStyle.Fill
-              }.Follow(t => tableLayoutPanel.AddRowChild(0, t));
+              }.With(t => tableLayoutPanel.AddRowChild(0, t));
             IsCancelable.Change.Advise_HasNew(Disposables, args => gridLowLine.Visible = args.New);
             gridLowLine.AddColumnChild(50, new Spacer());
             var cancelButton = gridLowLine.AddColumnChild(0, new Button
@@ -170,7 +172,7 @@ namespace JetBrains.UI.Application.Progress
           Dock = DockStyle.Fill,
           Margin = new Padding(5),
           MaximumSize = ClientSize
-        }.Follow(tableLayoutPanel =>
+        }.With(tableLayoutPanel =>
           {
             tableLayoutPanel.AddRowChild(100, new Control());
             tableLayoutPanel.AddRowChild(0,
@@ -181,7 +183,7 @@ namespace JetBrains.UI.Application.Progress
                                              Anchor = AnchorStyles.Left,
                                              Margin = new Padding(7, 1, 7, 7),
                                              Padding = new Padding(0)
-                                           }.Follow(label =>
+                                           }.With(label =>
                                              {
                                                label.Font = new Font(label.Font, FontStyle.Bold);
                                                DescriptionLine1.FlowInto(Disposables, label.Text);
@@ -194,7 +196,7 @@ namespace JetBrains.UI.Application.Progress
                                              Anchor = AnchorStyles.Left,
                                              Margin = new Padding(24, 3, 7, 4),
                                              Padding = new Padding(0)
-                                           }.Follow(label => DescriptionLine2.FlowInto(Disposables, label.Text)));
+                                           }.With(label => DescriptionLine2.FlowInto(Disposables, label.Text)));
 
             tableLayoutPanel.AddRowChild(0, new TableLayoutPanel
               {
@@ -204,7 +206,7 @@ namespace JetBrains.UI.Application.Progress
                 Padding = new Padding(5),
                 Dock = DockStyle.Fill,
                 MaximumSize = ClientSize
-              }.Follow(gridHighLine =>
+              }.With(gridHighLine =>
                 {
                   var progress =
                     gridHighLine.AddColumnChild(100, new ProgressBar

@@ -624,7 +624,7 @@ namespace JetBrains.UI.Application.Progress
           if (loopResult == 0)
           {
             // Quit message received, wait before polling again
-            Win32Declarations.MsgWaitForMultipleObjects(1, 0, true, UNITS_IN_PROGRESS_BAR, 0xFF);
+            Win32Declarations.MsgWaitForMultipleObjects(1, 0, true, UNITS_IN_PROGRESS_BAR, (QS) 0xFF);
           }
           else if (loopResult == -1)
           {

@@ -8,6 +8,7 @@ using JetBrains.Extension;
 using JetBrains.Interop.WinApi;
 using JetBrains.Interop.WinApi.Interfaces;
 using static JetBrains.UI.Options.Helpers.Controls;
+using Timer = JetBrains.UI.Options.Helpers.Controls.Timer;
 using JetBrains.Util;
 
 namespace JetBrains.UI.Application.Progress

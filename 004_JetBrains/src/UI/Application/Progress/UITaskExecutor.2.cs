@@ -435,10 +435,10 @@ namespace JetBrains.UI.Application.Progress
       bool cancancel;
       switch (taskcancelable)
       {
-        case TaskCancelable.Disabled:
+        case TaskCancelable.No:
           cancancel = false;
           break;
-        case TaskCancelable.Enabled:
+        case TaskCancelable.Yes:
           cancancel = true;
           break;
         default:
@@ -477,10 +477,10 @@ namespace JetBrains.UI.Application.Progress
       bool iscancelable;
       switch (taskcancelable)
       {
-        case TaskCancelable.Disabled:
+        case TaskCancelable.No:
           iscancelable = false;
           break;
-        case TaskCancelable.Enabled:
+        case TaskCancelable.Yes:
           iscancelable = true;
           break;
         default:

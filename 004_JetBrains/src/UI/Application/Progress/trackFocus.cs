@@ -191,7 +191,7 @@ namespace JetBrains.UI.Application.Progress
     private static unsafe IEnumerable<LogEntry.WindowRecord> LogFocusedWindow_ParentHwndsChain(void* hwndReport)
     {
       var parents = new List<IntPtr>();
-      for (void* hwnd = hwndReport; hwnd != null; hwnd = User32Dll.GetAncestor(hwnd, GA_PARENT))
+      for (void* hwnd = hwndReport; hwnd != null; hwnd = User32Dll.GetAncestor(hwnd, WinAPIConstants.GA_PARENT))
       {
         parents.Add(new IntPtr(hwnd));
       }

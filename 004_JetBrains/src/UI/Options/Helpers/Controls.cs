@@ -742,7 +742,7 @@ namespace JetBrains.UI.Options.Helpers
 				controlCollection.Container.SetRowSpan(control, rowSpan);
 		}
 
-		public static void AddColumnChild([NotNull] this TableLayoutPanel grid, int percent, [NotNull] Control child)
+		public static TControl AddColumnChild<TControl>([NotNull] this TableLayoutPanel grid, int percent, [NotNull] TControl child) where TControl : Control
 		{
 			if (grid == null) throw new ArgumentNullException("grid");
 			if (child == null) throw new ArgumentNullException("child");
@@ -753,9 +753,10 @@ namespace JetBrains.UI.Options.Helpers
 			++grid.ColumnCount;
             grid.ColumnStyles.Insert(columnIndex, new ColumnStyle(percent == 0 ? SizeType.AutoSize : SizeType.Percent, percent));
 			grid.Controls.Add(child, columnIndex, 0);
+			return child;
 		}
 
-		public static void AddRowChild([NotNull] this TableLayoutPanel grid, int percent, [NotNull] Control child)
+		public static TControl AddRowChild<TControl>([NotNull] this TableLayoutPanel grid, int percent, [NotNull] TControl child) where TControl : Control
 		{
 			if (grid == null) throw new ArgumentNullException("grid");
 			if (child == null) throw new ArgumentNullException("child");
@@ -766,6 +767,7 @@ namespace JetBrains.UI.Options.Helpers
 			++grid.RowCount;
 			grid.RowStyles.Insert(rowIndex, new RowStyle(percent == 0 ? SizeType.AutoSize : SizeType.Percent, percent));
 			grid.Controls.Add(child, 0, rowIndex);
+			return child;
 		}
 
 		[Obsolete("Most of the pages now should work regardless of solution presence.")]
