@@ -38,16 +38,16 @@ namespace JetBrains.Application.DataContext
       myEmptyDataContext = new DataContext(lifetime);
     }
 
-    public void RegisterDataRule<TValue>([NotNull] Lifetime lifetime, [NotNull] string name, [NotNull] DataConstant<TValue> constant, [NotNull]Func<IDataContext, TValue> FRule) where TValue : class
+    public void RegisterDataRule<TValue>([NotNull] Lifetime lifetime, [NotNull] string datarulename, [NotNull] DataConstant<TValue> providedConstant, [NotNull]Func<IDataContext, TValue> getter) where TValue : class
     {
       if (lifetime == null)
         throw new ArgumentNullException("lifetime");
-      if (constant == null)
-        throw new ArgumentNullException("constant");
-      if (FRule == null)
-        throw new ArgumentNullException("FRule");
+      if (providedConstant == null)
+        throw new ArgumentNullException("providedConstant");
+      if (getter == null)
+        throw new ArgumentNullException("getter");
 
-      RegisterDataRule(lifetime, new DataRule<TValue>(name, constant, FRule));
+      RegisterDataRule(lifetime, new DataRule<TValue>(datarulename, providedConstant, getter));
     }
 
     public void RegisterDataRule([NotNull] Lifetime lifetime, [NotNull] IDataRule rule)
