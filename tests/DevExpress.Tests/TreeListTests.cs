@@ -77,13 +77,13 @@ namespace DevExpress.Tests
         tree.FocusedNode = a1;
         Assert.Same(a1, reported);
         Assert.True(a1.Selected);
-        Assert.Equal(1, tree.Selection.Count);
+        Assert.Single(tree.Selection);
         Assert.Equal(1, tree.FocusedRowIndex);
         a.Expanded = false;
         Assert.Same(a, tree.FocusedNode);
-        tree.DeleteNode(a);
+        tree.Nodes.Clear();
         Assert.Null(tree.FocusedNode);
-        Assert.Equal(0, tree.Selection.Count);
+        Assert.Empty(tree.Selection);
       }
     }
 

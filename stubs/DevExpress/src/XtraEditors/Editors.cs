@@ -37,11 +37,6 @@ namespace DevExpress.XtraEditors.ViewInfo
     {
       Bounds = info.Bounds;
     }
-
-    public void AssignFrom(BaseControlViewInfo info)
-    {
-      Assign(info);
-    }
   }
 
   public class BaseEditViewInfo : BaseControlViewInfo

@@ -25,13 +25,6 @@ namespace DevExpress.XtraEditors.Repository
       set { myAutoHeight = value; }
     }
 
-    public bool IsLockUpdate
-    {
-      get { return myLockUpdate > 0; }
-    }
-
-    public event EventHandler PropertiesChanged;
-
     public virtual void Assign(RepositoryItem item)
     {
       if (item == null)
@@ -47,8 +40,8 @@ namespace DevExpress.XtraEditors.Repository
 
     public void EndUpdate()
     {
-      if (myLockUpdate > 0 && --myLockUpdate == 0 && PropertiesChanged != null)
-        PropertiesChanged(this, EventArgs.Empty);
+      if (myLockUpdate > 0)
+        myLockUpdate--;
     }
 
     public void BeginInit()
@@ -84,12 +77,10 @@ namespace DevExpress.XtraEditors.Repository
       get { return "CheckEdit"; }
     }
 
-    public string Caption { get; set; }
-
     public event EventHandler CheckedChanged;
 
     /// <summary>Raised by the tree when the user toggles a check cell.</summary>
-    public void RaiseCheckedChanged(object sender)
+    internal void RaiseCheckedChanged(object sender)
     {
       if (CheckedChanged != null)
         CheckedChanged(sender, EventArgs.Empty);

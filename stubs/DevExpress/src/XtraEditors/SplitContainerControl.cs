@@ -9,19 +9,12 @@ namespace DevExpress.XtraEditors
 {
   public class SplitGroupPanel : Panel
   {
-    private readonly SplitContainerControl myOwner;
     private GroupObjectPainter myPainter;
     private bool myShowCaption;
 
     public SplitGroupPanel(SplitContainerControl owner)
     {
-      myOwner = owner;
       SetStyle(ControlStyles.ResizeRedraw | ControlStyles.OptimizedDoubleBuffer, true);
-    }
-
-    public SplitContainerControl OwnerControl
-    {
-      get { return myOwner; }
     }
 
     public bool ShowCaption

@@ -9,7 +9,6 @@ namespace DevExpress.XtraTreeList.Columns
   {
     public bool ReadOnly { get; set; }
     public bool AllowFocus { get; set; }
-    public bool AllowEdit { get; set; }
     public bool AllowSort { get; set; }
     public bool AllowMove { get; set; }
     public bool AllowSize { get; set; }
@@ -21,7 +20,6 @@ namespace DevExpress.XtraTreeList.Columns
     public TreeListColumnOptions()
     {
       AllowFocus = true;
-      AllowEdit = true;
       AllowSort = true;
       AllowMove = true;
       AllowSize = true;

@@ -174,30 +174,19 @@ namespace DevExpress.XtraTreeList
       get { return myFocused; }
     }
 
-    public object CellValue
-    {
-      get { return myNode.GetValue(myColumn); }
-    }
-
-    public string CellText
-    {
-      get { return myNode.GetDisplayText(myColumn); }
-    }
   }
 
   public class CustomDrawNodeImagesEventArgs : CustomDrawEventArgs
   {
     private readonly TreeListNode myNode;
     private readonly Rectangle myStateRect;
-    private readonly Rectangle mySelectRect;
 
     public CustomDrawNodeImagesEventArgs(GraphicsCache cache, Rectangle bounds, AppearanceObject appearance, TreeListNode node,
-      Rectangle stateRect, Rectangle selectRect)
+      Rectangle stateRect)
       : base(cache, bounds, appearance)
     {
       myNode = node;
       myStateRect = stateRect;
-      mySelectRect = selectRect;
     }
 
     public TreeListNode Node
@@ -210,15 +199,6 @@ namespace DevExpress.XtraTreeList
       get { return myStateRect; }
     }
 
-    public Rectangle SelectRect
-    {
-      get { return mySelectRect; }
-    }
-
-    public int StateImageIndex
-    {
-      get { return myNode.StateImageIndex; }
-    }
   }
 
   public class TreeListHitInfo

@@ -55,7 +55,6 @@ namespace DevExpress.XtraTreeList
     public bool AllowExpandOnDblClick { get; set; }
     /// <summary>When set, a click on a node of a multiple selection keeps the selection.</summary>
     public bool KeepSelectedOnClick { get; set; }
-    public bool Enabled { get; set; }
   }
 
   public class TreeListOptionsSelection
@@ -71,7 +70,6 @@ namespace DevExpress.XtraTreeList
     public bool EnableAppearanceFocusedCell { get; set; }
     public bool EnableAppearanceFocusedRow { get; set; }
     public bool UseIndicatorForSelection { get; set; }
-    public bool InvertSelection { get; set; }
   }
 
   public class TreeListAppearanceCollection
@@ -81,23 +79,11 @@ namespace DevExpress.XtraTreeList
     private readonly AppearanceObject myHideSelectionRow = new AppearanceObject();
     private readonly AppearanceObject mySelectedRow = new AppearanceObject();
     private readonly AppearanceObject myFocusedRow = new AppearanceObject();
-    private readonly AppearanceObject myFocusedCell = new AppearanceObject();
-    private readonly AppearanceObject myHeaderPanel = new AppearanceObject();
-    private readonly AppearanceObject myHorzLine = new AppearanceObject();
-    private readonly AppearanceObject myVertLine = new AppearanceObject();
-    private readonly AppearanceObject myEvenRow = new AppearanceObject();
-    private readonly AppearanceObject myOddRow = new AppearanceObject();
 
     public AppearanceObject Empty { get { return myEmpty; } }
     public AppearanceObject Row { get { return myRow; } }
     public AppearanceObject HideSelectionRow { get { return myHideSelectionRow; } }
     public AppearanceObject SelectedRow { get { return mySelectedRow; } }
     public AppearanceObject FocusedRow { get { return myFocusedRow; } }
-    public AppearanceObject FocusedCell { get { return myFocusedCell; } }
-    public AppearanceObject HeaderPanel { get { return myHeaderPanel; } }
-    public AppearanceObject HorzLine { get { return myHorzLine; } }
-    public AppearanceObject VertLine { get { return myVertLine; } }
-    public AppearanceObject EvenRow { get { return myEvenRow; } }
-    public AppearanceObject OddRow { get { return myOddRow; } }
   }
 }

@@ -295,7 +295,6 @@ namespace DevExpress.XtraTreeList
     }
 
     public ImageList StateImageList { get; set; }
-    public ImageList SelectImageList { get; set; }
 
     public BorderStyles BorderStyle
     {
@@ -341,11 +340,6 @@ namespace DevExpress.XtraTreeList
     public bool IsLockUpdate
     {
       get { return myLockUpdate > 0 || myUnboundLoad > 0 || myInit > 0; }
-    }
-
-    public bool IsUnboundLoad
-    {
-      get { return myUnboundLoad > 0; }
     }
 
     public bool HasFocus
@@ -483,18 +477,6 @@ namespace DevExpress.XtraTreeList
       return myNodesById.TryGetValue(nodeID, out node) ? node : null;
     }
 
-    public void DeleteNode(TreeListNode node)
-    {
-      if (node == null || node.Owner == null)
-        return;
-      node.Owner.Remove(node);
-    }
-
-    public void ClearNodes()
-    {
-      myNodes.Clear();
-    }
-
     internal void OnNodeRemoved(TreeListNode node)
     {
       ForgetIds(node);
@@ -579,28 +561,6 @@ namespace DevExpress.XtraTreeList
       finally
       {
         EndUpdate();
-      }
-    }
-
-    public void CollapseAll()
-    {
-      BeginUpdate();
-      try
-      {
-        CollapseAll(myNodes);
-      }
-      finally
-      {
-        EndUpdate();
-      }
-    }
-
-    private static void CollapseAll(TreeListNodes nodes)
-    {
-      foreach (TreeListNode node in nodes)
-      {
-        CollapseAll(node.Nodes);
-        node.Expanded = false;
       }
     }
 
@@ -736,8 +696,7 @@ namespace DevExpress.XtraTreeList
     {
       TreeListNode node = focusedNode;
       TreeListColumn column = myFocusedColumn;
-      if (node == null || column == null || column.ColumnEdit == null || !myOptionsBehavior.Editable || column.OptionsColumn.ReadOnly
-          || !column.OptionsColumn.AllowEdit)
+      if (node == null || column == null || column.ColumnEdit == null || !myOptionsBehavior.Editable || column.OptionsColumn.ReadOnly)
         return;
       var e = new CancelEventArgs();
       if (ShowingEditor != null)
@@ -1112,7 +1071,7 @@ namespace DevExpress.XtraTreeList
         PaintButton(graphics, ri.ButtonBounds, ri.Node.Expanded);
       if (StateImageList != null && ri.StateImageBounds.Width > 0)
       {
-        var images = new CustomDrawNodeImagesEventArgs(cache, ri.Bounds, ri.Appearance, ri.Node, ri.StateImageBounds, Rectangle.Empty);
+        var images = new CustomDrawNodeImagesEventArgs(cache, ri.Bounds, ri.Appearance, ri.Node, ri.StateImageBounds);
         RaiseCustomDrawNodeImages(images);
         int index = ri.Node.StateImageIndex;
         if (!images.Handled && index >= 0 && index < StateImageList.Images.Count)

@@ -20,7 +20,6 @@ namespace DevExpress.XtraTreeList.Nodes
       myId = id;
       myOwner = owner;
       ImageIndex = -1;
-      SelectImageIndex = -1;
       StateImageIndex = -1;
     }
 
@@ -117,7 +116,6 @@ namespace DevExpress.XtraTreeList.Nodes
     }
 
     public int ImageIndex { get; set; }
-    public int SelectImageIndex { get; set; }
     public int StateImageIndex { get; set; }
     public object Tag { get; set; }
 

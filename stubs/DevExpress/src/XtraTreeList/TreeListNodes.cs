@@ -60,14 +60,6 @@ namespace DevExpress.XtraTreeList.Nodes
       myTreeList.LayoutChanged();
     }
 
-    public virtual void Remove(TreeListNode node)
-    {
-      nodes.Remove(node);
-      if (myParentNode != null && nodes.Count == 0)
-        myParentNode.HasChildren = false;
-      myTreeList.OnNodeRemoved(node);
-    }
-
     public virtual void Clear()
     {
       var removed = new ArrayList(nodes);

@@ -289,7 +289,6 @@ namespace DevExpress.XtraTreeList.ViewInfo
     private readonly RowsInfoCollection myRowsInfo = new RowsInfoCollection();
     private readonly ColumnsInfoCollection myColumnsInfo = new ColumnsInfoCollection();
     private readonly GraphicsInfo myGInfo;
-    private int myColumnTotalWidth;
 
     public TreeListViewInfo(TreeList treeList)
     {
@@ -337,12 +336,7 @@ namespace DevExpress.XtraTreeList.ViewInfo
       get { return 0; }
     }
 
-    public int ColumnTotalWidth
-    {
-      get { return myColumnTotalWidth; }
-    }
-
-    /// <summary>Lays out the columns: their widths (stretched to the client width under AutoWidth) and positions.</summary>
+    /// <summary>Lays out the column widths: under AutoWidth the columns without a fixed width share what the fixed ones leave.</summary>
     protected void CalcColumnTotalWidth()
     {
       myColumnsInfo.Clear();
@@ -372,12 +366,10 @@ namespace DevExpress.XtraTreeList.ViewInfo
             left -= width;
           myColumnsInfo.Add(new ColumnInfo(column) { Bounds = new Rectangle(0, 0, Math.Max(width, 0), 0) });
         }
-        total = Math.Max(available, fixedWidth);
       }
       else
         foreach (var column in columns)
           myColumnsInfo.Add(new ColumnInfo(column) { Bounds = new Rectangle(0, 0, column.Width, 0) });
-      myColumnTotalWidth = total;
     }
 
     private int IndicatorWidth

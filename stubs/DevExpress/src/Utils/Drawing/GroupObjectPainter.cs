@@ -8,7 +8,6 @@ namespace DevExpress.Utils.Drawing
   public class GroupObjectInfoArgs : StyleObjectInfoArgs
   {
     public Rectangle CaptionBounds { get; set; }
-    public Rectangle ControlClientBounds { get; set; }
     public string Caption { get; set; }
     public bool ShowCaption { get; set; }
   }
@@ -33,13 +32,12 @@ namespace DevExpress.Utils.Drawing
       return info.ShowCaption ? CalcCaptionContentHeight(info) : 0;
     }
 
-    /// <summary>Lays out the caption strip and the client area below it within the args' bounds.</summary>
+    /// <summary>Lays out the caption strip at the top of the args' bounds.</summary>
     public override Rectangle CalcObjectMinBounds(ObjectInfoArgs e)
     {
       var info = (GroupObjectInfoArgs)e;
       int height = CalcCaptionHeight(info);
       info.CaptionBounds = new Rectangle(info.Bounds.Left, info.Bounds.Top, info.Bounds.Width, height);
-      info.ControlClientBounds = Rectangle.FromLTRB(info.Bounds.Left, info.Bounds.Top + height, info.Bounds.Right, info.Bounds.Bottom);
       return new Rectangle(info.Bounds.Location, new Size(info.Bounds.Width, height));
     }
 

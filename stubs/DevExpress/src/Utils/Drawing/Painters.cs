@@ -25,20 +25,10 @@ namespace DevExpress.Utils.Drawing
       myGraphics = graphics;
     }
 
-    public GraphicsCache(PaintEventArgs e) : this(e.Graphics)
-    {
-    }
-
     public Graphics Graphics
     {
       get { return myGraphics; }
       set { myGraphics = value; }
-    }
-
-    public void FillRectangle(Color color, Rectangle bounds)
-    {
-      using (var brush = new SolidBrush(color))
-        myGraphics.FillRectangle(brush, bounds);
     }
 
     public void Dispose()
