@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -19,6 +20,7 @@ using JetBrains.Util;
 using JetBrains.Util.dataStructures.TypedIntrinsics;
 using Microsoft.Win32;
 using System.Windows.Shapes;
+using Action = System.Action;
 
 namespace JetBrains.ReSharper.VSI.Misc
 {
@@ -113,7 +115,7 @@ namespace JetBrains.ReSharper.VSI.Misc
 
       // N0 formatting groups thousands with no decimals, e.g. 1234 shows as "1,234" in an English
       // culture.
-      var
+      IProperty<string>
           csollection =
                   storages.CreateCount(lifetime)
                           .Select(lifetime, "ToString", n => n.ToString("N0")),

@@ -478,7 +478,7 @@ namespace JetBrains.ReSharper.VSI.Misc
         if (livelist == null) throw new ArgumentNullException("livelist");
         if (currentitems == null) throw new ArgumentNullException("currentitems");
 
-        var newhashset = currentitems.ToHashSet();
+        var newhashset = EnumerableExJet.ToHashSet(currentitems);
         for (var i = livelist.Count - 1; i >= 0; i--)
           if (!newhashset.Contains(livelist[i]))
             livelist.RemoveAt(i);
@@ -1059,11 +1059,11 @@ namespace JetBrains.ReSharper.VSI.Misc
           {
             new GlyphRunDrawing(System.Windows.Media.Brushes.Green, CreateGlyphRun("¬", fontfamily, fontsize, new Point(5, 13)))
           };
-          drawLookup[StorageValueTypeId.Int32] = new List<Drawing>
+          drawLookup[StorageValueTypeId.Integer] = new List<Drawing>
           {
             new GlyphRunDrawing(System.Windows.Media.Brushes.Teal, CreateGlyphRun("42", fontfamily, fontsize, new Point(3, 13)))
           };
-          drawLookup[StorageValueTypeId.Float] = new List<Drawing>
+          drawLookup[StorageValueTypeId.Floating] = new List<Drawing>
           {
             new GlyphRunDrawing(System.Windows.Media.Brushes.Purple, CreateGlyphRun(".3", fontfamily, fontsize, new Point(3, 13)))
           };
@@ -1081,7 +1081,7 @@ namespace JetBrains.ReSharper.VSI.Misc
             new GeometryDrawing(null, pen_sheetedge, new PathGeometry(new[] { mainbeziersegments }))
           };
           var otherLinesData = new List<Drawing>();
-          drawLookup[StorageValueTypeId.Enum] = otherLinesData;
+          drawLookup[StorageValueTypeId.Blob] = otherLinesData;
           otherLinesData.Add(new GlyphRunDrawing(System.Windows.Media.Brushes.Maroon, CreateGlyphRun("01", fontfamily, fontsize, new Point(3, 7))));
           otherLinesData.Add(new GlyphRunDrawing(System.Windows.Media.Brushes.Maroon, CreateGlyphRun("10", fontfamily, fontsize, new Point(3, 13))));
 

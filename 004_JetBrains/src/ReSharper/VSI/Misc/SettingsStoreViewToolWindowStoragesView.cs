@@ -82,8 +82,8 @@ namespace JetBrains.ReSharper.VSI.Misc
         myLastToolWindowInstance = myToolWindowManager.Classes[myToolWindow].RegisterInstance(
           myLifetime,
           "Settings Dashboard",
-          openWindow: null,
-          createControl:
+          icon: null,
+          contentFactory:
             (lifeInstance, instance) =>
             DashboardView.Create(myLifetime, myStorages, myMounts, mySchema, myShortcutManager, myActionManager, myLocks));
       }
@@ -99,8 +99,8 @@ namespace JetBrains.ReSharper.VSI.Misc
       return myToolWindowManager.Classes[myToolWindow].RegisterInstance(
         myLifetime,
         "Storages",
-        openWindow: null,
-        createControl: (lifeInstance, instance) => StoragesView.Create(myLifetime, myStorages, myActionBarManager));
+        icon: null,
+        contentFactory: (lifeInstance, instance) => StoragesView.Create(myLifetime, myStorages, myActionBarManager));
     }
 
     [NotNull]
@@ -109,8 +109,8 @@ namespace JetBrains.ReSharper.VSI.Misc
       return myToolWindowManager.Classes[myToolWindow].RegisterInstance(
         myLifetime,
         "Mounting Points",
-        openWindow: null,
-        createControl: (lifeInstance, instance) => MountPointsView.Create(myLifetime, myMounts, myActionBarManager));
+        icon: null,
+        contentFactory: (lifeInstance, instance) => MountPointsView.Create(myLifetime, myMounts, myActionBarManager));
     }
 
     [NotNull]
@@ -119,8 +119,8 @@ namespace JetBrains.ReSharper.VSI.Misc
       return myToolWindowManager.Classes[myToolWindow].RegisterInstance(
         myLifetime,
         "Schema",
-        openWindow: null,
-        createControl: (lifeInstance, instance) => SettingsSchemaView.Create(myLifetime, mySchema, null, myLocks));
+        icon: null,
+        contentFactory: (lifeInstance, instance) => SettingsSchemaView.Create(myLifetime, mySchema, null, myLocks));
     }
 
     /// <summary>
@@ -134,9 +134,9 @@ namespace JetBrains.ReSharper.VSI.Misc
 
       return myToolWindowManager.Classes[myToolWindow].RegisterInstance(
         myLifetime,
-        openWindow: null,
-        toolWindowInstanceName: storage.Name.QuoteIfNeeded() + " Storage",
-        createControl:
+        icon: null,
+        title: storage.Name.QuoteIfNeeded() + " Storage",
+        contentFactory:
           (lifetime, instance) =>
           (UIElement) StorageView.Create(lifetime, storage, new Property<bool>(lifetime, "IsHierarchical", true), myLocks,myActionBarManager));
     }
@@ -148,8 +148,8 @@ namespace JetBrains.ReSharper.VSI.Misc
       return myToolWindowManager.Classes[myToolWindow].RegisterInstance(
         myLifetime,
         "Settings Store",
-        openWindow: null,
-        createControl: (lifeInstance, instance) => SettingsSchemaView.Create(myLifetime, mySchema, mySettingsStore, myLocks));
+        icon: null,
+        contentFactory: (lifeInstance, instance) => SettingsSchemaView.Create(myLifetime, mySchema, mySettingsStore, myLocks));
     }
 
     [NotNull]
@@ -158,8 +158,8 @@ namespace JetBrains.ReSharper.VSI.Misc
       return myToolWindowManager.Classes[myToolWindow].RegisterInstance(
         myLifetime,
         "Import & Export",
-        openWindow: null,
-        createControl: (lifeInstance, instance) =>
+        icon: null,
+        contentFactory: (lifeInstance, instance) =>
           {
             // Model and uidata use the instance lifetime, so the wizard is torn down when its
             // window closes.

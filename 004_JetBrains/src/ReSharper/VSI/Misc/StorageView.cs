@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using Action = System.Action;
 using JetBrains.Annotations;
 using JetBrains.ActionManagement;
 using JetBrains.Application;
@@ -588,7 +589,7 @@ namespace JetBrains.ReSharper.VSI.Misc
             .ToList();
 
           IEnumerable<string> directChildren = entries.Where(data => data.isDirectChild).Select(data => data.key);
-          var hashDirectChildrenLocalNames = entries.Where(data => data.isDirectChild).Select(data => data.localName).ToHashSet();
+          var hashDirectChildrenLocalNames = EnumerableExJet.ToHashSet(entries.Where(data => data.isDirectChild).Select(data => data.localName));
 
           string sBaseKeyForFakeChildren = (Key ?? "").TrimEnd(Application.Settings.Store.Implementation.StoreToStorageTranslation.PathComposition.KeyPathSeparator);
           if (!sBaseKeyForFakeChildren.IsEmpty())

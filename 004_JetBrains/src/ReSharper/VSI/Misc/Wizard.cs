@@ -70,10 +70,10 @@ namespace JetBrains.ReSharper.VSI.Misc {
           Content = page.Content
         };
       // Each page maps to one TabItem; the maps are used both ways by the selection binding below.
-      var bridge = new ListBridge<WizardPage, System.Windows.Controls.TabItem>(lifetime, uidata.Pages, tabItems, map, JetFunc<WizardPage>.True);
+      var bridge = new ListBridge<WizardPage, System.Windows.Controls.TabItem>(lifetime, uidata.Pages, tabItems, map, JetFunc<WizardPage>.True, ListBridge.MappingInfo.TwoWay, null);
       tabControl.ItemsSource = tabItems;
 
-      var selectedItemProperty = DependencyPropertyWrapper.Create<object>(lifetime, tabControl, System.Windows.Controls.Primitives.Selector.SelectedItemProperty);
+      var selectedItemProperty = DependencyPropertyWrapper.Create<object>(lifetime, tabControl, System.Windows.Controls.Primitives.Selector.SelectedItemProperty, true);
       PropertyBinding.CreateBidirectional(lifetime, selectedItemProperty,
         uidata.SelectedPage,
         item => item is System.Windows.Controls.TabItem ? bridge.MapTargetToSource[(System.Windows.Controls.TabItem)item] : null,
