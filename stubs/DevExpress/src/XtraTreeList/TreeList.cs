@@ -1011,6 +1011,14 @@ namespace DevExpress.XtraTreeList
       LayoutChanged();
     }
 
+    /// <summary>Row heights follow the font, so they are measured again.</summary>
+    protected override void OnFontChanged(EventArgs e)
+    {
+      base.OnFontChanged(e);
+      ClearAutoHeights();
+      LayoutChanged();
+    }
+
     protected override void OnGotFocus(EventArgs e)
     {
       base.OnGotFocus(e);
