@@ -43,6 +43,18 @@ namespace JetBrains.Interop.WinApi
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
     public static extern unsafe int GetCursorPos(POINT* lpPoint);
 
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe int EnumChildWindows(void* hWndParent, EnumWindowsProc lpEnumFunc, IntPtr lParam);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+    public static extern unsafe int GetClientRect(void* hWnd, RECT* lpRect);
+
+    /// <summary>
+    /// A null rectangle stands for the whole client area.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe int InvalidateRect(void* hWnd, RECT* lpRect, int bErase);
+
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
     public static extern unsafe int GetWindowRect(void* hWnd, RECT* lpRect);
 
@@ -341,6 +353,48 @@ namespace JetBrains.Interop.WinApi
         char* buffer = stackalloc char[257];
         int copied = GetClassNameW((void*)hwnd, buffer, 257);
         return new string(buffer, 0, Math.Max(0, copied));
+      }
+
+      /// <summary>
+      /// The client rectangle of the window (its left and top are 0); empty when the call fails.
+      /// </summary>
+      public static unsafe System.Drawing.Rectangle GetClientRect(IntPtr hwnd)
+      {
+        RECT rect = new RECT();
+        User32Dll.GetClientRect((void*)hwnd, &rect);
+        return rect;
+      }
+
+      /// <summary>
+      /// Lists the child windows of the window, all levels down.
+      /// </summary>
+      public static unsafe List<IntPtr> GetChildWindowHandles(IntPtr hwnd)
+      {
+        var result = new List<IntPtr>();
+        EnumWindowsProc callback = (hwndChild, lParam) =>
+          {
+            result.Add(hwndChild);
+            return 1;
+          };
+        EnumChildWindows((void*)hwnd, callback, IntPtr.Zero);
+        GC.KeepAlive(callback);
+        return result;
+      }
+
+      /// <summary>
+      /// A null rectangle invalidates the whole client area.
+      /// </summary>
+      public static unsafe bool InvalidateRect(IntPtr hwnd, System.Drawing.Rectangle? rect, bool erase)
+      {
+        if (rect == null)
+          return User32Dll.InvalidateRect((void*)hwnd, null, erase ? 1 : 0) != 0;
+        RECT rc = rect.Value;
+        return User32Dll.InvalidateRect((void*)hwnd, &rc, erase ? 1 : 0) != 0;
+      }
+
+      public static unsafe IntPtr SendMessageW(IntPtr hwnd, WindowsMessages message, IntPtr wParam, IntPtr lParam)
+      {
+        return User32Dll.SendMessageW((void*)hwnd, message, wParam, lParam);
       }
 
       public static unsafe bool ShowWindow(IntPtr hwnd, ShowWindowCommands command)

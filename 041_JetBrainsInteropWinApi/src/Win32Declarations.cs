@@ -131,6 +131,49 @@ namespace JetBrains.Interop.WinApi
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
     public static extern int AdjustWindowRectEx(ref RECT lpRect, uint dwStyle, int bMenu, uint dwExStyle);
 
+    [DllImport("gdi32.dll", ExactSpelling = true)]
+    public static extern int CombineRgn(IntPtr hrgnDst, IntPtr hrgnSrc1, IntPtr hrgnSrc2, CombineRgnStyles iMode);
+
+    [DllImport("gdi32.dll", ExactSpelling = true, SetLastError = true)]
+    public static extern IntPtr CreateRectRgn(int nLeftRect, int nTopRect, int nRightRect, int nBottomRect);
+
+    [DllImport("gdi32.dll", ExactSpelling = true)]
+    public static extern bool DeleteObject(IntPtr hObject);
+
+    [DllImport("user32.dll", ExactSpelling = true)]
+    public static extern IntPtr GetCapture();
+
+    [DllImport("user32.dll", ExactSpelling = true, SetLastError = true)]
+    public static extern bool ReleaseCapture();
+
+    [DllImport("user32.dll", ExactSpelling = true, SetLastError = true)]
+    public static extern int ScrollWindowEx(IntPtr hWnd, int dx, int dy, ref RECT prcScroll, ref RECT prcClip, IntPtr hrgnUpdate, IntPtr prcUpdate, ScrollWindowFlags flags);
+
+    [DllImport("user32.dll", ExactSpelling = true)]
+    public static extern IntPtr SetCapture(IntPtr hWnd);
+
+    [DllImport("user32.dll", ExactSpelling = true)]
+    public static extern IntPtr SetCursor(IntPtr hCursor);
+
+    /// <summary>
+    /// On success the system owns the region, so the caller must not delete it.
+    /// </summary>
+    [DllImport("user32.dll", ExactSpelling = true, SetLastError = true)]
+    public static extern int SetWindowRgn(IntPtr hWnd, IntPtr hRgn, bool bRedraw);
+
+    [DllImport("shlwapi.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    private static extern IntPtr StrFormatByteSizeW(long qdw, System.Text.StringBuilder pszBuf, uint cchBuf);
+
+    /// <summary>
+    /// A byte count as short text in the system's units (e.g. "532 KB", "1.45 MB").
+    /// </summary>
+    public static string StrFormatByteSize(long size)
+    {
+      var buffer = new System.Text.StringBuilder(64);
+      StrFormatByteSizeW(size, buffer, (uint)buffer.Capacity);
+      return buffer.ToString();
+    }
+
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     public static extern uint GetCurrentThreadId();
 
@@ -191,6 +234,18 @@ namespace JetBrains.Interop.WinApi
   }
 
   [Flags]
+  /// <summary>
+  /// How CombineRgn merges the two source regions.
+  /// </summary>
+  public enum CombineRgnStyles
+  {
+    RGN_AND = 1,
+    RGN_OR = 2,
+    RGN_XOR = 3,
+    RGN_DIFF = 4,
+    RGN_COPY = 5,
+  }
+
   public enum SetWindowPosFlags : uint
   {
     SWP_NOSIZE = 0x0001,

@@ -33,6 +33,8 @@ namespace JetBrains.Interop.WinApi
     WM_USER = 0x0400,
     OCM_PARENTNOTIFY = 0x2000 + WM_PARENTNOTIFY,
     WM_PAINT = 0x000F,
+    WM_CHAR = 0x0102,
+    CHAR = WM_CHAR,
     WM_SETCURSOR = 0x0020,
     WM_GETOBJECT = 0x003D,
     WM_NCHITTEST = 0x0084,

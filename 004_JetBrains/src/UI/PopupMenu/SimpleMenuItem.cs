@@ -21,6 +21,10 @@ namespace JetBrains.UI.PopupMenu
       : this("Menu Item", null, null)
     {}
 
+    public SimpleMenuItem([NotNull] RichText.RichText text, [CanBeNull] Action FOnExecute)
+      : this(text, null, FOnExecute)
+    {}
+
     public SimpleMenuItem([NotNull] RichText.RichText text,
       [CanBeNull] IconId icon,
       [CanBeNull] Action FOnExecute)

@@ -184,7 +184,7 @@ namespace JetBrains.UI.StatusBar
       // again; the nested call is passed through unchanged.
       if (IsInsideSetParts.Value)
       {
-        if (myInternalMode == InternalMode.FOR_RESHARPER_INTERNAL_USE)
+        if (myInternalMode == InternalMode.InternalMode)
           Logger.LogError("Reentrancy in SB_SETPARTS.");
 
         return false;
@@ -447,7 +447,7 @@ namespace JetBrains.UI.StatusBar
         if (myStatusbarMessagesUnexpected.Contains((WindowsMessages) (uint) m.Msg))
         {
           Logger.LogMessage("[VSSB] Unexpected StatusBar message “{0}”.", (WindowsMessages) (uint) m.Msg);
-          if (myInternalMode == InternalMode.FOR_RESHARPER_INTERNAL_USE)
+          if (myInternalMode == InternalMode.InternalMode)
             Logger.Fail("[VSSB] (Internal) Unexpected StatusBar message “{0}”.", (WindowsMessages) (uint) m.Msg);
         }
 

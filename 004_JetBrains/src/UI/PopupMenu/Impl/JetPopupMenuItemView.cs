@@ -140,7 +140,7 @@ namespace JetBrains.UI.PopupMenu.Impl
       // clip starts one margin down, so the margin band is painted outside the visible area and
       // gets cut off.
       var upperMarginSize = (flags & JetPopupMenuItemViewPresentationFlags.ExcludeUpperMargin) == 0 ? new Size(0, 0) : new Size(0, Dim.Margin.Height);
-      using (Controls.PushOrigin(g, Location - upperMarginSize))
+      using (g.PushOrigin(Location - upperMarginSize))
       {
         g.SetClip(new Rectangle((Point)upperMarginSize, GetSize(flags)), CombineMode.Intersect);
         PaintWithUpperMargin(g, colors, flags);

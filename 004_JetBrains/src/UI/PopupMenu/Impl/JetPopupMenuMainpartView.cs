@@ -538,7 +538,7 @@ namespace JetBrains.UI.PopupMenu.Impl
             ? (IJetPopupMenuItemView) new JetPopupMenuSeparatorItemView (
               item, renderparamsItemView)
             : new JetPopupMenuNormalItemView (item, renderparamsItemView, thicman),
-          null, ListBridge.MappingInfo.SourceToTarget, this.myReadonlyCookie).
+          null, ListBridge.MappingInfo.TwoWay, this.myReadonlyCookie).
           MapSourceToTarget;
       itemviews.AddRemove.Advise (lifetime, delegate
               {
@@ -882,8 +882,8 @@ namespace JetBrains.UI.PopupMenu.Impl
         IJetPopupMenuItemView view = this.myItemToView[key];
         JetPopupMenuItemViewPresentationFlags presentationFlags =
           (bExcludeUpperMargin ? JetPopupMenuItemViewPresentationFlags.ExcludeUpperMargin : JetPopupMenuItemViewPresentationFlags.None) |
-          (key == this.Document.SelectedItem.Value ? JetPopupMenuItemViewPresentationFlags.Selected : JetPopupMenuItemViewPresentationFlags.None) |
-          (key == this.ExpandedItem.Value ? JetPopupMenuItemViewPresentationFlags.Expanded : JetPopupMenuItemViewPresentationFlags.None);
+          (key == this.Document.SelectedItem.Value ? JetPopupMenuItemViewPresentationFlags.IsSelected : JetPopupMenuItemViewPresentationFlags.None) |
+          (key == this.ExpandedItem.Value ? JetPopupMenuItemViewPresentationFlags.IsExpanded : JetPopupMenuItemViewPresentationFlags.None);
         if (IsValidItemLocation (view.Location) &&
             (rgnDirty == null ||
              rgnDirty.IsVisible (new Rectangle (view.Location, view.GetSize (presentationFlags)))))

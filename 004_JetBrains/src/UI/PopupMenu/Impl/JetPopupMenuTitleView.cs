@@ -691,7 +691,7 @@ namespace JetBrains.UI.PopupMenu.Impl
             // Typing a letter or digit in a menu that uses only mnemonics starts quick search. The
             // typed character is then resent to the box so it becomes the first search character.
             // SelectAll makes it replace any old text. 0x1B is Escape.
-            if (!Document.QuickSearch.IsActive.Value && Document.KeyboardAcceleration.Value == JetPopupMenuKeyboardAcceleration.MnemonicsOnly
+            if (!Document.QuickSearch.IsActive.Value && Document.KeyboardAcceleration.Value == KeyboardAccelerationFlags.Mnemonics
                 && args.KeyChar != 0x1B && char.IsLetterOrDigit(args.KeyChar))
             {
                 Document.QuickSearch.IsActive.Value = true;

@@ -238,7 +238,7 @@ namespace JetBrains.UI.PopupMenu.Impl
 
     public void Paint(Graphics g)
     {
-      using (Controls.PushOrigin(g, Bounds.Location))
+      using (g.PushOrigin(Bounds.Location))
       {
         // A checked button is filled with the checked colours whether or not it is selected. The
         // border is drawn in both states.
