@@ -11,6 +11,8 @@ namespace JetBrains.UI
 {
   namespace src.Settings
   {
+    using DataConstants = JetBrains.UI.Settings.DataConstants;
+
     /// <summary>
     /// Moves each selected injected layer to sit just before the anchor layer chosen in the data
     /// context.
@@ -40,7 +42,7 @@ namespace JetBrains.UI
         // Layers are processed from highest priority to lowest, so each one lands before the
         // anchor in turn and the selection keeps its relative order.
         foreach (var layer in layers.OrderBy(layer => -userlayers.GetLayerById(layer).Priority))
-          source.ReorderInjectedLayers(layer, UserInjectedSettingsLayers.ReorderInjectedLayersFlags.Before, anchor.Value);
+          source.ReorderInjectedLayers(layer, UserInjectedSettingsLayers.ReorderInjectedLayersFlags.PutBefore, anchor.Value);
       }
     }
 
@@ -63,7 +65,7 @@ namespace JetBrains.UI
         // only part of the selection.
         foreach (var layer in layers)
         {
-          if (!source.CanReorderInjectedLayers(layer, UserInjectedSettingsLayers.ReorderInjectedLayersFlags.Down))
+          if (!source.CanReorderInjectedLayers(layer, UserInjectedSettingsLayers.ReorderInjectedLayersFlags.DownOne))
             return false;
         }
 
@@ -84,7 +86,7 @@ namespace JetBrains.UI
         // Highest priority goes first, so a layer moved down does not pass over a selected layer
         // that has not moved yet.
         foreach (var layer in layers.OrderBy(layer => -userlayers.GetLayerById(layer).Priority))
-          source.ReorderInjectedLayers(layer, UserInjectedSettingsLayers.ReorderInjectedLayersFlags.Down);
+          source.ReorderInjectedLayers(layer, UserInjectedSettingsLayers.ReorderInjectedLayersFlags.DownOne);
       }
     }
 
@@ -113,7 +115,7 @@ namespace JetBrains.UI
         // Each layer moved to the first position pushes the previous one back, so going from
         // highest priority to lowest leaves the selection in its original order at the top.
         foreach (var layer in layers.OrderBy(layer => -userlayers.GetLayerById(layer).Priority))
-          source.ReorderInjectedLayers(layer, UserInjectedSettingsLayers.ReorderInjectedLayersFlags.First);
+          source.ReorderInjectedLayers(layer, UserInjectedSettingsLayers.ReorderInjectedLayersFlags.MakeFirst);
       }
     }
 
@@ -141,7 +143,7 @@ namespace JetBrains.UI
         // Ascending priority here, the reverse of First, because each layer moved to the end goes
         // behind the one moved before it.
         foreach (var layer in layers.OrderBy(layer => userlayers.GetLayerById(layer).Priority))
-          source.ReorderInjectedLayers(layer, UserInjectedSettingsLayers.ReorderInjectedLayersFlags.Last);
+          source.ReorderInjectedLayers(layer, UserInjectedSettingsLayers.ReorderInjectedLayersFlags.MakeLast);
       }
     }
 
@@ -161,7 +163,7 @@ namespace JetBrains.UI
 
         foreach (var layer in layers)
         {
-          if (!source.CanReorderInjectedLayers(layer, UserInjectedSettingsLayers.ReorderInjectedLayersFlags.Up))
+          if (!source.CanReorderInjectedLayers(layer, UserInjectedSettingsLayers.ReorderInjectedLayersFlags.UpOne))
             return false;
         }
 
@@ -182,7 +184,7 @@ namespace JetBrains.UI
         // Lowest priority goes first, mirroring Down, so a layer moved up does not pass over a
         // selected layer that has not moved yet.
         foreach (var layer in layers.OrderBy(layer => userlayers.GetLayerById(layer).Priority))
-          source.ReorderInjectedLayers(layer, UserInjectedSettingsLayers.ReorderInjectedLayersFlags.Up);
+          source.ReorderInjectedLayers(layer, UserInjectedSettingsLayers.ReorderInjectedLayersFlags.UpOne);
       }
     }
   }

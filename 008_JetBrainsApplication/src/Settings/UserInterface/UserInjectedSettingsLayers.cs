@@ -943,7 +943,7 @@ public class UserInjectedSettingsLayers
     return true;
   }
 
-  public void ReorderInjectedLayers([NotNull] UserFriendlySettingsLayer.Identity layerToMove, ReorderInjectedLayersFlags how, [CanBeNull] UserFriendlySettingsLayer.Identity other)
+  public void ReorderInjectedLayers([NotNull] UserFriendlySettingsLayer.Identity layerToMove, ReorderInjectedLayersFlags how, [CanBeNull] UserFriendlySettingsLayer.Identity other = null)
   {
     if (layerToMove == null) throw new ArgumentNullException("layerToMove");
     var mountLayerToMove = GetMountFromLayer(layerToMove);
