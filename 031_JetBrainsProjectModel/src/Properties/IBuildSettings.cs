@@ -7,6 +7,7 @@ namespace JetBrains.ProjectModel.Properties
   /// </summary>
   public interface IBuildSettings
   {
+    IProject Project { get; set; }
     bool UpdateFrom(IBuildSettings settings);
     void WriteBuildSettings(BinaryWriter writer);
     void ReadBuildSettings(BinaryReader reader);

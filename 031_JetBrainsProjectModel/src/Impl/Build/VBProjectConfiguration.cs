@@ -142,17 +142,17 @@ namespace JetBrains.ProjectModel.Impl.Build
 
       VBBuildSettings settings = (VBBuildSettings) Project.BuildSettings;
       // Any OptionStrict value besides On and Off falls through to the custom switch.
-      TriState(sb, settings.OptionStrict,     OptionStrict.On,        "/optionstrict+", 
-                                              OptionStrict.Off,       "/optionstrict-", 
+      TriState(sb, settings.OptionStrict,     OptionStrict.ON,        "/optionstrict+", 
+                                              OptionStrict.OFF,       "/optionstrict-", 
                                                                       "/optionstrict:custom");
-      TriState(sb, settings.OptionExplicit,   OptionExplicit.On,      "/optionexplicit+", 
-                                              OptionExplicit.Off,     "/optionexplicit-", 
+      TriState(sb, settings.OptionExplicit,   OptionExplicit.ON,      "/optionexplicit+", 
+                                              OptionExplicit.OFF,     "/optionexplicit-", 
                                                                       "/optionexplicit-");
-      TriState(sb, settings.OptionCompare,    OptionCompare.Binary,   "/optioncompare:binary", 
-                                              OptionCompare.Text,     "/optioncompare:text",
+      TriState(sb, settings.OptionCompare,    OptionCompare.BINARY,   "/optioncompare:binary", 
+                                              OptionCompare.TEXT,     "/optioncompare:text",
                                                                       "/optioncompare:binary");
-      TriState(sb, settings.OptionInfer,      OptionInfer.On,         "/optioninfer:+", 
-                                              OptionInfer.Off,        "/optioninfer:-", 
+      TriState(sb, settings.OptionInfer,      OptionInfer.ON,         "/optioninfer:+", 
+                                              OptionInfer.OFF,        "/optioninfer:-", 
                                                                       "/optioninfer:-");
 
       sb.Append(" /rootnamespace:").Append(((IManagedProjectBuildSettings) Project.BuildSettings).DefaultNamespace);
