@@ -3,6 +3,7 @@ using System.IO;
 using JetBrains.Util;
 using System;
 using JetBrains.Annotations;
+using JetBrains.ProjectModel.Impl;
 
 namespace JetBrains.ProjectModel {
   /// <summary>

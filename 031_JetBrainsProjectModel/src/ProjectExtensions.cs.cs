@@ -13,7 +13,6 @@ using JetBrains.ProjectModel.Properties.Managed;
 using JetBrains.ProjectModel.References;
 using JetBrains.Util;
 using JetBrains.Util.dataStructures;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.ProjectModel
 {

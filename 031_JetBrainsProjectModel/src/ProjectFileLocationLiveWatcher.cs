@@ -1,6 +1,7 @@
 using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.DataFlow;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.ProjectModel.Properties;
 using JetBrains.Util;
 

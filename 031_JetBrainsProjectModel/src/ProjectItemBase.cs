@@ -12,7 +12,7 @@ using System.Linq;
 
 using JetBrains.Application.Threading;
 using JetBrains.ProjectModel.impl;
-using JetBrains.ProjectModel.Tasks.Impl;
+using System.Collections.Generic;
 using JetBrains.Threading;
 
 

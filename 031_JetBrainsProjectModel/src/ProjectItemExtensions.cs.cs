@@ -1,5 +1,4 @@
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.ProjectModel
 {

@@ -1,8 +1,6 @@
 using JetBrains.Application;
-using JetBrains.Application.Components.Live;
 using JetBrains.DataFlow;
 using JetBrains.ProjectModel.Impl;
-using JetBrains.ProjectModel.Impl.Live;
 using JetBrains.Util;
 using JetBrains.Annotations;
 

@@ -2,7 +2,6 @@ using System;
 using JetBrains.Application;
 using JetBrains.Application.Progress;
 using JetBrains.DataFlow;
-using JetBrains.DataFlow.Migrations;
 using JetBrains.Metadata.Utils;
 using JetBrains.ProjectModel.impl;
 using JetBrains.ProjectModel.Impl;
@@ -12,7 +11,6 @@ using JetBrains.ProjectModel.Model2.Assemblies.Interfaces;
 using JetBrains.ProjectModel.Properties.Managed;
 using JetBrains.ProjectModel.Transaction;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.ProjectModel.Build
 {

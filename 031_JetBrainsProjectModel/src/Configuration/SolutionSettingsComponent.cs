@@ -12,7 +12,6 @@ using JetBrains.ProjectModel.Impl;
 using JetBrains.UI.Components;
 using JetBrains.UI.ModalUI;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.ProjectModel.Configuration
 {

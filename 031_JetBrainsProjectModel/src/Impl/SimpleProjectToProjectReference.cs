@@ -1,6 +1,4 @@
 using System;
-using JetBrains.ProjectModel.Impl.Model.Reader;
-using JetBrains.ProjectModel.Impl.Model.Writer;
 using JetBrains.ProjectModel.Model2.Assemblies.Interfaces;
 using JetBrains.ProjectModel.Model2.References;
 using JetBrains.ProjectModel.References;

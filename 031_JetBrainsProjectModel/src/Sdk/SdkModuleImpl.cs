@@ -11,7 +11,6 @@ using JetBrains.Metadata.Utils;
 using JetBrains.ProjectModel.Impl;
 using JetBrains.ProjectModel.Model2.Assemblies.Interfaces;
 using JetBrains.ProjectModel.Model2.References;
-using JetBrains.ProjectModel.Model2.Interfaces;
 using JetBrains.ProjectModel.Properties;
 using JetBrains.ProjectModel.References;
 using JetBrains.ProjectModel.Transaction;

@@ -9,14 +9,12 @@ using JetBrains.ProjectModel.Impl;
 using JetBrains.ProjectModel.Model2.Assemblies.Impl;
 using JetBrains.ProjectModel.Model2.Assemblies.Interfaces;
 using JetBrains.ProjectModel.Model2.References;
-using JetBrains.ProjectModel.Model2.Solution.Interfaces;
 using JetBrains.ProjectModel.Transaction;
 using JetBrains.ProjectModel.model2.Assemblies.Impl;
 using JetBrains.ProjectModel.model2.Assemblies.Interfaces;
 using JetBrains.Threading;
 using JetBrains.Util;
 using JetBrains.Util.DataStructures;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.ProjectModel.Assemblies.Impl
 {

@@ -7,7 +7,6 @@ using JetBrains.ProjectModel.Properties.Managed;
 using JetBrains.UI.RichText;
 using JetBrains.Util;
 using JetBrains.Util.Extension;
-using JetBrains.Util.PersistentMap;
 
 namespace JetBrains.ProjectModel.Impl.Build
 {

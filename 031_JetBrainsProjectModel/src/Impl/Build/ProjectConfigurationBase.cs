@@ -14,10 +14,10 @@ namespace JetBrains.ProjectModel.Impl.Build
     /// </summary>
     public bool DoRaiseEvents { private get; set; }
 
-    [XmlExternalizable]
+    [XmlExternalizable(null)]
     string myName;
 
-    [XmlExternalizable]
+    [XmlExternalizable(null)]
     string myRelativePath;
 
 

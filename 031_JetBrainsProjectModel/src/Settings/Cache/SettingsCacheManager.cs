@@ -2,7 +2,6 @@ using System;
 using JetBrains.Application.DataContext;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.Extentions;
-using JetBrains.Application.Settings.Extentions.Storages;
 using JetBrains.Application.Settings.Store.Implementation;
 using JetBrains.ProjectModel.DataContext;
 using JetBrains.DataFlow;

@@ -6,7 +6,6 @@ using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.FileSystemTracker;
 using JetBrains.Application.Progress;
-using JetBrains.Application.Threading.SingleThreadExecutor;
 using JetBrains.DataFlow;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.Metadata.Utils;

@@ -5,6 +5,7 @@ using JetBrains.Application;
 using JetBrains.Application.FileSystemTracker;
 using JetBrains.DataFlow;
 using JetBrains.Metadata.Utils;
+using JetBrains.ProjectModel.Impl;
 using JetBrains.ProjectModel.Model2.Assemblies.Interfaces;
 using JetBrains.Util;
 

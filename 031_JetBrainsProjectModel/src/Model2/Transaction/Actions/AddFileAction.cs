@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using JetBrains.Annotations;
 using JetBrains.Application;
-using JetBrains.ProjectModel.ProjectItems;
 using JetBrains.Util;
 
 namespace JetBrains.ProjectModel.Model2.Transaction.Actions
