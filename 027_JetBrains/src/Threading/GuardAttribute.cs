@@ -18,7 +18,11 @@ namespace JetBrains.Threading
     /// <summary>Shell members run under the shell's own locks (and may release them), not under a model guard.</summary>
     Shell = 8,
     /// <summary>Any members may be called both inside and outside the guard: they hand the guarded work on to be run later in the guarded context.</summary>
-    Any = 16
+    Any = 16,
+    /// <summary>Writing members change the model and must run with write access under the guard.</summary>
+    Writing = 32,
+    /// <summary>Invisible members work on what the user does not see (yet), so their guard state does not matter to the view.</summary>
+    Invisible = 64
   }
 
   /// <summary>
