@@ -35,6 +35,14 @@ namespace JetBrains.Interop.WinApi
       return new POINT((short)(value & 0xFFFF), (short)((value >> 16) & 0xFFFF));
     }
 
+    /// <summary>
+    /// The point packed into an lParam: x in the low word, y in the high word.
+    /// </summary>
+    public static explicit operator IntPtr(POINT pt)
+    {
+      return (IntPtr)((pt.y << 16) | (pt.x & 0xFFFF));
+    }
+
     public static bool operator ==(POINT a, POINT b)
     {
       return a.x == b.x && a.y == b.y;

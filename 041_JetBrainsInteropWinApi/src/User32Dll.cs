@@ -33,6 +33,11 @@ namespace JetBrains.Interop.WinApi
     public const int HC_NOREMOVE = 3;
 
     /// <summary>
+    /// The WM_SIZE wParam sent to all pop-up windows when another window is restored to its former size.
+    /// </summary>
+    public const int SIZE_MAXSHOW = 3;
+
+    /// <summary>
     /// The gaFlags value asking for the root window (<see cref="GetAncestorFlags.GA_ROOT"/>).
     /// </summary>
     public const uint GA_ROOT = (uint)GetAncestorFlags.GA_ROOT;

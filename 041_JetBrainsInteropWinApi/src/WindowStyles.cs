@@ -10,9 +10,22 @@ namespace JetBrains.Interop.WinApi
     WS_VISIBLE = 0x10000000,
   }
 
+  /// <summary>
+  /// Window class styles (the CS_ constants of winuser.h).
+  /// </summary>
+  [Flags]
+  public enum CS : uint
+  {
+    VREDRAW = 0x0001,
+    HREDRAW = 0x0002,
+    DBLCLKS = 0x0008,
+    OWNDC = 0x0020,
+  }
+
   [Flags]
   public enum WindowExStyles : uint
   {
+    WS_EX_NOPARENTNOTIFY = 0x00000004,
     WS_EX_TOPMOST = 0x00000008,
     WS_EX_TOOLWINDOW = 0x00000080,
     WS_EX_APPWINDOW = 0x00040000,

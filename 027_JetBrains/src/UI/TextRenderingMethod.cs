@@ -7,6 +7,8 @@ namespace JetBrains.UI
   {
     Gdi,
     GdiPlus,
+    /// <summary>Plain GDI text output, the same as <see cref="Gdi"/>.</summary>
+    RawGdi = Gdi,
   }
 
   /// <summary>
@@ -18,5 +20,7 @@ namespace JetBrains.UI
     Override,
     /// <summary>The hint is a window-like (plain content) background, such as a tree row's.</summary>
     IsWindowLike,
+    /// <summary>The hint is the background of the painted item itself.</summary>
+    Local,
   }
 }

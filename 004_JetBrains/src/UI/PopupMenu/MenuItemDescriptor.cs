@@ -100,19 +100,19 @@ namespace JetBrains.UI.PopupMenu
       if (Text != null)
       {
         writer.WriteStartElement("MenuItemDescriptor.Text");
-        Text.DumpToXaml(writer);
+        Text.Dump(writer);
         writer.WriteEndElement();
       }
       if (Tooltip != null)
       {
         writer.WriteStartElement("MenuItemDescriptor.Tooltip");
-        Tooltip.DumpToXaml(writer);
+        Tooltip.Dump(writer);
         writer.WriteEndElement();
       }
       if (ShortcutText != null)
       {
         writer.WriteStartElement("MenuItemDescriptor.ShortcutText");
-        ShortcutText.DumpToXaml(writer);
+        ShortcutText.Dump(writer);
         writer.WriteEndElement();
       }
       // ReSharper restore ConditionIsAlwaysTrueOrFalse

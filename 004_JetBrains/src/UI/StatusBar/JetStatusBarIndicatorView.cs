@@ -111,9 +111,9 @@ namespace JetBrains.UI.StatusBar
                     Caption = "JetStatusBarIndicator",
                     ClassName = null,
                     ClassStyle = (int)(CS.HREDRAW | CS.VREDRAW | CS.DBLCLKS | CS.OWNDC),
-                    ExStyle = (int)WS_EXEnum.NoParentNotify,
+                    ExStyle = (int)WindowExStyles.WS_EX_NOPARENTNOTIFY,
                     Parent = parentHandle,
-                    Style = (int)(WindowsStylesEnum.WS_CHILD | (bounds.IsEmpty ? 0 : WindowsStylesEnum.WS_VISIBLE))
+                    Style = (int)(WindowStyles.WS_CHILD | (bounds.IsEmpty ? 0 : WindowStyles.WS_VISIBLE))
                 };
             // With empty bounds the window is created hidden and with default geometry; Bounds and
             // Visible place and show it later.

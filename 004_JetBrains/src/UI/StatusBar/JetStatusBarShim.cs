@@ -95,7 +95,7 @@ namespace JetBrains.UI.StatusBar
       var rectClient = User32Dll.Helpers.GetClientRect(hwnd);
       // A synthetic WM_SIZE with the current client size makes the window recompute its layout,
       // which for the status bar's parent leads to a fresh SB_SETPARTS.
-      User32Dll.Helpers.SendMessageW(hwnd, WindowsMessages.WM_SIZE, (IntPtr) SizeType.SIZE_MAXSHOW, (IntPtr) (POINT) (Point) rectClient.Size);
+      User32Dll.Helpers.SendMessageW(hwnd, WindowsMessages.WM_SIZE, (IntPtr) User32Dll.SIZE_MAXSHOW, (IntPtr) (POINT) (Point) rectClient.Size);
       var control = Control.FromHandle(hwnd);
       if (control != null)
         control.PerformLayout();

@@ -210,7 +210,7 @@ namespace JetBrains.UI.ToolWindowManagement
         // A WPF element is hosted in a ContentControl so the font can be set on the wrapper rather
         // than on the caller's element.
         var contentControl = new ContentControl();
-        fontsManager.DialogFont.ForEachValue_NotNull(lifetime, (lifetime1, font) => contentControl.SetFontB(font.SystemDrawingFont, true));
+        fontsManager.DialogFont.ForEachValue_NotNull(lifetime, (lifetime1, font) => font.ApplyTo(contentControl));
         contentControl.Content = eitherControl.Element;
         return new EitherControl(contentControl);
       }

@@ -327,7 +327,7 @@ namespace JetBrains.UI.Interop
     }
 
     public static unsafe void RenderBuffered([NotNull] this Graphics g, Rectangle bounds,
-                                  [NotNull] Action<Graphics> FPaint, bool bSupportAlphaChannel)
+                                  [NotNull] Action<Graphics> FPaint, bool bSupportAlphaChannel = false)
     {
       if (g == null)
         throw new ArgumentNullException("g");

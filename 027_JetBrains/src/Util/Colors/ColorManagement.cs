@@ -66,6 +66,32 @@ namespace JetBrains.Util.Colors
     }
 
     /// <summary>
+    /// A foreground readable on the background: when the luminances (0..1) of the two differ by less than
+    /// <paramref name="min_gamma"/>, the foreground is mixed towards black (on a light background) or white (on a
+    /// dark one) until they differ by min_gamma; the mixing share is kept between <paramref name="min_deltaH"/> and
+    /// <paramref name="max_deltaH"/>, so some of the foreground's hue always stays. A contrasting foreground is
+    /// returned as it is.
+    /// </summary>
+    public static System.Drawing.Color GetContastedForeground(System.Drawing.Color background, System.Drawing.Color foreground, double min_gamma, double min_deltaH, double max_deltaH)
+    {
+      double yBack = Luminance(background), yFore = Luminance(foreground);
+      if (Math.Abs(yFore - yBack) >= min_gamma)
+        return foreground;
+      bool darken = yBack >= 0.5;
+      var target = darken ? System.Drawing.Color.Black : System.Drawing.Color.White;
+      double yGoal = darken ? yBack - min_gamma : yBack + min_gamma;
+      double yTarget = darken ? 0 : 1;
+      double share = yTarget == yFore ? 1 : (yGoal - yFore) / (yTarget - yFore);
+      share = Math.Min(Math.Max(share, min_deltaH), max_deltaH);
+      return Mix(foreground, System.Drawing.Color.FromArgb(foreground.A, target), share);
+    }
+
+    private static double Luminance(System.Drawing.Color color)
+    {
+      return (0.299 * color.R + 0.587 * color.G + 0.114 * color.B) / 255;
+    }
+
+    /// <summary>
     /// The tone of <paramref name="colorMonochrome"/> at the luminance of <paramref name="color"/>: white gives
     /// colorMonochrome itself, black gives black; the alpha of <paramref name="color"/> is kept.
     /// </summary>

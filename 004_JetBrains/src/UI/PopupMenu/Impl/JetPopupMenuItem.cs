@@ -186,13 +186,13 @@ namespace JetBrains.UI.PopupMenu.Impl
       writer.WriteStartElement("JetPopupMenuItem.DisplayName");
       // Each rich text goes inside a property-element child named after the member, so the element
       // needs one closing call per child plus one for the item.
-      DisplayName.DumpToXaml(writer);
+      DisplayName.Dump(writer);
       writer.WriteEndElement();
       writer.WriteStartElement("JetPopupMenuItem.ShortcutText");
-      ShortcutText.DumpToXaml(writer);
+      ShortcutText.Dump(writer);
       writer.WriteEndElement();
       writer.WriteStartElement("JetPopupMenuItem.TooltipText");
-      TooltipText.DumpToXaml(writer);
+      TooltipText.Dump(writer);
       writer.WriteEndElement();
       writer.WriteEndElement();
     }

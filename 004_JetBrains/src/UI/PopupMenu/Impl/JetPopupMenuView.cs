@@ -6,6 +6,7 @@ namespace JetBrains.UI.PopupMenu.Impl
     using System.Collections.Generic;
     using System.Drawing;
     using System.Drawing.Drawing2D;
+    using GraphicsContainer = JetBrains.UI.GraphicsContainer;
     using System.Windows.Forms;
     using JetBrains.Annotations;
     using JetBrains.Application.Settings;

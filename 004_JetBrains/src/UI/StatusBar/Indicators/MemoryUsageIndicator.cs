@@ -292,7 +292,7 @@ namespace JetBrains.UI.StatusBar.Indicators
       if (myIsInInternalMode)
         text.Append(
           String.Format("\nTotal memory available to the process: {0}",
-            Win32Declarations.StrFormatByteSize(MemoryUtil.GetTotalVirtualMemory())));
+            Win32Declarations.StrFormatByteSize((long)MemoryUtil.GetTotalVirtualMemory())));
 
       return new TooltipInfo(text, Presentation.Bounds);
     }
