@@ -75,7 +75,7 @@ namespace JetBrains.ProjectModel.Model2.References
     {
       List<T> known;
       lock (myLock)
-        known = myReferences.Where(reference => reference is GuidProjectReference || reference is ProjectToAssemblyReference).ToList();
+        known = myReferences.Where(reference => reference is GuidProjectReference || (reference != null && reference.GetType() == typeof(ProjectToAssemblyReference))).ToList();
 
       writer.Write(known.Count);
       foreach (var reference in known)
