@@ -1,0 +1,9 @@
+namespace JetBrains.ProjectModel.Properties.Flavours
+{
+  /// <summary>
+  /// The flavour of a SharePoint workflow project.
+  /// </summary>
+  public class SharepointWorkflowFlavorBase : IProjectFlavor
+  {
+  }
+}
