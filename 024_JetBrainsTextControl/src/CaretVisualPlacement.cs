@@ -2,7 +2,6 @@ using JetBrains.Annotations;
 using JetBrains.DataFlow;
 using JetBrains.TextControl.Coords;
 using JetBrains.TextControl.Impl;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl
 {

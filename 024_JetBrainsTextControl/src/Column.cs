@@ -3,13 +3,6 @@ using JetBrains.Annotations;
 
 namespace JetBrains.TextControl
 {
-  public enum ColumnType
-  {
-    DOCUMENT_CHAR,
-    VIRTUAL_SPACE
-  }
-
-
   public class IncorrectColumnType : Exception
   {
   }

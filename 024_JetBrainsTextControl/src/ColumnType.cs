@@ -1,7 +1,6 @@
 using JetBrains.DocumentModel;
 using JetBrains.TextControl.Coords;
 using JetBrains.TextControl.Impl;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl
 {

@@ -2,7 +2,6 @@ using System;
 using JetBrains.Annotations;
 using JetBrains.Application.DataContext;
 using JetBrains.DocumentModel;
-using JetBrains.TextControl.FormattingModel;
 using JetBrains.TextControl.Graphics;
 using JetBrains.UI.WindowManagement;
 

@@ -1,5 +1,4 @@
 using JetBrains.TextControl.Util;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl
 {

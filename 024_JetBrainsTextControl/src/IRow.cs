@@ -2,7 +2,6 @@ using JetBrains.DocumentModel;
 using JetBrains.TextControl.Coords;
 using JetBrains.TextControl.Data;
 using JetBrains.TextControl.Impl;
-using JetBrains.Util.Logging;
 using JetBrains.Util.dataStructures.TypedIntrinsics;
 
 namespace JetBrains.TextControl

@@ -1,6 +1,5 @@
 using JetBrains.Annotations;
 using JetBrains.DataFlow;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl
 {

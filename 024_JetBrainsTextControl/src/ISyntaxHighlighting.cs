@@ -2,7 +2,6 @@ using JetBrains.DataFlow;
 using JetBrains.DocumentModel;
 using JetBrains.TextControl.Markup;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl
 {

@@ -7,7 +7,6 @@ using JetBrains.TextControl.Coords;
 using JetBrains.TextControl.Markup;
 using JetBrains.Threading;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl
 {

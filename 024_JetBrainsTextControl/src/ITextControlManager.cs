@@ -6,7 +6,6 @@ using JetBrains.TextControl.Impl;
 using JetBrains.Threading;
 using JetBrains.UI.WindowManagement;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl
 {

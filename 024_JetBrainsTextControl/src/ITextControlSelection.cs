@@ -3,7 +3,6 @@ using JetBrains.Annotations;
 using JetBrains.DataFlow;
 using JetBrains.TextControl.Coords;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl
 {

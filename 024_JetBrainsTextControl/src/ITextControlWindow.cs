@@ -4,7 +4,6 @@ using JetBrains.DataFlow;
 using JetBrains.UI;
 using JetBrains.UI.WindowManagement;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl
 {

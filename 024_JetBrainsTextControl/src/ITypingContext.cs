@@ -1,5 +1,4 @@
 using System;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl
 {

@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using JetBrains.Annotations;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl
 {

@@ -1,4 +1,3 @@
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl
 {

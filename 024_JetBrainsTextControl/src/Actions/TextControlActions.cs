@@ -7,7 +7,6 @@ using JetBrains.Application.CommandProcessing;
 using JetBrains.TextControl.Coords;
 using JetBrains.TextControl.Graphics;
 using JetBrains.TextControl.Impl;
-using JetBrains.TextControl.RowModel;
 using JetBrains.DataFlow;
 using JetBrains.DocumentModel;
 using JetBrains.Util;

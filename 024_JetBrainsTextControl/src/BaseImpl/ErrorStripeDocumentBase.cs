@@ -38,6 +38,8 @@ using JetBrains.Platform.CommonServices.TextControlServices;
 
 namespace JetBrains.TextControl.BaseImpl
 {
+  using Graphics = System.Drawing.Graphics;
+
   public abstract class ErrorStripeDocumentBase
   {
     private static readonly TimeSpan OptionErrorStripeUpdateInterval = TimeSpan.FromSeconds(0.5);

@@ -2,6 +2,7 @@ using System;
 using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.DataFlow;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.TextControl.Coords;
 using JetBrains.Util;
 

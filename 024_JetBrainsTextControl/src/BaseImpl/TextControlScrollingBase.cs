@@ -3,6 +3,7 @@ using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.UI.Components;
 using JetBrains.DataFlow;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.TextControl.Coords;
 using JetBrains.TextControl.Graphics;
 using JetBrains.Util;

@@ -8,6 +8,7 @@ namespace JetBrains.TextControl.BaseImpl
   using JetBrains.Annotations;
   using JetBrains.Application;
   using JetBrains.DataFlow;
+  using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
   using JetBrains.TextControl.Coords;
   using JetBrains.Util;
 

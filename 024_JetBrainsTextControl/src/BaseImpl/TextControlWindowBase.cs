@@ -6,12 +6,12 @@ namespace JetBrains.TextControl.BaseImpl
   using JetBrains.Application;
   using JetBrains.DocumentModel;
   using JetBrains.DataFlow;
+  using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
   using JetBrains.TextControl;
   using JetBrains.Threading;
   using JetBrains.UI;
   using JetBrains.UI.WindowManagement;
   using JetBrains.Util;
-  using JetBrains.Util.Scheduling;
 
   /// <summary>
   /// Tracks focus and on-screen visibility of the text control's window frame, exposes mouse and

@@ -1,4 +1,3 @@
-using JetBrains.Util.Logging;
 using JetBrains.Util.dataStructures.TypedIntrinsics;
 
 namespace JetBrains.TextControl.Coords

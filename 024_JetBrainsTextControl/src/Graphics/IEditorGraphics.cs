@@ -5,7 +5,6 @@ using JetBrains.Annotations;
 using JetBrains.TextControl.Markup;
 using JetBrains.UI;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl.Graphics
 {

@@ -1,6 +1,5 @@
 using System;
 using JetBrains.TextControl.Markup;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl.Graphics
 {

@@ -1,6 +1,5 @@
 using JetBrains.TextControl.Graphics;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl.Impl
 {

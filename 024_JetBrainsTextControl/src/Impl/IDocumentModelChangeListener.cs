@@ -1,6 +1,5 @@
 using JetBrains.DocumentModel;
 using JetBrains.TextControl.Data;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl.Impl
 {

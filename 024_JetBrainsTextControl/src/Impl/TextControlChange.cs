@@ -1,6 +1,5 @@
 using System;
 using JetBrains.Application;
-using JetBrains.Core;
 using JetBrains.DataFlow;
 
 namespace JetBrains.TextControl.Impl

@@ -10,7 +10,6 @@ using JetBrains.UI;
 using JetBrains.UI.RichText;
 using JetBrains.UI.Wpf;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 using JetBrains.Util.dataStructures.TypedIntrinsics;
 
 namespace JetBrains.TextControl.Markup

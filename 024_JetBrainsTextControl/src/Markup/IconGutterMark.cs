@@ -8,6 +8,8 @@ using JetBrains.Util;
 
 namespace JetBrains.TextControl.Markup
 {
+  using Graphics = System.Drawing.Graphics;
+
   /// <summary>
   /// Gutter mark with icon presentation. Implements WPF and windowless presentations.
   /// </summary>
@@ -55,7 +57,7 @@ namespace JetBrains.TextControl.Markup
   /// Windowless GDI+ view of the mark. Its desired size is the icon's measured size, constrained to
   /// the offered limit.
   /// </summary>
-  [ViewAttribute(ViewKind.Windowless)]
+  [ViewAttribute(ViewKind.WindowlessControl)]
   public class IconGutterMarkWindowlessControlView : IView<IconGutterMark>, CommonControls.IWindowlessControl, CommonControls.IConstrainableControl
   {
     private Rectangle myBounds;

@@ -4,7 +4,6 @@ using JetBrains.Annotations;
 using JetBrains.DocumentModel;
 using JetBrains.TextControl.Coords;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 using JetBrains.Util.dataStructures.TypedIntrinsics;
 
 namespace JetBrains.TextControl.Util

@@ -74,7 +74,7 @@ namespace JetBrains.TextControl.Coords.PositionKinds
       }
       catch (Exception e)
       {
-        Util.Logger.LogException(e);
+        JetBrains.Util.Logger.LogException(e);
         return new Rect(new PointEx(), new Size(new Width(1), new Height(1)));
       }
     }
@@ -90,7 +90,7 @@ namespace JetBrains.TextControl.Coords.PositionKinds
       }
       catch (Exception e)
       {
-        Util.Logger.LogException(e);
+        JetBrains.Util.Logger.LogException(e);
         return default(DocumentModel.DocumentCoords);
       }
     }
@@ -103,7 +103,7 @@ namespace JetBrains.TextControl.Coords.PositionKinds
       }
       catch (Exception e)
       {
-        Util.Logger.LogException(e);
+        JetBrains.Util.Logger.LogException(e);
         return default(int);
       }
     }
@@ -116,7 +116,7 @@ namespace JetBrains.TextControl.Coords.PositionKinds
       }
       catch (Exception e)
       {
-        Util.Logger.LogException(e);
+        JetBrains.Util.Logger.LogException(e);
         return default(DocOffsetAndVirtual);
       }
     }
@@ -129,7 +129,7 @@ namespace JetBrains.TextControl.Coords.PositionKinds
       }
       catch (Exception e)
       {
-        Util.Logger.LogException(e);
+        JetBrains.Util.Logger.LogException(e);
         // If freezing fails, an empty retained position for the same text control is returned.
         return TextControlPosRetained.CreateEmpty(this.myConv.TextControl);
       }
@@ -143,7 +143,7 @@ namespace JetBrains.TextControl.Coords.PositionKinds
       }
       catch (Exception e)
       {
-        Util.Logger.LogException(e);
+        JetBrains.Util.Logger.LogException(e);
         // Fallback is a one-by-one rectangle at the screen origin.
         return new System.Drawing.Rectangle(new System.Drawing.Point(), new System.Drawing.Size(1, 1));
       }
@@ -157,7 +157,7 @@ namespace JetBrains.TextControl.Coords.PositionKinds
       }
       catch (Exception e)
       {
-        Util.Logger.LogException(e);
+        JetBrains.Util.Logger.LogException(e);
         return default(TextControlLineColumn);
       }
     }

@@ -1,5 +1,4 @@
 using JetBrains.TextControl.Graphics;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl.Impl.Painting
 {

@@ -20,7 +20,7 @@ namespace JetBrains.TextControl.Impl.Painting
 
     public void DoPaint(IEditorPainter painter, Y yRow, Y baselineRow, X left, X right, Height rowHeight)
     {
-      if (myCurrentEffect.Type != MarkupEffectType.NONE)
+      if (myCurrentEffect.Type != EffectType.NONE)
       {
         // A run of zero width gets 4 units so that an effect on an empty run can still be seen.
         if (right - left == Width.ZERO)

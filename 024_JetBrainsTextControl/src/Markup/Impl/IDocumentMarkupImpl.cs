@@ -1,5 +1,4 @@
 using JetBrains.Application;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.TextControl.Markup.Impl
 {

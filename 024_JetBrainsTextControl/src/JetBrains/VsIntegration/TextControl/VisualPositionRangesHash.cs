@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using JetBrains.Application;
 using JetBrains.DocumentModel;
-using JetBrains.TextControl.Collapsing.Implementations.Persistent;
-using JetBrains.TextControl.Utils;
 using JetBrains.Util.dataStructures.TypedIntrinsics;
 using JetBrains.Util.DataStructures;
 using System;
