@@ -155,6 +155,15 @@ namespace JetBrains.ProjectModel
     }
 
     /// <summary>
+    /// The moniker form (as <see cref="ToString"/>).
+    /// </summary>
+    [NotNull]
+    public string FullName
+    {
+      get { return ToString(); }
+    }
+
+    /// <summary>
     /// The moniker form, e.g. ".NETFramework,Version=v4.0" or ".NETFramework,Version=v4.0,Profile=Client".
     /// </summary>
     public override string ToString()

@@ -172,11 +172,11 @@ public abstract class ProjectItemBase : UserDataHolder, IProjectItem {
   protected CachedProjectItemValue<ProjectItemBase, string> CreateCachedPersistentId() {
     // The cached ID is invalidated whenever the parent's sub-item timestamp changes; a detached
     // item uses a constant 0.
-    return new CachedProjectItemValue<ProjectItemBase, string>(GetSolution(), this, ourGetCachedPersistentId, null, x => myParentFolder == null ? 0 : myParentFolder.SubItemsStateTimestamp);
+    return new CachedProjectItemValue<ProjectItemBase, string>((SolutionElement) GetSolution(), this, ourGetCachedPersistentId, null, x => myParentFolder == null ? 0 : myParentFolder.SubItemsStateTimestamp);
   }
 
   internal void IncrementPathsCacheState() {
-    GetSolution().IncrementPathsCacheState();
+    ((SolutionElement) GetSolution()).IncrementPathsCacheState();
   }
 
   protected abstract void AdviseFileSystemChanges();

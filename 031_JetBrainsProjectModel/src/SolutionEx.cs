@@ -25,24 +25,24 @@ namespace JetBrains.ProjectModel
     public static T GetComponent<T>(this ISolution solution) where T : class
     {
       // Unlike TryGetComponent, this throws when the component is missing.
-      return solution.GetContainer().GetComponent<T>();
+      return SolutionInstance.GetContainer(solution).GetComponent<T>();
     }
 
     [NotNull]
     public static IEnumerable<T> GetComponents<T>(this ISolution solution) where T : class
     {
-      return solution.GetContainer().GetComponents<T>();
+      return SolutionInstance.GetContainer(solution).GetComponents<T>();
     }
 
     [CanBeNull]
     public static T TryGetComponent<T>(this ISolution solution) where T : class
     {
-      return solution.GetContainer().TryGetComponent<T>();
+      return SolutionInstance.GetContainer(solution).TryGetComponent<T>();
     }
 
     public static bool HasComponent<T>(this ISolution solution) where T : class
     {
-      return solution.GetContainer().HasComponent<T>();
+      return SolutionInstance.GetContainer(solution).HasComponent<T>();
     }
 
     /// <summary>
@@ -52,7 +52,7 @@ namespace JetBrains.ProjectModel
     public static T GetComponent<T>([NotNull] this IProject project) where T : class
     {
       if (project == null) throw new ArgumentNullException("project");
-      var container = project.GetContainer();
+      var container = ProjectInstance.GetContainer(project);
       return container.GetComponent<T>();
     }
 
@@ -60,14 +60,14 @@ namespace JetBrains.ProjectModel
     public static IEnumerable<T> GetComponents<T>(this IProject project) where T : class
     {
       if (project == null) throw new ArgumentNullException("project");
-      var container = project.GetContainer();
+      var container = ProjectInstance.GetContainer(project);
       return container.GetComponents<T>();
     }
 
     public static T TryGetComponent<T>([NotNull] this IProject project) where T : class
     {
       if (project == null) throw new ArgumentNullException("project");
-      var container = project.GetContainer();
+      var container = ProjectInstance.GetContainer(project);
       // Returns null when the project has no container as well as when the component is missing.
       return container == null ? null : container.TryGetComponent<T>();
     }

@@ -88,10 +88,6 @@ namespace JetBrains.ProjectModel.Impl
     {
     }
 
-    public void Dispose()
-    {
-    }
-
     /// <summary>
     /// The field order here must match <see cref="ReadReference"/>: target, CopyLocal,
     /// EmbedInteropTypes, alias list.

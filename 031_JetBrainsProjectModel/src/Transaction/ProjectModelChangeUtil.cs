@@ -11,7 +11,7 @@ namespace JetBrains.ProjectModel.Transaction
         /// The delta is propagated up the model before being handed to the batch manager as a
         /// one-element batch.
         /// </summary>
-        public static void OnChange([NotNull] IProjectModelBatchChangeManager batchChangeManager, [NotNull] ProjectModelChange changeDelta)
+        public static void OnChange([NotNull] this IProjectModelBatchChangeManager batchChangeManager, [NotNull] ProjectModelChange changeDelta)
         {
             var propagatedDelta = changeDelta.Propagate();
             batchChangeManager.AddChanges(new[] {propagatedDelta});

@@ -1,8 +1,8 @@
 namespace JetBrains.ProjectModel.Update {
   /// <summary>
-  /// Marks a reference descriptor whose equality identifies the reference it creates, so an update
-  /// can match existing references against it.
+  /// A reference descriptor whose equality identifies the reference it creates, so an update can
+  /// match existing references against it.
   /// </summary>
-  public interface IProjectReferenceToken {
+  public interface IProjectReferenceToken : IProjectReferenceDescriptor {
   }
 }

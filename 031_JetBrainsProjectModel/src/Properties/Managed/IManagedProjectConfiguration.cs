@@ -15,7 +15,7 @@ namespace JetBrains.ProjectModel.Properties.Managed
     bool Optimize { get; set; }
     int WarningLevel { get; set; }
     bool GenerateSerializationAssemblies { get; set; }
-    FileSystemPath OutputAssemblyFilePath { get; }
+    FileSystemPath OutputAssemblyFilePath { get; set; }
     void SetOutputDirectory(string relativePath);
   }
 }

@@ -9,15 +9,9 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Interfaces
   /// <summary>
   /// One file on disk that holds an assembly of the solution.
   /// </summary>
-  public interface IAssemblyFile : IProjectModelElement, IDisposable
+  public interface IAssemblyFile : IProjectModelElement, IAssemblyFileData, IDisposable
   {
     IAssembly Assembly { get; }
     IAssemblyFileData Data { get; set; }
-    FileSystemPath Location { get; }
-    bool IsMissing { get; }
-    DateTime LastWriteTimeUtc { get; }
-    AssemblyNameInfo AssemblyName { get; }
-    Guid Mvid { get; }
-    FileAttributes FileAttributes { get; }
   }
 }

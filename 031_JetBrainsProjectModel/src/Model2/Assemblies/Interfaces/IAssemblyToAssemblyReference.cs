@@ -1,3 +1,4 @@
+using System;
 using JetBrains.ProjectModel.Model2.References;
 
 namespace JetBrains.ProjectModel.Model2.Assemblies.Interfaces
@@ -5,7 +6,7 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Interfaces
   /// <summary>
   /// A reference from one assembly's metadata to another assembly.
   /// </summary>
-  public interface IAssemblyToAssemblyReference : IModuleToAssemblyReference
+  public interface IAssemblyToAssemblyReference : IModuleToAssemblyReference, IDisposable
   {
     new IAssembly OwnerModule { get; }
   }

@@ -47,6 +47,10 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Interfaces
       PutData((Key<object>) propertyName, propertyValue);
     }
 
+    public virtual void Dispose()
+    {
+    }
+
     public virtual string Name
     {
       get { return myReferenceTarget.AssemblyName.Name; }
