@@ -72,6 +72,9 @@ namespace JetBrains.Interop.WinApi
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     public static extern unsafe int ScreenToClient(void* hWnd, POINT* lpPoint);
 
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe int ClientToScreen(void* hWnd, POINT* lpPoint);
+
     /// <summary>
     /// idThread 0 asks for the foreground thread; pgui->cbSize must be set. Returns nonzero on success.
     /// </summary>
@@ -238,6 +241,16 @@ namespace JetBrains.Interop.WinApi
       {
         POINT pt = ptScreen;
         User32Dll.ScreenToClient((void*)hwnd, &pt);
+        return pt;
+      }
+
+      /// <summary>
+      /// The client point of the window in screen coordinates.
+      /// </summary>
+      public static unsafe System.Drawing.Point ClientToScreen(IntPtr hwnd, System.Drawing.Point ptClient)
+      {
+        POINT pt = ptClient;
+        User32Dll.ClientToScreen((void*)hwnd, &pt);
         return pt;
       }
 

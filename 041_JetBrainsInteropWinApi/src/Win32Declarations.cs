@@ -28,6 +28,12 @@ namespace JetBrains.Interop.WinApi
     public static extern object CoCreateInstance([In] ref Guid rclsid, [MarshalAs(UnmanagedType.IUnknown)] object pUnkOuter, uint dwClsContext, [In] ref Guid riid);
 
     /// <summary>
+    /// The caret blink interval in milliseconds; not positive (INFINITE) when the caret does not blink.
+    /// </summary>
+    [DllImport("user32.dll", ExactSpelling = true)]
+    public static extern int GetCaretBlinkTime();
+
+    /// <summary>
     /// The low-order word of a message parameter, unsigned.
     /// </summary>
     public static ushort LOWORD(uint value)

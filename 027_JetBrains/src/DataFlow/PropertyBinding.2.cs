@@ -252,7 +252,7 @@ namespace JetBrains.DataFlow
     /// </summary>
     public static void CreateCascading<TSourceOwner, TSource, TTarget>(Lifetime lifetime, [NotNull] IProperty<TSourceOwner> sourceowner,
       [NotNull] Func<TSourceOwner, IProperty<TSource>> FGetSourceFromOwner, [CanBeNull] IProperty<TSource> propSourceWhenNoOwner,
-      [NotNull] IProperty<TTarget> target, DataFlowDirection direction) where TSourceOwner : class
+      [NotNull] IProperty<TTarget> target, DataFlowDirection direction = DataFlowDirection.FromSource) where TSourceOwner : class
     {
       if (sourceowner == null) throw new ArgumentNullException("sourceowner");
       if (target == null) throw new ArgumentNullException("target");

@@ -38,7 +38,7 @@ namespace JetBrains.Util.Special {
     /// GeneralUtil.If(x.Foo(), () => { Console.WriteLine("x.Foo()"); });
     /// </code></example>
     [EditorBrowsable(EditorBrowsableState.Never)]
-    public static void If(bool condition, [NotNull] Action FTrue) {
+    public static void If(this bool condition, [NotNull] Action FTrue) {
       if (FTrue == null) throw new ArgumentNullException("FTrue");
       if (condition) FTrue();
     }
