@@ -36,7 +36,7 @@ namespace JetBrains.ProjectModel
             FileSystemPath temporaryASPFiles,
             FileSystemPath configDirectory,
             IList<FileSystemPath> additionalAssemblyFolders,
-            IEnumerable<FileSystemPath> mscorlibSearchPath)
+            IEnumerable<FileSystemPath> mscorlibSearchPath = null)
         {
             myPlatformID = platformID;
             myAdditionalAssemblyFolders = additionalAssemblyFolders;

@@ -335,7 +335,7 @@ namespace JetBrains.ProjectModel
         case FileSystemChangeType.FILE_ATTRIBUTES:
           // Content and attribute notifications that changed nothing on disk are dropped. The
           // three cases below always post EXTERNAL_CHANGE, even when nothing was observed.
-          if (externalChangeType == ExternalChangeType.NOTHING)
+          if (externalChangeType == ExternalChangeType.NONE)
             return;
           projectChangeType = ProjectModelChangeType.EXTERNAL_CHANGE;
           break;

@@ -51,7 +51,7 @@ namespace JetBrains.ProjectModel
 
       private bool IsAvailableInCurrentMode(PartCatalogueAttribute attribute)
       {
-        return !attribute.GetPropertyOrDefault((ProjectFileTypeDefinitionAttribute _) => _.Internal, false) ||
+        return !attribute.GetPropertyOrDefault<ProjectFileTypeDefinitionAttribute, bool>(_ => _.Internal, false) ||
                myProductConfigurations.IsInternalMode();
       }
 
@@ -62,7 +62,7 @@ namespace JetBrains.ProjectModel
       private bool IsAvailableInCurrentEdition(PartCatalogueAttribute attribute)
       {
         string edition;
-        return !attribute.TryGetProperty((ProjectFileTypeDefinitionAttribute _) => _.Edition, out edition) ||
+        return !attribute.TryGetProperty<ProjectFileTypeDefinitionAttribute, string>(_ => _.Edition, out edition) ||
                !myApplicationDescriptor.AllAssembliesXml.ProductEditions.Any(xml => xml.Name == edition) ||
                myProductConfigurations.IsEditionIncluded(
                  myApplicationDescriptor.AllAssembliesXml.ParseProductEdition(edition), myApplicationDescriptor);

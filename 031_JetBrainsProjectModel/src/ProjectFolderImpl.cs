@@ -8,6 +8,7 @@ using JetBrains.ProjectModel.Transaction;
 using JetBrains.Util;
 using JetBrains.Util.Collections;
 using JetBrains.Application;
+using JetBrains.Application.Progress;
 
 namespace JetBrains.ProjectModel
 {
@@ -321,7 +322,7 @@ namespace JetBrains.ProjectModel
         {
           var solution = GetSolution();
           // The cookie groups OnOpen and the ADDED change into one batch for the solution.
-          using (new ProjectModelBatchChangeCookie(solution))
+          using (new ProjectModelBatchChangeCookie(solution, SimpleTaskExecutor.Instance))
           {
             projectFile.OnOpen();
             solution.BatchChangeManager.OnChange(projectFile.GetChangeDelta(ProjectModelChangeType.ADDED));
@@ -342,7 +343,7 @@ namespace JetBrains.ProjectModel
         if (project != null && project.IsOpened)
         {
           var solution = GetSolution();
-          using (new ProjectModelBatchChangeCookie(solution))
+          using (new ProjectModelBatchChangeCookie(solution, SimpleTaskExecutor.Instance))
           {
             projectFile.OnOpen();
             solution.BatchChangeManager.OnChange(projectFile.GetChangeDelta(ProjectModelChangeType.ADDED));
@@ -365,7 +366,7 @@ namespace JetBrains.ProjectModel
         if (project != null && project.IsOpened)
         {
           var solution = GetSolution();
-          using (new ProjectModelBatchChangeCookie(solution))
+          using (new ProjectModelBatchChangeCookie(solution, SimpleTaskExecutor.Instance))
           {
             projectFolder.OnOpen();
             solution.BatchChangeManager.OnChange(projectFolder.GetChangeDelta(ProjectModelChangeType.ADDED));

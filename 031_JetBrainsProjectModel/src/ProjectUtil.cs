@@ -339,7 +339,7 @@ namespace JetBrains.ProjectModel
           {
             // A project with a GUID is written as the bare GUID with no prefix;
             // FindProjectElementByPersistentID treats a segment without ":" as a GUID.
-            result.Append(guid.ToUpperString());
+            result.Append(guid.ToString().ToUpperInvariant());
             continue;
           }
         }

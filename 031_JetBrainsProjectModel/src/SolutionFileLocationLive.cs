@@ -1,5 +1,6 @@
 using JetBrains.Application;
 using JetBrains.DataFlow;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.ProjectModel.Impl;
 using JetBrains.Util;
 using JetBrains.Annotations;

@@ -65,7 +65,7 @@ namespace JetBrains.ProjectModel.impl
                 {
                     // The null returns inside the lambda become an empty list through the ?? at
                     // the end.
-                    RegistryKey softwareKey = lifetime.OpenSoftwareKey();
+                    RegistryKey softwareKey = RegistryUtil.OpenSoftwareKey(lifetime);
                     if (softwareKey == null)
                         return null;
 
@@ -110,7 +110,7 @@ namespace JetBrains.ProjectModel.impl
             return
                 Lifetimes.Using<IList<SdkInfo>>(lifetime =>
                 {
-                    RegistryKey softwareKey = lifetime.OpenSoftwareKey();
+                    RegistryKey softwareKey = RegistryUtil.OpenSoftwareKey(lifetime);
                     if (softwareKey == null)
                         return null;
 
@@ -143,7 +143,7 @@ namespace JetBrains.ProjectModel.impl
             return
                 Lifetimes.Using<IList<LightPlatformDefinition>>(lifetime =>
                 {
-                    RegistryKey softwareKey = lifetime.OpenSoftwareKey();
+                    RegistryKey softwareKey = RegistryUtil.OpenSoftwareKey(lifetime);
                     if (softwareKey == null)
                         return null;
 
@@ -196,7 +196,7 @@ namespace JetBrains.ProjectModel.impl
             return
                 Lifetimes.Using<IList<LightPlatformDefinition>>(lifetime =>
                 {
-                    RegistryKey softwareKey = lifetime.OpenSoftwareKey();
+                    RegistryKey softwareKey = RegistryUtil.OpenSoftwareKey(lifetime);
                     if (softwareKey == null)
                         return null;
 
@@ -262,7 +262,7 @@ namespace JetBrains.ProjectModel.impl
             return
                 Lifetimes.Using<IList<LightPlatformDefinition>>(lifetime =>
                 {
-                    RegistryKey softwareKey = lifetime.OpenSoftwareKey();
+                    RegistryKey softwareKey = RegistryUtil.OpenSoftwareKey(lifetime);
                     if (softwareKey == null)
                         return null;
 
@@ -410,7 +410,7 @@ namespace JetBrains.ProjectModel.impl
         {
             return Lifetimes.Using<IList<FileSystemPath>>(lifetime =>
             {
-                RegistryKey softwareKey = lifetime.OpenSoftwareKey();
+                RegistryKey softwareKey = RegistryUtil.OpenSoftwareKey(lifetime);
                 if (softwareKey == null)
                     return EmptyArray<FileSystemPath>.Instance;
 
@@ -482,7 +482,7 @@ namespace JetBrains.ProjectModel.impl
         {
             return Lifetimes.Using<IList<FileSystemPath>>(lifetime =>
             {
-                RegistryKey softwareKey = lifetime.OpenSoftwareKey();
+                RegistryKey softwareKey = RegistryUtil.OpenSoftwareKey(lifetime);
                 if (softwareKey == null)
                     return EmptyArray<FileSystemPath>.Instance;
 
@@ -657,7 +657,7 @@ namespace JetBrains.ProjectModel.impl
         {
             return Lifetimes.Using(lifetime =>
             {
-                RegistryKey softwareKey = lifetime.OpenSoftwareKey();
+                RegistryKey softwareKey = RegistryUtil.OpenSoftwareKey(lifetime);
                 if (softwareKey == null)
                     return null;
 
@@ -713,7 +713,7 @@ namespace JetBrains.ProjectModel.impl
             return Lifetimes.Using(
                 lifetime =>
                 {
-                    RegistryKey softwareKey = lifetime.OpenSoftwareKey();
+                    RegistryKey softwareKey = RegistryUtil.OpenSoftwareKey(lifetime);
                     if (softwareKey == null)
                         return null;
 

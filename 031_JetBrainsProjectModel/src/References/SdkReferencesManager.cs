@@ -407,8 +407,8 @@ namespace JetBrains.ProjectModel.References
       if (isMetroSdkBasedOnSdkPath)
         return true;
 
-      var appliesTo = sdkModule.SDKModuleInfo.AppliesTo & SdkAppliesTo.WindowsMetro;
-      return appliesTo != SdkAppliesTo.None;
+      var appliesTo = sdkModule.SDKModuleInfo.AppliesTo & SdkAppliesTo.WindowsAppContainer;
+      return appliesTo != SdkAppliesTo.Undefined;
     }
 
     /// <summary>

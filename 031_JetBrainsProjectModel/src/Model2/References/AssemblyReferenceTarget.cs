@@ -28,7 +28,7 @@ namespace JetBrains.ProjectModel.Model2.References
 
         #region constructors and destructors
 
-        public AssemblyReferenceTarget([NotNull] AssemblyNameInfo assemblyName, [CanBeNull] FileSystemPath hintLocation)
+        public AssemblyReferenceTarget([NotNull] AssemblyNameInfo assemblyName, [CanBeNull] FileSystemPath hintLocation = null)
         {
             if (assemblyName == null)
             {

@@ -39,7 +39,7 @@ namespace JetBrains.ReSharper.Psi
 
     public void ReadFromXml(System.Xml.XmlElement element)
     {
-      element.ReadFromXml(this);
+      XmlExternalizationUtil.ReadFromXml(element, this);
     }
 
     public CachesLocationType Location

@@ -334,7 +334,7 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
                 assemblyNameInfo => new AssemblyToAssemblyReference(this, new AssemblyReferenceTarget(assemblyNameInfo))));
 
             if (metadataAssembly.AssemblyName != null)
-              myIsRetargetable = (metadataAssembly.AssemblyName.Flags & AssemblyNameFlags.Retargetable) != 0;
+              myIsRetargetable = (metadataAssembly.AssemblyName.Flags & AssemblyNameInfoFlags.Retargetable) != 0;
           }
         }
         return () => ExecuteActionSafe("Refresh assembly references",

@@ -17,6 +17,7 @@ using JetBrains.ProjectModel.Tasks;
 using JetBrains.ProjectModel.Transaction;
 using JetBrains.Threading;
 using JetBrains.Util;
+using JetBrains.Util.Special;
 
 namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
 {
@@ -253,7 +254,7 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
       Dictionary<Guid, Assembly> result = null;
       foreach (var pair in anotherFx)
       {
-        if (pair.Key.Matches(assemblyName))
+        if (AssemblyNameExtensions.Matches(pair.Key, assemblyName))
         {
           if (result == null)
             result = new Dictionary<Guid, Assembly>(anotherFx.Values.Count);
@@ -266,7 +267,7 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
         }
       }
 
-      return result ?? EmptyDictionary<Guid, Assembly>.Instance;
+      return (IDictionary<Guid, Assembly>) result ?? EmptyDictionary<Guid, Assembly>.Instance;
     }
 
     [CanBeNull]

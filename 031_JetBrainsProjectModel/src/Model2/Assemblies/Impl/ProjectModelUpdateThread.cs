@@ -171,7 +171,7 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
         flag = this.myJobQueue.Count == 0;
       // Idle means the job queue is empty and the UI counter is zero.
       long num = Interlocked.Read(ref this.myUIQUeueCount);
-      this.myIsIdle.BeginSetGuarded<bool>(flag && num == 0L);
+      this.myIsIdle.BeginSetGuarded<bool>(flag && num == 0L, null);
     }
     private void SetNotIdle()
     {
