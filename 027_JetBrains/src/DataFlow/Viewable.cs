@@ -56,6 +56,30 @@ public static class Viewable
   }
 
   /// <summary>
+  /// The live items, as <see cref="ToLiveEnumerable{TValue}"/>; <paramref name="invalidate"/> runs
+  /// each time an item comes or goes, so what was computed over the collection can be dropped.
+  /// </summary>
+  public static ICollection<TValue> ToLiveEnumerableAndInvalidate<TValue>([NotNull] this IViewable<TValue> viewable, Lifetime lifetime,
+                                                                          [NotNull] Action invalidate)
+  {
+    if (invalidate == null) throw new ArgumentNullException("invalidate");
+    var values = new List<TValue>();
+
+    viewable.View(lifetime, (valueLifetime, value) => valueLifetime.AddBracket(
+      () =>
+        {
+          values.Add(value);
+          invalidate();
+        },
+      () =>
+        {
+          values.Remove(value);
+          invalidate();
+        }));
+    return values;
+  }
+
+  /// <summary>
   /// The live items in the order of the comparison, an item after those it compares equal to; each stays until its
   /// lifetime ends.
   /// </summary>

@@ -8,6 +8,7 @@ using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.Storage;
 using JetBrains.Application.Settings.UserInterface;
 using JetBrains.Util;
+using DefaultFileStorages = JetBrains.Application.Settings.Storage.DefaultFileStorages;
 
 namespace JetBrains.ProjectModel.Settings.Store
 {
