@@ -124,7 +124,7 @@ namespace JetBrains.Util {
     }
 
     [Pure]
-    public static T[] InsertAt<T>(T[] array, T element, int position)
+    public static T[] InsertAt<T>(this T[] array, T element, int position)
     {
       // Indexes:   0 1
       // Insert @0  ,0,1
@@ -163,7 +163,7 @@ namespace JetBrains.Util {
     }
 
     [Pure]
-    public static T[] RemoveAt<T>(T[] array, int index) {
+    public static T[] RemoveAt<T>(this T[] array, int index) {
       // Returns a shared empty instance instead of allocating a new one.
       if (array.Length == 1)
         return EmptyArray<T>.Instance;

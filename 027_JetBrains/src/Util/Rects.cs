@@ -160,7 +160,7 @@ namespace JetBrains.Util
       var bottom = source.Bottom > bounds.Top ? (source.Bottom < bounds.Bottom ? source.Bottom : bounds.Bottom) : bounds.Top;
       return FromLtrbNonnegative(left, top, right, bottom);
     }
-    public static Rect ClipSmart(Rect source, Rect bounds)
+    public static Rect ClipSmart(this Rect source, Rect bounds)
     {
       source = source.Normalize();
       bounds = bounds.Normalize(); // just in case...

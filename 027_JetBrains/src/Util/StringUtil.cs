@@ -714,6 +714,19 @@ namespace JetBrains.Util
             return FormatQuoted("{0}:{1}", thread.Name, thread.ManagedThreadId);
         }
 
+        /// <summary>
+        /// The format filled with the arguments, as <see cref="string.Format(string,object[])"/> does.
+        /// </summary>
+        [NotNull, StringFormatMethod("format")]
+        public static string Fmt([NotNull] this string format, [NotNull] params object[] args)
+        {
+            if (format == null)
+            {
+                throw new ArgumentNullException("format");
+            }
+            return string.Format(format, args);
+        }
+
         [NotNull, StringFormatMethod("format")]
         public static string FormatQuoted([NotNull] this string format, [NotNull] params object[] args)
         {

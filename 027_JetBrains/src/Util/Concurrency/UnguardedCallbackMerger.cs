@@ -183,6 +183,11 @@ namespace JetBrains.Util.Concurrency
       /// Allows nested expectations, only that no exceptions will be reported for the residual expectation.
       /// </summary>
       AllowNestedExpectations = 0x2,
+      /// <summary>
+      /// An operation runs at once when the guard is not held, and is queued otherwise; this is what
+      /// the guard's ExecuteOrQueue does anyway, so it is a default too.
+      /// </summary>
+      ExecuteIfNotInRholock = 0x0,
     }
 
     public readonly ReentrancyGuard ReentrancyGuard;
