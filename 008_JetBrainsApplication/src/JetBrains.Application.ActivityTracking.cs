@@ -146,6 +146,18 @@ namespace JetBrains.Application.Configuration
         Shared, 
         UserSettings, 
         WorkspaceSettings, 
+        /// <summary>The solution's own settings file, shared with the solution.</summary>
+        Solution,
+        /// <summary>A solution's or project's personal settings file (".user").</summary>
+        User,
+        /// <summary>The solution settings shared with the team.</summary>
+        Team,
+        /// <summary>The project's own settings file, shared with the project.</summary>
+        Project,
+        /// <summary>The personal settings storage file of a solution or project.</summary>
+        UserExternalization,
+        /// <summary>The shared settings storage file of a solution or project.</summary>
+        ProjectExternalization,
     }
 }
 

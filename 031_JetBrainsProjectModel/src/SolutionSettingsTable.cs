@@ -10,7 +10,7 @@ namespace JetBrains.ProjectModel
   [Obsolete("For usage only in settings upgraders. Do not create a component!")]
   public class SolutionSettingsTable : SettingsTableBase
   {
-    private const XmlExternalizationScope ourConfigScope = XmlExternalizationScope.Shared;
+    private const XmlExternalizationScope ourConfigScope = XmlExternalizationScope.Team;
 
     private readonly IComponentSettingsProvider mySettings;
 

@@ -34,7 +34,7 @@ namespace JetBrains.ReSharper.Psi
     /// </summary>
     public PsiConfigurationSettingsObsolete(IComponentSettingsProvider settings)
     {
-      settings.LoadSettings(this, XmlExternalizationScope.WorkspaceSettings, "PsiConfiguration");
+      settings.LoadSettings(this, XmlExternalizationScope.User, "PsiConfiguration");
     }
 
     public void ReadFromXml(System.Xml.XmlElement element)
