@@ -26,7 +26,7 @@ namespace JetBrains.TextControl.Actions
             // Reference comparison: the handler applies only when the data context's text control
             // is this exact instance; a context with no text control, or a different editor, makes
             // it unavailable.
-            return myTextControl == dataContext.GetData(DataConstants.TEXT_CONTROL);
+            return myTextControl == dataContext.GetData(TextControl.DataContext.DataConstants.TEXT_CONTROL);
         }
 
         protected override void Execute(IDataContext dataContext)

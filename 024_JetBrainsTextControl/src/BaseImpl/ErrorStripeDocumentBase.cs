@@ -247,10 +247,10 @@ namespace JetBrains.TextControl.BaseImpl
       }
 
       Helpers.RenderBuffered(
-          graphicsResult: graphics,
-          rectResult: new Rectangle(Point.Empty, sizeView),
-          renderAction: RenderIndicator,
-          doAlphaBlending: true);
+          graphics,
+          new Rectangle(Point.Empty, sizeView),
+          RenderIndicator,
+          true);
     }
 
     private static bool CanMerge(IHighlighter h1, IHighlighter h2)
@@ -445,7 +445,7 @@ namespace JetBrains.TextControl.BaseImpl
     {
       switch (ErrorStripeIndicatorState.Value)
       {
-        case JetBrains.TextControl.ErrorStripeIndicatorState.NONE:
+        case JetBrains.TextControl.ErrorStripeIndicatorState.HIDDEN:
           return null;
         case JetBrains.TextControl.ErrorStripeIndicatorState.OFF:
           return "Analysis is switched off";
@@ -589,7 +589,7 @@ namespace JetBrains.TextControl.BaseImpl
 
     private void RenderIndicator(Graphics graphics)
     {
-      if (ErrorStripeIndicatorState.Value == JetBrains.TextControl.ErrorStripeIndicatorState.NONE)
+      if (ErrorStripeIndicatorState.Value == JetBrains.TextControl.ErrorStripeIndicatorState.HIDDEN)
       {
         return;
       }

@@ -1,7 +1,6 @@
 using System;
 using JetBrains.Annotations;
 using JetBrains.Application;
-using JetBrains.Application.UI.Components;
 using JetBrains.DataFlow;
 using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.TextControl.Coords;

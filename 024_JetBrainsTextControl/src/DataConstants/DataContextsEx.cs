@@ -13,6 +13,7 @@ using JetBrains.UI;
 using JetBrains.UI.PopupWindowManager;
 using JetBrains.UI.WindowManagement;
 using JetBrains.Util;
+using JetBrains.Util.Special;
 
 namespace JetBrains.TextControl.DataConstants
 {
@@ -93,7 +94,7 @@ namespace JetBrains.TextControl.DataConstants
           {
             var textControl = context1.GetData(TextControl.DataContext.DataConstants.TEXT_CONTROL);
             // Null when no editor is present, so the document value is simply absent.
-            return textControl.With(_ => _.Document);
+            return textControl.IfNotNull(_ => _.Document);
           });
 
       contexts.RegisterDataRule(lifetime, "DocumentOffsetFromCursorOrCaret", DocumentModel.DataContext.DataConstants.DOCUMENT_OFFSET, context =>

@@ -26,7 +26,7 @@ namespace JetBrains.TextControl.EditBoxTextControl
       ITextControlPos oldpos = Position.Value;
       // SelectionStart is the lower end of the selection, so the caret sits at the start even when
       // the selection was made backwards.
-      Position.SetValue(TextControl.Coords.FromDocOffset(myEditBoxTextControl.EditBox.SelectionStart).ToRetainedPos(), updateCookie: myReadonly);
+      Position.SetValue(TextControl.Coords.FromDocOffset(myEditBoxTextControl.EditBox.SelectionStart).ToRetainedPos(), myReadonly);
       ITextControlPos newpos = Position.Value;
       // Returns null when the caret did not move, so no empty change is fired.
       if (!newpos.Equals(oldpos)) return new CaretMovedEventArgs(TextControl, oldpos, newpos);

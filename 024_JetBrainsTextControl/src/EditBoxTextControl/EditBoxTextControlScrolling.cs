@@ -26,8 +26,8 @@ namespace JetBrains.TextControl.EditBoxTextControl
     {
       TextControlPosRange oldRange = ViewportRange.Value;
       Rect oldRect = ViewportRect.Value;
-      ViewportRange.SetValue(TextControlPosRange.FromDocRange(myEditBoxTextControl, 0, myEditBoxTextControl.Document.GetTextLength()), updateCookie: myReadonly);
-      ViewportRect.SetValue(new Rect(new PointEx(), new Size(myEditBoxTextControl.EditBox.ClientRectangle.Size)), updateCookie: myReadonly);
+      ViewportRange.SetValue(TextControlPosRange.FromDocRange(myEditBoxTextControl, 0, myEditBoxTextControl.Document.GetTextLength()), myReadonly);
+      ViewportRect.SetValue(new Rect(new PointEx(), new Size(myEditBoxTextControl.EditBox.ClientRectangle.Size)), myReadonly);
       // Returns itself as the change only if the range or the rect changed; otherwise it returns
       // null.
       return ViewportRange.Value != oldRange || ViewportRect.Value != oldRect ? this : null;

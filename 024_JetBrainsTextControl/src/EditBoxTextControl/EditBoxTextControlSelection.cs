@@ -29,7 +29,7 @@ namespace JetBrains.TextControl.EditBoxTextControl
       // caret.
       Ranges.SetValue(new EquatableList<TextControlPosRange>(new[] {
         TextControlPosRange.FromDocRange(myEditBoxTextControl, myEditBoxTextControl.EditBox.SelectionStart, myEditBoxTextControl.EditBox.SelectionStart + myEditBoxTextControl.EditBox.SelectionLength).ToRetained()
-        }), updateCookie: myReadonly);
+        }), myReadonly);
       return Ranges.Value.Equals(oldsel) ? null : this;
     }
 

@@ -78,7 +78,7 @@ namespace JetBrains.TextControl.Impl
       myHScrollBar = hScrollBar;
       myVScrollBar = vScrollBar;
       myScrollingModel = new MyScrollingModel(this, shellLocks);
-      myDataRules = DataRules.AddRule("TextControlOfCanvasControl", DataConstants.TEXT_CONTROL, textControl);
+      myDataRules = DataRules.AddRule("TextControlOfCanvasControl", DataContext.DataConstants.TEXT_CONTROL, textControl);
       myHScrollBar.Scroll += MyHScrollBar_OnScroll;
       myVScrollBar.Scroll += MyVScrollBar_OnScroll;
 

@@ -90,7 +90,7 @@ namespace JetBrains.TextControl.Impl
             myCaretRowHighlighter = myDocumentMarkupManager.GetMarkupModel(((ITextControl)myTextControl).Document)
                 .AddHighlighter(myImmanentHighlighters.CaretRowHighlighterAttributeKey,
                         new TextRange(myPositionMarker.LogicalPosition.Offset), AreaType.LINES_IN_RANGE, 1000,
-                        myImmanentHighlighters.CaretRowHighlighterAttributeKeyName);
+                        myImmanentHighlighters.CaretRowHighlighterAttributeKeyName, ErrorStripeAttributes.Empty, null);
         }
 
         public void BeforeDocumentChange(DocumentChange args)

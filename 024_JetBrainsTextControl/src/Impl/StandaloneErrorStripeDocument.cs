@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using JetBrains.Application;
 using JetBrains.DataFlow;
 using JetBrains.TextControl.BaseImpl;

@@ -24,7 +24,7 @@ namespace JetBrains.TextControl.Impl
 
         public StandaloneStripeControl(TextControlImpl textControl, IShellLocks shellLocks, IDocumentMarkupManager documentMarkupManager, IHighlighterCustomization highlighterCustomization, DefaultTextControlSchemeManager defaultTextControlSchemeManager, IThemedIconManager iconman)
         {
-            var lifetime = textControl.Lifetime;
+            var lifetime = ((ITextControl)textControl).Lifetime;
             myErrorStripeDocument = new StandaloneErrorStripeDocument(lifetime, textControl, shellLocks, documentMarkupManager, highlighterCustomization, defaultTextControlSchemeManager, iconman);
             // Both subscriptions end with the text control's lifetime, not with this panel.
             myErrorStripeDocument.GottenDirty.Advise(lifetime, Invalidate);

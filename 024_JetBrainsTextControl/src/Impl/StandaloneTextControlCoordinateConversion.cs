@@ -4,6 +4,7 @@ using JetBrains.DocumentModel;
 using JetBrains.TextControl.Coords;
 using JetBrains.TextControl.Graphics;
 using JetBrains.Util;
+using Size = System.Drawing.Size;
 
 namespace JetBrains.TextControl.Impl
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using JetBrains.DocumentModel;
 using JetBrains.TextControl.Markup;
 using JetBrains.TextControl.Graphics;
-using JetBrains.UI.Simple;
 using JetBrains.Util;
 using JetBrains.Util.dataStructures.TypedIntrinsics;
 

@@ -8,7 +8,6 @@ using JetBrains.TextControl.Markup;
 using JetBrains.TextControl.Markup.Impl;
 using JetBrains.TextControl.Graphics;
 using JetBrains.TextControl.Impl;
-using JetBrains.UI.Simple;
 using JetBrains.Util;
 using JetBrains.Util.dataStructures.TypedIntrinsics;
 

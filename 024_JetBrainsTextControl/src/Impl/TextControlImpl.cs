@@ -240,9 +240,9 @@ namespace JetBrains.TextControl.Impl
 
       // An out-of-range line or column gives the default TextControlLineColumn rather than
       // throwing.
-      if (line < (Int32<TextControlLine>) 0 || line >= myDocumentModel.GetRowCount())
+      if (line < (Int32<TextControlLine>) 0 || line >= myDocumentModel.RowModel.GetRowCount())
         return new TextControlLineColumn();
-      IRow row = myDocumentModel.GetRow(line);
+      IRow row = myDocumentModel.RowModel.GetRow(line);
       var column = canvas.GetColumnContaining(row, canvasPosition.X);
       if (column < (Int32<TextControlColumn>) 0 || column >= row.GetColumnCount())
         return new TextControlLineColumn();
@@ -261,17 +261,17 @@ namespace JetBrains.TextControl.Impl
       var line = canvas.GetRowContaining(canvasPosition.Y);
       if (line < (Int32<TextControlLine>) 0)
         line = (Int32<TextControlLine>) 0;
-      if (line >= myDocumentModel.GetRowCount())
+      if (line >= myDocumentModel.RowModel.GetRowCount())
       {
         int lineIndex = myDocumentModel.GetRowCount() - 1;
         if (lineIndex < 0)
           return new TextControlLineColumn();
         IRow row2 = myDocumentModel.GetRow(lineIndex);
-        return new TextControlLineColumn(lineIndex, row2.GetEOLColumnIndex());
+        return new TextControlLineColumn((Int32<TextControlLine>)lineIndex, row2.GetEOLColumnIndex());
       }
       else
       {
-        IRow row = myDocumentModel.GetRow(line);
+        IRow row = myDocumentModel.RowModel.GetRow(line);
         var column = canvas.GetColumnContaining(row, canvasPosition.X);
         if (column < (Int32<TextControlColumn>) 0)
           column = (Int32<TextControlColumn>) 0;
@@ -376,7 +376,7 @@ namespace JetBrains.TextControl.Impl
       {
         return PointEx.ORIGIN;
       }
-      IRow row = myDocumentModel.GetRow(visualPosition.Line);
+      IRow row = myDocumentModel.RowModel.GetRow(visualPosition.Line);
       Y y = canvas.GetRowY(row);
       X x = canvas.GetColumnX(row, visualPosition.Column);
       return new PointEx(x, y);
@@ -431,11 +431,11 @@ namespace JetBrains.TextControl.Impl
         return new Rect(PointEx.ORIGIN, Size.EMPTY);
       }
       if (visualPosition.Line < (Int32<TextControlLine>) 0 ||
-          visualPosition.Line >= myDocumentModel.GetRowCount())
+          visualPosition.Line >= myDocumentModel.RowModel.GetRowCount())
       {
         return Rect.EMPTY;
       }
-      IRow row = myDocumentModel.GetRow(visualPosition.Line);
+      IRow row = myDocumentModel.RowModel.GetRow(visualPosition.Line);
       Y rowY = canvas.GetRowY(row);
       X templateXcoefficient = canvas.GetColumnX(row, visualPosition.Column);
       var endOfCellBorderX = canvas.GetColumnX(row,
@@ -477,7 +477,7 @@ namespace JetBrains.TextControl.Impl
 
       IRow row = RowModel.GetRow(location.Line);
       Int32<TextControlColumn> spaceToFill = location.Column - row.GetEOLColumnIndex();
-      Document.InsertText(row.EndOffset, new string(' ', spaceToFill));
+      Document.InsertText(row.EndOffset, new string(' ', (int)spaceToFill));
       myCaretModel.MoveTo(location, CaretVisualPlacement.DontScrollIfVisible);
     }
 

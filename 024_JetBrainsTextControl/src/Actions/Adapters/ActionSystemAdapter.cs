@@ -58,8 +58,8 @@ namespace JetBrains.TextControl.Actions.Adapters
             {
               // Each key is bound in both the Idea and VS schemes so it works whichever scheme is
               // active.
-              shortcutManager.AddShortcut(ShortcutScheme.Idea, action, ShortcutScope.InThisWindow, new SingleShortcut(new KeyboardShortcut(shortcutAttribute.Key)));
-              shortcutManager.AddShortcut(ShortcutScheme.VS, action, ShortcutScope.InThisWindow, new SingleShortcut(new KeyboardShortcut(shortcutAttribute.Key)));
+              shortcutManager.AddShortcut(ShortcutScheme.Idea, action, ShortcutScope.TextEditor, new SingleShortcut(new KeyboardShortcut(shortcutAttribute.Key)));
+              shortcutManager.AddShortcut(ShortcutScheme.VS, action, ShortcutScope.TextEditor, new SingleShortcut(new KeyboardShortcut(shortcutAttribute.Key)));
             }
           }
 
@@ -74,9 +74,9 @@ namespace JetBrains.TextControl.Actions.Adapters
             {
               foreach (ShortcutAttribute shortcutAttribute in shortcutAttributes)
               {
-                shortcutManager.AddShortcut(ShortcutScheme.Idea, action1, ShortcutScope.InThisWindow,
+                shortcutManager.AddShortcut(ShortcutScheme.Idea, action1, ShortcutScope.TextEditor,
                   new SingleShortcut(new KeyboardShortcut(shortcutAttribute.Key | System.Windows.Forms.Keys.Shift)));
-                shortcutManager.AddShortcut(ShortcutScheme.VS, action1, ShortcutScope.InThisWindow,
+                shortcutManager.AddShortcut(ShortcutScheme.VS, action1, ShortcutScope.TextEditor,
                   new SingleShortcut(new KeyboardShortcut(shortcutAttribute.Key | System.Windows.Forms.Keys.Shift)));
               }
             }

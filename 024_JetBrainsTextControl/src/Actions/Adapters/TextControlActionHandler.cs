@@ -37,7 +37,7 @@ namespace JetBrains.TextControl.Actions.Adapters
 
     public bool Update(IDataContext context, ActionPresentation presentation, DelegateUpdate nextUpdate)
     {
-      ITextControl textControl = context.GetData(DataConstants.TEXT_CONTROL);
+      ITextControl textControl = context.GetData(DataContext.DataConstants.TEXT_CONTROL);
       // For the built-in control, editing actions are disabled in viewer mode; other actions are
       // always enabled.
       if (textControl is TextControlImpl)
@@ -50,7 +50,7 @@ namespace JetBrains.TextControl.Actions.Adapters
 
     public virtual void Execute(IDataContext context, DelegateExecute nextExecute)
     {
-      ITextControl textControl = context.GetData(DataConstants.TEXT_CONTROL);
+      ITextControl textControl = context.GetData(DataContext.DataConstants.TEXT_CONTROL);
       if (textControl is TextControlImpl)
       {
         // Mirrors Update, so an editing action in a viewer falls through to the next handler

@@ -20,7 +20,7 @@ namespace JetBrains.TextControl.Actions.Adapters
 
     public override void Execute(IDataContext context, DelegateExecute nextExecute)
     {
-      ITextControl textControl = context.GetData(DataConstants.TEXT_CONTROL);
+      ITextControl textControl = context.GetData(DataContext.DataConstants.TEXT_CONTROL);
       // Unlike the base handler, this ignores viewer mode and runs for any text control, even
       // though Invoke casts to TextControlImpl.
       if (textControl != null)

@@ -69,7 +69,7 @@ namespace JetBrains.IDE
       // be recomputed on every viewport change.
       textcontrol.Scrolling.ViewportRect.Change.Advise_NoAcknowledgement(myLifetime, UpdateAnchorGuarded);
 
-      DocumentChangedEventHandler fDocumentChanged =
+      EventHandler<EventArgs<DocumentChange>> fDocumentChanged =
         (param0, param1) =>
         {
           UpdateAnchorGuarded();
