@@ -331,17 +331,17 @@ namespace JetBrains.ProjectModel
       ProjectModelChangeType projectChangeType;
       switch (delta.ChangeType)
       {
-        case FileSystemChangeType.FILE_CONTENTS:
-        case FileSystemChangeType.FILE_ATTRIBUTES:
+        case FileSystemChangeType.CHANGED:
+        case FileSystemChangeType.UNKNOWN:
           // Content and attribute notifications that changed nothing on disk are dropped. The
           // three cases below always post EXTERNAL_CHANGE, even when nothing was observed.
           if (externalChangeType == ExternalChangeType.NONE)
             return;
           projectChangeType = ProjectModelChangeType.EXTERNAL_CHANGE;
           break;
-        case FileSystemChangeType.FILE_LMT_MAY_CHANGE:
-        case FileSystemChangeType.FILE_DELETED:
-        case FileSystemChangeType.FILE_NAME_CHANGED:
+        case FileSystemChangeType.ADDED:
+        case FileSystemChangeType.DELETED:
+        case FileSystemChangeType.RENAMED:
           projectChangeType = ProjectModelChangeType.EXTERNAL_CHANGE;
           break;
         default:

@@ -507,15 +507,15 @@ namespace JetBrains.ProjectModel.Impl
 
         switch (delta.ChangeType)
         {
-          case FileSystemChangeType.FILE_ADDED:
+          case FileSystemChangeType.ADDED:
             myAssemblyInfoCache.InvalidatePathAndParent(delta.NewPath);
             break;
 
-          case FileSystemChangeType.FILE_DELETED:
+          case FileSystemChangeType.DELETED:
             myAssemblyInfoCache.InvalidatePathAndParent(delta.OldPath);
             break;
 
-          case FileSystemChangeType.FILE_SET_CHANGED:
+          case FileSystemChangeType.RENAMED:
             myAssemblyInfoCache.InvalidatePathAndParent(delta.OldPath);
             break;
 
@@ -523,14 +523,14 @@ namespace JetBrains.ProjectModel.Impl
             myAssemblyInfoCache.ResetRecursively(delta.OldPath.UpperCanonicalPath);
             break;
 
-          case FileSystemChangeType.FILE_CONTENTS_CHANGED:
+          case FileSystemChangeType.CHANGED:
             // Old and new paths are both invalidated in case they differ.
             myAssemblyInfoCache.InvalidatePathAndParent(delta.OldPath);
             myAssemblyInfoCache.InvalidatePathAndParent(delta.NewPath);
             break;
 
           // Attribute changes don't affect identity, so the cache is kept.
-          case FileSystemChangeType.FILE_ATTRIBUTES_CHANGED:
+          case FileSystemChangeType.UNKNOWN:
             break;
 
           default:
