@@ -76,7 +76,8 @@ namespace JetBrains.Application.Settings.Storage.Persistence
     public enum SavingEmptyContent
     {
       KeepFile, // Will make an empty settings file
-      DeleteFile // Will not create the file at all
+      DeleteFile, // Will not create the file at all
+      SaveSchemaDefinedDefaults // Keeps the file as KeepFile does: with no entries in it, the values the schema defines apply
     }
 
     public SavingEmptyContent FileWhenNoContent { get; private set; }
