@@ -194,6 +194,17 @@ namespace JetBrains.UI.Avalon
     }
 
     /// <summary>
+    /// Calls the handler when the routed event reaches the content element (e.g. a hyperlink), and returns the element.
+    /// </summary>
+    public static TElement OnEventC<TElement>([NotNull] this TElement element, [NotNull] RoutedEvent routedEvent, [NotNull] RoutedEventHandler handler) where TElement : ContentElement
+    {
+      if (element == null) throw new ArgumentNullException("element");
+      if (handler == null) throw new ArgumentNullException("handler");
+      element.AddHandler(routedEvent, handler);
+      return element;
+    }
+
+    /// <summary>
     /// Sets the system's message font on the element (a control or a flow document) and returns it.
     /// </summary>
     public static TElement SetSystemFont<TElement>([NotNull] this TElement element) where TElement : DependencyObject

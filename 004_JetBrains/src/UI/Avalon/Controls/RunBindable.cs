@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Documents;
+using System.Windows.Media;
 using JetBrains.Annotations;
 using JetBrains.DataFlow;
 
@@ -17,6 +18,15 @@ namespace JetBrains.UI.Avalon.Controls
     [NotNull]
     public new readonly IProperty<string> Text;
 
+    /// <summary>
+    /// Whether the run shows its text; a hidden run shows nothing and keeps its <see cref="Text"/>.
+    /// </summary>
+    [NotNull]
+    public readonly IProperty<bool> IsVisible;
+
+    [CanBeNull]
+    private IProperty<Brush> myForeground;
+
     public RunBindable()
       : this("")
     {
@@ -25,8 +35,24 @@ namespace JetBrains.UI.Avalon.Controls
     public RunBindable([CanBeNull] string text)
       : base(text)
     {
+      IsVisible = new Property<bool>("RunBindable.IsVisible", true);
       Text = new Property<string>("RunBindable.Text", text);
-      Text.Change.Advise(EternalLifetime.Instance, args => base.Text = args.New);
+      Text.Change.Advise(EternalLifetime.Instance, args => base.Text = IsVisible.Value ? args.New : "");
+      IsVisible.Change.Advise(EternalLifetime.Instance, args => base.Text = args.New ? Text.Value : "");
+    }
+
+    /// <summary>
+    /// The foreground of the run as a property: whatever flows into it paints the run's text.
+    /// </summary>
+    [NotNull]
+    public IProperty<Brush> GetForegroundProp()
+    {
+      if (myForeground == null)
+      {
+        myForeground = new Property<Brush>("RunBindable.Foreground", Foreground);
+        myForeground.Change.Advise(EternalLifetime.Instance, args => Foreground = args.New);
+      }
+      return myForeground;
     }
 
     /// <summary>
