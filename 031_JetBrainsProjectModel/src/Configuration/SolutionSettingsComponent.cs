@@ -10,7 +10,6 @@ using JetBrains.Application.Configuration;
 using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.ProjectModel.Impl;
 using JetBrains.UI.Components;
-using JetBrains.UI.ModalUI;
 using JetBrains.Util;
 
 namespace JetBrains.ProjectModel.Configuration

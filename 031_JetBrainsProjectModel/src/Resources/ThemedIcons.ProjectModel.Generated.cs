@@ -1,6 +1,5 @@
 using JetBrains.UI.Icons;
 using JetBrains.UI.Icons.CompiledIcons;
-using JetBrains.UI.ThemedIcons;
 using JetBrains.UI.Theming;
 
 namespace JetBrains.ProjectModel.Resources
