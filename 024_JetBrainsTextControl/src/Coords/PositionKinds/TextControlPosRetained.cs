@@ -7,31 +7,29 @@ namespace JetBrains.TextControl.Coords.PositionKinds
   using JetBrains.TextControl.Graphics;
 
   /// <summary>
-  /// A position whose conversions were all taken when it was frozen: it keeps its values when the
-  /// view or the document changes afterwards, and its conversions cannot fail.
+  /// A position whose place in the text (document offset and line/column, text control
+  /// line/column) was taken when it was frozen: it keeps that place when the view or the document
+  /// changes afterwards. Canvas and screen cells are worked out from it when asked, as they move
+  /// with scrolling.
   /// </summary>
   internal sealed class TextControlPosRetained : ITextControlPos, IEquatable<ITextControlPos>
   {
     [NotNull]
     private readonly ITextControl myTextControl;
-    private readonly Rect myCanvas;
     private readonly DocumentCoords myDocLineColumn;
     private readonly DocOffsetAndVirtual myDocOffsetAndVirtual;
-    private readonly System.Drawing.Rectangle myScreen;
     private readonly TextControlLineColumn myTextControlLineColumn;
 
-    private TextControlPosRetained([NotNull] ITextControl textControl, Rect canvas, DocumentCoords docLineColumn, DocOffsetAndVirtual docOffsetAndVirtual, System.Drawing.Rectangle screen, TextControlLineColumn textControlLineColumn)
+    private TextControlPosRetained([NotNull] ITextControl textControl, DocumentCoords docLineColumn, DocOffsetAndVirtual docOffsetAndVirtual, TextControlLineColumn textControlLineColumn)
     {
       myTextControl = textControl;
-      myCanvas = canvas;
       myDocLineColumn = docLineColumn;
       myDocOffsetAndVirtual = docOffsetAndVirtual;
-      myScreen = screen;
       myTextControlLineColumn = textControlLineColumn;
     }
 
     /// <summary>
-    /// Takes all conversions of the position now. A retained position is returned as it is.
+    /// Takes the place of the position in the text now. A retained position is returned as it is.
     /// </summary>
     [NotNull]
     public static ITextControlPos Freeze([NotNull] ITextControlPos pos)
@@ -40,18 +38,18 @@ namespace JetBrains.TextControl.Coords.PositionKinds
         throw new ArgumentNullException("pos");
       if (pos is TextControlPosRetained)
         return pos;
-      return new TextControlPosRetained(pos.TextControl, pos.ToCanvas(), pos.ToDocLineColumn(), pos.ToDocOffsetAndVirtual(), pos.ToScreen(), pos.ToTextControlLineColumn());
+      return new TextControlPosRetained(pos.TextControl, pos.ToDocLineColumn(), pos.ToDocOffsetAndVirtual(), pos.ToTextControlLineColumn());
     }
 
     /// <summary>
-    /// The start of the text: all coordinates zero, a one-by-one cell at the origin.
+    /// The start of the text: all coordinates zero.
     /// </summary>
     [NotNull]
     public static ITextControlPos CreateEmpty([NotNull] ITextControl textControl)
     {
       if (textControl == null)
         throw new ArgumentNullException("textControl");
-      return new TextControlPosRetained(textControl, new Rect(new PointEx(), new Size(new Width(1), new Height(1))), default(DocumentCoords), default(DocOffsetAndVirtual), new System.Drawing.Rectangle(new System.Drawing.Point(), new System.Drawing.Size(1, 1)), default(TextControlLineColumn));
+      return new TextControlPosRetained(textControl, default(DocumentCoords), default(DocOffsetAndVirtual), default(TextControlLineColumn));
     }
 
     public override bool Equals([CanBeNull] object obj)
@@ -73,7 +71,7 @@ namespace JetBrains.TextControl.Coords.PositionKinds
 
     Rect ITextControlPos.ToCanvas()
     {
-      return myCanvas;
+      return myTextControl.Coords.FromTextControlLineColumn(myTextControlLineColumn).ToCanvas();
     }
 
     DocumentCoords ITextControlPos.ToDocLineColumn()
@@ -98,7 +96,7 @@ namespace JetBrains.TextControl.Coords.PositionKinds
 
     System.Drawing.Rectangle ITextControlPos.ToScreen()
     {
-      return myScreen;
+      return myTextControl.Coords.FromTextControlLineColumn(myTextControlLineColumn).ToScreen();
     }
 
     TextControlLineColumn ITextControlPos.ToTextControlLineColumn()
