@@ -16,6 +16,12 @@ namespace JetBrains.Interop.WinApi
     public static extern unsafe IntPtr DispatchMessageW(MSG* lpmsg);
 
     /// <summary>
+    /// Destroys an icon handle (e.g. one SHGetFileInfoW returned); nonzero on success.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe int DestroyIcon(void* hIcon);
+
+    /// <summary>
     /// bEnable is a BOOL; returns nonzero if the window was disabled before the call.
     /// </summary>
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
@@ -11,6 +12,7 @@ using JetBrains.UI.Icons;
 using JetBrains.Util;
 using JetBrains.Util.Colors;
 using JetBrains.Interop.WinApi;
+using Declarations = JetBrains.Interop.WinApi.Declarations;
 
 namespace JetBrains.ProjectModel.Impl
 {
@@ -198,7 +200,7 @@ namespace JetBrains.ProjectModel.Impl
       if (image != null && theme.Aspects.Contains(GenericIconThemeAspect.Gray))
         return ColorManagement.MakeMonochrome(image);
 
-      return image ?? IconPlaceholder.IconPlaceholderAvalon;
+      return (ImageSource) image ?? IconPlaceholder.IconPlaceholderAvalon;
     }
   }
 }
