@@ -12,6 +12,12 @@ namespace JetBrains.UI.Components.Theming
   public class ThemeColor : EnumPattern
   {
     /// <summary>
+    /// Must stay declared before all the static colour fields: static fields initialise in textual
+    /// order, and every constructor call adds to this list.
+    /// </summary>
+    private static IList<ThemeColor> ourColorList = new List<ThemeColor>();
+
+    /// <summary>
     /// Each instance registers itself in the shared colour list when created, so these fields
     /// define what EnumerateColors yields, in declaration order.
     /// </summary>
@@ -198,12 +204,6 @@ namespace JetBrains.UI.Components.Theming
     }
 
     public byte[] DefaultColor { get; private set; }
-
-    /// <summary>
-    /// Must stay declared after all the static colour fields: static fields initialise in textual
-    /// order, and every constructor call adds to this list.
-    /// </summary>
-    private static IList<ThemeColor> ourColorList = new List<ThemeColor>();
   }
 
   [ShellComponent]
