@@ -94,7 +94,7 @@ namespace JetBrains.UI.Components.Theming
       result.SetGDIColor(ThemeColor.ToolbarItemCheckedBackgroundGradientEnd, renderer.ButtonCheckedGradientEnd);
       result.SetGDIColor(ThemeColor.ToolbarItemCheckedBorder, renderer.ButtonCheckedHighlightBorder);
       
-      result.SetGDIColor(ThemeColor.ToolbarForeground, SystemColors.Control);
+      result.SetGDIColor(ThemeColor.ToolbarForeground, SystemColors.ControlText);
       result.SetGDIColor(ThemeColor.ContextMenuForeground, SystemColors.ControlText);      
       result.SetGDIColor(ThemeColor.ContextMenuForegroundInactive, SystemColors.GrayText);
       result.SetGDIColor(ThemeColor.ContextMenuForegroundMouseOver, SystemColors.ControlText);
