@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using JetBrains.Application;
 using JetBrains.Application.Components;
 using JetBrains.Application.Env;
@@ -28,7 +29,25 @@ namespace UI.Tests
         });
         var running = environment.Container.GetComponent<RunningProducts>();
         var result = default(T);
-        ReentrancyGuard.Current.Execute("UseProduct", () => result = F(running.ProductContainersComposed.Single().Value));
+        ExceptionDispatchInfo error = null;
+        bool ran = false;
+        // the guard logs what its action throws and goes on: the test gets it back here
+        ReentrancyGuard.Current.Execute("UseProduct", () =>
+        {
+          try
+          {
+            result = F(running.ProductContainersComposed.Single().Value);
+            ran = true;
+          }
+          catch (Exception e)
+          {
+            error = ExceptionDispatchInfo.Capture(e);
+          }
+        });
+        if (error != null)
+          error.Throw();
+        if (!ran)
+          throw new InvalidOperationException("The test product was not used.");
         return result;
       }
       finally
