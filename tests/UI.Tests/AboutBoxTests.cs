@@ -56,8 +56,11 @@ namespace UI.Tests
       Assert.Contains("Close", shown.texts);
     }
 
+    // Only what is seen: visible controls that got a size.
     private static void Collect(Control control, List<string> texts)
     {
+      if (!control.Visible || control.Width == 0 || control.Height == 0)
+        return;
       texts.Add(control.Text);
       foreach (Control child in control.Controls)
         Collect(child, texts);

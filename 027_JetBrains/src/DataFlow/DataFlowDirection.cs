@@ -19,6 +19,7 @@ namespace JetBrains.DataFlow
     OneWay = FromSource,
     ToTarget = FromSource,
     TargetToSource = FromTarget,
-    ToCounterpart = FromTarget
+    // Binds a control to its counterpart property: the control's value first, then changes either way.
+    ToCounterpart = BothWays
   }
 }

@@ -8,8 +8,8 @@ namespace JetBrains.UI.Controls
 {
   /// <summary>
   /// A WinForms label that shows rich text: a block of lines, each made of runs in their own style.
-  /// Lines are wrapped to the width of the control (less its padding); with AutoSize the control
-  /// takes the size of its unwrapped text.
+  /// Lines are wrapped to the width of the control (less its padding); with AutoSize, the default,
+  /// the control takes the size of its unwrapped text.
   /// </summary>
   public class RichTextLabel : Control
   {
@@ -23,6 +23,8 @@ namespace JetBrains.UI.Controls
         ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor, true);
       SetStyle(ControlStyles.Selectable, false);
       TabStop = false;
+      // Sized by its text, as the grids it is put in size their rows and columns by their children.
+      AutoSize = true;
       myRenderParams = new RenderParams { Font = Font };
     }
 

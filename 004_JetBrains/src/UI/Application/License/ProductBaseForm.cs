@@ -248,6 +248,8 @@ namespace JetBrains.UI.Application.License
     {
       InitializeComponent();
       myTextLabel = new RichTextLabel();
+      // The form sizes the label itself and wraps its text to the panel's width.
+      myTextLabel.AutoSize = false;
       myTextLabel.Location = new Point(TEXT_PADDING, TEXT_PADDING);
       // Insets the label by TEXT_PADDING on every side within the text panel, and its four anchors
       // keep the inset when the panel resizes.
