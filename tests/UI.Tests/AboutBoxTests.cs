@@ -21,7 +21,7 @@ namespace UI.Tests
     [Fact]
     public void AboutBoxActionOpensTheBoxWithProductAndLicence()
     {
-      // InProduct logs and swallows what fails inside, so the checks run on what it returns.
+      // The checks run on what the product gives back, after the environment has stopped.
       var shown = TestProduct.InProduct(container =>
       {
         string title = null;
