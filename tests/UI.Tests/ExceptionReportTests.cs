@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.ExceptionServices;
 using System.Security;
 using System.Text;
 using System.Threading;
@@ -48,6 +49,7 @@ namespace UI.Tests
         var shown = new List<string>();
         ExceptionData data = null;
         bool closed = false;
+        ExceptionDispatchInfo failure = null;
         InProduct(product, container =>
         {
           var threading = container.GetComponent<IThreading>();
@@ -66,10 +68,17 @@ namespace UI.Tests
             var form = Application.OpenForms.OfType<ExceptionSubmitForm>().FirstOrDefault();
             if (form == null || !form.Visible) return;
             timer.Stop();
-            shown.AddRange(AllControls(form).OfType<Label>().Select(label => label.Text));
-            var description = AllControls(form).OfType<TextBox>().First(box => box.Multiline);
-            description.Text = "I pressed the widget button";
-            form.IssueTrackerProperty.Value.SubmitException(form.Exception, form.LoginInformationProperty.Value, description.Text, null, form, NullProgressIndicator.Instance);
+            try
+            {
+              shown.AddRange(AllControls(form).OfType<Label>().Select(label => label.Text));
+              var description = AllControls(form).OfType<TextBox>().First(box => box.Multiline);
+              description.Text = "I pressed the widget button";
+              form.IssueTrackerProperty.Value.SubmitException(form.Exception, form.LoginInformationProperty.Value, description.Text, null, form, NullProgressIndicator.Instance);
+            }
+            catch (Exception e)
+            {
+              failure = ExceptionDispatchInfo.Capture(e);
+            }
             ((Button) form.CancelButton).PerformClick();
             closed = true;
           };
@@ -78,6 +87,8 @@ namespace UI.Tests
         }, () => !closed);
 
         Assert.True(closed, "the report form was not shown");
+        if (failure != null)
+          failure.Throw();
         Assert.Contains("The widget fell over", shown);
         Assert.Contains(shown, text => text.StartsWith("The issue will be submitted by tester."));
 
@@ -214,7 +225,21 @@ namespace UI.Tests
           environment.Products.Add(definition.Lifetime, product);
         });
         var running = environment.Container.GetComponent<RunningProducts>();
-        ReentrancyGuard.Current.Execute("UseProduct", () => F(running.ProductContainersComposed.Single().Value));
+        ExceptionDispatchInfo error = null;
+        // the guard logs what its action throws and goes on: the test gets it back here
+        ReentrancyGuard.Current.Execute("UseProduct", () =>
+        {
+          try
+          {
+            F(running.ProductContainersComposed.Single().Value);
+          }
+          catch (Exception e)
+          {
+            error = ExceptionDispatchInfo.Capture(e);
+          }
+        });
+        if (error != null)
+          error.Throw();
         JetDispatcher.Run(whilePending, TimeSpan.FromMinutes(1), false);
       }
       finally
