@@ -68,7 +68,7 @@ namespace JetBrains.IDE
     /// </summary>
     public INavigateOccurenceProvider GetActiveProvider(IDataContext context)
     {
-      var textControl = context.GetData(DataConstants.TEXT_CONTROL);
+      var textControl = context.GetData(JetBrains.TextControl.DataContext.DataConstants.TEXT_CONTROL);
       if (textControl != null)
       {
         foreach (var manager in myTextControlOccurenceManagers)

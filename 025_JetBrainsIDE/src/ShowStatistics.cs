@@ -24,7 +24,7 @@ namespace JetBrains.IDE
     {
       var applicationDescriptor      = PlatformObsoleteStatics.Instance.GetComponent<IApplicationDescriptor>();
       var mainWindow                  = PlatformObsoleteStatics.Instance.GetComponent<IMainWindow>();
-      var colorThemeManager           = PlatformObsoleteStatics.Instance.GetComponent<UI.Components.Theming.IColorThemeManager>();
+      var colorThemeManager           = PlatformObsoleteStatics.Instance.GetComponent<JetBrains.UI.Components.Theming.IColorThemeManager>();
 
       // One instance is reused, so repeated runs show the same window.
       var statisticsForm              = StatisticsForm.GetOrCreateInstance(applicationDescriptor, colorThemeManager);

@@ -1,4 +1,3 @@
-using JetBrains.CommonControls.Italics;
 using JetBrains.UI.TreeView;
 using JetBrains.Util;
 

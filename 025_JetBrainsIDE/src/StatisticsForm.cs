@@ -342,8 +342,8 @@ namespace JetBrains.IDE
         using JetBrains.TreeModels;
         using JetBrains.UI.Icons;
         using JetBrains.Util.dataStructures;
-        using UI.Avalon.Controls;
-        using UI.TreeView;
+        using JetBrains.UI.Avalon.Controls;
+        using JetBrains.UI.TreeView;
         using Orientation = System.Windows.Controls.Orientation;
         using TextBox = System.Windows.Controls.TextBox;
 
@@ -407,7 +407,7 @@ namespace JetBrains.IDE
                 // walked backwards, so the first right-side image ends up outermost.
                 for (int j = 0; j < item.Images.Count; j++)
                 {
-                    if (item.Images[j].Placement != ImagePlacement.LeftSide)
+                    if (item.Images[j].Placement != ImagePlacement.LEFT)
                         continue;
                     shown.Add(new ThemedIconViewImage(item.Images[j].Icon) {ToolTip = item.Images[j].ToolTipText});
                 }
@@ -415,7 +415,7 @@ namespace JetBrains.IDE
                 shown.Add(new RichTextPresenter(item.RichText));
                 for (int j = item.Images.Count - 1; j >= 0; j--)
                 {
-                    if (item.Images[j].Placement != ImagePlacement.RightSide)
+                    if (item.Images[j].Placement != ImagePlacement.RIGHT)
                         continue;
                     shown.Add(new ThemedIconViewImage(item.Images[j].Icon) {ToolTip = item.Images[j].ToolTipText});
                 }

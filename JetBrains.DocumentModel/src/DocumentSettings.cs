@@ -4,6 +4,7 @@ using JetBrains.Application;
 using JetBrains.Application.DataContext;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.Store;
+using JetBrains.DataFlow;
 
 namespace JetBrains.DocumentModel
 {
@@ -19,7 +20,7 @@ namespace JetBrains.DocumentModel
       mySettingsStore = settingsStore;
     }
 
-    public bool GetOpenDocumentAfterModification([NotNull] IDataContext context)
+    public bool GetOpenDocumentAfterModification([NotNull] Func<Lifetime, DataContexts, IDataContext> context)
     {
       if (context == null) throw new ArgumentNullException("context");
       return mySettingsStore.BindToContextTransient(ContextRange.Smart(context)).GetValue((DocumentSettingsKey key) => key.OpenDocumentAfterModification);

@@ -59,7 +59,7 @@ namespace JetBrains.IDE.TreeBrowser
       var parent = uiParent ?? myMainWindow;
 
       var tempFile = FileSystemPath.Empty;
-      var taskExecutor = myUITaskExecutorSwitchingImplementation.CreateExecutor(TaskThreadAffinity.MAIN, parent);
+      var taskExecutor = myUITaskExecutorSwitchingImplementation.CreateExecutor(TaskThreadAffinity.Primary, parent);
       // The task runs with main thread affinity and can be cancelled; a false result ends the
       // export before any dialog is shown.
       if (!taskExecutor.ExecuteTask("Export " + title, TaskCancelable.Yes, progress =>

@@ -8,7 +8,8 @@ namespace JetBrains.IDE.TreeBrowser
   
   using JetBrains.Annotations;
   using TreeModels;
-  using UI.CrossFramework;
+  using JetBrains.UI.CrossFramework;
+  using UI = JetBrains.UI;
   using Util;
   using Util.Special;
 
@@ -384,7 +385,8 @@ namespace JetBrains.IDE.TreeBrowser
 
     public void CollapseAll()
     {
-      TreeModelView.CollapseAll();
+      foreach (UI.TreeView.TreeModelViewNode node in TreeModelView.Nodes)
+        TreeModelView.CollapseAll(node);
     }
 
     public void FocusOn([CanBeNull] TreeModelNode node)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Windows.Forms;
 using JetBrains.Application.Configuration;
@@ -44,7 +45,7 @@ namespace JetBrains.IDE.TreeBrowser
     {
       {
         // Only workspace-level legacy values are carried over; the global table is not read.
-        foreach (var e in workspaceSettingsTable.BoolProperties)
+        foreach (var e in (IEnumerable<KeyValuePair<string, IProperty<bool>>>) workspaceSettingsTable.BoolProperties)
         {
           var indexerName = ParseIndexerName(e.Key, "PreviewVisible");
           if (!string.IsNullOrEmpty(indexerName))
@@ -53,7 +54,7 @@ namespace JetBrains.IDE.TreeBrowser
       }
 
       {
-        foreach (var e in workspaceSettingsTable.IntProperties)
+        foreach (var e in (IEnumerable<KeyValuePair<string, IProperty<int>>>) workspaceSettingsTable.IntProperties)
         {
           var indexerName = ParseIndexerName(e.Key, "Orientation");
           if (!string.IsNullOrEmpty(indexerName))

@@ -168,7 +168,7 @@ namespace JetBrains.IDE.TreeBrowser
       // The empty string makes the element serialize with a closing tag instead of self-closing,
       // which browsers would not treat as an empty i element.
       var element = new XElement("i", new XAttribute("class", cssClass), "");
-      if (!string.IsNullOrEmpty(presentableItemImage.ToolTipText))
+      if (!RichText.IsNullOrEmpty(presentableItemImage.ToolTipText))
       {
         element.Add(new XAttribute("tooltip", presentableItemImage.ToolTipText));
       }

@@ -5,7 +5,7 @@ using JetBrains.UI.CommonControls;
 using JetBrains.UI.CommonControls.Fonts;
 using JetBrains.UI.Options;
 using JetBrains.UI.Options.Helpers;
-using JetBrains.UI.Options.Helpers.Controls;
+using static JetBrains.UI.Options.Helpers.Controls;
 
 namespace JetBrains.IDE.TreeBrowser
 {

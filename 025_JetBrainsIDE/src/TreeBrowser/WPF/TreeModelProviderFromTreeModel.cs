@@ -40,7 +40,7 @@ namespace JetBrains.IDE.TreeBrowser.WPF
     {
       // After any update the whole view is reset from the root rather than patched node by node,
       // then listeners are told the change is complete.
-      NotifyReset.Invoke(this, myTreeModel, ResetType.REST_EXPAND_AFFECTS_SIZE);
+      NotifyReset.Invoke(this, myTreeModel, ResetType.ResetSubtree);
       ModelChanged.Invoke(this);
     }
 
@@ -72,9 +72,9 @@ namespace JetBrains.IDE.TreeBrowser.WPF
     public IList GetChildren(object parent)
     {
       if (parent == myTreeModel)
-        return myTreeModel.Roots;
+        return (IList) myTreeModel.Roots;
       var node = parent as TreeModelNode;
-      return node.Children;
+      return (IList) node.Children;
     }
 
     /// <summary>

@@ -25,6 +25,17 @@ namespace JetBrains.UI.RichText
 
     public static readonly TextStyle Default = new TextStyle(FontStyle.Regular);
 
+    /// <summary>
+    /// The colours of text whose style gives none: black on white.
+    /// </summary>
+    public static readonly Color DefaultForegroundColor = Color.Black;
+    public static readonly Color DefaultBackgroundColor = Color.White;
+
+    /// <summary>
+    /// Text that is not to be shown: drawn in a transparent colour.
+    /// </summary>
+    public static readonly TextStyle Hidden = new TextStyle(FontStyle.Regular, Color.Transparent);
+
     public TextStyle(FontStyle fontStyle)
       : this(fontStyle, Color.Empty, Color.Empty, EffectStyle.NoEffect, Color.Empty)
     {
