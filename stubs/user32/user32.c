@@ -3,7 +3,8 @@
  * Built to bin/libuser32stub.so by stubs/kernel32/kernel32.csproj; bin/JetBrains.Platform.Util.dll.config
  * maps "user32.dll" to it.
  * Holds only what 027's JetDispatcher pumps and waits with (041's User32Dll and Win32Declarations):
- * PeekMessageW, TranslateMessage, DispatchMessageW, MsgWaitForMultipleObjects(Ex).
+ * PeekMessageW, TranslateMessage, DispatchMessageW, MsgWaitForMultipleObjects(Ex); and GetFocus, which 004's data
+ * rule finder asks for the focused window.
  * Each thread has its own message queue (MSG records as 041 lays them out), made on first use;
  * nothing on that path posts, so no posting function is here. There are no windows and no window
  * procedures: DispatchMessageW returns 0, TranslateMessage makes no character messages and returns 0.
@@ -116,4 +117,16 @@ uint32_t MsgWaitForMultipleObjects(uint32_t count, void **handles, int waitAll, 
 {
   (void)waitAll;
   return MsgWaitForMultipleObjectsEx(count, handles, ms, mask, 0);
+}
+
+/* The window with the keyboard focus: there are no user32 windows here (Mono's Windows Forms keeps its own), so none. */
+void *GetFocus(void)
+{
+  return NULL;
+}
+
+/* The caret blink interval in milliseconds: the Windows default, 530 (there is no desktop setting to read here). */
+uint32_t GetCaretBlinkTime(void)
+{
+  return 530;
 }

@@ -5,10 +5,12 @@ namespace JetBrains.UI.Application
   using System.Linq;
   using JetBrains.Util.Lazy;
   using JetBrains.Annotations;
+  using JetBrains.Application;
   using JetBrains.DataFlow;
   using JetBrains.Util;
 
   [SuppressMessage("Microsoft.Design", "CA1030:UseEventsWhereAppropriate", Justification = "Enumeration-based design is cleaner.")]
+  [ShellComponent]
   public class HelpSystem
   {
     public enum HelpKind

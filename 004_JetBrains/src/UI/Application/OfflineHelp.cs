@@ -8,7 +8,7 @@ namespace JetBrains.UI.Application
   using JetBrains.Util;
 
 
-
+  [ShellComponent]
   public class OfflineHelp
   {
     readonly IApplicationDescriptor myProduct;

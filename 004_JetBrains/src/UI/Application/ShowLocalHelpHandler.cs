@@ -7,6 +7,7 @@ namespace JetBrains.UI.Application
   using JetBrains.Util;
   using JetBrains.Util.Lazy;
 
+  [ShellComponent]
   class ShowLocalHelpHandler : IShowHelp
   {
     readonly Util.Lazy.Lazy<OfflineHelp> myOfflineHelp;

@@ -24,7 +24,7 @@ namespace DevExpress.XtraTreeList.ViewInfo
     public int IndicatorWidth;
   }
 
-  /// <summary>Graphics the layout measures with: the painting one, or one taken from the control while added.</summary>
+  /// <summary>Graphics the layout measures with: the painting one, or one taken from the control (or the screen) while added.</summary>
   public class GraphicsInfo
   {
     private readonly Control myControl;
@@ -32,6 +32,7 @@ namespace DevExpress.XtraTreeList.ViewInfo
     private Graphics myOwnGraphics;
     private int myCount;
     private readonly GraphicsCache myCache = new GraphicsCache((Graphics)null);
+    private static readonly Bitmap ourMeasuringBitmap = new Bitmap(1, 1);
 
     public GraphicsInfo(Control control)
     {
@@ -61,8 +62,10 @@ namespace DevExpress.XtraTreeList.ViewInfo
         myGraphics = graphics;
         return;
       }
-      if (myGraphics == null && myControl.IsHandleCreated)
-        myGraphics = myOwnGraphics = myControl.CreateGraphics();
+      // Before the control has its window (nodes measured while the tree is first filled), a screen-compatible
+      // graphics measures the same and does not make the window, whose creation rebuilds the tree.
+      if (myGraphics == null)
+        myGraphics = myOwnGraphics = myControl.IsHandleCreated ? myControl.CreateGraphics() : Graphics.FromImage(ourMeasuringBitmap);
     }
 
     public void ReleaseGraphics()
