@@ -6,7 +6,7 @@ namespace JetBrains.DataFlow
   /// <summary>
   /// A value with change notification: before-change (may veto) and change signals carrying old and new values.
   /// </summary>
-  public interface IProperty<TValue> : IUntypedProperty, IDisposable, INotifyPropertyChanged, INotifyPropertyChanging
+  public interface IProperty<TValue> : IHaveUntypedProperty, IDisposable, INotifyPropertyChanged, INotifyPropertyChanging
   {
     ISignal<BeforePropertyChangedEventArgs<TValue>> BeforeChange { get; }
     ISignal<PropertyChangedEventArgs<TValue>> Change { get; }

@@ -18,7 +18,7 @@ namespace JetBrains.DataFlow
   /// <typeparam name="TValue">Type of the value.</typeparam>
   [DebuggerStepThrough]
   [DefaultProperty("Value")]
-  public sealed class Property<TValue> : IProperty<TValue>
+  public sealed class Property<TValue> : IProperty<TValue>, IUntypedProperty
   {
     ///<summary>
     ///  Creates a new property.

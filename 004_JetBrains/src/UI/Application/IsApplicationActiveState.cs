@@ -105,7 +105,7 @@ namespace JetBrains.UI.Application
     /// </summary>
     protected virtual void Init()
     {
-      IPropertyEx.SetValue(this.IsEnabled, this.myLifetimeComponent, true);
+      this.IsEnabled.SetValue(this.myLifetimeComponent, true);
     }
 
     private unsafe void UpdateActive ([NotNull] IProperty<bool> property)
