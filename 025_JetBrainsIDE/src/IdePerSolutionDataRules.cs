@@ -16,7 +16,7 @@ namespace JetBrains.IDE
       // element.
       dc.RegisterDataRule(lifetime, "DocumentToProjectElementRule", ProjectModel.DataContext.DataConstants.PROJECT_MODEL_ELEMENTS, context =>
       {
-        var document = context.GetData(DocumentModel.DataConstants.DOCUMENT);
+        var document = context.GetData(DocumentModel.DataContext.DataConstants.DOCUMENT);
         // No document in the context means the rule supplies nothing.
         if (document == null)
           return null;

@@ -12,11 +12,8 @@ using JetBrains.UI.Avalon.TreeListView;
 using JetBrains.UI.CrossFramework;
 using JetBrains.UI.Components.Theming;
 using JetBrains.UI.Icons;
-using JetBrains.UI.PluginSupport;
 using JetBrains.UI.TreeView;
-using JetBrains.UI.Windows;
 using JetBrains.Application.Components;
-using JetBrains.Application.Special;
 
 namespace JetBrains.IDE.TreeBrowser.WPF
 {
