@@ -148,7 +148,9 @@ namespace UI.Tests
           dialog.CurrentPage = dialog.GetPage(TestGreetingOptionsPage.Pid);
           Application.DoEvents();
           var box = dialog.Controls.Find("TestGreetingBox", true).Single();
-          return Tuple.Create(dialog.Visible, treePages, box.Visible && box.TopLevelControl == dialog);
+          var result = Tuple.Create(dialog.Visible, treePages, box.Visible && box.TopLevelControl == dialog);
+          dialog.Close();
+          return result;
         }
         finally
         {
