@@ -70,7 +70,7 @@ namespace JetBrains.TextControl
         var standaloneParams = new List<object>();
         standaloneParams.Add(document);
         standaloneParams.Add(frame);
-        standaloneParams.Add(windowsFormsParams != null ? windowsFormsParams.GraphicsProvider : mySwitchingGraphicsProvider.CreateGraphicsProvider());
+        standaloneParams.Add(windowsFormsParams != null && windowsFormsParams.GraphicsProvider != null ? windowsFormsParams.GraphicsProvider : mySwitchingGraphicsProvider.CreateGraphicsProvider());
         standaloneParams.Add(windowsFormsParams != null ? windowsFormsParams.Scheme : TextControlScheme.SIMPLE_TEXT_CONTROL);
         // Syntax highlighting is appended only when given, so the constructor is matched with or
         // without it.

@@ -10,7 +10,10 @@
  * procedures: DispatchMessageW returns 0, TranslateMessage makes no character messages and returns 0.
  * The waits take no handles (nCount 0, as JetDispatcher calls them) and wait on the queue's condition
  * until it holds a message or the timeout passes.
+ * For the text control's canvas (024): GetCaretBlinkTime (the Windows default, 530 ms), and for its mouse messages
+ * ClientToScreen/ScreenToClient and GetKeyState, read through X11 (see below; the stand-in opens no windows).
  */
+#include <dlfcn.h>
 #include <errno.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -129,4 +132,95 @@ void *GetFocus(void)
 uint32_t GetCaretBlinkTime(void)
 {
   return 530;
+}
+
+/*
+ * The text control's mouse path: window handles here are Mono's Windows Forms handles, which are X11 windows on
+ * the display Mono draws on. Points are translated and the keys and buttons read through a connection of this
+ * stand-in's own to that display ($DISPLAY), with the X library loaded when first needed. Without a display or an
+ * X library the calls fail (return 0) or report nothing held down.
+ */
+typedef unsigned long XWindow;
+static struct {
+  void *dpy;
+  XWindow (*DefaultRootWindow)(void *);
+  int (*TranslateCoordinates)(void *, XWindow, XWindow, int, int, int *, int *, XWindow *);
+  int (*QueryKeymap)(void *, char *);
+  unsigned char (*KeysymToKeycode)(void *, unsigned long);
+  int (*QueryPointer)(void *, XWindow, XWindow *, XWindow *, int *, int *, int *, int *, unsigned int *);
+} x11;
+static pthread_once_t x11_once = PTHREAD_ONCE_INIT;
+static pthread_mutex_t x11_lock = PTHREAD_MUTEX_INITIALIZER;
+
+static void x11_open(void)
+{
+  void *lib = dlopen("libX11.so.6", RTLD_NOW);
+  void *(*open_display)(const char *);
+  if (!lib || !(open_display = (void *(*)(const char *))dlsym(lib, "XOpenDisplay")))
+    return;
+  x11.DefaultRootWindow = (XWindow (*)(void *))dlsym(lib, "XDefaultRootWindow");
+  x11.TranslateCoordinates = (int (*)(void *, XWindow, XWindow, int, int, int *, int *, XWindow *))dlsym(lib, "XTranslateCoordinates");
+  x11.QueryKeymap = (int (*)(void *, char *))dlsym(lib, "XQueryKeymap");
+  x11.KeysymToKeycode = (unsigned char (*)(void *, unsigned long))dlsym(lib, "XKeysymToKeycode");
+  x11.QueryPointer = (int (*)(void *, XWindow, XWindow *, XWindow *, int *, int *, int *, int *, unsigned int *))dlsym(lib, "XQueryPointer");
+  if (x11.DefaultRootWindow && x11.TranslateCoordinates && x11.QueryKeymap && x11.KeysymToKeycode && x11.QueryPointer)
+    x11.dpy = open_display(NULL);
+}
+
+/* Moves pt from the coordinates of window 'from' to those of window 'to' (0 means the screen); 0 when it cannot. */
+static int translate(XWindow from, XWindow to, POINT *pt)
+{
+  int x, y, ok;
+  XWindow child;
+  pthread_once(&x11_once, x11_open);
+  if (!x11.dpy || !pt)
+    return 0;
+  pthread_mutex_lock(&x11_lock);
+  if (!from) from = x11.DefaultRootWindow(x11.dpy);
+  if (!to) to = x11.DefaultRootWindow(x11.dpy);
+  ok = x11.TranslateCoordinates(x11.dpy, from, to, pt->x, pt->y, &x, &y, &child);
+  pthread_mutex_unlock(&x11_lock);
+  if (!ok)
+    return 0;
+  pt->x = x;
+  pt->y = y;
+  return 1;
+}
+
+int ClientToScreen(void *hwnd, POINT *pt)
+{
+  return hwnd ? translate((XWindow)hwnd, 0, pt) : 0;
+}
+
+int ScreenToClient(void *hwnd, POINT *pt)
+{
+  return hwnd ? translate(0, (XWindow)hwnd, pt) : 0;
+}
+
+/* Whether a key or mouse button is down now: the high bit (a negative value) when it is, 0 otherwise. Mouse buttons
+ * (VK_LBUTTON 1, VK_RBUTTON 2, VK_MBUTTON 4) from the pointer's state, VK_SHIFT, VK_CONTROL and VK_MENU (0x10-0x12)
+ * from either of their keys in the keyboard map; other keys are reported up. */
+int16_t GetKeyState(int vk)
+{
+  static const unsigned long keysyms[3][2] = { { 0xffe1, 0xffe2 }, { 0xffe3, 0xffe4 }, { 0xffe9, 0xffea } };
+  int down = 0, i, rx, ry, wx, wy;
+  unsigned int mask;
+  XWindow root, child;
+  char keys[32];
+  pthread_once(&x11_once, x11_open);
+  if (!x11.dpy)
+    return 0;
+  pthread_mutex_lock(&x11_lock);
+  if (vk == 1 || vk == 2 || vk == 4) {
+    if (x11.QueryPointer(x11.dpy, x11.DefaultRootWindow(x11.dpy), &root, &child, &rx, &ry, &wx, &wy, &mask))
+      down = (mask & (vk == 1 ? 1u << 8 : vk == 2 ? 1u << 10 : 1u << 9)) != 0;
+  } else if (vk >= 0x10 && vk <= 0x12 && x11.QueryKeymap(x11.dpy, keys)) {
+    for (i = 0; i < 2; i++) {
+      unsigned char code = x11.KeysymToKeycode(x11.dpy, keysyms[vk - 0x10][i]);
+      if (code && (keys[code / 8] & (1 << (code % 8))))
+        down = 1;
+    }
+  }
+  pthread_mutex_unlock(&x11_lock);
+  return down ? (int16_t)0x8000 : 0;
 }

@@ -84,8 +84,13 @@ namespace JetBrains.DocumentModel.impl
           return false;
         }
 
+        // An empty marker at the start of the change stays before the new text (the text control's
+        // caret and typing rest on it: a marker at 10 plus a three-character insert puts the caret at 13).
+        if (oldStart == oldEnd && oldStart == start)
+          return true;
+
         // Text removed from the marker's ends is left out; an insertion at its start moves it, one
-        // at its end stays outside (an empty marker moves with an insertion at its position).
+        // at its end stays outside.
         int newStart = oldStart < start ? oldStart : oldStart >= end ? oldStart + delta : start + change.NewLength;
         int newEnd = oldEnd <= start && oldEnd > oldStart ? oldEnd : oldEnd >= end ? oldEnd + delta : start;
         myRange = newEnd < newStart ? new TextRange(newStart) : new TextRange(newStart, newEnd);
