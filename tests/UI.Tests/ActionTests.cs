@@ -105,33 +105,10 @@ namespace UI.Tests
 
   public class ActionTests
   {
-    /// <summary>
-    /// Runs the test's body in the test product and fails with what the body throws (the product's
-    /// runner logs exceptions and returns) or when the body never ran.
-    /// </summary>
-    private static void InProduct(Action<IComponentContainer> F)
-    {
-      Exception failure = null;
-      var ran = TestProduct.InProduct(container =>
-      {
-        try
-        {
-          F(container);
-        }
-        catch (Exception e)
-        {
-          failure = e;
-        }
-        return true;
-      });
-      if (failure != null)
-        ExceptionDispatchInfo.Capture(failure).Throw();
-      Assert.True(ran, "The test product did not run the test.");
-    }
     [Fact]
     public void AnActionOfTheActionsXmlIsFoundByTheManagerAndItsHandlerExecutes()
     {
-      InProduct(container =>
+      TestProduct.InProduct(container =>
       {
         container.GetComponent<JetBrains.ActionManagement.ActionLoader.ActionLoader>();
         var manager = container.GetComponent<IActionManager>();
@@ -159,7 +136,7 @@ namespace UI.Tests
     [Fact]
     public void LookupFindsOnlyActionsOfTheAskedKindAndKeepsTheFirstOfAnId()
     {
-      InProduct(container =>
+      TestProduct.InProduct(container =>
       {
         var manager = container.GetComponent<IActionManager>();
         Assert.Null(manager.TryGetAction("UITests.NoSuchAction"));
@@ -177,7 +154,7 @@ namespace UI.Tests
     [Fact]
     public void HandlersRunTopFirstAndEachOnlyWhenTheOneAbovePassesOn()
     {
-      InProduct(container =>
+      TestProduct.InProduct(container =>
       {
         var manager = container.GetComponent<IActionManager>();
         var greet = manager.GetExecutableAction("UITests.Greet");

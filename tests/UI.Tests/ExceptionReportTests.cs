@@ -50,7 +50,7 @@ namespace UI.Tests
         ExceptionData data = null;
         bool closed = false;
         ExceptionDispatchInfo failure = null;
-        InProduct(product, container =>
+        TestProduct.InProduct(container =>
         {
           var threading = container.GetComponent<IThreading>();
           var service = new SubmitToTrackerExceptionReportService(container.GetComponent<IApplicationDescriptor>(), threading, threading.ReentrancyGuard, null,
@@ -84,7 +84,7 @@ namespace UI.Tests
           };
           timer.Start();
           service.RequireAction(data);
-        }, () => !closed);
+        }, product, () => !closed);
 
         Assert.True(closed, "the report form was not shown");
         if (failure != null)
@@ -206,45 +206,6 @@ namespace UI.Tests
         yield return child;
         foreach (var grandChild in AllControls(child))
           yield return grandChild;
-      }
-    }
-
-    /// <summary>
-    /// As TestProduct.InProduct, with a product that has an issue tracker; after the function the dispatcher is pumped
-    /// while the condition holds (at most a minute), so actions queued behind the reentrancy guard run.
-    /// </summary>
-    private static void InProduct(IApplicationDescriptor product, Action<IComponentContainer> F, Func<bool> whilePending)
-    {
-      var definition = Lifetimes.Define(EternalLifetime.Instance, "ExceptionReportTests");
-      try
-      {
-        JetEnvironment environment = null;
-        ReentrancyGuard.Current.Execute("StartTestEnvironment", () =>
-        {
-          environment = new JetEnvironment(definition.Lifetime, new JetEnvironment.JetEnvironmentConfiguration("Test"), null);
-          environment.Products.Add(definition.Lifetime, product);
-        });
-        var running = environment.Container.GetComponent<RunningProducts>();
-        ExceptionDispatchInfo error = null;
-        // the guard logs what its action throws and goes on: the test gets it back here
-        ReentrancyGuard.Current.Execute("UseProduct", () =>
-        {
-          try
-          {
-            F(running.ProductContainersComposed.Single().Value);
-          }
-          catch (Exception e)
-          {
-            error = ExceptionDispatchInfo.Capture(e);
-          }
-        });
-        if (error != null)
-          error.Throw();
-        JetDispatcher.Run(whilePending, TimeSpan.FromMinutes(1), false);
-      }
-      finally
-      {
-        ReentrancyGuard.Current.Execute("StopTestEnvironment", definition.Terminate);
       }
     }
 

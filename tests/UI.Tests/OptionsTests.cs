@@ -65,29 +65,6 @@ namespace UI.Tests
   public class OptionsTests
   {
     /// <summary>
-    /// Runs F in the test product; an exception of F (which the reentrancy guard would only log) fails the test.
-    /// </summary>
-    private static T InProduct<T>(Func<IComponentContainer, T> F)
-    {
-      Exception failure = null;
-      var result = TestProduct.InProduct(shell =>
-      {
-        try
-        {
-          return F(shell);
-        }
-        catch (Exception ex)
-        {
-          failure = ex;
-          return default(T);
-        }
-      });
-      if (failure != null)
-        throw new InvalidOperationException("Failed in the product: " + failure, failure);
-      return result;
-    }
-
-    /// <summary>
     /// Builds the WinForms options dialog from the composed product's components, as its constructor asks; nothing in
     /// the program creates it (the program's own entry opens the WPF window, which cannot run under Mono).
     /// </summary>
@@ -136,7 +113,7 @@ namespace UI.Tests
     [Fact]
     public void TheOptionsDialogOpensAndShowsTheOptionPagesOfTheProductsComponents()
     {
-      var shown = InProduct(shell =>
+      var shown = TestProduct.InProduct(shell =>
       {
         var definition = Lifetimes.Define(EternalLifetime.Instance, "OptionsDialog");
         try

@@ -11,16 +11,27 @@ namespace UI.Tests
 {
   /// <summary>
   /// Starts an environment in the "Test" configuration with the test product (shell, UI and these tests'
-  /// components), as the command-line hosts do, and runs a function in the composed product's container.
+  /// components) or the given one, as the command-line hosts do, and runs a function in the composed product's
+  /// container; what it throws fails the test. With whilePending, the dispatcher then runs while it holds (at most
+  /// a minute), so that actions queued behind the reentrancy guard run.
   /// </summary>
   public static class TestProduct
   {
-    public static T InProduct<T>(Func<IComponentContainer, T> F)
+    public static void InProduct(Action<IComponentContainer> F, IApplicationDescriptor product = null, Func<bool> whilePending = null)
+    {
+      InProduct(container =>
+      {
+        F(container);
+        return true;
+      }, product, whilePending);
+    }
+
+    public static T InProduct<T>(Func<IComponentContainer, T> F, IApplicationDescriptor product = null, Func<bool> whilePending = null)
     {
       var definition = Lifetimes.Define(EternalLifetime.Instance, "UITests");
       try
       {
-        IApplicationDescriptor product = new ApplicationDescriptorLite("UITests", typeof(TestProduct).Assembly, "UI.Tests.AllAssemblies.xml");
+        product = product ?? new ApplicationDescriptorLite("UITests", typeof(TestProduct).Assembly, "UI.Tests.AllAssemblies.xml");
         JetEnvironment environment = null;
         ReentrancyGuard.Current.Execute("StartTestEnvironment", () =>
         {
@@ -48,6 +59,8 @@ namespace UI.Tests
           error.Throw();
         if (!ran)
           throw new InvalidOperationException("The test product was not used.");
+        if (whilePending != null)
+          JetDispatcher.Run(whilePending, TimeSpan.FromMinutes(1), false);
         return result;
       }
       finally
