@@ -10,8 +10,9 @@ using JetBrains.Threading;
 namespace TextControl.Tests
 {
   /// <summary>
-  /// Starts an environment in the "Test" configuration with the test product (shell, UI, document model, text control and these tests'
-  /// components), as the command-line hosts do, and runs a function in the composed product's container.
+  /// Starts an environment in the "Test" configuration with the test product (shell, UI, document model, text
+  /// control and these tests' components), as the command-line hosts do, and runs a function in the composed
+  /// product's container; what it throws fails the test.
   /// </summary>
   public static class TestProduct
   {
@@ -31,11 +32,13 @@ namespace TextControl.Tests
         var result = default(T);
         // The guard logs and swallows what its action throws; a failure is carried out and rethrown here.
         ExceptionDispatchInfo failure = null;
+        bool ran = false;
         ReentrancyGuard.Current.Execute("UseProduct", () =>
         {
           try
           {
             result = F(running.ProductContainersComposed.Single().Value);
+            ran = true;
           }
           catch (Exception e)
           {
@@ -44,6 +47,8 @@ namespace TextControl.Tests
         });
         if (failure != null)
           failure.Throw();
+        if (!ran)
+          throw new InvalidOperationException("The test product was not used.");
         return result;
       }
       finally
