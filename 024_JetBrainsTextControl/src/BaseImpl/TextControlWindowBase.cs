@@ -95,7 +95,7 @@ namespace JetBrains.TextControl.BaseImpl
       var prop = this.myFrame.Bag.GetOrCreateProperty<ITextControl>(TextControlManager.TextControlInWindowFrame, null, true);
       if (prop.Value == null)
       {
-        IPropertyEx.SetValue(prop, this.myTextControl.Lifetime, this.myTextControl);
+        prop.SetValue(this.myTextControl.Lifetime, this.myTextControl);
       }
       else
       {
