@@ -622,6 +622,9 @@ namespace JetBrains.Util
         // never absolute.
         if (UpperCanonicalPath[1] == FileSystemDefinition.VolumeSeparatorChar)
           return true;
+        // Under Mono on Unix, where the separator is '/', a path rooted at '/' is absolute too.
+        if (FileSystemDefinition.DirectorySeparatorChar == '/' && UpperCanonicalPath[0] == '/')
+          return true;
         return false;
       }
     }

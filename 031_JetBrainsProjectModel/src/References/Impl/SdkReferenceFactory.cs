@@ -10,7 +10,7 @@ namespace JetBrains.ProjectModel.References.Impl
   /// Makes a project's reference to an extension SDK from the SDK's manifest info, with a reference
   /// to each of the SDK's assemblies.
   /// </summary>
-  [SolutionComponent]
+  [SolutionInstanceComponent]
   public class SdkReferenceFactory
   {
     [NotNull]
