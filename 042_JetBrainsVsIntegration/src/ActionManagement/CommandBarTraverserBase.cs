@@ -2,7 +2,6 @@ using System;
 using EnvDTE;
 using Microsoft.VisualStudio.CommandBars;
 using JetBrains.UI.StatusBar;
-using JetBrains.UI.Util;
 using JetBrains.Util;
 using CommandBars = Microsoft.VisualStudio.CommandBars.CommandBars;
 

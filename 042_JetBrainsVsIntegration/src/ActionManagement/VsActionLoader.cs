@@ -12,7 +12,6 @@ using static JetBrains.Application.Env.RunsProducts;
 using JetBrains.Application.Parts;
 using JetBrains.Application.Progress;
 using JetBrains.DataFlow;
-using JetBrains.UI.ActionSystem.Persistence;
 using JetBrains.UI.Application;
 using JetBrains.UI.Controls;
 using JetBrains.Util;

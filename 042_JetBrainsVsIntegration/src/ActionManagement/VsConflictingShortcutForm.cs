@@ -10,7 +10,6 @@ using JetBrains.DataFlow;
 using JetBrains.UI.Application;
 using JetBrains.UI.CommonControls.Controls;
 using JetBrains.UI.CommonControls.Utils;
-using JetBrains.UI.CommonControls.Wpf;
 using JetBrains.UI.Controls;
 using JetBrains.UI.RichText;
 using JetBrains.Util;

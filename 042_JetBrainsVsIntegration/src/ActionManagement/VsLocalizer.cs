@@ -12,7 +12,6 @@ using JetBrains.Util;
 using JetBrains.VsIntegration.Application;
 using JetBrains.VsIntegration.Interop.Shim.Shell;
 using JetBrains.VsIntegration.src.ActionManagement;
-using JetBrains.VsIntegration.Util;
 using Microsoft.VisualStudio;
 using JetBrains.Util.dataStructures;
 using JetBrains.Metadata.Utils;

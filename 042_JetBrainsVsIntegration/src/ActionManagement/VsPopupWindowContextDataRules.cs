@@ -9,7 +9,6 @@ using JetBrains.UI.PopupWindowManager;
 using JetBrains.Util;
 using JetBrains.Util.Special;
 using JetBrains.VsIntegration.Interop.Events;
-using JetBrains.VsIntegration.ProjectDocuments;
 using VsShell = JetBrains.VsIntegration.Interop.Shim.Shell;
 
 namespace JetBrains.VsIntegration.ActionManagement

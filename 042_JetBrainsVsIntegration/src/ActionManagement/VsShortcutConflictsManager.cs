@@ -11,11 +11,9 @@ using JetBrains.Application.Progress;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.Store;
 using JetBrains.DataFlow;
-using JetBrains.ReSharper.Settings;
 using JetBrains.UI.Application;
 using JetBrains.UI.Application.Progress;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 using JetBrains.VsIntegration.Application;
 using Microsoft.VisualStudio.Shell.Interop;
 
