@@ -34,6 +34,13 @@ namespace JetBrains.Interop.WinApi
     public static extern int GetCaretBlinkTime();
 
     /// <summary>
+    /// Copies the state of the 256 virtual keys into the buffer; bit 0x80 of a key's byte is set while the key is down.
+    /// </summary>
+    [DllImport("user32.dll", ExactSpelling = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool GetKeyboardState(byte[] lpKeyState);
+
+    /// <summary>
     /// The low-order word of a message parameter, unsigned.
     /// </summary>
     public static ushort LOWORD(uint value)

@@ -22,7 +22,13 @@ namespace JetBrains.Threading
     /// <summary>Writing members change the model and must run with write access under the guard.</summary>
     Writing = 32,
     /// <summary>Invisible members work on what the user does not see (yet), so their guard state does not matter to the view.</summary>
-    Invisible = 64
+    Invisible = 64,
+    /// <summary>Invocation members run what they are given (handlers, signals, actions), which may do anything; the guard must allow it.</summary>
+    Invocation = 128,
+    /// <summary>ReadAccess members need read access to the model while they run.</summary>
+    ReadAccess = 256,
+    /// <summary>Reentrancy members may be entered again, through what they run, before they return.</summary>
+    Reentrancy = 512
   }
 
   /// <summary>
@@ -32,6 +38,13 @@ namespace JetBrains.Threading
   public sealed class GuardAttribute : Attribute
   {
     #region .ctor
+
+    /// <summary>
+    /// No particular guard state named: the member keeps the default, <see cref="Rgc.Guarded"/>.
+    /// </summary>
+    public GuardAttribute()
+    {
+    }
 
     public GuardAttribute(Rgc context)
     {

@@ -16,7 +16,9 @@ namespace JetBrains.UI.Application
     public enum HelpKind
     {
       Product,
-      Msdn
+      Msdn,
+      /// <summary>Help on a product action, the keyword being the action's id.</summary>
+      NamedAction
     }
     private readonly OneToListMap<HelpKind, IShowHelp> myShowHelps = new OneToListMap<HelpKind, IShowHelp>();
     readonly Util.Lazy.Lazy<OfflineHelp> myOfflineHelp;
