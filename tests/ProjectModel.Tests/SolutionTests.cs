@@ -9,6 +9,7 @@ using JetBrains.DataFlow;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.Impl;
 using JetBrains.ProjectModel.Model2.Assemblies.Interfaces;
+using JetBrains.ProjectModel.Transaction;
 using JetBrains.Util;
 using Xunit;
 using Xunit.Abstractions;
@@ -136,6 +137,139 @@ namespace ProjectModel.Tests
       Assert.Contains("  Program.cs [COMPILE]\n", text);
       Assert.Contains("  -> project Lib = ", text);
       Assert.Contains("  -> assembly System.Xml = ", text);
+    }
+    [Fact]
+    public void SolutionComponentsAreCreatedInTheSolutionContainerAndEndWithTheSolution()
+    {
+      var states = WithSolutionManager((manager, locks) =>
+      {
+        var solution = Open(manager, locks, "Two.sln");
+        var component = solution.GetComponent<TestSolutionComponent>();
+        var container = SolutionInstance.GetContainer(solution);
+        var before = new[] { ReferenceEquals(component.Solution, solution), ReferenceEquals(container.GetComponent<TestSolutionComponent>(), component), component.Lifetime.IsTerminated };
+        Close(manager, locks, solution);
+        return before.Concat(new[] { component.Lifetime.IsTerminated, manager.CurrentSolution == null }).ToArray();
+      });
+      Assert.Equal(new[] { true, true, false, true, true }, states);
+    }
+
+    /// <summary>
+    /// The command-line tools open a new, empty solution at a fresh .sln path under the write lock to get a container for
+    /// their solution components (dupFinder's OpenNewSolution); SolutionManagerImpl does this as CreateSolution.
+    /// </summary>
+    [Fact]
+    public void NewSolutionAtFreshPathGivesSolutionComponents()
+    {
+      var path = new FileSystemPath(Path.GetTempFileName() + ".sln");
+      var result = WithSolutionManager((manager, locks) =>
+      {
+        ISolution solution;
+        using (locks.UsingWriteLock())
+          solution = manager.CreateSolution(path);
+        try
+        {
+          var component = solution.GetComponent<TestSolutionComponent>();
+          return new object[] { ReferenceEquals(component.Solution, solution), solution.SolutionFilePath.FullPath, solution.GetTopLevelProjects().Count(p => p.ProjectKind == ProjectKind.REGULAR_PROJECT), path.ExistsFile };
+        }
+        finally
+        {
+          Close(manager, locks, solution);
+        }
+      });
+      Assert.Equal(new object[] { true, path.FullPath, 0, false }, result);
+    }
+
+    /// <summary>
+    /// A project file the .sln names but that is not on disk: no importer takes it, the solution logs "Could not convert
+    /// project" for it and opens with the other projects.
+    /// </summary>
+    [Fact]
+    public void MissingProjectFileIsLoggedAndTheRestOpens()
+    {
+      var log = new StringWriter();
+      string[] projects;
+      using (Logger.AppendListener(new TextWriterLogEventListener(log)))
+        projects = WithSolutionManager((manager, locks) =>
+        {
+          var solution = Open(manager, locks, "Missing.sln");
+          try
+          {
+            return solution.GetTopLevelProjects().Where(p => p.ProjectKind == ProjectKind.REGULAR_PROJECT).Select(p => p.Name).ToArray();
+          }
+          finally
+          {
+            Close(manager, locks, solution);
+          }
+        });
+      Assert.Equal(new[] { "Lib" }, projects);
+      Assert.Contains("Could not convert project " + DataPath("Gone/Gone.csproj").FullPath, log.ToString());
+    }
+
+    /// <summary>
+    /// A file added to an open project inside a project model batch (the Transaction namespace's batch change cookie) is
+    /// announced to the change manager's listeners as an ADDED change of the solution only when the batch ends.
+    /// </summary>
+    [Fact]
+    public void FileAddedInBatchIsAnnouncedWhenTheBatchEnds()
+    {
+      var seen = WithSolutionManager((manager, locks) =>
+      {
+        var solution = Open(manager, locks, "Two.sln");
+        var added = new List<string>();
+        var definition = Lifetimes.Define(EternalLifetime.Instance, "ChangeListener");
+        var file = DataPath("Lib/Util/Words.cs");
+        try
+        {
+          var changeManager = solution.GetComponent<ChangeManager>();
+          changeManager.Changed2.Advise(definition.Lifetime, args =>
+          {
+            var change = args.ChangeMap.GetChange<ProjectModelChange>(solution);
+            if (change != null)
+              change.Accept(new AddedFiles(added));
+          });
+          var lib = solution.GetTopLevelProjects().Single(p => p.Name == "Lib");
+          var util = (ProjectFolderImpl) lib.GetSubItem("Util");
+          File.WriteAllText(file.FullPath, "namespace Lib.Util { static class Words { } }");
+          int inBatch;
+          using (locks.UsingWriteLock())
+          {
+            using (new ProjectModelBatchChangeCookie(solution, SimpleTaskExecutor.Instance))
+            {
+              util.DoCreateFile(file);
+              inBatch = added.Count;
+            }
+          }
+          return inBatch + ":" + string.Join(",", added) + ":" + Describe(util, "");
+        }
+        catch (Exception e)
+        {
+          return e.ToString();
+        }
+        finally
+        {
+          definition.Terminate();
+          Close(manager, locks, solution);
+          File.Delete(file.FullPath);
+        }
+      });
+      Assert.Equal("0:Words.cs:Text.cs [COMPILE]\nWords.cs [UNKNOWN]\nWords.txt [EMBEDDED_RESOURCE]\n", seen);
+    }
+
+    private class AddedFiles : RecursiveProjectModelChangeDeltaVisitor
+    {
+      private readonly List<string> myNames;
+
+      public AddedFiles(List<string> names)
+      {
+        myNames = names;
+      }
+
+      public override void VisitItemDelta(ProjectItemChange change)
+      {
+        base.VisitItemDelta(change);
+        if (change.IsAdded && change.ProjectItem is IProjectFile)
+          myNames.Add(change.ProjectItem.Name);
+      }
     }
   }
 }
