@@ -44,11 +44,6 @@ namespace IDE.Tests
             var projectFile = solution.FindProjectItemsByLocation(location).OfType<IProjectFile>().Single();
             IDocument document = solution.GetComponent<DocumentManager>().GetOrCreateDocument(projectFile);
 
-            // The rules are a solution component of the IDE part (internal): made in the solution's container as it
-            // makes its components, with the solution's lifetime, document manager and the shell's data contexts.
-            Type rulesType = Type.GetType("JetBrains.IDE.IdePerSolutionDataRules, JetBrains.Platform.IDE", true);
-            FactoryComponentContainer.CreateInstance(lifetime.Lifetime, rulesType, solution.SolutionInstance.SolutionComponentContainer);
-
             var context = container.GetComponent<DataContexts>().CreateWithDataRules(lifetime.Lifetime,
               DataRules.AddRule("IdeDataRuleTests", JetBrains.DocumentModel.DataContext.DataConstants.DOCUMENT, document));
             Assert.Equal(new IProjectModelElement[] {projectFile},

@@ -72,7 +72,7 @@ namespace IDE.Tests
           {
             SolutionElement solution = manager.OpenExistingSolution(DataPath("Two.sln"));
             var projectFile = solution.FindProjectItemsByLocation(location).OfType<IProjectFile>().Single();
-            var cache = FactoryComponentContainer.CreateInstance<StackTracePathResolverCache>(lifetime.Lifetime, solution.SolutionInstance.SolutionComponentContainer);
+            var cache = solution.GetComponent<StackTracePathResolverCache>();
 
             var parser = new StackTraceParser(new StackTraceLexer(new StringBuffer(trace)));
             parser.Parse();

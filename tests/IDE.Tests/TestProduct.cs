@@ -10,7 +10,7 @@ using JetBrains.Threading;
 namespace IDE.Tests
 {
   /// <summary>
-  /// Starts an environment in the "Test" configuration with the test product (shell, document model, project model, document managers and these tests'
+  /// Starts an environment in the "Test" configuration with the test product (shell, UI, document model, text control, project model, document managers, IDE part and these tests'
   /// components) or the given one, as the command-line hosts do, and runs a function in the composed product's
   /// container; what it throws fails the test. With whilePending, the dispatcher then runs while it holds (at most
   /// a minute), so that actions queued behind the reentrancy guard run.
