@@ -15,8 +15,8 @@ using JetBrains.Util;
 
 namespace JetBrains.ProjectModel.Impl
 {
-  [ShellComponent(ProgramConfigurations.SYNELIO_BACKEND_AND_REMOTE)]
-  public class SolutionManagerImpl : SolutionManagerBase, IChangeProvider
+  [ShellComponent(ProgramConfigurations.SYNELIO_BACKEND_AND_REMOTE | ProgramConfigurations.COMMAND_LINE)]
+  public class SolutionManagerImpl : SolutionManagerBase, IChangeProvider, ISolutionManager
   {
     [NotNull] protected readonly ChangeManager myChangeManager;
 
@@ -160,6 +160,21 @@ namespace JetBrains.ProjectModel.Impl
         myChangeManager.RemoveDependency(this, solution);
 
       return closed;
+    }
+
+    ISolution ISolutionManager.OpenExistingSolution(FileSystemPath solutionFilePath)
+    {
+      return OpenExistingSolution(solutionFilePath);
+    }
+
+    ISolution ISolutionManager.OpenNewSolution(FileSystemPath solutionFilePath)
+    {
+      return CreateSolution(solutionFilePath);
+    }
+
+    public IEnumerable<ISolution> GetSolutions()
+    {
+      return CurrentSolution == null ? new ISolution[0] : new[] {CurrentSolution};
     }
 
     public IProject OpenExistingProject(SolutionElement solution, FileSystemPath projectFilePath)
