@@ -18,5 +18,10 @@ namespace JetBrains.Interop.WinApi
     /// The fdwInit flag of CreateDIBitmap: initialize the bitmap with the given bits.
     /// </summary>
     public const uint CBM_INIT = 0x04;
+
+    /// <summary>
+    /// The size in bytes of a VARIANT: 16 in a 32-bit process, 24 in a 64-bit one (its union holds two pointers there).
+    /// </summary>
+    public static readonly int SizeOfVariant = IntPtr.Size == 8 ? 24 : 16;
   }
 }
