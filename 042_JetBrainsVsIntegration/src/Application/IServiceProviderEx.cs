@@ -4,6 +4,7 @@ using System;
 using System.Runtime.InteropServices;
 using JetBrains.Annotations;
 using JetBrains.Util;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.OLE.Interop;
 using IServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
 
@@ -39,7 +40,7 @@ namespace JetBrains.VsIntegration.Application
 
       if (pInterface == IntPtr.Zero)
       {
-        var iidIUnknown = VsConstants.IID_IUnknown;
+        var iidIUnknown = VSConstants.IID_IUnknown;
         sp.QueryService(ref ssid, ref iidIUnknown, out pInterface);
       }
 

@@ -98,13 +98,13 @@ namespace JetBrains.VsIntegration.Application
 
             string commandName;
             
-            if ((commandid.Guid == VsConstants.GUID_VSStandardCommandSet97) && 
+            if ((commandid.Guid == VSConstants.GUID_VSStandardCommandSet97) && 
                 (commandid.ID == (int)VSConstants.VSStd97CmdID.Undo))
             {
                 myIsUndoInProgress = true;
                 commandName = "VS Undo command";
             }
-            else if ((commandid.Guid == VsConstants.GUID_VSStandardCommandSet97) &&
+            else if ((commandid.Guid == VSConstants.GUID_VSStandardCommandSet97) &&
                 (commandid.ID == (int)VSConstants.VSStd97CmdID.Redo))
             {
                 myIsRedoInProgress = true;

@@ -8,6 +8,9 @@ using JetBrains.Threading;
 using JetBrains.VsIntegration.Interop.Declarations;
 using Microsoft.VisualStudio.Shell.Interop;
 using IServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
+using DataFlowEx = JetBrains.Application.DataFlowEx;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
+using VsShell = JetBrains.VsIntegration.Interop.Declarations.VsShell;
 
 namespace JetBrains.VsIntegration.Application
 {

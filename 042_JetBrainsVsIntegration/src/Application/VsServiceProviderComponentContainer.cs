@@ -15,6 +15,7 @@ using Microsoft.VisualStudio.VSHelp80;
 using JetBrains.DataFlow;
 using IServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
 using ShimShell = JetBrains.VsIntegration.Interop.Shim.Shell;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 
 namespace JetBrains.VsIntegration.Application
 {
@@ -33,7 +34,7 @@ namespace JetBrains.VsIntegration.Application
             // The same name labels both the token and the collection, so a write without this
             // token fails with an identifiable message.
             var token = new StandardPreconditions.ReadonlyToken(string.Format("TypesInstantiator[{0}].Collection", typeof(TInterface).Name));
-            var retval = CollectionValidator.EnsureReadonly(new CollectionEvents<TInterface>(lifetime, string.Format("TypesInstantiator[{0}].Collection", typeof (TInterface).Name), new JetHashSet<TInterface>()), token);
+            var retval = CollectionValidator.EnsureReadonly(new CollectionEvents<TInterface>(lifetime, string.Format("TypesInstantiator[{0}].Collection", typeof (TInterface).Name), new JetHashSet<TInterface>(), true), token);
             // Adds and removes go through the token because the returned collection is read-only
             // to every other caller.
             thіs.View(lifetime, value => retval.Add(value, token), value => retval.Remove(value, token));
@@ -399,7 +400,7 @@ namespace JetBrains.VsIntegration.Application
                     var descriptorWithGuid = new DeferredComponentDescriptorWithLazyFlag(new[] { typeInterface }, FCreateInstance);
                     // Resolve runs eagerly here so a faulty descriptor fails now and is logged,
                     // instead of reaching the map.
-                    descriptorWithGuid.Resolve();
+                    ((IComponentDescriptor) descriptorWithGuid).Resolve();
                     // Dictionary.Add throws on a duplicate type, so the first registration wins
                     // and later ones become logged nulls.
                     myMapDescriptors.Add(typeInterface, descriptorWithGuid);

@@ -1,5 +1,5 @@
 using JetBrains.UI.Application;
-using JetBrains.UI.Application.HelpSystem;
+using static JetBrains.UI.Application.HelpSystem;
 using JetBrains.Util;
 using JetBrains.Util.Lazy;
 using Microsoft.VisualStudio.VSHelp80;
@@ -25,7 +25,7 @@ namespace JetBrains.VsIntegration.Application
 
     HelpKind[] IShowHelp.SupportedKinds
     {
-      get { return new[] { HelpKind.F1 }; }
+      get { return new[] { HelpKind.Msdn }; }
     }
 
     /// <summary>

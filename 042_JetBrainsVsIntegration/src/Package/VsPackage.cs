@@ -154,7 +154,7 @@ namespace JetBrains.VsIntegration.Package
         // and the shell uses hwndDlg as given.
         pPage->dwFlags = 0x80; // PSP_USECALLBACK
         pPage->hwndDlg = hwndSource.Handle;
-        pPage->HINSTANCE = 0;
+        pPage->HINSTANCE = IntPtr.Zero;
         pPage->dwTemplateSize = 0;
         pPage->pTemplate = IntPtr.Zero;
         pPage->pfnDlgProc = IntPtr.Zero;
@@ -301,7 +301,7 @@ namespace JetBrains.VsIntegration.Package
       handlers.QueryStatusHandlers.AddRemove.Advise_Remove(lifetime, args => myQueryStatusHandlers.Remove(args.Value));
     }
 
-    public static readonly Guid GeneralOptionPageGuid = new Guid(0x88fe5de9, 0x8c15, 0x44df, new byte[] {0x8b, 0x49, 0x66, 0x6c, 0xde, 0x58, 0x30, 0x12});
+    public static readonly Guid GeneralOptionPageGuid = new Guid(0x88fe5de9, 0x8c15, 0x44df, 0x8b, 0x49, 0x66, 0x6c, 0xde, 0x58, 0x30, 0x12);
 
     public static readonly string GeneralOptionPageName = "General";
 

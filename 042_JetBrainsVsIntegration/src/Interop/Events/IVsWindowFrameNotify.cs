@@ -7,6 +7,7 @@ using JetBrains.Annotations;
 using JetBrains.DataFlow;
 using JetBrains.Util;
 using JetBrains.VsIntegration.Interop.Declarations.VsShell;
+using FRAMESHOW2 = Microsoft.VisualStudio.Shell.Interop.__FRAMESHOW2;
 
 namespace JetBrains.VsIntegration.Interop.Events
 {

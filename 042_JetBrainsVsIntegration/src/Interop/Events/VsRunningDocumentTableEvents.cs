@@ -1,7 +1,7 @@
 using System;
 using JetBrains.Application;
 using JetBrains.DataFlow;
-using JetBrains.VsIntegration.Interop.Extensions;
+using JetBrains.VsIntegration.Interop.Extension;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
 using JetBrains.VsIntegration.ProjectModel;
@@ -161,13 +161,13 @@ namespace JetBrains.VsIntegration.Interop.Events
         return VSConstants.S_OK;
       }
 
-      [Guard(Rgc.Reentrancy)]
+      [Guard(Rgc.Any)]
       int IVsRunningDocTableEvents2.OnAfterAttributeChange(uint docCookie, uint grfAttribs1)
       {
         return VSConstants.S_OK;
       }
 
-      [Guard(Rgc.Reentrancy)]
+      [Guard(Rgc.Any)]
       int IVsRunningDocTableEvents3.OnAfterAttributeChange(uint docCookie, uint grfAttribs1)
       {
         return VSConstants.S_OK;
@@ -177,7 +177,7 @@ namespace JetBrains.VsIntegration.Interop.Events
       /// Old and new hierarchies may be null; a hierarchy item is only built when a hierarchy is
       /// present, so HierOld or HierNew can be null while the item id is dropped.
       /// </summary>
-      [Guard(Rgc.Reentrancy)]
+      [Guard(Rgc.Any)]
       int IVsRunningDocTableEvents2.OnAfterAttributeChangeEx(
         uint docCookie,
         uint grfAttribs,
@@ -212,7 +212,7 @@ namespace JetBrains.VsIntegration.Interop.Events
       /// Same body as the IVsRunningDocTableEvents2 version; the signal gets the same args
       /// whichever version the host calls.
       /// </summary>
-      [Guard(Rgc.Reentrancy)]
+      [Guard(Rgc.Any)]
       int IVsRunningDocTableEvents3.OnAfterAttributeChangeEx(
         uint docCookie,
         uint grfAttribs,
@@ -258,7 +258,7 @@ namespace JetBrains.VsIntegration.Interop.Events
         return VSConstants.S_OK;
       }
 
-      [Guard(Rgc.Reentrancy)]
+      [Guard(Rgc.Any)]
       int IVsRunningDocTableEvents2.OnAfterDocumentWindowHide(uint docCookie, Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame pFrame1)
       {
         try
@@ -273,7 +273,7 @@ namespace JetBrains.VsIntegration.Interop.Events
         return VSConstants.S_OK;
       }
 
-      [Guard(Rgc.Reentrancy)]
+      [Guard(Rgc.Any)]
       int IVsRunningDocTableEvents3.OnAfterDocumentWindowHide(uint docCookie, Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame pFrame1)
       {
         try
@@ -306,7 +306,7 @@ namespace JetBrains.VsIntegration.Interop.Events
         return VSConstants.S_OK;
       }
 
-      [Guard(Rgc.Reentrancy)]
+      [Guard(Rgc.Any)]
       int IVsRunningDocTableEvents2.OnAfterFirstDocumentLock(uint docCookie, uint dwRDTLockType1,
         uint dwReadLocksRemaining, uint dwEditLocksRemaining)
       {
@@ -322,7 +322,7 @@ namespace JetBrains.VsIntegration.Interop.Events
         return VSConstants.S_OK;
       }
 
-      [Guard(Rgc.Reentrancy)]
+      [Guard(Rgc.Any)]
       int IVsRunningDocTableEvents3.OnAfterFirstDocumentLock(uint docCookie, uint dwRDTLockType1,
         uint dwReadLocksRemaining, uint dwEditLocksRemaining)
       {
@@ -352,7 +352,7 @@ namespace JetBrains.VsIntegration.Interop.Events
         return VSConstants.S_OK;
       }
 
-      [Guard(Rgc.Reentrancy)]
+      [Guard(Rgc.Any)]
       int IVsRunningDocTableEvents2.OnAfterSave(uint docCookie)
       {
         try
@@ -367,7 +367,7 @@ namespace JetBrains.VsIntegration.Interop.Events
         return VSConstants.S_OK;
       }
 
-      [Guard(Rgc.Reentrancy)]
+      [Guard(Rgc.Any)]
       int IVsRunningDocTableEvents3.OnAfterSave(uint docCookie)
       {
         try
@@ -402,7 +402,7 @@ namespace JetBrains.VsIntegration.Interop.Events
         return VSConstants.S_OK;
       }
 
-      [Guard(Rgc.Reentrancy)]
+      [Guard(Rgc.Any)]
       int IVsRunningDocTableEvents2.OnBeforeDocumentWindowShow(uint docCookie, int fFirstShow,
         Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame pFrame)
       {
@@ -419,7 +419,7 @@ namespace JetBrains.VsIntegration.Interop.Events
         return VSConstants.S_OK;
       }
 
-      [Guard(Rgc.Reentrancy)]
+      [Guard(Rgc.Any)]
       int IVsRunningDocTableEvents3.OnBeforeDocumentWindowShow(uint docCookie, int fFirstShow,
         Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame pFrame)
       {
@@ -455,7 +455,7 @@ namespace JetBrains.VsIntegration.Interop.Events
         return VSConstants.S_OK;
       }
 
-      [Guard(Rgc.Reentrancy)]
+      [Guard(Rgc.Any)]
       int IVsRunningDocTableEvents2.OnBeforeLastDocumentUnlock(uint docCookie,
         uint dwRDTLockType1, uint dwReadLocksRemaining, uint dwEditLocksRemaining)
       {
@@ -471,7 +471,7 @@ namespace JetBrains.VsIntegration.Interop.Events
         return VSConstants.S_OK;
       }
 
-      [Guard(Rgc.Reentrancy)]
+      [Guard(Rgc.Any)]
       int IVsRunningDocTableEvents3.OnBeforeLastDocumentUnlock(uint docCookie,
         uint dwRDTLockType1, uint dwReadLocksRemaining, uint dwEditLocksRemaining)
       {
@@ -491,7 +491,7 @@ namespace JetBrains.VsIntegration.Interop.Events
       /// Only IVsRunningDocTableEvents3 defines OnBeforeSave, so BeforeSave never fires from a host
       /// that calls only the older interfaces.
       /// </summary>
-      [Guard(Rgc.Reentrancy)]
+      [Guard(Rgc.Any)]
       int IVsRunningDocTableEvents3.OnBeforeSave(uint docCookie)
       {
         try

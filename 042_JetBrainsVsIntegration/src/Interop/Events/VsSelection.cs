@@ -18,6 +18,7 @@ using JetBrains.VsIntegration.Interop.Declarations.VsShell;
 using JetBrains.VsIntegration.Interop.Shim.TextManager;
 using JetBrains.VsIntegration.Whidbey.Interop;
 using JetBrains.Interop.WinApi;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using IVsTextView = JetBrains.VsIntegration.Interop.Shim.TextManager.IVsTextView;
 using IVsWindowFrame = JetBrains.VsIntegration.Interop.Shim.Shell.IVsWindowFrame;
 using IVsMonitorSelection = JetBrains.VsIntegration.Interop.Shim.Shell.IVsMonitorSelection;
@@ -197,7 +198,7 @@ namespace JetBrains.VsIntegration.Interop.Events
       /// Only the new hierarchy, item and multi-select are turned into a list; the old side and
       /// both selection containers are ignored.
       /// </summary>
-      int IVsSelectionEvents.OnSelectionChanged(IVsHierarchy pHierOld, uint itemidOld, IVsMultiItemSelect pMISOld, ISelectionContainer pSCOld, IVsHierarchy pHierNew, uint itemidNew, IVsMultiItemSelect pMISNew, ISelectionContainer pSCNew)
+      int IVsSelectionEvents.OnSelectionChanged(IVsHierarchy pHierOld, uint itemidOld, Microsoft.VisualStudio.Shell.Interop.IVsMultiItemSelect pMISOld, ISelectionContainer pSCOld, IVsHierarchy pHierNew, uint itemidNew, Microsoft.VisualStudio.Shell.Interop.IVsMultiItemSelect pMISNew, ISelectionContainer pSCNew)
       {
         try
         {
@@ -279,7 +280,7 @@ namespace JetBrains.VsIntegration.Interop.Events
       // first because Selection is changed while the set is being walked.
       Action action = () =>
                              {
-                               JetHashSet<VsHierarchyItem> selection = vsMonitorSelection.GetCurrentSelection(vsSolution).ToHashSet();
+                               JetHashSet<VsHierarchyItem> selection = EnumerableExJet.ToHashSet(vsMonitorSelection.GetCurrentSelection(vsSolution));
                                Selection.Except(selection).ToList().ForEach(item => Selection.Remove(item, myReadonly));
                                selection.Except(Selection).ToList().ForEach(item => Selection.Add(item, myReadonly));
                              };

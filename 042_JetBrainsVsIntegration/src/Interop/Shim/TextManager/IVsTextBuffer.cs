@@ -149,7 +149,7 @@ namespace JetBrains.VsIntegration.Interop.Shim.TextManager {
         }
         // Reports a non-S_OK result that ended the loop early. If the loop ran to the count, the
         // last result was S_OK.
-        HResultHelpers.Assert( unexpected_hr, ex => {} );        
+        HResultHelpers.Assert( unexpected_hr );        
       } finally {
         if ( Marshal.IsComObject( en ) )
           Marshal.ReleaseComObject( en );
