@@ -3,6 +3,7 @@ using JetBrains.Application.Env;
 using JetBrains.CommandLine.Common;
 using JetBrains.DataFlow;
 using JetBrains.Util;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 
 namespace JetBrains.CommandLine.DupFinder
 {
@@ -13,12 +14,12 @@ namespace JetBrains.CommandLine.DupFinder
   [EnvironmentComponent(Sharing.Product)]
   public class DupFinderCanBeStartedComponent : IProductCanBeStarted
   {
-    private readonly IProperty<bool> myCanBeStarted;
+    private readonly IProperty<ProductCanBeStartedVerdict> myCanBeStarted;
 
     public DupFinderCanBeStartedComponent(Lifetime lifetime)
     {
-      myCanBeStarted = new Property<bool>(lifetime, "DupFinderCanBeStarted",
-        ConfiguraionUtils.IsRunningUnderSyneLio || ConfiguraionUtils.IsRunningUnderFuncTest).EnsureReadonly(new StandardPreconditions.ReadonlyToken("DupFinderCanBeStarted.Readonly"));
+      myCanBeStarted = new Property<ProductCanBeStartedVerdict>(lifetime, "DupFinderCanBeStarted",
+        ConfiguraionUtils.IsRunningUnderSyneLio || ConfiguraionUtils.IsRunningUnderFuncTest ? ProductCanBeStartedVerdict.Affirmative() : ProductCanBeStartedVerdict.NegativePermanentGraceful("Runs only under SyneLio or a functional test.")).EnsureReadonly(new StandardPreconditions.ReadonlyToken("DupFinderCanBeStarted.Readonly"));
     }
 
     public double Priority
@@ -26,7 +27,7 @@ namespace JetBrains.CommandLine.DupFinder
       get { return ProductCanBeStartedPriorityThresholds.Licensing; }
     }
 
-    public IProperty<bool> CreateCanBeStarted(Lifetime lifetime)
+    public IProperty<ProductCanBeStartedVerdict> CreateCanBeStarted(Lifetime lifetime)
     {
       return myCanBeStarted;
     }

@@ -115,7 +115,7 @@ namespace JetBrains.CommandLine.DupFinder
           {
             IncludePatterns = mySettings.IncludeFiles,
             ExcludePatterns = mySettings.ExcludeFiles
-          }.FindFiles(curDir);
+          }.FindFiles(curDir, false);
       myLogger.Debug("Matched files:");
       foundFiles.ForEach(x => myLogger.Debug("  {0}", x.FullPath));
       if (foundFiles.IsEmpty)
@@ -152,7 +152,7 @@ namespace JetBrains.CommandLine.DupFinder
             {
               IncludePatterns = sources.Select(x => x.FullPath).ToList(),
               ExcludePatterns = mySettings.ExcludeFiles
-            }.FindFiles(basePath);
+            }.FindFiles(basePath, false);
       }
 
       myLogger.Debug("Expanded {0} to:", path);

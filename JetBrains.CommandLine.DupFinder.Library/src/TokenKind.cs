@@ -1,0 +1,10 @@
+namespace JetBrains.CommandLine.DupFinder.Library
+{
+  public enum TokenKind
+  {
+    Identifier,
+    Keyword,
+    Literal,
+    Punctuation
+  }
+}
