@@ -133,7 +133,7 @@ namespace JetBrains.CommandLine.InspectCode
     {
       myLogger.Info("Opening solution {0}", solutionFilePath);
       ISolution solution = null;
-      ExecuteWithWriteLock("IncpectCode.OpenSolution", delegate { solution = mySolutionManager.OpenExistingSolution(solutionFilePath, SimpleTaskExecutor.Instance); });
+      ExecuteWithWriteLock("IncpectCode.OpenSolution", delegate { solution = mySolutionManager.OpenExistingSolution(solutionFilePath); });
       myLogger.Debug("Solution {0} opened", solutionFilePath);
       return solution;
     }
@@ -172,12 +172,12 @@ namespace JetBrains.CommandLine.InspectCode
         {
           // Names without "*" are exact lookups; names with it are wildcard patterns. A project
           // that matches both is stored once because the result is a set.
-          var projectNames = specificProjects.Where(projectName => !projectName.Contains(PROJECT_NAME_WILDCARD_CHAR)).ToHashSet();
-          var projectNameWildCards = specificProjects.Where(projectName => projectName.Contains(PROJECT_NAME_WILDCARD_CHAR)).ToHashSet();
+          var projectNames = EnumerableExJet.ToHashSet(specificProjects.Where(projectName => !projectName.Contains(PROJECT_NAME_WILDCARD_CHAR)));
+          var projectNameWildCards = EnumerableExJet.ToHashSet(specificProjects.Where(projectName => projectName.Contains(PROJECT_NAME_WILDCARD_CHAR)));
 
           foreach (var projectName in projectNames)
           {
-            var project = solution.GetProject(projectName);
+            var project = solution.GetProjectByName(projectName);
             // A missing exact name only gives a warning; the run carries on with the rest.
             if (project == null)
               myLogger.Warn("Can't find project by name {0}", projectName);

@@ -19,7 +19,7 @@ namespace JetBrains.CommandLine.InspectCode
     {
       // The value is fixed once here; the readonly token keeps others from changing it afterwards.
       myCanBeStarted = new Property<bool>(lifetime, "InspectCodeCanBeStarted",
-        ConfiguraionUtils.IsRunningUnderSyneLio || ConfiguraionUtils.IsRunningUnderFuncTest).EnsureReadonly(new StandardPreconditions.ReadonlyToken("InspectCodeCanBeStarted.Readonly"));
+        ConfiguraionUtils.IsRunningUnderSyneLio || ConfiguraionUtils.IsRunningUnderFuncTest).EnsureReadonly(new DataFlow.StandardPreconditions.ReadonlyToken("InspectCodeCanBeStarted.Readonly"));
     }
 
     /// <summary>
@@ -27,9 +27,9 @@ namespace JetBrains.CommandLine.InspectCode
     /// </summary>
     public double Priority { get { return ProductCanBeStartedPriorityThresholds.Licensing; } }
 
-    public IProperty<bool> CreateCanBeStarted(Lifetime lifetime)
+    public IProperty<ProductCanBeStartedVerdict> CreateCanBeStarted(Lifetime lifetime)
     {
-      return myCanBeStarted;
+      return myCanBeStarted.Select(lifetime, "InspectCodeCanBeStarted", canBeStarted => canBeStarted ? ProductCanBeStartedVerdict.Affirmative() : ProductCanBeStartedVerdict.NegativePermanentGraceful("InspectCode may only run under SyneLio or a functional test."));
     }
   }
 }

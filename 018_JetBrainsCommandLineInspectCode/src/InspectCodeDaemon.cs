@@ -29,7 +29,7 @@ namespace JetBrains.CommandLine.InspectCode
       myDaemonProcessKind = daemonProcessKind;
       myIssueConsumer = issueConsumer;
 
-      mySettingsStore = Shell.Instance.GetComponent<SettingsStore>();
+      mySettingsStore = PlatformObsoleteStatics.Instance.GetComponent<SettingsStore>();
       mySolutionAnalysisManager = SolutionAnalysisManager.GetInstance(Solution);
     }
 

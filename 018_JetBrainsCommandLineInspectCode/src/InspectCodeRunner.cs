@@ -177,7 +177,7 @@ namespace JetBrains.CommandLine.InspectCode
 			myLogger.Debug("Waiting for inspections execution to complete");
 			// This pumps the dispatcher with no timeout until the thread stops, so that work the
 			// inspections marshal to this thread can still run.
-			JetDispatcher.Run(() => !runInspectionThread.IsShutDown, TimeSpan.MaxValue, throwIfNotShutdown: true);
+			JetDispatcher.Run(() => !runInspectionThread.IsShutDown, TimeSpan.MaxValue, bThrowOnTimeout: true);
 			myLogger.Debug("Inspections execution completed");
 
 			return issues;
@@ -211,12 +211,12 @@ namespace JetBrains.CommandLine.InspectCode
 			{
 				// The empty write-lock block only takes and releases the write lock, so any
 				// pending write has finished before reading starts.
-				using (WriteLockCookie.Create())
+				using (myShellLocks.UsingWriteLock())
 				{
 				}
 				myDaemon.InterruptFlag = false;
 
-				using (ReadLockCookie.Create())
+				using (myShellLocks.UsingReadLock())
 				{
 					// The step count must match the sub-progress calls below: 3 with the two
 					// global steps, 2 without them.

@@ -26,12 +26,12 @@ namespace JetBrains.CommandLine.InspectCode.Settings
         lifetime, 
         "InspectCode custom settings profile", 
         GetPath(lifetime, settings), 
-        isReadOnly: false,
-        mountPointPriority: SettingsStorageMountPointPriorityClasses.TemporaryOverrideWriteOperations, 
+        isWritable: true,
+        priority: SettingsStorageMountPointPriorityClasses.TemporaryOverrideWriteOperations, 
         isAvailable: isAvailable, 
-        savingEmptyContent: SavingEmptyContent.KeepFile, 
+        whenNoContent: SavingEmptyContent.KeepFile, 
         threading: threading, 
-        fileTracker: filetracker, 
+        filetracker: filetracker, 
         behavior: behavior)
     {
     }
