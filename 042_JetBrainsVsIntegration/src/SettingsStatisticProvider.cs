@@ -13,7 +13,6 @@ using JetBrains.Application.Settings.Storage.DefaultFileStorages;
 using JetBrains.Application.Settings.Store.Implementation;
 using JetBrains.Application.Settings.UserInterface;
 using JetBrains.ProjectModel;
-using JetBrains.ProjectModel.Settings.Interfaces;
 using JetBrains.ProjectModel.Settings.Store;
 using JetBrains.Threading;
 using JetBrains.Util;

@@ -6,7 +6,6 @@ using JetBrains.DocumentModel;
 using JetBrains.DocumentModel.Impl;
 using JetBrains.DocumentModel.impl;
 using JetBrains.DocumentModel.Transactions;
-using JetBrains.DocumentModel.Transactions.impl;
 using JetBrains.Util;
 using Microsoft.VisualStudio.Shell.Interop;
 

@@ -6,7 +6,6 @@ using JetBrains.DocumentModel.Impl;
 using JetBrains.Threading;
 using JetBrains.Util;
 using JetBrains.Util.Concurrency;
-using JetBrains.Util.NetFX;
 
 namespace JetBrains.VsIntegration.DocumentModel
 {

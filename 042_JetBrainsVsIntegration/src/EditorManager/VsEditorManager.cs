@@ -17,7 +17,6 @@ using JetBrains.VsIntegration.Interop.Declarations.VsShell;
 using JetBrains.VsIntegration.Interop.Shim.Shell;
 using JetBrains.VsIntegration.ProjectModel;
 using JetBrains.VsIntegration.resources;
-using JetBrains.VsIntegration.Util;
 using JetBrains.VsIntegration.WindowManagement;
 using JetBrains.Interop.WinApi;
 using JetBrains.Util.Special;
@@ -240,7 +239,7 @@ namespace JetBrains.VsIntegration.EditorManager
 
     protected virtual bool OpenInProvisionTab(TabOptions tabOptions)
     {
-      return tabOptions == TabOptions.PreviewTab;
+      return tabOptions == TabOptions.ProvisionTab;
     }
 
     private void CreateTextControlForFile_OnException([NotNull] Exception ex,[NotNull] FileSystemPath filename)
@@ -329,7 +328,7 @@ namespace JetBrains.VsIntegration.EditorManager
     /// Not guarded by ReSharper Barriers. Corresponding locks must be taken during the operation.
     /// </para>
     /// </remarks>
-    [GuardAttribute(Rgc.MainMutableModel)]
+    [GuardAttribute(Rgc.Guarded)]
     public override ITextControl OpenFile([NotNull] FileSystemPath fileName, bool activate, TabOptions tabOptions)
     {
       if (fileName == null) throw new ArgumentNullException("fileName");
@@ -352,8 +351,8 @@ namespace JetBrains.VsIntegration.EditorManager
     /// <param name="projectFile">The file to be opened.</param>
     /// <param name="activate">Whether the file should be activated after opening.</param>
     [CanBeNull]
-    [GuardAttribute(Rgc.MainMutableModel)]
-    public override ITextControl OpenProjectFile([NotNull] IProjectFile projectFile, bool activate, TabOptions tabOptions = TabOptions.PermanentTab)
+    [GuardAttribute(Rgc.Guarded)]
+    public override ITextControl OpenProjectFile([NotNull] IProjectFile projectFile, bool activate, TabOptions tabOptions = TabOptions.NormalTab)
     {
       return OpenProjectFile(projectFile, activate, FileView.TextView, tabOptions);
     }
@@ -366,8 +365,8 @@ namespace JetBrains.VsIntegration.EditorManager
     /// If the subitem (or the TextView subitem) is missing, the given file (or its physical file) is opened using NS interfaces.
     /// </para>
     /// </remarks>
-    [GuardAttribute(Rgc.MainMutableModel)]
-    public override ITextControl OpenProjectFile([NotNull] IProjectFile projectFile, bool activate, FileView fileViewPrimary, TabOptions tabOptions = TabOptions.PermanentTab)
+    [GuardAttribute(Rgc.Guarded)]
+    public override ITextControl OpenProjectFile([NotNull] IProjectFile projectFile, bool activate, FileView fileViewPrimary, TabOptions tabOptions = TabOptions.NormalTab)
     {
       if (projectFile == null) throw new ArgumentNullException("projectFile");
 
@@ -375,7 +374,7 @@ namespace JetBrains.VsIntegration.EditorManager
       // tabOptions was given.
       if (projectFile.GetProperties().IsHidden)
       {
-        return OpenFile(projectFile.Location, activate, TabOptions.PreviewTab);
+        return OpenFile(projectFile.Location, activate, TabOptions.ProvisionTab);
       }
 
       Func<ITextControl> doOnOpen = () =>

@@ -7,7 +7,6 @@ using JetBrains.DocumentModel;
 using JetBrains.IDE;
 using JetBrains.TextControl;
 using JetBrains.UI.Application;
-using JetBrains.UI.Application.Api;
 using JetBrains.UI.CrossFramework;
 using JetBrains.UI.Icons;
 using JetBrains.UI.PersistableDocument;
@@ -18,7 +17,6 @@ using Microsoft.VisualStudio.Shell.Interop;
 using JetBrains.Interop.WinApi;
 using JetBrains.VsIntegration.CodeEditorEmbedding;
 using JetBrains.VsIntegration.WindowManagement;
-using JetBrains.DocumentModel.Util;
 using JetBrains.VsIntegration.ProjectModel;
 using JetBrains.VsIntegration.DocumentModel;
 

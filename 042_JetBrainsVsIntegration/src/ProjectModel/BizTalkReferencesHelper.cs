@@ -7,7 +7,6 @@ using JetBrains.Metadata.Utils;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.Update;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 using Microsoft.Win32;
 
 namespace JetBrains.VsIntegration.ProjectModel

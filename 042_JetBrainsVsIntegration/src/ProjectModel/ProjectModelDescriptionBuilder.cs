@@ -16,13 +16,11 @@ using JetBrains.ProjectModel.Update;
 using JetBrains.Util;
 using JetBrains.VsIntegration.Application;
 using JetBrains.VsIntegration.Interop.Declarations;
-using JetBrains.VsIntegration.ProjectModel.ProjectProperties;
 using JetBrains.VsIntegration.Interop;
 using Microsoft.VisualStudio.Shell.Interop;
 using JetBrains.VsIntegration.ActionManagement;
-using JetBrains.VsIntegration.ActionSystem.ActionsRevised.ActionManagers;
-using JetBrains.VsIntegration.FileSystems;
 using Project = EnvDTE.Project;
+using PlatformID = JetBrains.ProjectModel.PlatformID;
 
 namespace JetBrains.VsIntegration.ProjectModel
 {

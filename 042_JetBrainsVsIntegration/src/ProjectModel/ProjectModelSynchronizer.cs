@@ -8,7 +8,6 @@ using JetBrains.Application;
 using JetBrains.Application.Progress;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.Store.Implementation;
-using JetBrains.ComponentModel;
 using JetBrains.DataFlow;
 using JetBrains.Interop.WinApi;
 using JetBrains.ProjectModel;

@@ -6,12 +6,9 @@ using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.Build;
 using JetBrains.ProjectModel.impl;
 using JetBrains.ProjectModel.model2.Assemblies.Interfaces;
-using JetBrains.ProjectModel.Special;
 using JetBrains.Util;
 using JetBrains.Util.Extension;
-using JetBrains.Util.Logging;
 using Microsoft.Build.Framework;
-using Microsoft.Build.Utilities;
 
 namespace JetBrains.VsIntegration.ProjectModel
 {

@@ -16,7 +16,7 @@ namespace JetBrains.VsIntegration.ProjectModel
     /// something other than S_OK after the assertion.
     /// </summary>
     [CanBeNull]
-    [Guard(Rgc.Safe)]
+    [Guard(Rgc.Invariant)]
     public static IVsHierarchy TryGetNextHierarchy([NotNull] this IEnumHierarchies enumHier)
     {
       if (enumHier == null) throw new ArgumentNullException("enumHier");
@@ -35,7 +35,7 @@ namespace JetBrains.VsIntegration.ProjectModel
     /// called. The one-element buffer is reused for every item.
     /// </summary>
     [NotNull]
-    [Guard(Rgc.Safe)]
+    [Guard(Rgc.Invariant)]
     public static IEnumerable<IVsHierarchy> Enumerate([NotNull] this IEnumHierarchies enumHier)
     {
       if (enumHier == null) throw new ArgumentNullException("enumHier");

@@ -18,7 +18,7 @@ namespace JetBrains.VsIntegration.ProjectModel
     private readonly ProjectModelSynchronizer myProjectModelSynchronizer;
 
     public VsEnsureWritableToEditorSync(Lifetime lifetime, IEnsureWritableHandler handler,
-                                        DocumentSettings documentSettings, EditorManager editorManager,
+                                        DocumentSettings documentSettings, JetBrains.IDE.EditorManager editorManager,
                                         ProjectModelSynchronizer projectModelSynchronizer,
                                         IShellLocks locks, ISolution solution)
       : base(lifetime, handler, documentSettings, editorManager, locks, solution)

@@ -9,7 +9,7 @@ namespace JetBrains.VsIntegration.ProjectModel {
   /// Registers one registry value per VSRegisterExtenderAttribute on the assembly, in the hive of
   /// the Visual Studio instance being installed into.
   /// </summary>
-  [AssemblyAttributeInstaller(typeof(VSRegisterExtenderAttribute), InstallerVsVersionAffinity.AvailableInAll)]
+  [AssemblyAttributeInstaller(typeof(VSRegisterExtenderAttribute), InstallerVsVersionAffinity.Specific)]
   public sealed class VsExtenderInstaller : IAssemblyAttributeInstaller<VSRegisterExtenderAttribute> {
     public const string RegExtenderSuffix = "Extenders";
 

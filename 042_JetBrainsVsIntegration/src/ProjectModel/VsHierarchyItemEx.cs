@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using JetBrains.Annotations;
-using JetBrains.ReSharper.Shell.Interop;
 using JetBrains.Util;
 using JetBrains.VsIntegration.Interop;
 using JetBrains.VsIntegration.Interop.Declarations;
+using JetBrains.VsIntegration.Interop.Declarations.VsShell;
 using Microsoft.VisualStudio.Shell.Interop;
 using ErrorHandler=Microsoft.VisualStudio.ErrorHandler;
 

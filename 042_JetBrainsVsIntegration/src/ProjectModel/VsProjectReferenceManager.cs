@@ -14,7 +14,6 @@ namespace JetBrains.VsIntegration.ProjectModel
   using JetBrains.ProjectModel.Update;
   using JetBrains.Util;
   using JetBrains.VsIntegration.Application;
-  using JetBrains.VsIntegration.ProjectDocuments;
 
   [VsProjectReferenceManagerFactory]
   class WebsiteReferenceManagerFactory : IVsProjectReferenceManagerFactory

@@ -4,7 +4,6 @@ using JetBrains.Util;
 using JetBrains.Application.Install;
 using JetBrains.Application.Install.InstallationData;
 using JetBrains.VsIntegration.Application;
-using JetBrains.VsIntegration.Interop.Implementation;
 
 namespace JetBrains.VsIntegration.ProjectModel
 {
@@ -64,7 +63,7 @@ namespace JetBrains.VsIntegration.ProjectModel
   /// <summary>
   /// Runs for each VSRegisterObject attribute on the assembly, and only for one exact host version.
   /// </summary>
-  [AssemblyAttributeInstaller(typeof (VSRegisterObjectAttribute), InstallerVsVersionAffinity.MatchVS2010Exactly)]
+  [AssemblyAttributeInstaller(typeof (VSRegisterObjectAttribute), InstallerVsVersionAffinity.Specific)]
   public sealed class VsRegisterObjectInstaller : IAssemblyAttributeInstaller<VSRegisterObjectAttribute>
   {
     public const string RegExtenderSuffix = "CLSID";

@@ -1,5 +1,4 @@
 using JetBrains.Util;
-using JetBrains.Util.Util;
 using JetBrains.ProjectModel;
 using System.ComponentModel;
 using System;

@@ -13,7 +13,7 @@ namespace JetBrains.VsIntegration.EditorManager.Install
     /// Registers the editor factory under &lt;VS registry path&gt;\Editors\{factory guid}, in the
     /// local-machine hive.
     /// </summary>
-    [AssemblyAttributeInstaller(typeof(InstallVsEditorFactoryAttribute), InstallerVsVersionAffinity.New)]
+    [AssemblyAttributeInstaller(typeof(InstallVsEditorFactoryAttribute), InstallerVsVersionAffinity.Specific)]
     public class VsEditorFactoryInstaller : IAssemblyAttributeInstaller<InstallVsEditorFactoryAttribute>
     {
         private const string EditorRegistryPath = @"Editors";

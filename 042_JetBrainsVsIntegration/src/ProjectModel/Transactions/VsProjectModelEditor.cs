@@ -8,7 +8,6 @@ using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.Caches;
 using JetBrains.ProjectModel.Model2.Assemblies.Impl;
 using JetBrains.ProjectModel.Model2.Assemblies.Interfaces;
-using JetBrains.ProjectModel.Model2.Assemblies.Resolve;
 using JetBrains.ProjectModel.Model2.Transaction.Actions;
 using JetBrains.ProjectModel.References.Impl;
 using JetBrains.ProjectModel.Update;

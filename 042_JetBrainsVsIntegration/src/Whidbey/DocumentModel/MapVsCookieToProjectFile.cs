@@ -4,7 +4,6 @@ using JetBrains.Annotations;
 using JetBrains.DataFlow;
 using JetBrains.IDE;
 using JetBrains.DocumentManagers.impl;
-using JetBrains.Metadata.Extensions;
 using JetBrains.ProjectModel;
 using JetBrains.Util;
 using JetBrains.VsIntegration.Interop;

@@ -1,6 +1,7 @@
 using System;
 using JetBrains.Application;
 using JetBrains.DataFlow;
+using JetBrains.DocumentManagers;
 using JetBrains.DocumentManagers.impl;
 using JetBrains.DocumentModel;
 using JetBrains.DocumentModel.Impl;
@@ -22,12 +23,12 @@ namespace JetBrains.VsIntegration.Whidbey.DocumentModel
   {
     private readonly MapVsCookieToProjectFile myMapVsCookieToProjectFile;
 
-    private readonly Interop.Shim.Shell.IVsRunningDocumentTable myRdt;
+    private readonly VsIntegration.Interop.Shim.Shell.IVsRunningDocumentTable myRdt;
 
     private readonly VsDocumentManagerSynchronization myVsDocumentManagerSynchronization;
 
     public VsDocumentOperationsWhidbey(Lifetime lifetime, IShellLocks locks, ChangeManager changeManager, ISolution solution, ProjectModelSynchronizer projectModelSynchronizer, MapVsCookieToProjectFile mapVsCookieToProjectFile,
-      DocumentToProjectFileMappingStorage documentToProjectFileMappingStorage, Interop.Shim.Shell.IVsRunningDocumentTable rdt, VsDocumentManagerSynchronization vsDocumentManagerSynchronization, Interop.Events.VsRunningDocumentTableEvents vsRunningDocumentTableEvents)
+      DocumentToProjectFileMappingStorage documentToProjectFileMappingStorage, VsIntegration.Interop.Shim.Shell.IVsRunningDocumentTable rdt, VsDocumentManagerSynchronization vsDocumentManagerSynchronization, VsIntegration.Interop.Events.VsRunningDocumentTableEvents vsRunningDocumentTableEvents)
       : base(lifetime, locks, changeManager, solution, projectModelSynchronizer, documentToProjectFileMappingStorage, vsRunningDocumentTableEvents, rdt, vsDocumentManagerSynchronization)
     {
       myMapVsCookieToProjectFile = mapVsCookieToProjectFile;

@@ -10,7 +10,6 @@ using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.Model2.Transaction;
 using JetBrains.TextControl.Markup;
 using JetBrains.Util;
-using JetBrains.VsIntegration.Annotations;
 using JetBrains.VsIntegration.Application;
 using JetBrains.VsIntegration.DocumentModel;
 using JetBrains.VsIntegration.DocumentModel.Whidbey;

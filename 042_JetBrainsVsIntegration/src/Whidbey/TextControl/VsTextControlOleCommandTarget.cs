@@ -62,7 +62,7 @@ public class VsTextControlOleCommandTarget : IOleCommandTarget
   private readonly VsActionManager myVsActionManager;
   private readonly VsCommandProcessor myVsCommandProcessor;
 
-  [Guard(Rgc.Modify)]
+  [Guard(Rgc.Writing)]
   internal VsTextControlOleCommandTarget(Lifetime lifetime,
                                          [NotNull] VsTextControlCommon textControl,
                                          TextControlTypingHandlers textControlTypingHandlers,
@@ -118,7 +118,7 @@ public class VsTextControlOleCommandTarget : IOleCommandTarget
   /// Execute the command right now, don't relegate the call any further.
   /// Instead specify we have already typed something, this will prevent us from exposing what we have typed to VS again.
   /// </summary>
-  [Guard(Rgc.Modify)]
+  [Guard(Rgc.Writing)]
   void ExecDelegateBackToVs(string sCommandName, CommandID commandid, OLECMDEXECOPT nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
   {
     ((DocumentBase) myTextControl.Document).ExpectCallbacksFromUnderlyingStore(() =>
@@ -203,7 +203,7 @@ public class VsTextControlOleCommandTarget : IOleCommandTarget
   /// <param name="FExecDelegateBackToVs"> We need to intercept delegation back to VS in certain cases,
   /// so we get a chance to prepare ReSharper's PSI tree before allowing the typing to be propagated to VS. </param>
   /// <returns> true if typing was successfully delegated. false otherwise. </returns>
-  [Guard(Rgc.Modify)]
+  [Guard(Rgc.Writing)]
   bool TryDelegateToTypingHandlers(bool bIsTyping, CommandID commandid, IntPtr pvaIn, Action<string> FExecDelegateBackToVsClosed)
   {
     using (myLocks.UsingReadLock())
@@ -214,7 +214,7 @@ public class VsTextControlOleCommandTarget : IOleCommandTarget
     }
   }
 
-  [Guard(Rgc.Modify)]
+  [Guard(Rgc.Writing)]
   bool TryDelegateToTypingHandlers_NonTyping(CommandID commandid, Action<string> FExecDelegateBackToVs)
   {
     var actionID = VsEditorCommands.GetActionID(commandid);
@@ -235,7 +235,7 @@ public class VsTextControlOleCommandTarget : IOleCommandTarget
     return true;
   }
 
-  [Guard(Rgc.Modify)]
+  [Guard(Rgc.Writing)]
   bool TryDelegateToTypingHandlers_Typing(IntPtr pvaIn, Action<string> FExecDelegateBackToVs)
   {
     // Typing into read-only regions is left to the host.
