@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
+using VSStd97CmdID = Microsoft.VisualStudio.VSConstants.VSStd97CmdID;
 using JetBrains.ActionManagement;
 using JetBrains.Application;
 using JetBrains.Application.DataContext;
@@ -229,7 +230,7 @@ namespace JetBrains.VsIntegration.ActionManagement
               catch (ExternalException)
               {
               }
-              VsActionManagerEx.ExecuteVsCommand(myActionManager, VSConstants.GUID_VSStandardCommandSet97, VSStd97CmdID.CmdIdCustomizeKeyboard);
+              VsActionManagerEx.ExecuteVsCommand(myActionManager, VSConstants.GUID_VSStandardCommandSet97, VSStd97CmdID.CustomizeKeyboard);
             }
             break;
         }

@@ -161,14 +161,14 @@ namespace JetBrains.VsIntegration.ActionManagement {
       // Command bar controls are 1-based; appending uses Count + 1.
       int insertionIndex;
       switch (position) {
-      case AnchorPosition.BEGIN_GROUP:
+      case AnchorPosition.First:
         insertionIndex = 1;
         break;
-      case AnchorPosition.END_GROUP:
+      case AnchorPosition.Last:
         insertionIndex = parentCommandBar.Controls.Count + 1;
         break;
-      case AnchorPosition.BEFORE_ANCHOR:
-      case AnchorPosition.AFTER_ANCHOR:
+      case AnchorPosition.Before:
+      case AnchorPosition.After:
         // The anchor index is stored 0-based, so + 1 places the actions at the anchor's own
         // 1-based slot, which puts them just before it.
         insertionIndex = anchorIndex.Value + 1;
@@ -207,7 +207,7 @@ namespace JetBrains.VsIntegration.ActionManagement {
 
         // An unresolved VS anchor falls back to appending at the end of the group.
         if (!anchorIndex.HasValue) {
-          position = AnchorPosition.END_GROUP;
+          position = AnchorPosition.Last;
 
           if (ProductConfigurationsEx.IsInternalMode(ProductConfigurations)) {
             var ex = new InvalidOperationException("(INTERNAL) Cannot insert actions because the anchoring command bar control defined by VS command bar path could not be found in the target command bar.");
@@ -225,7 +225,7 @@ namespace JetBrains.VsIntegration.ActionManagement {
       } catch (Exception ex) {
         // An unknown anchor action id is logged and the actions are appended at the end rather
         // than failing the insert.
-        position = AnchorPosition.END_GROUP;
+        position = AnchorPosition.Last;
         anchorIndex = null;
 
         var ex2 = new InvalidOperationException("Cannot insert actions because the anchoring action does not exist.", ex);
@@ -235,7 +235,7 @@ namespace JetBrains.VsIntegration.ActionManagement {
 
       var anchorControl = ActionManager.TryFindControlForAction(anchorAction, parentCommandBar);
       if (anchorControl == null) {
-        position = AnchorPosition.END_GROUP;
+        position = AnchorPosition.Last;
         anchorIndex = null;
         if (ProductConfigurationsEx.IsInternalMode(ProductConfigurations)) {
           var ex = new InvalidOperationException("(INTERNAL) Cannot insert actions because the anchoring command bar control defined by Jet Action ID could not be found in the target command bar.");

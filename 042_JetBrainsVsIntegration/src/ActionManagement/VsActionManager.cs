@@ -194,17 +194,17 @@ namespace JetBrains.VsIntegration.ActionManagement {
           if (oIn != null) {
             // The in VARIANT is allocated only for a non-null input. Otherwise IntPtr.Zero is
             // passed to Exec as "no input".
-            lifetimeDefinition.AddBracket(() => nativeInVariant = Marshal.AllocCoTaskMem(WinDef.SizeOfVariant),
+            lifetimeDefinition.Lifetime.AddBracket(() => nativeInVariant = Marshal.AllocCoTaskMem(WinDef.SizeOfVariant),
               () => Marshal.FreeCoTaskMem(nativeInVariant));
-            lifetimeDefinition.AddBracket(() => Marshal.GetNativeVariantForObject(oIn, nativeInVariant),
+            lifetimeDefinition.Lifetime.AddBracket(() => Marshal.GetNativeVariantForObject(oIn, nativeInVariant),
               () => OleAut32Dll.VariantClear((void*)nativeInVariant));
           }
           var nativeOutVariant = IntPtr.Zero;
-          lifetimeDefinition.AddBracket(() => nativeOutVariant = Marshal.AllocCoTaskMem(WinDef.SizeOfVariant),
+          lifetimeDefinition.Lifetime.AddBracket(() => nativeOutVariant = Marshal.AllocCoTaskMem(WinDef.SizeOfVariant),
             () => Marshal.FreeCoTaskMem(nativeOutVariant));
           // The out VARIANT is initialised to empty so that VariantClear and
           // GetObjectForNativeVariant see a valid VARIANT even if Exec never writes to it.
-          lifetimeDefinition.AddBracket(() => OleAut32Dll.VariantInit((void*)nativeOutVariant),
+          lifetimeDefinition.Lifetime.AddBracket(() => OleAut32Dll.VariantInit((void*)nativeOutVariant),
             () => OleAut32Dll.VariantClear((void*)nativeOutVariant));
           HResultsEx.AssertSucceeded(dteOleCommandTarget.Exec(ref cmdsetguid, (uint)commandid.ID, (uint)0, nativeInVariant, nativeOutVariant), "The command failed to execute.");
           oOut = Marshal.GetObjectForNativeVariant(nativeOutVariant);
@@ -901,7 +901,7 @@ namespace JetBrains.VsIntegration.ActionManagement {
       if (!bIncludeHostActions) return base.ExecuteShortcut(shortcut, bIncludeHostActions);
       // The shortcut is sent as a synthetic WM_KEYDOWN to the main window, so VS resolves it
       // through its own key bindings. True means VS handled it.
-      var msg = new Microsoft.VisualStudio.OLE.Interop.MSG {message = WinDef.WM_KEYDOWN, hwnd = myUiApplication.MainWindow.Handle, wParam = (IntPtr)(int)shortcut};
+      var msg = new Microsoft.VisualStudio.OLE.Interop.MSG {message = (uint)WindowsMessages.WM_KEYDOWN, hwnd = myUiApplication.MainWindow.Handle, wParam = (IntPtr)(int)shortcut};
       return myIvsUiShell.TranslateAcceleratorAsACmd(new[] { msg }) == (int)HResults.S_OK;
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel.Design;
 using JetBrains.Annotations;
 using Microsoft.VisualStudio.Shell.Interop;
+using VSStd97CmdID = Microsoft.VisualStudio.VSConstants.VSStd97CmdID;
 
 namespace JetBrains.VsIntegration.ActionManagement
 {

@@ -100,7 +100,7 @@ namespace JetBrains.VsIntegration.ActionManagement
       // left untouched.
       if (existingBindings.Count == actualBindings.Count)
       {
-        bool areEqual = existingBindings.Count == 0 || converter.ToBindingStringForWriting(existingBindings[0].ToString()) == actualBindings[0];
+        bool areEqual = existingBindings.Count == 0 || converter.ToBindingStringForWriting(existingBindings[0].ToString()) == actualBindings.First();
         if (areEqual)
           return;
       }

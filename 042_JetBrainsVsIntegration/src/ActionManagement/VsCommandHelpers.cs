@@ -43,7 +43,7 @@ namespace JetBrains.VsIntegration.ActionManagement
 				{
 					// Failures are collected in the caller's compound exception instead of thrown,
 					// so one broken bar does not stop the walk.
-					cex.Exceptions.Add(new LoggerException("Failed to enum command bar child controls.", e, stackFrameDepth: 0));
+					cex.Exceptions.Add(new LoggerException("Failed to enum command bar child controls.", e, ignoreFrames: 0));
 				}
 			}
 		}
@@ -76,7 +76,7 @@ namespace JetBrains.VsIntegration.ActionManagement
 				}
 				catch (Exception e)
 				{
-					cex.Exceptions.Add(new LoggerException("Failed to enum command bar child controls.", e, stackFrameDepth: 0));
+					cex.Exceptions.Add(new LoggerException("Failed to enum command bar child controls.", e, ignoreFrames: 0));
 				}
 
 				// Controls are yielded only after the child list is fully read; if reading fails,

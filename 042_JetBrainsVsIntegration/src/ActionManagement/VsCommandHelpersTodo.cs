@@ -444,7 +444,7 @@ namespace JetBrains.VsIntegration.ActionManagement
 
     /// <returns> <see langword="null"/> if failed to identify command.</returns>
     [CanBeNull]
-    public static CommandID TryGetVsControlCommandID([NotNull] CommandBarControl control, EnvDTE.DTE dte)
+    public static CommandID TryGetVsControlCommandID([NotNull] this CommandBarControl control, EnvDTE.DTE dte)
     {
       if (control == null) throw new ArgumentNullException("control");
 

@@ -8,6 +8,7 @@ using JetBrains.UI.Application;
 using JetBrains.UI.PopupWindowManager;
 using JetBrains.Util;
 using JetBrains.Util.Special;
+using JetBrains.VsIntegration.Application;
 using JetBrains.VsIntegration.Interop.Events;
 using VsShell = JetBrains.VsIntegration.Interop.Shim.Shell;
 

@@ -126,7 +126,7 @@ namespace JetBrains.VsIntegration.ActionManagement
 
       progressIndicator.CurrentItemText = "Collecting shortcuts information";
       var commands = myDte.Commands;
-      var vsActionManager = ShellComponentsEx.VsActionManager(myActionManager);
+      var vsActionManager = Application.ShellComponentsEx.VsActionManager(myActionManager);
       progressIndicator.Start(commands.Count);
       // Each command is handled in its own try block, so one failing binding lookup is logged
       // without aborting the rest of the scan.

@@ -20,16 +20,18 @@ using JetBrains.UI.ActionSystem.ShortcutManager;
 using JetBrains.UI.Application;
 using JetBrains.UI.Application.Progress;
 using JetBrains.Util;
+using JetBrains.Util.Special;
 using JetBrains.VsIntegration.Application;
 using JetBrains.VsIntegration.ProjectModel;
 using JetBrains.VsIntegration.Settings;
 using Microsoft.VisualStudio.Shell.Interop;
+using VsConstants = Microsoft.VisualStudio.VSConstants;
 using MessageBox = JetBrains.Util.MessageBox;
 
 namespace JetBrains.VsIntegration.ActionManagement
 {
   [ShellComponent(ProgramConfigurations.VS_ADDIN)]
-  public class VsShortcutManager : ShortcutManagerBase<SchemeEntry>, ActionLoader.IActionLoadClient
+  public class VsShortcutManager : ShortcutManagerBase<SchemeEntry>, JetBrains.ActionManagement.ActionLoader.IActionLoadClient
   {
     public const string GlobalScope = "Global";
     public const string TextEditorScope = "Text Editor";
@@ -127,7 +129,7 @@ namespace JetBrains.VsIntegration.ActionManagement
       // flag.
       if (CurrentScheme == ShortcutScheme.NotSet)
       {
-        ShortcutScheme scheme = settingsStore.GetValue((UserInterfaceSettings uis) => uis.ShortcutSchemeName, dataContexts.Empty).Pipe(
+        ShortcutScheme scheme = settingsStore.GetValue(dataContexts.Empty, (UserInterfaceSettings uis) => uis.ShortcutSchemeName).Pipe(
           x => ShortcutScheme.Parse(x));
 
         // the scheme setting was created for the first time
@@ -141,7 +143,7 @@ namespace JetBrains.VsIntegration.ActionManagement
             // selected.
             Logger.CatchSilent(selectScheme);
 
-            settingsStore.SetValue((UserInterfaceSettings uis) => uis.ShortcutSchemeName, dataContexts.Empty, scheme.ToString());
+            settingsStore.SetValue(dataContexts.Empty, (UserInterfaceSettings uis) => uis.ShortcutSchemeName, scheme.ToString());
           }
         }
 

@@ -5,6 +5,7 @@ using JetBrains.Annotations;
 using JetBrains.Application.DataContext;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.DataContext;
+using DataConstants = JetBrains.ProjectModel.DataContext.DataConstants;
 
 namespace JetBrains.VsIntegration.Actions
 {

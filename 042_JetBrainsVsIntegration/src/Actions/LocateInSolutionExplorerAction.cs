@@ -2,6 +2,7 @@ using JetBrains.ActionManagement;
 using JetBrains.Application.DataContext;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.DataContext;
+using DataConstants = JetBrains.ProjectModel.DataContext.DataConstants;
 using JetBrains.TextControl;
 
 namespace JetBrains.VsIntegration.Actions
@@ -16,7 +17,7 @@ namespace JetBrains.VsIntegration.Actions
     private static JetBrains.TextControl.ITextControl GetTextControl(IDataContext context)
     {
       return context.GetData(JetBrains.TextControl.DataContext.DataConstants.TEXT_CONTROL) ??
-        Application.PlatformObsoleteStatics.Instance.Components.TextControlManager().CurrentFrameTextControl.Value;
+        JetBrains.Application.PlatformObsoleteStatics.Instance.Components.TextControlManager().CurrentFrameTextControl.Value;
     }
 
     public void Execute(IDataContext context, DelegateExecute nextExecute)

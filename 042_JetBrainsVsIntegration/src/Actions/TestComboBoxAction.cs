@@ -2,6 +2,7 @@ using JetBrains.ActionManagement;
 using JetBrains.Application;
 using JetBrains.Application.DataContext;
 using JetBrains.ProjectModel.DataContext;
+using DataConstants = JetBrains.ProjectModel.DataContext.DataConstants;
 using JetBrains.Util;
 
 namespace JetBrains.VsIntegration.Actions

@@ -5,6 +5,8 @@ using JetBrains.UI.Interop;
 using JetBrains.VsIntegration.ActionManagement;
 using JetBrains.VsIntegration.Application;
 using Microsoft.VisualStudio.Shell.Interop;
+using VsConstants = Microsoft.VisualStudio.VSConstants;
+using VSStd97CmdID = Microsoft.VisualStudio.VSConstants.VSStd97CmdID;
 
 namespace JetBrains.VsIntegration.Actions
 {

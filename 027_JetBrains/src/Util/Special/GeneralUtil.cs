@@ -142,6 +142,12 @@ namespace JetBrains.Util.Special {
       return control;
     }
 
+    /// <summary>Passes the value on to the function and returns what it gives: <c>x.Pipe(F)</c> is <c>F(x)</c>.</summary>
+    [EditorBrowsable(EditorBrowsableState.Never)]
+    public static TResult Pipe<T, TResult>(this T value, [NotNull] [InstantHandle] Func<T, TResult> F) {
+      return F(value);
+    }
+
     [EditorBrowsable(EditorBrowsableState.Never)]
     public static void WithDispose<T>(
       this T disposable, [NotNull] [InstantHandle] Action<T> action) where T : IDisposable
