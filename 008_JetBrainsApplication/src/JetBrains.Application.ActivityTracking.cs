@@ -505,6 +505,8 @@ namespace JetBrains.Application.Install.InstallationData
         SystemDir, 
         ProductBinariesDir, 
         DateTime, 
+        /// <summary>The product version as the suffix of the product's per-version names and keys.</summary>
+        ProductVersionSuffix,
     }
 
     // JetBrains.Application.Install.InstallationData.InstallationSourceDirRoot2

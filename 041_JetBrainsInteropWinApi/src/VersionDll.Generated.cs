@@ -12,7 +12,7 @@ namespace JetBrains.Interop.WinApi
 /// Usual order: get the size, allocate that many bytes, read the block into it, then query it. A
 /// size of zero means no version resource or an error, so stop before allocating.
 /// </summary>
-public static class VersionDll
+public static partial class VersionDll
 {
   /// <summary>
   /// <para>Determines the size, in bytes, of the version information of a specified file.</para>

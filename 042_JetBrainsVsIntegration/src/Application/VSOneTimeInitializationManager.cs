@@ -5,6 +5,7 @@ using JetBrains.Util;
 using JetBrains.Application;
 using JetBrains.Application.Install;
 using JetBrains.Application.Env.Components;
+using InstallationData = JetBrains.Application.Install.InstallationData;
 
 namespace JetBrains.VsIntegration.Application
 {
@@ -51,7 +52,7 @@ namespace JetBrains.VsIntegration.Application
     /// Writes, per IDE version and root suffix, the machine-wide generation value that the one-time
     /// check compares against.
     /// </summary>
-    [StaticInstaller(InstallerVsVersionAffinity.Shared)]
+    [StaticInstaller(InstallerVsVersionAffinity.Specific)]
     public class OneTimeInitRegistryInstaller : IStaticInstaller
     {
       InstallationData.InstallationData IStaticInstaller.InstallStatic(Installer installer)
@@ -61,7 +62,7 @@ namespace JetBrains.VsIntegration.Application
         // The key path is built for the installer's target IDE version and root suffix through an
         // emulated environment, not the running IDE.
         var key = new InstallationData.InstalledRegistryKey(
-          InstallationData.InstalledRegistryHive.LocalMachine,
+          InstallationData.InstalledRegistryHive.Hklm,
           string.Format("{0}\\{1}",
             AnyProductSettingsLocation.ProductRegistryKeyPrefix_Software,
             new VsAnyProductSettingsLocation(

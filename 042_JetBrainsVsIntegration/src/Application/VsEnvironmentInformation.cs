@@ -96,6 +96,18 @@ namespace JetBrains.VsIntegration.Application
         public static partial class Discovery
         {
             /// <summary>
+            /// The path of the IDE's environment DLL (msenv.dll) as loaded into this process.
+            /// </summary>
+            [NotNull]
+            public static FileSystemPath GetMsEnvDllPath()
+            {
+                foreach (System.Diagnostics.ProcessModule module in System.Diagnostics.Process.GetCurrentProcess().Modules)
+                    if (string.Equals(module.ModuleName, "msenv.dll", StringComparison.OrdinalIgnoreCase))
+                        return new FileSystemPath(module.FileName);
+                throw new InvalidOperationException("The IDE's environment DLL msenv.dll is not loaded into this process.");
+            }
+
+            /// <summary>
             /// Reads the version from the file version of the IDE's environment DLL. Returns null
             /// and logs if that fails.
             /// </summary>

@@ -9,10 +9,11 @@ using JetBrains.VsIntegration.Application;
 using JetBrains.VsIntegration.Install.VsPackageAssembly;
 using JetBrains.VsIntegration.Package;
 using JetBrains.Util;
+using Microsoft.VisualStudio;
 
 namespace JetBrains.VsIntegration.Install
 {
-  [StaticInstaller(InstallerVsVersionAffinity.Affinity_WillWorkWithServicingPackLtVs2005)]
+  [StaticInstaller(InstallerVsVersionAffinity.Specific)]
   public class EmittedVsPackageInstaller : IStaticInstaller
   {
     enum RegistryKeyNames
@@ -54,7 +55,7 @@ namespace JetBrains.VsIntegration.Install
       var keys = new List<InstalledRegistryKey>();
       var values = new List<InstalledRegistryValue>();
       // All entries sit under the Visual Studio registry path of the installer's hive, in HKLM.
-      var keyVisualStudio = new InstalledRegistryKey(InstalledRegistryHive.LocalMachine, VsEnvironmentInformation.Discovery.GetVisualStudioRegistryPath(installer.VsHive));
+      var keyVisualStudio = new InstalledRegistryKey(InstalledRegistryHive.Hklm, VsEnvironmentInformation.Discovery.GetVisualStudioRegistryPath(installer.VsHive));
 
       InstallStatic_Package(package, keys, values, keyVisualStudio);
       InstallStatic_Commands(package, values, keyVisualStudio);
@@ -80,7 +81,7 @@ namespace JetBrains.VsIntegration.Install
       values.Add(keyPackage.CreateValue(RegistryValueNames.Assembly.ToString(), package.PackageAssembly_LocalName));
       // These strings keep $(...) macros that are filled in at install time from GetMacros, e.g.
       // the CodeBase becomes the product binaries folder plus the assembly name and ".dll".
-      values.Add(keyPackage.CreateValue(RegistryValueNames.InprocServer32.ToString(), String.Format(@"$({0})\mscoree.dll", InstallationMacroName.SystemFolderX86)));
+      values.Add(keyPackage.CreateValue(RegistryValueNames.InprocServer32.ToString(), String.Format(@"$({0})\mscoree.dll", InstallationMacroName.SystemDir)));
       values.Add(keyPackage.CreateValue(RegistryValueNames.CodeBase.ToString(), String.Format(@"$({0})\{1}.dll", InstallationMacroName.ProductBinariesDir, package.PackageAssembly_LocalName)));
 
       values.Add(keyPackage.CreateValue(RegistryValueNames.CompanyName.ToString(), info.CompanyName));
@@ -105,7 +106,7 @@ namespace JetBrains.VsIntegration.Install
       {
         Id = package.PackageAssembly_LocalName,
         SourceDir2 = installer.SourceFoldersResolver.GetProductBinariesDir(),
-        TargetRoot = InstallationTargetDirRoot.Product,
+        TargetRoot = InstallationTargetDirRoot.InstallDir,
         TargetDir = FileSystemPath.Empty,
         Files = { new InstalledFile(package.PackageAssembly_LocalName + ".dll") },
       };
@@ -133,8 +134,8 @@ namespace JetBrains.VsIntegration.Install
     /// </summary>
     static readonly Guid[] AutoLoadUiContexts = new[]
     {
-      VsConstants.UICONTEXT_NoSolution,
-      VsConstants.UICONTEXT_SolutionExists,
+      VSConstants.UICONTEXT_NoSolution,
+      VSConstants.UICONTEXT_SolutionExists,
     };
 
     static void InstallStatic_AutoLoad(VsPackageClassEmitter.PackageInfo package, ICollection<InstalledRegistryValue> values, InstalledRegistryKey keyVisualStudio)

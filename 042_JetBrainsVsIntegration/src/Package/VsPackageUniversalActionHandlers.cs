@@ -19,14 +19,14 @@ namespace JetBrains.VsIntegration.Package
   /// We need to continue handling the 'universal action' handlers even after we've been suspended.
   /// This re-enables a UI for the user to re-enable Gold, even if all of the other handlers are disabled.
   /// </remarks>
-  [EnvironmentComponent(Sharing.Process)]
+  [EnvironmentComponent(Sharing.Common)]
   public class VsPackageUniversalActionHandlers
   {
     [NotNull] private readonly IProductNameAndVersion myNameAndVersion;
     [NotNull] private readonly SuspendResume mySuspendResume;
     [NotNull] private readonly IVsCtoData myVsCtoData;
 
-    public VsPackageUniversalActionHandlers([NotNull] Lifetime lifetime, [NotNull] VsPackageCommandTargetHandlers handlers,
+    public unsafe VsPackageUniversalActionHandlers([NotNull] Lifetime lifetime, [NotNull] VsPackageCommandTargetHandlers handlers,
                                               [NotNull] IProductNameAndVersion nameAndVersion, [NotNull] IVsCtoData vsCtoData,
                                               [NotNull] SuspendResume suspendResume)
     {
