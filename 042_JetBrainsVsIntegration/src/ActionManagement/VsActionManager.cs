@@ -644,6 +644,55 @@ namespace JetBrains.VsIntegration.ActionManagement {
       else ExecuteActionIfAvailable(action);
     }
 
+    /// <summary>
+    /// The status of one of our commands: the action is updated, its availability gives ENABLED and its presentation
+    /// INVISIBLE and the text (the cached one with its mnemonic first) that goes to the IDE when it asks for it.
+    /// </summary>
+    private unsafe OLECMDF OleCommandTargetQueryStatus_Product([NotNull] string actionid, OLECMDTEXT* pOleText) {
+      if (actionid == null) throw new ArgumentNullException("actionid");
+      var action = TryGetAction(actionid) as IUpdatableAction;
+      // A command of ours whose action is gone stays known to the IDE but is not shown.
+      if (action == null) return OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_INVISIBLE;
+
+      OLECMDF flags = OLECMDF.OLECMDF_SUPPORTED;
+      if (UpdateAction(action)) flags |= OLECMDF.OLECMDF_ENABLED;
+      ActionPresentation presentation = action.Presentation;
+      if (!presentation.Visible) flags |= OLECMDF.OLECMDF_INVISIBLE;
+      string text = GetCachedText(actionid) ?? presentation.Text;
+      if (pOleText != null && text != null) OleCmdText.SetText(pOleText, text);
+      return flags;
+    }
+
+    /// <summary>
+    /// The status of a VS command that one of our actions overrides, as much of it as the override's handlesUpdate asks
+    /// for: none (NONE); enabled without updating the action, which decides when run (LIGHT); enabled while the updated
+    /// action is available, with its text (FULL); hidden while the updated action is not visible (VISIBILITY).
+    /// Null when the override does not answer (also while <see cref="ExecuteOverridenAction"/> runs the original
+    /// command, or when the action is gone), so that the IDE answers for its own command.
+    /// </summary>
+    private unsafe OLECMDF? OleCommandTargetQueryStatus_Overridden([NotNull] CommandID commandid, OLECMDTEXT* pOleText) {
+      if (myIsExecutingOverridenAction) return null;
+      if (!myCommandIDToOverridenActionIDMap.TryGetValue(commandid, out var overridenInfo)) return null;
+      if (overridenInfo.HandlesQueryStatus == VsOverridenCommandInfo.QueryStatusHandling.NONE) return null;
+      var action = TryGetAction(overridenInfo.OverridingActionID) as IExecutableAction;
+      if (action == null) return null;
+
+      switch (overridenInfo.HandlesQueryStatus) {
+      case VsOverridenCommandInfo.QueryStatusHandling.LIGHT:
+        return OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_ENABLED;
+      case VsOverridenCommandInfo.QueryStatusHandling.FULL:
+        if (!UpdateAction(action)) return null;
+        if (pOleText != null && action.Presentation.Text != null) OleCmdText.SetText(pOleText, action.Presentation.Text);
+        return OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_ENABLED;
+      case VsOverridenCommandInfo.QueryStatusHandling.VISIBILITY:
+        UpdateAction(action);
+        if (!action.Presentation.Visible) return OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_INVISIBLE;
+        return null;
+      default:
+        return null;
+      }
+    }
+
     private void OleCommandTargetPrepareContext([NotNull] CommandID commandid, out string actionid, ref VsCommandHandlerStage stage) {
       if (commandid == null) throw new ArgumentNullException("commandid");
       VsActionManagerCommandSets commands = VsCommandSets;
