@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using JetBrains.DataFlow;
 using JetBrains.UI.About;
 using JetBrains.UI.Controls;
-using JetBrains.UI.Controls.BaseControls;
 using JetBrains.UI.RichText;
 using JetBrains.Util;
 

@@ -3,7 +3,6 @@ using JetBrains.ActionManagement;
 using JetBrains.DataFlow;
 using JetBrains.UI;
 using JetBrains.UI.Application;
-using JetBrains.UI.PropertyGrid;
 using JetBrains.Util;
 using JetBrains.WindowManagement;
 using Point = System.Windows.Point;

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Automation;
 using JetBrains.Application;
 using JetBrains.UI.Application;
-using JetBrains.Interop.WinApi.User32Dll;
+using JetBrains.Interop.WinApi;
 
 namespace JetBrains.VsIntegration.Automation
 {
@@ -30,7 +30,7 @@ namespace JetBrains.VsIntegration.Automation
 
         // A nonzero handle can still point to a window that has been destroyed, so it is checked
         // separately.
-        if (!window.IsWindow())
+        if (!User32Dll.Helpers.IsWindow(window))
           throw new InvalidOperationException("The main window handle does not belong to any live window.");
 
         var rootElement = AutomationElement.FromHandle(window);

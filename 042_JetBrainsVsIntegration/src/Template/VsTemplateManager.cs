@@ -11,6 +11,7 @@ using JetBrains.VsIntegration.Interop.Shim.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Property = EnvDTE.Property;
 using JetBrains.VsIntegration.ProjectModel;
+using IVsShell = JetBrains.VsIntegration.Interop.Shim.Shell.IVsShell;
 
 namespace JetBrains.VsIntegration.Template
 {
@@ -58,7 +59,7 @@ namespace JetBrains.VsIntegration.Template
     /// </summary>
     public void AddFromTemplate(IProjectFolder folder, FileSystemPath templatePath, string name)
     {
-      var hierarchyItem = myProjectModelSynchronizer.GetHierarchyItemByProjectItem(folder, throwIfAbsent: true);
+      var hierarchyItem = myProjectModelSynchronizer.GetHierarchyItemByProjectItem(folder, false);
       var projectItems = hierarchyItem.GetProjectItems();
       projectItems.AddFromTemplate(templatePath.FullPath, name);
     }

@@ -16,7 +16,6 @@ namespace JetBrains.VSIntegration.Updates
   using JetBrains.Util.Special;
   using JetBrains.VsIntegration.Application;
   using JetBrains.VsIntegration.Interop.Shim.Shell;
-  using JetBrains.VsIntegration.Metadata.Attributes;
 
   /// <summary>
   /// Extends the base update info with the IDE edition, version, hive and installed .NET Framework

@@ -9,7 +9,6 @@ using JetBrains.DataFlow;
 using JetBrains.Interop.WinApi;
 using JetBrains.Util;
 using JetBrains.Util.Lazy;
-using JetBrains.Util.Logging;
 using JetBrains.Threading;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
