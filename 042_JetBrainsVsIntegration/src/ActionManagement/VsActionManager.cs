@@ -77,9 +77,9 @@ namespace JetBrains.VsIntegration.ActionManagement {
     readonly IThreading myInvocator;
     readonly PartsCatalogueSet myCatalogSet;
     readonly ISettingsStore mySettingsStore;
-    readonly VsPackageAssembly.VsPackageClassEmitter.PackageInfo myPackageInfo;
+    readonly Install.VsPackageAssembly.VsPackageClassEmitter.PackageInfo myPackageInfo;
 
-    public VsActionManager(Lifetime lifetime, IVsApplicationDescriptor vsApplicationDescriptor, VsPackageCommandTargetHandlers vsPackageCommandTargetHandlers, VsUIHostCommandDispatcher oleCommandTarget, IVsCmdNameMapping vsCmdNameMapping, DTE dte, IVsProfferCommands3 vsProfferCommands3, IVsUIShell ivsUiShell, IVsRegisterPriorityCommandTarget vsRegisterPriorityCommandTarget, IVsCtoData vsCtoData, ProductConfigurations productConfigurations, UIApplication uiApplication, HelpSystem helpSystem, IShellLocks shellLocks, PartsCatalogueSet catalogSet, DataContexts dataContexts, IActivityTracking activityTracking, ISettingsStore settingsStore, VsPackageAssembly.VsPackageClassEmitter.PackageInfo packageInfo)
+    public VsActionManager(Lifetime lifetime, IVsApplicationDescriptor vsApplicationDescriptor, VsPackageCommandTargetHandlers vsPackageCommandTargetHandlers, VsUIHostCommandDispatcher oleCommandTarget, IVsCmdNameMapping vsCmdNameMapping, DTE dte, IVsProfferCommands3 vsProfferCommands3, IVsUIShell ivsUiShell, IVsRegisterPriorityCommandTarget vsRegisterPriorityCommandTarget, IVsCtoData vsCtoData, ProductConfigurations productConfigurations, UIApplication uiApplication, HelpSystem helpSystem, IShellLocks shellLocks, PartsCatalogueSet catalogSet, DataContexts dataContexts, IActivityTracking activityTracking, ISettingsStore settingsStore, Install.VsPackageAssembly.VsPackageClassEmitter.PackageInfo packageInfo)
       : base(lifetime, productConfigurations, dataContexts, shellLocks, activityTracking) {
       myVsApplicationDescriptor = vsApplicationDescriptor;
       myVsPackageCommandTargetHandlers = vsPackageCommandTargetHandlers;

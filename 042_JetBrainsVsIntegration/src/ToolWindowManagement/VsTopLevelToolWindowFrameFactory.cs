@@ -11,6 +11,7 @@ using JetBrains.Util;
 using JetBrains.VsIntegration.Interop.Events;
 using JetBrains.VsIntegration.WindowManagement;
 using JetBrains.VsIntegration.UndoManager;
+using VSSELELEMID = JetBrains.VsIntegration.Interop.Declarations.VsShell.VSSELELEMID;
 
 namespace JetBrains.VsIntegration.ToolWindowManagement
 {

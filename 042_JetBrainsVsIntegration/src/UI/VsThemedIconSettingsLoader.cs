@@ -33,7 +33,7 @@ namespace JetBrains.VsIntegration.UI
         throw new ArgumentNullException("thememan");
       // The default generic icon theme depends on both the IDE version and darkness, so one array
       // is produced per darkness value.
-      Func<bool, IconThemeAspect[]> selector = isDark => new[] {VsPackageAssembly.VsPackageAssemblyConstants.GetDefaultGenericIconThemeForVs(vsEnvironment.VsVersion2, isDark)};
+      Func<bool, IconThemeAspect[]> selector = isDark => new[] {Install.VsPackageAssembly.VsPackageAssemblyConstants.GetDefaultGenericIconThemeForVs(vsEnvironment.VsVersion2, isDark)};
       IProperty<bool> isDarkTheme = thememan.IsDarkTheme(lifetime);
       // The result is a derived property, so the selected icon theme is recomputed whenever the
       // dark-theme flag changes, for as long as the lifetime lasts.

@@ -8,9 +8,8 @@ namespace JetBrains.VsIntegration.WindowManagement
   using JetBrains.Util;
   using JetBrains.VsIntegration.Application;
   using JetBrains.VsIntegration.Install.VsPackageAssembly;
-  using JetBrains.VsIntegration.Install.VsPackageAssembly.Registration;
 
-  [AssemblyAttributeInstaller(typeof(VSKeyboardBindingScopeAttribute), InstallerVsVersionAffinity.Vs10)]
+  [AssemblyAttributeInstaller(typeof(VSKeyboardBindingScopeAttribute), InstallerVsVersionAffinity.Specific)]
   public class VSKeyboardBindingScope : IAssemblyAttributeInstaller<VSKeyboardBindingScopeAttribute>
   {
     InstallationData IAssemblyAttributeInstaller<VSKeyboardBindingScopeAttribute>.Install(
@@ -37,16 +36,16 @@ namespace JetBrains.VsIntegration.WindowManagement
 
       // The default value of the key holds the resource ID.
       var typeValue = new InstalledRegistryValue(
-        InstalledRegistryHive.UserSettings, keyBindingTablePath, "", attribute.ResourceID);
+        InstalledRegistryHive.Hkcu, keyBindingTablePath, "", attribute.ResourceID);
 
       // With no PackageGuid given, the guid of the installer's own emitted package is used.
       string packageGuid = attribute.PackageGuid ?? new VsPackageClassEmitter.PackageInfo(installer).PackageGuid.ToString("B").ToUpperInvariant();
       var packageValue = new InstalledRegistryValue(
-        InstalledRegistryHive.UserSettings, keyBindingTablePath, "Package", packageGuid);
+        InstalledRegistryHive.Hkcu, keyBindingTablePath, "Package", packageGuid);
 
       // Stored as 1 or 0.
       var allowNavKeyBindingValue = new InstalledRegistryValue(
-        InstalledRegistryHive.UserSettings, keyBindingTablePath, "AllowNavKeyBinding", attribute.AllowNavKeyBinding ? 1 : 0);
+        InstalledRegistryHive.Hkcu, keyBindingTablePath, "AllowNavKeyBinding", attribute.AllowNavKeyBinding ? 1 : 0);
       return new InstalledRegistry(
         EmptyList<InstalledRegistryKey>.InstanceList, new[] { typeValue, packageValue, allowNavKeyBindingValue }).ToInstallationData();
     }

@@ -24,7 +24,7 @@ namespace JetBrains.VsIntegration.WindowManagement
       myHostedControl = new Property<EitherControl>(lifetime, "WinFormsToolWindowPane::HostedControl");
       myHostedControl.ForEachValue_NotNull(lifetime, (lt, value) =>
         {
-          lt.AddBracket(() => AddControl(value), () => RemoveControl(value));
+          lt.AddBracket(() => AddControl((Control) value), () => RemoveControl((Control) value));
         });
     }
 
@@ -101,7 +101,7 @@ namespace JetBrains.VsIntegration.WindowManagement
       /// </summary>
       public override bool PreProcessMessage(ref Message msg)
       {
-        if (msg.Msg == NativeMethods.WM_KEYDOWN)
+        if (msg.Msg == (int) JetBrains.Interop.WinApi.WindowsMessages.WM_KEYDOWN)
         {
           // Forms */w Key Preview see VS_KEYDESTINATION_CUSTOM in 
           // http://msdn.microsoft.com/en-us/library/envdte80.ivscommandwindowcontroller_members.aspx

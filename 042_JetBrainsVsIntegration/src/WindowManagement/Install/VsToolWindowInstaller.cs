@@ -8,9 +8,8 @@ namespace JetBrains.VsIntegration.WindowManagement.Install
   using JetBrains.Util;
   using JetBrains.VsIntegration.Application;
   using JetBrains.VsIntegration.Install.VsPackageAssembly;
-  using JetBrains.VsIntegration.Install.VsPackageAssembly.Registration;
 
-  [TypeAttributeInstaller(typeof (ToolWindowDescriptorAttribute), InstallerVsVersionAffinity.Vs10)]
+  [TypeAttributeInstaller(typeof (ToolWindowDescriptorAttribute), InstallerVsVersionAffinity.Specific)]
   public sealed class VsToolWindowInstaller : ITypeAttributeInstaller
   {
     public const string DEFAULT_CAPTION_ATTR = "DefaultCaption";
@@ -46,19 +45,19 @@ namespace JetBrains.VsIntegration.WindowManagement.Install
       var values = new List<InstalledRegistryValue> // prepending list with other parameters if needs some more later
                      {
                        new InstalledRegistryValue(
-                         InstalledRegistryHive.UserSettings, toolWindowKey, "", packageGuid),
+                         InstalledRegistryHive.Hkcu, toolWindowKey, "", packageGuid),
 
                        new InstalledRegistryValue(
-                         InstalledRegistryHive.UserSettings, toolWindowKey, "Name", toolWindowId.StringId),
+                         InstalledRegistryHive.Hkcu, toolWindowKey, "Name", toolWindowId.StringId),
 
                        new InstalledRegistryValue(
-                         InstalledRegistryHive.UserSettings, toolWindowKey, PRODUCT_NEUTRAL_ID_ATTR, toolWindowId.ProductNeutralId),
+                         InstalledRegistryHive.Hkcu, toolWindowKey, PRODUCT_NEUTRAL_ID_ATTR, toolWindowId.ProductNeutralId),
 
                        new InstalledRegistryValue(
-                         InstalledRegistryHive.UserSettings, toolWindowKey, PRODUCTNAME_ATTR, toolWindowId.ProductName),
+                         InstalledRegistryHive.Hkcu, toolWindowKey, PRODUCTNAME_ATTR, toolWindowId.ProductName),
 
                        new InstalledRegistryValue(
-                         InstalledRegistryHive.UserSettings, toolWindowKey, DEFAULT_CAPTION_ATTR, attribute.Text)
+                         InstalledRegistryHive.Hkcu, toolWindowKey, DEFAULT_CAPTION_ATTR, attribute.Text)
                      };
 
       return new InstalledRegistry(EmptyList<InstalledRegistryKey>.InstanceList, values).ToInstallationData();
