@@ -8,6 +8,7 @@ using JetBrains.Application.Progress;
 using JetBrains.DataFlow;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.Impl;
+using JetBrains.ProjectModel.impl;
 using JetBrains.ProjectModel.Model2.Assemblies.Interfaces;
 using JetBrains.ProjectModel.Transaction;
 using JetBrains.Util;
@@ -59,6 +60,7 @@ namespace ProjectModel.Tests
         var definition = Lifetimes.Define(EternalLifetime.Instance, "SolutionManager");
         try
         {
+          container.GetComponent<SwitchingFrameworkLocationHelper>().Helper = new MonoFrameworks();
           var manager = FactoryComponentContainer.CreateInstance<SolutionManagerImpl>(definition.Lifetime, container);
           return F(manager, container.GetComponent<IShellLocks>());
         }
@@ -137,6 +139,43 @@ namespace ProjectModel.Tests
       Assert.Contains("  Program.cs [COMPILE]\n", text);
       Assert.Contains("  -> project Lib = ", text);
       Assert.Contains("  -> assembly System.Xml = ", text);
+      Assert.Contains("  -> assembly No.Such.Assembly = ", text);
+    }
+
+    /// <summary>
+    /// References resolve once the solution is open: a project reference by the GUID the referenced project file
+    /// declares gives that project; an assembly reference by name gives a file of that assembly found for the project's
+    /// platform (here Mono's 4.x, see MonoFrameworks); a name no resolver knows stays unresolved.
+    /// </summary>
+    [Fact]
+    public void ReferencesResolveToProjectAndAssemblyFiles()
+    {
+      var resolved = WithSolutionManager((manager, locks) =>
+      {
+        var solution = Open(manager, locks, "Two.sln");
+        try
+        {
+          using (locks.UsingReadLock())
+          {
+            var app = solution.GetTopLevelProjects().Single(p => p.Name == "App");
+            var lib = solution.GetTopLevelProjects().Single(p => p.Name == "Lib");
+            var xml = lib.GetAssemblyReferences().Single(r => r.ReferenceTarget.AssemblyName.Name == "System.Xml").ResolveResultAssemblyFile();
+            var missing = app.GetAssemblyReferences().Single(r => r.ReferenceTarget.AssemblyName.Name == "No.Such.Assembly");
+            return new object[]
+            {
+              ReferenceEquals(app.GetProjectReferences().Single().ResolveResult(), lib),
+              xml == null ? null : xml.Location.Name,
+              xml != null && xml.Location.ExistsFile,
+              missing.IsResolved()
+            };
+          }
+        }
+        finally
+        {
+          Close(manager, locks, solution);
+        }
+      });
+      Assert.Equal(new object[] { true, "System.Xml.dll", true, false }, resolved);
     }
     [Fact]
     public void SolutionComponentsAreCreatedInTheSolutionContainerAndEndWithTheSolution()
