@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.Components;
 using JetBrains.Application.Env;
@@ -20,9 +21,8 @@ using JetBrains.UI.Avalon.Controls;
 using JetBrains.UI.CrossFramework;
 using JetBrains.UI.Icons;
 using JetBrains.UI.Icons.CompiledIcons;
-using JetBrains.UI.Icons.Images;
 using JetBrains.UI.Options;
-using JetBrains.UI.Resources.Icons;
+using JetBrains.UI.Resources;
 using JetBrains.VsIntegration.Application;
 using JetBrains.VsIntegration.Customization;
 using JetBrains.VsIntegration.Install.VsPackageAssembly;
@@ -125,7 +125,7 @@ namespace JetBrains.VsIntegration.Package {
                     new AssemblyPartsCatalogue(typeof(CommonThemedIcons).Assembly, new FlyweightPartFactory()),
                     new AssemblyPartsCatalogue(typeof(VsIntegrationThemedIcons).Assembly, new FlyweightPartFactory())},
                 invocator, loggerInterface);
-            var resultIconMan = new ThemedIconManager(lifetime, invocator,
+            IThemedIconManager resultIconMan = new ThemedIconManager(lifetime, invocator,
                 ThemedIconManager.IconIdOwnersMap.Create(lifetime, iconIdOwner), loggerInterface, null);
 
             // Without a known Visual Studio version the manager keeps its default theme.
@@ -188,11 +188,11 @@ namespace JetBrains.VsIntegration.Package {
                         (isResumeNotSuspend ? (Action)sr.Resume : sr.Suspend)();
                     }))));
 
-            var document = new FlowDocument { Foreground = SystemColors.ControlTextBrush, TextAlignment = TextAlignment.Left}.SetDialogFont();
+            var document = new FlowDocument { Foreground = SystemColors.ControlTextBrush, TextAlignment = TextAlignment.Left}.SetSystemFont();
             grid_resume.AddColumnChild("*", new FlowDocumentScrollViewer
               {VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Document = document,
                HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Top,
-               Margin = new Thickness(5, 0, 0, 0), Padding = new Thickness(0)}.SetDialogFont());
+               Margin = new Thickness(5, 0, 0, 0), Padding = new Thickness(0)}.SetSystemFont());
             document.AddPara().Append(isResumeNotSuspend ?
                 string.Format("Resumes {0} after it was suspended.", product.ProductName) :
                 string.Format("Suspends {0}.", product.ProductName));

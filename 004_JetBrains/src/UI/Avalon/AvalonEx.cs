@@ -280,6 +280,18 @@ namespace JetBrains.UI.Avalon
     }
 
     /// <summary>
+    /// Adds an item holding an empty paragraph at the end of the list and returns the paragraph.
+    /// </summary>
+    [NotNull]
+    public static Paragraph AddPara([NotNull] this List list)
+    {
+      if (list == null) throw new ArgumentNullException("list");
+      var paragraph = new Paragraph();
+      list.ListItems.Add(new ListItem(paragraph));
+      return paragraph;
+    }
+
+    /// <summary>
     /// Appends the inline and returns the text block.
     /// </summary>
     public static TextBlock Append([NotNull] this TextBlock textblock, [NotNull] Inline inline)

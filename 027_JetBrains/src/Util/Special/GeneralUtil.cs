@@ -171,6 +171,14 @@ namespace JetBrains.Util.Special {
       using (disposable) if (disposable != null) F(disposable);
     }
 
+    /// <summary>
+    /// The object as the given type, Null when it is Null or of another type (the <c>as</c> operator in a chain).
+    /// </summary>
+    [CanBeNull]
+    public static T As<T>([CanBeNull] this object item) where T : class {
+      return item as T;
+    }
+
     [EditorBrowsable(EditorBrowsableState.Never)]
     public static T WithNotNull<T>([CanBeNull] this T item,
       [NotNull] [InstantHandle] Action<T> F) {
