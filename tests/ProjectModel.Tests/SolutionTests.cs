@@ -50,8 +50,8 @@ namespace ProjectModel.Tests
 
     /// <summary>
     /// Runs F in the started test product with a solution manager. SolutionManagerImpl is composed only in the
-    /// "SyneLio backend and remote" program kind (its attribute), which the test configuration is not, so it is
-    /// created here in the product's container with the components it asks for.
+    /// command-line and "SyneLio backend and remote" program kinds (its attribute), which the test configuration is
+    /// not, so it is created here in the product's container with the components it asks for.
     /// </summary>
     private static T WithSolutionManager<T>(Func<SolutionManagerImpl, IShellLocks, T> F)
     {
@@ -194,7 +194,7 @@ namespace ProjectModel.Tests
 
     /// <summary>
     /// The command-line tools open a new, empty solution at a fresh .sln path under the write lock to get a container for
-    /// their solution components (dupFinder's OpenNewSolution); SolutionManagerImpl does this as CreateSolution.
+    /// their solution components: ISolutionManager.OpenNewSolution, as dupFinder calls it.
     /// </summary>
     [Fact]
     public void NewSolutionAtFreshPathGivesSolutionComponents()
@@ -204,7 +204,7 @@ namespace ProjectModel.Tests
       {
         ISolution solution;
         using (locks.UsingWriteLock())
-          solution = manager.CreateSolution(path);
+          solution = ((ISolutionManager) manager).OpenNewSolution(path);
         try
         {
           var component = solution.GetComponent<TestSolutionComponent>();
