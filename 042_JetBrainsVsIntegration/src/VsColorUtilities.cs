@@ -76,7 +76,7 @@ namespace JetBrains.VsIntegration
         // a plain COLORREF first. The HRESULT is not checked.
         uint colorRef;
         OleTranslateColor(color, IntPtr.Zero, out colorRef);
-        return Win32Declarations.ColorFromCOLORREF(colorRef);
+        return ColorTranslator.FromWin32((int) colorRef);
       }
       catch (Exception ex)
       {

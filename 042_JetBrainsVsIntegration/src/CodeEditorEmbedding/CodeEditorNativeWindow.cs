@@ -51,7 +51,7 @@ namespace JetBrains.VsIntegration.CodeEditorEmbedding
         {
           // Does nothing before Init has created the editor window, so an early resize is dropped
           // and is not replayed later.
-          Win32Declarations.SetWindowPos(myEditorHwnd, IntPtr.Zero, value.X, value.Y, value.Width, value.Height, SetWindowPosFlags.NOZORDER);
+          Win32Declarations.SetWindowPos(myEditorHwnd, IntPtr.Zero, value.X, value.Y, value.Width, value.Height, SetWindowPosFlags.SWP_NOZORDER);
         }
       }
     }

@@ -396,7 +396,7 @@ namespace JetBrains.VsIntegration.DocumentModel
 
       try
       {
-        myVsTextStream.ReplaceStreamEx(REPLACE_TEXT_FLAGS.RTF_STRICT_ARGS, range.StartOffset, range.Length, newText, newText.Length);
+        myVsTextStream.ReplaceStreamEx(REPLACE_TEXT_FLAGS.rtfDefault, range.StartOffset, range.Length, newText, newText.Length);
       }
       catch (Exception ex)
       {
@@ -411,7 +411,7 @@ namespace JetBrains.VsIntegration.DocumentModel
     private void ReplaceVsStream_OnError (TextRange range, string newText, Exception exIn)
     {
       var ex = new LoggerException("Failed to modify document.", exIn);
-      Logger.LogExceptionEx(ex, "");
+      Logger.LogExceptionEx(ex, "", false);
     }
 
     public void Dispose()
@@ -426,13 +426,13 @@ namespace JetBrains.VsIntegration.DocumentModel
     {
       bool ret = false;
       // Any failure while counting markers reads as "no read-only regions".
-      Logger.Catch (() => ret = myVsTextStream.IsNotNull && myVsTextStream.EnumMarkers_Count (0, 0, MARKERTYPE.MARKER_SYNTAX_ERROR, ENUMMARKERFLAGS.EMF_INCLUDEINVISIBLE | ENUMMARKERFLAGS.EMF_ENTIREBUFFER) > 0);
+      Logger.Catch (() => ret = myVsTextStream.IsNotNull && myVsTextStream.EnumMarkers_Count (0, 0, MARKERTYPE.MARKER_SYNTAXERROR, ENUMMARKERFLAGS.EM_INCLUDEINVISIBLE | ENUMMARKERFLAGS.EM_ENTIREBUFFER) > 0);
       return ret;
     }
 
     void IDocumentOperationsHandlerWhidbey.Dump (TextWriter to)
     {
-      foreach (var marker in myVsTextStream.EnumMarkers_Enumerable (0, myVsTextStream.GetSize(), MARKERTYPE.MARKER_OTHER_ERROR, ENUMMARKERFLAGS.EMF_BYTYPE | ENUMMARKERFLAGS.EMF_ENTIREBUFFER))
+      foreach (var marker in myVsTextStream.EnumMarkers_Enumerable (0, myVsTextStream.GetSize(), MARKERTYPE.MARKER_OTHER_ERROR, ENUMMARKERFLAGS.EM_DEFAULT | ENUMMARKERFLAGS.EM_ENTIREBUFFER))
       {
         int type;
         marker.GetType (out type).AssertSucceeded();
@@ -713,7 +713,7 @@ namespace JetBrains.VsIntegration.DocumentModel
           return;
 
         Int32<DocLine> linesCount = myVsTextStream.GetLineCount();
-        if (ch.iNewEndLine < linesCount - 1)
+        if (ch.iNewEndLine < (int)linesCount - 1)
           return;
 
         myLocks.ExecuteOrQueueReadLock ("OnChangeLineText", () =>

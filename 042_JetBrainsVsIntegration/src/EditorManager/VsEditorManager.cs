@@ -10,6 +10,7 @@ using JetBrains.IDE;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.Properties;
 using JetBrains.Threading;
+using JetBrains.UI.Interop;
 using JetBrains.UI.WindowManagement;
 using JetBrains.Util;
 using JetBrains.VsIntegration.DocumentModel;
@@ -23,6 +24,7 @@ using JetBrains.Util.Special;
 using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Shell.Interop;
 using JetBrains.TextControl;
+using VsConstants = Microsoft.VisualStudio.VSConstants;
 
 namespace JetBrains.VsIntegration.EditorManager
 {
@@ -34,7 +36,7 @@ namespace JetBrains.VsIntegration.EditorManager
     /// Tried in this order after the caller's preferred view, so a file whose editor lacks that
     /// view still opens in the code or text view before the shell is asked to let the user choose.
     /// </summary>
-    private static readonly FileView[] FallbackFileViews = new FileView[] {FileView.Code, FileView.TextView, FileView.Primary, FileView.UserChoose};
+    private static readonly FileView[] FallbackFileViews = new FileView[] {FileView.Code, FileView.TextView, FileView.Primary, FileView.UserChooseView};
     private readonly ProjectModelSynchronizer myProjectModelSynchronizer;
 
     private readonly IVsUIShellOpenDocument myVsUiShellOpenDocument;
@@ -88,7 +90,7 @@ namespace JetBrains.VsIntegration.EditorManager
           return VsConstants.LOGVIEWID_Debugging;
         case FileView.Primary:
           return VsConstants.LOGVIEWID_Primary;
-        case FileView.UserChoose:
+        case FileView.UserChooseView:
           return VsConstants.LOGVIEWID_UserChooseView;
         case FileView.TextView:
           return VsConstants.LOGVIEWID_TextView;
@@ -248,7 +250,7 @@ namespace JetBrains.VsIntegration.EditorManager
       if (filename == null) throw new ArgumentNullException("filename");
       // Flattens the exception and its chain of inner exceptions, outermost first, so the
       // LastOrDefault calls below pick the innermost match.
-      var exs = ex.EnumerateRecursivelyDfs(exA => (exA != null) ? new Exception[] {exA.InnerException} : new Exception[0]).ToList();
+      var exs = CollectionUtil.EnumerateRecursivelyDfs(ex, exA => (exA != null) ? new Exception[] {exA.InnerException} : new Exception[0]).ToList();
 
       var sehExStr = exs.OfType<SEHException>().LastOrDefault();
       // SEH exceptions are dropped without showing anything to the user.

@@ -228,7 +228,7 @@ namespace JetBrains.VsIntegration.ProjectModel
       Statistics.AddProject(projectTypeGuid, projectTypeGuids);
       // Unrecognised hierarchies and those whose kind is not a project produce null and are not
       // cached.
-      if(properties == null || properties.ProjectKind == ProjectKind.NOT_PROJECT) return null;
+      if(properties == null) return null;
 
       IProjectDescriptor projectDescriptor;
       // Prefers the project file path, then the project folder, and falls back to the name when

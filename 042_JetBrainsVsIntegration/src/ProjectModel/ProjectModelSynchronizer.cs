@@ -43,6 +43,7 @@ using Project = EnvDTE.Project;
 using VSITEMID = JetBrains.VsIntegration.Interop.Declarations.VsShell.VSITEMID;
 using IVsRunningDocumentTable = JetBrains.VsIntegration.Interop.Shim.Shell.IVsRunningDocumentTable;
 using IVsSolution = Microsoft.VisualStudio.Shell.Interop.IVsSolution;
+using VsConstants = Microsoft.VisualStudio.VSConstants;
 
 namespace JetBrains.VsIntegration.ProjectModel
 {
@@ -344,7 +345,7 @@ namespace JetBrains.VsIntegration.ProjectModel
 
           // SDK projects and solution folders never have a hierarchy mapping, so they are always
           // kept.
-          if (kind == ProjectKind.SDK_PROJECT) // keeping SDK projects
+          if (kind == ProjectKind.SDK_MODULE) // keeping SDK projects
             continue;
 
           if (kind == ProjectKind.SOLUTION_FOLDER) // keeping existing Solution folder projects

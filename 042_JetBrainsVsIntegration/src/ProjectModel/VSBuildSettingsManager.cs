@@ -65,7 +65,7 @@ namespace JetBrains.VsIntegration.ProjectModel
     protected virtual ProjectOutputType GetOutputType([CanBeNull]object value)
     {
       if (value == null)
-        return ProjectOutputType.OTHER;
+        return ProjectOutputType.UNKNOWN;
 
       // Enum.IsDefined throws for a value whose type is neither the enum's underlying type nor a
       // string. A string is accepted here and is compared against the member names.
@@ -76,11 +76,11 @@ namespace JetBrains.VsIntegration.ProjectModel
           case VSLangProj.prjOutputType.prjOutputTypeExe:
             return ProjectOutputType.CONSOLE_EXE;
           case VSLangProj.prjOutputType.prjOutputTypeWinExe:
-            return ProjectOutputType.WINDOWS_EXE;
+            return ProjectOutputType.WIN_EXE;
           case VSLangProj.prjOutputType.prjOutputTypeLibrary:
             return ProjectOutputType.LIBRARY;
           default:
-            return ProjectOutputType.OTHER;
+            return ProjectOutputType.UNKNOWN;
         }
       }
 
@@ -92,16 +92,16 @@ namespace JetBrains.VsIntegration.ProjectModel
             return ProjectOutputType.CONSOLE_EXE;
 
           case "WinExe":
-            return ProjectOutputType.WINDOWS_EXE;
+            return ProjectOutputType.WIN_EXE;
 
           case "Library":
             return ProjectOutputType.LIBRARY;
         }
 
-        return ProjectOutputType.OTHER;
+        return ProjectOutputType.UNKNOWN;
       }
 
-      return ProjectOutputType.OTHER;
+      return ProjectOutputType.UNKNOWN;
 
     }
 
@@ -856,7 +856,7 @@ namespace JetBrains.VsIntegration.ProjectModel
         // OutputAssemblyFileName if one is set, otherwise the ".winmd" extension, e.g.
         // "bin\Lib.dll" becomes "bin\Lib.winmd".
         if ((buildSettings is IManagedProjectBuildSettings projectBuildSettings) &&
-            projectBuildSettings.OutputType == ProjectOutputType.PROJECT_WINMD)
+            projectBuildSettings.OutputType == ProjectOutputType.WINMDOBJ)
         {
           string outputAssemblyFileName = projectBuildSettings.OutputAssemblyFileName;
           if (string.IsNullOrEmpty(outputAssemblyFileName))

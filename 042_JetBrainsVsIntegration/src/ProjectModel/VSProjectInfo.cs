@@ -86,10 +86,8 @@ namespace JetBrains.VsIntegration.ProjectModel
 
       // These project kinds get no reference manager and no grouping event, so ReferenceManager
       // stays null and reference updates return -1.
-      if (myProject.ProjectKind == ProjectKind.INVALID ||
-          myProject.ProjectKind == ProjectKind.INJECTED_MASTER ||
-          myProject.ProjectKind == ProjectKind.LOGICAL_FOLDER ||
-          myProject.ProjectKind == ProjectKind.UNKNOWN)
+      if (myProject.ProjectKind == ProjectKind.UNSUPPORTED ||
+          myProject.ProjectKind == ProjectKind.SOLUTION_FOLDER)
         return;
 
       var vsProject = GetExtProject();

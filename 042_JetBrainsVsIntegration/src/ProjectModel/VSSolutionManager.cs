@@ -164,7 +164,7 @@ namespace JetBrains.VsIntegration.ProjectModel
 
       // Most shell callbacks are routed through this merger. Handlers run synchronously when the
       // reentrancy guard allows it, and otherwise are queued or merged with pending ones.
-      myUnguardedCallbacks = new UnguardedCallbackMerger(lifetime, threading.ReentrancyGuard, UnguardedCallbackMerger.BehaviorFlags.ExecuteSynchronouslyIfPossible);
+      myUnguardedCallbacks = new UnguardedCallbackMerger(lifetime, threading.ReentrancyGuard, UnguardedCallbackMerger.BehaviorFlags.ExecuteIfNotInRholock);
       // On shutdown the subscriptions are removed first, so no further events can refill the
       // unload maps after they are cleared.
       Lifetime.AddAction(() =>

@@ -29,7 +29,7 @@ namespace JetBrains.VsIntegration.ProjectModel {
           attribute.Name);
 
       return
-        new InstalledRegistryValue(InstalledRegistryHive.LocalMachine, attributeRegistryPath, "",
+        new InstalledRegistryValue(InstalledRegistryHive.Hklm, attributeRegistryPath, "",
           attribute.Guid.ToString("B")).ToRegistry().ToInstallationData();
     }
   }

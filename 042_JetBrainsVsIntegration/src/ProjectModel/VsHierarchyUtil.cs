@@ -7,6 +7,7 @@ using JetBrains.ProjectModel;
 using JetBrains.Util;
 using JetBrains.VsIntegration.ActionManagement;
 using JetBrains.VsIntegration.Interop.Declarations.VsShell;
+using VsConstants = Microsoft.VisualStudio.VSConstants;
 
 namespace JetBrains.VsIntegration.ProjectModel
 {

@@ -83,13 +83,13 @@ namespace JetBrains.VsIntegration.ProjectModel
         EmptyList<InstalledRegistryKey>.InstanceList,
         new[]
           {
-            new InstalledRegistryValue(InstalledRegistryHive.ClassesRoot, registryLocation, "", attribute.Type.FullName),
-            new InstalledRegistryValue(InstalledRegistryHive.ClassesRoot, registryLocation, "InProcServer32", String.Format("$({0})\\mscoree.dll", InstallationMacroName.WINDIR)),
-            new InstalledRegistryValue(InstalledRegistryHive.ClassesRoot, registryLocation, "Class", attribute.Type.FullName),
-            new InstalledRegistryValue(InstalledRegistryHive.ClassesRoot, registryLocation, "Assembly", ""),
-            new InstalledRegistryValue(InstalledRegistryHive.ClassesRoot, registryLocation, "CodeBase",
-              String.Format("$({0})\\{1}.dll", InstallationMacroName.INSTALL_DIR, attribute.Type.Assembly.GetName().Name)),
-            new InstalledRegistryValue(InstalledRegistryHive.ClassesRoot, registryLocation, "ThreadingModel", "Both")
+            new InstalledRegistryValue(InstalledRegistryHive.Hkcr, registryLocation, "", attribute.Type.FullName),
+            new InstalledRegistryValue(InstalledRegistryHive.Hkcr, registryLocation, "InProcServer32", String.Format("$({0})\\mscoree.dll", InstallationMacroName.SystemDir)),
+            new InstalledRegistryValue(InstalledRegistryHive.Hkcr, registryLocation, "Class", attribute.Type.FullName),
+            new InstalledRegistryValue(InstalledRegistryHive.Hkcr, registryLocation, "Assembly", ""),
+            new InstalledRegistryValue(InstalledRegistryHive.Hkcr, registryLocation, "CodeBase",
+              String.Format("$({0})\\{1}.dll", InstallationMacroName.ProductBinariesDir, attribute.Type.Assembly.GetName().Name)),
+            new InstalledRegistryValue(InstalledRegistryHive.Hkcr, registryLocation, "ThreadingModel", "Both")
           }).ToInstallationData();
     }
   }

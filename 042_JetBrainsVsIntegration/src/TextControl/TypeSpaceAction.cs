@@ -2,6 +2,7 @@ using JetBrains.ActionManagement;
 using JetBrains.Application.DataContext;
 using JetBrains.TextControl;
 using JetBrains.TextControl.DataContext;
+using DataConstants = JetBrains.TextControl.DataContext.DataConstants;
 
 namespace JetBrains.VsIntegration.TextControl
 {

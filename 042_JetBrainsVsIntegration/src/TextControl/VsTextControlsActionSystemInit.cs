@@ -11,6 +11,7 @@ using JetBrains.TextControl.Impl;
 using JetBrains.Annotations;
 using JetBrains.VsIntegration.ActionManagement;
 using JetBrains.VsIntegration.Whidbey.TextControl;
+using DataConstants = JetBrains.TextControl.DataContext.DataConstants;
 
 namespace JetBrains.VsIntegration.TextControl
 {

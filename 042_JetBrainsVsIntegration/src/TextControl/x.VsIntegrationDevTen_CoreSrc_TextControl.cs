@@ -27,6 +27,7 @@ using JetBrains.VsIntegration.Whidbey.TextControl;
 using JetBrains.VSIntegration.DocumentModel;
 using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
+using VsConstants = Microsoft.VisualStudio.VSConstants;
 
 namespace JetBrains.VsIntegration.TextControl
 {

@@ -72,10 +72,18 @@ namespace JetBrains.Util.Concurrency
 
       // DropPendingLeftovers uses the lifetime-scoped extension overload, so only the last pending
       // operation is executed.
+      bool executed;
       if ((myFlags & BehaviorFlags.DropPendingLeftovers) != 0)
-        ReentrancyGuardEx.ExecuteOrQueue(ReentrancyGuard, myLifetime, name, F);
+        executed = ReentrancyGuardEx.ExecuteOrQueue(ReentrancyGuard, myLifetime, name, F);
       else
-        ReentrancyGuard.ExecuteOrQueue(name, F);
+        executed = ReentrancyGuard.ExecuteOrQueue(name, F);
+      LogIfPending(name, executed);
+    }
+
+    private void LogIfPending([NotNull] string name, bool executed)
+    {
+      if (!executed && (myFlags & BehaviorFlags.LogWhenPending) != 0)
+        Logger.LogMessage("UnguardedCallbackMerger: \"{0}\" is pending in the queue.", name);
     }
 
     /// <summary>
@@ -106,11 +114,15 @@ namespace JetBrains.Util.Concurrency
         // The intersection ends when either lifetime ends. The queued action terminates it before
         // running F, so each queued action cleans up its own intersection.
         LifetimeDefinition def = Lifetimes.CreateIntersection2(myLifetime, lifetimeQueue);
-        return ReentrancyGuardEx.ExecuteOrQueue(ReentrancyGuard, def.Lifetime, name, () => {def.Terminate(); F();});
+        var executedDropping = ReentrancyGuardEx.ExecuteOrQueue(ReentrancyGuard, def.Lifetime, name, () => {def.Terminate(); F();});
+        LogIfPending(name, executedDropping);
+        return executedDropping;
       }
       // Without the drop flag, the queued action is bound only to lifetimeQueue, not to this
       // merger's lifetime.
-      return ReentrancyGuardEx.ExecuteOrQueue(ReentrancyGuard, lifetimeQueue, name, F);
+      var executed = ReentrancyGuardEx.ExecuteOrQueue(ReentrancyGuard, lifetimeQueue, name, F);
+      LogIfPending(name, executed);
+      return executed;
     }
 
     /// <summary>
@@ -188,6 +200,10 @@ namespace JetBrains.Util.Concurrency
       /// the guard's ExecuteOrQueue does anyway, so it is a default too.
       /// </summary>
       ExecuteIfNotInRholock = 0x0,
+      /// <summary>
+      /// An operation that cannot run at once and is left pending in the queue is logged.
+      /// </summary>
+      LogWhenPending = 0x4,
     }
 
     public readonly ReentrancyGuard ReentrancyGuard;

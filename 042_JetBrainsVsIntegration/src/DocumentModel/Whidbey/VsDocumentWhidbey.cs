@@ -39,10 +39,10 @@ namespace JetBrains.VsIntegration.DocumentModel.Whidbey
 
     IDocumentOperationsHandlerWhidbey myDocumentOperationsHandler;
     readonly IDocumentMarkupManager myDocumentMarkupManager;
-    readonly ICollectionEvents<object> myReadOnlyLockRequests;
+    readonly ICollectionEvents<object> myReadOnlyLockRequests = new CollectionEvents<object>("VsDocumentWhidbey.ReadOnlyLockRequests");
 
-    [NotNull] public readonly ISignal<JetTuple<TextRange, int>> AfterReplaceStream;
-    [NotNull] public readonly ISignal<JetTuple<TextRange, int>> BeforeReplaceStream;
+    [NotNull] public readonly ISignal<JetTuple<TextRange, int>> AfterReplaceStream = new Signal<JetTuple<TextRange, int>>("VsDocumentWhidbey.AfterReplaceStream");
+    [NotNull] public readonly ISignal<JetTuple<TextRange, int>> BeforeReplaceStream = new Signal<JetTuple<TextRange, int>>("VsDocumentWhidbey.BeforeReplaceStream");
 
 
     public VsDocumentWhidbey(
@@ -65,8 +65,8 @@ namespace JetBrains.VsIntegration.DocumentModel.Whidbey
 
       // Forwarded so listeners on the document manager see stream replacements from every document
       // without subscribing to each one.
-      BeforeReplaceStream.FlowInto(documentManager.BeforeReplaceStream, _ => true);
-      AfterReplaceStream.FlowInto(documentManager.AfterReplaceStream, _ => true);
+      BeforeReplaceStream.FlowInto(documentManager.BeforeReplaceStream);
+      AfterReplaceStream.FlowInto(documentManager.AfterReplaceStream);
     }
 
 

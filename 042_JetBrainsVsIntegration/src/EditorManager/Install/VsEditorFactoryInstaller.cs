@@ -29,7 +29,7 @@ namespace JetBrains.VsIntegration.EditorManager.Install
             var regBase = string.Format(@"{0}\{1}\{2}", VsEnvironmentInformation.Discovery.GetVisualStudioRegistryPath(installer.VsHive), 
                 EditorRegistryPath, VsEditorFactoryHelpers.GetFactoryGuid(attribute.FactoryBaseClass, installer.ApplicationDescriptor).ToString("B"));
 
-            var registryKey = new InstalledRegistryKey(InstalledRegistryHive.Local, regBase);
+            var registryKey = new InstalledRegistryKey(InstalledRegistryHive.Hklm, regBase);
 
             var presentableName = attribute.PresentableName;
             if (StringUtil.IsEmpty(presentableName))

@@ -148,7 +148,7 @@ namespace JetBrains.VsIntegration.ProjectModel.PropertiesExtender
 
         var items = solution.FindProjectItemsByLocation(siteDir);
         // Web sites are matched by directory and must be of website kind and opened.
-        var project = items.OfType<IProject>().FirstOrDefault(p => p.ProjectKind == ProjectKind.WEBSITE);
+        var project = items.OfType<IProject>().FirstOrDefault(p => p.ProjectKind == ProjectKind.WEB_SITE);
 
         return project != null && project.IsOpened ? project : null;
       }

@@ -65,7 +65,7 @@ namespace JetBrains.VsIntegration.Whidbey.DocumentModel
     /// <summary>
     /// A missing flag, or one of another type, reads as false.
     /// </summary>
-    public static bool IsIgnoreBuffer(IVsTextBuffer textBuffer)
+    public static bool IsIgnoreBuffer(this IVsTextBuffer textBuffer)
     {
       return textBuffer.TryGetUserData<bool>(BUFFER_IGNORE_GUID);
     }

@@ -90,7 +90,7 @@ namespace JetBrains.VsIntegration.Whidbey.DocumentModel
     public override void SynchronizeDocumentContentsWithFile(IDocument document)
     {
       // The cast throws for any document that is not a VsDocumentWhidbey.
-      FileSystemDocumentOperationsHandlerWhidbey documentOperationsHandler = ((VsDocumentWhidbey) document).DocumentOperationsHandler;
+      IDocumentOperationsHandlerWhidbey documentOperationsHandler = ((VsDocumentWhidbey) document).DocumentOperationsHandler;
 
       documentOperationsHandler.SynchronizeDocument();
     }

@@ -4,6 +4,7 @@ using JetBrains.DataFlow;
 using JetBrains.TextControl;
 using JetBrains.TextControl.Impl;
 using JetBrains.Threading;
+using JetBrains.VsIntegration.Interop.Declarations.VsShell;
 using JetBrains.VsIntegration.Interop.Events;
 using JetBrains.VsIntegration.Interop.Shim.Shell;
 using JetBrains.VsIntegration.Interop.Shim.TextManager;
