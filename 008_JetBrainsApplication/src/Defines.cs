@@ -36,5 +36,11 @@ namespace JetBrains.Application
     public const int NumLicenseFreeTrialDays = 30;
     public const int NumLicenseFeedbackRequestDays = 15;
     public const int NumLicenseLeftDaysNotification = 7;
+
+    /// <summary>The COM class of the product's IDE package (the package class carries the same GUID).</summary>
+    public static readonly Guid GuidVsPackageCoClass = new Guid("a2533ab8-712f-4f32-9c30-ea751aee885c");
+
+    /// <summary>The IDE package load key; none is defined for this build.</summary>
+    public const string VsPackageLoadKey = "";
   }
 }

@@ -15,7 +15,7 @@ namespace JetBrains.VsIntegration.Install
       IApplicationDescriptor applicationDescriptor = installer.ApplicationDescriptor;
       // The settings path is derived from an emulated environment for the target version and
       // suffix, so it matches what that IDE instance reads rather than the running process.
-      InstalledRegistryKey key = new InstalledRegistryKey(InstalledRegistryHive.Hkmu, string.Format("{0}\\{1}", AnyProductSettingsLocation.ProductRegistryKeyPrefix_Software, new VsAnyProductSettingsLocation((IVsEnvironmentInformation) new VsEnvironmentInformationEmulated(installer.VsVersion, installer.VsRootSuffix)).GetSettingsPathSuffix(ProductSettingsLocationFlag.None, new ProductNameAndVersion(applicationDescriptor.ProductName, applicationDescriptor.ProductVersion))));
+      InstalledRegistryKey key = new InstalledRegistryKey(InstalledRegistryHive.Hkcu, string.Format("{0}\\{1}", AnyProductSettingsLocation.ProductRegistryKeyPrefix_Software, new VsAnyProductSettingsLocation((IVsEnvironmentInformation) new VsEnvironmentInformationEmulated(installer.VsVersion, installer.VsRootSuffix)).GetSettingsPathSuffix(ProductSettingsLocationFlag.None, new ProductNameAndVersion(applicationDescriptor.ProductName, applicationDescriptor.ProductVersion))));
       // No keys are passed to the constructor; the single key is added below, and all values
       // belong to it.
       return new InstalledRegistry((IEnumerable<InstalledRegistryKey>) null, new List<InstalledRegistryValue>()

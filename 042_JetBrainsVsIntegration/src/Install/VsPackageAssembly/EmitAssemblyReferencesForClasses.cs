@@ -64,6 +64,20 @@ namespace JetBrains.VsIntegration.Install.VsPackageAssembly
       myMsbuildItems = ConverToItems(assembliesWithHintPaths);
     }
 
+    /// <summary>
+    /// The assemblies loaded into this process that define the types the classes refer to, each once, with the files
+    /// they were loaded from; names that no loaded assembly defines (such as the emitted classes themselves) are skipped.
+    /// </summary>
+    [NotNull]
+    private static IList<AssemblyWithHintPath> CollectReferencedAssemblies([NotNull] IEnumerable<CodeTypeDeclaration> classes)
+    {
+      var typeNames = new HashSet<string>(classes.SelectMany(CodeDomEx.CodeDomWalker.GetTypes));
+      return AppDomain.CurrentDomain.GetAssemblies()
+        .Where(assembly => !assembly.IsDynamic && typeNames.Any(name => assembly.GetType(name, false) != null))
+        .Select(AssemblyWithHintPath.FromAssembly)
+        .ToList();
+    }
+
     private static IList<MsbuildItem> ConverToItems(IEnumerable<AssemblyWithHintPath> references)
     {
       var list = new List<MsbuildItem>();

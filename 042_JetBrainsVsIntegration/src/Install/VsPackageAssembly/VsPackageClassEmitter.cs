@@ -102,7 +102,7 @@ namespace JetBrains.VsIntegration.Install.VsPackageAssembly
     /// two-component VS version.
     /// </summary>
     [VsPackageAssemblyEmitterComponent]
-    [EnvironmentComponent(Sharing.RoamingPackedSettings)]
+    [EnvironmentComponent(Sharing.Product)]
     public class PackageInfo
     {
       private readonly IProductNameAndVersion myProduct;

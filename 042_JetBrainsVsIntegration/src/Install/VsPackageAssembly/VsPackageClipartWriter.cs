@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Resources;
 using JetBrains.Annotations;
+using JetBrains.Application;
 using JetBrains.Util;
 using JetBrains.VsIntegration.Application;
 using System.Drawing;
