@@ -87,7 +87,7 @@ namespace JetBrains.VsIntegration
         }
 
         // Computable mount points are left out, so only stored values count as changed keys.
-        var mountPoints = layer.SettingsStoreContext.InvolvedMountPoints.Where(mountPoint => (mountPoint.Flags & SettingsStorageMountPointFlags.Computable) == 0).ToList();
+        var mountPoints = layer.SettingsStoreContext.InvolvedMountPoints.Where(mountPoint => (mountPoint.Flags & MountPointFlags.IsDefaultValues) == 0).ToList();
         var result =
           mySettingsStore.BindToMountPoints(mountPoints, null, default(BindToContextFlags))
                         .GetSnapshot(null, null);

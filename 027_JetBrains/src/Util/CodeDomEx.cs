@@ -41,7 +41,7 @@ namespace JetBrains.Util
     /// that a local declaration could shadow.
     /// </summary>
     [NotNull]
-    public static CodeTypeReference MakeTypeReference([NotNull] Type type)
+    public static CodeTypeReference MakeTypeReference([NotNull] this Type type)
     {
       if (type == null)
         throw new ArgumentNullException("type");

@@ -17,6 +17,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using Constants = Microsoft.VisualStudio.VSConstants;
 using IVsTextBuffer = JetBrains.VsIntegration.Interop.Shim.TextManager.IVsTextBuffer;
 using IVsTextView = JetBrains.VsIntegration.Interop.Shim.TextManager.IVsTextView;
+using MSG = Microsoft.VisualStudio.OLE.Interop.MSG;
 
 namespace JetBrains.VsIntegration.CodeEditorEmbedding
 {
@@ -228,10 +229,10 @@ namespace JetBrains.VsIntegration.CodeEditorEmbedding
       uint cmdID;
       int cmdHandled;
       int startsMultiKeyChord;
-      uint control = (uint) (__VSTRANSLATEACCELERATOREX.VSTAEXF_UseTextEditorKBScope | __VSTRANSLATEACCELERATOREX.VSTAEXF_AllowModalState);
+      uint control = (uint) (__VSTRANSACCELEXFLAGS.VSTAEXF_UseTextEditorKBScope | __VSTRANSACCELEXFLAGS.VSTAEXF_AllowModalState);
       // The first call only looks up the command (NoFireCommand) to learn whether it is handled.
       // The second call, without that flag, actually runs it. Its handled flag is ignored.
-      int tracing = keyFilter.TranslateAcceleratorEx(msgs, control | (uint) __VSTRANSLATEACCELERATOREX.VSTAEXF_NoFireCommand,
+      int tracing = keyFilter.TranslateAcceleratorEx(msgs, control | (uint) __VSTRANSACCELEXFLAGS.VSTAEXF_NoFireCommand,
                                                      0, null, out command, out cmdID, out cmdHandled,
                                                      out startsMultiKeyChord);
 

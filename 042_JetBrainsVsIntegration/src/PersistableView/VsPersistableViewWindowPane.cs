@@ -26,6 +26,7 @@ using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
 using IVsUIShellOpenDocument = Microsoft.VisualStudio.Shell.Interop.IVsUIShellOpenDocument;
 using IVsWindowFrame = JetBrains.VsIntegration.Interop.Shim.Shell.IVsWindowFrame;
+using VsShell = JetBrains.VsIntegration.Interop.Declarations.VsShell;
 
 namespace JetBrains.VsIntegration.PersistableView
 {
@@ -522,7 +523,7 @@ namespace JetBrains.VsIntegration.PersistableView
                   OLECMDF.OLECMDF_ENABLED);
                 break;
               // Close is marked enabled but invisible, without OLECMDF_SUPPORTED.
-              case VSConstants.VSStd97CmdID.Close:
+              case VSConstants.VSStd97CmdID.FileClose:
                 // For some reason, setting these two flags
                 // (without the OLECMDF_SUPPORTED one) seem to cause
                 // VS 8 not to ask us for the status at all

@@ -98,6 +98,28 @@ namespace JetBrains.VsIntegration.PersistableView
       return itemid;
     }
 
+    /// <summary>
+    /// Shows the icon for the item for as long as the lifetime lives; a later icon replaces it. The IDE
+    /// is told that the item's icon has changed.
+    /// </summary>
+    public unsafe void SetIcon([NotNull] Lifetime lifetime, VSITEMID itemid, void* hIcon)
+    {
+      if (lifetime == null) throw new ArgumentNullException("lifetime");
+      var icon = (IntPtr) hIcon;
+      lifetime.AddBracket(() =>
+      {
+        myMapItemidToIcon[itemid] = icon;
+        FireVsHierarchyEvents(sink => sink.OnPropertyChanged((uint) itemid, (int) VSHPROPID.VSHPROPID_IconHandle, 0));
+      },
+      () =>
+      {
+        // The handle dies with the lifetime: it is dropped unless another icon has replaced it already.
+        IntPtr current;
+        if (myMapItemidToIcon.TryGetValue(itemid, out current) && current == icon)
+          myMapItemidToIcon.Remove(itemid);
+      });
+    }
+
     [NotNull]
     public VsHierarchyItem GetHierarchyItem([NotNull] string moniker)
     {
@@ -411,7 +433,7 @@ namespace JetBrains.VsIntegration.PersistableView
               pvar = VSITEMID.VSITEMID_NIL;
               if (myMapMonikerToItemid.Count > 1)
               {
-                var items = myMapMonikerToItemid.RightKeys.Where(other => other > itemid).ToList();
+                var items = myMapMonikerToItemid.RightKeys.Where(other => other.CompareTo(itemid) > 0).ToList();
                 if (items.Any())
                   pvar = items.Min();
               }

@@ -198,9 +198,9 @@ namespace JetBrains.VsIntegration.TextControl
       {
         switch (myTransactionKind)
         {
-          case TransactionKind.InfrastructureNotUndoable:
+          case TransactionKind.Strict:
             return 1;
-          case TransactionKind.InfrastructureBlocking:
+          case TransactionKind.Global:
             return 2;
           default:
             return 0;

@@ -76,7 +76,7 @@ namespace JetBrains.VsIntegration.EditorManager.Install
                                      typeof(EnvironmentComponentAttribute).MakeTypeReference(),
                                      new CodeAttributeArgument(new CodeFieldReferenceExpression(
                                                                  new CodeTypeReferenceExpression(typeof(Sharing).MakeTypeReference()),
-                                                                 ReflectionExtensions.GetStaticMemberName((() => Sharing.SharedFactoryList))))));
+                                                                 ReflectionExtensions.GetStaticMemberName((() => Sharing.Product))))));
       emitted.CustomAttributes.Add(new CodeAttributeDeclaration(
                                      typeof(GuidAttribute).MakeTypeReference(),
                                      new CodeAttributeArgument(new CodePrimitiveExpression(VsEditorFactoryHelpers.GetFactoryGuid(typeFactory, product).ToString("D").ToUpperInvariant()))));
