@@ -150,14 +150,14 @@ namespace JetBrains.Application.Configuration
         Solution,
         /// <summary>A solution's or project's personal settings file (".user").</summary>
         User,
-        /// <summary>The solution settings shared with the team.</summary>
-        Team,
+        /// <summary>The solution settings shared with the team (the solution's own file).</summary>
+        Team = Solution,
         /// <summary>The project's own settings file, shared with the project.</summary>
-        Project,
-        /// <summary>The personal settings storage file of a solution or project.</summary>
-        UserExternalization,
+        Project = Solution,
+        /// <summary>The personal settings storage file of a solution or project (".user").</summary>
+        UserExternalization = User,
         /// <summary>The shared settings storage file of a solution or project.</summary>
-        ProjectExternalization,
+        ProjectExternalization = Solution,
     }
 }
 
