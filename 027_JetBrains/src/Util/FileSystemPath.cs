@@ -440,6 +440,9 @@ namespace JetBrains.Util
         // Keeps the separator after a drive letter, so the parent of C:\a is C:\ rather than C:.
         if (index > 1 && FullPath[index - 1] == FileSystemDefinition.VolumeSeparatorChar)
           index += 1;
+        // Under Mono on Unix the parent of /a is the root /, as that of C:\a is C:\.
+        if (index == 0 && FullPath.Length > 1 && FileSystemDefinition.DirectorySeparatorChar == '/')
+          index = 1;
 
         return new FileSystemPath(FullPath.Substring(0, index), UpperCanonicalPath.Substring(0, index));
       }
