@@ -15,7 +15,7 @@ dotnet build Program.sln -nologo -v q
 xvfb-run -a dotnet test Program.sln --no-build -nologo
 # 027's NUnit tests under Debian's NUnit 2.6 console. Left out of the run: the stack-trace lexer and parser fixtures,
 # whose test data files (StackTrace/*.txt and their gold files) the first commit lacks, and TestDirectoryScanner.Smoke
-# (FileSystemPath reads a POSIX path such as a/b as absolute: its rules are the Windows ones).
+# (it lays out its folders through FileSystemPath's Windows path rules).
 nunit-console -nologo -noresult tests/PlatformUtil.NUnit/bin/JetBrains.Platform.Util.Tests.dll tests/PlatformUtil.NUnit/bin/JetBrains.Application.Test.dll \
   -run:JetBrains.TestImmutableArray,JetBrains.Util.TestAntPatternState,JetBrains.Util.TestAntPatternUtil,JetBrains.Util.TestBinarySerializers,JetBrains.Util.TestCultureCookie,JetBrains.Util.StringUtilTest,JetBrains.Util.Graphs.BipartiteGraphTest,JetBrains.Util.TestWildcard,JetBrains.Util.Text.IdentifierMatcherTests,JetBrains.Util.TestFileSystemPath,JetBrains.Util.TestDirectoryScanner.AbsoluteIncludePath
 # 011's NUnit tests (the type-name parser and the source-server command splitter); its other fixtures read test data
