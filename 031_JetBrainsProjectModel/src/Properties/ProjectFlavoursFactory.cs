@@ -14,11 +14,13 @@ namespace JetBrains.ProjectModel.Properties
   {
     private static readonly Guid ourWebApplicationGuid = new Guid("{349C5851-65DF-11DA-9384-00065B846F21}");
     private static readonly Guid ourSharepointWorkflowGuid = new Guid("{F8810EC1-6754-47FC-A15F-DFABD2E3FA90}");
+    private static readonly Guid ourBizTalkGuid = new Guid("{EF7E3281-CD33-11D4-8326-00C04FA0CE8D}");
 
     private readonly Dictionary<Guid, IProjectFlavor> myFlavours = new Dictionary<Guid, IProjectFlavor>
       {
         {ourWebApplicationGuid, new WebApplicationFlavorBase()},
         {ourSharepointWorkflowGuid, new SharepointWorkflowFlavorBase()},
+        {ourBizTalkGuid, new BizTalkProjectFlavor()},
         {ProjectTypesGuid.MetroStyleAppGuid, new MetroStyleAppFlavor()},
       };
 

@@ -14,7 +14,7 @@ namespace JetBrains.VsIntegration.ProjectModel
     /// Any failure, a missing value, or text that is not "true"/"false" (case-insensitive) returns
     /// the default; exceptions are logged, not thrown.
     /// </summary>
-    public static bool GetBoolValue(IVsHierarchy hierarchy, string propertyName, bool defaultValue)
+    public static bool GetBoolValue(this IVsHierarchy hierarchy, string propertyName, bool defaultValue)
     {
       try
       {
@@ -51,7 +51,7 @@ namespace JetBrains.VsIntegration.ProjectModel
     /// <summary>
     /// Same fallback rules as the boolean read; a null or empty value also returns the default.
     /// </summary>
-    public static string GetStringValue(IVsHierarchy hierarchy, string propertyName, string defaultValue)
+    public static string GetStringValue(this IVsHierarchy hierarchy, string propertyName, string defaultValue)
     {
       try
       {

@@ -16,6 +16,7 @@ using JetBrains.ProjectModel.Update;
 using JetBrains.Util;
 using JetBrains.VsIntegration.Application;
 using JetBrains.VsIntegration.Interop.Declarations;
+using JetBrains.VsIntegration.Interop.Declarations.VsShell;
 using JetBrains.VsIntegration.Interop;
 using Microsoft.VisualStudio.Shell.Interop;
 using JetBrains.VsIntegration.ActionManagement;
@@ -166,20 +167,20 @@ namespace JetBrains.VsIntegration.ProjectModel
 
       if(hierarchy.IsMiscFilesHierarchy(myLocalizer))
       {
-        var projectDescriptor = ProjectDescriptor.CreateByProjectName(
+        var miscFilesDescriptor = ProjectDescriptor.CreateByProjectName(
           SolutionElement.MiscellaneousFilesProjectGuid,
           new MiscFilesProjectProperties(), null, "Miscellaneous Files");
-        descriptors.Add(hierarchy, Pair.Of<IProjectDescriptor, bool>(projectDescriptor, true));
-        return projectDescriptor;
+        descriptors.Add(hierarchy, Pair.Of<IProjectDescriptor, bool>(miscFilesDescriptor, true));
+        return miscFilesDescriptor;
       }
 
       if(hierarchy.IsSolutionHierarchy())
       {
-        var projectDescriptor = ProjectDescriptor.CreateByProjectName(
+        var solutionDescriptor = ProjectDescriptor.CreateByProjectName(
           SolutionElement.SolutionProjectGuid,
           new SolutionProjectProperties(), null, "&");
-        descriptors.Add(hierarchy, Pair.Of<IProjectDescriptor, bool>(projectDescriptor, true));
-        return projectDescriptor;
+        descriptors.Add(hierarchy, Pair.Of<IProjectDescriptor, bool>(solutionDescriptor, true));
+        return solutionDescriptor;
       }
 
       IProjectPointer projectPointer = null;
@@ -210,12 +211,12 @@ namespace JetBrains.VsIntegration.ProjectModel
       
       var projectTypeGuid = hierarchy.GetRootItem().GetGuidPropertySafe(VSHPROPID.VSHPROPID_TypeGuid);
       var platformIdVs = GetDefaultPlatformId();
-      var projFileLocations = hierarchy.GetProjectFilePathOrProjectLocation(projectTypeGuid);
+      var projFileLocations = ProjectModelSynchronizer.GetProjectFilePathOrProjectLocation(hierarchy, projectTypeGuid);
       var projectName = projFileLocations.A;
       var projectLocation = projFileLocations.B;
       var projectFileLocation = projFileLocations.C;
   
-      var projectTypeGuids = hierarchy.GetProjectTypeGuids(projectFileLocation);
+      var projectTypeGuids = ProjectModelSynchronizer.GetProjectTypeGuids(hierarchy, projectFileLocation);
 
       var platformId = GetPlatformIdFromVs(hierarchy, projectTypeGuids, platformIdVs);
 
@@ -463,7 +464,7 @@ namespace JetBrains.VsIntegration.ProjectModel
           platformIdNet = PlatformID.TryCreate(targetFrameworkName);
         }
         if (platformIdNet == null) {
-          platformIdNet = PlatformUtils.CreatePlatformId(projectTypeGuids, defaultPlatformId, project.GetTargetFrameworkVersion());
+          platformIdNet = PlatformUtils.CreatePlatformId(projectTypeGuids, defaultPlatformId, ProjectModelSynchronizer.GetTargetFrameworkVersion(project));
         }
       }
 

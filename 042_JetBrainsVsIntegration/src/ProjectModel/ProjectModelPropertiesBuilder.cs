@@ -63,7 +63,7 @@ namespace JetBrains.VsIntegration.ProjectModel
           {
             IVsProject vsProject = (IVsProject) hItem.Hierarchy;
             string parentFilePath;
-            vsProject.GetMkDocument(parent.ItemId, out parentFilePath);
+            vsProject.GetMkDocument((uint) parent.ItemId, out parentFilePath);
             // Only the parent's file name is stored, not its full path.
             if (parentFilePath != null)
               projectFileProperties.DependsUponItemName = new FileSystemPath(parentFilePath).Name;
@@ -128,7 +128,7 @@ namespace JetBrains.VsIntegration.ProjectModel
           {
             IVsProject vsProject = (IVsProject) hItem.Hierarchy;
             string parentFilePath;
-            vsProject.GetMkDocument(parent.ItemId, out parentFilePath);
+            vsProject.GetMkDocument((uint) parent.ItemId, out parentFilePath);
             if (parentFilePath != null)
               projectFileProperties.DependsUponItemName = new FileSystemPath(parentFilePath).Name;
           }
@@ -175,7 +175,7 @@ namespace JetBrains.VsIntegration.ProjectModel
         {
           case VSLangProj.prjBuildAction.prjBuildActionNone: return BuildAction.NONE;
           case VSLangProj.prjBuildAction.prjBuildActionCompile: return BuildAction.COMPILE;
-          case VSLangProj.prjBuildAction.prjBuildActionContent: return BuildAction.RUNTIME;
+          case VSLangProj.prjBuildAction.prjBuildActionContent: return BuildAction.CONTENT;
           case VSLangProj.prjBuildAction.prjBuildActionEmbeddedResource: return BuildAction.EMBEDDED_RESOURCE;
         }
       }
@@ -184,27 +184,27 @@ namespace JetBrains.VsIntegration.ProjectModel
       switch (itemType)
       {
         case "Content":
-          return BuildAction.RUNTIME;
+          return BuildAction.CONTENT;
         case "Unittest":
           return BuildAction.COMPILE;
         case "ApplicationDefinition":
         case "XamlAppDef":
         case "XamlAppdef":
-          return BuildAction.SILVERLIGHT_APP_DEFINITION;
+          return BuildAction.XAML_APPLICATION_DEFINITION;
         case "Page":
         case "SilverlightPage":
         case "AcropolisComponent":
-          return BuildAction.SILVERLIGHT_PAGE;
+          return BuildAction.XAML_PAGE;
         case "Resource":
-          return BuildAction.SILVERLIGHT_RESOURCE;
+          return BuildAction.XAML_RESOURCE;
         case "DesignData":
-          return BuildAction.SILVERLIGHT_DESIGNDATA;
+          return BuildAction.XAML_DESIGN_DATA;
         case "DesignDataWithDesignTimeCreatableTypes":
-          return BuildAction.SILVERLIGHT_DESIGNDATA_DESIGNTIMECREATABLE;
+          return BuildAction.XAML_DESIGN_DATA_WITH_TYPES;
         case "AppxManifest":
           return BuildAction.APPX_MANIFEST;    
       }
-      return BuildAction.CUSTOM;
+      return BuildAction.UNKNOWN;
     }
   }
 }

@@ -910,21 +910,20 @@ namespace JetBrains.VsIntegration.ProjectModel
       myVsRunningDocumentTableEvents.BeforeSave.Advise(lifetime, e =>
       {
         // A nil cookie carries no document, so there is nothing to map.
-        if (e.Value == VSCOOKIE.VSCOOKIE_NIL)
+        if (e.Value == VSCOOKIE.Invalid)
           return;
 
-        uint cookieHItem;
-        IVsHierarchy nestedHierarchy;
-        VSITEMID pitemidNested;
-        uint flags;
-        uint docCookieRD;
+        VSRDTFLAGS flags;
+        uint readLocks;
+        uint editLocks;
         string mkDoc;
-        uint docLocks;
-        var readLocks = myVsRunningDocumentTable.GetDocumentInfo(e.Value, out flags, out docLocks, out mkDoc, out nestedHierarchy, out pitemidNested, out docCookieRD);
+        VsHierarchyItem hitem;
+        object docData;
+        myVsRunningDocumentTable.GetDocumentInfo(e.Value, out flags, out readLocks, out editLocks, out mkDoc, out hitem, out docData);
 
         Action fGuardedAction = () =>
         {
-          var project = TryGetProjectItemByHierarchyItem(new VsHierarchyItem(nestedHierarchy, pitemidNested), false) as IProject;
+          var project = TryGetProjectItemByHierarchyItem(hitem, false) as IProject;
 
           if (project == null)
             return;
@@ -1506,6 +1505,29 @@ namespace JetBrains.VsIntegration.ProjectModel
         foreach (var project in myUnmappedProjectsToRemove) ((ProjectItemBase) project).DoRemove();
         foreach (var projectInfo in myInfosToRemove) myProjectModelSynchronizer.RemoveMapping(projectInfo.VsHierarchy, projectInfo);
       }
+    }
+
+    /// <summary>
+    /// The IDE has renamed the project: its model project takes the new name (and location) from a
+    /// descriptor built anew from the hierarchy.
+    /// </summary>
+    public void HandleRenameProject(IVsHierarchy hierarchy)
+    {
+      if (!mySolution.IsValid()) return;
+
+      var vsProjectInfo = TryGetProjectInfoByHierarchy(hierarchy);
+      if (vsProjectInfo == null) return;
+
+      var updateFlags = UpdateFlags.HANDLE_MODEL_ERRORS | UpdateFlags.FORCE_CHANGE_MANAGER_NOTIFICATION;
+      var descriptor = myDescriptionBuilder.BuildDescriptor(hierarchy, updateFlags,
+        vsHierarchy =>
+          {
+            var info = TryGetProjectInfoByHierarchy(vsHierarchy);
+            return info != null ? info.Project : null;
+          }).First;
+      if (descriptor == null) return;
+
+      myUpdater.UpdateOrCreateProject(descriptor, updateFlags);
     }
 
     public void HandleChangeProjectParent(IVsHierarchy hierarchy)

@@ -244,7 +244,7 @@ namespace JetBrains.VsIntegration.ProjectModel
     /// Throws for references with no source project, so the exception is turned into null.
     /// </summary>
     [CanBeNull]
-    public static Project GetSourceProject([NotNull] Reference reference)
+    public static Project GetSourceProject([NotNull] this Reference reference)
     {
       try
       {

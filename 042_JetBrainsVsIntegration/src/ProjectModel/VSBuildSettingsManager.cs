@@ -950,7 +950,7 @@ namespace JetBrains.VsIntegration.ProjectModel
         case 0:
           return RunPostBuildEventType.ALWAYS;
         case 1:
-          return RunPostBuildEventType.ON_BUILD_SUCCESS;
+          return RunPostBuildEventType.ON_SUCCESSFUL_BUILD;
         case 2:
           return RunPostBuildEventType.ON_OUTPUT_UPDATE;
         default:

@@ -372,7 +372,7 @@ namespace JetBrains.VsIntegration.ProjectModel
 
     private static bool IsVBSmartdDeviceProject(IVsHierarchy vsHierarchy)
     {
-      return vsHierarchy.GetProjectTypeGuidsString().GetProjectTypeGuids().Contains(ProjectTypesGuid.VBSmartDevice);
+      return MSBuildProjectUtil.GetProjectTypeGuids(VsHierarchyEx.GetProjectTypeGuidsString(vsHierarchy)).Contains(ProjectTypesGuid.VBSmartDevice);
     }
 
     private bool NoStdLib([NotNull] IVsHierarchy vsHierarchy)
@@ -427,10 +427,10 @@ namespace JetBrains.VsIntegration.ProjectModel
               if (importsEvents != null)
               {
                 // Each handler is attached now and detached when the lifetime terminates.
-                myLifetimeDefinition.Lifetime.AddBracket(() => importsEvents.ImportsAdded += HandleImportsChanged,
-                                                        () => importsEvents.ImportsAdded -= HandleImportsChanged);
-                myLifetimeDefinition.Lifetime.AddBracket(() => importsEvents.ImportsRemoved += HandleImportsChanged,
-                                                        () => importsEvents.ImportsRemoved -= HandleImportsChanged);
+                myLifetimeDefinition.Lifetime.AddBracket(() => importsEvents.ImportAdded += HandleImportsChanged,
+                                                        () => importsEvents.ImportAdded -= HandleImportsChanged);
+                myLifetimeDefinition.Lifetime.AddBracket(() => importsEvents.ImportRemoved += HandleImportsChanged,
+                                                        () => importsEvents.ImportRemoved -= HandleImportsChanged);
               }
             }
             catch (Exception ex)

@@ -34,14 +34,14 @@ namespace JetBrains.VsIntegration.ProjectModel
       new Dictionary<tagVSQueryEditResultFlags, string>
       {
 #pragma warning disable 1591
-        {tagVSQueryEditResultFlags.QER_ReloadNeeded, "Files checked-out to edit."},
-        {tagVSQueryEditResultFlags.QER_SaveNeeded, "Files changed on checkout."},
-        {tagVSQueryEditResultFlags.QER_MemoryCanBeDirty, "Safe to edit files in memory."},
-        {tagVSQueryEditResultFlags.QER_MemoryCantBeDirty, "Edit denied because in-memory edit not allowed."},
-        {tagVSQueryEditResultFlags.QER_NotInteractive, "Silent mode operation does not permit UI."},
-        {tagVSQueryEditResultFlags.QER_CheckoutCanceled, "Edit not allowed because checkout failed."},
+        {tagVSQueryEditResultFlags.QER_MaybeCheckedout, "Files checked-out to edit."},
+        {tagVSQueryEditResultFlags.QER_MaybeChanged, "Files changed on checkout."},
+        {tagVSQueryEditResultFlags.QER_InMemoryEdit, "Safe to edit files in memory."},
+        {tagVSQueryEditResultFlags.QER_InMemoryEditNotAllowed, "Edit denied because in-memory edit not allowed."},
+        {tagVSQueryEditResultFlags.QER_NoisyPromptRequired, "Silent mode operation does not permit UI."},
+        {tagVSQueryEditResultFlags.QER_CheckoutCanceledOrFailed, "Edit not allowed because checkout failed."},
         {tagVSQueryEditResultFlags.QER_EditNotPossible, "Edit will never be allowed because of current option settings or external conditions."},
-        {tagVSQueryEditResultFlags.QER_FileInaccessible, "Edit not allowed because file is read-only on disk." },
+        {tagVSQueryEditResultFlags.QER_ReadOnlyNotUnderScc, "Edit not allowed because file is read-only on disk." },
         {tagVSQueryEditResultFlags.QER_ReadOnlyUnderScc, "Edit not allowed because file is read-only and under source control (probably checked in)."}
 #pragma warning restore 1591    
       };

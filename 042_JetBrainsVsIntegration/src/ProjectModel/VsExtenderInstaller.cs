@@ -29,8 +29,8 @@ namespace JetBrains.VsIntegration.ProjectModel {
           attribute.Name);
 
       return
-        new InstalledRegistryValue(InstalledRegistryHive.Hklm, attributeRegistryPath, "",
-          attribute.Guid.ToString("B")).ToRegistry().ToInstallationData();
+        new InstalledRegistry(null, new[] {new InstalledRegistryValue(InstalledRegistryHive.Hklm, attributeRegistryPath, "",
+          attribute.Guid.ToString("B"))}).ToInstallationData();
     }
   }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using JetBrains.Annotations;
+using JetBrains.ProjectModel;
 using JetBrains.Util;
 using JetBrains.VsIntegration.Interop;
 using JetBrains.VsIntegration.Interop.Declarations;

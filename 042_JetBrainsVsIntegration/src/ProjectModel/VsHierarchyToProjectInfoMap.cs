@@ -50,12 +50,12 @@ namespace JetBrains.VsIntegration.ProjectModel
     {
       myLocks = locks;
       myHierarchyToInfoMap = new BidirectionalMap<IVsHierarchy, VSProjectInfo>(
-        fallbackSize: 32,
+        capacity: 32,
         leftComparer: new VsHierarchyComparer(localizer),
         rightComparer: VSProjectInfoComparer.Instance
       );
       myHitemToSdkProjectInfoMap = new BidirectionalMap<VsHierarchyItem,ISdkModule>(
-        fallbackSize: 32,
+        capacity: 32,
         leftComparer: EqualityComparer.Create<VsHierarchyItem>(FuncCompare,
           (VsHierarchyItem item)=>item.GetHashCode()),
         rightComparer: SdkModuleComparer.Instance);
@@ -63,7 +63,7 @@ namespace JetBrains.VsIntegration.ProjectModel
 
     public void AddHierarchy([NotNull] IVsHierarchy hierarchy, [NotNull] VSProjectInfo projectInfo) {
       // multilevel:false keeps a strict one-to-one mapping between hierarchy and project info.
-      myHierarchyToInfoMap.SetMapping(hierarchy, projectInfo, multilevel:false);
+      myHierarchyToInfoMap.SetMapping(hierarchy, projectInfo, bIgnoreConflicts:false);
       EnvDTEProject envDteProject = projectInfo.GetExtProject();
       // The DTE project is also indexed so lookups by EnvDTE.Project work; one wrapper may map to
       // several infos.

@@ -60,7 +60,7 @@ namespace JetBrains.VsIntegration.ProjectModel
       if (hierarchy == null) throw new ArgumentNullException("hierarchy");
       var rootItem = hierarchy.GetRootItem();
       var typeGuid = rootItem.GetGuidPropertySafe(VSHPROPID.VSHPROPID_TypeGuid);
-      if (typeGuid == ProjectModel.VsConstants.CLSID_MiscellaneousFilesProject)
+      if (typeGuid == VsConstants.CLSID_MiscellaneousFilesProject)
         return true;
 
       // when exporting, we can get MiscFiles as regular SUBPROJECT with a specific name but wrong GUID type

@@ -1,5 +1,5 @@
 // Stand-in for the IDE's web site project automation interop (VsWebSite.Interop): the automation object of a web
-// site project (EnvDTE.Project.Object of such a project), its assembly references and their events.
+// site project (EnvDTE.Project.Object of such a project), its properties, its assembly references and their events.
 using System.Collections;
 using EnvDTE;
 
@@ -10,6 +10,13 @@ namespace VsWebSite
   {
     AssemblyReferences References { get; }
     VSWebSiteEvents VSWebSiteEvents { get; }
+  }
+
+  /// <summary>The properties object of a web site project (what the IDE hands to property extenders).</summary>
+  public interface WebSiteProperties
+  {
+    /// <summary>The web site's folder.</summary>
+    string FullPath { get; }
   }
 
   /// <summary>The events of a web site project.</summary>

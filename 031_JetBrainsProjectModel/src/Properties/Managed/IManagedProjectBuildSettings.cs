@@ -8,5 +8,6 @@ namespace JetBrains.ProjectModel.Properties.Managed
     ProjectOutputType OutputType { get; }
     string AssemblyShortName { get; }
     string DefaultNamespace { get; }
+    string OutputAssemblyFileName { get; }
   }
 }

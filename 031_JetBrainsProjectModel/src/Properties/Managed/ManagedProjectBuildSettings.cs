@@ -21,6 +21,8 @@ namespace JetBrains.ProjectModel.Properties.Managed
     private string myPostBuildEvent;
     private RunPostBuildEventType myRunPostBuildEventType = RunPostBuildEventType.ON_SUCCESSFUL_BUILD;
     private string[] myImportedNamespaces;
+    private string myStartupObject;
+    private string myOutputAssemblyFileName;
 
     public bool DoRaiseEvents { private get; set; }
 
@@ -88,6 +90,20 @@ namespace JetBrains.ProjectModel.Properties.Managed
     }
 
     /// <summary>The namespaces imported project-wide (Visual Basic); null when none were read.</summary>
+    /// <summary>The class whose Main starts the program; null when the compiler picks it.</summary>
+    public string StartupObject
+    {
+      get { return myStartupObject; }
+      set { Set(ref myStartupObject, value); }
+    }
+
+    /// <summary>The file name of the output assembly when it is not the assembly name's (e.g. a .winmd); null otherwise.</summary>
+    public string OutputAssemblyFileName
+    {
+      get { return myOutputAssemblyFileName; }
+      set { Set(ref myOutputAssemblyFileName, value); }
+    }
+
     public string[] ImportedNamespaces
     {
       get { return myImportedNamespaces; }
@@ -113,6 +129,8 @@ namespace JetBrains.ProjectModel.Properties.Managed
       PostBuildEvent = that.PostBuildEvent;
       RunPostBuildEventType = that.RunPostBuildEventType;
       ImportedNamespaces = that.ImportedNamespaces;
+      StartupObject = that.StartupObject;
+      OutputAssemblyFileName = that.OutputAssemblyFileName;
       return true;
     }
 
@@ -135,6 +153,8 @@ namespace JetBrains.ProjectModel.Properties.Managed
         foreach (string ns in myImportedNamespaces)
           writer.Write(ns);
       }
+      writer.WriteNullableString(myStartupObject);
+      writer.WriteNullableString(myOutputAssemblyFileName);
     }
 
     /// <summary>
@@ -157,6 +177,8 @@ namespace JetBrains.ProjectModel.Properties.Managed
           namespaces[i] = reader.ReadString();
         myImportedNamespaces = namespaces;
       }
+      myStartupObject = reader.ReadNullableString();
+      myOutputAssemblyFileName = reader.ReadNullableString();
     }
   }
 }

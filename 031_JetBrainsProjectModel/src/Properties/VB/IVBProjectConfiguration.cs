@@ -11,5 +11,6 @@ namespace JetBrains.ProjectModel.Properties.VB
     bool DefineDebug { get; set; }
     bool DefineTrace { get; set; }
     string WarningsAsErrors { get; set; }
+    string Platform { get; set; }
   }
 }

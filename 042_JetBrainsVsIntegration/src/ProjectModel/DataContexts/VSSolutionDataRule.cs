@@ -2,6 +2,7 @@ using JetBrains.Application.DataContext;
 using JetBrains.DataFlow;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.DataContext;
+using DataConstants = JetBrains.ProjectModel.DataContext.DataConstants;
 
 namespace JetBrains.VsIntegration.ProjectModel.DataContexts
 {

@@ -83,7 +83,7 @@ namespace JetBrains.VsIntegration.ProjectModel.Transactions.Actions
                                                          throw new ApplicationException(
                                                            "CommitRenameProjectItem: cannot cast source to a IVsUIHierarchy");
                                                        int hres =
-                                                         vsHierarchyWindow.ExpandItem(hierarchy, sourceItem.ItemId,
+                                                         vsHierarchyWindow.ExpandItem(hierarchy, (uint) sourceItem.ItemId,
                                                                                       EXPANDFLAGS.EXPF_SelectItem);
                                                        uint okEffects;
                                                        IDataObject dataObject;
@@ -93,8 +93,8 @@ namespace JetBrains.VsIntegration.ProjectModel.Transactions.Actions
                                                        // this order, as a real mouse drag would send them;
                                                        // the HRESULTs are overwritten and never checked.
                                                        hres = dropDataSource.GetDropInfo(out okEffects, out dataObject, out dropSource);
-                                                       hres = dropDataTarget.DragEnter(dataObject, 0, targetItem.ItemId, ref okEffects);
-                                                       hres = dropDataTarget.Drop(dataObject, 0, targetItem.ItemId, ref okEffects);
+                                                       hres = dropDataTarget.DragEnter(dataObject, 0, (uint) targetItem.ItemId, ref okEffects);
+                                                       hres = dropDataTarget.Drop(dataObject, 0, (uint) targetItem.ItemId, ref okEffects);
                                                        hres = dropDataTarget.DragLeave();
                                                      });
     }
