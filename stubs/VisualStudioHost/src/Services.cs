@@ -1,0 +1,294 @@
+// Stand-in for the Visual Studio IDE: the answers of its shell services, as a plain IDE of the given version with no
+// open solution, no open document, no selection and no editor of its own gives them. Only what a package asks on start
+// is answered here; the conventions of Service answer sinks and cookies, the rest is logged as not answered.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using EnvDTE;
+using EnvDTE80;
+using Microsoft.VisualStudio.OLE.Interop;
+using Microsoft.VisualStudio.Shell.Interop;
+using Microsoft.VisualStudio.TextManager.Interop;
+
+namespace VisualStudioHost
+{
+  /// <summary>
+  /// The IDE itself: its version, install folder and registry root.
+  /// </summary>
+  public sealed class Ide
+  {
+    /// <summary>
+    /// The IDE's full version, as the file version of its environment DLL and its shell give it (e.g. 11.0.50727.1).
+    /// </summary>
+    public readonly Version Version;
+
+    public readonly string InstallDirectory = AppDomain.CurrentDomain.BaseDirectory;
+
+    public Ide(Version version)
+    {
+      Version = version;
+    }
+
+    /// <summary>
+    /// The IDE's registry root, named after its major.minor version (e.g. Software\Microsoft\VisualStudio\11.0).
+    /// </summary>
+    public string RegistryRoot
+    {
+      get { return @"Software\Microsoft\VisualStudio\" + Version.ToString(2); }
+    }
+
+    /// <summary>
+    /// The shell services a package asks for on start, each answering as this IDE does.
+    /// </summary>
+    public ServiceProvider CreateServices()
+    {
+      var services = new ServiceProvider();
+      services.Add(typeof(SVsShell), new Service("SVsShell", new ShellAnswers(this), typeof(IVsShell)));
+      services.Add(typeof(SVsUIShell), new Service("SVsUIShell", new UIShellAnswers(), typeof(IVsUIShell), typeof(IVsUIShell2)));
+      services.Add(typeof(SDTE), new Service("SDTE", new DteAnswers(this), typeof(DTE), typeof(DTE2)));
+      services.Add(typeof(SVsAppCommandLine), new Service("SVsAppCommandLine", new AppCommandLineAnswers(), typeof(IVsAppCommandLine)));
+      services.Add(typeof(SLocalRegistry), new Service("SLocalRegistry", new LocalRegistryAnswers(this), typeof(ILocalRegistry), typeof(ILocalRegistry2)));
+      services.Add(typeof(SVsSolution), new Service("SVsSolution", new SolutionAnswers(), typeof(IVsSolution)));
+      services.Add(typeof(SVsRunningDocumentTable), new Service("SVsRunningDocumentTable", new NoAnswers(), typeof(IVsRunningDocumentTable)));
+      services.Add(typeof(SVsRegisterEditors), new Service("SVsRegisterEditors", new NoAnswers(), typeof(IVsRegisterEditors)));
+      services.Add(typeof(SVsShellMonitorSelection), new Service("SVsShellMonitorSelection", new MonitorSelectionAnswers(), typeof(IVsMonitorSelection)));
+      services.Add(typeof(SVsTextManager), new Service("SVsTextManager", new NoAnswers(), typeof(IVsTextManager), typeof(IVsTextManager2), typeof(IVsHiddenTextManager)));
+      // command and menu services: the command dispatcher, priority command targets, named commands and menus
+      services.Add(typeof(SUIHostCommandDispatcher), new Service("SUIHostCommandDispatcher", new CommandDispatcherAnswers(), typeof(IOleCommandTarget)));
+      services.Add(typeof(SVsRegisterPriorityCommandTarget), new Service("SVsRegisterPriorityCommandTarget", new NoAnswers(), typeof(IVsRegisterPriorityCommandTarget)));
+      services.Add(typeof(EnvDTE.IVsProfferCommands), new Service("SVsProfferCommands", new NoAnswers(), typeof(EnvDTE.IVsProfferCommands), typeof(IVsProfferCommands2), typeof(IVsProfferCommands3)));
+      services.Add(typeof(SVsCmdNameMapping), new Service("SVsCmdNameMapping", new NoAnswers(), typeof(IVsCmdNameMapping)));
+      return services;
+    }
+  }
+
+  /// <summary>
+  /// A service that answers only by the conventions (sinks and cookies).
+  /// </summary>
+  public sealed class NoAnswers
+  {
+  }
+
+  public sealed class ShellAnswers
+  {
+    private readonly Ide myIde;
+
+    public ShellAnswers(Ide ide)
+    {
+      myIde = ide;
+    }
+
+    public int GetProperty(int propid, out object pvar)
+    {
+      switch (propid)
+      {
+      case (int) __VSSPROPID.VSSPROPID_Zombie:
+        pvar = false; // the IDE is up, not starting and not shutting down
+        return Service.S_OK;
+      case (int) __VSSPROPID.VSSPROPID_IsInCommandLineMode:
+        pvar = false;
+        return Service.S_OK;
+      case (int) __VSSPROPID.VSSPROPID_InstallDirectory:
+        pvar = myIde.InstallDirectory;
+        return Service.S_OK;
+      case (int) __VSSPROPID.VSSPROPID_VirtualRegistryRoot:
+        pvar = myIde.RegistryRoot;
+        return Service.S_OK;
+      case (int) __VSSPROPID5.VSSPROPID_ReleaseVersion:
+        pvar = myIde.Version + " (stand-in host)"; // the version, then the build's branch
+        return Service.S_OK;
+      }
+      pvar = null;
+      return Service.E_NOTIMPL;
+    }
+  }
+
+  public sealed class UIShellAnswers
+  {
+    public int GetDialogOwnerHwnd(out IntPtr phwnd)
+    {
+      phwnd = IntPtr.Zero; // no main window: a stand-in has no windows of its own
+      return Service.S_OK;
+    }
+
+    public int EnableModeless(int fEnable)
+    {
+      return Service.S_OK;
+    }
+  }
+
+  public sealed class DteAnswers
+  {
+    private readonly Ide myIde;
+
+    private readonly Solution mySolution;
+
+    public DteAnswers(Ide ide)
+    {
+      myIde = ide;
+      mySolution = (Solution) new Service("DTE.Solution", new DteSolutionAnswers(), typeof(Solution)).GetTransparentProxy();
+    }
+
+    public string get_Version()
+    {
+      return myIde.Version.ToString(2);
+    }
+
+    public string get_Name()
+    {
+      return "Microsoft Visual Studio";
+    }
+
+    public string get_FullName()
+    {
+      return Path.Combine(myIde.InstallDirectory, "devenv.exe");
+    }
+
+    public string get_RegistryRoot()
+    {
+      return myIde.RegistryRoot;
+    }
+
+    public string get_CommandLineArguments()
+    {
+      return "";
+    }
+
+    public vsIDEMode get_Mode()
+    {
+      return vsIDEMode.vsIDEModeDesign;
+    }
+
+    public int get_LocaleID()
+    {
+      return 1033;
+    }
+
+    public bool get_SuppressUI()
+    {
+      return false;
+    }
+
+    public Solution get_Solution()
+    {
+      return mySolution;
+    }
+  }
+
+  /// <summary>
+  /// The IDE's solution object with no solution open.
+  /// </summary>
+  public sealed class DteSolutionAnswers
+  {
+    public bool get_IsOpen()
+    {
+      return false;
+    }
+
+    public string get_FullName()
+    {
+      return "";
+    }
+
+    public int get_Count()
+    {
+      return 0;
+    }
+  }
+
+  public sealed class AppCommandLineAnswers
+  {
+    public int GetOption(string pszOptionName, out int pfOptionPresent, out string pbstrOptionValue)
+    {
+      pfOptionPresent = 0; // the IDE was started with no options
+      pbstrOptionValue = null;
+      return Service.S_OK;
+    }
+  }
+
+  public sealed class LocalRegistryAnswers
+  {
+    private readonly Ide myIde;
+
+    public LocalRegistryAnswers(Ide ide)
+    {
+      myIde = ide;
+    }
+
+    public int GetLocalRegistryRoot(out string pbstrRoot)
+    {
+      pbstrRoot = myIde.RegistryRoot;
+      return Service.S_OK;
+    }
+  }
+
+  public sealed class SolutionAnswers
+  {
+    public int GetProperty(int propid, out object pvar)
+    {
+      switch (propid)
+      {
+      case (int) __VSPROPID.VSPROPID_IsSolutionOpen:
+      case (int) __VSPROPID.VSPROPID_IsSolutionOpening:
+        pvar = false;
+        return Service.S_OK;
+      case (int) __VSPROPID.VSPROPID_ProjectCount:
+        pvar = 0;
+        return Service.S_OK;
+      }
+      pvar = null;
+      return Service.E_NOTIMPL;
+    }
+
+    public int GetSolutionInfo(out string pbstrSolutionDirectory, out string pbstrSolutionFile, out string pbstrUserOptsFile)
+    {
+      // no solution: nothing to name
+      pbstrSolutionDirectory = null;
+      pbstrSolutionFile = null;
+      pbstrUserOptsFile = null;
+      return Service.S_OK;
+    }
+  }
+
+  public sealed class MonitorSelectionAnswers
+  {
+    private readonly Dictionary<Guid, uint> myContextCookies = new Dictionary<Guid, uint>();
+
+    public int GetCmdUIContextCookie(ref Guid rguidCmdUI, out uint pdwCmdUICookie)
+    {
+      if (!myContextCookies.TryGetValue(rguidCmdUI, out pdwCmdUICookie))
+        myContextCookies[rguidCmdUI] = pdwCmdUICookie = (uint) myContextCookies.Count + 1;
+      return Service.S_OK;
+    }
+
+    public int IsCmdUIContextActive(uint dwCmdUICookie, out int pfActive)
+    {
+      pfActive = 0; // no UI context is on: nothing is open or selected
+      return Service.S_OK;
+    }
+
+    public int GetCurrentSelection(out IntPtr ppHier, out uint pitemid, out IVsMultiItemSelect ppMIS, out IntPtr ppSC)
+    {
+      ppHier = IntPtr.Zero;
+      pitemid = 0;
+      ppMIS = null;
+      ppSC = IntPtr.Zero;
+      return Service.S_OK;
+    }
+  }
+
+  public sealed class CommandDispatcherAnswers
+  {
+    public const int OLECMDERR_E_UNKNOWNGROUP = unchecked((int) 0x80040104);
+
+    public int QueryStatus(ref Guid pguidCmdGroup, uint cCmds, OLECMD[] prgCmds, IntPtr pCmdText)
+    {
+      return OLECMDERR_E_UNKNOWNGROUP; // the IDE of a stand-in has no commands of its own
+    }
+
+    public int Exec(ref Guid pguidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
+    {
+      return OLECMDERR_E_UNKNOWNGROUP;
+    }
+  }
+}
