@@ -279,6 +279,10 @@ namespace JetBrains.VsIntegration.Application
       if (vsServiceProvider == null)
         throw new ArgumentNullException("vsServiceProvider");
 
+      // The IDE's version as its shell gives it, e.g. "11.0.50727.1 RTMREL" (the version, then the build's branch).
+      VsEnvironmentInformation.Discovery.VsVersionFromShell = new Version(vsServiceProvider.IVsShell().GetProperty<string>(
+        JetBrains.VsIntegration.Interop.Declarations.VsShell.VSSPROPID.VSSPROPID_ReleaseVersion).Split(' ')[0]);
+
       // Defined under the eternal lifetime and never terminated here, so the containers and
       // environment live as long as the process.
       Lifetime jetHostLifetime = Lifetimes.Define(EternalLifetime.Instance, "JetVisualStudioHost::Eternal").Lifetime;

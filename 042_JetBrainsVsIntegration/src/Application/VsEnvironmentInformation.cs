@@ -126,10 +126,16 @@ namespace JetBrains.VsIntegration.Application
                 return version;
             }
 
+            /// <summary>
+            /// The version the IDE's shell gives (VSSPROPID_ReleaseVersion), read when the host starts; taken before the
+            /// file version of msenv.dll, which a host without that DLL in its process (a stand-in) cannot give.
+            /// </summary>
+            [CanBeNull] public static Version VsVersionFromShell;
+
             [NotNull]
             public static Version GetVsVersion4()
             {
-                var dllVersion = TryGetVsVersionFromDllVersion();
+                var dllVersion = VsVersionFromShell ?? TryGetVsVersionFromDllVersion();
                 if (dllVersion != null)
                     return dllVersion;
 

@@ -13,5 +13,6 @@ namespace JetBrains.VsIntegration.Interop.Declarations.VsShell
     VSSPROPID_Zombie = __VSSPROPID.VSSPROPID_Zombie,
     VSSPROPID_SKUEdition = __VSSPROPID2.VSSPROPID_SKUEdition,
     VSSPROPID_SubSKUEdition = __VSSPROPID2.VSSPROPID_SubSKUEdition,
+    VSSPROPID_ReleaseVersion = __VSSPROPID5.VSSPROPID_ReleaseVersion,
   }
 }
