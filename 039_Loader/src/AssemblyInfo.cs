@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using JetBrains.Application;
+using JetBrains.Application.PluginSupport;
 
 [assembly: PluginTitle("SyneLio.VSTS Extension")]
 [assembly: PluginDescription("Microsoft Visual Studio Team Foundation Server integration")]

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using JetBrains.Application.Env;
-using JetBrains.Application.Threading.Tasks;
+using JetBrains.Application;
 using JetBrains.DataFlow;
 using JetBrains.VsIntegration.EditorManager.Install;
 using JetBrains.VsIntegration.Package;
@@ -25,7 +25,7 @@ namespace JetBrains.SyneLio.Product.VisualStudio.Customization
 
     [Guid("a2533ab8-712f-4f32-9c30-ea751aee885c")]
     [ComVisible(true)]
-    public class SyneLioVsPackage : VsPackage
+    public class SyneLioVsPackage : JetBrains.VsIntegration.Package.VsPackage
     {
         /// <summary>
         /// The assembly-qualified descriptor name must match the shipped assembly's name, version
