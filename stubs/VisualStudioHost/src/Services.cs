@@ -24,9 +24,15 @@ namespace VisualStudioHost
 
     public readonly string InstallDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
-    public Ide(Version version)
+    /// <summary>
+    /// The IDE's command-line options, by name (without the slash); a switch without a value has an empty one.
+    /// </summary>
+    public readonly IDictionary<string, string> Options;
+
+    public Ide(Version version, IDictionary<string, string> options)
     {
       Version = version;
+      Options = options;
     }
 
     /// <summary>
@@ -46,7 +52,7 @@ namespace VisualStudioHost
       services.Add(typeof(SVsShell), new Service("SVsShell", new ShellAnswers(this), typeof(IVsShell)));
       services.Add(typeof(SVsUIShell), new Service("SVsUIShell", new UIShellAnswers(), typeof(IVsUIShell), typeof(IVsUIShell2)));
       services.Add(typeof(SDTE), new Service("SDTE", new DteAnswers(this), typeof(DTE), typeof(DTE2)));
-      services.Add(typeof(SVsAppCommandLine), new Service("SVsAppCommandLine", new AppCommandLineAnswers(), typeof(IVsAppCommandLine)));
+      services.Add(typeof(SVsAppCommandLine), new Service("SVsAppCommandLine", new AppCommandLineAnswers(this), typeof(IVsAppCommandLine)));
       services.Add(typeof(SLocalRegistry), new Service("SLocalRegistry", new LocalRegistryAnswers(this), typeof(ILocalRegistry), typeof(ILocalRegistry2)));
       services.Add(typeof(SVsSolution), new Service("SVsSolution", new SolutionAnswers(), typeof(IVsSolution)));
       services.Add(typeof(SVsRunningDocumentTable), new Service("SVsRunningDocumentTable", new NoAnswers(), typeof(IVsRunningDocumentTable)));
@@ -198,10 +204,16 @@ namespace VisualStudioHost
 
   public sealed class AppCommandLineAnswers
   {
+    private readonly Ide myIde;
+
+    public AppCommandLineAnswers(Ide ide)
+    {
+      myIde = ide;
+    }
+
     public int GetOption(string pszOptionName, out int pfOptionPresent, out string pbstrOptionValue)
     {
-      pfOptionPresent = 0; // the IDE was started with no options
-      pbstrOptionValue = null;
+      pfOptionPresent = myIde.Options.TryGetValue(pszOptionName, out pbstrOptionValue) ? 1 : 0;
       return Service.S_OK;
     }
   }
