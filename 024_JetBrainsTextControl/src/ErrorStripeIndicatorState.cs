@@ -8,12 +8,12 @@ namespace JetBrains.TextControl
   public enum ErrorStripeIndicatorState
   {
     /// <summary>
-    /// The indicator states run from hidden, through off, invalid and working, to on.
+    /// The indicator states run from unset (hidden), through analysis disabled, paused and repaint pending, to the analysis result.
     /// </summary>
-    HIDDEN,
-    OFF,
-    INVALID,
-    WORKING,
-    ON
+    Unset,
+    DaemonDisabled,
+    DaemonPaused,
+    RepaintPending,
+    Daemon
   }
 }

@@ -34,6 +34,13 @@ namespace JetBrains.Interop.WinApi
     public static extern unsafe void* GetFocus();
 
     /// <summary>
+    /// With a null instance, lpCursorName is the id of a system cursor (<see cref="StockCursors"/>); returns the
+    /// shared cursor handle, or null where there is none.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern IntPtr LoadCursorW(IntPtr hInstance, IntPtr lpCursorName);
+
+    /// <summary>
     /// The hook code of a message that was only peeked at, not taken from the queue.
     /// </summary>
     public const int HC_NOREMOVE = 3;
@@ -155,6 +162,18 @@ namespace JetBrains.Interop.WinApi
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     public static extern unsafe void* GetParent(void* hWnd);
+
+    /// <summary>
+    /// The child control of the dialog (or any parent window) with the given control identifier; null if it has none.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern unsafe void* GetDlgItem(void* hDlg, int nIDDlgItem);
+
+    /// <summary>
+    /// A system metric or configuration setting (SM_ constants), in pixels for dimensions.
+    /// </summary>
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern int GetSystemMetrics(int nIndex);
 
     /// <summary>
     /// Exists in 64-bit user32 only; a 32-bit process gets EntryPointNotFoundException.
@@ -284,6 +303,14 @@ namespace JetBrains.Interop.WinApi
       public static unsafe IntPtr GetParent(IntPtr hwnd)
       {
         return (IntPtr)User32Dll.GetParent((void*)hwnd);
+      }
+
+      /// <summary>
+      /// The child window of the parent with the given control identifier; zero if it has none.
+      /// </summary>
+      public static unsafe IntPtr GetDlgItem(IntPtr hwndParent, int id)
+      {
+        return (IntPtr)User32Dll.GetDlgItem((void*)hwndParent, id);
       }
 
       /// <summary>

@@ -78,6 +78,14 @@ namespace JetBrains.Interop.WinApi
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     public static extern int CallNextHookEx(IntPtr hhk, int nCode, IntPtr wParam, IntPtr lParam);
 
+    /// <summary>
+    /// The handle of a predefined system cursor (shared: never destroyed); zero where it cannot be loaded.
+    /// </summary>
+    public static IntPtr LoadCursor(StockCursors cursor)
+    {
+      return User32Dll.LoadCursorW(IntPtr.Zero, new IntPtr((int)cursor));
+    }
+
     [DllImport("dwmapi.dll", EntryPoint = "DwmIsCompositionEnabled", ExactSpelling = true)]
     private static extern int DwmIsCompositionEnabled(out int pfEnabled);
 
@@ -244,6 +252,81 @@ namespace JetBrains.Interop.WinApi
     /// </summary>
     [DllImport("ntdll.dll", ExactSpelling = true)]
     public static extern int ZwQuerySystemInformation(SYSTEM_INFORMATION_CLASS SystemInformationClass, byte[] SystemInformation, uint SystemInformationLength, ref uint ReturnLength);
+
+    /// <summary>
+    /// The colour as a COLORREF (0x00BBGGRR), the form GDI takes.
+    /// </summary>
+    public static int ColorToRGB(Color color)
+    {
+      return color.R | (color.G << 8) | (color.B << 16);
+    }
+
+    /// <summary>
+    /// Sets the colour of the device context's DC brush; returns the previous colour, or CLR_INVALID (-1) on failure.
+    /// </summary>
+    [DllImport("gdi32.dll", ExactSpelling = true)]
+    public static extern int SetDCBrushColor(IntPtr hdc, int crColor);
+
+    /// <summary>
+    /// The predefined GDI objects of <see cref="GetStockObject"/>.
+    /// </summary>
+    public enum StockObject
+    {
+      DC_BRUSH = 18,
+    }
+
+    /// <summary>
+    /// A predefined (shared, never deleted) GDI object.
+    /// </summary>
+    [DllImport("gdi32.dll", ExactSpelling = true)]
+    public static extern IntPtr GetStockObject(StockObject fnObject);
+
+    /// <summary>
+    /// Fills the rectangle (right and bottom edges excluded) with the brush.
+    /// </summary>
+    [DllImport("user32.dll", ExactSpelling = true)]
+    public static extern int FillRect(IntPtr hDC, ref RECT lprc, IntPtr hbr);
+
+    /// <summary>
+    /// The kind of frame control DrawFrameControl draws (DFC_ constants).
+    /// </summary>
+    public enum FrameControlType : uint
+    {
+      Button = 4,
+    }
+
+    /// <summary>
+    /// The state of the frame control DrawFrameControl draws (DFCS_ constants).
+    /// </summary>
+    [Flags]
+    public enum FrameControlState : uint
+    {
+      ButtonPush = 0x0010,
+    }
+
+    /// <summary>
+    /// Draws a frame control of the type and state in the rectangle.
+    /// </summary>
+    [DllImport("user32.dll", ExactSpelling = true)]
+    public static extern bool DrawFrameControl(IntPtr hdc, ref RECT lprc, FrameControlType uType, FrameControlState uState);
+
+    /// <summary>
+    /// Hides the caret of the window (which must own it); calls nest, each needs a ShowCaret.
+    /// </summary>
+    [DllImport("user32.dll", ExactSpelling = true)]
+    public static extern bool HideCaret(IntPtr hWnd);
+
+    /// <summary>
+    /// Shows the caret of the window again after HideCaret.
+    /// </summary>
+    [DllImport("user32.dll", ExactSpelling = true)]
+    public static extern bool ShowCaret(IntPtr hWnd);
+
+    /// <summary>
+    /// Copies a rectangle of pixels from the source device context to the destination with the raster operation.
+    /// </summary>
+    [DllImport("gdi32.dll", ExactSpelling = true)]
+    public static extern bool BitBlt(IntPtr hdcDest, int nXDest, int nYDest, int nWidth, int nHeight, IntPtr hdcSrc, int nXSrc, int nYSrc, uint dwRop);
   }
 
   [Flags]
@@ -285,5 +368,6 @@ namespace JetBrains.Interop.WinApi
     ShowWindow = SWP_SHOWWINDOW,
     HideWindow = SWP_HIDEWINDOW,
     NoOwnerZOrder = SWP_NOOWNERZORDER,
+    NoCopyBits = SWP_NOCOPYBITS,
   }
 }

@@ -160,11 +160,11 @@ namespace JetBrains.TextControl.BaseImpl
           string toolTip = h.ErrorStripeToolTip;
           if (StringUtil.IsEmpty(toolTip))
           {
-            if (h.ErrorStripeAttributes.Kind == ErrorStripeKind.ERROR)
+            if (h.ErrorStripeAttributes.Kind == ErrorStripeKind.Errors)
             {
               toolTip = "Error";
             }
-            else if (h.ErrorStripeAttributes.Kind == ErrorStripeKind.WARNING)
+            else if (h.ErrorStripeAttributes.Kind == ErrorStripeKind.Warnings)
             {
               toolTip = "Warning";
             }
@@ -176,11 +176,11 @@ namespace JetBrains.TextControl.BaseImpl
           }
 
           PresentableItemTipPainter tipPainter = new PresentableItemTipPainter(toolTip, _iconman);
-          if (h.ErrorStripeAttributes.Kind == ErrorStripeKind.ERROR)
+          if (h.ErrorStripeAttributes.Kind == ErrorStripeKind.Errors)
           {
             tipPainter.PresentableItem.Value.Images.Add(CommonThemedIcons.Error.Id, new RichText("Error"));
           }
-          else if (h.ErrorStripeAttributes.Kind == ErrorStripeKind.WARNING)
+          else if (h.ErrorStripeAttributes.Kind == ErrorStripeKind.Warnings)
           {
             tipPainter.PresentableItem.Value.Images.Add(CommonThemedIcons.Warning.Id, new RichText("Warning"));
           }
@@ -445,13 +445,13 @@ namespace JetBrains.TextControl.BaseImpl
     {
       switch (ErrorStripeIndicatorState.Value)
       {
-        case JetBrains.TextControl.ErrorStripeIndicatorState.HIDDEN:
+        case JetBrains.TextControl.ErrorStripeIndicatorState.Unset:
           return null;
-        case JetBrains.TextControl.ErrorStripeIndicatorState.OFF:
+        case JetBrains.TextControl.ErrorStripeIndicatorState.DaemonDisabled:
           return "Analysis is switched off";
-        case JetBrains.TextControl.ErrorStripeIndicatorState.INVALID:
+        case JetBrains.TextControl.ErrorStripeIndicatorState.DaemonPaused:
           return "Analysis will start shortly";
-        case JetBrains.TextControl.ErrorStripeIndicatorState.WORKING:
+        case JetBrains.TextControl.ErrorStripeIndicatorState.RepaintPending:
           return "Analysis in progress";
       }
 
@@ -463,10 +463,10 @@ namespace JetBrains.TextControl.BaseImpl
         {
           switch (highlighter.ErrorStripeAttributes.Kind)
           {
-            case ErrorStripeKind.ERROR:
+            case ErrorStripeKind.Errors:
               nErrors++;
               break;
-            case ErrorStripeKind.WARNING:
+            case ErrorStripeKind.Warnings:
               nWarnings++;
               break;
           }
@@ -589,7 +589,7 @@ namespace JetBrains.TextControl.BaseImpl
 
     private void RenderIndicator(Graphics graphics)
     {
-      if (ErrorStripeIndicatorState.Value == JetBrains.TextControl.ErrorStripeIndicatorState.HIDDEN)
+      if (ErrorStripeIndicatorState.Value == JetBrains.TextControl.ErrorStripeIndicatorState.Unset)
       {
         return;
       }
@@ -597,17 +597,17 @@ namespace JetBrains.TextControl.BaseImpl
       Image image = null;
       switch (ErrorStripeIndicatorState.Value)
       {
-        case JetBrains.TextControl.ErrorStripeIndicatorState.OFF:
+        case JetBrains.TextControl.ErrorStripeIndicatorState.DaemonDisabled:
           image = _iconman.GetIcon<ErrorStripeThemedIcons.ErrorStripeOff>().CurrentGdipBitmapNotSure();
           break;
-        case JetBrains.TextControl.ErrorStripeIndicatorState.INVALID:
+        case JetBrains.TextControl.ErrorStripeIndicatorState.DaemonPaused:
           image = _iconman.GetIcon<ErrorStripeThemedIcons.ErrorStripeInvalid>().CurrentGdipBitmapNotSure();
           break;
-        case JetBrains.TextControl.ErrorStripeIndicatorState.WORKING:
+        case JetBrains.TextControl.ErrorStripeIndicatorState.RepaintPending:
           image = _iconman.GetIcon<ErrorStripeThemedIcons.ErrorStripeRunning>().CurrentGdipBitmapNotSure();
           break;
-        case JetBrains.TextControl.ErrorStripeIndicatorState.ON:
-          ErrorStripeKind errorStripeKind = ErrorStripeKind.NONE;
+        case JetBrains.TextControl.ErrorStripeIndicatorState.Daemon:
+          ErrorStripeKind errorStripeKind = ErrorStripeKind.None;
           foreach (IHighlighter highlighter in myHighlightersToShow)
           {
             ErrorStripeKind kind = highlighter.ErrorStripeAttributes.Kind;
@@ -619,13 +619,13 @@ namespace JetBrains.TextControl.BaseImpl
 
           switch (errorStripeKind)
           {
-            case ErrorStripeKind.NONE:
+            case ErrorStripeKind.None:
               image = _iconman.GetIcon<ErrorStripeThemedIcons.ErrorStripeOK>().CurrentGdipBitmapNotSure();
               break;
-            case ErrorStripeKind.WARNING:
+            case ErrorStripeKind.Warnings:
               image = _iconman.GetIcon<ErrorStripeThemedIcons.ErrorStripeWarning>().CurrentGdipBitmapNotSure();
               break;
-            case ErrorStripeKind.ERROR:
+            case ErrorStripeKind.Errors:
               image = _iconman.GetIcon<ErrorStripeThemedIcons.ErrorStripeError>().CurrentGdipBitmapNotSure();
               break;
           }

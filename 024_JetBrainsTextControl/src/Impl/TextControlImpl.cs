@@ -517,9 +517,9 @@ namespace JetBrains.TextControl.Impl
     {
       get
       {
-        // Without an error stripe the state reads as HIDDEN, and the setter does nothing.
+        // Without an error stripe the state reads as Unset, and the setter does nothing.
         return myTextControlPane.ErrorStripeControl == null
-                 ? ErrorStripeIndicatorState.HIDDEN
+                 ? ErrorStripeIndicatorState.Unset
                  : myTextControlPane.ErrorStripeControl.ErrorStripeDocument.ErrorStripeIndicatorState.Value;
       }
       set

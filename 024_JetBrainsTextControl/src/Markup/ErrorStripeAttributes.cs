@@ -44,7 +44,7 @@ namespace JetBrains.TextControl.Markup
     {
       // The stripe is shown when a kind other than NONE is set, or when a color id is not empty,
       // even if the kind is NONE.
-      get { return myKind != ErrorStripeKind.NONE || !StringUtil.IsEmpty(myErrorStripeColorHighlighterAttributeId); }
+      get { return myKind != ErrorStripeKind.None || !StringUtil.IsEmpty(myErrorStripeColorHighlighterAttributeId); }
     }
 
 
@@ -76,6 +76,6 @@ namespace JetBrains.TextControl.Markup
     /// <summary>
     /// NONE with an empty id, so IsShowing is false.
     /// </summary>
-    public static readonly ErrorStripeAttributes Empty = new ErrorStripeAttributes(ErrorStripeKind.NONE, "");
+    public static readonly ErrorStripeAttributes Empty = new ErrorStripeAttributes(ErrorStripeKind.None, "");
   }
 }

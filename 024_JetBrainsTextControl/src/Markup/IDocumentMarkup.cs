@@ -41,17 +41,17 @@ namespace JetBrains.TextControl.Markup
     /// <summary>
     /// No error stripe marks at all. Gutter mark still can be displayed.
     /// </summary>
-    NONE,
+    None,
 
     /// <summary>
     /// Regular error stripe mark.
     /// </summary>
-    WARNING,
+    Warnings,
 
     /// <summary>
     /// Error error stripe mark.
     /// </summary>
-    ERROR
+    Errors
   }
 
   /// <summary>

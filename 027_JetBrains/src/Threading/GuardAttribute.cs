@@ -28,7 +28,13 @@ namespace JetBrains.Threading
     /// <summary>ReadAccess members need read access to the model while they run.</summary>
     ReadAccess = 256,
     /// <summary>Reentrancy members may be entered again, through what they run, before they return.</summary>
-    Reentrancy = 512
+    Reentrancy = 512,
+    /// <summary>Invalidated members run when the state they mirror was changed elsewhere, to pull it in again; they may run while that state is already gone, and check for it themselves.</summary>
+    Invalidated = 1024,
+    /// <summary>NoTerminationCheck members may be called after their owner's lifetime has ended; they do not check it and stop on their own where nothing is left to do.</summary>
+    NoTerminationCheck = 2048,
+    /// <summary>Ui members run on the UI thread, where the window messages and the view's events that drive them come in.</summary>
+    Ui = 4096
   }
 
   /// <summary>

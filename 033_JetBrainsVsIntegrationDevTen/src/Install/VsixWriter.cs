@@ -17,6 +17,8 @@ using Microsoft.Win32;
 
 namespace JetBrains.VsIntegration.DevTen.Install
 {
+  using Package = System.IO.Packaging.Package;
+
   /// <summary>Writes VSIX files.</summary>
   public static class VsixWriter
   {

@@ -47,7 +47,7 @@ namespace JetBrains.VsIntegration.DevTen.Interop
 
             // Resolution is lazy, so the component model is queried only when the service is first
             // requested, not at registration.
-            return thіs.Wrapper<TMefInterface>(() => thіs.VsServiceProvider.GetService<Microsoft.VisualStudio.ComponentModelHost.SComponentModel, IComponentModel>().GetService<TMefInterface>(), VsServiceProviderComponentContainer.VsServiceMap.LazyOptions.Lazy);
+            return thіs.Wrapper<TMefInterface>(() => thіs.VsServiceProvider.GetService<Microsoft.VisualStudio.ComponentModelHost.SComponentModel, IComponentModel>().GetService<TMefInterface>(), VsServiceProviderComponentContainer.VsServiceMap.LazyOptions.LazyOnly);
         }
     }
 }

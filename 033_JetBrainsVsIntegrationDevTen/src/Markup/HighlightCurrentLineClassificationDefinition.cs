@@ -1,6 +1,7 @@
 using System.ComponentModel.Composition;
 using System.Windows.Media;
 using JetBrains.Annotations;
+using Microsoft.VisualStudio.Language.StandardClassification;
 using Microsoft.VisualStudio.Text.Classification;
 using Microsoft.VisualStudio.Utilities;
 

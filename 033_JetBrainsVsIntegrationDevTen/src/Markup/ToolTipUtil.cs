@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
+using JetBrains.UI.Avalon;
 using JetBrains.UI.Components.Theming;
 using JetBrains.UI.CrossFramework;
 using JetBrains.UI.RichText;
@@ -30,9 +31,9 @@ namespace JetBrains.VsIntegration.DevTen.Markup
           // An empty color means "unset", so the run inherits the block's brush instead of getting
           // one.
           if (text.Style.ForegroundColor != System.Drawing.Color.Empty)
-            inline.Foreground = new SolidColorBrush(text.Style.ForegroundColor.ToAvalonColor());
+            inline.Foreground = new SolidColorBrush(text.Style.ForegroundColor.ToWPF());
           if (text.Style.BackgroundColor != System.Drawing.Color.Empty)
-            inline.Background = new SolidColorBrush(text.Style.BackgroundColor.ToAvalonColor());
+            inline.Background = new SolidColorBrush(text.Style.BackgroundColor.ToWPF());
           // Bold, Italic and Underline wrap in that order, so a bold italic part becomes
           // Italic(Bold(Run)).
           if ((text.Style.FontStyle & System.Drawing.FontStyle.Bold) != 0)

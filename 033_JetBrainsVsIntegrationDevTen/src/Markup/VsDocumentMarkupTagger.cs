@@ -220,7 +220,7 @@ namespace JetBrains.VsIntegration.DevTen.Markup
             if (range.StartOffset >= snapshot.Length)
                 return null;
 
-            if (!range.ContainedIn(TextRange.FromLength(snapshot.Length)))
+            if (!TextRange.FromLength(snapshot.Length).Contains(range))
             {
                 range = new TextRange(
                     Math.Max(range.StartOffset, 0),

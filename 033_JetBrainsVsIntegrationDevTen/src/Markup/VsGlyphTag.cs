@@ -6,6 +6,7 @@ using JetBrains.TextControl.Data;
 using JetBrains.TextControl.Markup;
 using JetBrains.UI.Avalon;
 using JetBrains.UI.RichText;
+using JetBrains.UI.Wpf;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Text.Tagging;
 using JetBrains.Util;

@@ -11,7 +11,6 @@ using JetBrains.ProjectModel.Impl;
 using JetBrains.ProjectModel.References.Impl;
 using JetBrains.ProjectModel.Update;
 using JetBrains.Util;
-using JetBrains.Util.Util;
 using JetBrains.VsIntegration.ProjectModel;
 using Microsoft.Build.Evaluation;
 using VSLangProj;

@@ -20,6 +20,7 @@ using JetBrains.VsIntegration.Interop.Events;
 using JetBrains.VsIntegration.ProjectModel;
 using Microsoft.VisualStudio.Shell.Interop;
 using VSHPROPID = JetBrains.VsIntegration.Interop.Declarations.VsShell.VSHPROPID;
+using VSConstants = Microsoft.VisualStudio.VSConstants;
 
 namespace JetBrains.VsIntegration.DevTen.ProjectModel
 {

@@ -126,7 +126,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl
                     // attached.
                     WindowFrame frame = vsWindowFrameManager.CreateFromVsWindowFrame(windowFrame);
                     VsAttachTextControlsToTextViews.AttachWindowFrameToTextViewRootParent(frame, view, vsEditorAdaptersFactoryService, hookman);
-                    frame.AttachWindowFrameLifetimeToTextControl();
+                    VsTextControlCommon.AttachWindowFrameLifetimeToTextControl(frame);
                     createVsTextControlDevTenParams = new CreateVsTextControlDevTenParams(documentWhidbey, view, frame, solution);
                   }
                 }

@@ -25,9 +25,9 @@ namespace JetBrains.VsIntegration.DevTen.TextControl {
     /// wrapped again after its control dies.
     /// </summary>
     private readonly DictionaryEvents<ITextView, VsTextControlDevTen> myMapTextViewToTextControl = new DictionaryEvents<ITextView, VsTextControlDevTen>("MapTextViewToTextControl");
-    private readonly Lazy<IVsEditorAdaptersFactoryService> myVsEditorAdaptersFactoryService;
+    private readonly JetBrains.Util.Lazy.Lazy<IVsEditorAdaptersFactoryService> myVsEditorAdaptersFactoryService;
 
-    public VsTextControlCreatorDevTen(Lifetime lifetime, IShellLocks shelllocks, RunningTextControls runningTextControls, DefaultTextControlSchemeManager defaultTextControlSchemeManager, StandaloneTextControlSwitchingGraphicsProvider standaloneTextControlSwitchingGraphicsProvider, Lazy<IVsEditorAdaptersFactoryService> vsEditorAdaptersFactoryService, IComponentContainer componentContainer)
+    public VsTextControlCreatorDevTen(Lifetime lifetime, IShellLocks shelllocks, RunningTextControls runningTextControls, DefaultTextControlSchemeManager defaultTextControlSchemeManager, StandaloneTextControlSwitchingGraphicsProvider standaloneTextControlSwitchingGraphicsProvider, JetBrains.Util.Lazy.Lazy<IVsEditorAdaptersFactoryService> vsEditorAdaptersFactoryService, IComponentContainer componentContainer)
       : base(lifetime, componentContainer, standaloneTextControlSwitchingGraphicsProvider, shelllocks, defaultTextControlSchemeManager, runningTextControls) {
       myVsEditorAdaptersFactoryService = vsEditorAdaptersFactoryService;
 

@@ -50,7 +50,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl
 
       // The Closed handlers hold this object only weakly, so a view that outlives the collector
       // does not keep it alive.
-      var weakSelf = new WeakReference<VsTextViewCollectorDevTen>(this);
+      var weakSelf = new JetBrains.Util.WeakReference<VsTextViewCollectorDevTen>(this);
       Action fHarvestViews = () =>
         {
           // Subtracting views already in the set means Closed is subscribed at most once for each
@@ -92,7 +92,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl
     }
 
     private static void AdviseViewClosedSafe
-      ([NotNull] IWpfTextView view, [NotNull] WeakReference<VsTextViewCollectorDevTen> weakInstance)
+      ([NotNull] IWpfTextView view, [NotNull] JetBrains.Util.WeakReference<VsTextViewCollectorDevTen> weakInstance)
     {
       if (view == null) throw new ArgumentNullException("view");
       if (weakInstance == null) throw new ArgumentNullException("weakInstance");

@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using JetBrains.Annotations;
 using JetBrains.DataFlow;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.TextControl;
 using JetBrains.VsIntegration.DevTen.Interop.Extension;
 using Microsoft.VisualStudio.Text.Editor;

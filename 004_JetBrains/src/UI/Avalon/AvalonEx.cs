@@ -429,6 +429,33 @@ namespace JetBrains.UI.Avalon
     }
 
     /// <summary>
+    /// A brush that paints the geometry, filled and outlined, stretched uniformly over the area it fills (the
+    /// geometry's own coordinates give only its proportions).
+    /// </summary>
+    [NotNull]
+    public static Brush MakeGeometryBrush([NotNull] this Geometry geometry, [CanBeNull] Brush fill, [CanBeNull] Pen pen)
+    {
+      if (geometry == null) throw new ArgumentNullException("geometry");
+      return new DrawingBrush(new GeometryDrawing(fill, pen, geometry)) {Stretch = Stretch.Uniform};
+    }
+
+    /// <summary>
+    /// The WPF color of a GDI+ color, alpha included.
+    /// </summary>
+    public static Color ToWPF(this System.Drawing.Color color)
+    {
+      return Color.FromArgb(color.A, color.R, color.G, color.B);
+    }
+
+    /// <summary>
+    /// The GDI+ color of a WPF color, alpha included.
+    /// </summary>
+    public static System.Drawing.Color ToWinForms(this Color color)
+    {
+      return System.Drawing.Color.FromArgb(color.A, color.R, color.G, color.B);
+    }
+
+    /// <summary>
     /// The WinForms button for a WPF mouse button.
     /// </summary>
     public static System.Windows.Forms.MouseButtons ToWinFormsMouseButton(this System.Windows.Input.MouseButton button)

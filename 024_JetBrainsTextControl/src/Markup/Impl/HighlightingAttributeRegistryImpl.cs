@@ -85,7 +85,7 @@ namespace JetBrains.TextControl.Markup.Impl
             var defaultAttributes = HighlighterAttributes.CreateFromAttribute(attr);
 
             var errorStripeKind =
-              attr.GetPropertyOrDefault<RegisterHighlighterAttribute, ErrorStripeKind>(@_ => @_.ErrorStripeKind, ErrorStripeKind.NONE);
+              attr.GetPropertyOrDefault<RegisterHighlighterAttribute, ErrorStripeKind>(@_ => @_.ErrorStripeKind, ErrorStripeKind.None);
 
             var errorStripeColorHighlighterAttributeId =
               attr.GetPropertyOrDefault<RegisterHighlighterAttribute, string>(@_ => @_.ErrorStripeColorHighlighterAttributeId, null);
@@ -97,7 +97,7 @@ namespace JetBrains.TextControl.Markup.Impl
 
             // A kind without a color id is logged as a declaration error and the stripe stays
             // Empty.
-            if (errorStripeKind != ErrorStripeKind.NONE && errorStripeColorHighlighterAttributeId.IsEmpty())
+            if (errorStripeKind != ErrorStripeKind.None && errorStripeColorHighlighterAttributeId.IsEmpty())
             {
               Logger.LogException(new InvalidOperationException(
                 "The {0} for highlighter ID {1} has an error stripe kind, but does not have a reference to the ErrorStripeColorHighlighterAttributeId to give its color.".Fmt(

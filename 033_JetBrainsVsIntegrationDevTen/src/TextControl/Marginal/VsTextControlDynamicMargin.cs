@@ -217,7 +217,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl.Marginal
             var provider = new Provider(data);
             var typeLazyAbstract = typeLazy2NonSpec.MakeGenericType(
                 typeof (IWpfTextViewMarginProvider),
-                typeof (IWpfTextViewMarginMetadata));
+                Type.GetType("Microsoft.VisualStudio.Text.Utilities.IWpfTextViewMarginMetadata, Microsoft.VisualStudio.Platform.VSEditor", throwOnError: true));
             // Single throws unless exactly one one-argument constructor exists; the metadata
             // object goes in as that argument.
             var ctorLazyMarginProviderAndMetadata = typeLazyAbstract.GetConstructors().Single(c => (c.GetParameters().Length == 1));

@@ -507,7 +507,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl.Marginal
               }))));
             // Colour comes from the user-customised attributes for the highlighter's registered
             // ID, not from a fixed table.
-            Color c = highlighterCustomization.GetCustomizedRegisteredHighlighterAttributes(highlighter.ErrorStripeAttributes.ErrorStripeColorHighlighterAttributeId).Color.ToAvalonColor();
+            Color c = highlighterCustomization.GetCustomizedRegisteredHighlighterAttributes(highlighter.ErrorStripeAttributes.ErrorStripeColorHighlighterAttributeId).Color.ToWPF();
             var rectColor = new Rectangle
               {
                 Fill = new SolidColorBrush(c),

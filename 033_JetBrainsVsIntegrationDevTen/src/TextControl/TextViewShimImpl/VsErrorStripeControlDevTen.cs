@@ -29,7 +29,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl.TextViewShimImpl
     [NotNull] private static readonly IErrorStripeStyleService myErrorStripeStyleService = SErrorStripeStyleService.GetInstance();
     [NotNull] private readonly WindowsMessageHookManager myWindowsMessageHookManager;
     [NotNull] private readonly MainWindowPopupWindowContext myMainWindowPopupWindowContext;
-    [NotNull] private readonly GdipWritableAvalonBitmap myCachedImage = new GdipWritableAvalonBitmap(GdipWritableAvalonBitmap.ResizePolicy.Dynamic, AvalonBitmapInterop.AlphaChannel.Keep);
+    [NotNull] private readonly GdipWritableAvalonBitmap myCachedImage = new GdipWritableAvalonBitmap(GdipWritableAvalonBitmap.ResizePolicy.Lazy, AvalonBitmapInterop.AlphaChannel.Yes);
     [NotNull] private readonly Dictionary<IntPtr, Cursor> myMapCursorHandleToAvalon = FillCursorMap();
 
     private Rect? myArrangedRect;
@@ -157,7 +157,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl.TextViewShimImpl
       // beside the whole strip, with a 4-unit gap, rather than beside the single marker.
       var selfWindowCoordinatesRect = new Rect(startPt, AvalonEx.RectToScreen(this, myArrangedRect.Value).Size);
       IAnchoringRect anchoringRect = new NestedAnchoringRect(
-        argsTooltipForAvalon.Lifetime, new StaticAnchoringRect(argsTooltipForAvalon.Lifetime, tooltipInfo.ToolArea.UniteHorizontally(selfWindowCoordinatesRect)),
+        argsTooltipForAvalon.Lifetime, new StaticAnchoringRect(argsTooltipForAvalon.Lifetime, Rects.UniteHorizontally(tooltipInfo.ToolArea, selfWindowCoordinatesRect)),
         new AvalonAnchoringRect(argsTooltipForAvalon.Lifetime, this, myWindowsMessageHookManager));
       tooltipInfo.Layouter = new DockingLayouter(argsTooltipForAvalon.Lifetime, anchoringRect, Anchoring2D.AnchorAside, 4, true);
       tooltipInfo.PopupWindowContext = myMainWindowPopupWindowContext.Create(argsTooltipForAvalon.Lifetime);

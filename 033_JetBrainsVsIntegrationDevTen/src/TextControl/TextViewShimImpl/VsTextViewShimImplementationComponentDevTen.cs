@@ -14,7 +14,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl.TextViewShimImpl
   internal class VsTextViewShimImplementationComponentDevTen
   {
     public VsTextViewShimImplementationComponentDevTen([NotNull] Lifetime lifetime,
-                                                       [NotNull] Lazy<IVsEditorAdaptersFactoryService> vsEditorAdaptersFactoryService,
+                                                       [NotNull] JetBrains.Util.Lazy.Lazy<IVsEditorAdaptersFactoryService> vsEditorAdaptersFactoryService,
                                                        [NotNull] WindowsMessageHookManager windowsMessageHookManager, [NotNull] MainWindowPopupWindowContext mainWindowPopupWindowContext)
     {
       if (lifetime == null)

@@ -66,7 +66,7 @@ namespace JetBrains.VsIntegration.DevTen.Markup.FormatDefinitions.Install
           IsClass = true,
           Attributes = MemberAttributes.Public | MemberAttributes.Final
         };
-      fmtdef.Name = "ClassificationDefinition" + id.MakeUpperCamelCaseName();
+      fmtdef.Name = "ClassificationDefinition" + StringUtil.MakeUpperCamelCaseName(id);
       fmtdef.BaseTypes.Add(typeof (ClassificationFormatDefinition).MakeTypeReference());
 
       // Add some annotations.

@@ -13,5 +13,9 @@ namespace JetBrains.VsIntegration.Interop.Declarations.TextManager
     BSF_MODIFIED = 4,
     BSF_SUPPRESS_UI = 8,
     BSF_RESERVED = 4294967288,
+    /// <summary>The buffer is locked against edits by the editor itself (a bit of the reserved range).</summary>
+    BSF_LOCKED = 0x10,
+    /// <summary>The buffer is being loaded from its file (a bit of the reserved range).</summary>
+    BSF_INLOAD = 0x20,
   }
 }
