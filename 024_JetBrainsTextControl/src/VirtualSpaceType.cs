@@ -13,6 +13,10 @@ namespace JetBrains.TextControl
     /// </summary>
     EOL,
     // Beyond end of real row
-    BEYOND_EOL
+    BEYOND_EOL,
+    /// <summary>
+    /// The kind is not known (e.g. the row model cannot tell what lies at the column).
+    /// </summary>
+    None
   }
 }

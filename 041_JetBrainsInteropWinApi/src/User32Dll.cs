@@ -279,6 +279,22 @@ namespace JetBrains.Interop.WinApi
         return pt;
       }
 
+      /// <summary>
+      /// The screen rectangle in the client coordinates of the window (moved, same size).
+      /// </summary>
+      public static System.Drawing.Rectangle ScreenToClient(IntPtr hwnd, System.Drawing.Rectangle rcScreen)
+      {
+        return new System.Drawing.Rectangle(ScreenToClient(hwnd, rcScreen.Location), rcScreen.Size);
+      }
+
+      /// <summary>
+      /// The client rectangle of the window in screen coordinates (moved, same size).
+      /// </summary>
+      public static System.Drawing.Rectangle ClientToScreen(IntPtr hwnd, System.Drawing.Rectangle rcClient)
+      {
+        return new System.Drawing.Rectangle(ClientToScreen(hwnd, rcClient.Location), rcClient.Size);
+      }
+
       public static unsafe bool IsWindow(IntPtr hwnd)
       {
         return User32Dll.IsWindow((void*)hwnd) != 0;

@@ -18,7 +18,7 @@ namespace JetBrains.VsIntegration.Whidbey.Markup
   /// Runs once per RegisterHighlighterAttribute found in an assembly, and only for the installer's
   /// Whidbey version affinity.
   /// </summary>
-  [AssemblyAttributeInstaller(typeof(RegisterHighlighterAttribute), InstallerVsVersionAffinity.Whidbey)]
+  [AssemblyAttributeInstaller(typeof(RegisterHighlighterAttribute), InstallerVsVersionAffinity.Specific)]
   public sealed class VsHighlighterInstallerWhidbey : IAssemblyAttributeInstaller<RegisterHighlighterAttribute>
   {
     public const string RegExternalMarkersSuffix = @"Text Editor\External Markers";
@@ -51,10 +51,10 @@ namespace JetBrains.VsIntegration.Whidbey.Markup
       // when the editor's display name for the marker differs from this Id.
       List<InstalledRegistryValue> registryValues = new List<InstalledRegistryValue>
         {
-          new InstalledRegistryValue(InstalledRegistryHive.LocalMachine, markersKey, "", attribute.Id),
-          new InstalledRegistryValue(InstalledRegistryHive.LocalMachine, markersKey, "DisplayName", attribute.Id),
-          new InstalledRegistryValue(InstalledRegistryHive.LocalMachine, markersKey, "Package", packageGuid),
-          new InstalledRegistryValue(InstalledRegistryHive.LocalMachine, markersKey, "Service", markerProvider),
+          new InstalledRegistryValue(InstalledRegistryHive.Hklm, markersKey, "", attribute.Id),
+          new InstalledRegistryValue(InstalledRegistryHive.Hklm, markersKey, "DisplayName", attribute.Id),
+          new InstalledRegistryValue(InstalledRegistryHive.Hklm, markersKey, "Package", packageGuid),
+          new InstalledRegistryValue(InstalledRegistryHive.Hklm, markersKey, "Service", markerProvider),
         };
       return new InstalledRegistry(EmptyList<InstalledRegistryKey>.InstanceList, registryValues).ToInstallationData();
     }

@@ -15,7 +15,7 @@ namespace JetBrains.VsIntegration.Whidbey.Markup
   /// Writes the single service registration through which the editor finds the marker type provider
   /// proffered at runtime.
   /// </summary>
-  [StaticInstaller(InstallerVsVersionAffinity.Whidbey)]
+  [StaticInstaller(InstallerVsVersionAffinity.Specific)]
   public sealed class VsHighlighterServiceInstaller : IStaticInstaller
   {
     public const string RegServicesSuffix = "Services";
@@ -40,8 +40,8 @@ namespace JetBrains.VsIntegration.Whidbey.Markup
 
       List<InstalledRegistryValue> registryValues = new List<InstalledRegistryValue>
         {
-          new InstalledRegistryValue(InstalledRegistryHive.LocalMachine, servicesKey, "", packageGuid),
-          new InstalledRegistryValue(InstalledRegistryHive.LocalMachine, servicesKey, "Name", "ReSharper Highlighting Service"),
+          new InstalledRegistryValue(InstalledRegistryHive.Hklm, servicesKey, "", packageGuid),
+          new InstalledRegistryValue(InstalledRegistryHive.Hklm, servicesKey, "Name", "ReSharper Highlighting Service"),
         };
       return new InstalledRegistry(EmptyList<InstalledRegistryKey>.InstanceList, registryValues).ToInstallationData();
     }

@@ -32,7 +32,7 @@ namespace JetBrains.VsIntegration.Whidbey.Markup
   /// lazily from the catalogues on first use and follow the lifetimes of the catalogues.
   /// </summary>
   [ComVisible(true)]
-  [EnvironmentComponent(Sharing.Shell)]
+  [EnvironmentComponent(Sharing.Common)]
   public class VsHighlightingHelperWhidbey : IVsTextMarkerTypeProvider, IServiceProvider
   {
     private readonly VsSimpleTextMarkerTypeWhidbey myErrorMarkerType;
@@ -48,13 +48,13 @@ namespace JetBrains.VsIntegration.Whidbey.Markup
     private Dictionary<Guid, VsSimpleTextMarkerTypeWhidbey> myGuidToMarkerType;
     private readonly Lifetime myLifetime;
     private readonly IPartsCatalogueSet myCatalogueSet;
-    private readonly Lazy<IVsTextManager> myTextManager;
-    private readonly Lazy<DTE> myDte;
+    private readonly JetBrains.Util.Lazy.Lazy<IVsTextManager> myTextManager;
+    private readonly JetBrains.Util.Lazy.Lazy<DTE> myDte;
     private readonly IVsApplicationDescriptor myApplicationDescriptor;
 
     public VsHighlightingHelperWhidbey(Lifetime lifetime, IPartsCatalogueSet catalogueSet,
-                                       IProfferService profferService, Lazy<IVsTextManager> vsTextManager,
-                                       Lazy<DTE> dte, IVsApplicationDescriptor applicationDescriptor)
+                                       IProfferService profferService, JetBrains.Util.Lazy.Lazy<IVsTextManager> vsTextManager,
+                                       JetBrains.Util.Lazy.Lazy<DTE> dte, IVsApplicationDescriptor applicationDescriptor)
     {
       // Fallback returned by GetTextMarkerType for unknown guids, so the editor never receives a
       // null marker type.
@@ -229,8 +229,8 @@ namespace JetBrains.VsIntegration.Whidbey.Markup
       if (item == null)
         return;
 
-      foregroundColor = VsColorUtilities.GetColorFromColorableItem(item, VsColorTypeEnum.v7_Foreground);
-      backgroundColor = VsColorUtilities.GetColorFromColorableItem(item, VsColorTypeEnum.v7_Background);
+      foregroundColor = VsColorUtilities.GetColorFromColorableItem(item, VsColorTypeEnum.FOREGROUND);
+      backgroundColor = VsColorUtilities.GetColorFromColorableItem(item, VsColorTypeEnum.BACKGROUND);
       isBold = item.Bold;
     }
 

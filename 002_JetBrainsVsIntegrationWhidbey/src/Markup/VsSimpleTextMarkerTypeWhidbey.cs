@@ -340,7 +340,7 @@ namespace JetBrains.VsIntegration.Whidbey.Markup
       // Markers with exactly MV_TIP_FOR_GLYPH get no edge tracking. All others grow when text is
       // typed at either edge.
       if (myVisualStyle != MARKERVISUAL.MV_TIP_FOR_GLYPH)
-        pdwFlags = (uint) (MARKERBEHAVIOR.MB_LEFTEDGE_LEFTTRACK | MARKERBEHAVIOR.MB_RIGHTEDGE_RIGHTTRACK);
+        pdwFlags = (uint) (MARKERBEHAVIORFLAGS.MB_LEFTEDGE_LEFTTRACK | MARKERBEHAVIORFLAGS.MB_RIGHTEDGE_RIGHTTRACK);
       else
       {
         pdwFlags = 0;

@@ -44,7 +44,7 @@ namespace JetBrains.VsIntegration.Whidbey.ProjectModel
       // then skips handlers of other types.
       var handlers = args.FilesToMakeWritable.Select(f => ((VsDocumentWhidbey) documentManager.GetOrCreateDocument(f)).DocumentOperationsHandler).OfType<VsDocumentOperationsHandlerWhidbey>().ToList(); 
       
-      Action<Lifetime> action = dis => handlers.ForEach(ha => dis.Add(ha.ExpectChangeCallbackForOurActivity()));
+      Action<Lifetime> action = dis => handlers.ForEach(ha => dis.Add(ha.ExpectChangeCallbackForOurActivity(null, null)));
       // The expectations stay registered only for the duration of the base call and are released
       // when the atomic lifetime is disposed.
       using (Lifetimes.CreateAtomic(action))

@@ -11,6 +11,8 @@ using JetBrains.VsIntegration.Interop.Shim;
 using JetBrains.VsIntegration.Interop.Shim.TextManager;
 using JetBrains.VsIntegration.TextControl;
 using Microsoft.VisualStudio.TextManager.Interop;
+using IVsTextView = JetBrains.VsIntegration.Interop.Shim.TextManager.IVsTextView;
+using IVsTextBuffer = JetBrains.VsIntegration.Interop.Shim.TextManager.IVsTextBuffer;
 
 namespace JetBrains.VsIntegration.Whidbey.TextControl
 {
@@ -143,7 +145,7 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl
       // callers treat "no regions" and "query failed" alike.
       if (!mgrSession.EnumHiddenRegions(
              260u,
-             0, new[] {span}, out enumHidden).SUCCEEDED())
+             IntPtr.Zero, new[] {span}, out enumHidden).SUCCEEDED())
         return;
 
       uint count;

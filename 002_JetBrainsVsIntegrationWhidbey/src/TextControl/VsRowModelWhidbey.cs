@@ -1,7 +1,6 @@
 using System;
 using JetBrains.Annotations;
 using JetBrains.TextControl;
-using JetBrains.TextControl.Rendering;
 using JetBrains.Util;
 using JetBrains.Util.dataStructures.TypedIntrinsics;
 

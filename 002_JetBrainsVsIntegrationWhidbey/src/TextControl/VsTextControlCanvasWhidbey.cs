@@ -7,7 +7,6 @@ using JetBrains.Interop.WinApi;
 using JetBrains.TextControl;
 using JetBrains.TextControl.Graphics;
 using JetBrains.TextControl.Util;
-using JetBrains.UI.Notifications;
 using JetBrains.Util.dataStructures.TypedIntrinsics;
 using JetBrains.VsIntegration.Interop.Shim.TextManager;
 using JetBrains.VsIntegration.UI;
@@ -32,7 +31,7 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl {
         Font font = VsFontsManager.GetVSEditorFont(vsTextManager);
         using (font) {
           // Width of 'm' in the editor font, taken as the typical character width.
-          myCharacterWidth = TextControlUtil.ObtainCharacterSize(font, g, 'm').Width;
+          myCharacterWidth = JetBrains.TextControl.Graphics.TextControlUtil.ObtainCharacterSize(font, g, 'm').Width;
         }
       }
     }

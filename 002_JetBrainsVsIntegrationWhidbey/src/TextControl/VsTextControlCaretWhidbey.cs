@@ -10,7 +10,6 @@ using JetBrains.TextControl.Coords;
 using JetBrains.TextControl.BaseImpl;
 using JetBrains.Threading;
 using JetBrains.UI.RichText;
-using JetBrains.UI.TooltipManager;
 using JetBrains.VsIntegration.Interop.Shim.TextManager;
 using JetBrains.Util;
 using JetBrains.Util.dataStructures.TypedIntrinsics;

@@ -6,7 +6,6 @@ using JetBrains.Interop.WinApi;
 using JetBrains.TextControl;
 using JetBrains.TextControl.Coords;
 using JetBrains.TextControl.Graphics;
-using JetBrains.VsIntegration.Implementation.LangServices;
 using JetBrains.VsIntegration.Interop.Shim.TextManager;
 using JetBrains.VsIntegration.TextControl;
 using JetBrains.VsIntegration.UI;

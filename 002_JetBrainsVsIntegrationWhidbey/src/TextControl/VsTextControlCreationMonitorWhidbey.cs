@@ -10,15 +10,11 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl
   using JetBrains.UI.Interop;
   using JetBrains.UI.WindowManagement;
   using JetBrains.Util;
-  using JetBrains.VsIntegration.Declarations.Shell;
   using JetBrains.VsIntegration.DocumentModel;
   using JetBrains.VsIntegration.DocumentModel.Whidbey;
   using JetBrains.VsIntegration.Interop;
   using JetBrains.VsIntegration.Interop.Shim.Shell;
   using JetBrains.VsIntegration.Interop.Shim.TextManager;
-  using JetBrains.VsIntegration.ProjectDocuments.DocumentFrameTracking;
-  using JetBrains.VsIntegration.ProjectModel.View.Whidbey;
-  using JetBrains.VsIntegration.ShellEnvironment;
   using JetBrains.VsIntegration.TextControl;
   using JetBrains.VsIntegration.Whidbey.DocumentModel;
   using JetBrains.VsIntegration.Whidbey.Interop;
@@ -29,6 +25,7 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl
   using IVsTextView = JetBrains.VsIntegration.Interop.Shim.TextManager.IVsTextView;
   using IVsWindowFrame = JetBrains.VsIntegration.Interop.Shim.Shell.IVsWindowFrame;
   using IVsRunningDocumentTable = JetBrains.VsIntegration.Interop.Shim.Shell.IVsRunningDocumentTable;
+  using IVsTextBufferEx = JetBrains.VsIntegration.Whidbey.DocumentModel.IVsTextBufferEx;
 
   /// <summary>
   /// Monitors the creation of text views and creates a <see cref="VsTextControlWhidbey"/> for the text views that are not code def views.
@@ -98,7 +95,7 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl
       }
     }
 
-    [Guard(Rgc.Invalidation)]
+    [Guard(Rgc.Invalidated)]
     private static bool OnNewTextViewCreateTextControl(
       IVsTextView textView,
       [NotNull] VsTextBufferData vsTextBufferData,

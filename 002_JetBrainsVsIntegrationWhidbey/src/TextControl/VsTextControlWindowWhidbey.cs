@@ -6,7 +6,6 @@ using JetBrains.Application;
 using JetBrains.DataFlow;
 using JetBrains.DocumentManagers.impl;
 using JetBrains.DocumentModel;
-using JetBrains.DocumentModel.SourceCodeDisplay;
 using JetBrains.Interop.WinApi;
 using JetBrains.Platform.CommonServices.TextControlServices;
 using JetBrains.TextControl;
@@ -16,17 +15,12 @@ using JetBrains.Threading;
 using JetBrains.UI;
 using JetBrains.UI.Application;
 using JetBrains.UI.Icons;
-using JetBrains.UI.ShellIntegration;
-using JetBrains.UI.ShellIntegration.PlatformContracts;
 using JetBrains.UI.WindowManagement;
 using JetBrains.Util;
 using JetBrains.VsIntegration.DocumentModel;
 using JetBrains.VsIntegration.Interop;
-using JetBrains.VsIntegration.Interop.Annotations;
-using JetBrains.VsIntegration.Interop.Shim.Text;
 using JetBrains.VsIntegration.Interop.Shim.TextManager;
 using JetBrains.VsIntegration.TextControl;
-using JetBrains.VsIntegration.TextControl.Windows;
 using JetBrains.VsIntegration.Whidbey.TextControl.Windows;
 
 namespace JetBrains.VsIntegration.Whidbey.TextControl

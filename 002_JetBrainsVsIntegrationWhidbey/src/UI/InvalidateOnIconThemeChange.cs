@@ -41,7 +41,7 @@ namespace JetBrains.VsIntegration.Whidbey.UI
             {
               try
               {
-                User32Dll.InvalidateRect((void*) threadWindow, (void*) null, true.ToInt());
+                User32Dll.InvalidateRect((void*) threadWindow, (RECT*) null, true.ToInt());
 
                 foreach (var child in User32Dll.Helpers.GetChildWindowHandles(threadWindow))
                 {
@@ -49,7 +49,7 @@ namespace JetBrains.VsIntegration.Whidbey.UI
                   // windows still repaint.
                   try
                   {
-                    User32Dll.InvalidateRect((void*) child, (void*) null, true.ToInt());
+                    User32Dll.InvalidateRect((void*) child, (RECT*) null, true.ToInt());
                   }
                   catch (Exception ex)
                   {

@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using JetBrains.Application;
 using static JetBrains.Application.Env.RunsProducts;
+using JetBrains.Application.Env;
 using JetBrains.UI.PopupMenu;
 using JetBrains.UI.PopupWindowManager;
 using JetBrains.Annotations;

@@ -262,10 +262,10 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl.TextViewShimImpl
       Trace(string.Format("PostWmSize: posting WM_SEND_WMSIZE for deferred processing, sending WM_SIZE for {0}.", rect));
       // Posts the deferred resend first, then sends WM_SIZE now; the post repeats the layout once
       // the current message processing has finished.
-      User32Dll.PostMessageW((void*) hwndEditPane, (uint) WM_SEND_WMSIZE, IntPtr.Zero, IntPtr.Zero);
+      User32Dll.PostMessageW((void*) hwndEditPane, WM_SEND_WMSIZE, IntPtr.Zero, IntPtr.Zero);
       // Try to ensure that stuff gets laid out sanely:
       int sizeParameter = rect.Height << 16 | rect.Width;
-      User32Dll.SendMessageW((void*) Handle, (uint) WindowsMessages.WM_SIZE, (IntPtr) 0, (IntPtr) sizeParameter);
+      User32Dll.SendMessageW((void*) Handle, WindowsMessages.WM_SIZE, (IntPtr) 0, (IntPtr) sizeParameter);
     }
 
 
@@ -344,7 +344,7 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl.TextViewShimImpl
       Trace(string.Format("PostWmSize: processing deferred WM_SEND_WMSIZE, sending WM_SIZE for {0}.", rect));
       // try to ensure that stuff gets laid out sanely:
       int sizeParameter = rect.Height << 16 | rect.Width;
-      User32Dll.SendMessageW((void*) Handle, (uint) WindowsMessages.WM_SIZE, (IntPtr) 0, (IntPtr) sizeParameter);
+      User32Dll.SendMessageW((void*) Handle, WindowsMessages.WM_SIZE, (IntPtr) 0, (IntPtr) sizeParameter);
       return true;
     }
 

@@ -78,11 +78,11 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl.TextViewShimImpl
                {
                  Caption = "Error Stripe",
                  ClassName = null,
-                 ClassStyle = (int)(WindowClassStyles.VRedraw | WindowClassStyles.HRedraw | WindowClassStyles.OwnDC),
-                 ExStyle = (int) WindowStylesEx.NoParentNotify,
+                 ClassStyle = (int)(CS.VREDRAW | CS.HREDRAW | CS.OWNDC),
+                 ExStyle = (int) WindowExStyles.WS_EX_NOPARENTNOTIFY,
                  Height = bounds.Height,
                  Parent = parentHwnd,
-                 Style = unchecked((int) (WindowStyles.Visible | WindowStyles.Child)),
+                 Style = unchecked((int) (WindowStyles.WS_VISIBLE | WindowStyles.WS_CHILD)),
                  Width = bounds.Width,
                  X = bounds.Left,
                  Y = bounds.Top
@@ -218,18 +218,18 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl.TextViewShimImpl
         {
         // Each handled message returns before base.WndProc, so default processing never runs for
         // it.
-        case WindowsMessages.PAINT:
+        case WindowsMessages.WM_PAINT:
           OnPaintRaw();
           m.Result = IntPtr.Zero;
           return;
-        case WindowsMessages.LBUTTONDOWN:
+        case WindowsMessages.WM_LBUTTONDOWN:
           OnLButtonDownRaw((POINT)m.LParam);
           m.Result = IntPtr.Zero;
           return;
         case WindowsMessages.SETCURSOR:
           // The low word of lParam holds the hit-test code; a result of 1 tells Windows the cursor
           // was set and stops further processing.
-          m.Result = OnSetCursorRaw(m.WParam, (HitTestResult)Win32Declarations.LOWORD(m.LParam)) ? new IntPtr(1) : IntPtr.Zero;
+          m.Result = OnSetCursorRaw(m.WParam, (HitTestResult)Win32Declarations.LOWORD((uint) m.LParam)) ? new IntPtr(1) : IntPtr.Zero;
           return;
         }
       }
@@ -269,13 +269,11 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl.TextViewShimImpl
         new StaticAnchoringRect(lifetime, Rects.UniteHorizontally(result.ToolArea, nativeElementRect)),
         new WindowAnchoringRect(lifetime, this, myWindowsMessageHookManager));
 
-      // The tooltip is docked beside that anchor as a panel whose width follows the parent.
+      // The tooltip is docked beside that anchor.
       result.Layouter = new DockingLayouter(
         lifetime,
         areaOnScreenRect,
-        Anchoring2D.AnchorAside,
-        popupKind: DockingPopupKind.Panel,
-        constraintBasedOnParentWidth: true);
+        Anchoring2D.AnchorAside);
 
       result.PopupWindowContext = myMainWindowPopupWindowContext.Create(lifetime);
 

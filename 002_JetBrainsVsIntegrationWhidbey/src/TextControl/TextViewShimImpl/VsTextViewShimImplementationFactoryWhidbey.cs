@@ -1,7 +1,6 @@
 using System;
 using JetBrains.Annotations;
 using JetBrains.Threading;
-using JetBrains.Platform.VSHost.TextControl;
 using JetBrains.UI.Application;
 using JetBrains.VsIntegration.Interop.Shim.TextManager;
 using IVsTextView=Microsoft.VisualStudio.TextManager.Interop.IVsTextView;

@@ -8,7 +8,6 @@ using JetBrains.Platform.CommonServices.TextControlServices;
 using JetBrains.TextControl;
 using JetBrains.Threading;
 using JetBrains.UI.Application;
-using JetBrains.UI.IDE;
 using JetBrains.UI.PopupWindowManager;
 using JetBrains.Util;
 using JetBrains.VsIntegration.Interop.Shim.TextManager;

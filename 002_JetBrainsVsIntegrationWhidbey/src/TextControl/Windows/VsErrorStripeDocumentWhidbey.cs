@@ -8,8 +8,6 @@ using JetBrains.Application;
 using JetBrains.DataFlow;
 using JetBrains.DocumentModel;
 using JetBrains.Interop.WinApi;
-using JetBrains.Platform.SyneLio.VisualStudio.Core;
-using JetBrains.Platform.Whidbey.TextControl;
 using JetBrains.TextControl;
 using JetBrains.TextControl.BaseImpl;
 using JetBrains.TextControl.Coords;

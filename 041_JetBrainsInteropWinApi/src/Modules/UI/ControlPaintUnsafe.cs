@@ -42,5 +42,29 @@ namespace JetBrains.Interop.WinApi.Modules.UI
         UxThemeDll.CloseThemeData(hTheme);
       }
     }
+
+    /// <summary>
+    /// Paints the part in the state of the visual theme's class (e.g. "SCROLLBAR") into the area of the device context,
+    /// clipped; false when theming is unavailable or the drawing fails.
+    /// </summary>
+    public static unsafe bool DrawThemeBackground(void* hwnd, void* hdc, string themeClass, int part, int state, Rectangle rectArea, Rectangle rectClip)
+    {
+      if (!UxThemeDll.IsAvailable())
+        return false;
+
+      void* hTheme = UxThemeDll.OpenThemeData(hwnd, themeClass);
+      if (hTheme == null)
+        return false;
+      try
+      {
+        RECT rcArea = rectArea;
+        RECT rcClip = rectClip;
+        return UxThemeDll.DrawThemeBackground(hTheme, hdc, part, state, &rcArea, &rcClip) >= 0;
+      }
+      finally
+      {
+        UxThemeDll.CloseThemeData(hTheme);
+      }
+    }
   }
 }

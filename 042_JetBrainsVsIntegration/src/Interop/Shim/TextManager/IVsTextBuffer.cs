@@ -20,7 +20,7 @@ namespace JetBrains.VsIntegration.Interop.Shim.TextManager {
   /// member that goes through RawNotNull throws on a default or Null instance, while IsNull, Equals
   /// and TryGetUndoManager do not.
   /// </summary>
-  public struct IVsTextBuffer: IEquatable<IVsTextBuffer> {
+  public struct IVsTextBuffer: IEquatable<IVsTextBuffer>, IVsTextLinesEx {
     public static readonly IVsTextBuffer Null;
 
     [CanBeNull]
@@ -34,6 +34,15 @@ namespace JetBrains.VsIntegration.Interop.Shim.TextManager {
 
     public bool IsNotNull {
       get { return Raw != null; }
+    }
+
+    /// <summary>
+    /// Passed on to the native buffer where it supports muting; a buffer that does not keeps raising its events.
+    /// </summary>
+    public void SetSuppressTextChangedEvent(int isSuppressed) {
+      var rawEx = RawNotNull as IVsTextLinesEx;
+      if (rawEx != null)
+        rawEx.SetSuppressTextChangedEvent(isSuppressed);
     }
 
     public bool IsNull {
