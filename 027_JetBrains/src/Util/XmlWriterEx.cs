@@ -58,6 +58,17 @@ namespace JetBrains.Util
     }
 
     /// <summary>
+    /// Writes an element with the value, in invariant form, as its text; returns the writer for chaining.
+    /// </summary>
+    [NotNull]
+    public static XmlWriter Element([NotNull] this XmlWriter writer, [NotNull] string name, [CanBeNull] object value)
+    {
+      if (writer == null) throw new ArgumentNullException("writer");
+      writer.WriteElementString(name, value == null ? "" : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
+      return writer;
+    }
+
+    /// <summary>
     /// Writes XML to the stream with the platform's settings; the stream stays open.
     /// </summary>
     public static void WriteXml([NotNull] this Stream stream, [NotNull] Action<XmlWriter> FWrite)

@@ -11,7 +11,7 @@ namespace JetBrains.VsIntegration.DevTen.Install
   /// Runs once per targeted editor version; the implicit constructor lets reflection discover and
   /// create the type.
   /// </summary>
-  [StaticInstaller(InstallerVsVersionAffinity.Specific)]
+  [StaticInstaller(InstallerVsVersionAffinity.SpecificVersion)]
   [SuppressMessage("Microsoft.Design", "CA1053:StaticHolderTypesShouldNotHaveConstructors", Justification = "Needs an (implicit) constructor for the reflection hook to discover the type.")]
   public class MsiExtensionManifestInstaller : IStaticInstaller
   {

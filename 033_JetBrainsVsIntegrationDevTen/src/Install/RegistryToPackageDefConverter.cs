@@ -10,7 +10,7 @@ using JetBrains.Util;
 
 namespace JetBrains.VsIntegration.DevTen.Install
 {
-  [StaticInstaller(InstallerVsVersionAffinity.Specific)]
+  [StaticInstaller(InstallerVsVersionAffinity.SpecificVersion)]
   [SuppressMessage("Microsoft.Design", "CA1053:StaticHolderTypesShouldNotHaveConstructors", Justification = "Needs an (implicit) constructor for the reflection hook to discover the type.")]
   public class RegistryToPackageDefConverter : IStaticInstaller
   {

@@ -17,8 +17,6 @@ using Microsoft.Win32;
 
 namespace JetBrains.VsIntegration.DevTen.Install
 {
-  using Package = System.IO.Packaging.Package;
-
   /// <summary>Writes VSIX files.</summary>
   public static class VsixWriter
   {

@@ -18,6 +18,7 @@ using JetBrains.DataFlow;
 using JetBrains.Threading;
 using JetBrains.Util;
 using JetBrains.Util.Extension;
+using JetBrains.Util.Special;
 using JetBrains.VsIntegration.Application;
 using JetBrains.VsIntegration.Customization;
 using JetBrains.VsIntegration.DevTen.Install;
@@ -410,7 +411,7 @@ namespace JetBrains.VsIntegration.DevTen.Local
           w.AddRowChild("Auto", myStackButtons = new StackPanel());
           w.AddRowChild("Auto", myStackFooter = new StackPanel());
 
-          myWindow.KeyDown += (sender, args) => { if (args.Key == Key.Escape) myWindow.Close(); };
+          myWindow.KeyDown += (sender, args) => { if (args.Key == System.Windows.Input.Key.Escape) myWindow.Close(); };
         });
       }
 

@@ -65,7 +65,7 @@ namespace JetBrains.VsIntegration.DevTen.Local
       Jump_CleanupAllPerHiveExtensionsInThisHive(product, vsenv);
 
       perUserRoot.CreateDirectory();
-      IOUtil.CopyDirectory(perMachineRoot.FullPath, perUserRoot.FullPath, true, IOUtil.FileAlreadyExistsPolicy.FailIfExists);
+      IOUtil.CopyDirectory(perMachineRoot.FullPath, perUserRoot.FullPath, true, IOUtil.FileAlreadyExistsPolicy.ABORT);
       // Only the children are removed. The empty folder left behind is what AskJump later treats
       // as having nothing to relocate.
       perMachineRoot.DeleteChildren();

@@ -372,6 +372,14 @@ namespace JetBrains.UI.Avalon
       return span.Append(CreateRun(text, default(FontStyle), fontWeight, null));
     }
 
+    /// <summary>
+    /// Appends a line break and returns the span.
+    /// </summary>
+    public static TSpan AppendLine<TSpan>([NotNull] this TSpan span) where TSpan : Span
+    {
+      return span.Append(new LineBreak());
+    }
+
     private static Run CreateRun([NotNull] string text, FontStyle fontStyle, FontWeight fontWeight, [CanBeNull] Brush foreground)
     {
       var run = new Run(text);

@@ -59,6 +59,28 @@ namespace JetBrains.Util.Interop {
         }
 
 
+        /// <summary>
+        /// The path the .lnk file points to, as stored in the link (the target is not searched for if it moved).
+        /// </summary>
+        [NotNull]
+        public static unsafe FileSystemPath ResolveLinkTarget([NotNull] FileSystemPath pathLnkFile)
+        {
+            if (pathLnkFile == null)
+                throw new ArgumentNullException("pathLnkFile");
+
+            IShellLinkW shellLink = CreateShellLinkComObject();
+            // STGM_READ
+            ((System.Runtime.InteropServices.ComTypes.IPersistFile)shellLink).Load(pathLnkFile.FullPath, 0);
+
+            const int cch = 0x8000;
+            var buffer = new char[cch];
+            fixed (char* pBuffer = buffer)
+                HResultsEx.Assert(shellLink.GetPath(pBuffer, cch, null, 0),
+                    string.Format("Could not get the target path of the Shell link “{0}”.", pathLnkFile));
+            return new FileSystemPath(new string(buffer, 0, Array.IndexOf(buffer, '\0')));
+        }
+
+
         [NotNull]
         public static IShellLinkW CreateShellLinkComObject()
         {

@@ -81,6 +81,10 @@ namespace JetBrains.Build.AllAssemblies {
     public class ProductAssemblyXml : InstalledAssemblyXml {
         [XmlAttribute, DefaultValue("Platform")]
         public string Subplatform { get; set; } = "Platform";
+
+        /// <summary>Whether the assembly holds parts for the IDE's editor composition (MEF), so the extension manifest names it as such.</summary>
+        [XmlAttribute, DefaultValue(false)]
+        public bool IsMEF { get; set; }
     }
 
     /// <summary>An assembly the product references and ships.</summary>
