@@ -15,7 +15,8 @@ namespace JetBrains.IDE.StackTrace
     [CanBeNull]
     public static IProjectFile Resolve(this PathNode node, StackTracePathResolverCache resolverCache)
     {
-      string path = node.Path;
+      // A trace written on Windows separates with '\'; under Mono on Unix only '/' separates.
+      string path = node.Path.Replace('\\', FileSystemDefinition.DirectorySeparatorChar);
       // Paths with invalid characters would fail to parse, so they resolve to nothing.
       if (path.IndexOfAny(FileSystemDefinition.InvalidPathChars) != -1)
         return null;
