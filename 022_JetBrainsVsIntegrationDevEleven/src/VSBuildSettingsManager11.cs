@@ -42,13 +42,13 @@ namespace JetBrains.VsIntegration.DevEleven
             case prjOutputTypeEx.prjOutputTypeEx_AppContainerExe:
               return ProjectOutputType.APPCONTAINER_EXE;
             case prjOutputTypeEx.prjOutputTypeEx_WinMDObj:
-              return ProjectOutputType.WINMD;
+              return ProjectOutputType.WINMDOBJ;
             case prjOutputTypeEx.prjOutputTypeEx_Library:
               return ProjectOutputType.LIBRARY;
             case prjOutputTypeEx.prjOutputTypeEx_Exe:
-              return ProjectOutputType.EXE;
+              return ProjectOutputType.CONSOLE_EXE;
             case prjOutputTypeEx.prjOutputTypeEx_WinExe:
-              return ProjectOutputType.WINEXE;
+              return ProjectOutputType.WIN_EXE;
           }
         }
       } catch (Exception e)
@@ -56,7 +56,7 @@ namespace JetBrains.VsIntegration.DevEleven
         Logger.LogExceptionSilently(e);
         string valueText = null;
         // ToString itself may throw, so it is guarded separately.
-        Logger.CatchIgnore(() => (valueText = value.ToString()));
+        Logger.CatchIgnore(() => valueText = value.ToString());
         if (valueText != null)
           Logger.LogMessage(LoggingLevel.NORMAL, "Value text: {0}", valueText);
       }

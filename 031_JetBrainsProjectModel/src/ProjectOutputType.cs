@@ -8,5 +8,7 @@ namespace JetBrains.ProjectModel {
     WIN_EXE,
     LIBRARY,
     WINMDOBJ,
+    /// <summary>An app container (Windows Store) executable.</summary>
+    APPCONTAINER_EXE,
   }
 }

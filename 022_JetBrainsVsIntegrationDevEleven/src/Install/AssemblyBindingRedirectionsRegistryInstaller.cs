@@ -4,14 +4,14 @@ namespace JetBrains.VsIntegration.DevEleven.Src.Install
   using System.Linq;
   using JetBrains.Annotations;
   using JetBrains.Application.Install;
-  using JetBrains.Application.Install.BindingRedirectionsInstaller;
+  using static JetBrains.Application.Install.BindingRedirectionsInstaller;
   using JetBrains.Application.Install.InstallationData;
   using JetBrains.Build.AllAssemblies;
   using JetBrains.Metadata.Utils;
   using JetBrains.VsIntegration.Application;
   using JetBrains.Util;
 
-  [StaticInstaller(InstallerVsVersionAffinity.Needed)]
+  [StaticInstaller(InstallerVsVersionAffinity.Specific)]
   public class AssemblyBindingRedirectionsRegistryInstaller : IStaticInstaller
   {
     /// <summary>
@@ -40,7 +40,7 @@ namespace JetBrains.VsIntegration.DevEleven.Src.Install
         throw new ArgumentNullException("installer");
 
       var registryPath = VsEnvironmentInformation.Discovery.GetVisualStudioRegistryPath(installer.VsHive);
-      return new InstalledRegistryKey(InstalledRegistryHive.Local, registryPath).
+      return new InstalledRegistryKey(InstalledRegistryHive.Hklm, registryPath).
         CreateKey("RuntimeConfiguration\\dependentAssembly\\bindingRedirection");
     }
 
@@ -101,7 +101,7 @@ namespace JetBrains.VsIntegration.DevEleven.Src.Install
         // The code base holds a macro plus the file name, so the real folder is filled in when the
         // installation data is applied.
         result.Values.Add(
-          section.CreateValue("codeBase", string.Format("$({0})\\{1}", InstallationMacroName.SyneLioInstallationRoot,
+          section.CreateValue("codeBase", string.Format("$({0})\\{1}", InstallationMacroName.ProductBinariesDir,
             assemblyPath.Name)));
         result.Values.Add(section.CreateValue("oldVersion", bindingRedirection.OldVersionString));
         result.Values.Add(section.CreateValue("newVersion", bindingRedirection.NewVersionString));
