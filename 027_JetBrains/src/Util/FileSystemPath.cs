@@ -79,8 +79,9 @@ namespace JetBrains.Util
         var endPosition = fileStream.Seek(0, SeekOrigin.End);
         // FileStream keeps its own append start; setting it to the end position makes seeks or
         // writes before the original end fail, as File.Open in Append mode does. The field is
-        // private and set by name, so this step depends on the FileStream implementation in use.
-        ReflectionExtensions.SetDynamicFieldOrProperty(fileStream, "_appendStart", endPosition);
+        // private and set by name, so this step depends on the FileStream implementation in use (Mono's names it
+        // append_startpos).
+        ReflectionExtensions.SetDynamicFieldOrProperty(fileStream, Type.GetType("Mono.Runtime") != null ? "append_startpos" : "_appendStart", endPosition);
       }
 
       return fileStream;

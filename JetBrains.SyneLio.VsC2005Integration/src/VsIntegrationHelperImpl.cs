@@ -11,7 +11,7 @@ using JetBrains.Util;
 using JetBrains.VsIntegration.Application;
 using Microsoft.VisualStudio.Shell.Interop;
 
-namespace JetBrains.SyneLio.VsPackage
+namespace JetBrains.SyneLio.VsC2005Integration
 {
   /// <summary>
   /// The add-in's view of the IDE it runs in (SyneLio.Common's VsIntegrationHelper), on the platform's IDE
