@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using JetBrains.Application.Env.Components;
-using JetBrains.Application.Env.Components.Elements;
 using JetBrains.SyneLio.Utils.ErrorManagement;
 using IServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
 

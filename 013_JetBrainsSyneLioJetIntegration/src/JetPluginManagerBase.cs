@@ -143,7 +143,7 @@ namespace JetBrains.SyneLio.JetIntegration
 
       // Duplicate versions from several descriptors collapse to one entry.
       mySupportedTargetProductVersions =
-        myPluginDescriptors.Select(pluginDescriptor => pluginDescriptor.SupportedProductVersion).OrderBy().ToHashSet();
+        EnumerableExJet.ToHashSet(myPluginDescriptors.Select(pluginDescriptor => pluginDescriptor.SupportedProductVersion).OrderBy());
 
       // When several descriptors support the version, the first in enumeration order wins.
       var suitablePluginDescriptor = myPluginDescriptors.FirstOrDefault(plugin => plugin.SupportsProductVersion(myTargetProductVersion));
