@@ -27,7 +27,7 @@ namespace JetBrains.SyneLio.DotCoverIntegration {
       : base(lifetime, pluginDescriptors, persistenceManager, vsIntegration) {
       // Yields a value only while the integration is on. When it is off the rule returns null
       // instead of a boxed false.
-      dataContexts.RegisterDataRule(lifetime, "RsIntegrationEnabled", DataConstants.ENABLED, ctx => Enabled ? (object) Enabled : null);
+      dataContexts.RegisterDataRule(lifetime, "RsIntegrationEnabled", Coverage.DataConstants.ENABLED, ctx => Enabled ? (object) Enabled : null);
     }
 
     [NotNull]
