@@ -6,7 +6,7 @@ namespace JetBrains.DocumentModel
 {
   /// <summary>
   /// One edit of a document: the text of length <see cref="OldLength"/> at <see cref="StartOffset"/>
-  /// is replaced by <see cref="NewText"/>. <see cref="OldModificationStamp"/> is the document's stamp
+  /// is replaced by <see cref="NewText"/>. The old modification stamp is the document's stamp
   /// the edit was made against. The document raises it wrapped in EventArgs&lt;DocumentChange&gt;
   /// before and after applying it, and hands it to the change manager as the document's change.
   /// </summary>
@@ -17,7 +17,6 @@ namespace JetBrains.DocumentModel
     private readonly int myOldLength;
     [NotNull] private readonly string myNewText;
     private readonly int myOldModificationStamp;
-    private readonly TextModificationSide myModificationSide;
 
     public DocumentChange([NotNull] IDocument document, int startOffset, int oldLength, [NotNull] string newText, int oldModificationStamp)
       : this(document, startOffset, oldLength, newText, oldModificationStamp, TextModificationSide.NotSpecified)
@@ -33,7 +32,6 @@ namespace JetBrains.DocumentModel
       myOldLength = oldLength;
       myNewText = newText;
       myOldModificationStamp = oldModificationStamp;
-      myModificationSide = modificationSide;
     }
 
     [NotNull]
@@ -73,16 +71,6 @@ namespace JetBrains.DocumentModel
     public TextRange NewExtent
     {
       get { return TextRange.FromLength(myStartOffset, NewLength); }
-    }
-
-    public int OldModificationStamp
-    {
-      get { return myOldModificationStamp; }
-    }
-
-    public TextModificationSide ModificationSide
-    {
-      get { return myModificationSide; }
     }
 
     public override string ToString()

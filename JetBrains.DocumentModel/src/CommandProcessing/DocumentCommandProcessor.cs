@@ -24,12 +24,6 @@ namespace JetBrains.DocumentModel.CommandProcessing
       myCommandProcessor = commandProcessor;
     }
 
-    [NotNull]
-    public ICommandProcessor CommandProcessor
-    {
-      get { return myCommandProcessor; }
-    }
-
     /// <summary>
     /// Records the (already done) steps as one undo step of the document, in the command now running.
     /// </summary>

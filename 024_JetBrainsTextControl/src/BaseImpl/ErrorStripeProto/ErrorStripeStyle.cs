@@ -11,7 +11,6 @@ namespace JetBrains.TextControl.BaseImpl.ErrorStripeProto
   /// </summary>
   public sealed class ErrorStripeStyle
   {
-    private readonly bool myIsInEditorColorsMode;
     [NotNull]
     private readonly Func<Brush> myBackgroundBrusher;
     private readonly AnchorStyles myLocation;
@@ -20,14 +19,8 @@ namespace JetBrains.TextControl.BaseImpl.ErrorStripeProto
     {
       if (backgroundBrusher == null)
         throw new ArgumentNullException("backgroundBrusher");
-      myIsInEditorColorsMode = isInEditorColorsMode;
       myBackgroundBrusher = backgroundBrusher;
       myLocation = location;
-    }
-
-    public bool IsInEditorColorsMode
-    {
-      get { return myIsInEditorColorsMode; }
     }
 
     /// <summary>
