@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using JetBrains.Annotations;
 using JetBrains.DataFlow;
 using JetBrains.Interop.WinApi;
-using JetBrains.Util;
 using JetBrains.VsIntegration.Application;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.OLE.Interop;

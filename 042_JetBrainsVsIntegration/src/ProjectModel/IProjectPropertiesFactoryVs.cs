@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using JetBrains.Annotations;
 using JetBrains.Metadata.Utils;
-using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.Properties;
 using Microsoft.VisualStudio.Shell.Interop;
 using PlatformID = JetBrains.ProjectModel.PlatformID;

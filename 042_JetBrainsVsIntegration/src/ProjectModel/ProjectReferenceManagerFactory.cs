@@ -1,4 +1,3 @@
-using EnvDTE;
 using JetBrains.Application;
 using JetBrains.DataFlow;
 using JetBrains.ProjectModel;

@@ -2,7 +2,6 @@
 // solution's C# files (not generated, not excluded) into the file images cache (the usage checker: which names each file
 // declares and uses) and keeps the solution-wide inspections' issues of each file in the issue set.
 using System.Collections.Generic;
-using System.Linq;
 using JetBrains.Annotations;
 using JetBrains.Application.Settings;
 using JetBrains.ProjectModel;
