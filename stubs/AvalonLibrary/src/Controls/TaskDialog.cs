@@ -32,12 +32,6 @@ namespace Avalon.Windows.Controls
 
     public object Content { get; set; }
 
-    public ImageSource MainIcon
-    {
-      get { return (ImageSource)GetValue(MainIconProperty); }
-      set { SetValue(MainIconProperty, value); }
-    }
-
     public object ExpansionContent { get; set; }
 
     public object ExpansionButtonContent { get; set; }

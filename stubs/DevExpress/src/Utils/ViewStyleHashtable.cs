@@ -34,18 +34,14 @@ namespace DevExpress.Utils
 
   public class ViewStyle
   {
-    /// <summary>The three flags are kept as given; nothing in this stand-in reads them.</summary>
+    /// <summary>The parent name and the three flags are not kept; nothing reads them.</summary>
     public ViewStyle(string name, string ownerName, Font font, string parentName, StyleOptions options, bool option1, bool option2,
       bool option3, HorzAlignment horzAlignment, VertAlignment vertAlignment, Image image, Color backColor, Color foreColor)
     {
       Name = name;
       OwnerName = ownerName;
       Font = font;
-      ParentName = parentName;
       Options = options;
-      Option1 = option1;
-      Option2 = option2;
-      Option3 = option3;
       HorzAlignment = horzAlignment;
       VertAlignment = vertAlignment;
       Image = image;
@@ -56,11 +52,7 @@ namespace DevExpress.Utils
     public string Name { get; private set; }
     public string OwnerName { get; private set; }
     public Font Font { get; set; }
-    public string ParentName { get; set; }
     public StyleOptions Options { get; set; }
-    public bool Option1 { get; set; }
-    public bool Option2 { get; set; }
-    public bool Option3 { get; set; }
     public HorzAlignment HorzAlignment { get; set; }
     public VertAlignment VertAlignment { get; set; }
     public Image Image { get; set; }

@@ -12,16 +12,12 @@ namespace DevExpress.XtraEditors.Registrator
       bool designTimeVisible)
     {
       Name = name;
-      EditorType = editorType;
-      PropertiesType = propertiesType;
       ViewInfoType = viewInfoType;
       Painter = painter;
       DesignTimeVisible = designTimeVisible;
     }
 
     public string Name { get; private set; }
-    public Type EditorType { get; private set; }
-    public Type PropertiesType { get; private set; }
     public Type ViewInfoType { get; private set; }
     public BaseEditPainter Painter { get; private set; }
     public bool DesignTimeVisible { get; private set; }

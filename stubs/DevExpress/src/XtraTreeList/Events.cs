@@ -50,17 +50,9 @@ namespace DevExpress.XtraTreeList
 
   public class FocusedNodeChangedEventArgs : NodeEventArgs
   {
-    private readonly TreeListNode myOldNode;
-
     public FocusedNodeChangedEventArgs(TreeListNode oldNode, TreeListNode node)
       : base(node)
     {
-      myOldNode = oldNode;
-    }
-
-    public TreeListNode OldNode
-    {
-      get { return myOldNode; }
     }
   }
 

@@ -7,17 +7,8 @@ namespace System.Windows
   /// </summary>
   public struct Thickness
   {
-    private readonly double myLeft;
-    private readonly double myTop;
-    private readonly double myRight;
-    private readonly double myBottom;
-
     public Thickness(double left, double top, double right, double bottom)
     {
-      myLeft = left;
-      myTop = top;
-      myRight = right;
-      myBottom = bottom;
     }
   }
 }
