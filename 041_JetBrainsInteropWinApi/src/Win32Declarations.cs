@@ -335,11 +335,7 @@ namespace JetBrains.Interop.WinApi
   /// </summary>
   public enum CombineRgnStyles
   {
-    RGN_AND = 1,
     RGN_OR = 2,
-    RGN_XOR = 3,
-    RGN_DIFF = 4,
-    RGN_COPY = 5,
   }
 
   public enum SetWindowPosFlags : uint

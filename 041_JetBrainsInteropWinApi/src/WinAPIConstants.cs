@@ -12,7 +12,6 @@ namespace JetBrains.Interop.WinApi
 
     public const uint GA_PARENT = (uint) GetAncestorFlags.GA_PARENT;
     public const uint GA_ROOT = (uint) GetAncestorFlags.GA_ROOT;
-    public const uint GA_ROOTOWNER = (uint) GetAncestorFlags.GA_ROOTOWNER;
 
     public const ShowWindowCommands SW_SHOWNORMAL = ShowWindowCommands.SW_SHOWNORMAL;
   }

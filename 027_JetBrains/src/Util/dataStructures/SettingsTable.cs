@@ -76,14 +76,5 @@ namespace JetBrains.Util.DataStructures
     {
       return myEncrypted.Contains(settingName);
     }
-
-    /// <summary>Marks a setting as kept encrypted in its store.</summary>
-    public void SetEncrypted(string settingName, bool encrypted)
-    {
-      if (encrypted)
-        myEncrypted.Add(settingName);
-      else
-        myEncrypted.Remove(settingName);
-    }
   }
 }
