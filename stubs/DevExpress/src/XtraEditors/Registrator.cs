@@ -14,13 +14,11 @@ namespace DevExpress.XtraEditors.Registrator
       Name = name;
       ViewInfoType = viewInfoType;
       Painter = painter;
-      DesignTimeVisible = designTimeVisible;
     }
 
     public string Name { get; private set; }
     public Type ViewInfoType { get; private set; }
     public BaseEditPainter Painter { get; private set; }
-    public bool DesignTimeVisible { get; private set; }
   }
 
   public class EditorClassInfoCollection
