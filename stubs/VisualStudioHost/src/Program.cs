@@ -1,6 +1,8 @@
 // Stand-in for the Visual Studio IDE (devenv), which is not to be had here: the IDE's part in a package's life, no more.
 // Usage: VisualStudioHost <package assembly> <package type> [<IDE version, default 11.0.50727.1>] [/Option[:value]]...
-// (the options are the IDE's command line, as the package reads it through IVsAppCommandLine).
+// (the options are the IDE's command line, as the package reads it through IVsAppCommandLine). Each
+// /Package:<assembly path>|<package type> is a further package installed in the IDE: it is created and sited first,
+// and IVsShell.IsPackageLoaded answers it by its type's GUID (as it answers the package given first).
 // It loads the package assembly, creates the package type given by name (as the IDE creates a registered package), sites
 // it with the shell services of a plain IDE of that version with no open solution (Ide.CreateServices), runs its message
 // loop for a while, then asks the package whether it may close and closes it. Every service query and call is logged to standard output.
@@ -39,6 +41,21 @@ namespace VisualStudioHost
       }
     }
 
+    /// <summary>
+    /// Creates the package type from the assembly, sites it and keeps it among the IDE's loaded packages; null when
+    /// the package refused the site.
+    /// </summary>
+    private static IVsPackage LoadPackage(Ide ide, ServiceProvider services, string assemblyPath, string typeName)
+    {
+      Log("Loading the package {0} from {1}", typeName, assemblyPath);
+      var type = Assembly.LoadFrom(Path.GetFullPath(assemblyPath)).GetType(typeName, true);
+      var package = (IVsPackage) Activator.CreateInstance(type);
+      ide.Packages[type.GUID] = package;
+      int hr = package.SetSite(services);
+      Log("IVsPackage.SetSite = 0x{0:X8}", hr);
+      return hr == Service.S_OK ? package : null;
+    }
+
     [STAThread]
     public static int Main(string[] args)
     {
@@ -49,11 +66,14 @@ namespace VisualStudioHost
       }
       var version = new Version("11.0.50727.1");
       var options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+      var packages = new List<string[]>();
       foreach (var arg in args.Skip(2))
       {
         int colon = arg.IndexOf(':');
         if (!arg.StartsWith("/"))
           version = new Version(arg);
+        else if (arg.StartsWith("/Package:", StringComparison.OrdinalIgnoreCase) && arg.Contains("|"))
+          packages.Add(arg.Substring(colon + 1).Split('|'));
         else
           options[colon < 0 ? arg.Substring(1) : arg.Substring(1, colon - 1)] = colon < 0 ? "" : arg.Substring(colon + 1);
       }
@@ -61,24 +81,24 @@ namespace VisualStudioHost
       Log("Visual Studio {0} (stand-in), registry root {1}", ide.Version, ide.RegistryRoot);
       var services = ide.CreateServices();
 
-      Log("Loading the package {0} from {1}", args[1], args[0]);
-      var type = Assembly.LoadFrom(Path.GetFullPath(args[0])).GetType(args[1], true);
-      var package = (IVsPackage) Activator.CreateInstance(type);
-
-      int hr = package.SetSite(services);
-      Log("IVsPackage.SetSite = 0x{0:X8}", hr);
-      if (hr != Service.S_OK)
+      foreach (var other in packages)
+        if (LoadPackage(ide, services, other[0], other[1]) == null)
+          return 1;
+      var package = LoadPackage(ide, services, args[0], args[1]);
+      if (package == null)
         return 1;
 
       RunMessageLoop(TimeSpan.FromSeconds(2));
 
       int canClose;
-      hr = package.QueryClose(out canClose);
+      int hr = package.QueryClose(out canClose);
       Log("IVsPackage.QueryClose = 0x{0:X8}, can close: {1}", hr, canClose != 0);
       if (hr != Service.S_OK || canClose == 0)
         return 1;
       hr = package.Close();
       Log("IVsPackage.Close = 0x{0:X8}", hr);
+      foreach (var other in ide.Packages.Values.Where(p => p != package))
+        other.Close();
       Log("Services asked: {0}", string.Join("; ", services.Queries));
       return hr == Service.S_OK ? 0 : 1;
     }

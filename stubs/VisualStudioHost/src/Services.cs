@@ -29,6 +29,11 @@ namespace VisualStudioHost
     /// </summary>
     public readonly IDictionary<string, string> Options;
 
+    /// <summary>
+    /// The packages the IDE has loaded, by package GUID.
+    /// </summary>
+    public readonly Dictionary<Guid, IVsPackage> Packages = new Dictionary<Guid, IVsPackage>();
+
     public Ide(Version version, IDictionary<string, string> options)
     {
       Version = version;
@@ -106,6 +111,12 @@ namespace VisualStudioHost
       }
       pvar = null;
       return Service.E_NOTIMPL;
+    }
+
+    public int IsPackageLoaded(ref Guid guidPackage, out IVsPackage ppPackage)
+    {
+      myIde.Packages.TryGetValue(guidPackage, out ppPackage);
+      return Service.S_OK;
     }
   }
 
