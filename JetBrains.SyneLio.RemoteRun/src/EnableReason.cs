@@ -1,0 +1,48 @@
+using JetBrains.Annotations;
+
+namespace JetBrains.SyneLio.RemoteRun
+{
+  /// <summary>
+  /// Whether a commit may go on; when not, why and who said so. Two reasons joined with &amp; allow the commit only when
+  /// both do.
+  /// </summary>
+  public sealed class EnableReason
+  {
+    public static readonly EnableReason Enable = new EnableReason(true, null, null);
+
+    private readonly bool myIsEnabled;
+    private readonly string myReason;
+    private readonly object mySource;
+
+    private EnableReason(bool isEnabled, string reason, object source)
+    {
+      myIsEnabled = isEnabled;
+      myReason = reason;
+      mySource = source;
+    }
+
+    [NotNull]
+    public static EnableReason Disabled([NotNull] string reason, [CanBeNull] object source)
+    {
+      return new EnableReason(false, reason, source);
+    }
+
+    public bool IsEnabled
+    {
+      get { return myIsEnabled; }
+    }
+
+    [CanBeNull]
+    public string Reason
+    {
+      get { return myReason; }
+    }
+
+    public static EnableReason operator &(EnableReason left, EnableReason right)
+    {
+      if (left.myIsEnabled) return right;
+      if (right.myIsEnabled) return left;
+      return new EnableReason(false, left.myReason + "\n" + right.myReason, left.mySource);
+    }
+  }
+}

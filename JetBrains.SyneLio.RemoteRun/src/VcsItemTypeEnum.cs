@@ -1,0 +1,8 @@
+namespace JetBrains.SyneLio.RemoteRun
+{
+  public enum VcsItemTypeEnum
+  {
+    BINARY,
+    DIRECTORY
+  }
+}

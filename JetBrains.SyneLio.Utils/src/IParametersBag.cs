@@ -1,0 +1,6 @@
+namespace JetBrains.SyneLio.Utils
+{
+  public interface IParametersBag : IParametersReadBag, IParametersWriteBag
+  {
+  }
+}
