@@ -1,0 +1,10 @@
+// Stand-in for the Team Foundation client library, written from the calls of the add-in's TFS support (001).
+
+namespace Microsoft.TeamFoundation.WorkItemTracking.Client
+{
+  public enum QueryScope
+  {
+    Private,
+    Public
+  }
+}
