@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using JetBrains.Annotations;
 
 namespace JetBrains.Util
@@ -12,6 +13,15 @@ namespace JetBrains.Util
     public static FileSystemPath GetCurrentDirectory()
     {
       return new FileSystemPath(Environment.CurrentDirectory);
+    }
+
+    /// <summary>
+    /// Deletes the file if it is there.
+    /// </summary>
+    public static void DeleteFile([NotNull] string path)
+    {
+      if (File.Exists(path))
+        File.Delete(path);
     }
   }
 }
