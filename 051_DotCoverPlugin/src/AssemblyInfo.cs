@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo(AssemblyInfo.PublicKey)]
+[assembly: JetBrains.SyneLio.DotCoverPlugin.DotCoverPluginInstaller]
 class AssemblyInfo
 {
     public const string PublicKey =
