@@ -3,28 +3,26 @@ using JetBrains.Annotations;
 namespace JetBrains.SyneLio.RemoteRun
 {
   /// <summary>
-  /// Whether a commit may go on; when not, why and who said so. Two reasons joined with &amp; allow the commit only when
+  /// Whether a commit may go on; when not, why (the source, who said so, is not kept). Two reasons joined with &amp; allow the commit only when
   /// both do.
   /// </summary>
   public sealed class EnableReason
   {
-    public static readonly EnableReason Enable = new EnableReason(true, null, null);
+    public static readonly EnableReason Enable = new EnableReason(true, null);
 
     private readonly bool myIsEnabled;
     private readonly string myReason;
-    private readonly object mySource;
 
-    private EnableReason(bool isEnabled, string reason, object source)
+    private EnableReason(bool isEnabled, string reason)
     {
       myIsEnabled = isEnabled;
       myReason = reason;
-      mySource = source;
     }
 
     [NotNull]
     public static EnableReason Disabled([NotNull] string reason, [CanBeNull] object source)
     {
-      return new EnableReason(false, reason, source);
+      return new EnableReason(false, reason);
     }
 
     public bool IsEnabled
@@ -42,7 +40,7 @@ namespace JetBrains.SyneLio.RemoteRun
     {
       if (left.myIsEnabled) return right;
       if (right.myIsEnabled) return left;
-      return new EnableReason(false, left.myReason + "\n" + right.myReason, left.mySource);
+      return new EnableReason(false, left.myReason + "\n" + right.myReason);
     }
   }
 }

@@ -16,10 +16,5 @@ namespace JetBrains.SyneLio.RemoteRun
     {
       get { return myName; }
     }
-
-    public override string ToString()
-    {
-      return myName;
-    }
   }
 }

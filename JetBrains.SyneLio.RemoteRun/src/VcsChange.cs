@@ -59,10 +59,5 @@ namespace JetBrains.SyneLio.RemoteRun
     {
       return GetHashCodeInternal();
     }
-
-    public override string ToString()
-    {
-      return ChangeTypeString + " " + FilePath;
-    }
   }
 }
