@@ -1,3 +1,6 @@
+// The installer 048's descriptor looks for on the plug-in assembly.
+[assembly: JetBrains.SyneLio.RsPlugin.RsPluginInstaller]
+
 class AssemblyInfo 
 {
 	public const string PublicKey =

@@ -10,7 +10,6 @@ using JetBrains.ReSharper.UnitTestFramework.Elements;
 using JetBrains.SyneLio.RsFacade;
 using JetBrains.UI.PopupWindowManager;
 using JetBrains.Util;
-using JetBrains.Util.Logging;
 using JetBrains.ProjectModel;
 
 namespace JetBrains.SyneLio.RsPlugin

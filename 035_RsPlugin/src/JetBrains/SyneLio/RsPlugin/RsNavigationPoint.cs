@@ -39,7 +39,7 @@ namespace JetBrains.SyneLio.RsPlugin
     /// </summary>
     public void Navigate(bool transferFocus)
     {
-      var options = NavigationOptions.FromWindowContext(PopupWindowContext.GetEmptySource(myContext),
+      var options = NavigationOptions.FromWindowContext(myContext.Source,
         new RichText("Navigation"), transferFocus);
 
       myShellLocks.ReentrancyGuard.TryExecute(GetType().Name + ".Navigate",
