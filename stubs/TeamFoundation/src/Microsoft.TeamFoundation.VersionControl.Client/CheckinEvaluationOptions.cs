@@ -1,0 +1,14 @@
+// Stand-in for the Team Foundation client library, written from the calls of the add-in's TFS support (001).
+using System;
+
+namespace Microsoft.TeamFoundation.VersionControl.Client
+{
+  [Flags]
+  public enum CheckinEvaluationOptions
+  {
+    Notes = 1,
+    Policies = 2,
+    Conflicts = 4,
+    All = Notes | Policies | Conflicts
+  }
+}
