@@ -42,13 +42,13 @@ namespace JetBrains.SyneLio.VSTS
       {
         switch (myChange.ItemType)
         {
-          case ItemType.Any:
+          case Microsoft.TeamFoundation.VersionControl.Client.ItemType.Any:
             // 'Any' is only a query wildcard, so a real pending change carrying it is treated as
             // an error.
             throw new VcsException("Item type 'Any' received for TFS change " + myChange);
-          case ItemType.File:
+          case Microsoft.TeamFoundation.VersionControl.Client.ItemType.File:
             return VcsItemTypeEnum.BINARY;
-          case ItemType.Folder:
+          case Microsoft.TeamFoundation.VersionControl.Client.ItemType.Folder:
             return VcsItemTypeEnum.DIRECTORY;
           default:
             throw new ArgumentOutOfRangeException();

@@ -127,9 +127,9 @@ namespace JetBrains.SyneLio.VSTS
         if (!this.IsEnabled) return EmptyArray<VcsUri>.Instance;
         Workspace workspace = myWorkspaceLocator.GetWorkspaceSafe();
         string serverUrl = TFSUtils.GetTFSServerURL(workspace.VersionControlServer.ServerGuid);
-        return workspace.Folders
+        return EnumerableExJet.ToHashSet(workspace.Folders
                   .Where(mapping => mapping.Type == WorkingFolderType.Map)
-                  .Select(mapping => VcsUri.Create(Id, serverUrl, mapping.ServerItem)).ToHashSet();
+                  .Select(mapping => VcsUri.Create(Id, serverUrl, mapping.ServerItem)));
       }
       catch (VcsException)
       {
@@ -252,7 +252,7 @@ namespace JetBrains.SyneLio.VSTS
 
     public ICommitCustomUiWithUpdate GetCustomDelayedCommitUI(IEnumerable<VcsChange> changes)
     {
-      var affectedFiles = changes.OfType<TFSChange>().Select(change => change.FilePath).ToHashSet();
+      var affectedFiles = EnumerableExJet.ToHashSet(changes.OfType<TFSChange>().Select(change => change.FilePath));
       if (affectedFiles.IsEmpty())
       {
         Logger.LogMessage(LoggingLevel.NORMAL, "[TFS] No TFS changes -> no TFS UI");
@@ -1315,8 +1315,8 @@ namespace JetBrains.SyneLio.VSTS
 
     private static FileSystemPath GetDirectoryToUpdate(IEnumerable<FileSystemPath> targets, VersionControlServer vcsServer)
     {
-      var directories = targets.Select(path => path.ExistsDirectory ? path : path.Directory).Where(
-        directory => IsTfsVersionedDirectory(directory, vcsServer)).ToHashSet();
+      var directories = EnumerableExJet.ToHashSet(targets.Select(path => path.ExistsDirectory ? path : path.Directory).Where(
+        directory => IsTfsVersionedDirectory(directory, vcsServer)));
       // Several directories, or one that no longer exists, fall back to their common root, so a
       // single query still covers all targets.
       if (!directories.CountIs(1) || !directories.Single().ExistsDirectory)

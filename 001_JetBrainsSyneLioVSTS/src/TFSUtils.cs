@@ -12,6 +12,7 @@ using JetBrains.SyneLio.Utils.IO;
 using JetBrains.SyneLio.Utils.StringFormatting;
 using JetBrains.Util;
 using Microsoft.TeamFoundation.VersionControl.Client;
+using StringUtil = JetBrains.Util.StringUtil;
 
 #endregion
 

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JetBrains.Annotations;
+using JetBrains.ProjectModel.Impl;
 using JetBrains.SyneLio.RemoteRun;
 using JetBrains.SyneLio.RemoteRun.Patch;
 using JetBrains.Util;

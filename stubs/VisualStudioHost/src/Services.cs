@@ -1,9 +1,10 @@
-// Stand-in for the Visual Studio IDE: the answers of its shell services, as a plain IDE of the given version with no
-// open solution, no open document, no selection and no editor of its own gives them. Only what a package asks on start
+// Stand-in for the Visual Studio IDE: the answers of its shell services, as a plain IDE of the given version (no
+// solution open until a package opens one), no open document, no selection and no editor of its own gives them. Only what a package asks on start
 // is answered here; the conventions of Service answer sinks and cookies, the rest is logged as not answered.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using EnvDTE;
 using EnvDTE80;
 using Microsoft.VisualStudio.OLE.Interop;
@@ -56,10 +57,12 @@ namespace VisualStudioHost
       var services = new ServiceProvider();
       services.Add(typeof(SVsShell), new Service("SVsShell", new ShellAnswers(this), typeof(IVsShell)));
       services.Add(typeof(SVsUIShell), new Service("SVsUIShell", new UIShellAnswers(), typeof(IVsUIShell), typeof(IVsUIShell2)));
-      services.Add(typeof(SDTE), new Service("SDTE", new DteAnswers(this), typeof(DTE), typeof(DTE2)));
+      var solution = new SolutionAnswers();
+      var dte = new DteAnswers(this, solution);
+      services.Add(typeof(SDTE), dte.Service = new Service("SDTE", dte, typeof(DTE), typeof(DTE2)));
       services.Add(typeof(SVsAppCommandLine), new Service("SVsAppCommandLine", new AppCommandLineAnswers(this), typeof(IVsAppCommandLine)));
       services.Add(typeof(SLocalRegistry), new Service("SLocalRegistry", new LocalRegistryAnswers(this), typeof(ILocalRegistry), typeof(ILocalRegistry2)));
-      services.Add(typeof(SVsSolution), new Service("SVsSolution", new SolutionAnswers(), typeof(IVsSolution)));
+      services.Add(typeof(SVsSolution), solution.Service = new Service("SVsSolution", solution, typeof(IVsSolution)));
       services.Add(typeof(SVsRunningDocumentTable), new Service("SVsRunningDocumentTable", new NoAnswers(), typeof(IVsRunningDocumentTable)));
       services.Add(typeof(SVsRegisterEditors), new Service("SVsRegisterEditors", new NoAnswers(), typeof(IVsRegisterEditors)));
       services.Add(typeof(SVsShellMonitorSelection), new Service("SVsShellMonitorSelection", new MonitorSelectionAnswers(), typeof(IVsMonitorSelection)));
@@ -140,10 +143,23 @@ namespace VisualStudioHost
 
     private readonly Solution mySolution;
 
-    public DteAnswers(Ide ide)
+    public Service Service;
+
+    public DteAnswers(Ide ide, SolutionAnswers solution)
     {
       myIde = ide;
-      mySolution = (Solution) new Service("DTE.Solution", new DteSolutionAnswers(), typeof(Solution)).GetTransparentProxy();
+      mySolution = (Solution) new Service("DTE.Solution", new DteSolutionAnswers(solution), typeof(Solution)).GetTransparentProxy();
+    }
+
+    /// <summary>
+    /// An extension object of the IDE by its type's full name (e.g. the TFS version control's), made from the loaded
+    /// assemblies or the assembly named as its namespace, with the IDE's object model if it takes it.
+    /// </summary>
+    public object GetObject(string name)
+    {
+      var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null) ??
+                 System.Reflection.Assembly.Load(name.Substring(0, name.LastIndexOf('.'))).GetType(name, true);
+      return type.GetConstructor(new[] {typeof(DTE)}) != null ? Activator.CreateInstance(type, Service.GetTransparentProxy()) : Activator.CreateInstance(type);
     }
 
     public string get_Version()
@@ -193,18 +209,25 @@ namespace VisualStudioHost
   }
 
   /// <summary>
-  /// The IDE's solution object with no solution open.
+  /// The IDE's solution object.
   /// </summary>
   public sealed class DteSolutionAnswers
   {
+    private readonly SolutionAnswers mySolution;
+
+    public DteSolutionAnswers(SolutionAnswers solution)
+    {
+      mySolution = solution;
+    }
+
     public bool get_IsOpen()
     {
-      return false;
+      return mySolution.File != null;
     }
 
     public string get_FullName()
     {
-      return "";
+      return mySolution.File ?? "";
     }
 
     public int get_Count()
@@ -245,13 +268,30 @@ namespace VisualStudioHost
     }
   }
 
+  /// <summary>
+  /// The IDE's solution: none, or the solution file opened (without projects); the solution's event sinks hear of it.
+  /// </summary>
   public sealed class SolutionAnswers
   {
+    public Service Service;
+
+    public string File;
+
+    public int OpenSolutionFile(uint grfOpenOpts, string pszFilename)
+    {
+      File = Path.GetFullPath(pszFilename);
+      foreach (var sink in Service.Sinks.Values.OfType<IVsSolutionEvents>().ToList())
+        sink.OnAfterOpenSolution(null, 0);
+      return Service.S_OK;
+    }
+
     public int GetProperty(int propid, out object pvar)
     {
       switch (propid)
       {
       case (int) __VSPROPID.VSPROPID_IsSolutionOpen:
+        pvar = File != null;
+        return Service.S_OK;
       case (int) __VSPROPID.VSPROPID_IsSolutionOpening:
         pvar = false;
         return Service.S_OK;
@@ -266,9 +306,9 @@ namespace VisualStudioHost
     public int GetSolutionInfo(out string pbstrSolutionDirectory, out string pbstrSolutionFile, out string pbstrUserOptsFile)
     {
       // no solution: nothing to name
-      pbstrSolutionDirectory = null;
-      pbstrSolutionFile = null;
-      pbstrUserOptsFile = null;
+      pbstrSolutionDirectory = File == null ? null : Path.GetDirectoryName(File) + Path.DirectorySeparatorChar;
+      pbstrSolutionFile = File;
+      pbstrUserOptsFile = File == null ? null : Path.ChangeExtension(File, ".suo");
       return Service.S_OK;
     }
   }

@@ -19,7 +19,6 @@ using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraEditors.Repository;
 using JetBrains.SyneLio.Common;
 using JetBrains.SyneLio.Utils.CustomUI.MessageBox;
-using JetBrains.SyneLio.VSTS.Utils;
 using JetBrains.SyneLio.VSTS.UI;
 
 namespace JetBrains.SyneLio.VSTS.UI.WorkItems

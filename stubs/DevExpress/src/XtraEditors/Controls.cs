@@ -13,6 +13,13 @@ namespace DevExpress.XtraEditors.Controls
     Office2003
   }
 
+  public enum TextEditStyles
+  {
+    Standard,
+    DisableTextEditor,
+    HideTextEditor
+  }
+
   public enum CheckStyles
   {
     Standard,

@@ -87,6 +87,35 @@ namespace DevExpress.XtraEditors.Repository
     }
   }
 
+  public class RepositoryItemTextEdit : RepositoryItem
+  {
+    private readonly LookAndFeel.UserLookAndFeel myLookAndFeel = new LookAndFeel.UserLookAndFeel(null);
+    private readonly Utils.AppearanceObject myAppearance = new Utils.AppearanceObject();
+
+    public LookAndFeel.UserLookAndFeel LookAndFeel
+    {
+      get { return myLookAndFeel; }
+    }
+
+    public Utils.AppearanceObject Appearance
+    {
+      get { return myAppearance; }
+    }
+  }
+
+  public class RepositoryItemComboBox : RepositoryItemTextEdit
+  {
+    private readonly System.Collections.Generic.List<object> myItems = new System.Collections.Generic.List<object>();
+
+    public Controls.TextEditStyles TextEditStyle { get; set; }
+
+    /// <summary>The values offered in the drop-down.</summary>
+    public System.Collections.Generic.List<object> Items
+    {
+      get { return myItems; }
+    }
+  }
+
   public class RepositoryItemCollection : System.Collections.CollectionBase
   {
     public RepositoryItem this[int index]

@@ -52,6 +52,7 @@ namespace DevExpress.XtraTreeList.Columns
     public string Name { get; set; }
     public int MinWidth { get; set; }
     public RepositoryItem ColumnEdit { get; set; }
+    public Data.UnboundColumnType UnboundType { get; set; }
     public object Tag { get; set; }
 
     public TreeListColumnOptions OptionsColumn

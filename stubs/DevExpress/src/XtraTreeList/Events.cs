@@ -193,6 +193,40 @@ namespace DevExpress.XtraTreeList
 
   }
 
+  public delegate void CustomDrawNodeCellEventHandler(object sender, CustomDrawNodeCellEventArgs e);
+
+  /// <summary>Lets a handler choose the in-place editor kind of one cell.</summary>
+  public class GetCustomNodeCellEditEventArgs : EventArgs
+  {
+    public GetCustomNodeCellEditEventArgs(TreeListColumn column, TreeListNode node, XtraEditors.Repository.RepositoryItem repositoryItem)
+    {
+      Column = column;
+      Node = node;
+      RepositoryItem = repositoryItem;
+    }
+
+    public TreeListColumn Column { get; private set; }
+    public TreeListNode Node { get; private set; }
+    public XtraEditors.Repository.RepositoryItem RepositoryItem { get; set; }
+  }
+
+  public delegate void GetCustomNodeCellEditEventHandler(object sender, GetCustomNodeCellEditEventArgs e);
+
+  public class CellValueChangedEventArgs : NodeEventArgs
+  {
+    public CellValueChangedEventArgs(TreeListColumn column, TreeListNode node, object value)
+      : base(node)
+    {
+      Column = column;
+      Value = value;
+    }
+
+    public TreeListColumn Column { get; private set; }
+    public object Value { get; private set; }
+  }
+
+  public delegate void CellValueChangedEventHandler(object sender, CellValueChangedEventArgs e);
+
   public class TreeListHitInfo
   {
     /// <summary>Bounds of the element hit (the row for row parts, the cell for a cell).</summary>

@@ -184,6 +184,10 @@ namespace DevExpress.XtraTreeList
     public event EventHandler TopVisibleNodeIndexChanged;
     public event CreateCustomNodeEventHandler CreateCustomNode;
     public event CancelEventHandler ShowingEditor;
+    public event CustomDrawNodeCellEventHandler CustomDrawNodeCell;
+    public event GetCustomNodeCellEditEventHandler CustomNodeCellEdit;
+    /// <summary>Raised with the new value before an edited cell takes it.</summary>
+    public event CellValueChangedEventHandler CellValueChanging;
 
     #endregion
 
@@ -471,6 +475,17 @@ namespace DevExpress.XtraTreeList
       return node;
     }
 
+    /// <summary>Adds a node under the node of the given id (top level for -1).</summary>
+    public TreeListNode AppendNode(object nodeData, int parentNodeId)
+    {
+      return AppendNode(nodeData, FindNodeByID(parentNodeId));
+    }
+
+    public void ClearNodes()
+    {
+      myNodes.Clear();
+    }
+
     public TreeListNode FindNodeByID(int nodeID)
     {
       TreeListNode node;
@@ -698,17 +713,24 @@ namespace DevExpress.XtraTreeList
       TreeListColumn column = myFocusedColumn;
       if (node == null || column == null || column.ColumnEdit == null || !myOptionsBehavior.Editable || column.OptionsColumn.ReadOnly)
         return;
+      var edit = new GetCustomNodeCellEditEventArgs(column, node, column.ColumnEdit);
+      if (CustomNodeCellEdit != null)
+        CustomNodeCellEdit(this, edit);
+      if (edit.RepositoryItem == null)
+        return;
       var e = new CancelEventArgs();
       if (ShowingEditor != null)
         ShowingEditor(this, e);
       if (e.Cancel)
         return;
       myActiveEditor = new BaseEdit { EditValue = node.GetValue(column) };
-      var check = column.ColumnEdit as RepositoryItemCheckEdit;
+      var check = edit.RepositoryItem as RepositoryItemCheckEdit;
       if (check == null)
         return;
       object value = myActiveEditor.EditValue;
       myActiveEditor.EditValue = !(value is bool && (bool)value);
+      if (CellValueChanging != null)
+        CellValueChanging(this, new CellValueChangedEventArgs(column, node, myActiveEditor.EditValue));
       check.RaiseCheckedChanged(myActiveEditor);
       CloseEditor();
     }
@@ -831,6 +853,8 @@ namespace DevExpress.XtraTreeList
 
     protected virtual void RaiseCustomDrawNodeCell(CustomDrawNodeCellEventArgs e)
     {
+      if (CustomDrawNodeCell != null)
+        CustomDrawNodeCell(this, e);
     }
 
     protected virtual void RaiseCustomDrawNodeImages(CustomDrawNodeImagesEventArgs e)
