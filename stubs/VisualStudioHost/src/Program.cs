@@ -2,7 +2,8 @@
 // Usage: VisualStudioHost <package assembly> <package type> [<IDE version, default 11.0.50727.1>] [/Option[:value]]...
 // (the options are the IDE's command line, as the package reads it through IVsAppCommandLine). Each
 // /Package:<assembly path>|<package type> is a further package installed in the IDE: it is created and sited first,
-// and IVsShell.IsPackageLoaded answers it by its type's GUID (as it answers the package given first).
+// and IVsShell.IsPackageLoaded answers it by its type's GUID (as it answers the package given first). An argument
+// ending in .sln is a solution the IDE opens (IVsSolution.OpenSolutionFile) once the package is sited.
 // It loads the package assembly, creates the package type given by name (as the IDE creates a registered package), sites
 // it with the shell services of a plain IDE of that version with no open solution (Ide.CreateServices), runs its message
 // loop for a while, then asks the package whether it may close and closes it. Every service query and call is logged to standard output.
@@ -67,10 +68,13 @@ namespace VisualStudioHost
       var version = new Version("11.0.50727.1");
       var options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
       var packages = new List<string[]>();
+      string solution = null;
       foreach (var arg in args.Skip(2))
       {
         int colon = arg.IndexOf(':');
-        if (!arg.StartsWith("/"))
+        if (arg.EndsWith(".sln", StringComparison.OrdinalIgnoreCase))
+          solution = arg;
+        else if (!arg.StartsWith("/"))
           version = new Version(arg);
         else if (arg.StartsWith("/Package:", StringComparison.OrdinalIgnoreCase) && arg.Contains("|"))
           packages.Add(arg.Substring(colon + 1).Split('|'));
@@ -87,6 +91,8 @@ namespace VisualStudioHost
       var package = LoadPackage(ide, services, args[0], args[1]);
       if (package == null)
         return 1;
+      if (solution != null)
+        ((IVsSolution) services[typeof(SVsSolution)].GetTransparentProxy()).OpenSolutionFile(0, solution);
 
       RunMessageLoop(TimeSpan.FromSeconds(2));
 
