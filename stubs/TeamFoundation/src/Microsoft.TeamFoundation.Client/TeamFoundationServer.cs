@@ -43,6 +43,7 @@ namespace Microsoft.TeamFoundation.Client
     /// </summary>
     public object GetService(Type serviceType)
     {
+      EnsureAuthenticated();
       lock (myServices)
       {
         object service;
