@@ -494,7 +494,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
     /// <summary>
     /// Brings the shelved changes the specs reach (null: all) into the workspace: contents written, renamed items moved,
-    /// deleted ones deleted, the changes pending. Refused when an item has a pending change already.
+    /// deleted ones deleted, the changes pending. Unshelving over an item's pending change loses it: it is undone first.
     /// </summary>
     public Shelveset Unshelve(string shelvesetName, string username, ItemSpec[] itemSpecs)
     {
@@ -502,10 +502,9 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
       if (folder == null)
         throw new UnshelveException("The shelveset " + shelvesetName + ";" + username + " does not exist.");
       PendingChange[] changes = VersionControlServer.ShelvedChanges(folder).Where(change => ItemSpec.Covers(itemSpecs, change, this)).ToArray();
+      var items = new HashSet<string>(changes.SelectMany(change => new[] {change.ServerItem, change.SourceServerItem}).Where(item => item != null), StringComparer.OrdinalIgnoreCase);
+      Undo(GetPendingChanges().Where(pending => items.Contains(pending.ServerItem)).ToArray());
       XElement state = Load();
-      PendingChange busy = changes.FirstOrDefault(change => Find(state, "change", change.ServerItem) != null || Find(state, "change", change.SourceServerItem) != null);
-      if (busy != null)
-        throw new UnshelveException("The item " + busy.ServerItem + " has a pending change in the workspace " + Name + " already.");
       foreach (PendingChange shelved in changes)
       {
         string local = GetLocalItemForServerItem(shelved.ServerItem);
