@@ -103,6 +103,8 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
       return itemSpecs.Select(spec =>
       {
         Workspace workspace = VersionControlPath.IsServerItem(spec.Item) ? null : Workspaces.FirstOrDefault(w => w.GetServerItemForLocalItem(spec.Item) != null);
+        if (workspace == null && !VersionControlPath.IsServerItem(spec.Item))
+          return new ExtendedItem[0];
         var found = items.Values.Select(item => new {server = (string) item.Attribute("server"), type = (string) item.Attribute("type")});
         if (workspace != null)
           found = found.Concat(workspace.GetPendingChanges().Where(change => !change.IsDelete).Select(change => new {server = change.ServerItem, type = change.ItemType.ToString()}));
