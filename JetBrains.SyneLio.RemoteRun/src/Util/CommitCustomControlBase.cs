@@ -46,7 +46,7 @@ namespace JetBrains.SyneLio.RemoteRun.Util
     /// <summary>
     /// Asks the dialog to update the page.
     /// </summary>
-    protected void FireWantUpdate()
+    protected internal void FireWantUpdate()
     {
       var handler = WantUpdate;
       if (handler != null)

@@ -5,8 +5,8 @@ using JetBrains.SyneLio.Utils;
 namespace JetBrains.SyneLio.RemoteRun.Util
 {
   /// <summary>
-  /// A part of a commit dialog page: it shows the commit parameters (UpdateUI) and writes what the user chose into them
-  /// (SaveParameters).
+  /// A part of a commit dialog page: it shows the commit parameters (UpdateUI), writes what the user chose into them
+  /// (SaveParameters) and asks for an update when that changed (FireWantUpdate).
   /// </summary>
   public abstract class ControlWithUpdateSupport : UserControl
   {
@@ -20,6 +20,18 @@ namespace JetBrains.SyneLio.RemoteRun.Util
     public void ForceUpdate([NotNull] IParametersBag param)
     {
       UpdateUI(param);
+    }
+
+    /// <summary>
+    /// Asks the dialog, through the page holding this part, to update the page.
+    /// </summary>
+    protected void FireWantUpdate()
+    {
+      Control control = Parent;
+      while (control != null && !(control is CommitCustomControlBase))
+        control = control.Parent;
+      if (control != null)
+        ((CommitCustomControlBase) control).FireWantUpdate();
     }
   }
 }
