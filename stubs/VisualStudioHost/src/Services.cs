@@ -63,6 +63,7 @@ namespace VisualStudioHost
       services.Add(typeof(SVsAppCommandLine), new Service("SVsAppCommandLine", new AppCommandLineAnswers(this), typeof(IVsAppCommandLine)));
       services.Add(typeof(SLocalRegistry), new Service("SLocalRegistry", new LocalRegistryAnswers(this), typeof(ILocalRegistry), typeof(ILocalRegistry2)));
       services.Add(typeof(SVsSolution), solution.Service = new Service("SVsSolution", solution, typeof(IVsSolution)));
+      services.Add(typeof(SVsFileChangeEx), new Service("SVsFileChangeEx", new NoAnswers(), typeof(IVsFileChangeEx)));
       services.Add(typeof(SVsRunningDocumentTable), new Service("SVsRunningDocumentTable", new NoAnswers(), typeof(IVsRunningDocumentTable)));
       services.Add(typeof(SVsRegisterEditors), new Service("SVsRegisterEditors", new NoAnswers(), typeof(IVsRegisterEditors)));
       services.Add(typeof(SVsShellMonitorSelection), new Service("SVsShellMonitorSelection", new MonitorSelectionAnswers(), typeof(IVsMonitorSelection)));
