@@ -6,7 +6,7 @@
 // ending in .sln is a solution the IDE opens (IVsSolution.OpenSolutionFile) once the package is sited.
 // It loads the package assembly, creates the package type given by name (as the IDE creates a registered package), sites
 // it with the shell services of a plain IDE of that version with no open solution (Ide.CreateServices), runs its message
-// loop for a while, then asks the package whether it may close and closes it. Every service query and call is logged to standard output.
+// loop for a while (2 s, or the seconds of /MessageLoop:<seconds>), then asks the package whether it may close and closes it. Every service query and call is logged to standard output.
 // No editor, no windows, no COM registration or activation: the services are C# objects handed over as the IDE hands
 // over its COM objects. Exits with 0 when the package took the site and closed, 1 when it refused, 2 on a bad command line.
 using System;
@@ -94,7 +94,8 @@ namespace VisualStudioHost
       if (solution != null)
         ((IVsSolution) services[typeof(SVsSolution)].GetTransparentProxy()).OpenSolutionFile(0, solution);
 
-      RunMessageLoop(TimeSpan.FromSeconds(2));
+      string seconds;
+      RunMessageLoop(TimeSpan.FromSeconds(options.TryGetValue("MessageLoop", out seconds) ? double.Parse(seconds) : 2));
 
       int canClose;
       int hr = package.QueryClose(out canClose);
