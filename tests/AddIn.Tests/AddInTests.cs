@@ -70,10 +70,13 @@ namespace AddIn.Tests
       Assert.True(registered < sited && sited < unregistered && unregistered < closed);
 
       // the environment asks the start checks (time bomb among them), which let the product run; it is composed in the
-      // IDE 11.0 configuration, with the TFS loader created on the add-in's IDE helper (it looks for TFS 11.0), and ends
+      // IDE 11.0 configuration, with the TFS loader created on the add-in's IDE helper (it finds the TFS 11.0 libraries and
+      // loads the TFS support JetBrains.SyneLio.VSTS.11.0), and ends
       int checks = IndexOf(log, "[ReportsProductsAllowedToRun] IProductCanBeStarted::JetEnvironment::IProductCanBeStarted[]++ ^: JetBrains.UI.License.UITimeBombComponent (ACK).");
       int toRun = IndexOf(log, "[RunsProducts] IApplicationDescriptor::RunsProducts::ProductsToRun++ 0^1: JetBrains.SyneLio.VsPackage.SyneLioApplicationDescriptor.");
-      int loader = IndexOf(log, "[TFSExtensionLoader] Assembly Microsoft.TeamFoundation.Client, Version=11.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a was NOT found");
+      IndexOf(log, "[TFSExtensionLoader] Assembly Microsoft.TeamFoundation.Client, Version=11.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a was successfully found");
+      int loader = IndexOf(log, "[TFSExtensionLoader] Everything was found; SyneLio.VSTS plug-in was loaded");
+      Assert.DoesNotContain(log, line => line.Contains("[TFSExtensionLoader] Failed to load assembly"));
       int composed = Array.FindIndex(log, line => line.StartsWith("[RunningProducts] KeyValuePair`2::RunsProducts::ProductContainersComposed++ 0^1: “[JetBrains.SyneLio.VsPackage.SyneLioApplicationDescriptor, 'Product(SyneLio)'"));
       int ended = Array.FindIndex(log, line => line.StartsWith("[RunningProducts] KeyValuePair`2::RunsProducts::ProductContainersComposed-- 1v0: “[JetBrains.SyneLio.VsPackage.SyneLioApplicationDescriptor, 'Product(SyneLio)'"));
       Assert.Contains(log, line => line.StartsWith("SyneLio Add-in 7.1 Version=7.1.646.137, Built=") && line.EndsWith(", Configuration=VS1100"));
@@ -109,16 +112,17 @@ namespace AddIn.Tests
     [Fact]
     public void TfsLoaderLooksForTheTfsOfTheHostVersion()
     {
-      // in the IDE 10.0 the loader looks for the TFS 10.0 client libraries; none is installed here, so it loads no TFS
-      // support assembly and says so
+      // in the IDE 10.0 the loader looks for the TFS 10.0 client libraries. Mono's binder takes the 11.0 stand-ins beside
+      // the host for them (it does not hold a strong name's version; the framework's binder would not), so the loader
+      // then asks for the TFS support of 10.0, which is not there: it logs that, and the 11.0 one is not loaded
       string[] host, log;
       RunHost(out host, out log, "10.0.40219.1");
       Assert.Contains(log, line => line.StartsWith("SyneLio Add-in 7.1 Version=7.1.646.137, Built=") && line.EndsWith(", Configuration=VS1000"));
       foreach (var library in new[] {"Microsoft.TeamFoundation.Client", "Microsoft.TeamFoundation.Common", "Microsoft.TeamFoundation.VersionControl.Client",
         "Microsoft.TeamFoundation.VersionControl.Common", "Microsoft.TeamFoundation.WorkItemTracking.Client", "Microsoft.VisualStudio.TeamFoundation.VersionControl"})
-        IndexOf(log, "[TFSExtensionLoader] Assembly " + library + ", Version=10.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a was NOT found");
-      IndexOf(log, "[TFSExtensionLoader] Since some assemblies weren't found, installation of SyneLio.VSTS plug-in failed");
-      Assert.DoesNotContain(log, line => line.Contains("Version=11.0.0.0") || line.Contains("[TFSExtensionLoader] Failed to load assembly"));
+        IndexOf(log, "[TFSExtensionLoader] Assembly " + library + ", Version=10.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a was successfully found");
+      IndexOf(log, "[TFSExtensionLoader] Failed to load assembly from name: JetBrains.SyneLio.VSTS.10.0. Could not load the file 'JetBrains.SyneLio.VSTS.10.0'.");
+      Assert.DoesNotContain(log, line => line.Contains("Version=11.0.0.0") || line.Contains("JetBrains.SyneLio.VSTS.11.0"));
     }
   }
 }
