@@ -62,7 +62,9 @@ namespace VisualStudioHost
       services.Add(typeof(SDTE), dte.Service = new Service("SDTE", dte, typeof(DTE), typeof(DTE2)));
       services.Add(typeof(SVsAppCommandLine), new Service("SVsAppCommandLine", new AppCommandLineAnswers(this), typeof(IVsAppCommandLine)));
       services.Add(typeof(SLocalRegistry), new Service("SLocalRegistry", new LocalRegistryAnswers(this), typeof(ILocalRegistry), typeof(ILocalRegistry2)));
-      services.Add(typeof(SVsSolution), solution.Service = new Service("SVsSolution", solution, typeof(IVsSolution)));
+      services.Add(typeof(SVsSolution), solution.Service = new Service("SVsSolution", solution, typeof(IVsSolution), typeof(IVsSolution4)));
+      services.Add(typeof(SVsSolutionBuildManager), new Service("SVsSolutionBuildManager", new NoAnswers(), typeof(IVsSolutionBuildManager2)));
+      services.Add(typeof(SVsTrackProjectDocuments), new Service("SVsTrackProjectDocuments", new NoAnswers(), typeof(IVsTrackProjectDocuments2)));
       services.Add(typeof(SVsFileChangeEx), new Service("SVsFileChangeEx", new NoAnswers(), typeof(IVsFileChangeEx)));
       services.Add(typeof(SVsRunningDocumentTable), new Service("SVsRunningDocumentTable", new NoAnswers(), typeof(IVsRunningDocumentTable)));
       services.Add(typeof(SVsRegisterEditors), new Service("SVsRegisterEditors", new NoAnswers(), typeof(IVsRegisterEditors)));
@@ -304,6 +306,12 @@ namespace VisualStudioHost
       return Service.E_NOTIMPL;
     }
 
+    public int IsBackgroundSolutionLoadEnabled(out bool pfIsEnabled)
+    {
+      pfIsEnabled = false; // projects load as the solution opens
+      return Service.S_OK;
+    }
+
     public int GetSolutionInfo(out string pbstrSolutionDirectory, out string pbstrSolutionFile, out string pbstrUserOptsFile)
     {
       // no solution: nothing to name
@@ -331,10 +339,16 @@ namespace VisualStudioHost
       return Service.S_OK;
     }
 
+    public int GetCurrentElementValue(uint elementid, out object pvarValue)
+    {
+      pvarValue = null; // no window frame, document or other element is current
+      return Service.S_OK;
+    }
+
     public int GetCurrentSelection(out IntPtr ppHier, out uint pitemid, out IVsMultiItemSelect ppMIS, out IntPtr ppSC)
     {
       ppHier = IntPtr.Zero;
-      pitemid = 0;
+      pitemid = unchecked((uint) -1); // VSITEMID_NIL: nothing is selected
       ppMIS = null;
       ppSC = IntPtr.Zero;
       return Service.S_OK;

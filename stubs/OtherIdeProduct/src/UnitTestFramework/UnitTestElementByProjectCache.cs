@@ -16,7 +16,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Elements
   public class UnitTestElementByProjectCache
   {
     private static readonly Regex ourDeclarations = new Regex(
-      @"\bnamespace\s+(?<ns>[\w.]+)|\bclass\s+(?<cls>\w+)|\[\s*(?:\w+\.)*(?:Test|TestMethod|Fact)(?:Attribute)?\s*(?:\([^)]*\))?\s*\](?:\s*\[[^\]]*\])*\s*(?:\w+\s+)*?void\s+(?<method>\w+)\s*\(");
+      @"\bnamespace\s+(?<ns>[\w.]+)|\bclass\s+(?<cls>\w+)|\[\s*(?:\w+\.)*(?:Test|TestMethod|Fact)(?:Attribute)?\s*(?:\([^)]*\))?\s*(?:,[^\]]*)?\](?:\s*\[[^\]]*\])*\s*(?:\w+\s+)*?void\s+(?<method>\w+)\s*\(");
 
     private readonly ISolution mySolution;
 
