@@ -22,12 +22,12 @@ namespace JetBrains.SyneLio.VsC2005Integration
   {
     private readonly IVsEnvironmentInformation myEnvironmentInformation;
     private readonly JetBrains.Util.Lazy.Lazy<DTE> myDte;
-    private readonly JetBrains.Util.Lazy.Lazy<IVsShell> myVsShell;
+    private readonly JetBrains.Util.Lazy.Lazy<JetBrains.VsIntegration.Interop.Shim.Shell.IVsShell> myVsShell;
     private readonly JetBrains.Util.Lazy.Lazy<IVsFileChangeEx> myFileChange;
     private readonly JetBrains.Util.Lazy.Lazy<IVsRunningDocumentTable> myRdt;
 
     public VsIntegrationHelperImpl(IVsEnvironmentInformation environmentInformation, JetBrains.Util.Lazy.Lazy<DTE> dte,
-      JetBrains.Util.Lazy.Lazy<IVsShell> vsShell, JetBrains.Util.Lazy.Lazy<IVsFileChangeEx> fileChange,
+      JetBrains.Util.Lazy.Lazy<JetBrains.VsIntegration.Interop.Shim.Shell.IVsShell> vsShell, JetBrains.Util.Lazy.Lazy<IVsFileChangeEx> fileChange,
       JetBrains.Util.Lazy.Lazy<IVsRunningDocumentTable> rdt)
     {
       myEnvironmentInformation = environmentInformation;
@@ -53,7 +53,7 @@ namespace JetBrains.SyneLio.VsC2005Integration
     public override Version GetPackageVersion(Guid packageGuid)
     {
       IVsPackage package;
-      if (myVsShell.Value.IsPackageLoaded(ref packageGuid, out package) != 0 || package == null)
+      if (myVsShell.Value.RawNotNull.IsPackageLoaded(ref packageGuid, out package) != 0 || package == null)
         return null;
       return package.GetType().Assembly.GetName().Version;
     }

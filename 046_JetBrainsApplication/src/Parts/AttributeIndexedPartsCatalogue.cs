@@ -41,8 +41,12 @@ namespace JetBrains.Application.Parts
         {
           PartCatalogueType attrType = partAttribute.Type;
           index.Add(attrType.AssemblyQualifiedName, partCatalogueType);
-          foreach (PartCatalogueType superType in attrType.BaseTypes)
-            index.Add(superType.AssemblyQualifiedName, partCatalogueType);
+          // BaseTypes are the direct bases only: their bases are walked too
+          for (var superTypes = new List<PartCatalogueType>(attrType.BaseTypes); superTypes.Count > 0; superTypes.RemoveAt(0))
+          {
+            index.Add(superTypes[0].AssemblyQualifiedName, partCatalogueType);
+            superTypes.AddRange(superTypes[0].BaseTypes);
+          }
         }
       }
 
