@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using JetBrains.Application.Parts;
 using JetBrains.DataFlow;
 using JetBrains.dotCover.SyneLioMediator;
+using JetBrains.Threading;
 using JetBrains.VsIntegration.Application;
 using Microsoft.VisualStudio.Shell.Interop;
 using IServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
@@ -20,7 +21,9 @@ namespace CoverageProduct
     public int SetSite(IServiceProvider psp)
     {
       myLifetime = Lifetimes.Define(EternalLifetime.Instance, "CoverageProductPackage");
-      JetVisualStudioHost.GetOrCreateHost(psp).Environment.FullPartCatalogSet.Add(myLifetime.Lifetime, new TypesPartsCatalogue(typeof(SyneLioMediator)));
+      // the platform's host is made and changed only under the reentrancy guard, as the platform's own packages do
+      ReentrancyGuard.Current.ExecuteOrQueue("CoverageProductPackage.SetSite", () =>
+        JetVisualStudioHost.GetOrCreateHost(psp).Environment.FullPartCatalogSet.Add(myLifetime.Lifetime, new TypesPartsCatalogue(typeof(SyneLioMediator))));
       return 0;
     }
 

@@ -1,0 +1,153 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using JetBrains.Application;
+using JetBrains.Application.Components;
+using JetBrains.Application.DataContext;
+using JetBrains.Application.Env;
+using JetBrains.Application.Settings;
+using JetBrains.CommonControls.Validation;
+using JetBrains.DataFlow;
+using JetBrains.dotCover.SyneLioMediator;
+using JetBrains.ProjectModel;
+using JetBrains.ProjectModel.Impl;
+using JetBrains.SyneLio.DotCoverIntegration;
+using JetBrains.SyneLio.JetIntegration;
+using JetBrains.Threading;
+using JetBrains.UI.Application;
+using JetBrains.UI.CommonControls.Fonts;
+using JetBrains.UI.Components.Theming;
+using JetBrains.UI.Icons;
+using JetBrains.UI.Options;
+using JetBrains.Util;
+using JetBrains.VsIntegration.Application;
+using Microsoft.VisualStudio.Shell.Interop;
+using IServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
+
+namespace Coverage.Tests
+{
+  /// <summary>
+  /// The try, a package the stand-in IDE installs beside the add-in: once the add-in's product has composed, it opens a
+  /// new solution there (the host has none; behind the gate, as the command-line tools open theirs), so the coverage
+  /// integration's manager starts; then, when a plug-in was installed, it opens a snapshot through the manager and asks
+  /// the coverage product for a local file's name in it; with a display and COVERAGE_TRY_SCREENSHOT set, it opens the
+  /// integration's page in the WinForms options dialog and takes a screenshot. It tells on standard output ("[try] ...").
+  /// </summary>
+  [Guid("2E0B6C41-95D7-4F3A-8C1E-7A6D5B4C3F29")]
+  internal class CoverageTryPackage : IVsPackage
+  {
+    public const string Snapshot = "/agent/work/1f2e/src/App/Program.cs\n/agent/work/1f2e/src/Lib/Program.cs\n";
+    public const string LocalFile = "/home/dev/src/App/Program.cs";
+
+    private readonly LifetimeDefinition myLifetime = Lifetimes.Define(EternalLifetime.Instance, "CoverageTry");
+
+    public int SetSite(IServiceProvider psp)
+    {
+      // queued for the IDE's message loop: the add-in's package, sited after this one, starts the environment's products
+      ReentrancyGuard.Current.Queue("CoverageTry", () =>
+        JetVisualStudioHost.GetOrCreateHost(psp).Environment.Container.GetComponent<RunningProducts>().ProductContainersComposed.ForEachItem(
+          myLifetime.Lifetime, (lifetime, product) => Logger.Catch(() => Run(lifetime, product.Value))));
+      return 0;
+    }
+
+    private static void Run(Lifetime lifetime, IComponentContainer container)
+    {
+      var locks = container.GetComponent<IShellLocks>();
+      ISolutionManager solutionManager = FactoryComponentContainer.CreateInstance<SolutionManagerImpl>(lifetime, container);
+      ISolution solution;
+      using (locks.UsingWriteLock())
+        solution = solutionManager.OpenNewSolution(new FileSystemPath(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".sln")));
+
+      var manager = solution.GetComponent<IDotCoverIntegrationManager>();
+      Console.WriteLine("[try] {0} {1}: plug-in {2}, enabled {3}", manager.TargetProductName, manager.TargetProductVersion, manager.SuitablePluginName ?? "none", manager.Enabled);
+      // the plug-in's installer registers its parts once this action is over, and the facade opens a snapshot once the
+      // action that asks it is over: each next step comes after that
+      var snapshot = Path.GetTempFileName();
+      File.WriteAllText(snapshot, Snapshot);
+      ReentrancyGuard.Current.Queue("CoverageTry.Snapshot", () => Logger.Catch(() =>
+      {
+        if (manager.Enabled)
+          manager.OpenSnapshot(snapshot);
+        ReentrancyGuard.Current.Queue("CoverageTry.Map", () => Logger.Catch(() =>
+        {
+          if (manager.Enabled)
+            Console.WriteLine("[try] {0} is {1} in the snapshot", LocalFile, container.GetComponent<SyneLioMediator>().GetSnapshotFileName(LocalFile));
+          File.Delete(snapshot);
+
+          var screenshot = Environment.GetEnvironmentVariable("COVERAGE_TRY_SCREENSHOT");
+          if (screenshot != null && Environment.GetEnvironmentVariable("DISPLAY") != null)
+            ShowOptionsPage(lifetime, container, screenshot);
+
+          using (locks.UsingWriteLock())
+            ((SolutionManagerImpl) solutionManager).CloseSolution(solution);
+        }));
+      }));
+    }
+
+    /// <summary>
+    /// The options dialog as tests/UI.Tests makes it; the page's texts are told and the screen is taken.
+    /// </summary>
+    private static void ShowOptionsPage(Lifetime lifetime, IComponentContainer shell, string screenshot)
+    {
+      var definition = Lifetimes.Define(lifetime, "OptionsDialog");
+      var settingsStore = shell.GetComponent<ISettingsStore>();
+      var dialog = new OptionsDialog(definition, shell.GetComponent<DataContexts>(), shell.GetComponent<IThreading>(),
+        shell.GetComponent<IApplicationDescriptor>(), shell.GetComponent<FontsManager>(), shell.GetComponent<HelpSystem>(),
+        shell.TryGetComponent<IMainWindow>(), shell.GetComponent<OptionsPageViewFactoryManager>(),
+        new OptionPagesTree(shell.GetComponent<IOptionPagesList>().GetOptionPages()),
+        shell.GetComponent<RunsProducts.ProductConfigurations>().GetInternalMode(),
+        settingsStore.BindToContextTransient(ContextRange.ApplicationWide).GetKey<OptionsDialogSettings>(SettingsOptimization.DoMeSlowly),
+        shell.GetComponent<FormValidators>(), settingsStore, shell.GetComponent<IColorThemeManager>(), shell.GetComponent<IThemedIconManager>());
+      dialog.Show();
+      dialog.CurrentPage = dialog.GetPage("JetBrains.SyneLio.DotCoverIntegration");
+      Application.DoEvents();
+      var shown = (Control) dialog.CurrentPage.Control;
+      Console.WriteLine("[try] page {0}: {1}", shown.GetType().Name, string.Join(" | ", Texts(shown)));
+      using (var import = Process.Start("import", "-window root " + screenshot))
+        import.WaitForExit();
+      dialog.Close();
+      definition.Terminate();
+    }
+
+    private static string[] Texts(Control control)
+    {
+      return control.Controls.Cast<Control>().SelectMany(child => new[] { child.Text }.Concat(Texts(child))).Where(text => text != "").ToArray();
+    }
+
+    public int QueryClose(out int pfCanClose)
+    {
+      pfCanClose = 1;
+      return 0;
+    }
+
+    public int Close()
+    {
+      myLifetime.Terminate();
+      return 0;
+    }
+
+    public int GetAutomationObject(string pszPropName, out object ppDisp)
+    {
+      ppDisp = null;
+      return -2147467263;
+    }
+
+    public int CreateTool(ref Guid rguidPersistenceSlot)
+    {
+      return -2147467263;
+    }
+
+    public int ResetDefaults(uint grfFlags)
+    {
+      return -2147467263;
+    }
+
+    public int GetPropertyPage(ref Guid rguidPage, VSPROPSHEETPAGE[] ppage)
+    {
+      return -2147467263;
+    }
+  }
+}
