@@ -38,9 +38,12 @@ namespace JetBrains.SyneLio.RemoteRun
     }
 
     /// <summary>
-    /// True when the personal build passed and the changes were committed without errors.
+    /// True when the personal build passed and the changes were committed without errors. The comment and what
+    /// saveParameters sets (as the commit dialog's pages do) go with each provider's changes; without a comment, the
+    /// comment says how many changes there are.
     /// </summary>
-    public bool Run([NotNull] IProgressIndicator progress, [NotNull] IErrorManager errorManager)
+    public bool Run([NotNull] IProgressIndicator progress, [NotNull] IErrorManager errorManager, [CanBeNull] string comment = null,
+      [CanBeNull] Action<IParametersBag> saveParameters = null)
     {
       var cookies = new List<KeyValuePair<IDelayedCommitProvider, IDelayedCommitCookie>>();
       var allChanges = new List<VcsChange>();
@@ -56,7 +59,9 @@ namespace JetBrains.SyneLio.RemoteRun
             Logger.LogMessage("[RemoteRun] {0}: {1} pending change(s) in {2}", provider.PresentableName, changes.Length, provider.DefaultChangelist.Name);
             if (changes.Length == 0)
               continue;
-            var parameters = new RemoteRunChangesParameters(changes, string.Format("Pre-tested commit of {0} change(s)", changes.Length));
+            var parameters = new RemoteRunChangesParameters(changes, comment ?? string.Format("Pre-tested commit of {0} change(s)", changes.Length));
+            if (saveParameters != null)
+              saveParameters(parameters);
             ICommitEvaluator evaluator = provider.GetCommitEvaluator();
             if (evaluator != null)
             {

@@ -35,10 +35,10 @@ namespace RemoteRun.Tests
       Assert.Contains(server, line => line == "[BuildServer]   change MODIFIED rec:server a.txt");
       Assert.Contains(server, line => line == "[BuildServer]   patch edit-file rec:server a.txt (5 bytes)");
       if (result == "passed")
-        Assert.Equal(new[] {"Prepare", "BuildPatch", "EvaluateCommit", "ApplyAndCommit", "CleanUp"}, provider.Calls);
+        Assert.Equal(new[] {"Prepare: Fix the build, work item 7", "BuildPatch", "EvaluateCommit", "ApplyAndCommit", "CleanUp"}, provider.Calls);
       else
       {
-        Assert.Equal(new[] {"Prepare", "BuildPatch", "CleanUp"}, provider.Calls);
+        Assert.Equal(new[] {"Prepare: Fix the build, work item 7", "BuildPatch", "CleanUp"}, provider.Calls);
         Assert.Equal("The personal build failed; nothing was committed.", errors.GetErrorsSummary());
       }
     }
@@ -49,7 +49,7 @@ namespace RemoteRun.Tests
       var provider = new RecordingProvider {EvaluationError = "the shelveset is gone"};
       var errors = new ErrorManager();
       RunWithServer("passed", () => Assert.False(Commit(provider, errors)));
-      Assert.Equal(new[] {"Prepare", "BuildPatch", "EvaluateCommit", "CleanUp"}, provider.Calls);
+      Assert.Equal(new[] {"Prepare: Fix the build, work item 7", "BuildPatch", "EvaluateCommit", "CleanUp"}, provider.Calls);
       Assert.Equal("the shelveset is gone", errors.GetErrorsSummary());
     }
 
@@ -58,7 +58,9 @@ namespace RemoteRun.Tests
     private static bool Commit(RecordingProvider provider, IErrorManager errors)
     {
       var persistence = new Persistence("http://localhost:" + myPort + "/");
-      return new PreTestedCommit(new IDelayedCommitProvider[] {provider}, persistence).Run(NullProgressIndicator.Instance, errors);
+      // the commit dialog's comment and what its pages save go with the changes
+      return new PreTestedCommit(new IDelayedCommitProvider[] {provider}, persistence).Run(NullProgressIndicator.Instance, errors, "Fix the build",
+        bag => bag.SetExtraParameter("work item 7"));
     }
 
     // starts the stand-in on a free port of localhost, runs the action and gives the lines the server wrote
@@ -160,7 +162,7 @@ namespace RemoteRun.Tests
 
       public IDelayedCommitCookie PrepareToDelayedCommit(IRemoteRunChangesParameters context, IProgressIndicator pi)
       {
-        Calls.Add("Prepare");
+        Calls.Add("Prepare: " + context.Comment + ", " + context.GetExtraParameter<string>());
         return new Cookie();
       }
 
