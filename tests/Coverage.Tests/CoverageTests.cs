@@ -33,8 +33,10 @@ namespace Coverage.Tests
     {
       var dir = Path.GetDirectoryName(new Uri(typeof(CoverageTests).Assembly.CodeBase).LocalPath);
       var logFile = Path.GetTempFileName();
+      // the IDE opens an empty solution: the add-in's integration managers are its components
+      File.WriteAllText(logFile + ".sln", "Microsoft Visual Studio Solution File, Format Version 12.00\n");
       var args = new[] { "VisualStudioHost.exe", "JetBrains.SyneLio.VsPackage.dll", "JetBrains.SyneLio.Product.VisualStudio.Customization.SyneLioVsPackage" }
-        .Concat(packages.Select(package => "\"" + package + "\"")).Concat(new[] { "/MessageLoop:15", "/SyneLio.LogFile:" + logFile });
+        .Concat(packages.Select(package => "\"" + package + "\"")).Concat(new[] { logFile + ".sln", "/MessageLoop:15", "/SyneLio.LogFile:" + logFile });
       var start = new ProcessStartInfo("mono", string.Join(" ", args)) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
       // the add-in keeps its settings (the integration's on/off among them) in the user's application data: a fresh one
       var appData = Directory.CreateDirectory(logFile + ".config").FullName;
@@ -53,6 +55,7 @@ namespace Coverage.Tests
       finally
       {
         File.Delete(logFile);
+        File.Delete(logFile + ".sln");
         Directory.Delete(appData, true);
       }
     }

@@ -13,9 +13,7 @@ using JetBrains.CommonControls.Validation;
 using JetBrains.DataFlow;
 using JetBrains.dotCover.SyneLioMediator;
 using JetBrains.ProjectModel;
-using JetBrains.ProjectModel.Impl;
 using JetBrains.SyneLio.DotCoverIntegration;
-using JetBrains.SyneLio.JetIntegration;
 using JetBrains.Threading;
 using JetBrains.UI.Application;
 using JetBrains.UI.CommonControls.Fonts;
@@ -30,11 +28,11 @@ using IServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
 namespace Coverage.Tests
 {
   /// <summary>
-  /// The try, a package the stand-in IDE installs beside the add-in: once the add-in's product has composed, it opens a
-  /// new solution there (the host has none; behind the gate, as the command-line tools open theirs), so the coverage
-  /// integration's manager starts; then, when a plug-in was installed, it opens a snapshot through the manager and asks
-  /// the coverage product for a local file's name in it; with a display and COVERAGE_TRY_SCREENSHOT set, it opens the
-  /// integration's page in the WinForms options dialog and takes a screenshot. It tells on standard output ("[try] ...").
+  /// The try, a package the stand-in IDE installs beside the add-in: once the add-in's product has composed and the
+  /// solution the IDE opened is there (and with it the coverage integration's manager), it opens a snapshot through the
+  /// manager, when a plug-in was installed, and asks the coverage product for a local file's name in it; with a display
+  /// and COVERAGE_TRY_SCREENSHOT set, it opens the integration's page in the WinForms options dialog and takes a
+  /// screenshot. It tells on standard output ("[try] ...").
   /// </summary>
   [Guid("2E0B6C41-95D7-4F3A-8C1E-7A6D5B4C3F29")]
   internal class CoverageTryPackage : IVsPackage
@@ -55,12 +53,11 @@ namespace Coverage.Tests
 
     private static void Run(Lifetime lifetime, IComponentContainer container)
     {
-      var locks = container.GetComponent<IShellLocks>();
-      ISolutionManager solutionManager = FactoryComponentContainer.CreateInstance<SolutionManagerImpl>(lifetime, container);
-      ISolution solution;
-      using (locks.UsingWriteLock())
-        solution = solutionManager.OpenNewSolution(new FileSystemPath(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".sln")));
+      container.GetComponent<SolutionsManager>().Solutions.View(lifetime, (solutionLifetime, solution) => Logger.Catch(() => Try(solutionLifetime, container, solution)));
+    }
 
+    private static void Try(Lifetime lifetime, IComponentContainer container, ISolution solution)
+    {
       var manager = solution.GetComponent<IDotCoverIntegrationManager>();
       Console.WriteLine("[try] {0} {1}: plug-in {2}, enabled {3}", manager.TargetProductName, manager.TargetProductVersion, manager.SuitablePluginName ?? "none", manager.Enabled);
       // the plug-in's installer registers its parts once this action is over, and the facade opens a snapshot once the
@@ -80,9 +77,6 @@ namespace Coverage.Tests
           var screenshot = Environment.GetEnvironmentVariable("COVERAGE_TRY_SCREENSHOT");
           if (screenshot != null && Environment.GetEnvironmentVariable("DISPLAY") != null)
             ShowOptionsPage(lifetime, container, screenshot);
-
-          using (locks.UsingWriteLock())
-            ((SolutionManagerImpl) solutionManager).CloseSolution(solution);
         }));
       }));
     }
