@@ -22,13 +22,9 @@ namespace JetBrains.SyneLio.RsIntegration.PluginDescriptors
       get { return "SyneLio plug-in for ReSharper 7.1"; }
     }
 
-    /// <summary>
-    /// Reports 7.0 although the name and the match below are for 7.1; selection goes by
-    /// SupportsProductVersion.
-    /// </summary>
     public override Version SupportedProductVersion
     {
-      get { return new Version(7,0); }
+      get { return new Version(7,1); }
     }
 
     protected override string PluginAssemblyName
