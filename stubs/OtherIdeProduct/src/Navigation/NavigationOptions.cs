@@ -1,5 +1,5 @@
-// Stand-in for the other IDE product: how a navigation is made (from which pop-up window context, under which title,
-// whether the editor takes the focus).
+// Stand-in for the other IDE product: how a navigation is made, under which title and whether the editor takes the
+// focus (the pop-up window context it is made from is not kept: the stand-in shows no pop-ups).
 using JetBrains.UI.PopupWindowManager;
 using JetBrains.UI.RichText;
 
@@ -7,20 +7,18 @@ namespace JetBrains.ReSharper.Feature.Services.Navigation.NavigationExtensions
 {
   public class NavigationOptions
   {
-    public readonly PopupWindowContextSource Source;
     public readonly RichText Title;
     public readonly bool Activate;
 
-    private NavigationOptions(PopupWindowContextSource source, RichText title, bool activate)
+    private NavigationOptions(RichText title, bool activate)
     {
-      Source = source;
       Title = title;
       Activate = activate;
     }
 
     public static NavigationOptions FromWindowContext(PopupWindowContextSource source, RichText title, bool activate)
     {
-      return new NavigationOptions(source, title, activate);
+      return new NavigationOptions(title, activate);
     }
   }
 }
