@@ -28,10 +28,10 @@ namespace Vsts.Tests
 {
   /// <summary>
   /// A package the stand-in IDE loads beside the add-in's (/Package:Vsts.Tests.dll|Vsts.Tests.TfsDriver). When the
-  /// add-in's product is composed, it makes a TFS server (the stand-in's folder, /TfsData:&lt;folder&gt;) whose workspace
-  /// maps the folder of the solution the IDE opened, with a checked-in baseline, pending changes and a work item; opens
-  /// that solution in the platform's project model (the IDE's own solution manager needs IDE parts no stand-in has), and
-  /// does the job /TfsJob:&lt;name&gt; there, telling on standard output in "[tfs] " lines what it saw.
+  /// add-in's product is composed and the IDE's solution (the .sln on the host's command line) is open in it, the driver
+  /// makes a TFS server (the stand-in's folder, /TfsData:&lt;folder&gt;) whose workspace maps the solution's folder, with a
+  /// checked-in baseline, pending changes and a work item (none with /TfsNoWorkspace), and does the job
+  /// /TfsJob:&lt;name&gt; there, telling on standard output in "[tfs] " lines what it saw.
   /// </summary>
   internal class TfsDriver : IVsPackage
   {
