@@ -16,7 +16,6 @@ namespace DevExpress.XtraEditors.Controls
   public enum TextEditStyles
   {
     Standard,
-    DisableTextEditor,
     HideTextEditor
   }
 

@@ -3,10 +3,7 @@ namespace DevExpress.XtraTreeList.Data
 {
   public enum UnboundColumnType
   {
-    Bound,
     Integer,
-    Decimal,
-    DateTime,
     String,
     Boolean,
     Object

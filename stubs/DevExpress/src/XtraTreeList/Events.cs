@@ -198,14 +198,12 @@ namespace DevExpress.XtraTreeList
   /// <summary>Lets a handler choose the in-place editor kind of one cell.</summary>
   public class GetCustomNodeCellEditEventArgs : EventArgs
   {
-    public GetCustomNodeCellEditEventArgs(TreeListColumn column, TreeListNode node, XtraEditors.Repository.RepositoryItem repositoryItem)
+    public GetCustomNodeCellEditEventArgs(TreeListNode node, XtraEditors.Repository.RepositoryItem repositoryItem)
     {
-      Column = column;
       Node = node;
       RepositoryItem = repositoryItem;
     }
 
-    public TreeListColumn Column { get; private set; }
     public TreeListNode Node { get; private set; }
     public XtraEditors.Repository.RepositoryItem RepositoryItem { get; set; }
   }

@@ -713,7 +713,7 @@ namespace DevExpress.XtraTreeList
       TreeListColumn column = myFocusedColumn;
       if (node == null || column == null || column.ColumnEdit == null || !myOptionsBehavior.Editable || column.OptionsColumn.ReadOnly)
         return;
-      var edit = new GetCustomNodeCellEditEventArgs(column, node, column.ColumnEdit);
+      var edit = new GetCustomNodeCellEditEventArgs(node, column.ColumnEdit);
       if (CustomNodeCellEdit != null)
         CustomNodeCellEdit(this, edit);
       if (edit.RepositoryItem == null)
