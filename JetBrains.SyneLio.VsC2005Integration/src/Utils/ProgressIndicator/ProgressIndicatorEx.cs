@@ -22,11 +22,10 @@ namespace JetBrains.SyneLio.Utils.ProgressIndicator
     }
 
     /// <summary>
-    /// Shows the current step; throws if the process was cancelled.
+    /// Shows the current step.
     /// </summary>
     public static void SetCurrentItemText([NotNull] this IProgressIndicator progress, [NotNull] string text)
     {
-      progress.CheckForInterrupt();
       progress.CurrentItemText = text;
     }
 
