@@ -5,14 +5,5 @@ namespace JetBrains.SyneLio.RemoteRun
   /// </summary>
   public interface IDelayedCommitCookie
   {
-    /// <summary>
-    /// The Id of the provider that gave the cookie.
-    /// </summary>
-    string ProviderId { get; }
-
-    /// <summary>
-    /// Set by CleanUp: the cookie's changes have been dealt with.
-    /// </summary>
-    bool IsCleaned { get; set; }
   }
 }

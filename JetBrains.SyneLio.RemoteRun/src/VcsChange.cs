@@ -9,20 +9,9 @@ namespace JetBrains.SyneLio.RemoteRun
   /// </summary>
   public abstract class VcsChange : IEquatable<VcsChange>
   {
-    private readonly IDelayedCommitProvider myDelayedCommitProvider;
-
+    /// <param name="delayedCommitProvider">the provider whose workspace holds the change (not kept: nothing asks for it)</param>
     protected VcsChange([NotNull] IDelayedCommitProvider delayedCommitProvider)
     {
-      myDelayedCommitProvider = delayedCommitProvider;
-    }
-
-    /// <summary>
-    /// The provider whose workspace holds the change.
-    /// </summary>
-    [NotNull]
-    public IDelayedCommitProvider DelayedCommitProvider
-    {
-      get { return myDelayedCommitProvider; }
     }
 
     public abstract bool IsUnversioned { get; }

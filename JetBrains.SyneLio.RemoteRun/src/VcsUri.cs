@@ -1,13 +1,12 @@
-using System;
 using JetBrains.Annotations;
 
 namespace JetBrains.SyneLio.RemoteRun
 {
   /// <summary>
   /// Where an item is kept in a version control: the version control's id, its server's url and the item's path on that
-  /// server, written as "vcs:server-url path"; two uris are equal when the three parts are.
+  /// server, written as "vcs:server-url path".
   /// </summary>
-  public sealed class VcsUri : IEquatable<VcsUri>
+  public sealed class VcsUri
   {
     private readonly string myVcs;
     private readonly string myServerUrl;
@@ -24,21 +23,6 @@ namespace JetBrains.SyneLio.RemoteRun
     public static VcsUri Create([NotNull] string vcs, [NotNull] string serverUrl, [NotNull] string path)
     {
       return new VcsUri(vcs, serverUrl, path);
-    }
-
-    public bool Equals(VcsUri other)
-    {
-      return other != null && myVcs == other.myVcs && myServerUrl == other.myServerUrl && myPath == other.myPath;
-    }
-
-    public override bool Equals(object obj)
-    {
-      return Equals(obj as VcsUri);
-    }
-
-    public override int GetHashCode()
-    {
-      return ToString().GetHashCode();
     }
 
     public override string ToString()

@@ -32,14 +32,6 @@ namespace BuildServerStandIn
       for (int build = 1; ; build++)
       {
         HttpListenerContext context = listener.GetContext();
-        if (context.Request.HttpMethod != "POST" || context.Request.Url.AbsolutePath != "/personalBuild")
-        {
-          Console.WriteLine("[BuildServer] {0} {1}: not a personal build", context.Request.HttpMethod, context.Request.Url.AbsolutePath);
-          context.Response.StatusCode = 404;
-          context.Response.Close();
-          build--;
-          continue;
-        }
         var body = new MemoryStream();
         context.Request.InputStream.CopyTo(body);
         byte[] bytes = body.ToArray();

@@ -12,7 +12,6 @@ using JetBrains.SyneLio.RemoteRun.Settings;
 using JetBrains.SyneLio.Utils;
 using JetBrains.SyneLio.Utils.ErrorManagement;
 using JetBrains.SyneLio.Utils.Persistence;
-using JetBrains.Util;
 using Xunit;
 
 namespace RemoteRun.Tests
@@ -135,8 +134,6 @@ namespace RemoteRun.Tests
 
     private class Cookie : IDelayedCommitCookie
     {
-      public string ProviderId { get { return "rec"; } }
-      public bool IsCleaned { get; set; }
     }
 
     /// <summary>
@@ -153,7 +150,6 @@ namespace RemoteRun.Tests
         File.WriteAllText(myFile, "hello");
       }
 
-      public string Id { get { return "rec"; } }
       public string PresentableName { get { return "Recording"; } }
       public bool IsEnabled { get { return true; } }
       public IVCSChangelist DefaultChangelist { get { return new FakeVCSChangelist("Recording"); } }
@@ -181,16 +177,7 @@ namespace RemoteRun.Tests
       }
 
       public void ApplyAndCommit(IDelayedCommitCookie cookie, IProgressIndicator pi, IErrorManager errorManager, IParametersReadBag context) { Calls.Add("ApplyAndCommit"); }
-      public void Apply(IDelayedCommitCookie cookie, IProgressIndicator pi, IErrorManager errorManager) { Calls.Add("Apply"); }
       public void CleanUp(IDelayedCommitCookie cookie, IProgressIndicator pi, IErrorManager errorManager) { Calls.Add("CleanUp"); }
-
-      public IEnumerable<FileSystemPath> GetRoots(IProgressIndicator progress) { throw new NotSupportedException(); }
-      public IEnumerable<VcsUri> GetRootUris(IProgressIndicator progress) { throw new NotSupportedException(); }
-      public IEnumerable<VcsChange> GetPendingChanges(IEnumerable<FileSystemPath> targets, IProgressIndicator progress) { throw new NotSupportedException(); }
-      public IEnumerable<VcsChange> GetShelvedChanges(IDelayedCommitCookie cookie) { throw new NotSupportedException(); }
-      public ICommitCustomUiWithUpdate GetCustomDelayedCommitUI(IEnumerable<VcsChange> changes) { throw new NotSupportedException(); }
-      public void Commit(ICommitParameters parameters, IProgressIndicator progress, IErrorManager errorManager) { throw new NotSupportedException(); }
-      public IEnumerable<FileSystemPath> GetAffectedPaths(IDelayedCommitCookie cookie, IEnumerable<VcsChange> changes) { throw new NotSupportedException(); }
     }
   }
 }

@@ -21,19 +21,10 @@ namespace JetBrains.SyneLio.RemoteRun.Patch
     public const string EndEntry = "end";
 
     private readonly BinaryWriter myWriter;
-    private int myEntries;
 
     public PatchBuilder(Stream stream)
     {
       myWriter = new BinaryWriter(stream, Encoding.UTF8);
-    }
-
-    /// <summary>
-    /// The entries written so far.
-    /// </summary>
-    public int Entries
-    {
-      get { return myEntries; }
     }
 
     public void AddFile(VcsUri uri, string localPath)
@@ -74,7 +65,6 @@ namespace JetBrains.SyneLio.RemoteRun.Patch
     {
       myWriter.Write(kind);
       myWriter.Write(uri.ToString());
-      myEntries++;
     }
 
     private void WriteContent(string localPath)

@@ -136,10 +136,5 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
     {
       VersionControlServer.Download((string) myData.Attribute("hash-upload"), myShelvesetFolder, localFileName, ServerItem);
     }
-
-    public override string ToString()
-    {
-      return ChangeTypeName + " " + ServerItem;
-    }
   }
 }
