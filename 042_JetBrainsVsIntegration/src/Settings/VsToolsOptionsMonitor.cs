@@ -23,7 +23,7 @@ namespace JetBrains.VsIntegration.Settings
     /// options themselves since nothing tells them what changed.
     /// </summary>
     [NotNull]
-    public readonly ISimpleSignal VsOptionsMightHaveChanged;
+    public readonly ISimpleSignal VsOptionsMightHaveChanged = new SimpleSignal("VsToolsOptionsMonitor.VsOptionsMightHaveChanged");
 
     private void OnAfterExecute(string guid, int id, Object customIn, Object customOut)
     {

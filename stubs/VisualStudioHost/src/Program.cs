@@ -7,6 +7,8 @@
 // It loads the package assembly, creates the package type given by name (as the IDE creates a registered package), sites
 // it with the shell services of a plain IDE of that version with no open solution (Ide.CreateServices), runs its message
 // loop for a while (2 s, or the seconds of /MessageLoop:<seconds>), then asks the package whether it may close and closes it. Every service query and call is logged to standard output.
+// /Exec:<command set GUID>:<command id> is the user's click on a package's command once the loop has run: the IDE asks
+// the packages' command targets for the command's status, executes it if enabled, and runs its loop as long again.
 // No editor, no windows, no COM registration or activation: the services are C# objects handed over as the IDE hands
 // over its COM objects. Exits with 0 when the package took the site and closed, 1 when it refused, 2 on a bad command line.
 using System;
@@ -14,6 +16,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Shell.Interop;
 
 namespace VisualStudioHost
@@ -57,6 +60,27 @@ namespace VisualStudioHost
       return hr == Service.S_OK ? package : null;
     }
 
+    /// <summary>
+    /// The user's click on a command, given as &lt;command set GUID&gt;:&lt;command id&gt;: the IDE asks the loaded packages'
+    /// command targets for its status and executes it through the first that knows its command set, if it is enabled.
+    /// </summary>
+    private static void Exec(Ide ide, string command)
+    {
+      var group = new Guid(command.Substring(0, command.LastIndexOf(':')));
+      var id = uint.Parse(command.Substring(command.LastIndexOf(':') + 1));
+      foreach (var target in ide.Packages.Values.OfType<IOleCommandTarget>())
+      {
+        var status = new[] {new OLECMD {cmdID = id}};
+        int hr = target.QueryStatus(ref group, 1, status, IntPtr.Zero);
+        Log("Command {0}:{1}: QueryStatus = 0x{2:X8}, flags {3}", group, id, hr, (OLECMDF) status[0].cmdf);
+        if (hr == CommandDispatcherAnswers.OLECMDERR_E_UNKNOWNGROUP)
+          continue;
+        if (((OLECMDF) status[0].cmdf & OLECMDF.OLECMDF_ENABLED) != 0)
+          Log("Command {0}:{1}: Exec = 0x{2:X8}", group, id, target.Exec(ref group, id, 0, IntPtr.Zero, IntPtr.Zero));
+        return;
+      }
+    }
+
     [STAThread]
     public static int Main(string[] args)
     {
@@ -94,8 +118,14 @@ namespace VisualStudioHost
       if (solution != null)
         ((IVsSolution) services[typeof(SVsSolution)].GetTransparentProxy()).OpenSolutionFile(0, solution);
 
-      string seconds;
-      RunMessageLoop(TimeSpan.FromSeconds(options.TryGetValue("MessageLoop", out seconds) ? double.Parse(seconds) : 2));
+      string seconds, command;
+      var loop = TimeSpan.FromSeconds(options.TryGetValue("MessageLoop", out seconds) ? double.Parse(seconds) : 2);
+      RunMessageLoop(loop);
+      if (options.TryGetValue("Exec", out command))
+      {
+        Exec(ide, command);
+        RunMessageLoop(loop);
+      }
 
       int canClose;
       int hr = package.QueryClose(out canClose);

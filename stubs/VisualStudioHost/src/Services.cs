@@ -73,7 +73,7 @@ namespace VisualStudioHost
       // command and menu services: the command dispatcher, priority command targets, named commands and menus
       services.Add(typeof(SUIHostCommandDispatcher), new Service("SUIHostCommandDispatcher", new CommandDispatcherAnswers(), typeof(IOleCommandTarget)));
       services.Add(typeof(SVsRegisterPriorityCommandTarget), new Service("SVsRegisterPriorityCommandTarget", new NoAnswers(), typeof(IVsRegisterPriorityCommandTarget)));
-      services.Add(typeof(EnvDTE.IVsProfferCommands), new Service("SVsProfferCommands", new NoAnswers(), typeof(EnvDTE.IVsProfferCommands), typeof(IVsProfferCommands2), typeof(IVsProfferCommands3)));
+      services.Add(typeof(EnvDTE.IVsProfferCommands), new Service("SVsProfferCommands", new ProfferCommandsAnswers(), typeof(EnvDTE.IVsProfferCommands), typeof(IVsProfferCommands2), typeof(IVsProfferCommands3)));
       services.Add(typeof(SVsCmdNameMapping), new Service("SVsCmdNameMapping", new NoAnswers(), typeof(IVsCmdNameMapping)));
       return services;
     }
@@ -352,6 +352,31 @@ namespace VisualStudioHost
       ppMIS = null;
       ppSC = IntPtr.Zero;
       return Service.S_OK;
+    }
+  }
+
+  /// <summary>
+  /// The commands packages add by name at run time: each name gets a command id of its own in the command set given.
+  /// </summary>
+  public sealed class ProfferCommandsAnswers
+  {
+    private readonly Dictionary<string, uint> myCommands = new Dictionary<string, uint>();
+
+    private uint myLastId;
+
+    public int AddNamedCommand2(ref Guid pguidPackage, ref Guid pguidCmdGroup, string pszCmdNameCanonical, out uint pdwCmdId, string pszCmdNameLocalized,
+      string pszBtnText, string pszCmdTooltip, string pszSatelliteDLL, uint dwBitmapResourceId, uint dwBitmapImageIndex, uint dwCmdFlagsDefault,
+      uint cUIContexts, Guid[] rgguidUIContexts, uint dwUIElementType)
+    {
+      if (myCommands.TryGetValue(pszCmdNameCanonical, out pdwCmdId))
+        return 1; // S_FALSE: the command was there already
+      myCommands[pszCmdNameCanonical] = pdwCmdId = ++myLastId;
+      return Service.S_OK;
+    }
+
+    public int RemoveNamedCommand(string pszCmdNameCanonical)
+    {
+      return myCommands.Remove(pszCmdNameCanonical) ? Service.S_OK : unchecked((int) 0x80070057); // E_INVALIDARG: no such command
     }
   }
 
