@@ -86,6 +86,22 @@ namespace AddIn.Tests
     }
 
     [Fact]
+    public void TheIdeFindsTheAddInsCommitCommandEnabledOnlyWithASolutionOpen()
+    {
+      // the user's click on the changes view's Commit (the command table's 167): the IDE asks the package's command
+      // target, whose action manager asks the action's handler; it is enabled when a solution is open
+      var solution = Path.Combine(Path.GetTempPath(), "AddIn.Tests." + Guid.NewGuid().ToString("N") + ".sln");
+      File.WriteAllText(solution, "Microsoft Visual Studio Solution File, Format Version 12.00\nGlobal\nEndGlobal\n");
+      const string commit = "/Exec:{d65ae686-2ab7-4933-975d-db7d8e941491}:167";
+      string[] host, log;
+      RunHost(out host, out log, commit);
+      IndexOf(host, "[VS] Command d65ae686-2ab7-4933-975d-db7d8e941491:167: QueryStatus = 0x00000000, flags OLECMDF_SUPPORTED");
+      RunHost(out host, out log, solution, commit);
+      File.Delete(solution);
+      IndexOf(host, "[VS] Command d65ae686-2ab7-4933-975d-db7d8e941491:167: QueryStatus = 0x00000000, flags OLECMDF_SUPPORTED, OLECMDF_ENABLED");
+    }
+
+    [Fact]
     public void PackageFindsItsDescriptorByName()
     {
       // the package names its descriptor by the assembly-qualified name; created without a site, it has the descriptor
