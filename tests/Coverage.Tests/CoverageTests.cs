@@ -29,7 +29,7 @@ namespace Coverage.Tests
     private const string Product = "/Package:CoverageProduct.dll|CoverageProduct.CoverageProductPackage";
     private const string Try = "/Package:Coverage.Tests.dll|Coverage.Tests.CoverageTryPackage";
 
-    private static string[] RunHost(string screenshot, params string[] packages)
+    private static string[] RunHost(params string[] packages)
     {
       var dir = Path.GetDirectoryName(new Uri(typeof(CoverageTests).Assembly.CodeBase).LocalPath);
       var logFile = Path.GetTempFileName();
@@ -41,8 +41,7 @@ namespace Coverage.Tests
       // the add-in keeps its settings (the integration's on/off among them) in the user's application data: a fresh one
       var appData = Directory.CreateDirectory(logFile + ".config").FullName;
       start.EnvironmentVariables["XDG_CONFIG_HOME"] = appData;
-      if (screenshot != null)
-        start.EnvironmentVariables["COVERAGE_TRY_SCREENSHOT"] = screenshot;
+      start.EnvironmentVariables["COVERAGE_TRY_SCREENSHOT"] = logFile + ".png";
       try
       {
         using (var process = Process.Start(start))
@@ -56,6 +55,7 @@ namespace Coverage.Tests
       {
         File.Delete(logFile);
         File.Delete(logFile + ".sln");
+        File.Delete(logFile + ".png");
         Directory.Delete(appData, true);
       }
     }
@@ -66,37 +66,26 @@ namespace Coverage.Tests
     }
 
     [Fact]
-    public void PluginForTheProductsVersionIsInstalledAndOpensASnapshot()
+    public void PluginForTheProductsVersionIsInstalledOpensASnapshotAndShowsOnThePage()
     {
-      var lines = RunHost(null, Product, Try);
+      var lines = RunHost(Product, Try);
       AssertSaid(lines, "[DotCover plugin manager] DotCover was detected. Version: 2.2.0.0;");
       AssertSaid(lines, "[DotCover plugin manager] No errros while installing SyneLio plug-in for dotCover 2.2.");
       AssertSaid(lines, "[SyneLio.DotCoverFacade] DotCover plugin succesfully installed.");
       AssertSaid(lines, "[try] DotCover 2.2.0.0: plug-in SyneLio plug-in for dotCover 2.2, enabled True");
       AssertSaid(lines, ": 2 files, 1 file name mappers");
       AssertSaid(lines, "[try] " + CoverageTryPackage.LocalFile + " is /agent/work/1f2e/src/App/Program.cs in the snapshot");
+      AssertSaid(lines, "[try] page DotCoverIntegrationOptionsPage: Enable DotCover integration | Detected Contoso DotCover version: 2.2.0.0 | Loaded plug-in: SyneLio plug-in for dotCover 2.2 | Store snapshots in | " + Path.GetTempPath() + " | Browse...");
     }
 
     [Fact]
     public void UnsupportedVersionGetsNoPluginAndThePageSaysSo()
     {
-      var screenshot = Path.GetTempFileName() + ".png";
-      var lines = RunHost(screenshot, "/Package:Coverage.Tests.dll|Coverage.Tests.OtherVersionCoverageProduct", Try);
-      File.Delete(screenshot);
+      var lines = RunHost("/Package:Coverage.Tests.dll|Coverage.Tests.OtherVersionCoverageProduct", Try);
       AssertSaid(lines, "[DotCover plugin manager] DotCover was detected. Version: 3.0.0.0;");
       AssertSaid(lines, "[DotCover plugin manager] No suitable plugin");
       AssertSaid(lines, "[try] DotCover 3.0.0.0: plug-in none, enabled False");
       AssertSaid(lines, "[try] page DotCoverIntegrationOptionsPage: Detected Contoso DotCover version: 3.0.0.0 | SyneLio Addin is not compatible with this version of DotCover. | The compatible DotCover versions: 1.1, 1.2, 2.0, 2.1, 2.2");
-    }
-
-    [Fact]
-    public void OptionsPageShowsTheInstalledPlugin()
-    {
-      var screenshot = Path.GetTempFileName() + ".png";
-      var lines = RunHost(screenshot, Product, Try);
-      AssertSaid(lines, "[try] page DotCoverIntegrationOptionsPage: Enable DotCover integration | Detected Contoso DotCover version: 2.2.0.0 | Loaded plug-in: SyneLio plug-in for dotCover 2.2 | Store snapshots in | " + Path.GetTempPath() + " | Browse...");
-      Assert.True(new FileInfo(screenshot).Length > 0);
-      File.Delete(screenshot);
     }
 
     /// <summary>

@@ -6,23 +6,14 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using JetBrains.Application;
 using JetBrains.Application.Components;
-using JetBrains.Application.DataContext;
 using JetBrains.Application.Env;
-using JetBrains.Application.Settings;
-using JetBrains.CommonControls.Validation;
 using JetBrains.DataFlow;
 using JetBrains.dotCover.SyneLioMediator;
 using JetBrains.ProjectModel;
 using JetBrains.SyneLio.DotCoverIntegration;
 using JetBrains.Threading;
-using JetBrains.UI.Application;
-using JetBrains.UI.CommonControls.Fonts;
-using JetBrains.UI.Components.Theming;
-using JetBrains.UI.Icons;
-using JetBrains.UI.Options;
 using JetBrains.Util;
 using JetBrains.VsIntegration.Application;
-using Microsoft.VisualStudio.Shell.Interop;
 using IServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
 
 namespace Coverage.Tests
@@ -35,14 +26,14 @@ namespace Coverage.Tests
   /// screenshot. It tells on standard output ("[try] ...").
   /// </summary>
   [Guid("2E0B6C41-95D7-4F3A-8C1E-7A6D5B4C3F29")]
-  internal class CoverageTryPackage : IVsPackage
+  internal class CoverageTryPackage : TestPackage
   {
     public const string Snapshot = "/agent/work/1f2e/src/App/Program.cs\n/agent/work/1f2e/src/Lib/Program.cs\n";
     public const string LocalFile = "/home/dev/src/App/Program.cs";
 
     private readonly LifetimeDefinition myLifetime = Lifetimes.Define(EternalLifetime.Instance, "CoverageTry");
 
-    public int SetSite(IServiceProvider psp)
+    public override int SetSite(IServiceProvider psp)
     {
       // queued for the IDE's message loop: the add-in's package, sited after this one, starts the environment's products
       ReentrancyGuard.Current.Queue("CoverageTry", () =>
@@ -82,66 +73,27 @@ namespace Coverage.Tests
     }
 
     /// <summary>
-    /// The options dialog as tests/UI.Tests makes it; the page's texts are told and the screen is taken.
+    /// The integration's page in the options dialog: its texts are told and the screen is taken.
     /// </summary>
     private static void ShowOptionsPage(Lifetime lifetime, IComponentContainer shell, string screenshot)
     {
       var definition = Lifetimes.Define(lifetime, "OptionsDialog");
-      var settingsStore = shell.GetComponent<ISettingsStore>();
-      var dialog = new OptionsDialog(definition, shell.GetComponent<DataContexts>(), shell.GetComponent<IThreading>(),
-        shell.GetComponent<IApplicationDescriptor>(), shell.GetComponent<FontsManager>(), shell.GetComponent<HelpSystem>(),
-        shell.TryGetComponent<IMainWindow>(), shell.GetComponent<OptionsPageViewFactoryManager>(),
-        new OptionPagesTree(shell.GetComponent<IOptionPagesList>().GetOptionPages()),
-        shell.GetComponent<RunsProducts.ProductConfigurations>().GetInternalMode(),
-        settingsStore.BindToContextTransient(ContextRange.ApplicationWide).GetKey<OptionsDialogSettings>(SettingsOptimization.DoMeSlowly),
-        shell.GetComponent<FormValidators>(), settingsStore, shell.GetComponent<IColorThemeManager>(), shell.GetComponent<IThemedIconManager>());
+      var dialog = TestWindows.CreateOptionsDialog(shell, definition);
       dialog.Show();
       dialog.CurrentPage = dialog.GetPage("JetBrains.SyneLio.DotCoverIntegration");
       Application.DoEvents();
       var shown = (Control) dialog.CurrentPage.Control;
-      Console.WriteLine("[try] page {0}: {1}", shown.GetType().Name, string.Join(" | ", Texts(shown)));
+      Console.WriteLine("[try] page {0}: {1}", shown.GetType().Name, string.Join(" | ", TestWindows.AllControls(shown).Select(control => control.Text).Where(text => text != "")));
       using (var import = Process.Start("import", "-window root " + screenshot))
         import.WaitForExit();
       dialog.Close();
       definition.Terminate();
     }
 
-    private static string[] Texts(Control control)
-    {
-      return control.Controls.Cast<Control>().SelectMany(child => new[] { child.Text }.Concat(Texts(child))).Where(text => text != "").ToArray();
-    }
-
-    public int QueryClose(out int pfCanClose)
-    {
-      pfCanClose = 1;
-      return 0;
-    }
-
-    public int Close()
+    public override int Close()
     {
       myLifetime.Terminate();
       return 0;
-    }
-
-    public int GetAutomationObject(string pszPropName, out object ppDisp)
-    {
-      ppDisp = null;
-      return -2147467263;
-    }
-
-    public int CreateTool(ref Guid rguidPersistenceSlot)
-    {
-      return -2147467263;
-    }
-
-    public int ResetDefaults(uint grfFlags)
-    {
-      return -2147467263;
-    }
-
-    public int GetPropertyPage(ref Guid rguidPage, VSPROPSHEETPAGE[] ppage)
-    {
-      return -2147467263;
     }
   }
 }

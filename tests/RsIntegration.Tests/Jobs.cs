@@ -1,27 +1,15 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using JetBrains.Application.DataContext;
-using JetBrains.Application.Env;
-using JetBrains.Application.Settings;
-using JetBrains.CommonControls.Validation;
-using JetBrains.UI.Application;
-using JetBrains.UI.CommonControls.Fonts;
-using JetBrains.UI.Components.Theming;
-using JetBrains.UI.Icons;
-using JetBrains.UI.Options;
-using JetBrains.UI.Options.OptionPages;
-using static JetBrains.Application.Env.ProductConfigurationsEx;
 using System.Runtime.InteropServices;
 using JetBrains.Application;
 using JetBrains.Application.Parts;
 using JetBrains.DataFlow;
 using JetBrains.ProjectModel;
+using JetBrains.ProjectModel.Impl;
 using JetBrains.SyneLio.RsIntegration;
 using JetBrains.Threading;
 using JetBrains.VsIntegration.Application;
-using Microsoft.VisualStudio.Shell.Interop;
 using IServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
 
 // the version of OtherVersionPackage's product: one no descriptor of the add-in supports
@@ -33,7 +21,7 @@ namespace RsIntegration.Tests
   /// The other IDE product in a version the add-in has no plug-in for: its package GUID, this assembly's version.
   /// </summary>
   [Guid("0C6E6407-13FC-4878-869A-C8B4016C57FE")]
-  public class OtherVersionPackage : JobsPackage
+  public class OtherVersionPackage : TestPackage
   {
     public override int SetSite(IServiceProvider psp) { return 0; }
   }
@@ -45,34 +33,14 @@ namespace RsIntegration.Tests
   /// standard output.
   /// </summary>
   [Guid("6D1E2C0B-5A43-4F7E-9C1D-2B8E4A7F3C51")]
-  public class JobsPackage : IVsPackage
+  public class JobsPackage : TestPackage
   {
-    public virtual int SetSite(IServiceProvider psp)
+    public override int SetSite(IServiceProvider psp)
     {
       ReentrancyGuard.Current.ExecuteOrQueue("JobsPackage.SetSite", () =>
         JetVisualStudioHost.GetOrCreateHost(psp).Environment.FullPartCatalogSet.Add(new TypesPartsCatalogue(typeof(Jobs))));
       return 0;
     }
-
-    public int QueryClose(out int pfCanClose)
-    {
-      pfCanClose = 1;
-      return 0;
-    }
-
-    public int Close() { return 0; }
-
-    public int GetAutomationObject(string pszPropName, out object ppDisp)
-    {
-      ppDisp = null;
-      return -2147467263;
-    }
-
-    public int CreateTool(ref Guid rguidPersistenceSlot) { return -2147467263; }
-
-    public int ResetDefaults(uint grfFlags) { return 0; }
-
-    public int GetPropertyPage(ref Guid rguidPage, VSPROPSHEETPAGE[] ppage) { return -2147467263; }
   }
 
   [SolutionComponent]
@@ -98,7 +66,7 @@ namespace RsIntegration.Tests
     }
 
     /// <summary>
-    /// The add-in's options dialog (WinForms, as UI.Tests builds it from the product's components) on the integration's
+    /// The add-in's options dialog (WinForms, built as tests/TestWindows.cs does) on the integration's
     /// page, written to a PNG file; the page's text is written to standard output.
     /// </summary>
     private static void ShowOptionsPage(ISolution solution, string shot)
@@ -106,15 +74,7 @@ namespace RsIntegration.Tests
       var definition = Lifetimes.Define(EternalLifetime.Instance, "OptionsDialog");
       try
       {
-        var settingsStore = solution.GetComponent<ISettingsStore>();
-        var dialog = new OptionsDialog(definition, solution.GetComponent<DataContexts>(), solution.GetComponent<IThreading>(),
-          solution.GetComponent<IApplicationDescriptor>(), solution.GetComponent<FontsManager>(), solution.GetComponent<HelpSystem>(),
-          solution.TryGetComponent<IMainWindow>(), solution.GetComponent<OptionsPageViewFactoryManager>(),
-          new OptionPagesTree(solution.GetComponent<IOptionPagesList>().GetOptionPages()),
-          solution.GetComponent<RunsProducts.ProductConfigurations>().GetInternalMode(),
-          settingsStore.BindToContextTransient(ContextRange.ApplicationWide).GetKey<OptionsDialogSettings>(SettingsOptimization.DoMeSlowly),
-          solution.GetComponent<FormValidators>(), settingsStore, solution.GetComponent<IColorThemeManager>(),
-          solution.GetComponent<IThemedIconManager>());
+        var dialog = TestWindows.CreateOptionsDialog(SolutionInstance.GetContainer(solution), definition);
         dialog.Show();
         dialog.CurrentPage = dialog.GetPage("JetBrains.SyneLio.RsIntegration");
         for (int i = 0; i < 20; i++)
@@ -122,7 +82,7 @@ namespace RsIntegration.Tests
           Application.DoEvents();
           System.Threading.Thread.Sleep(50);
         }
-        foreach (var control in Descendants(dialog).Where(c => c.Visible && c.Text != ""))
+        foreach (var control in TestWindows.AllControls(dialog).Where(c => c.Visible && c.Text != ""))
           Console.WriteLine("[options] {0}: {1}", control.GetType().Name, control.Text);
         System.Diagnostics.Process.Start("import", "-window root " + shot).WaitForExit();
         dialog.Close();
@@ -135,11 +95,6 @@ namespace RsIntegration.Tests
       {
         definition.Terminate();
       }
-    }
-
-    private static IEnumerable<Control> Descendants(Control control)
-    {
-      return control.Controls.Cast<Control>().SelectMany(child => new[] {child}.Concat(Descendants(child)));
     }
 
     private static void Run(IRsIntegrationManager manager)

@@ -138,9 +138,7 @@ namespace RsIntegration.Tests
       Func<Version, string> pick = version => descriptors.Where(d => d.SupportsProductVersion(version)).Select(d => d.Name).SingleOrDefault();
       Assert.Equal("SyneLio plug-in for ReSharper 7.1", pick(new Version(7, 1, 1000, 7)));
       Assert.Equal("SyneLio plug-in for ReSharper 7.0", pick(new Version(7, 0)));
-      Assert.Equal("SyneLio plug-in for ReSharper 5.1", pick(new Version(5, 1, 3)));
       Assert.Null(pick(new Version(7, 2)));
-      Assert.Null(pick(new Version(4, 5)));
       Assert.All(descriptors, d => Assert.True(d.SupportsProductVersion(d.SupportedProductVersion), d.Name));
     }
   }

@@ -70,8 +70,8 @@ namespace UI.Tests
             timer.Stop();
             try
             {
-              shown.AddRange(AllControls(form).OfType<Label>().Select(label => label.Text));
-              var description = AllControls(form).OfType<TextBox>().First(box => box.Multiline);
+              shown.AddRange(TestWindows.AllControls(form).OfType<Label>().Select(label => label.Text));
+              var description = TestWindows.AllControls(form).OfType<TextBox>().First(box => box.Multiline);
               description.Text = "I pressed the widget button";
               form.IssueTrackerProperty.Value.SubmitException(form.Exception, form.LoginInformationProperty.Value, description.Text, null, form, NullProgressIndicator.Instance);
             }
@@ -196,16 +196,6 @@ namespace UI.Tests
       catch (Exception ex)
       {
         return ex;
-      }
-    }
-
-    private static IEnumerable<Control> AllControls(Control parent)
-    {
-      foreach (Control child in parent.Controls)
-      {
-        yield return child;
-        foreach (var grandChild in AllControls(child))
-          yield return grandChild;
       }
     }
 

@@ -3,24 +3,12 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using JetBrains.Application;
-using JetBrains.Application.Components;
-using JetBrains.Application.DataContext;
-using JetBrains.Application.Env;
-using JetBrains.Application.Settings;
-using JetBrains.CommonControls.Validation;
 using JetBrains.DataFlow;
-using JetBrains.Threading;
 using JetBrains.TreeModels;
-using JetBrains.UI.Application;
-using JetBrains.UI.CommonControls.Fonts;
-using JetBrains.UI.Components.Theming;
 using JetBrains.UI.CrossFramework;
-using JetBrains.UI.Icons;
 using JetBrains.UI.Options;
 using JetBrains.UI.Options.OptionPages;
 using Xunit;
-using static JetBrains.Application.Env.ProductConfigurationsEx;
 
 namespace UI.Tests
 {
@@ -65,31 +53,6 @@ namespace UI.Tests
   public class OptionsTests
   {
     /// <summary>
-    /// Builds the WinForms options dialog from the composed product's components, as its constructor asks; nothing in
-    /// the program creates it (the program's own entry opens the WPF window, which cannot run under Mono).
-    /// </summary>
-    public static OptionsDialog CreateOptionsDialog(IComponentContainer shell, LifetimeDefinition definition)
-    {
-      var settingsStore = shell.GetComponent<ISettingsStore>();
-      var dialogSettings = settingsStore.BindToContextTransient(ContextRange.ApplicationWide).GetKey<OptionsDialogSettings>(SettingsOptimization.DoMeSlowly);
-      return new OptionsDialog(definition,
-        shell.GetComponent<DataContexts>(),
-        shell.GetComponent<IThreading>(),
-        shell.GetComponent<IApplicationDescriptor>(),
-        shell.GetComponent<FontsManager>(),
-        shell.GetComponent<HelpSystem>(),
-        shell.TryGetComponent<IMainWindow>(),
-        shell.GetComponent<OptionsPageViewFactoryManager>(),
-        new OptionPagesTree(shell.GetComponent<IOptionPagesList>().GetOptionPages()),
-        shell.GetComponent<RunsProducts.ProductConfigurations>().GetInternalMode(),
-        dialogSettings,
-        shell.GetComponent<FormValidators>(),
-        settingsStore,
-        shell.GetComponent<IColorThemeManager>(),
-        shell.GetComponent<IThemedIconManager>());
-    }
-
-    /// <summary>
     /// The pages the dialog's tree shows, depth first in the shown order, each indented by two spaces a level. The tree
     /// is a DevExpress tree list underneath, which these tests do not reference, so its nodes are read by reflection.
     /// </summary>
@@ -118,7 +81,7 @@ namespace UI.Tests
         var definition = Lifetimes.Define(EternalLifetime.Instance, "OptionsDialog");
         try
         {
-          var dialog = CreateOptionsDialog(shell, definition);
+          var dialog = TestWindows.CreateOptionsDialog(shell, definition);
           dialog.Show();
           Application.DoEvents();
           var treePages = ShownPages(dialog.Controls.Find("OptionsTree", true).Single());

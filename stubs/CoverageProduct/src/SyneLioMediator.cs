@@ -30,7 +30,7 @@ namespace JetBrains.dotCover.SyneLioMediator
     public void OpenSnapshot(string snapshotLocation, IProgressIndicator progress)
     {
       var fileNames = File.ReadAllLines(snapshotLocation).Select(line => line.Trim()).Where(line => line.Length > 0).ToArray();
-      var storage = new SnapshotFile(Path.GetFullPath(snapshotLocation));
+      var storage = new SnapshotFile();
       myMappers = myFactories.Select(factory => factory.CreateMapper(storage, fileNames)).OrderByDescending(mapper => mapper.Priority).ToArray();
       Logger.LogMessage("[Coverage product] Snapshot {0} opened: {1} files, {2} file name mappers", snapshotLocation, fileNames.Length, myMappers.Length);
     }
@@ -48,12 +48,6 @@ namespace JetBrains.dotCover.SyneLioMediator
 
     private class SnapshotFile : IStorageDescriptor
     {
-      public readonly string Path;
-
-      public SnapshotFile(string path)
-      {
-        Path = path;
-      }
     }
   }
 }
