@@ -4,14 +4,14 @@ using JetBrains.Application.DataContext;
 using JetBrains.Application.Progress;
 using JetBrains.ProjectModel;
 using JetBrains.SyneLio.Utils.ErrorManagement;
-using JetBrains.UI.Application.Progress;
+using JetBrains.Threading;
 using JetBrains.Util;
 
 namespace JetBrains.SyneLio.RemoteRun
 {
   /// <summary>
-  /// The changes view's Commit: runs the open solution's pre-tested commit as a task with progress and tells the user how
-  /// it ended.
+  /// The changes view's Commit: runs the open solution's pre-tested commit, which waits for the personal build, on a
+  /// pool thread and tells the user how it ended on the UI thread.
   /// </summary>
   [ActionHandler("SyneLio.RemoteRun.LocalChangesView.Commit")]
   public class PreTestedCommitActionHandler : IActionHandler
@@ -27,14 +27,20 @@ namespace JetBrains.SyneLio.RemoteRun
       if (solution == null)
         return;
       var preTestedCommit = solution.GetComponent<PreTestedCommit>();
-      var errorManager = new ErrorManager();
-      bool committed = false;
-      PlatformObsoleteStatics.Instance.GetComponent<UITaskExecutor>().FreeThreaded.ExecuteTask("SyneLio - Pre-tested commit", TaskCancelable.Yes,
-        progress => errorManager.Catch(() => committed = preTestedCommit.Run(progress, errorManager)));
-      if (errorManager.HasErrors)
-        MessageBox.ShowError(errorManager.GetErrorsSummary(), "Pre-tested commit");
-      else if (committed)
-        MessageBox.ShowInfo("The personal build passed; the changes are committed.");
+      var threading = PlatformObsoleteStatics.Instance.GetComponent<IThreading>();
+      threading.ThreadManager.ExecuteTask(() =>
+      {
+        var errorManager = new ErrorManager();
+        bool committed = false;
+        errorManager.Catch(() => committed = preTestedCommit.Run(NullProgressIndicator.Instance, errorManager));
+        threading.Dispatcher.BeginInvoke("SyneLio - Pre-tested commit", () =>
+        {
+          if (errorManager.HasErrors)
+            MessageBox.ShowError(errorManager.GetErrorsSummary(), "Pre-tested commit");
+          else if (committed)
+            MessageBox.ShowInfo("The personal build passed; the changes are committed.");
+        });
+      });
     }
   }
 }

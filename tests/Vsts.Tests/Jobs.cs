@@ -46,19 +46,36 @@ namespace Vsts.Tests
         return new Action[0];
 
       case "commit":
+      case "comment":
         settings.SupportEnabled = true;
         persistence.Store(new RemoteRunSettings {BuildServerUrl = TfsDriver.Option("TfsBuildServer")});
+        Action told = () =>
+        {
+          foreach (Shelveset shelveset in workspace.VersionControlServer.QueryShelvesets(null, null))
+            TfsDriver.Tell("shelveset {0}: {1}", shelveset.Name, shelveset.Comment);
+          foreach (PendingChange change in workspace.GetPendingChanges())
+            TfsDriver.Tell("still pending {0} {1}", change.ChangeTypeName, change.ServerItem);
+          foreach (string file in Directory.GetFiles(Path.Combine(TfsDriver.Option("TfsData"), "server", "changesets")).OrderBy(f => f))
+            TfsDriver.Tell("changeset {0}", XElement.Load(file).ToString(SaveOptions.DisableFormatting));
+        };
+        if (job == "commit")
+        {
+          // the user's click on Commit (the host's /Exec) starts the flow; the handler tells how it ended in a message box
+          JetBrains.Util.MessageBox.MessageBoxHandlers.Add((window, text, caption, flags) =>
+          {
+            TfsDriver.Tell("message box: {0}", text);
+            told();
+            return DialogBoxCommandId.IDOK;
+          });
+          return new Action[0];
+        }
+        // as the commit dialog calls it: its comment and its work items page's choice
         WorkItem item = query.Project.Store.Query(query.QueryText, new System.Collections.Hashtable {{"project", "Proj"}}).Cast<WorkItem>().Single();
         var errors = new ErrorManager();
         bool committed = solution.GetComponent<PreTestedCommit>().Run(NullProgressIndicator.Instance, errors, "Fix the build",
           bag => bag.SetExtraParameter(new[] {new WorkItemCheckinInfo(item, WorkItemCheckinAction.Associate)}));
         TfsDriver.Tell("committed: {0} {1}", committed, errors.GetErrorsSummary());
-        foreach (Shelveset shelveset in workspace.VersionControlServer.QueryShelvesets(null, null))
-          TfsDriver.Tell("shelveset {0}: {1}", shelveset.Name, shelveset.Comment);
-        foreach (PendingChange change in workspace.GetPendingChanges())
-          TfsDriver.Tell("still pending {0} {1}", change.ChangeTypeName, change.ServerItem);
-        foreach (string file in Directory.GetFiles(Path.Combine(TfsDriver.Option("TfsData"), "server", "changesets")).OrderBy(f => f))
-          TfsDriver.Tell("changeset {0}", XElement.Load(file).ToString(SaveOptions.DisableFormatting));
+        told();
         return new Action[0];
 
       case "options":

@@ -91,10 +91,10 @@ namespace Vsts.Tests
       Assert.Equal(new[] {"tab Work Items", "tab Check-in Notes", "tab Policy Warnings", "work item Task 1 Fix the build Active"}, lines.Skip(1));
     }
 
-    [Theory]
-    [InlineData("passed")]
-    [InlineData("failed")]
-    public void PreTestedCommitShelvesSendsThePatchAndChecksInOnlyAfterAPassedBuild(string result)
+    /// <summary>
+    /// The host's lines of the job with the build server stand-in answering result; patch is what the server got.
+    /// </summary>
+    private static string[] RunCommit(string job, string result, out string patch, params string[] args)
     {
       var probe = new TcpListener(IPAddress.Loopback, 0);
       probe.Start();
@@ -107,13 +107,12 @@ namespace Vsts.Tests
         UseShellExecute = false,
         RedirectStandardOutput = true,
       });
-      string[] lines;
-      string patch;
       try
       {
         Assert.StartsWith("[BuildServer] listening", server.StandardOutput.ReadLine());
-        lines = RunHost("commit", "/TfsBuildServer:http://localhost:" + port + "/");
+        var lines = RunHost(job, args.Concat(new[] {"/TfsBuildServer:http://localhost:" + port + "/"}).ToArray());
         patch = File.ReadAllText(Path.Combine(patches, "personal-build-1.patch"));
+        return lines;
       }
       finally
       {
@@ -121,6 +120,16 @@ namespace Vsts.Tests
         if (Directory.Exists(patches))
           Directory.Delete(patches, true);
       }
+    }
+
+    [Theory]
+    [InlineData("passed")]
+    [InlineData("failed")]
+    public void TheCommitActionShelvesSendsThePatchAndChecksInOnlyAfterAPassedBuild(string result)
+    {
+      // the user's click on the add-in's Commit (command 167 of its command set) once the IDE is up
+      string patch;
+      var lines = RunCommit("commit", result, out patch, "/Exec:{d65ae686-2ab7-4933-975d-db7d8e941491}:167");
       // the patch's entries in order: the rename first (renames before the rest), the edit with the file's new text, the
       // delete, the add with its text
       var order = new[] {"rename-file", "$/Proj/d.cs", "$/Proj/e.cs", "edit-file", "$/Proj/a.cs", "class a { int x; }", "delete", "$/Proj/b.cs", "add-file", "$/Proj/c.cs", "class c {}"}
@@ -129,9 +138,9 @@ namespace Vsts.Tests
       var changesets = lines.Where(line => line.StartsWith("changeset")).ToArray();
       if (result == "passed")
       {
-        Assert.Equal("committed: True ", lines[1]);
+        Assert.Equal("message box: The personal build passed; the changes are committed.", lines[1]);
         Assert.Equal(2, changesets.Length);
-        Assert.Contains("comment=\"Fix the build\"><workitem id=\"1\" action=\"Associate\" /><change change=\"Edit\" server=\"$/Proj/a.cs\" />" +
+        Assert.Contains("comment=\"Pre-tested commit of 4 change(s)\"><change change=\"Edit\" server=\"$/Proj/a.cs\" />" +
                         "<change change=\"Add\" server=\"$/Proj/c.cs\" /><change change=\"Delete\" server=\"$/Proj/b.cs\" />" +
                         "<change change=\"Rename\" server=\"$/Proj/e.cs\" source=\"$/Proj/d.cs\" /></changeset>", changesets[1]);
         // the shelveset went with the check-in, nothing is pending
@@ -139,12 +148,21 @@ namespace Vsts.Tests
       }
       else
       {
-        Assert.Equal("committed: False The personal build failed; nothing was committed.", lines[1]);
+        Assert.Equal("message box: The personal build failed; nothing was committed.", lines[1]);
         Assert.Single(changesets);
-        Assert.Matches(@"^shelveset TC\. Delayed commit added on [^:/]+: Fix the build$", lines[2]);
+        Assert.Matches(@"^shelveset TC\. Delayed commit added on [^:/]+: Pre-tested commit of 4 change\(s\)$", lines[2]);
         Assert.Equal(new[] {"still pending edit $/Proj/a.cs", "still pending add $/Proj/c.cs", "still pending delete $/Proj/b.cs", "still pending rename $/Proj/e.cs"},
           lines.Where(line => line.StartsWith("still pending")));
       }
+    }
+
+    [Fact]
+    public void TheCommitDialogsCommentAndWorkItemReachTheCheckIn()
+    {
+      string patch;
+      var lines = RunCommit("comment", "passed", out patch);
+      Assert.Equal("committed: True ", lines[1]);
+      Assert.Contains(lines, line => line.StartsWith("changeset") && line.Contains("comment=\"Fix the build\"><workitem id=\"1\" action=\"Associate\" /><change "));
     }
   }
 }
