@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Windows.Forms;
 using JetBrains.Application.Progress;
 using JetBrains.SyneLio.Utils;
@@ -7,8 +6,9 @@ using JetBrains.SyneLio.Utils;
 namespace JetBrains.SyneLio.RemoteRun.Util
 {
   /// <summary>
-  /// A provider's commit dialog page made of ControlWithUpdateSupport parts: updating and saving go to each part, then
-  /// saving to the page itself (SaveParametersInternal).
+  /// A provider's page of the commit dialog: its data is loaded (LoadRequiredData, on a worker), then the page is set up
+  /// from it (Initialize), shown and hidden as a tab; it asks the dialog to update it when that may have changed
+  /// (WantUpdate), also for its ControlWithUpdateSupport parts.
   /// </summary>
   public abstract class CommitCustomControlBase : UserControl, ICommitCustomUiWithUpdate
   {
@@ -28,19 +28,6 @@ namespace JetBrains.SyneLio.RemoteRun.Util
 
     public abstract string TabCaption { get; }
 
-    public void SaveParameters(IParametersBag context)
-    {
-      foreach (var part in GetParts(this))
-        part.SaveParameters(context);
-      SaveParametersInternal(context);
-    }
-
-    public void UpdateUI(IParametersBag context)
-    {
-      foreach (var part in GetParts(this))
-        part.UpdateUI(context);
-    }
-
     protected abstract void SaveParametersInternal(IParametersBag context);
 
     /// <summary>
@@ -51,19 +38,6 @@ namespace JetBrains.SyneLio.RemoteRun.Util
       var handler = WantUpdate;
       if (handler != null)
         handler(this, EventArgs.Empty);
-    }
-
-    private static IEnumerable<ControlWithUpdateSupport> GetParts(Control control)
-    {
-      foreach (Control child in control.Controls)
-      {
-        var part = child as ControlWithUpdateSupport;
-        if (part != null)
-          yield return part;
-        else
-          foreach (var inner in GetParts(child))
-            yield return inner;
-      }
     }
   }
 }

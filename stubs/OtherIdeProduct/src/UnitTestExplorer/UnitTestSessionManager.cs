@@ -10,8 +10,6 @@ namespace JetBrains.ReSharper.UnitTestExplorer
   [SolutionComponent]
   public class UnitTestSessionManager
   {
-    private readonly List<UnitTestSession> myOpenSessions = new List<UnitTestSession>();
-
     public UnitTestSession CurrentSession { get; private set; }
 
     public UnitTestSession CreateSession(IEnumerable<IUnitTestElement> elements, string title, IHostProvider provider)
@@ -22,8 +20,6 @@ namespace JetBrains.ReSharper.UnitTestExplorer
 
     public void OpenSession(UnitTestSession session, bool activate)
     {
-      if (!myOpenSessions.Contains(session))
-        myOpenSessions.Add(session);
       Logger.LogMessage("[Unit test sessions] opened '{0}'", session.Title);
       if (activate)
         ActivateSession(session);
