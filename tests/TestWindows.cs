@@ -14,7 +14,6 @@ using JetBrains.UI.CommonControls.Fonts;
 using JetBrains.UI.Components.Theming;
 using JetBrains.UI.Icons;
 using JetBrains.UI.Options;
-using JetBrains.UI.Options.OptionPages;
 using static JetBrains.Application.Env.ProductConfigurationsEx;
 
 /// <summary>

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using JetBrains.Application;
 using JetBrains.Application.Components;
 using JetBrains.Application.Env;
 using JetBrains.DataFlow;
