@@ -1,5 +1,3 @@
-using JetBrains.Annotations;
-
 namespace JetBrains.SyneLio.RemoteRun.DiffViewer
 {
   /// <summary>
@@ -7,16 +5,5 @@ namespace JetBrains.SyneLio.RemoteRun.DiffViewer
   /// </summary>
   public interface IDiffViewerInfo
   {
-    /// <summary>
-    /// Null when the program is not found.
-    /// </summary>
-    [CanBeNull]
-    string PathToExe { get; }
-
-    /// <summary>
-    /// The program's command line for the two files and their labels.
-    /// </summary>
-    [NotNull]
-    string GetArguments([NotNull] string pathToCurrentFile, [NotNull] string pathToWorkspaceFile, [NotNull] string currentFileLabel, long workspaceFileRevision);
   }
 }
