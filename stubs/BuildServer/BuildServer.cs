@@ -1,10 +1,11 @@
 // Stand-in for the build server that receives the add-in's personal builds; it builds nothing.
 // BuildServer.exe <port> passed|failed [<folder for the patches, default: the current folder>]
-// listens on http://localhost:<port>/. A personal build is a POST to /personalBuild whose body is
-// its change list, one line a change ("<change type> <uri>"), an empty line, then the patch (the
-// entries the add-in's PatchBuilder writes). It logs the changes and the patch's entries to
-// standard output, keeps the patch as personal-build-<n>.patch in the folder, and answers with the
-// result given on its command line, "passed" or "failed", as the body. It runs until it is ended.
+// listens on http://localhost:<port>/ and takes each request as a personal build (the add-in POSTs
+// it to /personalBuild): its body is the change list, one line a change ("<change type> <uri>"),
+// an empty line, then the patch (the entries the add-in's PatchBuilder writes). It logs the changes
+// and the patch's entries to standard output, keeps the patch as personal-build-<n>.patch in the
+// folder, and answers with the result given on its command line, "passed" or "failed", as the body.
+// It runs until it is ended.
 using System;
 using System.Collections.Generic;
 using System.IO;
