@@ -38,6 +38,7 @@ namespace JetBrains.SyneLio.RemoteRun
     }
 
     /// <summary>
+    /// Each provider step gets a progress of its own (the providers start and stop theirs), sharing the caller's text.
     /// True when the personal build passed and the changes were committed without errors. The comment and what
     /// saveParameters sets (as the commit dialog's pages do) go with each provider's changes; without a comment, the
     /// comment says how many changes there are.
@@ -55,7 +56,7 @@ namespace JetBrains.SyneLio.RemoteRun
         {
           foreach (var provider in myProviders.Where(provider => provider.IsEnabled))
           {
-            VcsChange[] changes = provider.GetPendingChanges(progress).ToArray();
+            VcsChange[] changes = provider.GetPendingChanges(progress.CreateSubProgress(0)).ToArray();
             Logger.LogMessage("[RemoteRun] {0}: {1} pending change(s) in {2}", provider.PresentableName, changes.Length, provider.DefaultChangelist.Name);
             if (changes.Length == 0)
               continue;
@@ -72,8 +73,8 @@ namespace JetBrains.SyneLio.RemoteRun
                 continue;
               }
             }
-            cookies.Add(new KeyValuePair<IDelayedCommitProvider, IDelayedCommitCookie>(provider, provider.PrepareToDelayedCommit(parameters, progress)));
-            provider.BuildPatch(changes, patch, progress);
+            cookies.Add(new KeyValuePair<IDelayedCommitProvider, IDelayedCommitCookie>(provider, provider.PrepareToDelayedCommit(parameters, progress.CreateSubProgress(0))));
+            provider.BuildPatch(changes, patch, progress.CreateSubProgress(0));
             allChanges.AddRange(changes);
           }
         }
@@ -97,13 +98,13 @@ namespace JetBrains.SyneLio.RemoteRun
         if (errorManager.HasErrors)
           return false;
         foreach (var pair in cookies)
-          pair.Key.ApplyAndCommit(pair.Value, progress, errorManager, context);
+          pair.Key.ApplyAndCommit(pair.Value, progress.CreateSubProgress(0), errorManager, context);
         return !errorManager.HasErrors;
       }
       finally
       {
         foreach (var pair in cookies)
-          pair.Key.CleanUp(pair.Value, progress, errorManager);
+          pair.Key.CleanUp(pair.Value, progress.CreateSubProgress(0), errorManager);
         File.Delete(patchFile);
       }
     }
