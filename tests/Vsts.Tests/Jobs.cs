@@ -88,7 +88,7 @@ namespace Vsts.Tests
         };
         JetBrains.Util.MessageBox.MessageBoxHandlers.Add(answer);
         var definition = Lifetimes.Define(EternalLifetime.Instance, "OptionsDialog");
-        OptionsDialog dialog = TfsDriver.CreateOptionsDialog(product, definition);
+        OptionsDialog dialog = TestWindows.CreateOptionsDialog(product, definition);
         dialog.Show();
         Application.DoEvents();
         dialog.CurrentPage = dialog.GetPage("TFS.Settings");
@@ -139,7 +139,7 @@ namespace Vsts.Tests
           Application.DoEvents();
           foreach (var tab in page.Controls.Find("myTabs", true).Single().Controls.OfType<ToolStrip>().SelectMany(bar => bar.Items.Cast<ToolStripItem>()))
             TfsDriver.Tell("tab {0}", tab.Text);
-          var tree = page.Controls.OfType<Control>().SelectMany(AllControls).OfType<DevExpress.XtraTreeList.TreeList>().First(t => t.Visible);
+          var tree = TestWindows.AllControls(page).OfType<DevExpress.XtraTreeList.TreeList>().First(t => t.Visible);
           foreach (DevExpress.XtraTreeList.Nodes.TreeListNode node in tree.Nodes)
             TfsDriver.Tell("work item {0} {1} {2} {3}", node[1], node[2], node[3], node[4]);
           string shot = TfsDriver.Option("TfsShot");
@@ -150,11 +150,6 @@ namespace Vsts.Tests
         }};
       }
       throw new ArgumentException("No job " + job);
-    }
-
-    private static System.Collections.Generic.IEnumerable<Control> AllControls(Control control)
-    {
-      return new[] {control}.Concat(control.Controls.Cast<Control>().SelectMany(AllControls));
     }
   }
 }

@@ -3,16 +3,7 @@ using System.IO;
 using System.Linq;
 using JetBrains.Application;
 using JetBrains.Application.Components;
-using JetBrains.Application.DataContext;
 using JetBrains.Application.Env;
-using JetBrains.Application.Settings;
-using JetBrains.CommonControls.Validation;
-using JetBrains.UI.Application;
-using JetBrains.UI.CommonControls.Fonts;
-using JetBrains.UI.Components.Theming;
-using JetBrains.UI.Icons;
-using JetBrains.UI.Options;
-using static JetBrains.Application.Env.ProductConfigurationsEx;
 using JetBrains.Application.Progress;
 using JetBrains.DataFlow;
 using JetBrains.ProjectModel;
@@ -22,7 +13,6 @@ using JetBrains.VsIntegration.Application;
 using Microsoft.TeamFoundation.Client;
 using Microsoft.TeamFoundation.VersionControl.Client;
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
-using Microsoft.VisualStudio.Shell.Interop;
 
 namespace Vsts.Tests
 {
@@ -33,7 +23,7 @@ namespace Vsts.Tests
   /// checked-in baseline, pending changes and a work item (none with /TfsNoWorkspace), and does the job
   /// /TfsJob:&lt;name&gt; there, telling on standard output in "[tfs] " lines what it saw.
   /// </summary>
-  internal class TfsDriver : IVsPackage
+  internal class TfsDriver : TestPackage
   {
     private readonly LifetimeDefinition myLifetime = Lifetimes.Define(EternalLifetime.Instance, "TfsDriver");
 
@@ -50,7 +40,7 @@ namespace Vsts.Tests
       Console.Out.Flush();
     }
 
-    public int SetSite(Microsoft.VisualStudio.OLE.Interop.IServiceProvider psp)
+    public override int SetSite(Microsoft.VisualStudio.OLE.Interop.IServiceProvider psp)
     {
       // as the platform's package makes the host: guarded from reentrancy; the product is composed later, when the
       // add-in's package is sited, and the driver's job waits on the IDE's message loop for it
@@ -165,61 +155,10 @@ namespace Vsts.Tests
       return workspace;
     }
 
-    /// <summary>
-    /// The WinForms options dialog of the composed product, as its constructor asks (as tests/UI.Tests make it).
-    /// </summary>
-    public static OptionsDialog CreateOptionsDialog(IComponentContainer shell, LifetimeDefinition definition)
-    {
-      var settingsStore = shell.GetComponent<ISettingsStore>();
-      var dialogSettings = settingsStore.BindToContextTransient(ContextRange.ApplicationWide).GetKey<OptionsDialogSettings>(SettingsOptimization.DoMeSlowly);
-      return new OptionsDialog(definition,
-        shell.GetComponent<DataContexts>(),
-        shell.GetComponent<IThreading>(),
-        shell.GetComponent<IApplicationDescriptor>(),
-        shell.GetComponent<FontsManager>(),
-        shell.GetComponent<HelpSystem>(),
-        shell.TryGetComponent<IMainWindow>(),
-        shell.GetComponent<OptionsPageViewFactoryManager>(),
-        new OptionPagesTree(shell.GetComponent<IOptionPagesList>().GetOptionPages()),
-        shell.GetComponent<RunsProducts.ProductConfigurations>().GetInternalMode(),
-        dialogSettings,
-        shell.GetComponent<FormValidators>(),
-        settingsStore,
-        shell.GetComponent<IColorThemeManager>(),
-        shell.GetComponent<IThemedIconManager>());
-    }
-
-    public int QueryClose(out int pfCanClose)
-    {
-      pfCanClose = 1;
-      return 0;
-    }
-
-    public int Close()
+    public override int Close()
     {
       myLifetime.Terminate();
       return 0;
-    }
-
-    public int GetAutomationObject(string pszPropName, out object ppDisp)
-    {
-      ppDisp = null;
-      return unchecked((int) 0x80004001);
-    }
-
-    public int CreateTool(ref Guid rguidPersistenceSlot)
-    {
-      return unchecked((int) 0x80004001);
-    }
-
-    public int ResetDefaults(uint grfFlags)
-    {
-      return 0;
-    }
-
-    public int GetPropertyPage(ref Guid rguidPage, VSPROPSHEETPAGE[] ppage)
-    {
-      return unchecked((int) 0x80004001);
     }
   }
 }
