@@ -30,6 +30,10 @@ namespace AddIn.Tests
         UseShellExecute = false,
         RedirectStandardOutput = true,
       };
+      // the add-in's settings and per-user state (Mono's registry below the home folder) of this run only
+      var home = Directory.CreateDirectory(logFile + ".home").FullName;
+      start.EnvironmentVariables["HOME"] = home;
+      start.EnvironmentVariables["XDG_CONFIG_HOME"] = home;
       try
       {
         using (var process = Process.Start(start))
@@ -45,6 +49,7 @@ namespace AddIn.Tests
       finally
       {
         File.Delete(logFile);
+        Directory.Delete(home, true);
       }
     }
 

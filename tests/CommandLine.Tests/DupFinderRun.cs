@@ -130,6 +130,10 @@ namespace CommandLine.Tests
       info.RedirectStandardOutput = true;
       info.RedirectStandardError = true;
       info.WorkingDirectory = directory;
+      // a home and settings folder of this run only
+      var home = System.IO.Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+      info.EnvironmentVariables["HOME"] = home;
+      info.EnvironmentVariables["XDG_CONFIG_HOME"] = home;
       var text = new StringBuilder();
       using (var process = new Process { StartInfo = info })
       {
@@ -142,6 +146,7 @@ namespace CommandLine.Tests
           process.Kill();
         process.WaitForExit();
         output = text.ToString();
+        System.IO.Directory.Delete(home, true);
         return process.ExitCode;
       }
     }

@@ -233,6 +233,10 @@ namespace Core
       info.RedirectStandardOutput = true;
       info.RedirectStandardError = true;
       info.WorkingDirectory = directory;
+      // a home and settings folder of this run only
+      var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+      info.EnvironmentVariables["HOME"] = home;
+      info.EnvironmentVariables["XDG_CONFIG_HOME"] = home;
       var text = new StringBuilder();
       using (var process = new Process {StartInfo = info})
       {
@@ -245,6 +249,7 @@ namespace Core
           process.Kill();
         process.WaitForExit();
         output = text.ToString();
+        Directory.Delete(home, true);
         return process.ExitCode;
       }
     }

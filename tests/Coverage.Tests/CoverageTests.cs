@@ -38,10 +38,11 @@ namespace Coverage.Tests
       var args = new[] { "VisualStudioHost.exe", "JetBrains.SyneLio.VsPackage.dll", "JetBrains.SyneLio.Product.VisualStudio.Customization.SyneLioVsPackage" }
         .Concat(packages.Select(package => "\"" + package + "\"")).Concat(new[] { logFile + ".sln", "/MessageLoop:15", "/SyneLio.LogFile:" + logFile });
       var start = new ProcessStartInfo("mono", string.Join(" ", args)) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
-      // the add-in keeps its settings (the integration's on/off among them) in the user's application data: a fresh one
+      // the add-in keeps its settings (the integration's on/off among them) in the user's application data and its
+      // per-user state below the home folder: fresh ones
       var appData = Directory.CreateDirectory(logFile + ".config").FullName;
       start.EnvironmentVariables["XDG_CONFIG_HOME"] = appData;
-      start.EnvironmentVariables["COVERAGE_TRY_SCREENSHOT"] = logFile + ".png";
+      start.EnvironmentVariables["HOME"] = appData;
       try
       {
         using (var process = Process.Start(start))
@@ -55,7 +56,6 @@ namespace Coverage.Tests
       {
         File.Delete(logFile);
         File.Delete(logFile + ".sln");
-        File.Delete(logFile + ".png");
         Directory.Delete(appData, true);
       }
     }

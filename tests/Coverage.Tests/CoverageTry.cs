@@ -21,8 +21,8 @@ namespace Coverage.Tests
   /// The try, a package the stand-in IDE installs beside the add-in: once the add-in's product has composed and the
   /// solution the IDE opened is there (and with it the coverage integration's manager), it opens a snapshot through the
   /// manager, when a plug-in was installed, and asks the coverage product for a local file's name in it; with a display
-  /// and COVERAGE_TRY_SCREENSHOT set, it opens the integration's page in the WinForms options dialog and takes a
-  /// screenshot. It tells on standard output ("[try] ...").
+  /// it opens the integration's page in the WinForms options dialog (and takes a screenshot to the file that
+  /// COVERAGE_TRY_SCREENSHOT names, if set: for tries). It tells on standard output ("[try] ...").
   /// </summary>
   [Guid("2E0B6C41-95D7-4F3A-8C1E-7A6D5B4C3F29")]
   internal class CoverageTryPackage : TestPackage
@@ -65,14 +65,14 @@ namespace Coverage.Tests
           File.Delete(snapshot);
 
           var screenshot = Environment.GetEnvironmentVariable("COVERAGE_TRY_SCREENSHOT");
-          if (screenshot != null && Environment.GetEnvironmentVariable("DISPLAY") != null)
+          if (Environment.GetEnvironmentVariable("DISPLAY") != null)
             ShowOptionsPage(lifetime, container, screenshot);
         }));
       }));
     }
 
     /// <summary>
-    /// The integration's page in the options dialog: its texts are told and the screen is taken.
+    /// The integration's page in the options dialog: its texts are told and the screen is taken when a file is named.
     /// </summary>
     private static void ShowOptionsPage(Lifetime lifetime, IComponentContainer shell, string screenshot)
     {
@@ -83,8 +83,9 @@ namespace Coverage.Tests
       Application.DoEvents();
       var shown = (Control) dialog.CurrentPage.Control;
       Console.WriteLine("[try] page {0}: {1}", shown.GetType().Name, string.Join(" | ", TestWindows.AllControls(shown).Select(control => control.Text).Where(text => text != "")));
-      using (var import = Process.Start("import", "-window root " + screenshot))
-        import.WaitForExit();
+      if (screenshot != null)
+        using (var import = Process.Start("import", "-window root " + screenshot))
+          import.WaitForExit();
       dialog.Close();
       definition.Terminate();
     }

@@ -60,14 +60,13 @@ namespace RsIntegration.Tests
       {
         Run(manager);
         var shot = Environment.GetEnvironmentVariable(OptionsShot);
-        if (shot != null)
-          locks.ReentrancyGuard.ExecuteOrQueue("Jobs.Options", () => ShowOptionsPage(solution, shot));
+        locks.ReentrancyGuard.ExecuteOrQueue("Jobs.Options", () => ShowOptionsPage(solution, shot));
       }));
     }
 
     /// <summary>
     /// The add-in's options dialog (WinForms, built as tests/TestWindows.cs does) on the integration's
-    /// page, written to a PNG file; the page's text is written to standard output.
+    /// page; the page's text is written to standard output, and the screen to a PNG file when one is named (for tries).
     /// </summary>
     private static void ShowOptionsPage(ISolution solution, string shot)
     {
@@ -84,7 +83,8 @@ namespace RsIntegration.Tests
         }
         foreach (var control in TestWindows.AllControls(dialog).Where(c => c.Visible && c.Text != ""))
           Console.WriteLine("[options] {0}: {1}", control.GetType().Name, control.Text);
-        System.Diagnostics.Process.Start("import", "-window root " + shot).WaitForExit();
+        if (shot != null)
+          System.Diagnostics.Process.Start("import", "-window root " + shot).WaitForExit();
         dialog.Close();
       }
       catch (Exception e)

@@ -39,9 +39,9 @@ namespace RsIntegration.Tests
         productPackage, "/Package:RsIntegration.Tests.dll|RsIntegration.Tests.JobsPackage", Path.Combine(temp, "Calc.sln"), "/MessageLoop:10",
         "/SyneLio.LogFile:" + logFile};
       var start = new ProcessStartInfo("mono", string.Join(" ", args)) {WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true};
-      start.EnvironmentVariables[Jobs.OptionsShot] = Path.Combine(temp, "options.png");
-      // the add-in's settings (the integration's stored Enabled among them) of this run only
+      // the add-in's settings (the integration's stored Enabled among them) and per-user state of this run only
       start.EnvironmentVariables["XDG_CONFIG_HOME"] = temp;
+      start.EnvironmentVariables["HOME"] = temp;
       try
       {
         using (var process = Process.Start(start))

@@ -23,12 +23,23 @@ namespace VsHost.Tests
         UseShellExecute = false,
         RedirectStandardOutput = true,
       };
-      using (var process = Process.Start(start))
+      // a home and settings folder of this run only
+      var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "VsHost.Tests." + Guid.NewGuid().ToString("N"))).FullName;
+      start.EnvironmentVariables["HOME"] = home;
+      start.EnvironmentVariables["XDG_CONFIG_HOME"] = home;
+      try
       {
-        var output = process.StandardOutput.ReadToEnd();
-        Assert.True(process.WaitForExit(300000), "The host did not end.");
-        Assert.True(process.ExitCode == 0, "The host ended with " + process.ExitCode + ":\n" + output);
-        return output.Split('\n').Select(line => line.TrimEnd('\r')).ToArray();
+        using (var process = Process.Start(start))
+        {
+          var output = process.StandardOutput.ReadToEnd();
+          Assert.True(process.WaitForExit(300000), "The host did not end.");
+          Assert.True(process.ExitCode == 0, "The host ended with " + process.ExitCode + ":\n" + output);
+          return output.Split('\n').Select(line => line.TrimEnd('\r')).ToArray();
+        }
+      }
+      finally
+      {
+        Directory.Delete(home, true);
       }
     }
 

@@ -628,7 +628,7 @@ public static class Logger {
             // Flushing after each line keeps the file complete even if the process dies.
             logWriter.Flush();
         }
-        catch (ObjectDisposedException)
+        catch (Exception e) when (e is ObjectDisposedException || e is NotSupportedException) // a closed writer: Mono throws the latter
         {
         }
     }
