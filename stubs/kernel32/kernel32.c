@@ -17,6 +17,9 @@
  * Unnamed events (CreateEvent, SetEvent, ResetEvent, WaitForSingleObject, CloseHandle), as 027's
  * NativeEvent calls them for the shell's read/write lock, are a mutex, a condition and a flag;
  * CloseHandle closes only handles of such events.
+ * GetCurrentThreadId is the OS thread id (gettid), which 027's WindowsHook hands to SetWindowsHookExW; OutputDebugStringW
+ * (the debug output that the platform's log writes to with /<product>.Internal) writes to standard error, as there is
+ * no debugger's output to write to.
  */
 #define _GNU_SOURCE
 #include <dirent.h>
@@ -27,8 +30,10 @@
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
+#include <stdio.h>
 #include <string.h>
 #include <sys/stat.h>
+#include <sys/syscall.h>
 #include <time.h>
 #include <unistd.h>
 
@@ -84,16 +89,11 @@ static BOOL fail(DWORD code)
   return 0;
 }
 
-/* UTF-16 path to a UTF-8 string (malloc'ed), without the \\?\ prefix. */
-static char *to_utf8(const WCHAR *s)
+/* UTF-16 text to a UTF-8 string (malloc'ed). */
+static char *utf8_of(const WCHAR *s)
 {
-  static const WCHAR prefix[] = { '\\', '\\', '?', '\\' };
   size_t n = 0, i, o = 0;
   char *r;
-  if (s == NULL)
-    return NULL;
-  if (memcmp(s, prefix, sizeof prefix) == 0 && s[0] && s[1] && s[2] && s[3])
-    s += 4;
   while (s[n])
     n++;
   r = malloc(n * 3 + 1);
@@ -127,6 +127,17 @@ static char *to_utf8(const WCHAR *s)
   }
   r[o] = 0;
   return r;
+}
+
+/* UTF-16 path to a UTF-8 string (malloc'ed), without the \\?\ prefix. */
+static char *to_utf8(const WCHAR *s)
+{
+  static const WCHAR prefix[] = { '\\', '\\', '?', '\\' };
+  if (s == NULL)
+    return NULL;
+  if (memcmp(s, prefix, sizeof prefix) == 0 && s[0] && s[1] && s[2] && s[3])
+    s += 4;
+  return utf8_of(s);
 }
 
 /* UTF-8 name into a UTF-16 buffer of `size` characters, null-terminated (cut if longer). */
@@ -689,4 +700,17 @@ BOOL CloseHandle(void *handle)
   pthread_mutex_destroy(&e->mutex);
   free(e);
   return 1;
+}
+
+DWORD GetCurrentThreadId(void)
+{
+  return (DWORD) syscall(SYS_gettid);
+}
+
+void OutputDebugStringW(const WCHAR *outputString)
+{
+  char *text = utf8_of(outputString);
+  if (text != NULL)
+    fputs(text, stderr);
+  free(text);
 }

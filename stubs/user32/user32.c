@@ -12,11 +12,18 @@
  * until it holds a message or the timeout passes.
  * For the text control's canvas (024): GetCaretBlinkTime (the Windows default, 530 ms), and for its mouse messages
  * ClientToScreen/ScreenToClient and GetKeyState, read through X11 (see below; the stand-in opens no windows).
+ * IsWindow asks the display whether the handle names a window there; GetForegroundWindow answers none, as GetFocus.
+ * Hooks (027's WindowsHook: SetWindowsHookExW, UnhookWindowsHookEx, CallNextHookEx) are kept in a list; with no windows no
+ * message reaches them, so only CallNextHookEx calls one.
+ * MessageBoxW stands for the user at a screen this machine lacks: it writes the caption and the text to standard error
+ * and answers with the default button.
  */
 #include <dlfcn.h>
 #include <errno.h>
+#include <iconv.h>
 #include <pthread.h>
 #include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <time.h>
 
@@ -224,3 +231,140 @@ int16_t GetKeyState(int vk)
   pthread_mutex_unlock(&x11_lock);
   return down ? (int16_t)0x8000 : 0;
 }
+
+/* The foreground window: as with GetFocus, none (there are no user32 windows here). */
+void *GetForegroundWindow(void)
+{
+  return NULL;
+}
+
+/* Whether the handle names a window on the display: asked through an XCB connection of the stand-in's own, whose
+ * checked request hands the error for a missing window back to the caller (Xlib would report it to the process's
+ * error handler, which Mono's Windows Forms sets). No display: there are no windows. */
+static struct {
+  void *c;
+  unsigned (*GetWindowAttributes)(void *, uint32_t);
+  void *(*GetWindowAttributesReply)(void *, unsigned, void **);
+} xcb;
+static pthread_once_t xcb_once = PTHREAD_ONCE_INIT;
+
+static void xcb_open(void)
+{
+  void *lib = dlopen("libxcb.so.1", RTLD_NOW);
+  void *(*connect)(const char *, int *);
+  int (*has_error)(void *);
+  if (!lib || !(connect = (void *(*)(const char *, int *))dlsym(lib, "xcb_connect"))
+      || !(has_error = (int (*)(void *))dlsym(lib, "xcb_connection_has_error")))
+    return;
+  xcb.GetWindowAttributes = (unsigned (*)(void *, uint32_t))dlsym(lib, "xcb_get_window_attributes");
+  xcb.GetWindowAttributesReply = (void *(*)(void *, unsigned, void **))dlsym(lib, "xcb_get_window_attributes_reply");
+  if (xcb.GetWindowAttributes && xcb.GetWindowAttributesReply && (xcb.c = connect(NULL, NULL)) && has_error(xcb.c))
+    xcb.c = NULL;
+}
+
+int IsWindow(void *hwnd)
+{
+  void *reply, *error = NULL;
+  pthread_once(&xcb_once, xcb_open);
+  if (!xcb.c || !hwnd || (uintptr_t)hwnd > UINT32_MAX)
+    return 0;
+  reply = xcb.GetWindowAttributesReply(xcb.c, xcb.GetWindowAttributes(xcb.c, (uint32_t)(uintptr_t)hwnd), &error);
+  free(error);
+  free(reply);
+  return reply != NULL;
+}
+
+/* Hooks, newest first as in Windows' chains; the handle is the hook's record. */
+typedef int (*HookProc)(int, intptr_t, intptr_t);
+typedef struct Hook { struct Hook *next; int type; HookProc proc; uint32_t thread; } Hook;
+static Hook *hooks;
+static pthread_mutex_t hooks_lock = PTHREAD_MUTEX_INITIALIZER;
+
+void *SetWindowsHookExW(int type, HookProc proc, void *module, uint32_t thread)
+{
+  Hook *h = calloc(1, sizeof(Hook));
+  (void)module;
+  if (!h)
+    return errno = 8 /* ERROR_NOT_ENOUGH_MEMORY */, NULL;
+  h->type = type;
+  h->proc = proc;
+  h->thread = thread;
+  pthread_mutex_lock(&hooks_lock);
+  h->next = hooks;
+  hooks = h;
+  pthread_mutex_unlock(&hooks_lock);
+  return h;
+}
+
+int UnhookWindowsHookEx(void *hhook)
+{
+  Hook **link, *h = NULL;
+  pthread_mutex_lock(&hooks_lock);
+  for (link = &hooks; *link; link = &(*link)->next)
+    if (*link == hhook) {
+      h = *link;
+      *link = h->next;
+      break;
+    }
+  pthread_mutex_unlock(&hooks_lock);
+  free(h);
+  return h ? 1 : (errno = 1404 /* ERROR_INVALID_HOOK_HANDLE */, 0);
+}
+
+/* Calls the next hook of the same kind and thread in the chain after hhk, and returns what it returns; 0 at the end. */
+int CallNextHookEx(void *hhk, int code, intptr_t wParam, intptr_t lParam)
+{
+  Hook *h;
+  HookProc next = NULL;
+  pthread_mutex_lock(&hooks_lock);
+  for (h = hooks; h && h != hhk; h = h->next)
+    ;
+  for (h = h ? h->next : NULL; h && !next; h = h->next)
+    if (h->type == ((Hook *)hhk)->type && h->thread == ((Hook *)hhk)->thread)
+      next = h->proc;
+  pthread_mutex_unlock(&hooks_lock);
+  return next ? next(code, wParam, lParam) : 0;
+}
+
+/* UTF-16 text to UTF-8 (malloc'ed). */
+static char *utf8_of(const uint16_t *s)
+{
+  size_t n = 0, in_left, out_left;
+  char *r, *in = (char *)s, *out;
+  iconv_t cd = iconv_open("UTF-8", "UTF-16LE");
+  while (s && s[n])
+    n++;
+  in_left = n * 2;
+  out_left = n * 3 + 1;
+  r = out = malloc(out_left);
+  if (r && cd != (iconv_t)-1)
+    iconv(cd, &in, &in_left, &out, &out_left);
+  if (cd != (iconv_t)-1)
+    iconv_close(cd);
+  if (r)
+    *out = 0;
+  return r;
+}
+
+/* Writes the caption and the text to standard error and returns the default button (MB_DEFBUTTON1..4, bits 8-11; the
+ * first when it names none of the set's buttons). A button set (the low 4 bits) that Windows does not know fails with
+ * ERROR_INVALID_MSGBOX_STYLE. */
+int MessageBoxW(void *hwnd, const uint16_t *text, const uint16_t *caption, uint32_t type)
+{
+  static const int buttons[7][3] = {
+    { 1 /* IDOK */ }, { 1, 2 /* IDCANCEL */ }, { 3 /* IDABORT */, 4 /* IDRETRY */, 5 /* IDIGNORE */ },
+    { 6 /* IDYES */, 7 /* IDNO */, 2 }, { 6, 7 }, { 4, 2 }, { 2, 10 /* IDTRYAGAIN */, 11 /* IDCONTINUE */ } };
+  unsigned set = type & 0xF, index = (type >> 8) & 0xF;
+  char *t, *c;
+  (void)hwnd;
+  if (set > 6)
+    return errno = 1158, 0;
+  t = utf8_of(text);
+  c = utf8_of(caption);
+  fprintf(stderr, "%s\n%s\n", c ? c : "", t ? t : "");
+  fflush(stderr);
+  free(t);
+  free(c);
+  return index < 3 && buttons[set][index] ? buttons[set][index] : buttons[set][0];
+}
+
