@@ -38,7 +38,8 @@ namespace JetBrains.SyneLio.RemoteRun
     }
 
     /// <summary>
-    /// Each provider step gets a progress of its own (the providers start and stop theirs), sharing the caller's text.
+    /// Each provider step gets a progress of its own (the providers start and stop theirs), sharing the caller's text;
+    /// the caller's progress, not yet started, is started here with no known total, as its sub-progresses advance it.
     /// True when the personal build passed and the changes were committed without errors. The comment and what
     /// saveParameters sets (as the commit dialog's pages do) go with each provider's changes; without a comment, the
     /// comment says how many changes there are.
@@ -49,6 +50,7 @@ namespace JetBrains.SyneLio.RemoteRun
       var cookies = new List<KeyValuePair<IDelayedCommitProvider, IDelayedCommitCookie>>();
       var allChanges = new List<VcsChange>();
       string patchFile = Path.GetTempFileName();
+      progress.Start(0);
       try
       {
         using (var stream = File.Create(patchFile))
@@ -106,6 +108,7 @@ namespace JetBrains.SyneLio.RemoteRun
         foreach (var pair in cookies)
           pair.Key.CleanUp(pair.Value, progress.CreateSubProgress(0), errorManager);
         File.Delete(patchFile);
+        progress.Stop();
       }
     }
 
