@@ -32,7 +32,7 @@ namespace Vsts.Tests
   /// </summary>
   internal static class Jobs
   {
-    public static Action[] Do(string job, IComponentContainer product, ISolution solution, Workspace workspace, StoredQuery query)
+    public static Action[] Do(string job, Lifetime lifetime, IComponentContainer product, ISolution solution, Workspace workspace, StoredQuery query)
     {
       var settings = solution.GetComponent<ITfsSettings>();
       var provider = solution.GetComponent<TFSDelayedCommitProvider>();
@@ -60,13 +60,9 @@ namespace Vsts.Tests
         };
         if (job == "commit")
         {
-          // the user's click on Commit (the host's /Exec) starts the flow; the handler tells how it ended in a message box
-          JetBrains.Util.MessageBox.MessageBoxHandlers.Add((window, text, caption, flags) =>
-          {
-            TfsDriver.Tell("message box: {0}", text);
-            told();
-            return DialogBoxCommandId.IDOK;
-          });
+          // the user's click on Commit (the host's /Exec) starts the flow, which tells how it ended in a message box (the
+          // user32 stand-in writes it to standard error); the workspace is told when the IDE closes the product
+          lifetime.AddAction(told);
           return new Action[0];
         }
         // as the commit dialog calls it: its comment and its work items page's choice

@@ -85,7 +85,7 @@ namespace Vsts.Tests
           string folder = solution.SolutionFilePath.Directory.FullPath;
           StoredQuery query = null;
           Workspace workspace = Option("TfsNoWorkspace") != null ? null : MakeServer(Option("TfsData"), folder, out query);
-          Steps(dispatcher, lifetime, Jobs.Do(Option("TfsJob"), product, solution, workspace, query));
+          Steps(dispatcher, lifetime, Jobs.Do(Option("TfsJob"), lifetime, product, solution, workspace, query));
         }
         catch (Exception e)
         {

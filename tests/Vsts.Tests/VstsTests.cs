@@ -23,6 +23,15 @@ namespace Vsts.Tests
 
     private static string[] RunHost(string job, params string[] args)
     {
+      string errors;
+      return RunHost(job, out errors, args);
+    }
+
+    /// <summary>
+    /// The host's lines of the job; errors is what the host wrote to standard error.
+    /// </summary>
+    private static string[] RunHost(string job, out string errors, params string[] args)
+    {
       var root = Path.Combine(Path.GetTempPath(), "Vsts.Tests." + Guid.NewGuid().ToString("N"));
       Directory.CreateDirectory(Path.Combine(root, "sol"));
       var solution = Path.Combine(root, "sol", "One.sln");
@@ -34,6 +43,7 @@ namespace Vsts.Tests
         WorkingDirectory = Dir,
         UseShellExecute = false,
         RedirectStandardOutput = true,
+        RedirectStandardError = true,
       };
       // the user's settings and this computer's TFS workspace cache of the run
       start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(root, "config");
@@ -42,7 +52,9 @@ namespace Vsts.Tests
       {
         using (var process = Process.Start(start))
         {
+          var error = process.StandardError.ReadToEndAsync();
           var output = process.StandardOutput.ReadToEnd();
+          errors = error.Result;
           Assert.True(process.WaitForExit(300000), "The host did not end.");
           Assert.True(process.ExitCode == 0, "The host ended with " + process.ExitCode + ":\n" + output);
           var lines = output.Split('\n').Where(line => line.StartsWith("[tfs] ")).Select(line => line.Substring(6).TrimEnd('\r')).ToArray();
@@ -92,9 +104,10 @@ namespace Vsts.Tests
     }
 
     /// <summary>
-    /// The host's lines of the job with the build server stand-in answering result; patch is what the server got.
+    /// The host's lines of the job with the build server stand-in answering result; patch is what the server got, errors
+    /// what the host wrote to standard error.
     /// </summary>
-    private static string[] RunCommit(string job, string result, out string patch, params string[] args)
+    private static string[] RunCommit(string job, string result, out string patch, out string errors, params string[] args)
     {
       var probe = new TcpListener(IPAddress.Loopback, 0);
       probe.Start();
@@ -110,7 +123,7 @@ namespace Vsts.Tests
       try
       {
         Assert.StartsWith("[BuildServer] listening", server.StandardOutput.ReadLine());
-        var lines = RunHost(job, args.Concat(new[] {"/TfsBuildServer:http://localhost:" + port + "/"}).ToArray());
+        var lines = RunHost(job, out errors, args.Concat(new[] {"/TfsBuildServer:http://localhost:" + port + "/"}).ToArray());
         patch = File.ReadAllText(Path.Combine(patches, "personal-build-1.patch"));
         return lines;
       }
@@ -128,17 +141,19 @@ namespace Vsts.Tests
     public void TheCommitActionShelvesSendsThePatchAndChecksInOnlyAfterAPassedBuild(string result)
     {
       // the user's click on the add-in's Commit (command 167 of its command set) once the IDE is up
-      string patch;
-      var lines = RunCommit("commit", result, out patch, "/Exec:{d65ae686-2ab7-4933-975d-db7d8e941491}:167");
+      string patch, errors;
+      var lines = RunCommit("commit", result, out patch, out errors, "/Exec:{d65ae686-2ab7-4933-975d-db7d8e941491}:167");
       // the patch's entries in order: the rename first (renames before the rest), the edit with the file's new text, the
       // delete, the add with its text
       var order = new[] {"rename-file", "$/Proj/d.cs", "$/Proj/e.cs", "edit-file", "$/Proj/a.cs", "class a { int x; }", "delete", "$/Proj/b.cs", "add-file", "$/Proj/c.cs", "class c {}"}
         .Select(text => patch.IndexOf(text, StringComparison.Ordinal)).ToArray();
       Assert.True(order.All(index => index >= 0) && order.SequenceEqual(order.OrderBy(index => index)), patch);
       var changesets = lines.Where(line => line.StartsWith("changeset")).ToArray();
+      // the message box the flow ends with, as the user32 stand-in shows it: its caption and text on standard error
+      var shown = errors.Split('\n').Select(line => line.TrimEnd('\r')).ToArray();
       if (result == "passed")
       {
-        Assert.Equal("message box: The personal build passed; the changes are committed.", lines[1]);
+        Assert.Contains("The personal build passed; the changes are committed.", shown);
         Assert.Equal(2, changesets.Length);
         Assert.Contains("comment=\"Pre-tested commit of 4 change(s)\"><change change=\"Edit\" server=\"$/Proj/a.cs\" />" +
                         "<change change=\"Add\" server=\"$/Proj/c.cs\" /><change change=\"Delete\" server=\"$/Proj/b.cs\" />" +
@@ -148,9 +163,9 @@ namespace Vsts.Tests
       }
       else
       {
-        Assert.Equal("message box: The personal build failed; nothing was committed.", lines[1]);
+        Assert.Contains("The personal build failed; nothing was committed.", shown);
         Assert.Single(changesets);
-        Assert.Matches(@"^shelveset TC\. Delayed commit added on [^:/]+: Pre-tested commit of 4 change\(s\)$", lines[2]);
+        Assert.Matches(@"^shelveset TC\. Delayed commit added on [^:/]+: Pre-tested commit of 4 change\(s\)$", lines[1]);
         Assert.Equal(new[] {"still pending edit $/Proj/a.cs", "still pending add $/Proj/c.cs", "still pending delete $/Proj/b.cs", "still pending rename $/Proj/e.cs"},
           lines.Where(line => line.StartsWith("still pending")));
       }
@@ -159,8 +174,8 @@ namespace Vsts.Tests
     [Fact]
     public void TheCommitDialogsCommentAndWorkItemReachTheCheckIn()
     {
-      string patch;
-      var lines = RunCommit("comment", "passed", out patch);
+      string patch, errors;
+      var lines = RunCommit("comment", "passed", out patch, out errors);
       Assert.Equal("committed: True ", lines[1]);
       Assert.Contains(lines, line => line.StartsWith("changeset") && line.Contains("comment=\"Fix the build\"><workitem id=\"1\" action=\"Associate\" /><change "));
     }
