@@ -45,7 +45,8 @@ namespace Vsts.Tests
         RedirectStandardOutput = true,
         RedirectStandardError = true,
       };
-      // the user's settings and this computer's TFS workspace cache of the run
+      // the user's settings, per-user state and this computer's TFS workspace cache of the run
+      start.EnvironmentVariables["HOME"] = root;
       start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(root, "config");
       start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(root, "data");
       try
