@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using JetBrains.SyneLio.Product.VisualStudio.Customization;
 using JetBrains.SyneLio.VsPackage;
+using JetBrains.VsIntegration.ActionManagement;
 using Microsoft.VisualStudio.Shell.Interop;
 using Xunit;
 
@@ -104,6 +105,25 @@ namespace AddIn.Tests
       RunHost(out host, out log, solution, commit);
       File.Delete(solution);
       IndexOf(host, "[VS] Command d65ae686-2ab7-4933-975d-db7d8e941491:167: QueryStatus = 0x00000000, flags OLECMDF_SUPPORTED, OLECMDF_ENABLED");
+    }
+
+    [Fact]
+    public void TheAboutCommandOpensTheAboutBox()
+    {
+      // the user's click on About (the command table's 28, the platform's action AboutBox): the modal About box shows the
+      // product, its build and that it needs no licence; the user closes it after the IDE's loop time
+      const string about = "[VS] Command d65ae686-2ab7-4933-975d-db7d8e941491:28: ";
+      string[] host, log;
+      RunHost(out host, out log, "/Exec:{d65ae686-2ab7-4933-975d-db7d8e941491}:28");
+      int enabled = IndexOf(host, about + "QueryStatus = 0x00000000, flags OLECMDF_SUPPORTED, OLECMDF_ENABLED");
+      int shown = Array.FindIndex(host, line => line.StartsWith("[VS] Modal window \"About JetBrains SyneLio\": JetBrains SyneLio Add-in 7.1 | Build 7.1.646.137 on ")
+        && line.Contains(" | No license required | "));
+      int executed = IndexOf(host, about + "Exec = 0x00000000");
+      Assert.True(enabled < shown && shown < executed, string.Join("\n", host));
+      // the platform's actions are declared: the handlers left unused are of actions the command table does not map
+      var unused = log.Where(line => line.StartsWith("Unused action handlers for action '")).Select(line => line.Split('\'')[1]).ToList();
+      Assert.NotEmpty(unused);
+      Assert.All(unused, id => Assert.Null(((IVsCtoData) new VsCtoData()).TryGetVsCommandIDByActionID(id)));
     }
 
     [Fact]

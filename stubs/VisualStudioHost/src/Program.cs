@@ -8,7 +8,8 @@
 // it with the shell services of a plain IDE of that version with no open solution (Ide.CreateServices), runs its message
 // loop for a while (2 s, or the seconds of /MessageLoop:<seconds>), then asks the package whether it may close and closes it. Every service query and call is logged to standard output.
 // /Exec:<command set GUID>:<command id> is the user's click on a package's command once the loop has run: the IDE asks
-// the packages' command targets for the command's status, executes it if enabled, and runs its loop as long again.
+// the packages' command targets for the command's status, executes it if enabled, and runs its loop as long again. A
+// modal window the command opens is up as long as that loop; then the user closes it (its title and texts are logged).
 // No editor, no windows, no COM registration or activation: the services are C# objects handed over as the IDE hands
 // over its COM objects. Exits with 0 when the package took the site and closed, 1 when it refused, 2 on a bad command line.
 using System;
@@ -16,6 +17,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Shell.Interop;
 
@@ -81,6 +83,32 @@ namespace VisualStudioHost
       }
     }
 
+    /// <summary>
+    /// The click while the IDE's loop runs for the given time: a modal window the command opens runs its own loop, in
+    /// which the user reads the window for that time, then closes it.
+    /// </summary>
+    private static void Exec(Ide ide, string command, TimeSpan loop)
+    {
+      var user = new Timer {Interval = (int) loop.TotalMilliseconds};
+      user.Tick += (sender, e) =>
+      {
+        foreach (var form in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList())
+        {
+          Log("Modal window \"{0}\": {1}", form.Text, string.Join(" | ", Texts(form)));
+          form.Close();
+        }
+      };
+      user.Start();
+      using (user)
+        Exec(ide, command);
+    }
+
+    private static IEnumerable<string> Texts(Control control)
+    {
+      return control.Controls.Cast<Control>().Where(child => child.Visible).SelectMany(child =>
+        new[] {child.Text.Replace(Environment.NewLine, " ").Replace('\n', ' ')}.Where(text => text.Length > 0).Concat(Texts(child)));
+    }
+
     [STAThread]
     public static int Main(string[] args)
     {
@@ -123,7 +151,7 @@ namespace VisualStudioHost
       RunMessageLoop(loop);
       if (options.TryGetValue("Exec", out command))
       {
-        Exec(ide, command);
+        Exec(ide, command, loop);
         RunMessageLoop(loop);
       }
 
