@@ -135,11 +135,16 @@ namespace JetBrains.SyneLio.VSTS
     }
 
     /// <summary>
-    /// This hashes the whole pending change, not the three fields that Equals compares.
+    /// This hashes the three fields that Equals compares.
     /// </summary>
     protected override int GetHashCodeInternal()
     {
-      return myChange.GetHashCode();
+      unchecked
+      {
+        var hash = myChange.LocalItem == null ? 0 : myChange.LocalItem.GetHashCode();
+        hash = hash * 31 + (myChange.ChangeTypeName == null ? 0 : myChange.ChangeTypeName.GetHashCode());
+        return hash * 31 + myChange.Version.GetHashCode();
+      }
     }
 
     #endregion
