@@ -1272,9 +1272,8 @@ namespace JetBrains.SyneLio.VSTS
           }
           break;
         case VcsRevisionEnum.WorkingRevision:
-          // The working revision is downloaded from the server by server path, not read from the
-          // local file.
-          pendingChange.VersionControlServer.DownloadFile(pendingChange.ServerItem, outputFile);
+          // The working revision is read from the local file, so pending local edits are included.
+          File.Copy(pendingChange.LocalItem, outputFile, true);
           break;
         default:
           throw new ArgumentOutOfRangeException("revision");
