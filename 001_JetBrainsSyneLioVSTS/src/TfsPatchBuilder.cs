@@ -178,9 +178,9 @@ namespace JetBrains.SyneLio.VSTS
                 {
                     var key = renamePair.Key;
                     // Only strict prefixes are rewritten, so the renamed item itself keeps its own
-                    // name in its rename entry. The prefix test is a plain string test and also
-                    // matches siblings such as "$/ab" under "$/a".
-                    if (path != key && path.StartsWith(key))
+                    // name in its rename entry. The prefix test requires a separator after the key,
+                    // so siblings such as "$/ab" are not matched under "$/a".
+                    if (path != key && path.StartsWith(key + "/"))
                     {
                         // Replace rewrites every occurrence of key in the path, not only the
                         // leading one.
