@@ -119,10 +119,8 @@ namespace JetBrains.SyneLio.VSTS
         }
         catch (TeamFoundationServerUnauthorizedException ex)
         {
-          // This exception is thrown inside the dispatched delegate rather than captured, so it
-          // does not reach the caller through the rethrow below; the finally block still sets the
-          // event, so the wait returns.
-          throw new VcsUserFriendlyException(ex.Message, ex);
+          // This exception is captured so it reaches the caller through the rethrow below.
+          exception = new VcsUserFriendlyException(ex.Message, ex);
         }
         catch (Exception e)
         {
