@@ -60,7 +60,7 @@ namespace JetBrains.VsIntegration.Whidbey.ProjectModel
       VsDocumentWhidbey document = (VsDocumentWhidbey) DocumentManager.GetInstance(Solution).GetOrCreateDocument(profile);
 
       // Check order matters: read-only regions, pending changes and a modified buffer each force
-      // false before any buffer flag can return true.
+      // false before the base check is consulted.
       if (document.ContainsReadOnlyRegions())
         return false;
 
@@ -75,10 +75,10 @@ namespace JetBrains.VsIntegration.Whidbey.ProjectModel
         {
           return false;
         }
-        // A buffer flagged as read-only on the file system is reported as writable here without
+        // A buffer flagged as read-only on the file system is reported as not writable here without
         // consulting the base check.
         if ((stateFlags & BUFFERSTATEFLAGS.BSF_FILESYS_READONLY) != 0)
-          return true;
+          return false;
       }
 
       return base.QueryIsWritable(profile);
