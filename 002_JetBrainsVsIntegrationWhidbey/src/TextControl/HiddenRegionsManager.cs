@@ -86,7 +86,7 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl
     /// <summary>
     /// Walks backwards from the tail so ranges arriving in ascending start order are appended in
     /// one step; a range whose start equals an existing one goes after it. If no earlier start is
-    /// found the range is appended at the end, not inserted at the front.
+    /// found the range is inserted at the front.
     /// </summary>
     private static void AddVisualPositionRangeSorted(List<DocLineColumnRange?> list, DocLineColumnRange range)
     {
@@ -104,7 +104,7 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl
           }
         }
       }
-      list.Add(range);
+      list.Insert(0, range);
     }
 
     private List<DocLineColumnRange?> GetAllCollapsedRegions()
