@@ -121,7 +121,8 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl {
     #region IRowModel Members
 
     public Column GetColumn(TextControlLineColumn visualPosition) {
-      return GetRow(visualPosition.Line).GetColumn(visualPosition.Column);
+      IRow row = GetRow(visualPosition.Line);
+      return row == null ? new Column(VirtualSpaceType.None) : row.GetColumn(visualPosition.Column);
     }
 
     /// <summary>
