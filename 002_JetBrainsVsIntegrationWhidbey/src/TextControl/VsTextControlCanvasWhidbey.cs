@@ -115,10 +115,10 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl {
 
     /// <summary>
     /// Caches the extent width and recomputes it only when the horizontal scroll range changes. The
-    /// range starts cached as (0, 0), so a first range of (0, 0) returns the zero width without
-    /// computing.
+    /// first request always computes the width.
     /// </summary>
     private struct CachedTextWidth {
+      private bool myIsValid;
       private int myMaxUnitWhenValid;
       private int myMinUnitWhenValid;
       private readonly VsTextControlCanvasWhidbey myOwner;
@@ -127,6 +127,7 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl {
 
       public CachedTextWidth(VsTextControlCanvasWhidbey owner) {
         myOwner = owner;
+        myIsValid = false;
         myWidth = Width.ZERO;
         myMinUnitWhenValid = 0;
         myMaxUnitWhenValid = 0;
@@ -144,7 +145,7 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl {
             out unused,
             out unused);
 
-        if (minUnit != myMinUnitWhenValid || maxUnit != myMaxUnitWhenValid) {
+        if (!myIsValid || minUnit != myMinUnitWhenValid || maxUnit != myMaxUnitWhenValid) {
             Rectangle rectangle2 = new Rectangle();
 
           IntPtr hWnd = myOwner.myTextControl.VsTextView.GetWindowHandle();
@@ -159,6 +160,7 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl {
 
           myMinUnitWhenValid = minUnit;
           myMaxUnitWhenValid = maxUnit;
+          myIsValid = true;
         }
 
         return myWidth;
