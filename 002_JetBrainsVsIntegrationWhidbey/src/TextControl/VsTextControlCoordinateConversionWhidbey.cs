@@ -518,7 +518,7 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl
                 // On a collapsed row, columns are searched both before the region start and after
                 // the region end. The closer horizontal hit wins.
                 DocumentCoords doccoords1 = CanvasToDocLineColumn_Col((Point)origin, canvas, chosenpolyregion.Value.Start.Line, Int32<DocColumn>.O, chosenpolyregion.Value.Start.Column); // to the left of the possible hidden dogleg to the left
-                DocumentCoords doccoords2 = CanvasToDocLineColumn_Col((Point)origin, canvas, chosenpolyregion.Value.End.Line, chosenpolyregion.Value.End.Column, TextControl.Document.GetLineLength(chosenline).Minus1()); // to the right of the possible closing hidden dogleg to the right
+                DocumentCoords doccoords2 = CanvasToDocLineColumn_Col((Point)origin, canvas, chosenpolyregion.Value.End.Line, chosenpolyregion.Value.End.Column, TextControl.Document.GetLineLength(chosenpolyregion.Value.End.Line).Minus1()); // to the right of the possible closing hidden dogleg to the right
 
                 PointEx point1 = TextControlLineColumnToCanvasCore(origin, doccoords1);
                 PointEx point2 = TextControlLineColumnToCanvasCore(origin, doccoords2);
