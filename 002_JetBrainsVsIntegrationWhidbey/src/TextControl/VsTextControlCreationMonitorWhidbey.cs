@@ -183,9 +183,9 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl
       var vstextview = (IVsTextView) textview;
       IntPtr rawHandle = vstextview.GetWindowHandle();
       var wnd = (void*) rawHandle;
-      // A zero handle throws, because the attach needs a live window.
+      // A zero handle is skipped, because the attach needs a live window; the handle change fires again later.
       if (wnd == null)
-        throw new InvalidOperationException("The text view window handle is not available yet.");
+        return;
 
       WindowFrameEx.AttachToRootParentLive(frame, lifetime, wnd, hookman);
     }
