@@ -40,15 +40,15 @@ namespace JetBrains.BuildServer.MSBuildLoggers.Logging
         Status status = Status.NORMAL;
         switch (e.Importance)
         {
-          // High and Normal importance both map to ERROR; only Low maps to NORMAL.
+          // High, Normal and Low importance all map to NORMAL.
           case MessageImportance.High:
-            status = Status.ERROR;
+            status = Status.NORMAL;
             break;
           case MessageImportance.Low:
             status = Status.NORMAL;
             break;
           case MessageImportance.Normal:
-            status = Status.ERROR;
+            status = Status.NORMAL;
             break;
         }
 
