@@ -137,6 +137,8 @@ namespace JetBrains.ActionManagement
         {
           Microsoft.Win32.SystemEvents.UserPreferenceChanged -= OnUserPreferencesChanged;
           myActionGroup.ContentsChanged -= OnActionGroupChanged;
+          if (myOverflowActionGroup != null)
+            myOverflowActionGroup.ContentsChanged -= OnOverFlowActionGroupChanged;
           myActionGroup = null;
           myManager.DestroyActionBar(this);
         }
