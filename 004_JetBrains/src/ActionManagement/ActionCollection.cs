@@ -70,7 +70,13 @@ namespace JetBrains.ActionManagement
       }
       set
       {
+        var oldUa = myActions[i] as IUpdatableAction;
         myActions[i] = value;
+        if (oldUa != null)
+          myIdToActionMap.Remove(oldUa.Id);
+        var newUa = value as IUpdatableAction;
+        if (newUa != null)
+          myIdToActionMap[newUa.Id] = newUa;
       }
     }
 
