@@ -380,6 +380,8 @@ namespace JetBrains.ActionManagement
       // The new item takes the bar's font, renderer and colors, so it matches items created
       // earlier.
       IActionBarItem item = myManager.CreateItem(this, this, action);
+      if (item == null)
+        return null;
       ToolStripItem toolStrip = (ToolStripItem)item;
       toolStrip.Font = Font;
       ToolStripDropDownItem tsDdItem = item as ToolStripDropDownItem;

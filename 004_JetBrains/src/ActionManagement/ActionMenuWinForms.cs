@@ -238,6 +238,8 @@ namespace JetBrains.ActionManagement
     private IActionBarItem CreateItem(IActionBase action)
     {
       var item = myManager.CreateItem(this, this, action);
+      if (item == null)
+        return null;
       var toolStripItem = (ToolStripItem) item;
       toolStripItem.Font = Font;
       toolStripItem.ForeColor = ForeColor;
