@@ -225,6 +225,10 @@ namespace JetBrains.ActionManagement {
     /// </summary>
     public virtual void RemoveAction(string actionId) {
       var action = (IUpdatableAction) myActions[actionId];
+      if (action == null) {
+        Logger.LogMessage("Attempt to remove action which is not in the list of actions, id = {0}", actionId);
+        return;
+      }
       RemoveAction(action);
     }
 
