@@ -73,6 +73,7 @@ namespace JetBrains.ActionManagement
       presentation.myImage = myImage;
       presentation.myVisible = myVisible;
       presentation.Description = Description;
+      presentation.DisplayStyle = DisplayStyle;
       return presentation;
     }
 
