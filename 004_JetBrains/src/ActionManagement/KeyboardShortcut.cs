@@ -61,13 +61,13 @@ namespace JetBrains.ActionManagement
     private void UpdateModifiers()
     {
       if ((myModifiers & KeyboardModifiers.Alt) != 0)
-        myModifiers &= ~KeyboardModifiers.Alt;
+        myModifiers &= ~KeyboardModifiers.AltMask;
 
       if ((myModifiers & KeyboardModifiers.Control) != 0)
-        myModifiers &= ~KeyboardModifiers.Control;
+        myModifiers &= ~KeyboardModifiers.ControlsMask;
 
       if ((myModifiers & KeyboardModifiers.Shift) != 0)
-        myModifiers &= ~KeyboardModifiers.Shift;
+        myModifiers &= ~KeyboardModifiers.ShiftMask;
     }
 
     /// <summary>
