@@ -22,7 +22,7 @@ namespace JetBrains.ActionManagement
     static ShortcutUtil()
     {
       // Where one key or one name appears twice, the later pair overwrites the earlier one in the
-      // dictionaries below. Subtract maps to "-" rather than "Num -", and "\\" maps back to
+      // dictionaries below. "\\" maps back to
       // OemBackslash.
       ourWinFormAndVSKeyPairs = new[]
                                   {
@@ -38,7 +38,7 @@ namespace JetBrains.ActionManagement
                                     Pair.Of(Keys.Right, "Right Arrow"),
                                     Pair.Of(Keys.Add, "Num +"),
                                     Pair.Of(Keys.Subtract, "Num -"),
-                                    Pair.Of(Keys.Subtract, "-"),
+                                    Pair.Of(Keys.OemMinus, "-"),
                                     Pair.Of(Keys.Multiply, "Num *"),
                                     Pair.Of(Keys.Prior, "PgUp"),
                                     Pair.Of(Keys.Prior, "PgUp"),
