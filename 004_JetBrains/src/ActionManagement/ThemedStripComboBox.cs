@@ -224,9 +224,9 @@ namespace JetBrains.ActionManagement
 
         // The button starts 14 pixels from the right edge but is only 13 wide, leaving the last
         // pixel column for the outer border.
-        var btnRect = new Rectangle(e.ClipRectangle.X + e.ClipRectangle.Width - WidthDropDownButton, e.ClipRectangle.Y, 13, e.ClipRectangle.Height - 1);
+        var btnRect = new Rectangle(ClientRectangle.X + ClientRectangle.Width - WidthDropDownButton, ClientRectangle.Y, 13, ClientRectangle.Height - 1);
         e.Graphics.FillRectangle(buttonBrush, btnRect);
-        e.Graphics.DrawRectangle(borderPen, new Rectangle(e.ClipRectangle.X, e.ClipRectangle.Y, e.ClipRectangle.Width - 1, e.ClipRectangle.Height - 1));
+        e.Graphics.DrawRectangle(borderPen, new Rectangle(ClientRectangle.X, ClientRectangle.Y, ClientRectangle.Width - 1, ClientRectangle.Height - 1));
         if (dropDownPen.Color.A != 0)
           e.Graphics.DrawRectangle(dropDownPen, btnRect);
 
@@ -240,8 +240,8 @@ namespace JetBrains.ActionManagement
         const int glyphHeight = 3;
         // Centres the 6-pixel glyph in the 14-pixel button area: (14 + 6) / 2 = 10 pixels in from
         // the right edge.
-        int gx = e.ClipRectangle.X + e.ClipRectangle.Width - (WidthDropDownButton + glyphWidth) / 2;
-        int gy = e.ClipRectangle.Y + (e.ClipRectangle.Height - glyphHeight) / 2;
+        int gx = ClientRectangle.X + ClientRectangle.Width - (WidthDropDownButton + glyphWidth) / 2;
+        int gy = ClientRectangle.Y + (ClientRectangle.Height - glyphHeight) / 2;
         e.Graphics.TranslateTransform(gx, gy);
         e.Graphics.FillPolygon
           (
@@ -260,7 +260,7 @@ namespace JetBrains.ActionManagement
         e.Graphics.SmoothingMode = sm;
 
         //item
-        var rect = new Rectangle(e.ClipRectangle.X + 1, e.ClipRectangle.Y + 1, e.ClipRectangle.Width - 17, e.ClipRectangle.Height - 2);
+        var rect = new Rectangle(ClientRectangle.X + 1, ClientRectangle.Y + 1, ClientRectangle.Width - 17, ClientRectangle.Height - 2);
         // Width minus 17 keeps the selected-item text clear of the drop-down button.
         e.Graphics.SetClip(rect);
 

@@ -39,11 +39,10 @@ namespace JetBrains.CommonControls
 
     protected override void OnPaint(PaintEventArgs e)
     {
-      Rectangle clipBounds = e.ClipRectangle;
-      // The frame is built from the clip rectangle, not the client area. It is one pixel smaller
-      // because DrawRectangle adds a pixel.
+      // The frame is built from the client area, so a partial repaint does not move it. It is one
+      // pixel smaller because DrawRectangle adds a pixel.
       Rectangle rect = new Rectangle(
-        clipBounds.X, e.ClipRectangle.Y, e.ClipRectangle.Width - 1, e.ClipRectangle.Height - 1);
+        ClientRectangle.X, ClientRectangle.Y, ClientRectangle.Width - 1, ClientRectangle.Height - 1);
 
       if (myIsHot || myIsPressed)
       {
