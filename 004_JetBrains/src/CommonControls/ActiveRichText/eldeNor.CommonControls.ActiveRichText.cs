@@ -47,9 +47,9 @@ namespace JetBrains.CommonControls.ActiveRichText
     protected override void OnPaint(PaintEventArgs e)
     {
       base.OnPaint(e);
-      // Paints with Bounds, which is in parent coordinates; the text is drawn offset when the
-      // control is not at the parent origin.
-      myActiveText.Paint(new PaintEventArgs(e.Graphics, Bounds));
+      // Paints with ClientRectangle, which is in control coordinates, so the text stays within
+      // the client area wherever the control is placed.
+      myActiveText.Paint(new PaintEventArgs(e.Graphics, ClientRectangle));
     }
 
     protected override void OnClick(EventArgs e)
@@ -138,7 +138,7 @@ namespace JetBrains.CommonControls.ActiveRichText
     #region RepositoryItem Members
 
     /// <summary>
-    /// Only base settings are copied; IsGuarded and DefaultFont of the source are not carried over.
+    /// Base settings are copied, along with IsGuarded and DefaultFont of the source.
     /// </summary>
     public override void Assign(RepositoryItem item)
     {
@@ -149,6 +149,8 @@ namespace JetBrains.CommonControls.ActiveRichText
         base.Assign(item);
         if (frm == null)
           return;
+        IsGuarded = frm.IsGuarded;
+        DefaultFont = frm.DefaultFont;
       }
       finally
       {
