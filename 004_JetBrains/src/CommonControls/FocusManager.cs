@@ -143,8 +143,8 @@ namespace JetBrains.CommonControls
 
           // focus is removed from the window
         case WindowsMessages.WM_KILLFOCUS:
-          // Reports the previous handle, not the window losing focus from the message.
-          OnFocusChanged(myPrevFocus, false);
+          // Reports the tracked focused handle, which is the window losing focus.
+          OnFocusChanged(myCurrentFocus, false);
           // A nonzero wParam means focus is going to another window whose WM_SETFOCUS updates
           // tracking, so only a loss to no window clears it here.
           if (myFocusLockCount == 0 && wParam == IntPtr.Zero)
