@@ -83,12 +83,12 @@ namespace JetBrains.CommonControls
 
       var textSize = myPage.RichText.GetSize(g, renderparams);
 
-      // Icons sit in a row, so their widths add while only the tallest counts; yet the height adds
-      // the icon height to the text height. Text 40x13 with icons 16x16 and 8x12, padding 4 on
-      // each side and rightImageSize 10 gives 40+24+8+10 = 82 by 13+16+8 = 37.
+      // Icons sit in a row, so their widths add while only the tallest counts; the height takes
+      // the taller of the icons and the text. Text 40x13 with icons 16x16 and 8x12, padding 4 on
+      // each side and rightImageSize 10 gives 40+24+8+10 = 82 by 16+8 = 24.
       mySize = new Size(
         textSize.Width + imageWidth + padding.Horizontal + rightImageSize,
-        textSize.Height + imageHeight + padding.Vertical);
+        Math.Max(textSize.Height, imageHeight) + padding.Vertical);
       }
     }
   }
