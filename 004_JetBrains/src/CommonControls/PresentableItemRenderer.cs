@@ -295,9 +295,9 @@ namespace JetBrains.CommonControls
             // return first-line-only text
             int idx = rt.Text.IndexOf('\n');
             // An index of 0 cannot happen here because leading newlines were removed. The split
-            // happens one character before the newline.
+            // happens at the newline.
             if (idx > 0)
-                return rt.Split(idx - 1)[0];
+                return rt.Split(idx)[0];
             return rt;
         }
     }
