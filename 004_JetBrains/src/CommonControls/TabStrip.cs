@@ -286,7 +286,7 @@ namespace JetBrains.CommonControls
         {
           if ((object)p.Page == (object)page)
           {
-            if (!p.SizeReduced || myFirstPageIndex == myPages.Count - 1)
+            if (!p.SizeReduced || myFirstPageIndex == index)
               return;
             break;
           }
