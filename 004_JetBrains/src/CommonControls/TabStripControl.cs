@@ -78,7 +78,7 @@ namespace JetBrains.CommonControls
 
         // Only when no page content is shown does the new empty control have to replace what is
         // visible now.
-        if (myCurrentControl == null)
+        if (myCurrentControl == null || ActivePage == null || ActivePage.ContentControl == null)
           ActiveContentChanged(this, EventArgs.Empty);
       }
     }
