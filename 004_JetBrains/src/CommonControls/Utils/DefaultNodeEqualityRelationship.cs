@@ -25,8 +25,8 @@ namespace JetBrains.CommonControls.Utils
 
     public int GetHashCode(TreeListNode node)
     {
-      // A node whose Tag is null throws here, although Equals accepts two null Tags.
-      return node.Tag.GetHashCode();
+      // A node whose Tag is null hashes to zero, since Equals accepts two null Tags.
+      return node.Tag == null ? 0 : node.Tag.GetHashCode();
     }
   }
 }
