@@ -18,8 +18,8 @@ namespace JetBrains.CommonControls.Validation
     /// </summary>
     readonly ValidatorSeverity myDefaultSeverity;
     /// <summary>
-    /// Not null-checked; it is only dereferenced when the box is unchecked and the group id is
-    /// non-empty.
+    /// Used only when the group id is non-empty: IsValid reads it without a null check while the
+    /// box is unchecked, and Update skips the other group members when it is null.
     /// </summary>
     readonly FormValidators myFormValidators;
 
@@ -146,8 +146,19 @@ namespace JetBrains.CommonControls.Validation
     /// </summary>
     public override void Update()
     {
-      // The form's validators are not told to update here, so other members of the group refresh
-      // only when their own control changes.
+      // Other members of the group are refreshed too, since their validity depends on this control.
+      UpdateSeverity();
+      if (string.IsNullOrEmpty(GroupId) || myFormValidators == null) return;
+      foreach (var validator in myFormValidators.GetOrCreate(Control).Validators)
+      {
+        var checkedValidator = validator as CheckedValidator;
+        if (checkedValidator != null && checkedValidator != this && checkedValidator.GroupId == GroupId)
+          checkedValidator.UpdateSeverity();
+      }
+    }
+
+    void UpdateSeverity()
+    {
       Severity = IsValid() ? ValidatorSeverity.None : myDefaultSeverity;
     }
   }
