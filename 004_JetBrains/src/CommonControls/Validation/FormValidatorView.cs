@@ -106,6 +106,7 @@ namespace JetBrains.CommonControls.Validation
       if (myMapValidatorToView.ContainsLeft(args.Value) && myMapValidatorToView.TryGetRightByLeft(args.Value, out view))
         view.Dispose();
       myMapValidatorToView.RemoveLeft(args.Value);
+      args.Value.WindowlessControlChanged -= OnValidatorWindowlessControlChanged;
     }
 
     private void OnValidatorWindowlessControlChanged(object sender, PropertyChangedEventArgs<string, IWindowlessControl> args)
