@@ -225,7 +225,7 @@ namespace JetBrains.CommonControls
 
     public override Color MenuBorder
     {
-      get { return UseBaseColorTable ? base.MenuItemBorder : FromKnownColor(KnownColors.MenuBorder); }
+      get { return UseBaseColorTable ? base.MenuBorder : FromKnownColor(KnownColors.MenuBorder); }
     }
 
     public override Color MenuItemBorder
