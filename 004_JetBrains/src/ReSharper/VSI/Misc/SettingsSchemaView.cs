@@ -955,10 +955,10 @@ namespace JetBrains.ReSharper.VSI.Misc
       {
         get
         {
-          // IsIndexed is true only for the indexed entry root, so the cast to SettingsIndexedEntry
-          // applies only there. Every other entry node is read as a scalar entry, which suits the
-          // scalar entry but not the value or index nodes under an indexed entry.
-          if (IsIndexed)
+          // The entry's own type picks the text, so the root, value and index nodes of an indexed
+          // entry are all read as SettingsIndexedEntry; every other entry node is read as a scalar
+          // entry.
+          if (myEntry is SettingsIndexedEntry)
             return new RichText("Values of this mapping are physically stored as ")
               .Append(((SettingsIndexedEntry)myEntry).SettingsStorageIndexedValueType.ToString(), new TextStyle(FontStyle.Bold))
               .Append("s.", TextStyle.Default);
