@@ -254,7 +254,7 @@ namespace JetBrains.UI.AbstractTreeBuilder.DevExpressTree
     {
       if (Parent == null)
         return null;
-      var siblngs = ((DevExpressTreeNode)Parent).Nodes;
+      var siblngs = Parent is DevExpressHiddenRootNode ? DevExpressTreeControl.Nodes : ((DevExpressTreeNode)Parent).Nodes;
       int index = siblngs.IndexOf(this) + 1;
       return (DevExpressTreeNode)(siblngs.Count > index ? siblngs[index] : null);
     }
@@ -263,7 +263,7 @@ namespace JetBrains.UI.AbstractTreeBuilder.DevExpressTree
     {
       if (Parent == null)
         return null;
-      var siblngs = ((DevExpressTreeNode)Parent).Nodes;
+      var siblngs = Parent is DevExpressHiddenRootNode ? DevExpressTreeControl.Nodes : ((DevExpressTreeNode)Parent).Nodes;
       int index = siblngs.IndexOf(this) - 1;
       return (DevExpressTreeNode)(index >= 0 ? siblngs[index] : null);
     }
