@@ -123,11 +123,11 @@ namespace JetBrains.UI.ActiveText
         {
           TreeList tree = node.TreeList;
           var viewInfo = tree.ViewInfo;
-          TreeListColumn firstCol = tree.Columns[0];
-          ColumnInfo colInfo = viewInfo.ColumnsInfo[firstCol];
+          TreeListColumn column = ht.CellInfo.Column;
+          ColumnInfo colInfo = viewInfo.ColumnsInfo[column];
           RowInfo rowInfo = viewInfo.RowsInfo[node];
           CellInfo cell;
-          // With no cached cells a cell is built from the first column's info just to get an
+          // With no cached cells a cell is built from the active-text column's info just to get an
           // editor view info.
           if (rowInfo.Cells.Count == 0)
           {
