@@ -385,8 +385,8 @@ namespace JetBrains.Application.ExceptionReport
     }
 
     /// <summary>
-    /// Client for the duplicate-matching service. The synchronous methods invoke by remote name,
-    /// and the Begin methods by the local method name, which carries the XmlRpcMethod mapping.
+    /// Client for the duplicate-matching service. The synchronous and the Begin methods invoke by the
+    /// local method name, which carries the XmlRpcMethod mapping.
     /// </summary>
     [XmlRpcUrl("http://www.errors.example/websupport/error/report?sender=i")]
     public class ErrorReportService : XmlRpcClientProtocol
@@ -394,7 +394,7 @@ namespace JetBrains.Application.ExceptionReport
       [XmlRpcMethod("error.checkException")]
       public ExceptionStruct CheckException(string md5Hash)
       {
-        return (ExceptionStruct)Invoke("checkException", new object[] { md5Hash });
+        return (ExceptionStruct)Invoke("CheckException", new object[] { md5Hash });
       }
 
       public XmlRpcAsyncResult BeginCheckException(string md5Hash,
@@ -411,7 +411,7 @@ namespace JetBrains.Application.ExceptionReport
       [XmlRpcMethod("error.authorize")]
       public string Authorize(string method, string loginName)
       {
-        return (string)Invoke("authorize", new object[2] { method, loginName });
+        return (string)Invoke("Authorize", new object[2] { method, loginName });
       }
 
       public XmlRpcAsyncResult BeginAuthorize(string method, string loginName, AsyncCallback callback, object asyncState)
@@ -427,7 +427,7 @@ namespace JetBrains.Application.ExceptionReport
       [XmlRpcMethod("error.postError")]
       public void PostError(ErrorStruct errStruct, ExceptionStruct excStruct, bool comment)
       {
-        Invoke("postError", new object[3] { errStruct, excStruct, comment });
+        Invoke("PostError", new object[3] { errStruct, excStruct, comment });
       }
 
       public XmlRpcAsyncResult BeginPostError(ErrorStruct errStruct,
@@ -451,7 +451,7 @@ namespace JetBrains.Application.ExceptionReport
       [XmlRpcMethod("jira1.login")]
       public string Login(string userName, string password)
       {
-        return (string)Invoke("login", new object[] { new { userName, password } });
+        return (string)Invoke("Login", new object[] { new { userName, password } });
       }
       public XmlRpcAsyncResult BeginLogin(string userName, string password, AsyncCallback asyncCallback, object asyncState)
       {
@@ -465,7 +465,7 @@ namespace JetBrains.Application.ExceptionReport
       [XmlRpcMethod("jira1.getIssueTypes")]
       public XmlRpcStruct[] GetIssueTypes(string token)
       {
-        return (XmlRpcStruct[])Invoke("getIssueTypes", new object[] { new { token } });
+        return (XmlRpcStruct[])Invoke("GetIssueTypes", new object[] { new { token } });
       }
       public XmlRpcAsyncResult BeginGetIssueTypes(string token, AsyncCallback asyncCallback, object asyncState)
       {
@@ -479,7 +479,7 @@ namespace JetBrains.Application.ExceptionReport
       [XmlRpcMethod("jira1.getComponents")]
       public XmlRpcStruct[] GetComponents(string token, string projectKey)
       {
-        return (XmlRpcStruct[])Invoke("getComponents", new object[] { new { token, projectKey } });
+        return (XmlRpcStruct[])Invoke("GetComponents", new object[] { new { token, projectKey } });
       }
       public XmlRpcAsyncResult BeginGetComponents(string token, string projectKey, AsyncCallback asyncCallback, object asyncState)
       {
@@ -493,7 +493,7 @@ namespace JetBrains.Application.ExceptionReport
       [XmlRpcMethod("jira1.getPriorities")]
       public XmlRpcStruct[] GetPriorities(string token)
       {
-        return (XmlRpcStruct[])Invoke("getPriorities", new object[] { new { token } });
+        return (XmlRpcStruct[])Invoke("GetPriorities", new object[] { new { token } });
       }
       public XmlRpcAsyncResult BeginGetPriorities(string token, AsyncCallback asyncCallback, object asyncState)
       {
@@ -507,7 +507,7 @@ namespace JetBrains.Application.ExceptionReport
       [XmlRpcMethod("jira1.createIssue")]
       public XmlRpcStruct CreateIssue(string token, XmlRpcStruct rIssueStruct)
       {
-        return (XmlRpcStruct)Invoke("createIssue", new object[] { new { token, rIssueStruct } });
+        return (XmlRpcStruct)Invoke("CreateIssue", new object[] { new { token, rIssueStruct } });
       }
       public XmlRpcAsyncResult BeginCreateIssue(string token, XmlRpcStruct rIssueStruct, AsyncCallback asyncCallback, object asyncState)
       {
@@ -521,7 +521,7 @@ namespace JetBrains.Application.ExceptionReport
       [XmlRpcMethod("jira1.getIssue")]
       public XmlRpcStruct GetIssue(string token, string issueKey)
       {
-        return (XmlRpcStruct)Invoke("getIssue", new object[] { new { token, issueKey } });
+        return (XmlRpcStruct)Invoke("GetIssue", new object[] { new { token, issueKey } });
       }
       public XmlRpcAsyncResult BeginGetIssue(string token, string issueKey, AsyncCallback asyncCallback, object asyncState)
       {
@@ -539,7 +539,7 @@ namespace JetBrains.Application.ExceptionReport
       [XmlRpcMethod("omeajira1.addIssueComment")]
       public void AddIssueComment(string userName, string password, string issueKey, string comment)
       {
-        Invoke("addIssueComment", new object[] { new { userName, password, issueKey, comment } });
+        Invoke("AddIssueComment", new object[] { new { userName, password, issueKey, comment } });
       }
       public XmlRpcAsyncResult BeginAddIssueComment(string userName, string password, string issueKey, string comment, AsyncCallback asyncCallback, object asyncState)
       {

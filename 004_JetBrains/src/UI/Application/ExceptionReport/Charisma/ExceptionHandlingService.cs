@@ -10,13 +10,13 @@ namespace JetBrains.UI.Application.ExceptionReport.Charisma
   public class ExceptionHandlingService : XmlRpcClientProtocol
   {
     /// <summary>
-    /// Sync calls invoke the lower-case name while the Begin variants use the .NET method name; the
+    /// Sync calls and the Begin variants both use the .NET method name; the
     /// library looks up the method and its XmlRpcMethod name from the name given.
     /// </summary>
     [XmlRpcMethod("EAService.handleException")]
     public string HandleException(string input)
     {
-      return (string) Invoke("handleException", new object[] {input});
+      return (string) Invoke("HandleException", new object[] {input});
     }
 
     /// <summary>
@@ -36,7 +36,7 @@ namespace JetBrains.UI.Application.ExceptionReport.Charisma
     [XmlRpcMethod("EAService.getRegisterUri")]
     public string GetRegisterUri(string product)
     {
-      return (string) Invoke("getRegisterUri", new object[] {product});
+      return (string) Invoke("GetRegisterUri", new object[] {product});
     }
 
     public XmlRpcAsyncResult BeginGetRegisterUri(string product, AsyncCallback callback, object asyncState)
@@ -52,7 +52,7 @@ namespace JetBrains.UI.Application.ExceptionReport.Charisma
     [XmlRpcMethod("EAService.verifyCredentials")]
     public string VerifyCredentials(string userName, string password)
     {
-      return (string) Invoke("verifyCredentials", new object[] {userName, password});
+      return (string) Invoke("VerifyCredentials", new object[] {userName, password});
     }
 
     public XmlRpcAsyncResult BeginVerifyCredentials(string userName, string password, AsyncCallback callback, object asyncState)
