@@ -90,9 +90,15 @@ namespace JetBrains.UI.Application.ExceptionReport
           }
           else if (args.IsRemoving)
           {
-            // Removal does not pass the cookie, so the batchingWarning handler would cancel it;
-            // the item's change-signal subscription is also kept in signals.
-            if (result.Contains(value)) result.Remove(value);
+            // Removal passes the cookie, so the batchingWarning handler lets it through;
+            // the item's change-signal subscription is disposed and dropped from signals.
+            if (result.Contains(value)) result.Remove(value, cookie);
+            IDisposable subscription;
+            if (signals.TryGetValue(value, out subscription))
+            {
+              subscription.Dispose();
+              signals.Remove(value);
+            }
           }
         };
 
