@@ -455,22 +455,8 @@ namespace JetBrains.UI.Application.ExceptionReport
           (lt, data) =>
             {
               ListViewItem item = null;
-              // When called off the UI thread the row is added later by BeginInvoke, so item is
-              // still null at the check below. Rows added that way never subscribe to Changed and
-              // are not refreshed on later status changes.
-              if (InvokeRequired)
-              {
-                threading.Dispatcher.BeginInvoke("AddNode", () => item = AddItem(data));
-              }
-              else
-              {
-                item = AddItem(data);
-              }
-
-              if (item == null) return;
-            
               var dataCopy = data;
-              data.Changed.Advise(lt, () =>
+              Action adviseChanged = () => data.Changed.Advise(lt, () =>
                                         {
                                           Action updateNodePresentation = () => UpdateItemPresentation(dataCopy, item);
                                           if (InvokeRequired)
@@ -482,6 +468,21 @@ namespace JetBrains.UI.Application.ExceptionReport
                                             updateNodePresentation();
                                           }
                                         });
+              // When called off the UI thread the row is added later by BeginInvoke, and that
+              // deferred call subscribes to Changed itself once the row exists.
+              if (InvokeRequired)
+              {
+                threading.Dispatcher.BeginInvoke("AddNode", () =>
+                  {
+                    item = AddItem(data);
+                    if (item != null) adviseChanged();
+                  });
+                return;
+              }
+
+              item = AddItem(data);
+              if (item == null) return;
+              adviseChanged();
             });
         exceptions.AddRemove.Advise(lifetime, args =>
                                                 {
