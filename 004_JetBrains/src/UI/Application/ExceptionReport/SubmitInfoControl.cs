@@ -81,11 +81,27 @@ namespace JetBrains.UI.Application.ExceptionReport
           Bitmap errorBitmap = new Icon(
             SystemIcons.Error, iconBox.Size.Width, iconBox.Size.Height).ToBitmap().With(
             bmp => lf.AddDispose(bmp));
+          Label extraLabel = null;
+          TableLayoutPanel extraPanel = null;
           Action<PropertyChangedEventArgs<IEnumerable<ExceptionData>>> onChanged =
             (PropertyChangedEventArgs<IEnumerable<ExceptionData>> args) =>
               {
                 // The old links are removed first, so each change rebuilds the list from scratch.
                 actionsPanel.Controls.Clear();
+                if (extraLabel != null)
+                {
+                  panel.Controls.Remove(extraLabel);
+                  extraLabel.Dispose();
+                  extraLabel = null;
+                }
+                if (extraPanel != null)
+                {
+                  panel.Controls.Remove(extraPanel);
+                  extraPanel.Dispose();
+                  extraPanel = null;
+                }
+                while (panel.RowStyles.Count > 2)
+                  panel.RowStyles.RemoveAt(2);
                 if (args.New == null)
                 {
                   label.Text = "";
@@ -137,8 +153,8 @@ namespace JetBrains.UI.Application.ExceptionReport
                   if (createdIssues.Length > 0 && commentedIssues.Length > 0)
                   {
                     label.Text = string.Format("Submitted {0} issue{1}", createdIssues.Length, cs);
-                    // These two rows are added on every such change and never removed, so the row
-                    // count grows over repeated updates.
+                    // These two rows are added on every such change and removed at the start of the
+                    // next one.
                     panel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
                     panel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
                     Label label2 = new Label
@@ -148,6 +164,7 @@ namespace JetBrains.UI.Application.ExceptionReport
                                       Dock = DockStyle.Fill,
                                     };
                     panel.Controls.Add(label2, 1, 2);
+                    extraLabel = label2;
                     label2.Text = string.Format("Commented {0} issue{1}", commentedIssues.Length, cms);
                     TableLayoutPanel panel2 = new TableLayoutPanel()
                                                 {
@@ -157,6 +174,7 @@ namespace JetBrains.UI.Application.ExceptionReport
                                                 };
                     panel2.ColumnStyles.Add(new ColumnStyle {SizeType = SizeType.AutoSize});
                     panel.Controls.Add(panel2, 1, 3);
+                    extraPanel = panel2;
                     foreach (var action in createdIssues)
                       panelMapping.Add(action, actionsPanel);
                     foreach (var action in commentedIssues)
