@@ -284,6 +284,8 @@ namespace JetBrains.UI.Application.ExceptionReport
         {
           if (!this.SubmitAutomatically.Value)
             return;
+          if (myExceptionManager == null || myStatusBarIndicator == null)
+            return;
           if (myExceptionManager.PendingCountProperty == 0)
                 return;
           if (ExceptionBrowserForm.Instance != null)
@@ -442,6 +444,7 @@ namespace JetBrains.UI.Application.ExceptionReport
       // Marks every exception as in progress before the worker starts, so a second pass of the
       // automatic check or the browser sees none of them as pending and cannot send the same
       // exception twice.
+      var mutedExceptions = exceptions.Where(e => e.StatusProperty.Value == ExceptionDataStatus.Muted).ToArray();
       exceptions.ForEach(e => e.StatusProperty.Value = ExceptionDataStatus.SubmissionInProgress);
 
       ThreadManager.Instance.ExecuteTask(() =>
@@ -461,7 +464,7 @@ namespace JetBrains.UI.Application.ExceptionReport
                                                // pending states, so the automatic check will not
                                                // retry it.
                                                if (exceptionData.ServerActionProperty.Value != null && exceptionData.ServerActionProperty.Value.Status == ExceptionSubmissionStatus.Success)
-                                                 exceptionData.StatusProperty.Value = exceptionData.StatusProperty.Value == ExceptionDataStatus.Muted ? ExceptionDataStatus.SubmittedMuted : ExceptionDataStatus.Submited;
+                                                 exceptionData.StatusProperty.Value = mutedExceptions.Contains(exceptionData) ? ExceptionDataStatus.SubmittedMuted : ExceptionDataStatus.Submited;
                                              }
 
                                              progressIndicator.Stop();
