@@ -42,13 +42,19 @@ namespace JetBrains.UI.Application.ExceptionReport
 
     public DialogResult ShowDialog(IWin32Window owner)
     {
-      // The thread starts before the modal loop begins. As a background thread it does not keep
+      // The thread starts once the dialog has been shown. As a background thread it does not keep
       // the process alive.
       myThread = new Thread(() => JetBrains.Util.Logger.Catch(Submit)) { IsBackground = true, Name = "SubmitterProgressWindow.Submit" };
-      myThread.Start();
+      Shown += OnShownStartSubmit;
 
 
       return base.ShowDialog(owner);
+    }
+
+    private void OnShownStartSubmit(object sender, EventArgs e)
+    {
+      Shown -= OnShownStartSubmit;
+      myThread.Start();
     }
 
     private void Submit()
