@@ -74,8 +74,9 @@ namespace JetBrains.UI.Application.ExceptionReport
       UpdateControls();
       HideStatus();
 
-      // A 1000 ms debounce interval. Elapsed runs on a thread-pool thread, not on the UI thread.
+      // A 1000 ms debounce interval. Elapsed is marshalled to the UI thread through the form.
       myVerifyCredentialsTimer = new Timer(1000);
+      myVerifyCredentialsTimer.SynchronizingObject = this;
       myVerifyCredentialsTimer.Elapsed += (sender, args) => OnCredentialsVerificationTimerElapsed();
     }
 
@@ -114,9 +115,11 @@ namespace JetBrains.UI.Application.ExceptionReport
 
       // The blocking tracker call runs off the UI thread. The component posts its results back to
       // the form.
+      var userName = myUserNameTextBox.Text;
+      var password = myPasswordTextBox.Text;
       ThreadManager.Instance.ExecuteTask(() =>
       {
-        var component = new CredentialsVerificationComponent(myUserNameTextBox.Text, myPasswordTextBox.Text, this, myIssueTracker, null);
+        var component = new CredentialsVerificationComponent(userName, password, this, myIssueTracker, null);
         component.Verify();
       }, System.Threading.ApartmentState.Unknown);
     }
@@ -226,8 +229,11 @@ namespace JetBrains.UI.Application.ExceptionReport
         myForm = form;
         myTracker = tracker;
         myProxy = proxy;
-        IsCanceled = false;
-        Components.Add(this);
+        lock (form.mySync)
+        {
+          IsCanceled = false;
+          Components.Add(this);
+        }
       }
 
       public bool IsCanceled { private get; set; }
