@@ -187,8 +187,9 @@ namespace JetBrains.UI.Application.License
           
           myControlPanel.Controls.Add(myInnerControl);
 
-          // Accept and Cancel buttons are taken from the new control's tree. They are cleared only
-          // when the control becomes null.
+          // Accept and Cancel buttons are cleared and then taken from the new control's tree.
+          AcceptButton = null;
+          CancelButton = null;
           SetOkCancelButtons(myInnerControl);
           this.Text = myInnerControl.Text;
 
