@@ -50,8 +50,10 @@ namespace JetBrains.UI.Application.Progress
 
     public void Dispose()
     {
-      // Terminating detaches the removal handler, so threads still registered no longer get a
-      // shutdown request from the shop.
+      // Threads still registered are asked to shut down here, since terminating detaches the
+      // removal handler.
+      foreach (var thread in myThreads)
+        thread.BeginInvokeShutdown();
       Disposables.Terminate();
     }
   }
