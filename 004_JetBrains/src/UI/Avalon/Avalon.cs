@@ -250,7 +250,7 @@ public class Setting : DependencyObject
   }
 
   /// <summary>
-  /// The stored value is pushed into the element before the binding is made. The binding then
+  /// For writable properties, the stored value is pushed into the element before the binding is made. The binding then
   /// reports that value back, and OnValueChanged writes it to the table, so this needs a converter,
   /// an Id and a table. Read-only properties bind one way, because the element can only supply
   /// values and never accept them.
@@ -259,7 +259,8 @@ public class Setting : DependencyObject
   {
     myInstance = instance;
     var curValue = Converter.FromString(instance.SettingsTable.GetString(Id));
-    dependencyObject.SetValue(Property, curValue);
+    if (!Property.ReadOnly)
+      dependencyObject.SetValue(Property, curValue);
     BindingOperations.SetBinding(
         this, ValueProperty,
         new Binding
