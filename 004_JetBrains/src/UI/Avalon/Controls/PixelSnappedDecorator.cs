@@ -40,10 +40,12 @@ namespace JetBrains.UI.Avalon.Controls
         return false;
 
       Point p = source.RootVisual.TransformToVisual(child).Transform(new Point());
-      // An offset of exactly zero usually means layout has not yet run, so snapping is tried again
-      // after the next layout pass.
-      if (p == new Point(0, 0))
+      // An offset of exactly zero usually means layout has not yet run, so snapping is tried once
+      // more after the next layout pass.
+      bool atOrigin = p == new Point(0, 0);
+      if (atOrigin && !myZeroOffsetRetried)
         LayoutUpdated += OnLayoutUpdated;
+      myZeroOffsetRetried = atOrigin;
 
       double dx = p.X - Math.Round(p.X);
       double y = p.Y - Math.Round(p.Y);
@@ -76,5 +78,6 @@ namespace JetBrains.UI.Avalon.Controls
 
     private double myOffsetX;
     private double myOffsetY;
+    private bool myZeroOffsetRetried;
   }
 }
