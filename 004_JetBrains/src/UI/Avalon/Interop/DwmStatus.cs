@@ -73,7 +73,7 @@ namespace JetBrains.UI.Avalon.Interop
             {
               Caption = "DWM Status Monitor Message-Only Window",
               Style = unchecked((int)0x80000000L),
-              Parent = new IntPtr(-3),
+              Parent = IntPtr.Zero,
               ExStyle = 0x00000080
             });
           },
