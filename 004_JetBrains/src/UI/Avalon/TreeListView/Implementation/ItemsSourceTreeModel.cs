@@ -137,7 +137,7 @@ namespace JetBrains.UI.Avalon.TreeListView.Implementation
 
     /// <summary>
     /// Every action is reported as a single item at its starting index; batch changes of several
-    /// items are reported with a count of 1. Move has no case and throws.
+    /// items are reported with a count of 1. Move is reported as a remove followed by an insert.
     /// </summary>
     private void Dispatch(object owner, NotifyCollectionChangedEventArgs args)
     {
@@ -154,6 +154,10 @@ namespace JetBrains.UI.Avalon.TreeListView.Implementation
           break;
         case NotifyCollectionChangedAction.Reset:
           OnNotifyReset(owner, ResetType.ResetChildren);
+          break;
+        case NotifyCollectionChangedAction.Move:
+          OnNotifyRemove(owner, args.OldStartingIndex, 1);
+          OnNotifyInsert(owner, args.NewStartingIndex, 1);
           break;
         default:
           throw new ArgumentOutOfRangeException();
