@@ -723,8 +723,8 @@ namespace JetBrains.UI.Avalon.TreeListView.Implementation.VirtualData
 
     private ICollection<NodeState> NodesByModel(object owner)
     {
-      // A null owner stands for root-level changes, which are keyed by myRoot.
-      object modelOwner = owner ?? myRoot;
+      // A null owner stands for root-level changes, which are keyed by the root's source object.
+      object modelOwner = owner ?? myRoot.SourceObject;
       return myModelToNodeMap[modelOwner];
     }
 
