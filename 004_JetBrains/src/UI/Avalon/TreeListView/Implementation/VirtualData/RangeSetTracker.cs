@@ -25,10 +25,13 @@ namespace JetBrains.UI.Avalon.TreeListView.Implementation.VirtualData
         return;
       }
 
-      // index1 is the first range that ends after range starts; index2 is the first range that
-      // starts after range ends.
+      // index1 is the first range that ends after range starts; index2 is the last range that
+      // starts at or before range ends.
       int index1 = BinarySearch(range, RelativeToStart);
-      int index2 = BinarySearch(range, RelativeToEnd);
+      bool found2;
+      int index2 = BinarySearch(range, RelativeToEnd, out found2);
+      if (!found2)
+        --index2;
 
       // Limits index2 to the last stored range, so the range that ends the overlap can be read.
       index2 = Math.Min(index2, myRanges.Count - 1);
@@ -91,7 +94,7 @@ namespace JetBrains.UI.Avalon.TreeListView.Implementation.VirtualData
           Split(myRanges[index1], range, result);
       }
 
-      index2 = Math.Min(index2, myRanges.Count - 1);
+      index2 = Math.Min(index2 - 1, myRanges.Count - 1);
 
       bool state2 = index2 > index1 && myRanges[index2].StrictIntersects(range);
       if (state2)
