@@ -801,9 +801,8 @@ namespace JetBrains.UI.Avalon.TreeListView
     {
       using (ReadBracketsOrDefault())
       {
-        // The header is shown only when there are at least two columns. IsHeaderVisible itself
-        // does not enter into this value.
-        IsHeaderVisibleCalculated = Columns.Count > 1;
+        // The header is shown only when IsHeaderVisible is true and there are at least two columns.
+        IsHeaderVisibleCalculated = IsHeaderVisible && Columns.Count > 1;
       }
     }
 
