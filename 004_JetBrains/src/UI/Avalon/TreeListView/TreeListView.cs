@@ -88,8 +88,8 @@ namespace JetBrains.UI.Avalon.TreeListView
 
     protected override string GetNameCore()
     {
-      // Throws when the source object is null.
-      return myNodeState.SourceObject.ToString();
+      // An empty name is reported when the source object is null.
+      return myNodeState.SourceObject != null ? myNodeState.SourceObject.ToString() : string.Empty;
     }
 
     /// <summary>
