@@ -54,8 +54,8 @@ namespace JetBrains.UI
     {
       try
       {
-        // Stored as plain text format only.
-        System.Windows.Forms.Clipboard.SetText(text, TextDataFormat.Text);
+        // Stored as Unicode text format only.
+        System.Windows.Forms.Clipboard.SetText(text, TextDataFormat.UnicodeText);
       }
       catch (Exception e)
       {
