@@ -238,6 +238,11 @@ namespace JetBrains.UI.Controls.Misc
         return;
         }
 
+      if (e.OriginalSource == this)
+        {
+        return;
+        }
+
       OnKeyDown(e);
       }
 
