@@ -133,6 +133,8 @@ namespace JetBrains.UI.Controls.Misc
       // Both properties are registered for any dependency object, but only a TextBlock can be
       // highlighted.
       TextBlock textBlock = dependencyObject as TextBlock;
+      if (textBlock == null)
+        return;
 
       Rehighlight(textBlock);
     }
