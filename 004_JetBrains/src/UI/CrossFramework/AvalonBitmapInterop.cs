@@ -76,8 +76,8 @@ namespace JetBrains.UI.CrossFramework
                 fixed (byte* pBits = &pixels[0])
                 #endregion
                 {
-                    // CreateDIBitmap copies the initial bits from pBits. The image read back later
-                    // is still taken from pixels, not from the device bitmap.
+                    // CreateDIBitmap copies the initial bits from pBits. After drawing, the device
+                    // bitmap is read back into pixels.
                     void* hbmpBack = Gdi32Dll.CreateDIBitmap(hdcBack, &bminfo.bmiHeader, WinDef.CBM_INIT, pBits, &bminfo, 0);
                     lt.AddAction(() => Gdi32Dll.DeleteObject(hbmpBack));
                     const bool NeedsToCheckGetLastError = true;
@@ -105,6 +105,10 @@ namespace JetBrains.UI.CrossFramework
                         Gdi32Dll.GdiFlush();
                         #endregion
                     }
+
+                    // The bitmap must not be selected into a DC while its bits are read.
+                    Gdi32Dll.SelectObject(hdcBack, hbmpBackOld);
+                    GetDIBits((IntPtr)hdcBack, (IntPtr)hbmpBack, 0, (uint)cy, (IntPtr)pBits, (IntPtr)(&bminfo), 0);
 
                     #region Sniff data from memory into a writable bitmap
                     // The alpha argument is ignored on this path, and the format is always Bgr32.
@@ -310,6 +314,9 @@ namespace JetBrains.UI.CrossFramework
             image.Freeze();
             return image;
         }
+
+        [DllImport("gdi32.dll")]
+        private static extern int GetDIBits(IntPtr hdc, IntPtr hbmp, uint uStartScan, uint cScanLines, IntPtr lpvBits, IntPtr lpbi, uint uUsage);
 
         public enum AlphaChannel
         {
