@@ -34,16 +34,16 @@ namespace JetBrains.UI.CrossFramework
     {
       // float.MaxValue marks an unbounded length and maps to infinity; the helpers below map
       // infinity back to int.MaxValue.
-      var width = value.Width == float.MaxValue ? double.PositiveInfinity : value.Width;
-      var height = value.Height == float.MaxValue ? double.PositiveInfinity : value.Height;
+      var width = value.Width == float.MaxValue ? double.PositiveInfinity : (double) value.Width/resolution.DpiX*DpiResolution.DeviceIndependent96DpiValue;
+      var height = value.Height == float.MaxValue ? double.PositiveInfinity : (double) value.Height/resolution.DpiY*DpiResolution.DeviceIndependent96DpiValue;
       return new Size(width, height);
     }
 
     [Pure]
     public static Size ToAvalonSize(this Micro.Size value, DpiResolution resolution)
     {
-      var width = value.Width == int.MaxValue ? double.PositiveInfinity : value.Width;
-      var height = value.Height == int.MaxValue ? double.PositiveInfinity : value.Height;
+      var width = value.Width == int.MaxValue ? double.PositiveInfinity : (double) value.Width/resolution.DpiX*DpiResolution.DeviceIndependent96DpiValue;
+      var height = value.Height == int.MaxValue ? double.PositiveInfinity : (double) value.Height/resolution.DpiY*DpiResolution.DeviceIndependent96DpiValue;
       return new Size(width, height);
     }
 
