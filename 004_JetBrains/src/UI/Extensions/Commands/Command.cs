@@ -9,13 +9,17 @@ namespace JetBrains.UI.Extensions.Commands
 
     void ICommand.Execute(object parameter)
     {
-      // Casting a null parameter fails when T is a non-nullable value type, and a parameter of
+      // A null parameter is ignored when T is a non-nullable value type, and a parameter of
       // another type throws InvalidCastException.
+      if (parameter == null && default(T) != null)
+        return;
       Execute((T) parameter);
     }
 
     bool ICommand.CanExecute(object parameter)
     {
+      if (parameter == null && default(T) != null)
+        return false;
       return CanExecute((T) parameter);
     }
   }

@@ -77,13 +77,18 @@ namespace JetBrains.UI.Extensions.Commands
 
     void ICommand.Execute(object parameter)
     {
+      // A null parameter is ignored when T is a non-nullable value type.
+      if (parameter == null && default(T) != null)
+        return;
       myThis.Execute((T) parameter);
     }
 
     bool ICommand.CanExecute(object parameter)
     {
       // The parameter is cast even though it is never used, so a mismatched type throws
-      // InvalidCastException.
+      // InvalidCastException; a null one for a non-nullable value type gives false.
+      if (parameter == null && default(T) != null)
+        return false;
       return myThis.CanExecute((T) parameter);
     }
 
