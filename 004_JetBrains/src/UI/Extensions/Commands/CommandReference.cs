@@ -81,15 +81,14 @@ namespace JetBrains.UI.Extensions.Commands
     #region ICommand Members
 
     /// <summary>
-    /// Forwarding from the inner command is hooked up only when a handler is already attached to
-    /// this reference. If Command is set before anyone subscribes, later subscribers get no
-    /// forwarded notifications.
+    /// Forwarding from the inner command is hooked up whenever Command changes, so handlers
+    /// attached to this reference later still get forwarded notifications.
     /// </summary>
     private static void OnCommandChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
       var commandReference = d as CommandReference;
 
-      if (commandReference != null && commandReference.CanExecuteChanged != null)
+      if (commandReference != null)
       {
         var oldCommand = e.OldValue as ICommand;
 
