@@ -24,7 +24,7 @@ namespace JetBrains.UI.Icons.Animation
     public readonly IconId StaticIcon;
 
     /// <summary>
-    /// One full turn per second, repeated forever; frozen so it can be shared across elements.
+    /// One full turn per second, repeated forever; left unfrozen, as WPF cannot freeze an animated transform.
     /// </summary>
     public static readonly Transform AnimatedRenderTransform
       = new RotateTransform()
@@ -37,8 +37,7 @@ namespace JetBrains.UI.Icons.Animation
                   {
                     RepeatBehavior = RepeatBehavior.Forever,
                   });
-            })
-        .Freezed();
+            });
 
     public RotatedIconId([NotNull] IconId iconidStatic)
     {
@@ -146,8 +145,8 @@ namespace JetBrains.UI.Icons.Animation
 
           var dpiResolution = resolution.ToDpi();
 
-          // Pixel size of the icon at the target resolution, used both as layout size and bitmap
-          // size.
+          // Pixel size of the icon at the target resolution, used as the bitmap size and converted
+          // to device-independent units for layout.
           var sizeWf = (SIZE)theIconImageSource.GetSize().ToWinFormsSizeRounded(dpiResolution);
 
           var rotTransform = new RotateTransform();
@@ -159,7 +158,7 @@ namespace JetBrains.UI.Icons.Animation
               RenderTransform = rotTransform,
             };
 
-          Size desiredSizeDip = new Size((double)sizeWf.cx, (double)sizeWf.cy);
+          Size desiredSizeDip = new Size(sizeWf.cx * 96.0 / dpiResolution.DpiX, sizeWf.cy * 96.0 / dpiResolution.DpiY);
 
           theImage.Measure(desiredSizeDip);
           // Measure and Arrange must run before rendering, since the Image is never placed in a
