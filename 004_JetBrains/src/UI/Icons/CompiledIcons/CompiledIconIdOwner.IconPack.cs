@@ -335,9 +335,9 @@ namespace JetBrains.UI.Icons.CompiledIcons
                     // The stream is rewound so the decoder reads from the start and not from the
                     // end of the written data.
                     decodestream.Rewind();
-                    // The frame is frozen so it can be shared across threads, which makes it
-                    // usable after the stream is disposed.
-                    return BitmapFrame.Create(decodestream).Freezed();
+                    // The frame is decoded at once, so it stays usable after the stream is
+                    // disposed, and frozen so it can be shared across threads.
+                    return BitmapFrame.Create(decodestream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Freezed();
                 }
             }
         }
