@@ -162,10 +162,10 @@ namespace JetBrains.UI.Icons.EffectsOnIcons
       var gd = drawing as GeometryDrawing;
       if (gd != null)
       {
-        var fSuccess = ApplyEffectMonochrome_Brush(gd.Brush, colorMonochrome);
+        var fSuccess = gd.Brush == null || ApplyEffectMonochrome_Brush(gd.Brush, colorMonochrome);
 
         // A drawing without a pen is judged on its fill brush alone.
-        if (gd.Pen != null)
+        if (gd.Pen != null && gd.Pen.Brush != null)
           fSuccess &= ApplyEffectMonochrome_Brush(gd.Pen.Brush, colorMonochrome);
 
         return fSuccess;
