@@ -58,7 +58,7 @@ namespace JetBrains.UI
         var source = PlatformObsoleteStatics.Instance.GetComponent<UserInjectedSettingsLayers>();
         var layers = context.GetData(DataConstants.SelectedUserFriendlySettingsLayers);
 
-        if (!context.CheckAllNotNull(DataConstants.InjectedLayersHost_ExcludeHostItself))
+        if (!context.CheckAllNotNull(DataConstants.InjectedLayersHost_ExcludeHostItself) || layers == null)
           return false;
 
         // If any single layer cannot move down, the whole action is disabled rather than moving
@@ -158,7 +158,7 @@ namespace JetBrains.UI
         var source = PlatformObsoleteStatics.Instance.GetComponent<UserInjectedSettingsLayers>();
         var layers = context.GetData(DataConstants.SelectedUserFriendlySettingsLayers);
 
-        if (!context.CheckAllNotNull(DataConstants.InjectedLayersHost_ExcludeHostItself))
+        if (!context.CheckAllNotNull(DataConstants.InjectedLayersHost_ExcludeHostItself) || layers == null)
           return false;
 
         foreach (var layer in layers)
