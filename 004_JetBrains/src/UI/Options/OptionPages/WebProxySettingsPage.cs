@@ -323,7 +323,7 @@ namespace JetBrains.UI.Options.OptionPages
             int parsed;
             // AllowThousands accepts the grouped text produced by PortToString. Unparsable text
             // leaves parsed at 0, so invalid input becomes "no port".
-            int.TryParse(s, NumberStyles.Integer | NumberStyles.AllowThousands, CultureInfo.CurrentUICulture, out parsed);
+            int.TryParse(s, NumberStyles.Integer | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out parsed);
             return parsed;
         }
     }
