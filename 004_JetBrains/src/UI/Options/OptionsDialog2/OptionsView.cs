@@ -180,9 +180,11 @@ namespace JetBrains.UI.Options.OptionsDialog2
       pathItem.Click += (s, a) => {
         // Builds the path from the first selected node up through its ancestors, joined by " → ".
         // The walk stops at a parent that is missing or whose source object is not an
-        // OptionsPageWithoutContextUidata, so only page nodes appear in the path. First() throws
-        // if nothing is selected.
-        System.Windows.Forms.Clipboard.SetText(tree.SelectedNodes.First().PathName(" → ", node => node.SourceObject.ToString(), child => {
+        // OptionsPageWithoutContextUidata, so only page nodes appear in the path. Nothing is
+        // copied if nothing is selected.
+        var firstSelected = tree.SelectedNodes.FirstOrDefault();
+        if (firstSelected == null) return;
+        System.Windows.Forms.Clipboard.SetText(firstSelected.PathName(" → ", node => node.SourceObject.ToString(), child => {
           if (child.Parent == null || !(child.Parent.SourceObject is OptionsPageWithoutContextUidata)) return null;
           return child.Parent;
         }));
