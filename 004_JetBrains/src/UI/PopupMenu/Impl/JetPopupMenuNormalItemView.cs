@@ -298,7 +298,7 @@ namespace JetBrains.UI.PopupMenu.Impl
 
           mainAndTailGlyphSep = mainAndTailGlyphSep.Deflate(Dim.TailGlyphMargin);
 
-          RTailGlyph = Rects.AlignCenterAndDownscale(tailGlyphSize, mainAndTailGlyphSep);
+          RTailGlyph = Rects.AlignCenterAndDownscale(tailGlyphSizeOpt.GetValueOrDefault(), mainAndTailGlyphSep);
         }
 
         var mainPart = aroundPartsCore.Deflate(LabelCellPadding_TextPart);
