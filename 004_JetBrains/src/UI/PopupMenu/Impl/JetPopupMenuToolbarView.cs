@@ -227,6 +227,8 @@ namespace JetBrains.UI.PopupMenu.Impl
 
       myItemViews.AddRemove.Advise_Add(lifetime, args =>
         {
+          if (args.Value.Shortcut == Keys.None)
+            return;
           JetPopupMenuToolbarItemView existingview;
           if (myMapKeysToItems.TryGetValue(args.Value.Shortcut, out existingview))
           {
