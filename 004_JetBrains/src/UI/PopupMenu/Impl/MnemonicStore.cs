@@ -257,6 +257,7 @@ namespace JetBrains.UI.PopupMenu.Impl
 
       // The free form only accepts a single character.
       if (sManualMnemonic.Length != 1) return;
+      if (IsMnemonicUsed(sManualMnemonic[0])) return;
 
       var iFirstCapsWordOccurrence = -1;
       var iFirstWordOccurrence = -1;
