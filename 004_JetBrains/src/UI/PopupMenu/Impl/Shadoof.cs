@@ -275,7 +275,10 @@ namespace JetBrains.UI.PopupMenu.Impl
       // Y values are screen-bounded, so subtracting them in the comparer cannot overflow.
       rects.Sort((x, y) => x.Y - y.Y);
 
-      // This throws on an empty list when every rectangle had zero height.
+      // Every rectangle may have had zero height, which leaves an empty set.
+      if (rects.Count == 0)
+        return;
+
       var rectLast = rects[0];
       var bottomY = rectLast.Bottom;
 
