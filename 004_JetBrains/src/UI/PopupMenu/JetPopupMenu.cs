@@ -241,9 +241,15 @@ namespace JetBrains.UI.PopupMenu
         var defShowView = lifeShow.Define("JetPopupMenu.View"); // New scope for the menu's lifetime, wipe out after it is closed
         // Ending the show scope always ends the view scope, and ending the view scope ends the
         // show scope unless an execute is pending, so closing either side tears down both.
-        defShow.Lifetime.AddAction(() => defShowView.Terminate());
+        defShow.Lifetime.AddAction(() =>
+        {
+          defShowView.Terminate();
+          myMenuDocument = null;
+        });
         defShowView.Lifetime.AddAction(() =>
         {
+          myMenuView = null;
+          myPopupWindow = null;
           if (!isPendingAutoCloseOnExecute)
             defShow.Terminate();
         });
