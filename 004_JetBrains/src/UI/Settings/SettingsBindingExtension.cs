@@ -229,9 +229,20 @@ namespace JetBrains.UI.Settings
         if (descriptor == null)
           return;
 
-        // The descriptor keeps a reference to the target and to this extension. Each ProvideValue
-        // call adds another handler, and none is ever removed.
-        descriptor.AddValueChanged(myTarget, delegate { TargetToSettings(); });
+        // The descriptor keeps a reference to the target and to this extension while the handler is
+        // attached. For elements the handler is removed on unload and attached again on load.
+        EventHandler handler = delegate { TargetToSettings(); };
+        descriptor.AddValueChanged(myTarget, handler);
+        var element = myTarget as FrameworkElement;
+        if (element != null)
+        {
+          element.Unloaded += delegate { descriptor.RemoveValueChanged(element, handler); };
+          element.Loaded += delegate
+            {
+              descriptor.RemoveValueChanged(element, handler);
+              descriptor.AddValueChanged(element, handler);
+            };
+        }
         return;
       }
 
@@ -262,8 +273,20 @@ namespace JetBrains.UI.Settings
       var descriptor = DependencyPropertyDescriptor.FromProperty(UISettings.SettingsTableProperty,
         mySettingsTableProvider.GetType());
 
-      descriptor.AddValueChanged(mySettingsTableProvider,
-        delegate { SettingsToTarget(); });
+      EventHandler handler = delegate { SettingsToTarget(); };
+      descriptor.AddValueChanged(mySettingsTableProvider, handler);
+      var element = mySettingsTableProvider as FrameworkElement;
+      if (element != null)
+      {
+        // A table changed while the element was unloaded went unseen, so loading reads it again.
+        element.Unloaded += delegate { descriptor.RemoveValueChanged(element, handler); };
+        element.Loaded += delegate
+          {
+            descriptor.RemoveValueChanged(element, handler);
+            descriptor.AddValueChanged(element, handler);
+            SettingsToTarget();
+          };
+      }
     }
 
     private Type GetPropertyType()
