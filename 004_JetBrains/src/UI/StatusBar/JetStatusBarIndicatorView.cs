@@ -355,9 +355,10 @@ namespace JetBrains.UI.StatusBar
 
                     case WindowsMessages.WM_SETCURSOR:
                         // The cursor comes from the indicator's data on every WM_SETCURSOR, and
-                        // base processing then still runs.
+                        // base processing is skipped so the class cursor does not replace it.
                         Win32Declarations.SetCursor(Data.Value.Cursor.Value.Handle);
-                        break;
+                        m.Result = new IntPtr(1);
+                        return;
 
                     case WindowsMessages.WM_MOUSEMOVE:
                         myIsHovered.Value = true;
