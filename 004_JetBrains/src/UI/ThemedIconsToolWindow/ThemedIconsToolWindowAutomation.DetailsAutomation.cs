@@ -60,8 +60,11 @@ namespace JetBrains.UI.ThemedIconsToolWindow
           ThemeName = name;
           ImageSource = iconidowner.TryGetImage(icon, theme, null, OnError.LogException);
 
-          ImageSizeText = ThemedIconRowAutomation.SizeToText(new Size(ImageSource.Width, ImageSource.Height));
-          ImageSourceType = ThemedIconRowAutomation.ImageSourceToType(ImageSource);
+          if (ImageSource != null)
+          {
+            ImageSizeText = ThemedIconRowAutomation.SizeToText(new Size(ImageSource.Width, ImageSource.Height));
+            ImageSourceType = ThemedIconRowAutomation.ImageSourceToType(ImageSource);
+          }
         }
       }
 
