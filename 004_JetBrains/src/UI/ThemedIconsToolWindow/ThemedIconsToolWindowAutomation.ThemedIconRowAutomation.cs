@@ -124,7 +124,7 @@ namespace JetBrains.UI.ThemedIconsToolWindow
           ThemeName = themename;
 
           ImageSource = iconidowner.TryGetImage(themedIcon, theme, null, OnError.LogException);
-          ImageSourceSize = SizeToText(new Size(ImageSource.Width, ImageSource.Height));
+          ImageSourceSize = ImageSource != null ? SizeToText(new Size(ImageSource.Width, ImageSource.Height)) : new RichText.RichText();
         }
       }
 
