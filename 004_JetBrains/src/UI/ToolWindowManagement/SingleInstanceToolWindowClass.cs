@@ -81,15 +81,21 @@ namespace JetBrains.UI.ToolWindowManagement
       instanceLifetime.AddBracket(
         () =>
           {
+            var previousInstance = mySingleInstance;
             mySingleInstance = new ToolWindowInstanceInfo(lifetimeDefinition, instance, content);
+            if (previousInstance != null)
+              previousInstance.LifetimeDefinition.Terminate();
             QueueAdjustToplevelFrameContent();
           },
         () =>
           {
-            // A later registration overwrites the field, so ending an older instance also clears
-            // the newer one here.
-            mySingleInstance = null;
-            AdjustToplevelFrameContent();
+            // Only the current instance clears the field; an older, replaced instance leaves it
+            // alone.
+            if (mySingleInstance != null && mySingleInstance.Instance == instance)
+            {
+              mySingleInstance = null;
+              AdjustToplevelFrameContent();
+            }
           });
 
       return instance;
