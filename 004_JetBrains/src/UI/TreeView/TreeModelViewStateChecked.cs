@@ -19,6 +19,7 @@ namespace JetBrains.UI.TreeView
 		public override void Save()
 		{
 			base.Save();
+			myChecked.Clear();
 
 			var view = View as TreeModelViewChecked;
 			if (view != null && view.Model != null)
