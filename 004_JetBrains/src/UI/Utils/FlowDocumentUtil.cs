@@ -33,7 +33,7 @@ namespace JetBrains.UI.Utils {
                 Logger.LogException("Can't parse XAML:\n" + xaml, e);
                 return (Span)
                        XamlReader.Parse(@"<Span xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation"">" +
-                                        description.Replace("<", "&lt;") + "</Span>");
+                                        description.Replace("&", "&amp;").Replace("<", "&lt;") + "</Span>");
             }
         }
 
