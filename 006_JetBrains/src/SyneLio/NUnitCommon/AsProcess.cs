@@ -47,8 +47,8 @@ namespace JetBrains.SyneLio.NUnitCommon
         {
             get
             {
-                // no additional environment is required for TestRunner
-                return new EnvironmentArg[0];
+                // environment the process was created with
+                return myRun.AddtitionalEnvironment;
             }
         }
 
