@@ -39,9 +39,8 @@ namespace JetBrains.SyneLio.NUnitCommon
             MemoryStream m = new MemoryStream();
             ser.Serialize(m, o);
             m.Close();
-            // GetBuffer stays readable after Close and may carry trailing zero bytes past the
-            // written length.
-            using(MemoryStream ms = new MemoryStream(m.GetBuffer()))
+            // ToArray stays readable after Close and copies only the written length.
+            using(MemoryStream ms = new MemoryStream(m.ToArray()))
             {
                 return ser.Deserialize(ms);
             }
