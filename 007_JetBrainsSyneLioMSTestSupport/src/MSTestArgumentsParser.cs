@@ -43,9 +43,8 @@ namespace JetBrains.SyneLio.MSTestSupport
       mstestArgs.AssemblyLocation = GetArgumentValue(args, TEST_CONTAINER);
       // A missing run configuration becomes an empty string rather than null.
       mstestArgs.RunConfigurationFilename = GetArgumentValue(args, RUN_CONFIG) ?? string.Empty;
-      // Presence of "/isolated" alone sets isolation, but GetArgumentValue needs a colon, so a
-      // bare "/isolated" leaves it false.
-      mstestArgs.IsolateRun = GetArgumentValue(args, ISOLATED) != null;
+      // Presence of "/isolated" alone sets isolation, with or without a value after a colon.
+      mstestArgs.IsolateRun = Array.Exists(args, value => value.StartsWith(ISOLATED));
 
       return myPluginType.Save(mstestArgs);
     }
