@@ -27,6 +27,7 @@ namespace JetBrains.Application.ActivityTrackingNew
       this.IsSubmittingLogsEnabled.FlowInto(lifetime, this.ActivityTrackingEnabled);
 
       this.myStore.AdviseChange(lifetime, this.myStore.Schema.GetKey<FeedbackSettings>(), this.OnFeedbackSettingsChanged);
+      this.OnFeedbackSettingsChanged();
     }
 
     private void OnFeedbackSettingsChanged()
