@@ -113,7 +113,7 @@ namespace JetBrains.UI.About
         sbAllData.
           Append('#').Append((i + 1).ToStringWithLeading(plugins.Count, CultureInfo.InvariantCulture)).Append(". ").
           Append(plugins[i].Presentation.Title.QuoteIfNeeded()).Append(" v").
-          Append(plugins[i].Presentation.Version.ToString(4)).Append(" by ").
+          Append(plugins[i].Presentation.Version.ToString()).Append(" by ").
           Append(plugins[i].Presentation.Vendor.QuoteIfNeeded()).
           AppendLine();
       }

@@ -30,9 +30,8 @@ namespace JetBrains.Application.ActivityTrackingNew.StatisticsProviders
         section["AssemblyName"] = plugin.Presentation.AssemblyNameInfo.Name;
         section["Title"] = plugin.Presentation.Title;
         section["Vendor"] = plugin.Presentation.Vendor;
-        // The version is written with four fields and throws if the plugin version has fewer than
-        // four components.
-        section["Version"] = plugin.Presentation.Version.ToString(4);
+        // The version is written with as many fields as the plugin version defines.
+        section["Version"] = plugin.Presentation.Version.ToString();
 
         set.Add(section);
       }

@@ -28,12 +28,12 @@ namespace JetBrains.UI.Application.PluginSupport
         foreach (var plugin in pluginManager.Plugins)
         {
           // Values must follow column order: Active, PluginName, Version, Vendor. Version shows
-          // four components, for example 1.2.0.0.
+          // the components the plugin version defines, for example 1.2.0.0.
           var node = myTreeList.AppendNode(new object[]
             {
               plugin.IsEnabled.Value,
               plugin.Presentation.Title,
-              plugin.Presentation.Version.ToString(4),
+              plugin.Presentation.Version.ToString(),
               plugin.Presentation.Vendor
             }, null);
           
