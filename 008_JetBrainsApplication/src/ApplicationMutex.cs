@@ -86,13 +86,15 @@ namespace JetBrains.Application
           }
           catch (AbandonedMutexException)
           {
-            /* simple ignore this exception 
+            /* the mutex is acquired even when this exception is thrown
             // it is thrown by WaitOne if mutex was used in another thread of this process (and this thread finished work before we tried to release mutex) */
+            myOwned = true;
+            Logger.LogMessage(LoggingLevel.NORMAL, "[Mutex] Acquired: {0}", myMutexName);
           }
         });
       
-      // If the wait threw AbandonedMutexException, ownership is not recorded, so this returns
-      // false.
+      // If the wait threw AbandonedMutexException, the mutex was still acquired and ownership is
+      // recorded.
       return myOwned;
     }
 
