@@ -71,12 +71,15 @@ namespace JetBrains.Application.Changes
     }
 
     /// <summary>
-    /// Returns a key whose prerequisites are all in removedNodes, or null when none qualifies.
+    /// Returns a key not yet in removedNodes whose prerequisites are all in removedNodes, or null
+    /// when none qualifies.
     /// </summary>
     private IChangeProvider FindNextNode(JetHashSet<IChangeProvider> removedNodes)
     {
       foreach (IChangeProvider node in myNodeToOutgoingNodesMap.Keys)
       {
+        if (removedNodes.Contains(node))
+          continue;
         bool allRemoved = true;
         foreach (IChangeProvider dependsUpon in GetDependsUponNodes(node))
         {
@@ -93,8 +96,8 @@ namespace JetBrains.Application.Changes
     }
 
     /// <summary>
-    /// Returns true when, on some pass, no node has all its prerequisites in removedNodes. Nothing
-    /// is added to removedNodes, so every pass sees the same set.
+    /// Returns true when, on some pass, no node has all its prerequisites in removedNodes. Each
+    /// node found is added to removedNodes before the next pass.
     /// </summary>
     private bool CheckCycles()
     {
@@ -105,6 +108,7 @@ namespace JetBrains.Application.Changes
         IChangeProvider next = FindNextNode(removedNodes);
         if (next == null)
           return true;
+        removedNodes.Add(next);
       }
       return false;
     }
