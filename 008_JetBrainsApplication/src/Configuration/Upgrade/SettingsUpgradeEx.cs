@@ -15,7 +15,7 @@ namespace JetBrains.Application.Configuration.Upgrade
     public static void UpgradeValue<TKey, T>(this IContextBoundSettingsStore boundSettingsStore,
       [NotNull] Expression<Func<TKey, T>> expression, T value)
     {
-      if (!boundSettingsStore.GetValue(expression).Equals(value))
+      if (!Equals(boundSettingsStore.GetValue(expression), value))
         boundSettingsStore.SetValue(expression, value);
     }
 
