@@ -188,7 +188,8 @@ namespace JetBrains.Application.ExceptionReport
                 stackTrace.AddExceptionMessage(message.ToString());
               message = new StringBuilder();
             }
-            message.AppendLine(line);
+            else
+              message.AppendLine(line);
           }
         }
       }
