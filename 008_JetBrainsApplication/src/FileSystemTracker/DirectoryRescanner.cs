@@ -81,15 +81,18 @@ namespace JetBrains.Application.FileSystemTracker
       
       // A cancel may arrive after the walk finishes; checking again keeps a superseded scan from
       // committing stale results.
-      if (scanCookie.Cancelled)
-        return;
+      lock (scanCookie.DirectoryRescanner.myCurrentlyScanning)
+      {
+        if (scanCookie.Cancelled)
+          return;
+        scanCookie.DirectoryRescanner.myCurrentlyScanning.Remove(directory);
+      }
       
       try
       {
         Logger.LogMessage("FileSystemScannerService: scanning {0} complete, committing...", directory);
         // The cookie is removed before committing so a rescan requested during the commit starts
         // fresh instead of cancelling this one.
-        scanCookie.DirectoryRescanner.CancelScan(directory);
         scanCookie.CommitAction(scanCookie.Watcher, resultTrie);
       }
       catch (Exception e)
