@@ -138,9 +138,6 @@ namespace JetBrains.Application.Install.InstallationData
       base.AssertValid();
       if (StringUtil.IsEmpty(SourceName))
         throw new InvalidOperationException("The source name must be specified.");
-      // The check is "> 0", so a wildcard in the very first character is not rejected here.
-      if (SourceName.IndexOfAny("?*".ToCharArray()) > 0)
-        throw new InvalidOperationException("The source name must not contain wildcards.");
     }
 
     /// <summary>
