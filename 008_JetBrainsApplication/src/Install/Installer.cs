@@ -89,7 +89,7 @@ namespace JetBrains.Application.Install
         FileSystemPath maskdir;
         string maskfile;
         GetMaskDirAndName(mask, out maskdir, out maskfile);
-        var hashReferences = subplatform.EnumerateRecursivelyBfsDistinct(sp => sp.ReferencedSubplatforms);
+        var hashReferences = subplatform != null ? subplatform.EnumerateRecursivelyBfsDistinct(sp => sp.ReferencedSubplatforms) : new JetHashSet<AllAssembliesXml.Subplatform>();
         // find some legitimate files
         Func<AllAssembliesXml.Subplatform, bool> FIsLegit = sp => sp == null || hashReferences.Contains(sp);
         // folders mapped to search by subplatform
@@ -404,7 +404,7 @@ namespace JetBrains.Application.Install
       InstallationData.InstallationData data,
       [NotNull] FileSystemPath sRegistryRegistrationDataFile)
     {
-      var serializer = new XmlSerializer(typeof(InstalledRegistry));
+      var serializer = new XmlSerializer(typeof(InstallationData.InstallationData));
       sRegistryRegistrationDataFile.WriteStreamExclusive(stream =>serializer.Serialize(stream, data));
     }
 
@@ -473,6 +473,10 @@ namespace JetBrains.Application.Install
         {
           // The failing assembly's name and the inner message are wrapped so the failure can be
           // traced to one product assembly.
+          this.myMapAssemblyAttributeToInstallers = null;
+          this.myMapTypeAttributeToInstallers = null;
+          myStaticInstallers = null;
+          myMapInstallerTypeToInstance = null;
           throw new InvalidOperationException(string.Format("Failed to collect installers from the “{0}” assembly. {1}", asmXml.Name, ex.Message), ex);
         }
       }
