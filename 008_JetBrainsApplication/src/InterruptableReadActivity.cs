@@ -391,7 +391,16 @@ namespace JetBrains.Application
         irAct.FuncRun = activity;
         irAct.FuncCancelled = () => cancelled = true;
 
-        irAct.DoSynch();
+        try
+        {
+          irAct.DoSynch();
+        }
+        catch (Exception ex)
+        {
+          if (!ex.ContainsProcessCancelledException())
+            throw;
+          cancelled = true;
+        }
         // Makes sure the cancelled flag written by the interrupt callback is seen before it is
         // tested.
         System.Threading.Thread.MemoryBarrier();
