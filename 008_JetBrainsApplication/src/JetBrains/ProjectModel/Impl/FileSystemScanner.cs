@@ -14,6 +14,7 @@ namespace JetBrains.ProjectModel.Impl
 
     private readonly Hashtable mySearchDirectories = new Hashtable();
     private readonly JetHashSet<FileSystemPath> myScannedPaths = new JetHashSet<FileSystemPath>();
+    private readonly JetHashSet<FileSystemPath> myPathsWithIncludedChildren = new JetHashSet<FileSystemPath>();
     private readonly List<FileSystemPath> myRootPaths = new List<FileSystemPath>();
 
     public FileSystemScanner(Pattern[] includePatterns, Pattern[] excludePatterns)
@@ -62,11 +63,12 @@ namespace JetBrains.ProjectModel.Impl
 
     private bool ScanDirectory(FileSystemPath path, bool recursive)
     {
-      // Each path is scanned at most once, so overlapping search directories are not walked twice;
-      // a repeat visit reports no included children.
+      // Each path is walked recursively at most once, so overlapping search directories are not walked
+      // twice; a repeat visit reports the result of the earlier walk.
       if (myScannedPaths.Contains(path))
-        return false;
-      myScannedPaths.Add(path);
+        return myPathsWithIncludedChildren.Contains(path);
+      if (recursive)
+        myScannedPaths.Add(path);
 
       if (!path.ExistsDirectory)
         return false;
@@ -104,6 +106,8 @@ namespace JetBrains.ProjectModel.Impl
         hasIncludedChildren = true;
       }
 
+      if (hasIncludedChildren)
+        myPathsWithIncludedChildren.Add(path);
       return hasIncludedChildren;
     }
 
