@@ -51,7 +51,7 @@ namespace JetBrains.Application.PluginSupport
       get
       {
         return
-          myProductSettingsLocation.GetUserSettingsNonRoamingDir(ProductSettingsLocationFlag.ThisProductThisVersionThisEnvironment)
+          myProductSettingsLocation.GetUserSettingsRoamingDir(ProductSettingsLocationFlag.ThisProductThisVersionThisEnvironment)
             .Combine("Plugins");
       }
     }
