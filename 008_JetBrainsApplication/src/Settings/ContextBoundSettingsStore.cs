@@ -220,9 +220,9 @@ namespace JetBrains.Application.src.Settings
         
         if (indexedKey != null)
         {
-          // The storage key is built from the starting key for every indexed ancestor, not from
-          // the ancestor itself, so each pass reads the same defined flag.
-          string keyEntity = StoreToStorageTranslation.SettingsKey_To_StorageKey(key, keyIndices, Logger.Interface);
+          // The storage key is built from the indexed key of this pass, so each indexed ancestor's
+          // own defined flag is read.
+          string keyEntity = StoreToStorageTranslation.SettingsKey_To_StorageKey(indexedKey, keyIndices, Logger.Interface);
           string definedKey = StoreToStorageTranslation.AppendMetadata(keyEntity, StoreToStorageTranslation.Metadata.KeyIndexDefined);
 
           // A key whose index is Missing.Value is only a placeholder, as EnumKeyIndices sets, so
