@@ -170,32 +170,32 @@ namespace JetBrains.Application.Settings
     }
     
     /// <summary>
-    /// Compares the four dwords in order using wrapping signed subtraction. The sign follows the
-    /// wrapped difference, not unsigned order. The result is zero only when all 16 bytes match.
+    /// Compares the four dwords in order as unsigned values. The result is zero only when all
+    /// 16 bytes match.
     /// </summary>
     public int CompareTo(GuidIndex other)
     {
-      int num = unchecked((((int) this.myDwData0) - ((int) other.myDwData0)));
+      int num = this.myDwData0.CompareTo(other.myDwData0);
       if (num != 0)
       {
         return num;
       }
       unchecked {
-      num = (((int) this.myDwData1) - ((int) other.myDwData1));
-      }
-      if (num != 0)
-      {
-        return num;
-      }
-      unchecked {
-      num = (((int) this.myDwData2) - ((int) other.myDwData2));
+      num = this.myDwData1.CompareTo(other.myDwData1);
       }
       if (num != 0)
       {
         return num;
       }
       unchecked {
-      num = (((int) this.myDwData3) - ((int) other.myDwData3));
+      num = this.myDwData2.CompareTo(other.myDwData2);
+      }
+      if (num != 0)
+      {
+        return num;
+      }
+      unchecked {
+      num = this.myDwData3.CompareTo(other.myDwData3);
       }
       if (num != 0)
       {
