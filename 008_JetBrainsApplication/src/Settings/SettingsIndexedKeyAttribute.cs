@@ -51,13 +51,12 @@ namespace JetBrains.Application.Settings
     {
       [NotNull] public static readonly string MappingKeyTypePropertyName = ((Expression<Func<SettingsIndexedKeyAttribute, object>>) (sk => sk.IndexType)).GetInstanceMemberName();
       /// <summary>
-      /// The name is read off SettingsIndexedEntryAttribute; this only matches while both
-      /// attributes call the property KeySerializer.
+      /// The name is read off this attribute's IndexSerializer property.
       /// </summary>
-      [NotNull] public static readonly string KeySerializerPropertyName = ((Expression<Func<SettingsIndexedEntryAttribute, object>>) (sk => sk.KeySerializer)).GetInstanceMemberName();
+      [NotNull] public static readonly string KeySerializerPropertyName = ((Expression<Func<SettingsIndexedKeyAttribute, object>>) (sk => sk.IndexSerializer)).GetInstanceMemberName();
 
       /// <summary>
-      /// Same rule as for entries: an explicit KeySerializer wins, else the key type's full name
+      /// Same rule as for entries: an explicit IndexSerializer wins, else the key type's full name
       /// picks one.
       /// </summary>
       [NotNull]
