@@ -62,9 +62,14 @@ namespace JetBrains.Application.Settings.Storage {
       }
       nLength = rawvalue >> 16;
       if (nLength == 0) {
-        nOffset = 0;
-        nLength = unchecked((uint) nTotalLen);
-        return false;
+        nOffset = rawvalue & 0xffffU;
+        if (nOffset > nTotalLen) {
+          nOffset = 0;
+          nLength = unchecked((uint) nTotalLen);
+          return false;
+        }
+        nLength = unchecked((uint) nTotalLen) - nOffset;
+        return true;
       }
       nLength = nLength - 1;
       nOffset = rawvalue & 0xffffU;
