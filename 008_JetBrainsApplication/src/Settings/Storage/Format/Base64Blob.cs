@@ -36,6 +36,7 @@ namespace JetBrains.Application.Settings.Storage.Format
     {
       if (ReferenceEquals(null, other)) return false;
       if (ReferenceEquals(Content, other)) return true;
+      if (Content == null) return false;
       return Content.SequenceEqual(other);
     }
 
@@ -43,6 +44,7 @@ namespace JetBrains.Application.Settings.Storage.Format
     {
       if (ReferenceEquals(null, other)) return false;
       if (ReferenceEquals(this, other)) return true;
+      if (Content == null) return other.Content == null;
       return Equals(other.Content);
     }
 
