@@ -34,7 +34,7 @@ namespace JetBrains.Application.Settings.Storage {
       var n = 0;
       var offset = len > 0 && s[0] == PathSeparatorChar ? 1 : 0;
       // One trailing separator is dropped. For example, "/a/b/" gives the components "a" and "b".
-      var endi = s[len - 1] == PathSeparatorChar ? len - 1 : len; // index of one past last char participating in string
+      var endi = len > offset && s[len - 1] == PathSeparatorChar ? len - 1 : len; // index of one past last char participating in string
       var sectionstarti = offset;
       // The final component is emitted when i reaches endi. So "a//b" produces an empty middle
       // component, and "/" produces a single empty component.
