@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using JetBrains.Annotations;
 using System.ComponentModel;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -606,7 +607,7 @@ namespace JetBrains.Application.Settings.Storage.Persistence
             {
               emptyContent = true;
             }
-            else if (double.TryParse(sContent, out double dValue))
+            else if (double.TryParse(sContent, NumberStyles.Float, CultureInfo.InvariantCulture, out double dValue))
             {
               value = dValue;
             }
