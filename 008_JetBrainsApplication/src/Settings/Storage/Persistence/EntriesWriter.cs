@@ -363,6 +363,7 @@ namespace JetBrains.Application.Settings.Storage.Persistence
 										{
 											typeIdExisting = typeIdFound;
 										}
+										bool isStartElementWritten = false;
 										try
 										{
 											SettingsStorageHelpers.StorageValueTypeId storageValueTypeId;
@@ -380,6 +381,7 @@ namespace JetBrains.Application.Settings.Storage.Persistence
 											{
 												xmlwriter.WriteStartElement(SettingsStorageXmlHelpers.GetXmlElementLocalNameByValueTypeId(storageValueTypeId), SettingsStorageXmlHelpers.GetXmlNamespaceUriByValueTypeId(storageValueTypeId));
 											}
+											isStartElementWritten = true;
 											xmlwriter.WriteAttributes(locationAwareXmlReader, false);
 											// String values need xml:space preserve so that
 											// leading and trailing spaces survive reading back,
@@ -403,6 +405,12 @@ namespace JetBrains.Application.Settings.Storage.Persistence
 										catch (Exception ex)
 										{
 											logger.LogAlgorithmError(ex);
+											// Without a new start tag the original element is copied
+											// as is, so its end tag still has a matching opening tag.
+											if (!isStartElementWritten)
+											{
+												EntriesWriter.Run_UpdateExistingXml_WriteThroughElementOpeningTag(locationAwareXmlReader, xmlwriter);
+											}
 										}
 										if (locationAwareXmlReader.IsEmptyElement)
 										{
@@ -412,7 +420,7 @@ namespace JetBrains.Application.Settings.Storage.Persistence
 										// The old content of a non-empty element is skipped
 										// through the pending flag, and its original end tag
 										// closes the new element.
-										isPendingReadNext = true;
+										isPendingReadNext = isStartElementWritten;
 										break;
 									}
 									default:
