@@ -318,7 +318,10 @@ namespace JetBrains.Application.Settings.Storage.Persistence
               isStreamReadOk = true;
             }
             else
+            {
               F(null);
+              isStreamReadOk = true;
+            }
           },
           loggerCountingReadErrors);
 
