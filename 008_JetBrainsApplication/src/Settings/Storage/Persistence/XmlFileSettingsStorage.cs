@@ -79,9 +79,8 @@ namespace JetBrains.Application.Settings.Storage.Persistence
 
     public override string ToString()
     {
-      // The name comes from a cast through object to ISettingsStorage, so this throws
-      // InvalidCastException unless the runtime type implements that interface.
-      return string.Format("XmlFileSettingsStorage({0})", StringUtil.QuoteIfNeeded(((ISettingsStorage) (object) this).Name));
+      // The name is taken from the wrapped settings storage.
+      return string.Format("XmlFileSettingsStorage({0})", StringUtil.QuoteIfNeeded(((ISettingsStorage) Storage).Name));
     }
   }
 }
