@@ -452,8 +452,11 @@ namespace JetBrains.Application.Settings.Storage
         string rootStr = root.RenderToStringSlow(true);
         // Erasing writes a null per key into the diff, so the deletions reach the stream on the
         // next save and each key raises its own change event.
+        // The string prefix filter can also accept keys of a sibling whose name starts with the
+        // root's, so components are compared one by one.
         foreach (var keyString in EnumStringKeysCore(rootStr, null))
-          Set(keyString, null, null);
+          if (KeyPathComponents.Parse(keyString).StartsWith(root))
+            Set(keyString, null, null);
       }
     }
 
