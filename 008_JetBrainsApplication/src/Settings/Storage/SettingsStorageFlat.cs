@@ -482,7 +482,7 @@ namespace JetBrains.Application.Settings.Storage
                 {
                   foreach (var pair in myDiffToStream)
                     if (pair.Value != null)
-                      if (pair.Key.StartsWith(root) && !myEntriesInStream.ContainsKey(root))
+                      if (pair.Key.StartsWith(root) && !myEntriesInStream.ContainsKey(pair.Key))
                         keysExistingInStreamChanged.Add(pair.Key);
                   // Remove in-transaction entries, batch removal from diff
                   if (keysExistingInStreamChanged.Count > 0)
@@ -704,19 +704,19 @@ namespace JetBrains.Application.Settings.Storage
       }
       void ISettingsStorageTransactionData.Revert()
       {
+        var keys = new FrugalLocalList<KeyPathComponents>();
         using (InTransactionStorage.myLockDiffToStream.UsingWriteLock(OptionLockTimeout))
         {
           // Subscribers of the transaction storage are told about every key in the discarded diff.
           // Those keys fall back to the values copied when the transaction was attached.
           if (!InTransactionStorage.myDiffToStream.IsNullOrEmpty())
           {
-            var keys = new FrugalLocalList<KeyPathComponents>();
             foreach (var pair in InTransactionStorage.myDiffToStream)
               keys.Add(pair.Key);
-            InTransactionStorage.FireChange(new SettingsStorageChangeArgs(keys), true);
           }
           InTransactionStorage.myDiffToStream = null;
         }
+        InTransactionStorage.FireChange(new SettingsStorageChangeArgs(keys), true);
       }
 
       /// <summary>Returns a string that represents the current object.</summary>
