@@ -256,13 +256,13 @@ namespace JetBrains.Application.Settings.Storage
                     return false;
 
                 case StorageValueTypeId.Integer:
-                    // This boxes an int, not the long that MapTypeIds names for Integer, so a
-                    // by-value comparison with a stored long gives false.
-                    return 0;
+                    // This boxes a long, the type that MapTypeIds names for Integer, so a
+                    // by-value comparison with a stored long zero gives true.
+                    return 0L;
 
                 case StorageValueTypeId.Floating:
-                    // This boxes a float, not the double that MapTypeIds names for Floating.
-                    return 0f;
+                    // This boxes a double, the type that MapTypeIds names for Floating.
+                    return 0d;
 
                 case StorageValueTypeId.String:
                     return "";
