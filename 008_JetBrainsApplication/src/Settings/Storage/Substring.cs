@@ -41,7 +41,7 @@ namespace JetBrains.Application.Settings.Storage
             if (offset == 0 && length == -1)
                 substring = default(ContentSubstring);
             else
-                substring = new ContentSubstring(offset, length == -1 ? nContentLength : length);
+                substring = new ContentSubstring(offset, length == -1 ? nContentLength - offset : length);
 
             var result = new Substring(s, substring);
             // Offsets or lengths outside s throw here rather than when the text is used later.
