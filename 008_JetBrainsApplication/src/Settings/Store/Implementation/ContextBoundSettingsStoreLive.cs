@@ -188,11 +188,11 @@ namespace JetBrains.Application.Settings.Store.Implementation
             }
           }
           while (Interlocked.CompareExchange(ref myCurrentSnapshot, snapNew, snapOld) != snapOld);
+          return snapNew;
         }
-        // This reads the field again rather than returning the local snapshot, so it can return
-        // null if another invalidation lands between the exchange and this read, despite the
-        // NotNull annotation.
-        return myCurrentSnapshot;
+        // This returns the local snapshot rather than reading the field again, so an invalidation
+        // landing after the read cannot make it return null.
+        return snapOld;
       }
 
       private readonly Lifetime myLifetime;
@@ -259,8 +259,9 @@ namespace JetBrains.Application.Settings.Store.Implementation
             snapNew = JetTuple.Of(myMounts.ToArray(), myLastWideMount.Value);
           }
           while (Interlocked.CompareExchange(ref myCurrentSnapshot, snapNew, snapOld) != snapOld);
+          return snapNew;
         }
-        return myCurrentSnapshot;
+        return snapOld;
       }
 
       private readonly IListEvents<ISettingsStorageMountPoint> myMounts;
