@@ -17,6 +17,7 @@ namespace JetBrains.Application.Settings.Store.Implementation
     readonly object myItem;
     readonly IIsAvailable myAvailability;
     object[] myItemArrayWhenPresent = EmptyArray<object>.Instance;
+    int myAddCount;
 
     public DefaultIsAvailableOptimizedGroup([NotNull] object item, [NotNull] IIsAvailable availability)
     {
@@ -34,9 +35,9 @@ namespace JetBrains.Application.Settings.Store.Implementation
       if (!Equals(item, myItem) || !Equals(myAvailability, availability))
         return false;
 
-      // The last lifetime to end clears the array even if other additions are still alive, because
-      // there is no count.
-      lifetime.AddBracket(() => { myItemArrayWhenPresent = new object[] { myItem }; }, () => { myItemArrayWhenPresent = EmptyArray<object>.Instance; });
+      // A count of live additions is kept, and the array is cleared only when the last of them
+      // ends.
+      lifetime.AddBracket(() => { if (myAddCount++ == 0) myItemArrayWhenPresent = new object[] { myItem }; }, () => { if (--myAddCount == 0) myItemArrayWhenPresent = EmptyArray<object>.Instance; });
       return true;
     }
 
