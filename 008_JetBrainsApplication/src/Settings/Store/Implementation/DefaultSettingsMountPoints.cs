@@ -92,7 +92,7 @@ namespace JetBrains.Application.Settings.Store.Implementation
       try {
         using (var rawstream = assembly.GetManifestResourceStream(resname)) {
           if (rawstream != null)
-            LoadFromStream(myLifetime, "Default Settings from {0}".FormatEx(resname.QuoteIfNeeded()), rawstream);
+            LoadFromStream(lifetime, "Default Settings from {0}".FormatEx(resname.QuoteIfNeeded()), rawstream);
           else
             throw new ArgumentException(
               "There is no resource named {0} from assembly {1}.".FormatEx(resname.QuoteIfNeeded(), assembly.FullName.QuoteIfNeeded()));
