@@ -137,7 +137,7 @@ namespace JetBrains.Application.Settings.Store.Implementation
       if (logger == null) throw new ArgumentNullException("logger");
 
       KeyPathComponents keyPathComponents = new KeyPathComponents(new List<KeyPathComponent>(16));
-      if (!FillKeyPathComponentsAndCheckIsDefined(keyPathComponents, mount, entry, null, keyIndices, transaction, logger))
+      if (!FillKeyPathComponentsAndCheckIsDefined(keyPathComponents, mount, entry, entryindex, keyIndices, transaction, logger))
         return entry.GetDefaultValueInEntryMemberType();
 
       try
