@@ -56,7 +56,7 @@ namespace JetBrains.Application.Settings.Store.Implementation {
       MountPoints = new CollectionEvents<ISettingsStorageMountPoint>(lifetime, new PropertyId<ISettingsStorageMountPoint>("MountPoints"), new JetHashSet<ISettingsStorageMountPoint>(), true, myLogger);
       // Items of every provider flow into one set, so a mount offered twice is held only once.
       mounts.View(lifetime, delegate(Lifetime lifeProvider, IProvider<ISettingsStorageMountPoint> provider) {
-        provider.Items.FlowInto(lifetime, MountPoints);
+        provider.Items.FlowInto(lifeProvider, MountPoints);
       });
       EnumMountPointsLiveOrdered = MountPoints.ToLiveOrderedEnumerable(lifetime, (ISettingsStorageMountPoint α, ISettingsStorageMountPoint β) => α.Priority.CompareTo(β.Priority));
 
