@@ -150,8 +150,9 @@ namespace JetBrains.Application.Settings.Store
     {
       // The snapshot must be filled while myStore is still set, because EnumIndexedValues reads
       // the live store. Clearing myStore first would capture nothing.
-      mySnapshot = new Dictionary<TIndex, TIndexedValue>();
-      mySnapshot.AddRange(EnumIndexedValues());
+      var snapshot = new Dictionary<TIndex, TIndexedValue>();
+      snapshot.AddRange(EnumIndexedValues());
+      mySnapshot = snapshot;
       // The barrier orders the snapshot writes before the store is cleared, so a thread that sees
       // a null store also sees a filled snapshot.
       Thread.MemoryBarrier();
