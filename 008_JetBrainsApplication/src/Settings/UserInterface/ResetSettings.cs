@@ -99,10 +99,10 @@ namespace JetBrains.Application.Settings.UserInterface
                 try
                 {
                   path.Components.Clear();
-                  // If filling fails, the error is logged and the erase still runs with whatever
-                  // was filled, which can be an empty path that wipes the whole layer.
+                  // If filling fails, the error is logged and this key is skipped, so a partial or
+                  // empty path is never erased.
                   try { StoreToStorageTranslation.FillKeyPathComponents(path, mkey.A, mkey.B, myLogger); }
-                  catch (Exception ex) { myLogger.LogAssertion(ex); }
+                  catch (Exception ex) { myLogger.LogAssertion(ex); continue; }
                   layermount.MountEraseSubtreeRaw(path, transaction.MountingPointsTransaction, myLogger);
                 }
                 catch (Exception ex) { myLogger.LogAlgorithmError(ex); }
