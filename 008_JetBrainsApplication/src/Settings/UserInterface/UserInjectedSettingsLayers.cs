@@ -876,6 +876,7 @@ public class UserInjectedSettingsLayers
     if (runinfo == null) throw new ArgumentOutOfRangeException("layerHost", layerHost, "This is not a layer hosting user-injected layers.");
     return runinfo.InjectedLayers
       .SelectNotNull(injectedruninfo => injectedruninfo.InjectedMount.Value)
+      .OrderBy(injectedmount => injectedmount.Priority)
       .Select(injectedmount => myUserFriendlySettingsLayers.GetLayerById(new UserFriendlySettingsLayer.Identity(injectedmount)))
       .ToList();
   }
