@@ -291,7 +291,18 @@ namespace JetBrains.Application
       {
         // small optimization to avoid calling all "before" event handlers when the lock can't be acquired now
         success = myRWLock.WriteLock.TryAcquire(timeout);
-        if (success) FireBeforeAcquiringWriteLock(BeforeAcquiringWriteLockEventArgs.TryAcquireInstance);
+        if (success)
+        {
+          try
+          {
+            FireBeforeAcquiringWriteLock(BeforeAcquiringWriteLockEventArgs.TryAcquireInstance);
+          }
+          catch
+          {
+            myRWLock.WriteLock.Release();
+            throw;
+          }
+        }
       }
       else
       {
