@@ -49,10 +49,10 @@ namespace JetBrains.Application.Threading
     {
       lock (this)
       {
-        // If the queue is empty, a handle that returns at once is given back. Otherwise the last
-        // job's handle is returned, since jobs finish in order.
+        // If the queue is empty, the running job's handle is given back, or a handle that returns
+        // at once when nothing runs. Otherwise the last job's handle is returned, since jobs finish in order.
         if (myQueue.IsEmpty())
-          return () => { };
+          return myCurrentJob != null ? (WaitHandle)myCurrentJob.Wait : () => { };
 
         return myQueue.Last().Wait;
       }
@@ -154,9 +154,11 @@ namespace JetBrains.Application.Threading
                 job.Dispose();
                 break;
               }
+              myCurrentJob = job;
             }
 
             job.ExecuteAndDispose();
+            lock (this) myCurrentJob = null;
           }
         }
       }
@@ -234,6 +236,7 @@ namespace JetBrains.Application.Threading
     private readonly Queue<JobInfo> myQueue;
     private readonly EventWaitHandle myJobAddedEvent;
     private bool myTerminating;
+    private JobInfo myCurrentJob;
 
     public WorkerThread(string name)
     {
