@@ -96,6 +96,12 @@ namespace JetBrains.Metadata.Access.ILReader
           lock (myCache)
           {
             cacheEntry = myCache.ValueOrDefault(fsp);
+            if (cacheEntry != null && cacheEntry.FileModificationTime == currentFileModificationTime)
+            {
+              cacheEntry.UsageCounter++;
+              cacheEntry.UpdateLastAccessed();
+              return cacheEntry.Metadata;
+            }
           }
 
           // A changed timestamp makes a fresh reader; the old entry is replaced without being
@@ -123,9 +129,12 @@ namespace JetBrains.Metadata.Access.ILReader
           }
           // Each successful call must be matched by one DisposeMetadataAccess, or the entry never
           // expires.
-          cacheEntry.UsageCounter++;
-          cacheEntry.UpdateLastAccessed();
-          return cacheEntry.Metadata;
+          lock (myCache)
+          {
+            cacheEntry.UsageCounter++;
+            cacheEntry.UpdateLastAccessed();
+            return cacheEntry.Metadata;
+          }
         }
       }
       catch (Exception e)
