@@ -322,7 +322,7 @@ namespace JetBrains.Metadata
       // Flags are written as "True" or "False".
       isPublicAttribute.Value = type.IsPublic.ToString(CultureInfo.InvariantCulture);
       isNotPublicAttribute.Value = type.IsNotPublic.ToString(CultureInfo.InvariantCulture);
-      isNestedPublicAttribute.Value = type.IsNestedAssembly.ToString(CultureInfo.InvariantCulture);
+      isNestedPublicAttribute.Value = type.IsNestedPublic.ToString(CultureInfo.InvariantCulture);
       isNestedPrivateAttribute.Value = type.IsNestedPrivate.ToString(CultureInfo.InvariantCulture);
       isNestedFamilyAttribute.Value = type.IsNestedFamily.ToString(CultureInfo.InvariantCulture);
       isNestedAssemblyAttribute.Value = type.IsNestedAssembly.ToString(CultureInfo.InvariantCulture);
@@ -620,8 +620,7 @@ namespace JetBrains.Metadata
 
       element.Attributes.Append(nameAttribute);
       element.Attributes.Append(declaringTypeAttribute);
-      element.Attributes.Append(declaringTypeAttribute);
-      element.Attributes.Append(declaringTypeAttribute);
+      element.Attributes.Append(tokenAttribute);
       element.Attributes.Append(isAssemblyAttribute);
       element.Attributes.Append(isPrivateAttribute);
       element.Attributes.Append(isPublicAttribute);
@@ -713,7 +712,7 @@ namespace JetBrains.Metadata
         .CreateAttributeWithValueFluent("isFinal", method.IsFinal.ToString(CultureInfo.InvariantCulture))
         .CreateAttributeWithValueFluent("isHideBySig", method.IsHideBySig.ToString(CultureInfo.InvariantCulture))
         .CreateAttributeWithValueFluent("isNewSlot", method.IsNewSlot.ToString(CultureInfo.InvariantCulture))
-        .CreateAttributeWithValueFluent("isNewSlot", method.IsPInvokeImpl.ToString(CultureInfo.InvariantCulture));
+        .CreateAttributeWithValueFluent("isPInvokeImpl", method.IsPInvokeImpl.ToString(CultureInfo.InvariantCulture));
 
       // The "impl" element is added only when at least one implementation flag is set or CodeType
       // is not zero. Plain IL methods have no "impl" element.
