@@ -139,12 +139,14 @@ namespace JetBrains.Metadata.IL
           break;
 
         case OperandType.String:
-          // Without metadata access the user-string token is still consumed only when access
-          // exists. Otherwise the four token bytes are left unread and decoding continues from
-          // them.
-          if (metadataAccess != null)
+          // The user-string token is always consumed; it is resolved to a string only when
+          // metadata access exists.
           {
-            operand = metadataAccess.GetUserstring(new MetadataToken(reader.ReadUInt32()));
+            uint stringToken = reader.ReadUInt32();
+            if (metadataAccess != null)
+            {
+              operand = metadataAccess.GetUserstring(new MetadataToken(stringToken));
+            }
           }
           break;
 
