@@ -103,7 +103,7 @@ namespace JetBrains.Metadata.IL
           var byte2 = reader.ReadByte();
           // The fat section length is a 3-byte little-endian value, assembled from byte0, byte1
           // and byte2.
-          int fatLength = byte2 << 12 | byte1 << 8 | byte0;
+          int fatLength = byte2 << 16 | byte1 << 8 | byte0;
           if ((attributes & SectionFlags.EhTable) != 0)
           {
             // Fat format for EH table
