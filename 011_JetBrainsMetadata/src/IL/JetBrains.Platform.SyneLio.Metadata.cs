@@ -412,7 +412,16 @@ namespace JetBrains.Metadata.IL
 
         case OperandType.ShortVariableIndex:
         case OperandType.VariableIndex:
-          RenderLocalVariableName(methodBody, InstructionEx.GetVariableIndexOperand(instruction));
+          var variableIndex = InstructionEx.GetVariableIndexOperand(instruction);
+          if (instruction.Code.Name.IndexOf("arg", StringComparison.OrdinalIgnoreCase) >= 0)
+          {
+            RenderArgName(methodBody, variableIndex);
+          }
+          else
+          {
+            RenderLocalVariableName(methodBody, variableIndex);
+          }
+
           return;
 
         case OperandType.ShortBranchTarget:
