@@ -39,13 +39,13 @@ namespace JetBrains.Metadata
     private XmlNode SerializeLocalVariables(IEnumerable<IMethodBodyLocalVariable> variables)
     {
       var elVariables = myDocument.CreateElement("localVariables");
-      // The "var" elements built here are never appended, so the output is always an empty
-      // localVariables element.
+      // Each variable becomes a "var" element under the localVariables element.
       foreach (var variable in variables)
       {
         XmlElement elVar = myDocument.CreateElement("var");
         elVar.SetAttribute("index", variable.Index.ToString(CultureInfo.InvariantCulture));
         elVar.SetAttribute("type", variable.Type.FullName);
+        elVariables.AppendChild(elVar);
       }
 
       return elVariables;
