@@ -105,7 +105,7 @@ namespace JetBrains.Metadata.Reader.API
     {
       // Only the field is hashed, which agrees with Equals since equal specifications share a
       // field; instantiations of one field share a bucket.
-      return myField.GetHashCode();
+      return myField == null ? 0 : myField.GetHashCode();
     }
 
     /// <summary>

@@ -78,8 +78,7 @@ namespace JetBrains.Metadata.Reader.API
 
     public override int GetHashCode()
     {
-      // Throws for the Null instance, whose Method is null.
-      return Method.GetHashCode();
+      return Method == null ? 0 : Method.GetHashCode();
     }
 
     public override string ToString()
