@@ -127,7 +127,7 @@ namespace JetBrains.Metadata.Reader.API
       int i;
       // The owner type's parameters go in after the method's parameters; the two sets are
       // different generic-argument objects, so they do not overwrite each other.
-      for (i = 0; i < method.GenericArguments.Length; i++)
+      for (i = 0; i < method.GenericArguments.Length && i < substitutionsProvider.GenericArguments.Length; i++)
       {
         substitutions[method.GenericArguments[i]] = substitutionsProvider.GenericArguments[i];
       }
