@@ -59,9 +59,9 @@ namespace JetBrains.Metadata.Reader.Impl
     /// </summary>
     public override string AssemblyQualifiedName
     {
-      // The assembly-qualified name is the plain full name with no assembly suffix. A type from
-      // the same assembly needs no qualification.
-      get { return myType.FullyQualifiedName; }
+      // The assembly-qualified name is the full name followed by the assembly qualification, if
+      // the declaring assembly is known.
+      get { return myType.FullyQualifiedName + AssemblyQualification; }
     }
 
     /// <summary>
