@@ -195,17 +195,19 @@ namespace JetBrains.Metadata.Utils
     public const long
       MAX_DISTANCE = long.MaxValue;
 
-    private const int MAX_VERSION_COMPONENT_VALUE = int.MaxValue;
-
     private static double ComputeDistanceComponent(int firstVersionComponent, int secondVersionComponent)
     {
       var separate = Math.Abs(firstVersionComponent - secondVersionComponent);
-      var distance = (double)separate / MAX_VERSION_COMPONENT_VALUE;
+      var distance = (double)separate;
       return distance;
     }
 
     private static long Distance(Version first, Version second)
     {
+      if (second == null)
+        return MAX_DISTANCE - 1;
+      if (first == null)
+        return 0;
       long distance = (long)(ComputeDistanceComponent(first.Major, second.Major) * 1000d)
                       + (long)(ComputeDistanceComponent(first.Minor, second.Minor) * 100d)
         // minor version have less significancy then major version 
