@@ -134,6 +134,7 @@ namespace JetBrains.Metadata.Utils
       {
         myFlags &= (AssemblyNameInfoFlags) 0xF0;
         myFlags |= value & ~AssemblyNameInfoFlags.ProcessorArchitectureMask;
+        Reset();
       }
     }
 
