@@ -155,7 +155,7 @@ namespace JetBrains.Metadata.Utils
       if (count < 0)
         throw new IndexOutOfRangeException();
 
-      return reader.Position + count < reader.Length;
+      return reader.Position + count <= reader.Length;
     }
 
     public static JetBrains.Metadata.Access.MetadataToken ReadTypeDefOrTypeRefEncoded(this IBinaryReader reader)

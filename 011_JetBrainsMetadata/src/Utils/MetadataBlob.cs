@@ -290,7 +290,7 @@ namespace JetBrains.Metadata.Utils {
     }
 
     public bool CanReadBytes (int offset, uint numberOfBytes) {
-      return offset < myLimit - (long)numberOfBytes;
+      return offset <= myLimit - (long)numberOfBytes;
     }
 
     public UInt32 ReadCompressedInteger(int offset) {
