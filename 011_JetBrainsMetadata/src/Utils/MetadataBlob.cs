@@ -146,19 +146,23 @@ namespace JetBrains.Metadata.Utils {
 
         // 2+ bytes
         byte second = ReadStringByte(current++, end);
-        if (second == 0)
+        if (second == 0) {
+          ++maxUtf16Len;
           break;
+        }
 
         if ((cur & 0x20) != 0) {
           // 3 or 4 bytes
           byte third = ReadStringByte(current++, end);
-          if (third == 0)
+          if (third == 0) {
+            ++maxUtf16Len;
             break;
+          }
 
           if ((cur & 0x10) != 0) {
             byte fourth = ReadStringByte(current++, end);
             if (fourth == 0) {
-              ++maxUtf16Len;
+              maxUtf16Len += 2;
               break;
             }
 
