@@ -8,7 +8,7 @@ namespace JetBrains.Metadata.Utils.PE.Directories
     {
       mySignature = stm.ReadUInt32();
       myOffset = stm.ReadInt32();
-      stm.ReadUInt32();
+      stm.ReadBytes(1);
       stm.ReadBytes(3);
       myAge = 0;
       if (mySignature == 1)
