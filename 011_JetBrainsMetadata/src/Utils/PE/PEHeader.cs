@@ -16,7 +16,10 @@ namespace JetBrains.Metadata.Utils.PE
             this.myUninitializedDataSize = reader.ReadInt32();
             this.myEpRva = reader.ReadInt32();
             this.myCodeBase = reader.ReadInt32();
-            this.myDataBase = reader.ReadInt32();
+            if (myMagic == PESignature.PE_32BIT)
+                this.myDataBase = reader.ReadInt32();
+            else
+                reader.ReadInt32(); // PE32+ has no BaseOfData: the low half of its 8-byte ImageBase
         }
 
         public PESignature Magic
