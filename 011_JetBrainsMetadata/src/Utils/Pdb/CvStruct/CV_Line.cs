@@ -34,13 +34,13 @@ namespace JetBrains.Metadata.Utils.Pdb.CvStruct
     }
 
     /// <summary>
-    /// The top bit clear means the entry is a statement.
+    /// The top bit set means the entry is a statement.
     /// </summary>
     public bool Statement
     {
       get
       {
-        return (Flags & 0x80000000) == 0;
+        return (Flags & 0x80000000) != 0;
       }
     }
 
