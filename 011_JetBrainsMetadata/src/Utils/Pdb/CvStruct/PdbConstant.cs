@@ -19,6 +19,10 @@ namespace JetBrains.Metadata.Utils.Pdb.CvStruct
       {
         result.Value = descr0;
       }
+      else if (descr1 < 0x80)
+      {
+        result.Value = (ushort)(descr0 | (descr1 << 8));
+      }
       else if (descr1 == 0x80)
       {
         var type = descr0;
@@ -37,9 +41,8 @@ namespace JetBrains.Metadata.Utils.Pdb.CvStruct
             result.Value = moduleStream.ReadInt32();
             break;
           case 4:
-            // The four bytes are consumed so that the name is still read at the right place, but
-            // no value is kept.
-            moduleStream.ReadUInt32();
+            // The four bytes hold an unsigned 32-bit value.
+            result.Value = moduleStream.ReadUInt32();
             break;
           case 5:
             result.Value = moduleStream.ReadSingle();
