@@ -22,7 +22,7 @@ namespace JetBrains.Metadata.Utils.Pdb
     public readonly ushort Segment;
     public readonly uint Address;
     private readonly PdbConstant[] myConstants;
-    private readonly ReadOnlyDictionary<uint, PdbVariable> mySlots;
+    private readonly ReadOnlyDictionary<uint, PdbVariable> mySlots = new ReadOnlyDictionary<uint, PdbVariable>(new Dictionary<uint, PdbVariable>());
     private readonly string[] myUsedNamespaces;
     private PdbLine[] myLines;
     public readonly string Name;
