@@ -154,7 +154,8 @@ namespace JetBrains.Metadata.Utils.Pdb
           return null;
         }
 
-        if (!uri.Scheme.Equals("http", StringComparison.OrdinalIgnoreCase))
+        if (!uri.Scheme.Equals("http", StringComparison.OrdinalIgnoreCase) &&
+            !uri.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase))
           return null;
         var normalizedPath = NormalizeLocalPath(uri.PathAndQuery);
         return new SourceLocation(normalizedPath, SourceLocationKind.HTTP, cacheDirectory => localPath);

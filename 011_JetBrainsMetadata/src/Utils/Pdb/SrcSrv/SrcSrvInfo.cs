@@ -186,7 +186,8 @@ namespace JetBrains.Metadata.Utils.Pdb.SrcSrv
 
       string localPath = GetVariableValue("SRCSRVTRG", context);
       if (localPath == null) return null;
-      if (localPath.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
+      if (localPath.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
+          localPath.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
       {
         Uri uri;
         try
