@@ -351,6 +351,9 @@ namespace JetBrains.Metadata.Utils
       myBufSize -= myBufPos;
       myBufPos = 0;
 
+      if (bytes > myBuf.Length)
+        System.Array.Resize(ref myBuf, bytes);
+
       PrepareStream();
 
       int cur = myBufSize;
@@ -371,6 +374,6 @@ namespace JetBrains.Metadata.Utils
     private int myPosition;
     private int myBufPos;
     private int myBufSize;
-    private readonly byte[] myBuf = new byte[2048];
+    private byte[] myBuf = new byte[2048];
   }
 }
