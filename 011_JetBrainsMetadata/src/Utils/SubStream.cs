@@ -41,9 +41,9 @@ namespace JetBrains.Metadata.Utils
       get { return myPosition; }
       set
       {
-        // Position equal to Length is refused even though it is the natural end of the stream, so
-        // Seek(0, End) throws and an empty stream cannot be positioned at all.
-        if (value < 0 || value >= myLength)
+        // Position equal to Length is allowed as the natural end of the stream; anything beyond
+        // it is refused.
+        if (value < 0 || value > myLength)
           throw new ArgumentOutOfRangeException("value", "Cannot seek outide of the stream");
 
         // Moves the parent by the delta only, which keeps this view's origin fixed at the parent's
