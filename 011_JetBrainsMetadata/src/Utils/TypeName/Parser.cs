@@ -661,9 +661,8 @@ namespace JetBrains.Metadata.Utils.TypeName
               typeName.Append('&');
             }
 
-            // Only IsArray adds brackets; vectors, which have IsArray false, get no "[]" in this
-            // text.
-            if (IsArray)
+            // Both arrays and vectors add brackets; a vector, which has IsArray false, gets "[]".
+            if (IsArray || IsVector)
             {
               typeName.Append('[');
               if (myRank > 1)
