@@ -38,7 +38,7 @@ namespace JetBrains.Metadata.Utils
     public UnmanagedBlob(UnmanagedBlob source)
     {
       myBuffer = source.myBuffer;
-      myBuf = (byte*) myBuffer.Pointer.ToPointer();
+      myBuf = myBuffer == null ? null : (byte*) myBuffer.Pointer.ToPointer();
       myLimit = source.myLimit;
       myStartOffset = source.myStartOffset;
     }
@@ -51,7 +51,7 @@ namespace JetBrains.Metadata.Utils
     public UnmanagedBlob(UnmanagedBlob source, int start)
     {
       myBuffer = source.myBuffer;
-      myBuf = (byte*) myBuffer.Pointer.ToPointer();
+      myBuf = myBuffer == null ? null : (byte*) myBuffer.Pointer.ToPointer();
       myLimit = source.myLimit - start;
       myStartOffset = source.myStartOffset + start;
     }
@@ -62,7 +62,7 @@ namespace JetBrains.Metadata.Utils
     public UnmanagedBlob(UnmanagedBlob source, int start, int length)
     {
       myBuffer = source.myBuffer;
-      myBuf = (byte*) myBuffer.Pointer.ToPointer();
+      myBuf = myBuffer == null ? null : (byte*) myBuffer.Pointer.ToPointer();
       myLimit = length;
       myStartOffset = source.myStartOffset + start;
     }
