@@ -128,14 +128,15 @@ namespace JetBrains.VsIntegration.DevEleven.ProjectModel
         var items = rawgroup.Split('|');
         string strName = null;
         var refArray = new List<string>();
-        // The last '|' item of each group is never added; for "Dedicated Worker|a.js|b.js" the
-        // list is "Dedicated Worker" and "a.js".
-        for (var i = 0; i < items.Length - 1; i++)
+        // Every '|' item after the name is added; for "Dedicated Worker|a.js|b.js" the
+        // list is "a.js" and "b.js".
+        for (var i = 0; i < items.Length; i++)
         {
           if (i == 0)
             strName = items[i];
-          // The group name at index 0 is also added to the reference list.
-          refArray.Add(items[i]);
+          else
+            // Items after the group name at index 0 are added to the reference list.
+            refArray.Add(items[i]);
         }
         var name = GetName(strName);
         // Groups with unrecognized names, including empty segments after a trailing ';', are
