@@ -21,9 +21,9 @@ namespace JetBrains.TextControl.Actions.Adapters
     public override void Execute(IDataContext context, DelegateExecute nextExecute)
     {
       ITextControl textControl = context.GetData(DataContext.DataConstants.TEXT_CONTROL);
-      // Unlike the base handler, this ignores viewer mode and runs for any text control, even
-      // though Invoke casts to TextControlImpl.
-      if (textControl != null)
+      // Unlike the base handler, this ignores viewer mode; it runs only for TextControlImpl,
+      // which Invoke casts to.
+      if (textControl is TextControlImpl)
       {
         DoCommand(textControl);
 
