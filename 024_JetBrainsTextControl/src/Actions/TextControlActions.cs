@@ -442,10 +442,9 @@ namespace JetBrains.TextControl.Actions
           return;
         if(myTextControl.Selection.HasSelection())
         {
-          // This deletion of a selection goes straight to the document, not through the undo
-          // history.
+          // This deletion of a selection goes through the undo history.
           myTextControl.Selection.Ranges.Value
-            .ForEach((TextControlPosRange range) => myTextControl.Document.DeleteText(range.ToDocRangeNormalized()));
+            .ForEach((TextControlPosRange range) => myUndoManager.DeleteText(range.ToDocRangeNormalized()));
         }
         else
         {
@@ -656,7 +655,12 @@ namespace JetBrains.TextControl.Actions
     [Shortcut(Keys.Tab)]
     public void Tab()
     {
-      InsertString("\t");
+      using (ModificationCookie cookie = myTextControl.Document.EnsureWritable())
+      {
+        if (cookie.EnsureWritableResult != EnsureWritableResult.OK)
+          return;
+        InsertString("\t");
+      }
     }
 
     private bool IsWordStartGoingLeft(Column first, Column second)
