@@ -204,6 +204,28 @@ namespace TextControl.Tests
       });
     }
 
+    /// <summary>Text typed, part of it selected and deleted, then undo: the deleted text comes back.</summary>
+    [Fact]
+    public void UndoAfterDeletingASelectionBringsTheTextBack()
+    {
+      WithTextControl("first line", (container, textControl) =>
+      {
+        var actionManager = container.GetComponent<IActionManager>();
+        Lifetimes.Using(lifetime =>
+        {
+          var context = actionManager.DataContexts.FromTextControl(lifetime, textControl);
+          textControl.Caret.MoveTo(5, CaretVisualPlacement.DontScrollIfVisible);
+          textControl.EmulateTyping('X');
+          textControl.Selection.SetRange(new TextRange(0, 5));
+          Assert.True(actionManager.ExecuteActionIfAvailable(actionManager.GetExecutableAction(TextControlActions.DELETE_ACTION_ID), context));
+          Assert.Equal("X line", textControl.Document.GetText());
+          Assert.True(actionManager.ExecuteActionIfAvailable(actionManager.GetExecutableAction(TextControlActions.UNDO_ACTION_ID), context));
+          Assert.Equal("firstX line", textControl.Document.GetText());
+        });
+        return 0;
+      });
+    }
+
     /// <summary>A control made with a read-only scheme is a viewer: typing leaves the document as it is and editing actions are not available.</summary>
     [Fact]
     public void AViewerIgnoresTypingAndRefusesEditingActions()

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.ExceptionServices;
 using JetBrains.ActionManagement;
 using JetBrains.Application;
@@ -123,6 +124,26 @@ namespace UI.Tests
         Assert.Equal(greetBefore + 1, GreetHandler.Executions);
         Assert.Equal(waveBefore + 1, UITests_WaveActionHandler.Executions);
       });
+    }
+
+    /// <summary>
+    /// An element of an Actions.xml that cannot be loaded (the insert into a group declared nowhere) is logged with the
+    /// loader's own message, and the elements after it are loaded.
+    /// </summary>
+    [Fact]
+    public void AnInsertIntoAMissingGroupIsLoggedAndTheRestLoads()
+    {
+      var log = new StringWriter();
+      string greet;
+      using (Logger.AppendListener(new TextWriterLogEventListener(log)))
+        greet = TestProduct.InProduct(container =>
+        {
+          container.GetComponent<JetBrains.ActionManagement.ActionLoader.ActionLoader>();
+          var action = container.GetComponent<IActionManager>().GetExecutableAction("UITests.Greet");
+          return action == null ? null : action.Presentation.Text;
+        });
+      Assert.Equal("Greet", greet);
+      Assert.Contains("Cannot insert into a group that does not exist.", log.ToString());
     }
 
     private static IActionBase[] ReplaceSeparators(IEnumerable<IActionBase> actions)

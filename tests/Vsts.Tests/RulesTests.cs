@@ -70,6 +70,26 @@ namespace Vsts.Tests
       Assert.Equal(new[] {"RenameFile $/Proj/d.cs $/Proj/e.cs", "EditFile $/Proj/a.cs a.cs", "Delete $/Proj/b.cs", "AddFile $/Proj/c.cs c.cs"}, patch.Calls);
     }
 
+    /// <summary>A folder is renamed and a file of a sibling folder whose name starts with the same letters is edited.</summary>
+    [Fact]
+    public void ARenamedFolderLeavesTheSiblingsPathsAsTheyAre()
+    {
+      Directory.CreateDirectory(Local("Lib"));
+      Directory.CreateDirectory(Local("LibTests"));
+      File.WriteAllText(Local("Lib/a.cs"), "class a {}");
+      File.WriteAllText(Local("LibTests/t.cs"), "class t {}");
+      foreach (var name in new[] {"Lib", "Lib/a.cs", "LibTests", "LibTests/t.cs"})
+        myWorkspace.PendAdd(Local(name));
+      myWorkspace.CheckIn(myWorkspace.GetPendingChanges(), "folders", null, null, null);
+
+      myWorkspace.PendRename(Local("Lib"), Local("Core"));
+      myWorkspace.PendEdit(Local("LibTests/t.cs"));
+      File.WriteAllText(Local("LibTests/t.cs"), "class t { int x; }");
+      var patch = new Recorder();
+      myProvider.BuildPatch(Changes(), patch, NullProgressIndicator.Instance);
+      Assert.Equal(new[] {"RenameDir $/Proj/Lib $/Proj/Core", "EditFile $/Proj/LibTests/t.cs t.cs"}, patch.Calls);
+    }
+
     [Fact]
     public void ShelvesetNamesLoseTheCharactersTfsRefuses()
     {
