@@ -47,11 +47,11 @@ namespace JetBrains.TextControl.BaseImpl.ErrorStripeProto
             // scroll bar colour current at paint time, not at build time.
             Action setStyle = () => SErrorStripeStyleService.GetInstance().Style =
                 new ErrorStripeStyle(
-                    false, () => new SolidBrush(propScrollBarColor.Value.GDIColor),
+                    IsErrorStripeInEditorColorsMode.Value, () => new SolidBrush(propScrollBarColor.Value.GDIColor),
                     ErrorStripeAnchoring.Value);
 
-            // Either setting change replaces the style; the colours-mode value itself is not
-            // passed, only the trigger is used.
+            // Either setting change replaces the style; the style reads the current values of
+            // both settings when rebuilt.
             IsErrorStripeInEditorColorsMode.Change.Advise(lifetime, setStyle);
             ErrorStripeAnchoring.Change.Advise(lifetime, setStyle);
 
