@@ -57,9 +57,9 @@ namespace JetBrains.TextControl.EditBoxTextControl
       // Length is reset first so that setting the start cannot extend the previous selection. Only
       // offsets are used, so virtual spaces are dropped.
       myEditBoxTextControl.EditBox.SelectionLength = 0;
-      myEditBoxTextControl.EditBox.SelectionStart  = expanded.A.Offset;
-      // A is taken as the lower end. For example, A=3 and B=10 select 7 characters starting at 3.
-      myEditBoxTextControl.EditBox.SelectionLength = expanded.B.Offset - expanded.A.Offset;
+      myEditBoxTextControl.EditBox.SelectionStart  = Math.Min(expanded.A.Offset, expanded.B.Offset);
+      // The lower of A and B is the start. For example, A=3 and B=10 select 7 characters starting at 3.
+      myEditBoxTextControl.EditBox.SelectionLength = Math.Abs(expanded.B.Offset - expanded.A.Offset);
       myEditBoxTextControl.SyncToViewGuarded();
     }
   }
