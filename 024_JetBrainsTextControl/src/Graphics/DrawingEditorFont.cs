@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using JetBrains.Interop.WinApi;
 using IComponent=System.IDisposable;
 
 namespace JetBrains.TextControl.Graphics
@@ -23,8 +24,8 @@ public class DrawingEditorFont : IEditorFont, IComponent
     {
       myGraphics = graphics;
       myFont = new Font(attributes.FontFamily, attributes.Size, attributes.Style, attributes.Unit);
-      // Hfont is a native GDI handle created from the font. Dispose releases only the managed
-      // font.
+      // Hfont is a native GDI handle created from the font. Dispose releases it along with the
+      // managed font.
       Hfont = myFont.ToHfont();
       myCharacterSizes = new Dictionary<char, Size>(256);
       myAscent = CalculateAscent();
@@ -33,6 +34,11 @@ public class DrawingEditorFont : IEditorFont, IComponent
 
     public void Dispose()
     {
+      // Mono gives the managed font's own handle, which goes with the font; only Windows has a
+      // GDI object to delete.
+      if (Hfont != IntPtr.Zero && Environment.OSVersion.Platform == PlatformID.Win32NT)
+        Win32Declarations.DeleteObject(Hfont);
+      Hfont = IntPtr.Zero;
       myFont.Dispose();
     }
 
