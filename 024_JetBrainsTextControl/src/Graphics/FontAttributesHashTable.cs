@@ -55,9 +55,9 @@ public sealed class FontAttributesHashTable
      private void Add(FontAttributes key, object value)
         {
             uint prev, ch;
-            // The out parameters are declared (tableIndex, prevIndex), so ch receives prevIndex,
-            // not the chain slot.
-            uint collisions = SearchCollisions(key, out prev, out ch);
+            // The out parameters are declared (tableIndex, prevIndex), so ch receives tableIndex,
+            // the chain slot.
+            uint collisions = SearchCollisions(key, out ch, out prev);
 
             //update existing
             if (collisions != 0)
