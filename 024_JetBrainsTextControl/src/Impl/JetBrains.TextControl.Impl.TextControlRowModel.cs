@@ -147,11 +147,16 @@ namespace JetBrains.TextControl.Impl
       for (; (int) lastRowIndex < myRows.Count; ++lastRowIndex)
       {
         IRow lastRow = (IRow) myRows[(int) lastRowIndex];
-        // Rows starting at or before the old segment end are replaced. The first row starting past
-        // it stays and only shifts.
+        // Rows starting at or before the old segment end are replaced, and so is the first row
+        // starting past it.
         if (lastRow.StartOffset > oldSegmentEnd)
           break;
       }
+
+      // One more row is taken so the line break before the first kept row is reparsed as well,
+      // since the edit may have joined it with the break before it.
+      if ((int) lastRowIndex < myRows.Count)
+        ++lastRowIndex;
 
       // Now we have good estimation of the range to be updated
 
