@@ -11,7 +11,7 @@ namespace JetBrains.TextControl.Impl
   /// row-relative offsets that start a run of one column per character, any other entry is a single
   /// column with no document character.
   /// </summary>
-  internal class RowImpl : IRow, IComparer
+  internal class RowImpl : IRow
   {
     private readonly bool myIsVirtualSpace;
 
@@ -51,6 +51,21 @@ namespace JetBrains.TextControl.Impl
           // one column.
           firstData += prevSpaceColumn >= 0 ? (int) obj - prevSpaceColumn : 1;
           prevSpaceColumn = (int) obj;
+        }
+        else
+        {
+          // A non-int entry follows the previous int entry's run, which ends at the next int entry
+          // or the row end; after another non-int entry it is one column further.
+          if (i > 0 && prevSpaceColumn >= 0)
+          {
+            var runEnd = myEndOffset - myStartOffset;
+            for (var j = i + 1; j < n; j++)
+              if (myColumnData[j] is int) { runEnd = (int) myColumnData[j]; break; }
+            firstData += runEnd - prevSpaceColumn;
+          }
+          else if (i > 0)
+            firstData += 1;
+          prevSpaceColumn = -1;
         }
         myColumnIndices[i] = firstData;
       }
@@ -142,17 +157,6 @@ namespace JetBrains.TextControl.Impl
       return myEOLColumn;
     }
 
-    /// <summary>
-    /// Ordering used when binary-searching the column data by row offset; both arguments are
-    /// unboxed as int.
-    /// </summary>
-    public int Compare(object x, object y)
-    {
-      var xi = (int) x;
-      var yi = (int) y;
-      return xi < yi ? -1 : xi == yi ? 0 : +1;
-    }
-
     public Int32<TextControlColumn> GetColumnByOffset(int documentOffset)
     {
       // Offsets at or past the row end map to the EOL column.
@@ -160,12 +164,29 @@ namespace JetBrains.TextControl.Impl
         return myEOLColumn;
 
       var rowOffset = documentOffset - myStartOffset;
-      var index = myColumnData.BinarySearch(rowOffset, this);
+      var index = FindOffsetIndex(rowOffset);
       if (index >= 0)
         return GetColumnNumber(index, rowOffset);
 
       var nearValue = (-index - 1) - 1;
       return GetColumnNumber(nearValue, rowOffset);
+    }
+
+    private int FindOffsetIndex(int rowOffset)
+    {
+      var near = -1;
+      for (var i = 0; i < myColumnData.Count; i++)
+      {
+        var obj = myColumnData[i];
+        if (!(obj is int))
+          continue;
+        if ((int) obj == rowOffset)
+          return i;
+        if ((int) obj > rowOffset)
+          break;
+        near = i;
+      }
+      return ~(near + 1);
     }
 
     private Int32<TextControlColumn> GetColumnNumber(int index, int rowOffset)
