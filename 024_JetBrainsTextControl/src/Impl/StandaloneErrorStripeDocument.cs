@@ -33,8 +33,8 @@ namespace JetBrains.TextControl.Impl
       TextControlMarkup markup = myTextControlImpl.DocumentModel.Markup;
       IRangeIterator<IHighlighter> iterator = markup.GetRangeIterator();
 
-      // The set is built once from the current list before the walk, so highlighters already
-      // listed are skipped; it is not updated as new ones are appended during the walk.
+      // The set is built from the current list before the walk, so highlighters already
+      // listed are skipped; it is updated as new ones are appended during the walk.
       JetHashSet<IHighlighter> hashHighlightersUsed = new JetHashSet<IHighlighter>(myHighlightersToShow);
 
       var processor = new TextControlMarkup.HighlighterProcessor(highlighter =>
@@ -46,11 +46,12 @@ namespace JetBrains.TextControl.Impl
         if (hashHighlightersUsed.Contains(highlighter))
           return;
         myHighlightersToShow.Add(highlighter);
+        hashHighlightersUsed.Add(highlighter);
       });
 
-      // The walk stops at the first range whose end offset reaches the document length, or when
+      // The walk stops at the first range whose end offset passes the document length, or when
       // the iterator runs out, whichever comes first.
-      while (iterator.Valid() && iterator.GetRange().EndOffset < documentLength)
+      while (iterator.Valid() && iterator.GetRange().EndOffset <= documentLength)
       {
         ((HighlighterSet) iterator.GetRangableSet()).Process(processor);
         iterator.Next();
