@@ -261,11 +261,11 @@ namespace JetBrains.IDE
           Rectangle areaForStart =
             tc.Coords.FromTextControlLineColumn(new TextControlLineColumn(start.Line, Int32<TextControlColumn>.O)).ToScreen();
 
-          int top = areaForStart.Top;
+          double top = areaForStart.ToAvalonRect96().Top;
 
-          int bottom =
+          double bottom =
             tc.Coords.FromTextControlLineColumn(new TextControlLineColumn(end.Line, Int32<TextControlColumn>.O)).ToScreen().
-              Bottom;
+              ToAvalonRect96().Bottom;
 
           // NOTE: to stay off the viewport's edge (i.e., to compensate for possible clipping) is done by smart clipping below.
           e = Rects.FromLtrbNonnegative(p.Left, top, p.Right, bottom);
