@@ -44,7 +44,7 @@ namespace JetBrains.TextControl
       // Each text control in the manager's collection is added as a dependency of this provider,
       // so its changes show up in the change map passed to Execute.
       textControlManager.TextControls.PushForEachItem(
-        textcontrol => Disposable.CreateBracket(() => changeManager.AddDependency(this, textcontrol), () => { }));
+        textcontrol => Disposable.CreateBracket(() => changeManager.AddDependency(this, textcontrol), () => changeManager.RemoveDependency(this, textcontrol)));
     }
 
     public object Execute(IChangeMap changeMap)
