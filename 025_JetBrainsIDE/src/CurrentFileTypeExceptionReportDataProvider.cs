@@ -38,7 +38,7 @@ namespace JetBrains.IDE {
       var control = myTextControlProperties.LastFocusedTextControl.Value;
       if (control == null)
         return;
-      // The handlers' results go into list, but neither list nor builder is passed on from here.
+      // The handlers' results go into list, which is joined into builder and attached to ex.Data.
       var builder = new global::System.Text.StringBuilder();
       builder.Append("Current file extension: ");
       var list = new global::System.Collections.Generic.List<string>();
@@ -46,6 +46,8 @@ namespace JetBrains.IDE {
       // not return null, which AddRange would reject.
       foreach (var handler in Handlers)
         list.AddRange(handler.Handle(myShellLocks, control));
+      builder.Append(string.Join(", ", list));
+      ex.Data["CurrentFileExtension"] = builder.ToString();
     }
 
     public interface IHandler {
