@@ -38,20 +38,23 @@ namespace JetBrains.IDE.StackTrace
     public System.Collections.Generic.IList<IProjectFile> GetProjectFiles(string name)
     {
       // Double-checked build; the lock also guards reset on change.
-      if (myNameToFile == null)
+      var map = myNameToFile;
+      if (map == null)
       {
         lock (myLock)
         {
-          if (myNameToFile == null)
+          map = myNameToFile;
+          if (map == null)
           {
             // Names compare ignoring case, matching the resolver's case-insensitive suffix test.
-            myNameToFile = new OneToListMap<string, IProjectFile>(StringComparer.OrdinalIgnoreCase);
-            mySolution.Accept(new CollectorVisitor(myNameToFile));
+            map = new OneToListMap<string, IProjectFile>(StringComparer.OrdinalIgnoreCase);
+            mySolution.Accept(new CollectorVisitor(map));
+            myNameToFile = map;
           }
         }
       }
 
-      return myNameToFile[name];
+      return map[name];
     }
 
     private class CollectorVisitor : RecursiveProjectVisitor
