@@ -379,6 +379,7 @@ namespace JetBrains.IDE
 
             protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
             {
+                base.OnPropertyChanged(e);
                 // A change to either the presenter or the node rebuilds the panel; the rebuild
                 // goes through the guard so it can be queued or merged instead of re-entering.
                 if (e.Property == StructuredPresenterProperty || e.Property == DataContextProperty)
