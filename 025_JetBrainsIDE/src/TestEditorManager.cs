@@ -107,7 +107,7 @@ namespace JetBrains.IDE
       var projectItem = mySolution.FindProjectItemsByLocation(fileName).OfType<IProjectFile>().FirstOrDefault();
       if (projectItem == null)
       {
-        using (var cookie = mySolution.CreateTransactionCookie(DefaultAction.Rollback, "Create project item"))
+        using (var cookie = mySolution.CreateTransactionCookie(DefaultAction.Commit, "Create project item"))
           projectItem = cookie.AddFile(mySolution.MiscFilesProject, fileName);
       }
 
