@@ -165,7 +165,7 @@ namespace JetBrains.Concurrency
         throw new InvalidOperationException("You must be running in a fiber to yield to another fiber.");
       }
 
-      if (fiberFrom == fiberTo)
+      if (fiberFrom == fiberTo || fiberTo.IsCompleted)
       {
         return;
       }
