@@ -270,13 +270,10 @@ namespace JetBrains.DataFlow
       if (index < 0)
         throw new ArgumentOutOfRangeException("index", index, "The index must be nonnegative.");
 
-      // An index equal to Count is allowed and copies nothing.
-      if (index > Count)
-        throw new ArgumentOutOfRangeException("index", index, "The index must be not above the count.");
-
-      // Example: with Count 5 and index 2, the temporary array has length 3.
-      TValue[] items = new TValue[Count - index];
-      CopyTo(items, index);
+      // Example: with Count 5 and index 2, the temporary array has length 5 and is copied to the
+      // target starting at index 2.
+      TValue[] items = new TValue[Count];
+      CopyTo(items, 0);
       items.CopyTo(array, index);
     }
 
