@@ -26,13 +26,18 @@ namespace JetBrains.DataFlow
       // Holds whatever the handler returned for the current value; each change disposes it before
       // the next one is stored.
       var undo = new SingleDisposable();
-      return property.Change.Advise(args =>
+      var advise = property.Change.Advise(args =>
       {
         // On a change with no new value the previous result is still disposed and replaced with an
         // empty disposable.
         undo
           .Clear()
           .Put(args.HasNew ? handler(args.New) : Disposable.Empty);
+      });
+      return Disposable.CreateAction(() =>
+      {
+        advise.Dispose();
+        undo.Clear();
       });
     }
 
@@ -92,13 +97,13 @@ namespace JetBrains.DataFlow
 
       Action<PropertyChangedEventArgs<TValue>> handler = args =>
       {
-        // Reference types at default print "<NULL>" rather than calling ToString; a missing old or
-        // new value prints "<N/A>". Value types always print via ToString, so 0 shows as "0".
+        // Null values print "<NULL>" rather than calling ToString; a missing old or
+        // new value prints "<N/A>". Non-null value types always print via ToString, so 0 shows as "0".
         Logger.LogMessage("{0}{1}: {2} -> {3}.",
           sPrefixOrNothing,
           args.Property.Id,
-          StringUtil.QuoteIfNeeded(args.HasOld ? (typeof (TValue).IsValueType || !object.Equals(args.Old, default(TValue)) ? ((object) args.Old).ToString() : "<NULL>") : "<N/A>"),
-          StringUtil.QuoteIfNeeded(args.HasNew ? (typeof (TValue).IsValueType || !object.Equals(args.New, default(TValue)) ? ((object) args.New).ToString() : "<NULL>") : "<N/A>"));
+          StringUtil.QuoteIfNeeded(args.HasOld ? ((object) args.Old != null ? ((object) args.Old).ToString() : "<NULL>") : "<N/A>"),
+          StringUtil.QuoteIfNeeded(args.HasNew ? ((object) args.New != null ? ((object) args.New).ToString() : "<NULL>") : "<N/A>"));
       };
       return property.Change.Advise(handler);
     }
