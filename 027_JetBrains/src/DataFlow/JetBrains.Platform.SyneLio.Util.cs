@@ -355,7 +355,7 @@ namespace JetBrains.DataFlow
                                                     // converter may return a new instance each call.
                                                     var tvalue = FConvert != null ? FConvert(item) : (TTarget)(object)item;
                                                     mapConversion.Add(item, tvalue);
-                                                    target.Add(tvalue);
+                                                    target.Add(tvalue, cookie);
                                                 }
                                             }
                                             else
@@ -366,7 +366,7 @@ namespace JetBrains.DataFlow
                                                 if (mapConversion.TryGetValue(item, out titem))
                                                 {
                                                     mapConversion.Remove(item);
-                                                    target.Remove(titem);
+                                                    target.Remove(titem, cookie);
                                                 }
                                             }
                                         }
