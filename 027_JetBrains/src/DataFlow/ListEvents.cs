@@ -597,8 +597,22 @@ namespace JetBrains.DataFlow
 
           // Elements are differ.
 
-          InternalRemove(index, null);
-          InternalAdd(value, index, null);
+          if (IsUniqueItems && Contains(value))
+          {
+            if (SuppressItemErrors)
+            {
+              return;
+            }
+
+            throw new ArgumentException(string.Format(
+              "Could not add an item “{0}” to the list because the item is already present in the list.",
+              value));
+          }
+
+          if (InternalRemove(index, null))
+          {
+            InternalAdd(value, index, null);
+          }
         }
         finally
         {
