@@ -63,7 +63,7 @@ namespace JetBrains.DataFlow {
     }
 
     public override void CopySourceToTarget() {
-      if (Source.Value == null || Target.Value == null) {
+      if ((myFreeze && myDispatcher.CheckAccess()) || Source.Value == null || Target.Value == null) {
         return;
       }
 
@@ -107,7 +107,7 @@ namespace JetBrains.DataFlow {
     }
 
     public override void CopyTargetToSource() {
-      if (Source.Value == null || Target.Value == null) {
+      if ((myFreeze && myDispatcher.CheckAccess()) || Source.Value == null || Target.Value == null) {
         return;
       }
 
