@@ -136,10 +136,10 @@ namespace JetBrains.DataFlow
       // ending the outer lifetime.
       myLifetimeDefinition = Lifetimes.Define(lifetime, "Property`1", null, myLogger);
 
-      mySignalChange = new PropertyChangeSignal(lifetime, this, myLogger);
+      mySignalChange = new PropertyChangeSignal(myLifetimeDefinition.Lifetime, this, myLogger);
       // Before-change handlers get a logger that rethrows what it can, so a vetoing or failing
       // handler can abort SetValue. After-change handlers only log.
-      mySignalBeforeChange = new PropertyBeforeChangeSignal(lifetime, this, new ThrowWhatYouCanLogger(myLogger));
+      mySignalBeforeChange = new PropertyBeforeChangeSignal(myLifetimeDefinition.Lifetime, this, new ThrowWhatYouCanLogger(myLogger));
     }
 
 
