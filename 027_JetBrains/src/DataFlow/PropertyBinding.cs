@@ -138,11 +138,11 @@ namespace JetBrains.DataFlow {
       myDirection.Value = direction;
 
       // After termination the slots are frozen, so the bound properties can no longer be swapped.
-      lifetime.AddAction(() => mySource.Freeze(EternalLifetime.Instance, "The object has been disposed of, and the source cannot be changed anymore."));
-      lifetime.AddAction(() => myTarget.Freeze(EternalLifetime.Instance, "The object has been disposed of, and the source cannot be changed anymore."));
+      myLifetime.AddAction(() => mySource.Freeze(EternalLifetime.Instance, "The object has been disposed of, and the source cannot be changed anymore."));
+      myLifetime.AddAction(() => myTarget.Freeze(EternalLifetime.Instance, "The object has been disposed of, and the source cannot be changed anymore."));
       // Registered after the freezes; Clear then drops direction to None before detaching the
       // slots.
-      lifetime.AddAction(() => Clear());
+      myLifetime.AddAction(() => Clear());
 
       InitDataFlow();
     }
