@@ -238,9 +238,6 @@ namespace JetBrains.DataFlow
       // Create a sink for the underlying property and attach it to the lifetime of this signal.
       Action<PropertyChangedEventArgs<TValue>> sink = OnUnderlyingPropertyChanged;
       property.Change.Advise(myLifetime, sink);
-      // The property is tied to this signal's lifetime, so it is disposed when the signal
-      // terminates.
-      myLifetime.Add(property);
 
       // Since the property's lifetime isn't pegged to the duration of this signal, remove it when it's disposed.
       myLifetime.AddAction(() => myProperty = null);
@@ -350,7 +347,13 @@ namespace JetBrains.DataFlow
         try
         {
           if (myProperty == null)
-            AttachToProperty(new Property<TValue>(myId, default(TValue)));
+          {
+            // A property created here is tied to this signal's lifetime, so it is disposed when the
+            // signal terminates.
+            var created = new Property<TValue>(myId, default(TValue));
+            AttachToProperty(created);
+            myLifetime.Add(created);
+          }
         }
         finally
         {
