@@ -95,7 +95,7 @@ namespace JetBrains.DataFlow
     public void Add(TValue item)
     {
       myCollection.Add(item);
-      foreach (var viewer in myViewers)
+      foreach (var viewer in myViewers.ToList())
         View(viewer.Value, item, viewer.Key);
     }
 
