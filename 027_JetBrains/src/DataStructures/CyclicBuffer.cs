@@ -143,11 +143,12 @@ namespace JetBrains.DataStructures
             // Under the default WhenFullGrow the buffer grows to at least double its size, or to
             // the exact size needed if that is larger. For example, Length 256, Count 200 and 600
             // incoming bytes give 800.
-            if (nSourceCount > _storage.Length - Count)
+            int nRoom = _storage.Length - Count - (_start != 0 ? 1 : 0);
+            if (nSourceCount > nRoom)
             {
                 if ((behavior & InputStream.BehaviorFlags.WhenFullThrow) != 0)
                 {
-                    throw new InvalidOperationException(string.Format("Cannot write {0} bytes to the buffer because only the room for {1} bytes is available.", nSourceCount, _storage.Length - Count));
+                    throw new InvalidOperationException(string.Format("Cannot write {0} bytes to the buffer because only the room for {1} bytes is available.", nSourceCount, nRoom));
                 }
                 Resize(Math.Max(_storage.Length * 2, Count + nSourceCount));
             }
@@ -199,7 +200,7 @@ namespace JetBrains.DataStructures
             int minB = 0, maxB = 0;
             // Segment A runs from start to end, or to the storage end when the data wraps. Segment
             // B, from 0 to end, is used only when wrapped.
-            int minA = start, maxA = (start < end) ? end : storage.Length;
+            int minA = start, maxA = (start <= end) ? end : storage.Length;
             if (end < start)
             {
                 minB = 0;
