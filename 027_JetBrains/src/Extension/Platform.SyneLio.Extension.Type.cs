@@ -141,11 +141,11 @@ namespace JetBrains.Extension
 			var typeleanName = fullname;
 			bool removed;
 			// Repeats because nested angle brackets are stripped from the innermost outward, for
-			// example "A<B<C>>" becomes "A<>" and then "A".
+			// example "A<B<C>>" becomes "A<B>" and then "A".
 			do
 			{
 				// Removing generic specially marked substrings
-				string cleaned = Regex.Replace(typeleanName, "<[^>]*>", "");
+				string cleaned = Regex.Replace(typeleanName, "<[^<>]*>", "");
                 removed = cleaned != typeleanName;
 				typeleanName = cleaned;
 			} while (removed);
