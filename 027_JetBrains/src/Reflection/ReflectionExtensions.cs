@@ -243,9 +243,9 @@ namespace JetBrains.Reflection
       if (propertyName == null) throw new ArgumentNullException("propertyName");
 
       var type = reflectedObject.GetType();
-      // No Instance or Static flag is given, so the lookup relies on the binding defaults of
-      // InvokeMember. The value is passed as a one-element argument array.
-      type.InvokeMember(propertyName, BindingFlags.SetProperty | BindingFlags.Public | BindingFlags.NonPublic, null, reflectedObject, new[] {value});
+      // Public and non-public instance properties are searched. The value is passed as a
+      // one-element argument array.
+      type.InvokeMember(propertyName, BindingFlags.SetProperty | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, reflectedObject, new[] {value});
     }
 
     /// <summary>
