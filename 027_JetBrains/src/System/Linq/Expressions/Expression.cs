@@ -23,7 +23,7 @@ namespace System.Linq.Expressions
       // whatever its visibility.
       var flags = BindingFlags.Public | BindingFlags.NonPublic | (propertyAccessor.IsStatic ? BindingFlags.Static : BindingFlags.Instance);
       var properties = propertyAccessor.DeclaringType.GetProperties(flags).
-        Where(prop => prop.GetGetMethod() == propertyAccessor);
+        Where(prop => prop.GetGetMethod(true) == propertyAccessor);
       var property = properties.FirstOrDefault();
       if (property == null)
         throw new ArgumentException("Invalid property accessor");
