@@ -40,7 +40,7 @@ namespace JetBrains.Text
             return -1;
         }
 
-        public static int LastIndexOf([NotNull] this IBuffer buffer, string pattern, int startIndex = 0)
+        public static int LastIndexOf([NotNull] this IBuffer buffer, string pattern, int startIndex = int.MaxValue)
         {
             var patternLength = pattern.Length;
 
