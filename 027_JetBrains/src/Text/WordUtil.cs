@@ -156,10 +156,9 @@ namespace JetBrains.Text
       {
         var numberRange = FindRange(s, pos, IsDigit);
         var prev = numberRange.StartOffset - 1;
-        // Digits adjoining a letter belong to that letter's word; prev > 0 skips index 0, and next
-        // skips one position past the digits.
-        if (prev > 0 && IsLetter(s[prev])) return FindWord(s, prev);
-        var next = numberRange.EndOffset + 1;
+        // Digits adjoining a letter belong to that letter's word.
+        if (prev >= 0 && IsLetter(s[prev])) return FindWord(s, prev);
+        var next = numberRange.EndOffset;
         if (next < s_length && IsLetter(s[next])) return FindWord(s, next);
         return numberRange;
       }
