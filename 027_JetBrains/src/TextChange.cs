@@ -67,14 +67,15 @@ namespace JetBrains
     /// </summary>
     static List<TextChange> GetSortedChanges(IEnumerable<TextChange> changes)
     {
-      var sortedChanges = new List<TextChange>(changes);
+      var originalChanges = new List<TextChange>(changes);
+      var sortedChanges = new List<TextChange>(originalChanges);
 
       sortedChanges.Sort((x, y) =>
         {
           var offsets = x.Range.StartOffset.CompareTo(y.Range.StartOffset);
           // IndexOf keeps equal starts in input order, since List.Sort is not stable; it scans the
           // list on each tie.
-          return offsets != 0 ? offsets : sortedChanges.IndexOf(x).CompareTo(sortedChanges.IndexOf(y));
+          return offsets != 0 ? offsets : originalChanges.IndexOf(x).CompareTo(originalChanges.IndexOf(y));
         });
 
       return sortedChanges;
