@@ -228,6 +228,8 @@ namespace JetBrains.Threading
 
           // At most one marshalled update is outstanding; it reads the latest desired state when
           // it runs, so later changes are not lost.
+          if (myDispatcher.IsAsyncBehaviorProhibited)
+            return;
           if (Interlocked.CompareExchange(ref myIsMarshalling, 1, 0) != 0)
             return;
 
