@@ -242,8 +242,20 @@ namespace JetBrains.Threading
       {
         // Decremented in finally so that a thread abort during the wait cannot leave readers
         // blocked.
-        Interlocked.Decrement(ref myAwaitingWritersCount);
+        DecrementAwaitingWriters();
       }
+    }
+
+    private void DecrementAwaitingWriters()
+    {
+      // A forced reset may already have zeroed the counter, so it never goes below zero.
+      int count;
+      do
+      {
+        count = myAwaitingWritersCount;
+        if (count <= 0)
+          return;
+      } while (Interlocked.CompareExchange(ref myAwaitingWritersCount, count - 1, count) != count);
     }
 
     public void Release()
