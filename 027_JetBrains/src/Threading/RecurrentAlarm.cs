@@ -71,8 +71,8 @@ namespace JetBrains.Threading
 
       var ra = new RecurrentAction(name, interval, action);
       // The action joins the queue only through this bracket and leaves it when the bracket is
-      // disposed or finalized; the finalizer can run on any thread.
-      return Disposable.CreateBracket_FinalizableFreeThreaded("RecurrentAlarm", () => InternalAddAction(ra), () => InternalRemoveAction(ra), null);
+      // disposed or finalized; a finalizer posts the removal back to this dispatcher thread.
+      return Disposable.CreateBracket_FinalizableSingleThreaded("RecurrentAlarm", () => InternalAddAction(ra), () => InternalRemoveAction(ra), null);
     }
 
     [NotNull]
