@@ -210,7 +210,7 @@ namespace JetBrains.Threading
       var remaining = new List<PooledThread>();
       foreach (PooledThread thread in myThreads)
       {
-        if (thread.IsBusy || remaining.Count >= capacity)
+        if (thread.IsBusy || remaining.Count < capacity)
           remaining.Add(thread);
         else
           thread.Dispose();
