@@ -46,7 +46,7 @@ namespace JetBrains.TreeModels {
     protected IEnumerable FireChildrenWanted(object dataValue) {
       ChildrenWantedEventArgs args = new ChildrenWantedEventArgs(dataValue);
       // Handler exceptions are logged and swallowed, so the caller gets whatever Children held
-      // before the failure, possibly null.
+      // before the failure, possibly the empty default.
       try {
         if (ChildrenWanted != null) {
           ChildrenWanted(this, args);
@@ -82,7 +82,7 @@ namespace JetBrains.TreeModels {
     
     /// <summary> <see cref="EventArgs"/> for <see cref="ChildrenWanted"/> event.</summary>
     public class ChildrenWantedEventArgs : EventArgs {
-      private IEnumerable myChildren;
+      private IEnumerable myChildren = EmptyList<object>.InstanceList;
       /// <summary>
       /// The initializer is always overwritten by the constructor, so a null data value can still
       /// end up here.
