@@ -94,7 +94,7 @@ namespace JetBrains.UI.CrossFramework
       if ((keys & Keys.Shift) == Keys.Shift)
         mk |= System.Windows.Input.ModifierKeys.Shift;
 
-      if ((keys & Keys.LWin) == Keys.LWin || (keys & Keys.RWin) == Keys.RWin)
+      if ((keys & Keys.KeyCode) == Keys.LWin || (keys & Keys.KeyCode) == Keys.RWin)
         mk |= System.Windows.Input.ModifierKeys.Windows;
 
       return mk;
@@ -268,9 +268,9 @@ namespace JetBrains.UI.CrossFramework
           SetHWndSourceWindowPos();
           break;
         case WindowsMessages.WM_SETREDRAW:
-          // Only redraw-off messages outside design mode reach the base; all other WM_SETREDRAW
-          // messages are consumed here.
-          if (!DesignMode && m.WParam == IntPtr.Zero)
+          // Redraw-off messages outside design mode are consumed here; all other WM_SETREDRAW
+          // messages reach the base.
+          if (DesignMode || m.WParam != IntPtr.Zero)
             base.WndProc(ref m);
           break;
         case WindowsMessages.WM_PARENTNOTIFY:
