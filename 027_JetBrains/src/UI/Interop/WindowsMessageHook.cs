@@ -634,10 +634,13 @@ namespace JetBrains.UI.Interop
 
     internal unsafe void AddRemoveMoveWindowHandler(IntPtr window, EventHandler<WindowMovedEventArgs> handler, AddRemove addremove)
     {
-      // A new wrapper delegate is made on each call; removal works only if it equals the one made
-      // at Add time, since entries are matched by Handler.
+      // A new wrapper delegate is made on each call; removal looks up the wrapper made at Add time,
+      // since entries are matched by Handler.
       EventHandler<WindowsMessageEventArgs> wmHandler =
         (sender, args) => handler(this, new WindowMovedEventArgs(this, new Win32Window(args.HWnd), (Point) (POINT) args.LParam));
+      if (addremove == AddRemove.Remove)
+        wmHandler = EnumAllEntries().Where(entry => entry.Target == window && entry.OriginalTarget == window &&
+          entry.Message == WindowsMessages.WM_MOVE && Equals(entry.OriginalHandler, handler)).Select(entry => entry.Handler).FirstOrDefault() ?? wmHandler;
       // Always includes parents, because moving a parent also moves the child on screen.
       AddRemoveMessageHandler(window, WindowsMessages.WM_MOVE, wmHandler, handler, true, addremove);
     }
@@ -662,8 +665,15 @@ namespace JetBrains.UI.Interop
     ~WindowsMessageHook()
     {
       // On the finalizer thread flag is false, so the dispatcher check is skipped; RemoveAll still
-      // checks access and may throw there.
-      Dispose(false);
+      // checks access and may throw there, so such an exception is logged instead of escaping.
+      try
+      {
+        Dispose(false);
+      }
+      catch (Exception exc)
+      {
+        Logger.LogException(exc);
+      }
 
       // Reaching the finalizer means Dispose was not called, so the hook may have stayed installed
       // until now.
