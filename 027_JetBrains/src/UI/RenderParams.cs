@@ -32,15 +32,15 @@ namespace JetBrains.UI
     public RenderParams Clone()
     {
       // The copy is always writable, even when this instance is read-only, so a copy of a locked
-      // instance never equals it. TextRenderingMethod is not copied here, so the copy starts with
-      // DefaultTextRenderingMethod.
+      // instance never equals it. TextRenderingMethod is copied along with the other values.
       return new RenderParams()
         {
           Font = Font, FontStyle = FontStyle, NeutralForegroundColor = NeutralForegroundColor,
           NeutralBackgroundColor = NeutralBackgroundColor, ExpectedBackgroundColorHint = ExpectedBackgroundColorHint,
           ExpectedBackgroundColorHintMode = ExpectedBackgroundColorHintMode, Trimming = Trimming,
           Mnemonics = Mnemonics, Padding = Padding, OverrideForegroundColor = OverrideForegroundColor,
-          OverrideBackgroundColor = OverrideBackgroundColor, Effect = Effect, EffectColor = EffectColor
+          OverrideBackgroundColor = OverrideBackgroundColor, Effect = Effect, EffectColor = EffectColor,
+          TextRenderingMethod = TextRenderingMethod
         };
     }
 
