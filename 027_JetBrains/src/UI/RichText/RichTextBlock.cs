@@ -118,6 +118,7 @@ namespace JetBrains.UI.RichText {
       }
 
       myContent = value;
+      myDesiredSize = value.GetSize(g, RenderParams);
       PerformLayout(g);
     }
 
