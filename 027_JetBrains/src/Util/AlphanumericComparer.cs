@@ -63,10 +63,10 @@ namespace JetBrains.Util
         int result;
         if (Char.IsDigit(xChars[0]) && Char.IsDigit(yChars[0]))
         {
-            // Digit runs are parsed as Int32, so a run longer than the range of int throws.
-            int xValue = Int32.Parse(xStr);
-            int yValue = Int32.Parse(yStr);
-            result = xValue.CompareTo(yValue);
+            // Digit runs are compared by value: without leading zeros, a longer run is larger, else ordinal.
+            string xValue = new string(xChars, 0, xCount).TrimStart('0');
+            string yValue = new string(yChars, 0, yCount).TrimStart('0');
+            result = xValue.Length != yValue.Length ? xValue.Length.CompareTo(yValue.Length) : String.CompareOrdinal(xValue, yValue);
         }
         else
         {
