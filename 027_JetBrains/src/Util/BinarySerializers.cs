@@ -13,11 +13,16 @@ namespace JetBrains.Util {
     public static byte[] ReadByteArray(BinaryReader reader) {
       int length = reader.ReadInt32();
       byte[] result = new byte[length];
-      // A single Read may return fewer bytes than asked even before the end of the stream, in
-      // which case this still throws EndOfStreamException. A negative length fails earlier when
-      // allocating the array.
-      if(reader.Read(result, 0, length) != length)
-        throw new EndOfStreamException();
+      // A single Read may return fewer bytes than asked even before the end of the stream, so
+      // reads repeat until the array is full; EndOfStreamException is thrown only when the stream
+      // ends first. A negative length fails earlier when allocating the array.
+      int offset = 0;
+      while(offset < length) {
+        int count = reader.Read(result, offset, length - offset);
+        if(count <= 0)
+          throw new EndOfStreamException();
+        offset += count;
+      }
       return result;
     }
 
