@@ -26,11 +26,11 @@ namespace JetBrains.Util
       if (sParameterName == null)
         throw new ArgumentNullException("sParameterName");
 
-      // ValueEquality against a null primitive is emitted as "==" in C# and "=" in VB, so the
+      // IdentityEquality against a null primitive is emitted as "==" in C# and "Is" in VB, so the
       // check is language neutral.
       return
         new CodeConditionStatement(
-          new CodeBinaryOperatorExpression(new CodeArgumentReferenceExpression(sParameterName), CodeBinaryOperatorType.ValueEquality, new CodePrimitiveExpression(null)),
+          new CodeBinaryOperatorExpression(new CodeArgumentReferenceExpression(sParameterName), CodeBinaryOperatorType.IdentityEquality, new CodePrimitiveExpression(null)),
           new CodeThrowExceptionStatement(
             new CodeObjectCreateExpression(typeof(ArgumentNullException), new CodePrimitiveExpression(sParameterName))));
     }
