@@ -213,7 +213,7 @@ namespace JetBrains.Util.Collections.JetBinaryTree
     {
       myCount = copyFrom.myCount;
       // Nodes are copied recursively with the new tree's own sentinel, so the two trees share keys
-      // and data but no nodes; colours are not copied and clone nodes keep the constructor's red.
+      // and data but no nodes; colours are copied from the source nodes.
       myJetBinaryTreeTree = copyFrom.CloneNode(copyFrom.myJetBinaryTreeTree, this, null);
     }
 
@@ -226,10 +226,10 @@ namespace JetBrains.Util.Collections.JetBinaryTree
     /// <summary>Removes all elements from tree</summary>
     public void Clear()
     {
-      // Drops the root and resets the count, but myLastNodeFound keeps its node until the next
-      // search, insert or delete replaces it.
+      // Drops the root, resets the count and clears the cached node.
       myJetBinaryTreeTree = mySentinelNode;
       myCount = 0;
+      myLastNodeFound = mySentinelNode;
     }
 
     /// <summary> Determines whether the red-black tree is empty. </summary>
@@ -850,6 +850,7 @@ namespace JetBrains.Util.Collections.JetBinaryTree
       var node = new JetBinaryTreeNode<TKeyType, TDataType>();
       node.Key = treeNode.Key;
       node.Data = treeNode.Data;
+      node.Color = treeNode.Color;
       node.Left = CloneNode(treeNode.Left, targetTree, node);
       node.Right = CloneNode(treeNode.Right, targetTree, node);
       node.Parent = targetParent;
