@@ -67,7 +67,7 @@ namespace JetBrains.Util
           else if (i < length && argument[i] == '"')
           {
             // n backslashes before a quote become 2n+1, e.g. \" becomes \\\".
-            stringBuilder.Append('\\', 2 * backslashCount);
+            stringBuilder.Append('\\', 2 * backslashCount + 1);
             stringBuilder.Append('"');
           }
           else
