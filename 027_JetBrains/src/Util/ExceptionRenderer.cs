@@ -288,8 +288,9 @@ namespace JetBrains.Util
         exdata.AddLine("ERROR RENDERING EXCEPTION", exc.Message);
       }
 
-      // Only the outer exception is printed; inner exceptions still get reference lines, but their
-      // ExData entries are never rendered.
+      // Only the outer exception is printed; reference lines to inner exceptions are dropped,
+      // because their ExData entries are never rendered.
+      exdata.Lines.RemoveAll(ExData.InnerExceptionReference.IsReference);
       return PrintExDatas(Enumerable.Repeat(arEx.First(), 1).ToArray());
     }
 
@@ -495,13 +496,13 @@ namespace JetBrains.Util
             return;
 
           // Post-order: inner exceptions are added before their parent, so the body lists the
-          // innermost first and the root last. A node is only marked used after its children, so a
-          // cycle of references would recurse without end.
+          // innermost first and the root last. A node is marked used before its children, so a
+          // cycle of references stops at a node already seen.
+          hashUsed.Add(exdNode);
           exdNode.Lines
             .Where(ExData.InnerExceptionReference.IsReference)
             .Select(line => mapIdToExData[ExData.InnerExceptionReference.GetReferencedGuid(line)])
             .ForEach(FTraverse);
-          hashUsed.Add(exdNode);
 
           sorted.Add(exdNode);
         };
