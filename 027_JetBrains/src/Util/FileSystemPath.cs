@@ -968,8 +968,10 @@ namespace JetBrains.Util
         return true;
       if (otherPath.FullPath.Length < FullPath.Length)
         return false;
-      // The next character must be a separator, so C:\ab is not taken as having the prefix C:\a.
-      if (otherPath.FullPath.Length != FullPath.Length && otherPath.FullPath[FullPath.Length] != FileSystemDefinition.DirectorySeparatorChar)
+      // The next character must be a separator unless this path ends with one, so C:\ab is not
+      // taken as having the prefix C:\a.
+      if (otherPath.FullPath.Length != FullPath.Length && otherPath.FullPath[FullPath.Length] != FileSystemDefinition.DirectorySeparatorChar
+          && FullPath[FullPath.Length - 1] != FileSystemDefinition.DirectorySeparatorChar)
         return false;
       return otherPath.UpperCanonicalPath.StartsWith(UpperCanonicalPath, StringComparison.Ordinal);
     }
