@@ -467,7 +467,7 @@ namespace JetBrains.Util
       if (path == null) throw new ArgumentNullException("path");
       // Append mode puts the position at the end of the file and does not allow seeking back
       // before the existing content.
-      return path.OpenStream(FileMode.Append, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
+      return path.OpenStream(FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
     }
 
     /// <summary>
@@ -477,7 +477,7 @@ namespace JetBrains.Util
     public static Stream OpenFileForAppendExclusive([NotNull] this FileSystemPath path)
     {
       if (path == null) throw new ArgumentNullException("path");
-      return path.OpenStream(FileMode.Append, FileAccess.ReadWrite, FileShare.Read);
+      return path.OpenStream(FileMode.Append, FileAccess.Write, FileShare.Read);
     }
 
     /// <summary>
