@@ -203,7 +203,7 @@ namespace JetBrains.Util
     private unsafe void CompletionStatusChanged(uint errorCode, uint numBytes, NativeOverlapped* overlappedPointer)
     {
       Overlapped overlapped = Overlapped.Unpack(overlappedPointer);
-      ulong pointer = ((ulong) overlapped.OffsetHigh << 32) | (ulong) overlapped.OffsetLow;
+      ulong pointer = ((ulong) overlapped.OffsetHigh << 32) | (ulong) (uint) overlapped.OffsetLow;
       WatcherAsyncResult asyncResult = (WatcherAsyncResult) overlapped.AsyncResult;
       // The native overlapped is freed before any early return so each issued read frees it
       // exactly once.
