@@ -227,9 +227,16 @@ public static class Logger {
                                 ? ExceptionRenderer.RenderException(ex)
                                 : new ExceptionText(ex.Message, ex.ToString());
 
-        // The one-line summary passes through LogMessage so that listeners get it. The full text
+        // When listeners are notified, the one-line summary passes through LogMessage so that they
+        // get it; otherwise it goes to the file only. The full text
         // is written to the file only, followed by a blank separator line.
-        LogMessage(LoggingLevel.NORMAL, ExceptionMessagePrefix + ": " + exceptionString.Message);
+        var summary = ExceptionMessagePrefix + ": " + exceptionString.Message;
+        if ((flags & LogExceptionCoreFlags.NotifyListeners) != 0)
+          LogMessage(LoggingLevel.NORMAL, summary);
+        else if (LoggingLevel.NORMAL <= FileLoggingLevel) {
+          var dt = DateTime.Now;
+          Log("{0:T}.{3:000}: Thread:{1}: {2}", dt, Thread.CurrentThread.ManagedThreadId, summary, dt.Millisecond);
+        }
 
         Log(exceptionString.FullText);
         Log("");
@@ -592,6 +599,7 @@ public static class Logger {
 
     private static FileSystemPath ourLogFileName;
     private static TextWriter ourLogWriter;
+    private static readonly object ourLogWriterInitLock = new object();
 
     [StringFormatMethod("format")]
     [NotNull]
@@ -745,11 +753,11 @@ public static class Logger {
     public static bool IsLoggingEnabled {
       get { return ourLoggingEnabled; }
       set {
-        // Disabling logging after the writer has opened throws. Calling GetLogWriter here also
-        // opens the writer if logging is currently enabled.
+        // Disabling logging after the writer has opened throws. Only a writer that is already
+        // open is checked here.
         if (!value)
         {
-          if (GetLogWriter() != null)
+          if (ourLogWriter != null)
             throw new InvalidOperationException("Cannot disable logging while it is already in progress");
         }
 
@@ -759,8 +767,8 @@ public static class Logger {
 
     /// <summary>
     /// Initialisation runs lazily on the first write. An explicit LogFileName takes priority, then
-    /// the JETBRAINS_LOG variable, then the temp log folder. There is no lock, so concurrent first
-    /// calls can race.
+    /// the JETBRAINS_LOG variable, then the temp log folder. Opening the writer is done under a
+    /// lock, so only one concurrent first call opens the file.
     /// </summary>
     public static void Init()
     {
@@ -805,6 +813,11 @@ public static class Logger {
 
         ourLogFileName = logFileName;
 
+        lock (ourLogWriterInitLock)
+        {
+        if (ourLogWriter != null)
+            return;
+
         try
         {
             if (logFileName != null)
@@ -818,6 +831,7 @@ public static class Logger {
             // If the file cannot be opened, TextWriter.Null is used. Because the writer is then
             // non-null, later calls skip initialisation and their output is thrown away.
             ourLogWriter = TextWriter.Null;
+        }
         }
 
         CleanupOldLogFiles();
