@@ -64,9 +64,9 @@ namespace JetBrains.Util
     /// </summary>
     private void CaptureStackTrace(int ignoreFrames)
     {
-      // The extra three frames skip this method, the constructor and its immediate caller, so
+      // The extra two frames skip this method and the constructor, so
       // ignoreFrames counts only logger frames above them.
-      StackTrace stackTrace = new StackTrace(3 + ignoreFrames, true);
+      StackTrace stackTrace = new StackTrace(2 + ignoreFrames, true);
       myStackTrace = stackTrace.ToString();
     }
 
