@@ -262,7 +262,7 @@ namespace JetBrains.Util.Memory
         MEMORYSTATUSEX memoryStatuse = MEMORYSTATUSEX.NewWithSize();
 
         Kernel32Dll.GlobalMemoryStatusEx(&memoryStatuse);
-        myTotalVirtualMemory = memoryStatuse.ullAvailVirtual;
+        myTotalVirtualMemory = memoryStatuse.ullTotalVirtual;
       }
       return myTotalVirtualMemory;
     }
