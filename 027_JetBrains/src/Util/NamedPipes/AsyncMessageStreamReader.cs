@@ -66,7 +66,7 @@ namespace JetBrains.Util.NamedPipes
           },
         () =>
           {
-            myEventEof.Close();
+            if (myEventEof != null) myEventEof.Close();
             myEventEof = null;
           });
     }
@@ -159,7 +159,8 @@ namespace JetBrains.Util.NamedPipes
             Logger.LogException(exc);
           }
 
-          myStream.BeginRead(myBuffer, 0, myBuffer.Length, OnBeginReadCompleted, null);
+          if (!myIsCanceled)
+            myStream.BeginRead(myBuffer, 0, myBuffer.Length, OnBeginReadCompleted, null);
         }
         else if (null != myEventEof)
           myEventEof.Set();
