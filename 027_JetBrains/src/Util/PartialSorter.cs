@@ -43,10 +43,8 @@ namespace JetBrains.Util
       var replacedItem = MoveUpInContent(item);
       // Both swapped items must be in myOrder before the swap there. Otherwise an item that was
       // never moved would keep no position relative to the moved one.
-      if (!myOrder.Contains(item))
-        myOrder.Add(item);
-      if (!myOrder.Contains(replacedItem))
-        myOrder.Add(replacedItem);
+      Remember(item);
+      Remember(replacedItem);
       MoveUpInOrder(item);
     }
 
@@ -57,11 +55,18 @@ namespace JetBrains.Util
     public void MoveDown(T item)
     {
       var replacedItem = MoveDownInContent(item);
-      if (!myOrder.Contains(item))
-        myOrder.Add(item);
-      if (!myOrder.Contains(replacedItem))
-        myOrder.Add(replacedItem);
+      Remember(item);
+      Remember(replacedItem);
       MoveDownInOrder(item);
+    }
+
+    private void Remember(T item)
+    {
+      if (myOrder.Contains(item)) return;
+      // A new item goes before the first remembered item that follows it in the content, so
+      // myOrder keeps the content's order.
+      var next = myContent.FindIndex(myContent.IndexOf(item) + 1, myOrder.Contains);
+      myOrder.Insert(next < 0 ? myOrder.Count : myOrder.IndexOf(myContent[next]), item);
     }
 
     private T MoveUpInContent(T item)
@@ -93,20 +98,18 @@ namespace JetBrains.Util
 
     private void MoveUpInOrder(T item)
     {
-      var i = myOrder.IndexOf(item);
-      // In myOrder the item may already be first. The content is already swapped, so this case is
-      // skipped quietly.
-      if (i <= 0) return;
-      myOrder.Insert(i - 1, item);
-      myOrder.RemoveAt(i + 1);
+      // The content is already swapped, so the neighbour the item passed now follows it there. In
+      // myOrder the item is placed directly before that neighbour.
+      var other = myContent[myContent.IndexOf(item) + 1];
+      myOrder.Remove(item);
+      myOrder.Insert(myOrder.IndexOf(other), item);
     }
 
     private void MoveDownInOrder(T item)
     {
-      var i = myOrder.IndexOf(item);
-      if (i >= myOrder.Count - 1) return;
-      myOrder.Insert(i + 2, item);
-      myOrder.RemoveAt(i);
+      var other = myContent[myContent.IndexOf(item) - 1];
+      myOrder.Remove(item);
+      myOrder.Insert(myOrder.IndexOf(other) + 1, item);
     }
   }
 }
