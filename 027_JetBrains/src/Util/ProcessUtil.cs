@@ -162,15 +162,17 @@ namespace JetBrains.Util
         try
         {
           if (flagKillAfterTimeout)
+          {
             process.Kill();
+            process.WaitForExit();
+          }
         }
         catch (Exception e)
         {
           Logger.LogExceptionSilently(e);
         }
-        // Returns true after a synchronous wait even if the process did not exit and
-        // KillAfterTimeout was not set.
-        return true;
+        // Returns whether the process has exited after the synchronous wait.
+        return process.HasExited;
       }
       if (flagKillAfterTimeout)
       {
@@ -304,9 +306,17 @@ namespace JetBrains.Util
           if (processId == info.ParentProcessId)
             Kill(info.ProcessId);
         }
-        // Throws if the process has already gone, because GetProcessById fails for an unknown id.
-        // That stops the rest of the walk.
-        using (var process = Process.GetProcessById(processId))
+        // A process that has already gone is skipped, because GetProcessById fails for an unknown id.
+        Process process;
+        try
+        {
+          process = Process.GetProcessById(processId);
+        }
+        catch (ArgumentException)
+        {
+          return;
+        }
+        using (process)
         {
           if (!process.WaitForExit(0))
           {
