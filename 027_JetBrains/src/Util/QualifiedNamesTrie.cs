@@ -67,7 +67,10 @@ namespace JetBrains.Util
       if (qualification.Length == 0)
       {
         if (myRoot.ContainsNoData)
+        {
           myRoot.Data = data;
+          myRoot.ContainsNoData = false;
+        }
         if (!myRoot.Data.Equals(data))
           Assertion.Fail("Root {0}, actual {1}", myRoot.Data, data);
         return false;
