@@ -735,8 +735,8 @@ namespace JetBrains.Util.Reflection
     private struct InstanceMethodKey
     {
       /// <summary>
-      /// Equality compares only the parameter count, not the parameter types or RetVal. Two
-      /// overloads with the same name, owner, frame text and arity share one cache entry.
+      /// Equality compares the parameter types element by element, but not RetVal. Two
+      /// overloads with the same name, owner, frame text and arity get separate cache entries.
       /// </summary>
       public bool Equals(InstanceMethodKey other)
       {
@@ -744,7 +744,8 @@ namespace JetBrains.Util.Reflection
           Equals(other.TargetMethodName, this.TargetMethodName) &&
           Equals(other.TargetMethodOwnerType, this.TargetMethodOwnerType) &&
           Equals(other.StackFrameText, this.StackFrameText) &&
-          Equals(other.ParamsExceptThis.Length, this.ParamsExceptThis.Length);
+          Equals(other.ParamsExceptThis.Length, this.ParamsExceptThis.Length) &&
+          ArrayUtil.Equals(other.ParamsExceptThis, this.ParamsExceptThis);
       }
 
       public override bool Equals(object obj)
