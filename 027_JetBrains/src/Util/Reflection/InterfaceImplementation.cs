@@ -119,9 +119,9 @@ namespace JetBrains.Util.Reflection
     private void CreateDelegatingInterfaceImplementation_Emit_Member_Method<TInterface>(
       TypeBuilder typebuilder, MethodInfo method)
     {
-      // The method is private and final and copies the interface signature, including custom
+      // The method is private, virtual and final and copies the interface signature, including custom
       // modifiers. It is then bound to the interface slot through an explicit override.
-      var methoddef = typebuilder.DefineMethod(method.Name, MethodAttributes.Private | MethodAttributes.Final, 
+      var methoddef = typebuilder.DefineMethod(method.Name, MethodAttributes.Private | MethodAttributes.Virtual | MethodAttributes.NewSlot | MethodAttributes.HideBySig | MethodAttributes.Final, 
         method.CallingConvention, method.ReturnType,
         method.ReturnParameter.GetRequiredCustomModifiers(), method.ReturnParameter.GetOptionalCustomModifiers(), 
         method.GetParameters().Select(param => param.ParameterType).ToArray(),
@@ -132,7 +132,7 @@ namespace JetBrains.Util.Reflection
       var ilgen = methoddef.GetILGenerator();
       
       // Parameters
-      Ldarg(ilgen, method.GetParameters().Length, method.GetParameters().Select(param => param.IsOut).ToArray());
+      Ldarg(ilgen, method.GetParameters().Length + 1, new[] { false }.Concat(method.GetParameters().Select(param => param.IsOut)).ToArray());
 
       // Maps the defined method onto the interface method, because its name alone does not
       // implement the slot.
@@ -149,7 +149,7 @@ namespace JetBrains.Util.Reflection
       {
         if (isRefParam[0])
         {
-          ilgen.Emit(OpCodes.Ldarga_S, 0);
+          ilgen.Emit(OpCodes.Ldarga_S, (byte)0);
         }
         else
         {
@@ -160,7 +160,7 @@ namespace JetBrains.Util.Reflection
       {
         if (isRefParam[1])
         {
-          ilgen.Emit(OpCodes.Ldarga_S, 1);
+          ilgen.Emit(OpCodes.Ldarga_S, (byte)1);
         }
         else
         {
@@ -171,7 +171,7 @@ namespace JetBrains.Util.Reflection
       {
         if (isRefParam[2])
         {
-          ilgen.Emit(OpCodes.Ldarga_S, 2);
+          ilgen.Emit(OpCodes.Ldarga_S, (byte)2);
         }
         else
         {
@@ -182,7 +182,7 @@ namespace JetBrains.Util.Reflection
       {
         if (isRefParam[3])
         {
-          ilgen.Emit(OpCodes.Ldarga_S, 3);
+          ilgen.Emit(OpCodes.Ldarga_S, (byte)3);
         }
         else
         {
