@@ -35,7 +35,13 @@ namespace JetBrains.Util {
     /// </summary>
     public IEnumerator<TItem> GetEnumerator() {
       try {
-        return GetTypedEnumerator();
+        var items = new List<TItem>();
+        using (IEnumerator<TItem> typedEnumerator = GetTypedEnumerator()) {
+          while (typedEnumerator.MoveNext()) {
+            items.Add(typedEnumerator.Current);
+          }
+        }
+        return items.GetEnumerator();
       } catch (System.Exception ex) {
         Logger.LogExceptionSilently(ex);
         return EmptyEnumerator<TItem>.INSTANCE;
