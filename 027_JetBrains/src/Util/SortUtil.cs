@@ -198,9 +198,8 @@ namespace JetBrains.Util
 
       public int GetHashCode(FileSystemPath obj)
       {
-        // Case-sensitive hash, while Equals ignores case, so names differing only by case can hash
-        // differently even though they are equal.
-        return obj.Name.GetHashCode();
+        // Case-insensitive hash, matching Equals, so names differing only by case hash the same.
+        return StringComparer.OrdinalIgnoreCase.GetHashCode(obj.Name);
       }
 
       #endregion
