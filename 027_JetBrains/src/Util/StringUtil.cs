@@ -211,7 +211,7 @@ namespace JetBrains.Util
             // Trailing segments are dropped from qualified2 until what remains equals the tail of
             // qualified1. For "A.B.C" and "B.C.D" the result is "B.C", with foundIndex 1, the
             // position in qualified1 where the match starts.
-            while (qualified2.Length > 0)
+            while (!string.IsNullOrEmpty(qualified2))
             {
                 string[] parts2 = FullySplitFQName(qualified2);
                 if (parts2.Length <= parts1.Length)
