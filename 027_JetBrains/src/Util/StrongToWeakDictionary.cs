@@ -343,8 +343,10 @@ namespace JetBrains.Util
         // Masking clears the sign bit so the modulo gives a bucket index of 0 or more.
         var hashCode = myComparer.GetHashCode(key) & int.MaxValue;
         var hashIndex = hashCode%myHashToEntryIndex.Length;
-        for (var entryIndex = myHashToEntryIndex[hashIndex]; entryIndex >= 0; entryIndex = myEntries[entryIndex].NextEntryIndex)
+        int nextEntryIndex;
+        for (var entryIndex = myHashToEntryIndex[hashIndex]; entryIndex >= 0; entryIndex = nextEntryIndex)
         {
+          nextEntryIndex = myEntries[entryIndex].NextEntryIndex;
           if (myEntries[entryIndex].HashCode == hashCode &&
               CompareKeyRemoveIfDead(key, entryIndex, out value))
             return entryIndex;
@@ -380,8 +382,10 @@ namespace JetBrains.Util
       }
       var hashCode = myComparer.GetHashCode(key) & int.MaxValue;
       var hashIndex = hashCode%myHashToEntryIndex.Length;
-      for (var contextIndex = myHashToEntryIndex[hashIndex]; contextIndex >= 0; contextIndex = myEntries[contextIndex].NextEntryIndex)
+      int nextContextIndex;
+      for (var contextIndex = myHashToEntryIndex[hashIndex]; contextIndex >= 0; contextIndex = nextContextIndex)
       {
+        nextContextIndex = myEntries[contextIndex].NextEntryIndex;
         TValue dummy;
         if (myEntries[contextIndex].HashCode == hashCode && CompareKeyRemoveIfDead(key, contextIndex, out dummy))
         {
