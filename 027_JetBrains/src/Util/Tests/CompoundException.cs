@@ -42,6 +42,7 @@ namespace JetBrains.Util.Tests
 
     public override void GetObjectData(SerializationInfo info, StreamingContext context)
     {
+      base.GetObjectData(info, context);
       // ExceptionsCount and Messages are written alongside the array, but the deserializing
       // constructor reads only Exceptions.
       info.AddValue("ExceptionsCount", Exceptions.Count);
