@@ -22,7 +22,7 @@ namespace JetBrains.Util
     public static bool IsUnsafe(byte b)
     {
       return (b >= 0 && b <= 31) || (b >= 32 && b <= 47) ||
-                      (b >= 56 && b <= 84) ||
+                      (b >= 58 && b <= 64) ||
                       (b >= 91 && b <= 96) ||
                       (b >= 123 && b <= 126) ||
                        b == 127 ||
