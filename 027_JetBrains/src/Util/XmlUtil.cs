@@ -569,13 +569,14 @@ namespace JetBrains.Util
                 string value = xmlText.Substring(index, endIndex - index);
 
                 int intValue;
-                if (int.TryParse(value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out intValue))
+                if (int.TryParse(value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out intValue) && intValue >= 0 && intValue <= 0x10FFFF)
                 {
+                  var text = intValue <= 0xFFFF ? Convert.ToChar(intValue).ToString() : char.ConvertFromUtf32(intValue);
                   if (translator != null)
                   {
-                    translator.MapTextToChar(startIndex, endIndex - startIndex + 1, result.Length);
+                    translator.MapTextToText(startIndex, endIndex - startIndex + 1, result.Length, text.Length);
                   }
-                  result.Append(Convert.ToChar(intValue));
+                  result.Append(text);
                   return endIndex;
                 }
               }
@@ -598,13 +599,14 @@ namespace JetBrains.Util
                 string value = xmlText.Substring(index, endIndex - index);
 
                 int intValue;
-                if (int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out intValue))
+                if (int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out intValue) && intValue <= 0x10FFFF)
                 {
+                  var text = intValue <= 0xFFFF ? Convert.ToChar(intValue).ToString() : char.ConvertFromUtf32(intValue);
                   if (translator != null)
                   {
-                    translator.MapTextToChar(startIndex, endIndex - startIndex + 1, result.Length);
+                    translator.MapTextToText(startIndex, endIndex - startIndex + 1, result.Length, text.Length);
                   }
-                  result.Append(Convert.ToChar(intValue));
+                  result.Append(text);
                   return endIndex;
                 }
               }
