@@ -180,6 +180,8 @@ namespace JetBrains.Util.DataStructures
         return;
       }
       // Remove redundant items in the last chunk
+      var nChunks = (myCount - 1) / myChunkSize + 1;
+      if (myChunks.Length > nChunks) Array.Resize(ref myChunks, nChunks);
       var newLastArray = new T[myCount - myChunkSize * (myChunks.Length - 1)];
 
       Array.Copy(myChunks[myChunks.Length - 1], newLastArray, newLastArray.Length);
@@ -427,6 +429,7 @@ namespace JetBrains.Util.DataStructures
     {
       get
       {
+        if (myChunks.Length == 0) return 0;
         int lastCapacity = myChunks[myChunks.Length - 1].Length;
         return (myChunks.Length - 1) * myChunkSize + lastCapacity;
       }
