@@ -66,10 +66,9 @@ namespace JetBrains.Util.dataStructures
                          select buffer);
 
       long fullLength = myBuffers.Aggregate(0L, (acc, buffer) => acc + buffer.Length);
-      // A count of -1 means the rest of the storage; with offset > 0 the check below then throws,
-      // since offset + fullLength exceeds fullLength.
+      // A count of -1 means the rest of the storage after the offset.
       if (count == -1)
-        count = fullLength;
+        count = fullLength - offset;
       if (count > fullLength)
       {
         var ex = new ArgumentOutOfRangeException("count", count, "The count is larger than the available storage size.");
@@ -155,7 +154,7 @@ namespace JetBrains.Util.dataStructures
 
       GetBufferAndOffsetOfPosition(myPositionIncludingStartOffset, out myCurrentBufferIndex, out myCurrentBufferOffset);
 
-      return myPositionIncludingStartOffset;
+      return realPosition;
     }
 
     private void SetLengthCore(long value, bool isForWriting)
