@@ -134,7 +134,7 @@ namespace JetBrains.Util.DataStructures
         {
           // Copied so the caller's sequence is enumerated once; an empty sequence still stores a
           // key with an empty list.
-          valueList = new List<TValue>(values);
+          valueList = new ChunkList<TValue>(values);
           if (valueList.Count == 1)
             myValueMap.Add(key, valueList[0]);
           else
@@ -228,8 +228,7 @@ namespace JetBrains.Util.DataStructures
 
     public void Compact()
     {
-      // The casts assume every list is a ChunkList; a list made by AddValueRange from a new key is
-      // a List and throws here.
+      // The casts assume every list is a ChunkList; every list stored in myListMap is created as one.
       foreach (KeyValuePair<TKey, IList<TValue>> pair in myListMap)
         ((ChunkList<TValue>) pair.Value).Compact();
       myListMap.Compact();
