@@ -315,10 +315,10 @@ namespace JetBrains.Util.dataStructures
         ptr[1] = ProduceLiteralWord(literal);
         *ptr = *ptr & ~ChunksNumberMask | chunkNumber;
       }
-      // Compactify runs before EnsureCapacity, so growth is judged on the merged layout.
+      // EnsureCapacity runs before Compactify, so the terminator is back in place before the walk.
+      EnsureCapacity();
       if (CompactifyThreshold > 0 && myNumberOfChunksAddedSinceLastCompactify > CompactifyThreshold)
         Compactify();
-      EnsureCapacity();
     }
 
     private unsafe void ShiftChunksRight(int* ptr)
@@ -377,7 +377,7 @@ namespace JetBrains.Util.dataStructures
           newCapacity = 1;
           // A literal with no zero bits, or one that qualifies as a one-chunk one-fill polluted at
           // its single zero bit, becomes a fill word so it can merge with what follows.
-          if ((~chunk & ~(chunk - 1)) == 0)
+          if ((~chunk & ~(chunk + 1)) == 0)
           {
             pollution = chunk == -1 ? PollutionMask : BitHacks.Log2(~chunk) << PollutionShift;
             fillBit = (byte)Bit.One;
