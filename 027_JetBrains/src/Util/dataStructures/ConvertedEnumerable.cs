@@ -5,6 +5,7 @@ using System.Collections.Generic;
 namespace JetBrains.Util.DataStructures {
   public class ConvertedEnumerable<T1, T2> : IEnumerable<T2> {
     readonly IEnumerator<T1> myOriginal;
+    readonly IEnumerable<T1> myOriginalEnumerable;
     readonly Converter<T1, T2> myConverter;
 
     public ConvertedEnumerable(IEnumerator<T1> original, Converter<T1, T2> converter) {
@@ -13,17 +14,17 @@ namespace JetBrains.Util.DataStructures {
     }
 
     public ConvertedEnumerable(IEnumerable<T1> original, Converter<T1, T2> converter) {
-      // The source enumerator is obtained once here, and every enumerator returned below wraps
-      // that same instance.
-      myOriginal = original.GetEnumerator();
+      // The source sequence is kept here, and every enumerator returned below wraps
+      // a fresh source enumerator.
+      myOriginalEnumerable = original;
       myConverter = converter;
     }
 
     #region IEnumerable implementation
 
     public IEnumerator<T2> GetEnumerator() {
-      // Each call passes the single shared source enumerator rather than a fresh one.
-      return new ConvertedEnumerator<T1, T2>(myOriginal, myConverter);
+      // Each call passes a fresh source enumerator when a source sequence is available.
+      return new ConvertedEnumerator<T1, T2>(myOriginalEnumerable != null ? myOriginalEnumerable.GetEnumerator() : myOriginal, myConverter);
     }
 
     IEnumerator IEnumerable.GetEnumerator() {
