@@ -41,7 +41,10 @@ namespace JetBrains.Util.DataStructures
 
     public void Compact()
     {
-      myIntern.Compact();
+      lock (this)
+      {
+        myIntern.Compact();
+      }
     }
   }
 }
