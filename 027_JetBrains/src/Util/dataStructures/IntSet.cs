@@ -154,12 +154,13 @@ namespace JetBrains.Util.dataStructures
     {
       if (array == null) throw new ArgumentNullException();
       if (arrayIndex < 0) throw new ArgumentOutOfRangeException("arrayIndex: " + arrayIndex);
-      if (arrayIndex + myCount > array.Length) throw new ArgumentException("Not enought space in array; array length: " +array.Length + ", arrayIndex: " + arrayIndex + " , number of elements: " + myCount);
+      if (arrayIndex + Count > array.Length) throw new ArgumentException("Not enought space in array; array length: " +array.Length + ", arrayIndex: " + arrayIndex + " , number of elements: " + Count);
 
       int target = arrayIndex;
       for (int i = 0; i < myArray.Length; i++)
         if (myArray[i] != myMarker)
           array[target++] = myArray[i];
+      array[target] = myMarker;
     }
 
     public bool Remove(int item)
