@@ -45,11 +45,14 @@ namespace JetBrains.Util.DataStructures
     }
 
     /// <summary>
-    /// Not taken under the lock, so it can run concurrently with Intern.
+    /// Taken under the same lock as Intern.
     /// </summary>
     public void Compact()
     {
-      myIntern.Compact();
+      lock (this)
+      {
+        myIntern.Compact();
+      }
     }
   }
 }
