@@ -48,9 +48,8 @@ namespace JetBrains.Util.DataStructures
         return false;
       }
       myCurrentEnumerator = myEnumerators[++myCurrentEnumeratorIndex];
-      // Moves just one enumerator forward; if the next one is empty this returns false and ends
-      // enumeration even when later enumerators still hold items.
-      return myCurrentEnumerator.MoveNext();
+      // Continues with the next enumerator, skipping any that are empty.
+      return MoveNext();
     }
 
     public void Reset()
@@ -120,8 +119,8 @@ namespace JetBrains.Util.DataStructures
         return false;
       }
       myCurrentEnumerator = myEnumerators[++myCurrentEnumeratorIndex];
-      // Like the generic form, an empty enumerator in the middle ends enumeration early.
-      return myCurrentEnumerator.MoveNext();
+      // Like the generic form, empty enumerators in the middle are skipped.
+      return ((IEnumerator)this).MoveNext();
     }
 
     void IEnumerator.Reset()
