@@ -77,10 +77,10 @@ namespace JetBrains.Util.dataStructures
       for (int i = newHeadChunksCount; i < myChunkCount; ++i)
         myChunks[i] = null;
 
-      if (newHeadChunksCount > 0)
+      if (newHeadChunksCount > 0 && (newCount & myChunkMask) != 0)
       {
         // Clears the tail of the last kept chunk so stale values are not referenced. When newCount
-        // is a chunk multiple, this starts at 0 and clears that whole chunk.
+        // is a chunk multiple, the last kept chunk is full and nothing is cleared.
         for (int i = newCount & myChunkMask; i <= myChunkMask; ++i)
           myChunks[newHeadChunksCount - 1][i] = default(TValue);
       }
