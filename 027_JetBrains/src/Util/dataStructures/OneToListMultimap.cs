@@ -247,9 +247,9 @@ namespace JetBrains.Util.dataStructures
       ValueRefEntry entry;
       if (BaseMap.TryGetValue(key, out entry, out entryIndex)) // key has values
       {
-        // Non-collections are copied into a set so that Contains is cheap and the sequence is
-        // enumerated only once.
-        var valuesSet = (valuesEnumerable as ICollection<TValue>) ?? new JetHashSet<TValue>(valuesEnumerable, null);
+        // The values are copied into a set using the map's value comparer, so that Contains is
+        // cheap and the sequence is enumerated only once.
+        var valuesSet = new JetHashSet<TValue>(valuesEnumerable, ValueComparer);
         var lim = entry.Index + entry.Count;
         var breakPos = entry.Index;
         // Keeps the values that are not removed, in order, packed at the front of the run.
