@@ -83,7 +83,7 @@ namespace JetBrains.Util.DataStructures
 
     /// <summary>
     /// Doubles the capacity when full. For example, with 4 items in 4 slots, capacity grows to 8.
-    /// With a capacity of 0, doubling gives 0 again.
+    /// With a capacity of 0, capacity grows to 1.
     /// </summary>
     public PackedIntArrayList Add(uint value, int valueBits)
     {
@@ -91,7 +91,7 @@ namespace JetBrains.Util.DataStructures
       int count = GetCount(valueBits);
       int capacity = myArray.GetCapacity(valueBits) - 1;
       if (count >= capacity)
-        result = SetCapacity(capacity * 2, valueBits);
+        result = SetCapacity(System.Math.Max(capacity * 2, 1), valueBits);
       // The write goes to result because SetCapacity may have returned a new array.
       result.myArray[count + 1, valueBits] = new[] {value};
       result.SetCount(count + 1, valueBits);
