@@ -151,6 +151,10 @@ namespace JetBrains.Util.dataStructures
         var searchResult = node.Children.BinarySearch(key, TrieNode.FGetKey);
         if (!searchResult.IsHit)
         {
+          if (node.Children.Count > 0)
+          {
+            allInstance = null;
+          }
           break;
         }
         node = searchResult.HitItem;
