@@ -73,9 +73,12 @@ namespace JetBrains.ProjectModel
 
         public override ProjectModelChange Propagate()
         {
-            // Wraps this delta in a SUBTREE change for the old assembly, which then propagates
-            // further up.
-            var assemblyChange = new AssemblyChange(new ProjectModelChange[] {this}, OldAssembly, ProjectModelChangeType.SUBTREE);
+            // Wraps this delta in a SUBTREE change for the old assembly (or the current one when
+            // none was recorded), which then propagates further up.
+            var assembly = OldAssembly ?? AssemblyFile.Assembly;
+            if (assembly == null)
+                return this;
+            var assemblyChange = new AssemblyChange(new ProjectModelChange[] {this}, assembly, ProjectModelChangeType.SUBTREE);
             return assemblyChange.Propagate();
         }
 
