@@ -41,7 +41,7 @@ namespace JetBrains.ProjectModel.Caches
 
         /// <summary>
         /// One dictionary per registered cache, keyed by project file path; every read and write of
-        /// it is done under myLockObject, except the Add at registration.
+        /// it is done under myLockObject.
         /// </summary>
         private readonly Dictionary<IProjectFileDataCache, Dictionary<FileSystemPath, Entry>> myData = new Dictionary<IProjectFileDataCache, Dictionary<FileSystemPath, Entry>>();
 
@@ -79,7 +79,7 @@ namespace JetBrains.ProjectModel.Caches
 
                     if (file.IsValid())
                     {
-                        if (pic.IsAdded || pic.IsExternallyChanged || pic.IsExternallyChanged || pic.IsMovedIn)
+                        if (pic.IsAdded || pic.IsExternallyChanged || pic.IsContentsExternallyChanged || pic.IsMovedIn)
                             filesToRebuild.Add(file.Location);
                     }
 
@@ -220,8 +220,11 @@ namespace JetBrains.ProjectModel.Caches
             var lifetimeDef = Lifetimes.CreateIntersection2(new[] {myLifetime, cachelifetime});
             lifetimeDef.Lifetime.AddBracket(() =>
                 {
-                    myData.Add(cache, new Dictionary<FileSystemPath, Entry>());
-                    LoadCache(cache);
+                    lock (myLockObject)
+                    {
+                        myData.Add(cache, new Dictionary<FileSystemPath, Entry>());
+                        LoadCache(cache);
+                    }
                 }, () =>
                        {
                            lock (myLockObject)
