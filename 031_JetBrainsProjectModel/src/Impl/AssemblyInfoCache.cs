@@ -141,7 +141,8 @@ namespace JetBrains.ProjectModel.Impl
 
     private void DisposeCookie(FileSystemTrackerRequestCookie cookie)
     {
-      myTracker.UnadviseChanges(new[] { cookie });
+      if (cookie != null)
+        myTracker.UnadviseChanges(new[] { cookie });
     }
 
     /// <summary>
