@@ -105,11 +105,11 @@ namespace JetBrains.ProjectModel.Impl.Build
       get { return mySuppressWarnings; }
       set
       {
-        // Null is not normalised here; a null value would make the Write call in
-        // WriteConfiguration throw.
-        if (!string.Equals(mySuppressWarnings, value))
+        // Null is stored as empty, so a null never reaches the binary writer.
+        var value1 = value ?? string.Empty;
+        if (!string.Equals(mySuppressWarnings, value1))
         {
-          mySuppressWarnings = value;
+          mySuppressWarnings = value1;
           OnPropertyChange();
         }
       }
