@@ -323,12 +323,14 @@ namespace JetBrains.ProjectModel.Impl {
                 if (CollectionUtil.IsEmpty(myDeltas)) return null;
 
                 localState = Status;
+                // Claim the transition under the lock so that only one caller spawns an activity.
+                if (localState == XStatus.IDLE || localState == XStatus.FINISHED)
+                    Status = XStatus.QUEUED;
             }
 
             switch (localState) {
                 case XStatus.IDLE:
                 case XStatus.FINISHED:
-                    Status = XStatus.QUEUED;
                     next = GetFinished(doSync);
                     break;
                 case XStatus.QUEUED:
