@@ -122,8 +122,9 @@ namespace JetBrains.ProjectModel.impl
       myPlatformsByProvider = platformsByProvider;
       myPlatformFoldersPrefixesByProvider = prefixesByProvider;
 
-      // The prefix list is not rebuilt here, so after a reload the path-based lookup still uses
-      // the prefixes computed on the last provider add or remove.
+      // The prefix list is rebuilt here, so after a reload the path-based lookup uses the
+      // prefixes reported by the providers just now.
+      CalcPlatformFoldersPrefixes();
       myAllPlatforms = myPlatformsByProvider.Values.SelectMany(x => x).ToList();
       myDefaultPlatformInfo = DefaultPlatformUtil.GetDefaultPlatformInfo(myAllPlatforms);
     }
