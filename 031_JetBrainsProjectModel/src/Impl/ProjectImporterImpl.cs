@@ -35,7 +35,7 @@ namespace JetBrains.ProjectModel.Impl
         var project = ImportProject(solution, StudioProjectData.GetDefault(projectLocation), myPlatformManager.GetDefaultPlatformInfo().PlatformID);
         // The project is opened only while the owner still reports the solution as valid;
         // otherwise it is just returned.
-        if( solution.IsValid() )
+        if( project != null && solution.IsValid() )
           solution.ProjectManager.OpenProject( project, null );
         return project;
     }
