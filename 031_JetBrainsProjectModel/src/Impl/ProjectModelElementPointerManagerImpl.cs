@@ -236,18 +236,21 @@ namespace JetBrains.ProjectModel.Impl
     }
 
     /// <summary>
-    /// Unlike the other public members, this reads the maps without taking the lock.
+    /// Like the other public members, this reads the maps under the lock.
     /// </summary>
     public override IList<IProjectModelElementPointer> GetAllPointersToTheSameElement(IProjectModelElementPointer pointer)
     {
-      var pointerData = GetData(pointer);
-      if (pointerData == null)
-        return EmptyArray<IProjectModelElementPointer>.Instance;
+      lock (myLockObject)
+      {
+        var pointerData = GetData(pointer);
+        if (pointerData == null)
+          return EmptyArray<IProjectModelElementPointer>.Instance;
 
-      if (pointerData.Element!=null)
-        return new List<IProjectModelElementPointer>(FindPointers(pointerData.Element));
+        if (pointerData.Element!=null)
+          return new List<IProjectModelElementPointer>(FindPointers(pointerData.Element));
 
-      return new List<IProjectModelElementPointer>(FindPointers(pointerData.PersistentId));
+        return new List<IProjectModelElementPointer>(FindPointers(pointerData.PersistentId));
+      }
     }
 
     public override void Dump(TextWriter writer, FileSystemPath basePath)
