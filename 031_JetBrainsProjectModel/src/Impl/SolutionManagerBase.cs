@@ -85,17 +85,20 @@ namespace JetBrains.ProjectModel.Impl
         }
         finally
         {
-          // Runs whether or not the handlers agreed or teardown threw, so the owner always ends
+          // Runs whether or not teardown threw, so once the handlers agree the owner always ends
           // with no current solution.
-          SolutionLoadState = SolutionLoadStates.Closed;
-          CurrentSolutionInstance = null;
-          mySolution = null;
+          if (canClose)
+          {
+            SolutionLoadState = SolutionLoadStates.Closed;
+            CurrentSolutionInstance = null;
+            mySolution = null;
+          }
         }
       }
 
-      // Returns true even when a handler refused; callers cannot tell a vetoed close from a
+      // Returns false when a handler refused, so callers can tell a vetoed close from a
       // completed one.
-      return true;
+      return canClose;
     }
 
     private bool QuerySolutionClose([NotNull] ISolution solution)
