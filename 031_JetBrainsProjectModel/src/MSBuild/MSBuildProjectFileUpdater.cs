@@ -213,9 +213,10 @@ namespace JetBrains.ProjectModel.MSBuild
 
       XmlElement itemElement = CreateElement(itemGroupElement, "Reference");
       itemElement.SetAttribute("Include", projectToAssemblyReference.Name);
+      projectToAssemblyReference.PutData(ProjectUtil.XmlElementKey, (XmlNode) itemElement);
 
       FileSystemPath location;
-      // A resolved assembly file supplies the real location and takes the XML element. An
+      // A resolved assembly file supplies the real location. An
       // unresolved one falls back to the hint location.
       var assemblyFile = ModuleReferencesResolveStoreEx.ResolveResultAssemblyFile((ModuleToAssemblyReferenceBase) projectToAssemblyReference);
       if (assemblyFile == null)
@@ -225,7 +226,6 @@ namespace JetBrains.ProjectModel.MSBuild
       else
       {
         location = assemblyFile.Location;
-        assemblyFile.PutData(ProjectUtil.XmlElementKey, (XmlNode) itemElement);
       }
 
       // Only absolute locations become a HintPath, written relative to the project.
