@@ -238,8 +238,16 @@ namespace JetBrains.ProjectModel.MSBuild {
           return RESOURCE_ELEMENT;
         case BuildAction.APPX_MANIFEST:
           return APPX_MANIFEST_ELEMENT;
+        case BuildAction.XAML_PAGE:
+          return XAML_PAGE;
+        case BuildAction.XAML_APPLICATION_DEFINITION:
+          return XAML_APP_DEFINITION;
+        case BuildAction.XAML_DESIGN_DATA:
+          return XAML_DESIGN_DATA;
+        case BuildAction.XAML_DESIGN_DATA_WITH_TYPES:
+          return XAML_DESIGN_DATA_WITH_TYPES;
       }
-      // Build actions without an item element, including the XAML ones read above, are written as
+      // Build actions without an item element are written as
       // None, so a read and write round trip can change the item kind.
       return NONE_ELEMENT;
     }
