@@ -152,10 +152,14 @@ namespace JetBrains.ProjectModel.Model2.Transaction.Actions
         var newFolder = (ProjectFolderImpl)targetFolder.DoCreateFolder(projectFolder.Path);
         myCreatedItems.Add(newFolder);
         myOldToNewMap.Add(projectFolder, newFolder);
+        base.VisitProjectFolder(projectFolder);
       }
 
       public override void VisitProjectFile(IProjectFile projectFile)
       {
+        // Within a copied folder, a dependent file is copied with the file it depends upon.
+        if (projectFile != myCopyAction.SourceItem && projectFile.GetDependsUponFile() != null)
+          return;
         ProjectFolderImpl targetFolder = myOldToNewMap[projectFile.ParentFolder];
         var newFile = CreateFileCopy(projectFile, targetFolder);
 
