@@ -59,7 +59,7 @@ namespace JetBrains.ProjectModel.Model2.Transaction
       var files2InMemoryModificationStamp = new Dictionary<IProjectFile, int>(collection.Files.Count);
       var projectFiles = collection.Files.SelectNotNull(pair => pair.First).Where(file => file.IsValid()).ToList();
       // Entries whose project file is no longer valid are checked by their recorded path instead.
-      var paths = collection.Files.Where(pair => pair.First != null && !pair.First.IsValid()).SelectNotNull(pair => pair.Second).ToList();
+      var paths = collection.Files.Where(pair => pair.First == null || !pair.First.IsValid()).SelectNotNull(pair => pair.Second).ToList();
       foreach (IProjectFile file in projectFiles)
       {
         files2ModificationStamp[file] = file.LastExternalModificationStamp;
@@ -141,6 +141,8 @@ namespace JetBrains.ProjectModel.Model2.Transaction
 
       if (stillNotWritable.Count > 0 || readOnlyPaths2.Count > 0)
       {
+        if (resultCode == EnsureWritableResult.SUCCESS)
+          resultCode = EnsureWritableResult.FAIL;
         var builder = new StringBuilder(message);
         if (!builder.IsEmpty())
           builder.AppendLine();
@@ -164,7 +166,7 @@ namespace JetBrains.ProjectModel.Model2.Transaction
           // The collection is read again when modification finishes, because files may have become
           // valid or invalid while it ran.
           projectFiles = collection.Files.SelectNotNull(pair => pair.First).Where(file => file.IsValid()).ToList();
-          paths = collection.Files.Where(pair => pair.First != null && !pair.First.IsValid()).SelectNotNull(pair => pair.Second).ToList();
+          paths = collection.Files.Where(pair => pair.First == null || !pair.First.IsValid()).SelectNotNull(pair => pair.Second).ToList();
           var modificationFinishedEventArgs = new ModificationFinishedEventArgs(projectFiles, paths);
           OnModificationFinished(modificationFinishedEventArgs);
         };
