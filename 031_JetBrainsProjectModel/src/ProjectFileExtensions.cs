@@ -56,14 +56,18 @@ namespace JetBrains.ProjectModel
         }
       }
 
-      // The dictionary reads and writes below are not locked; concurrent callers may compute the
+      // The dictionary reads and writes below are locked separately; concurrent callers may compute the
       // same extension twice, and the last write wins.
       ProjectFileType type;
-      if (cache.TryGetValue(extension, out type))
-        return type;
+      lock (cache)
+      {
+        if (cache.TryGetValue(extension, out type))
+          return type;
+      }
 
       var value = CalcValue(extension);
-      cache[extension] = value;
+      lock (cache)
+        cache[extension] = value;
       return value;
     }
 
