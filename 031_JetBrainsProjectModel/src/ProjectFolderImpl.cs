@@ -96,8 +96,11 @@ namespace JetBrains.ProjectModel
         // not re-registered in the structure and raises no move events.
         if (Path.IsVirtualPath)
         {
+          var oldAlias = Path.ShortName;
           Path = new ProjectFolderPath(newName, Path.ReferencedFolderPath);
           IncrementPathsCacheState();
+          if (myParentFolder != null)
+            myParentFolder.OnSubItemMoved(this, oldAlias);
           return;
         }
 
