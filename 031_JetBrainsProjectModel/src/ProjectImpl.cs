@@ -527,11 +527,11 @@ namespace JetBrains.ProjectModel
 
     public void AddSdkReference(SdkReferenceImpl referenceImplToAdd)
     {
-      DoAddReference(referenceImplToAdd);
       foreach (var referenceImpl in referenceImplToAdd.NestedAssemblyReferences)
       {
         DoAddReference(referenceImpl);
       }
+      DoAddReferenceCore(referenceImplToAdd);
     }
 
     private void RaiseReferenceAdded(IProjectToModuleReference reference)
