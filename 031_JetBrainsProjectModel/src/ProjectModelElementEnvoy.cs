@@ -112,8 +112,8 @@ namespace JetBrains.ProjectModel
     [CanBeNull]
     public ISolution Solution
     {
-      // Throws on Empty, whose solution field is null.
-      get { return mySolution.IsValid() ? mySolution : null; }
+      // Empty is never valid, so its null solution field is not read.
+      get { return IsValid && mySolution.IsValid() ? mySolution : null; }
     }
 
     private static readonly ProjectModelElementEnvoy ourEmpty = new ProjectModelElementEnvoy();
