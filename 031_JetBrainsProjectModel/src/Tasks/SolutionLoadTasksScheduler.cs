@@ -150,7 +150,7 @@ namespace JetBrains.ProjectModel.Tasks
 
     protected SolutionLoadTask FetchTaskFromQueue()
     {
-      lock (myTasks)
+      lock (this)
       {
         // Scanning from index 0 means a lower kind always runs before any task of a higher kind,
         // and within one kind the order is FIFO.
