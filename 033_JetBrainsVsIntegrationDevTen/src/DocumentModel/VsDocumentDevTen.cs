@@ -132,7 +132,7 @@ namespace JetBrains.VsIntegration.DevTen.DocumentModel {
           () => 
                 myCommandProcessor.WithCommand("OnChangeStreamText", () =>
             HandleExternalChange(new DocumentChange(
-                                                  this, change.OldPosition, change.OldLength,
+                                                  this, change.NewPosition, change.OldLength,
                                                   change.NewText,
                                                   LastModificationStamp,
                                                   TextModificationSide.NotSpecified),
