@@ -87,8 +87,8 @@ namespace JetBrains.VsIntegration.DevTen.Install
       // is looked up as "10.0Exp".
       string sVsRegistryPathRoot = VsEnvironmentInformation.Discovery.GetVisualStudioRegistryPath(vsVersion.ToString(2) + sVsRootSuffix);
       // Drops the hive root and the backslash after it, so only the key relative to the hive
-      // remains. A key equal to the root itself is one character too short and throws.
-      Func<string, string> FRegToPkgDefKey = s => s.Substring(sVsRegistryPathRoot.Length + 1);
+      // remains. A key equal to the root itself maps to the empty key.
+      Func<string, string> FRegToPkgDefKey = s => s.Substring(Math.Min(s.Length, sVsRegistryPathRoot.Length + 1));
 
       var iCountCollectedRegKeys = 0;
       var iCountCollectedRegValues = 0;
