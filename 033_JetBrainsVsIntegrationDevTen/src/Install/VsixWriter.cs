@@ -266,10 +266,10 @@ namespace JetBrains.VsIntegration.DevTen.Install
         }
 
         // check for an attached XmlDoc file
-        if ((flags & CreateVsixFlags.OptionIncludeXmlDoc) != 0 ||
+        if ((flags & CreateVsixFlags.OptionIncludeXmlDoc) != 0 &&
             installedassemblyxml.HasXmlDoc)
         {
-          // The XmlDoc is added when the flag asks for it or the configuration declares it,
+          // The XmlDoc is added when the flag asks for it and the configuration declares it,
           // required only for product binaries.
           satelliteAdder(installedassemblyxml.Name + ".xml",
             "XmlDoc file",
