@@ -96,11 +96,14 @@ namespace JetBrains.VsIntegration.DevTen.Local
       myIsRelocatingAutomatically = bound.GetValueProperty(lifetime, (JumpVsixFromMachineToPerUserSettings s) => s.IsRelocatingAutomatically);
 
       // Waits five seconds after construction so startup is not held up. Advise_RaisingFront runs
-      // AskJump once right away and again whenever IsEnabled changes, so turning the setting back
-      // on brings the dialog back.
+      // the handler once right away and again whenever IsEnabled changes, and it calls AskJump
+      // only while IsEnabled is true, so turning the setting back on brings the dialog back.
       invocator.QueueAt(lifetime, "JumpFromMachineToPerUser", TimeSpan.FromSeconds(5), () =>
         IsEnabled.Change.Advise_RaisingFront(lifetime, () =>
-          AskJump())
+          {
+            if (IsEnabled.Value)
+              AskJump();
+          })
       );
     }
 
