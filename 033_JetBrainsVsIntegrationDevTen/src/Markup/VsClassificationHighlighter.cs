@@ -41,7 +41,7 @@ namespace JetBrains.VsIntegration.DevTen.Markup
 
     /// <summary>
     /// Returns the cached tag after the first success; null when no classification type is
-    /// registered for the attribute, and then it retries on later calls.
+    /// registered for the attribute or the tag cannot be created now, and then it retries on later calls.
     /// </summary>
     public VsClassificationTag CreateTag(IClassificationTypeRegistryService classificationRegistry)
     {
@@ -66,9 +66,10 @@ namespace JetBrains.VsIntegration.DevTen.Markup
         using (locks.UsingReadLock())
           myTag = new VsClassificationTag(type, () => RichTextToolTip);
       };
-      // If the guard cannot run the action now, it runs directly on the current thread instead, so
-      // the tag is still created before returning.
-      if (!locks.ReentrancyGuard.TryExecute("GetTags", createTag))
+      // The guard refuses on its own thread only while it runs an action, as when the tagger's
+      // GetTags enumerates under it: the tag is then created within that action. On another thread
+      // no tag is created and null is returned, so a later call retries.
+      if (!locks.ReentrancyGuard.TryExecute("GetTags", createTag) && locks.Dispatcher.CheckAccess())
         createTag();
 
       return myTag;
