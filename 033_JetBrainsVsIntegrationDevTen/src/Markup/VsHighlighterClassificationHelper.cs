@@ -36,8 +36,8 @@ namespace JetBrains.VsIntegration.DevTen.Markup
       if (id.IsEmpty()) throw new ArgumentNullException("id", id);
       if (product == null) throw new ArgumentNullException("product");
 
-      // Use the ID directly.
-      return id;
+      // Prefix the ID with the ProductName and a single space.
+      return product.ProductName + " " + id;
     }
   }
 }
