@@ -72,7 +72,7 @@ namespace JetBrains.VsIntegration.DevTen.Markup
       // in points.
       if (!textFormattingRunProperties.FontRenderingEmSizeEmpty)
       {
-        fontSize = (float) textFormattingRunProperties.FontRenderingEmSize;
+        fontSize = (float) (textFormattingRunProperties.FontRenderingEmSize * 72.0 / 96.0);
         fontUnit = GraphicsUnit.Point;
       }
       if (!textFormattingRunProperties.BoldEmpty)
