@@ -200,9 +200,9 @@ namespace JetBrains.VsIntegration.DevTen.Markup
           if (myTextView.InLayout)
           {
             // While a layout pass is running the update re-queues itself on the dispatcher, so it
-            // runs only once the view is no longer in layout. Invoke is synchronous, so the caller
-            // waits until the update has run.
-            myTextView.VisualElement.Dispatcher.Invoke(DispatcherPriority.Normal, updateAdorements);                                                
+            // runs only once the view is no longer in layout. BeginInvoke is asynchronous, so the
+            // update is deferred until the current layout pass has returned.
+            myTextView.VisualElement.Dispatcher.BeginInvoke(DispatcherPriority.Normal, updateAdorements);                                                
             return;
           }
 
