@@ -168,7 +168,10 @@ namespace JetBrains.VsIntegration.DevTen.TextControl.TextViewShimImpl
     {
       // A rectangle that is not normalized is treated as having no arranged area, which turns off
       // painting, rendering and tooltips.
+      var oldArrangedRect = myArrangedRect;
       myArrangedRect = finalRect.IsNormalized() ? (Rect?)finalRect : new Rect?();
+      if (oldArrangedRect != myArrangedRect)
+        Invalidate();
     }
 
     protected override Size MeasureCore(Size availableSize)
