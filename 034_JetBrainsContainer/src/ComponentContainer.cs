@@ -210,7 +210,7 @@ namespace JetBrains.Container
 
       try
       {
-        object instance = Activator.CreateInstance(constructor.DeclaringType, initargs);
+        object instance = constructor.Invoke(initargs);
         // Registering publishes the instance, so later lookups of any of its types find it and do
         // not create it again.
         RegisterComponent(instance);
