@@ -20,6 +20,10 @@ namespace JetBrains.Container
     /// explicit calls.
     /// </summary>
     private readonly Hashset myLoadedAssemblyNames = new Hashset();
+    /// <summary>
+    /// Full names of assemblies whose references have already been walked.
+    /// </summary>
+    private readonly Hashset myWalkedAssemblyNames = new Hashset();
 
     protected abstract Type AttributeType { get; }
 
@@ -96,6 +100,8 @@ namespace JetBrains.Container
         {
           foreach (Type type in Types(assembly))
           {
+            if (type == null)
+              continue;
             object[] attrs = type.GetCustomAttributes(AttributeType, false);
             
             if (attrs.Length > 0)
@@ -133,6 +139,11 @@ namespace JetBrains.Container
     {
       if (!CanAssemblyContainComponents(assembly))
         return;
+
+      String walkedName = assembly.GetName().FullName;
+      if (myWalkedAssemblyNames.Contains(walkedName))
+        return;
+      myWalkedAssemblyNames.Add(walkedName);
 
       BindAssembly(assembly);
 
