@@ -561,10 +561,10 @@ namespace JetBrains.VsIntegration.ActionManagement {
         VsCommandHelpersTodo.TryGetVsCommandBarControlByCommandID(parentCommandBar, vsCommandId, out existingControl, out var _, myDte);
         existingControl = existingControl as CommandBarButton;
         if (existingControl != null) {
-          // Index is one-based while position is compared as zero-based here. When the deleted
+          // Index and position are both one-based here. When the deleted
           // button sat before the insertion point, everything after it shifts left by one, so
           // position is decremented to keep the new button at the intended slot.
-          bool isControlBeforeInsertion = existingControl.Index - 1 < position;
+          bool isControlBeforeInsertion = existingControl.Index < position;
           existingControl.Delete();
           if (isControlBeforeInsertion) position--;
           existingControl = null;
@@ -869,8 +869,8 @@ namespace JetBrains.VsIntegration.ActionManagement {
       }
 
       var controlFound = TryFindControlForAction((IUpdatableAction)prevAction, parentCommandBar);
-      // This assumes the predecessor is updatable and already has a control in this bar.
-      return controlFound.Index + 1;
+      // When the predecessor has no control in this bar, the fallback position is used.
+      return controlFound != null ? controlFound.Index + 1 : (control != null ? control.Index : 1);
     }
     #endregion
 
