@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using EnvDTE;
@@ -222,9 +223,12 @@ namespace JetBrains.VsIntegration.ActionManagement
         {
           string strGuid = commandstring.Substring(1, colonPos - 1);
           // Takes the text between the colon and the closing parenthesis, e.g. "(g:42)" gives
-          // "42". int.Parse reads decimal only and throws on bad input.
+          // "42". Text that is not decimal is read as hex, and bad input throws.
           string strNumber = commandstring.Substring(colonPos + 1, commandstring.Length - colonPos - 2);
-          commandid = new CommandID(new Guid(strGuid), int.Parse(strNumber));
+          int number;
+          if (!int.TryParse(strNumber, out number))
+            number = int.Parse(strNumber.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? strNumber.Substring(2) : strNumber, NumberStyles.HexNumber);
+          commandid = new CommandID(new Guid(strGuid), number);
           cmdName = null;
         }
         else
@@ -321,6 +325,7 @@ namespace JetBrains.VsIntegration.ActionManagement
         // returns at the end and a non-popup returns at once.
         for (int i = 1; true; i++)
         {
+          commandBar = currentCommandBar;
           var controlName = parts[i];
           CommandBarControl currentControl;
           try
@@ -356,7 +361,7 @@ namespace JetBrains.VsIntegration.ActionManagement
           else
           {
             // A non-popup found before the final segment ends the walk with no button and
-            // commandBar still null.
+            // commandBar set to the bar holding it.
             if (i == parts.Length - 1)
               commandButton = currentControl as CommandBarButton;
             return;
