@@ -147,8 +147,8 @@ namespace JetBrains.VsIntegration.CodeEditorEmbedding
     }
 
     /// <summary>
-    /// The base Dispose is not called. Disposal only terminates the attached text control's
-    /// disposables, and does nothing if the control was never attached.
+    /// Disposal terminates the attached text control's disposables, if the control was attached,
+    /// and then calls the base Dispose.
     /// </summary>
     protected override void Dispose(bool disposing)
     {
@@ -156,6 +156,7 @@ namespace JetBrains.VsIntegration.CodeEditorEmbedding
       {
         myVsTextControl.DisposablesUnguarded.Terminate();
       }
+      base.Dispose(disposing);
     }
 
     event EventHandler<EventArgs<ITextControl>> ITextControl.BeforeDispose
