@@ -92,14 +92,18 @@ namespace JetBrains.VsIntegration.DocumentModel
 
     public int Close(IOleParentUndoUnit pPUU, int fCommit)
     {
-      // Returns S_FALSE when no child is open, and E_INVALIDARG when the unit given is not the
-      // open child.
+      // Returns S_FALSE when no child is open, and E_INVALIDARG when the unit given is neither the
+      // open child nor open within it.
       if (myOpenChildUnit == null)
         return 1;
       if (pPUU != myOpenChildUnit)
-        return unchecked((int) 0x80070057);
+      {
+        int hr = myOpenChildUnit.Close(pPUU, fCommit);
+        return hr == 1 ? unchecked((int) 0x80070057) : hr;
+      }
 
-      myOpenChildUnit.Close(pPUU, fCommit);
+      if (fCommit != 0)
+        Add((IOleUndoUnit) pPUU);
       myOpenChildUnit = null;
 
       return 0;
