@@ -72,7 +72,7 @@ namespace JetBrains.VsIntegration.Install
       // be resolved.
       foreach (var filePath in GetPreload())
       {
-        Assembly.Load(filePath);
+        Assembly.LoadFrom(filePath);
       }
 
       // The installer lives only inside this lifetime; just the gathered installation data leaves
