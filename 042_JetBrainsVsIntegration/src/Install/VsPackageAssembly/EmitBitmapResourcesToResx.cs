@@ -29,7 +29,7 @@ namespace JetBrains.VsIntegration.Install.VsPackageAssembly
       bitmapResourceAllocator.Freeze();
       foreach (var resource in from emitter in bitmapemitters from resource in emitter.CommitToResources() select resource)
       {
-        if (resource.IsAllocatedBy(bitmapResourceAllocator))
+        if (!resource.IsAllocatedBy(bitmapResourceAllocator))
           throw new InvalidOperationException("The bitmap resource has not been allocated with the common allocator for this emission process. This way we cannot guarantee that bitmap resource identifiers are assigned correctly.");
         // The ID is padded to four digits, e.g. ID 7 gives "Res0007.<bitmap>.bmp"; the same name
         // is used for the file on disk and the resx file reference.
