@@ -94,9 +94,9 @@ namespace JetBrains.VsIntegration.Install.VsPackageAssembly
     {
       if (bitmapResourceAllocator == null)
         throw new ArgumentNullException("bitmapResourceAllocator");
-      // This returns true when the resource belongs to a different allocator than the one given,
-      // and false when it belongs to that allocator.
-      return Owner != bitmapResourceAllocator;
+      // This returns true when the resource belongs to the allocator given,
+      // and false when it belongs to a different allocator.
+      return Owner == bitmapResourceAllocator;
     }
 
     internal BitmapResourceAllocator Owner { get { return myOwner; } }
@@ -257,10 +257,12 @@ namespace JetBrains.VsIntegration.Install.VsPackageAssembly
         // Each assembly is read through its own loader, which is disposed once the name and
         // references are taken.
         using (var metadataLoader = new MetadataLoader(new FileSystemPath[]{}))
+        {
           loadFrom = metadataLoader.LoadFrom(assembly.Location, JetFunc<AssemblyNameInfo>.False);
-        // Only references to assemblies inside the catalog are kept; references to anything
-        // outside it are dropped by the intersection.
-        mapAssemblyToReferencingAssemblies.AddRange(loadFrom.AssemblyName, hsetAllAssemblies.Intersect(loadFrom.ReferencedAssembliesNames));
+          // Only references to assemblies inside the catalog are kept; references to anything
+          // outside it are dropped by the intersection.
+          mapAssemblyToReferencingAssemblies.AddRange(loadFrom.AssemblyName, hsetAllAssemblies.Intersect(loadFrom.ReferencedAssembliesNames));
+        }
       }
 
       var mapAssemblyReferencedBy = new OneToSetMap<AssemblyNameInfo, AssemblyNameInfo>();
