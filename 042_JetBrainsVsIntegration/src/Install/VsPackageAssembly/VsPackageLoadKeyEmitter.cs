@@ -12,9 +12,9 @@ namespace JetBrains.VsIntegration.Install.VsPackageAssembly
   public class VsPackageLoadKeyEmitter : IEmitResXDataNodes
   {
     /// <summary>
-    /// Static field: each new instance overwrites the node shared by all instances.
+    /// Instance field: each instance holds its own node.
     /// </summary>
-    private static ResXDataNode myPlkResX;
+    private readonly ResXDataNode myPlkResX;
 
     public VsPackageLoadKeyEmitter([NotNull] VsPackageClassEmitter.PackageInfo packageinfo)
     {
