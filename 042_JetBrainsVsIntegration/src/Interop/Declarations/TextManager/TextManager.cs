@@ -37,10 +37,10 @@ namespace JetBrains.VsIntegration.Interop.Declarations.TextManager
   public struct LANGPREFERENCES
   {
     /// <summary>
-    /// Fixed 24-byte inline buffer, so the struct size stays constant and the following fields keep
+    /// Fixed 24-character inline buffer, so the struct size stays constant and the following fields keep
     /// their native offsets.
     /// </summary>
-    public unsafe fixed byte szFileType[24];
+    public unsafe fixed char szFileType[24];
     public uint fShowCompletion;
     public uint fShowSmartIndent;
     public uint fHideAdvancedAutoListMembers;
@@ -102,16 +102,16 @@ namespace JetBrains.VsIntegration.Interop.Declarations.TextManager
 
   /// <summary>
   /// Sequential layout must match the native selection state; each column is a ViewCol wrapping one
-  /// int, while lines are 64-bit.
+  /// int, while lines are 32-bit.
   /// </summary>
   [StructLayout(LayoutKind.Sequential)]
   [NoReorder]
   public struct SELECTIONSTATE
   {
     public ViewCol iAnchorCol;
-    public long iAnchorLine;
+    public int iAnchorLine;
     public ViewCol iActiveCol;
-    public long iActiveLine;
+    public int iActiveLine;
     public SELECTIONSTATEFLAGS dwFlags;
     public uint dwReserved;
   }
