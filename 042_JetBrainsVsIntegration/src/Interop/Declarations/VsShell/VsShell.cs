@@ -48,9 +48,9 @@ namespace JetBrains.VsIntegration.Interop.Declarations.VsShell
     /// <summary>
     /// These values are passed straight to the shell, so they must stay exactly as declared.
     /// </summary>
-    NoSave = 0x00010100,
-    SaveIfDirty = 0x00010200,
-    PromptSave = 0x00010400,
+    NoSave = 0,
+    SaveIfDirty = 1,
+    PromptSave = 2,
   }
 
   [SuppressMessage("ReSharper", "InconsistentNaming", Justification = "The names match the underlying C++ strucure")]
