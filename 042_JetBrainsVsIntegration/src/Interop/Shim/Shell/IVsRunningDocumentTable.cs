@@ -133,7 +133,7 @@ namespace JetBrains.VsIntegration.Interop.Shim.Shell
                                      out pitemid, out ppunkDocData, out pdwCookie).AssertSucceeded();
       // Only the hierarchy item and cookie are returned. The doc data reference handed out by the
       // call is released at once so it is not held.
-      Marshal.Release(ppunkDocData);
+      if (ppunkDocData != IntPtr.Zero) Marshal.Release(ppunkDocData);
       return JetTuple.Of(new VsHierarchyItem(pHier, (VSITEMID) pitemid), (VSCOOKIE) pdwCookie);
     }
 
