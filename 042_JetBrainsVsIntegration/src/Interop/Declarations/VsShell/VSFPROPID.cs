@@ -10,6 +10,7 @@ namespace JetBrains.VsIntegration.Interop.Declarations.VsShell
   public enum VSFPROPID
   {
     VSFPROPID_LAST = __VSFPROPID.VSFPROPID_LAST,
+    VSFPROPID_Type = __VSFPROPID.VSFPROPID_Type,
     VSFPROPID_ViewHelper = __VSFPROPID.VSFPROPID_ViewHelper,
     VSFPROPID_OwnerCaption = __VSFPROPID.VSFPROPID_OwnerCaption,
     VSFPROPID_pszMkDocument = __VSFPROPID.VSFPROPID_pszMkDocument,

@@ -148,7 +148,7 @@ namespace JetBrains.VsIntegration.Interop.Shim.Shell
       {
         // Frame type is read as an int: 1 is a document frame, keyed by editor type; 2 is a tool
         // frame, keyed by persistence slot; any other value gives null.
-        var editorFactoryType = GetProperty<int>(VSFPROPID.VSFPROPID_LAST);
+        var editorFactoryType = GetProperty<int>(VSFPROPID.VSFPROPID_Type);
         switch (editorFactoryType)
         {
           case 1: // document frame
