@@ -134,9 +134,19 @@ namespace JetBrains.VsIntegration.Interop.Shim.TextManager {
       Microsoft.VisualStudio.TextManager.Interop.IVsEnumStreamMarkers en;
       int enumitems;
       EnumMarkersCore( iPos, iLen, iMarkerType, dwFlags, out en, out enumitems );
+      if ( Marshal.IsComObject( en ) )
+        Marshal.ReleaseComObject( en );
       // Validation and the native enumeration run eagerly in this method, so bad arguments throw
-      // at the call and not on first MoveNext. Only the iteration is deferred.
-      return EnumMarkers_Enumerable_Coroutine( en, enumitems, iPos, iLen, iMarkerType, dwFlags );
+      // at the call and not on first MoveNext. Each pass then takes its own native enumeration.
+      return EnumMarkers_Enumerable_PerPass( iPos, iLen, iMarkerType, dwFlags );
+    }
+
+    private IEnumerable<Microsoft.VisualStudio.TextManager.Interop.IVsTextStreamMarker> EnumMarkers_Enumerable_PerPass( int iPos, int iLen, MARKERTYPE iMarkerType, ENUMMARKERFLAGS dwFlags ) {
+      Microsoft.VisualStudio.TextManager.Interop.IVsEnumStreamMarkers en;
+      int enumitems;
+      EnumMarkersCore( iPos, iLen, iMarkerType, dwFlags, out en, out enumitems );
+      foreach ( var marker in EnumMarkers_Enumerable_Coroutine( en, enumitems, iPos, iLen, iMarkerType, dwFlags ) )
+        yield return marker;
     }
 
     [NotNull]
