@@ -229,9 +229,9 @@ namespace JetBrains.VsIntegration.Package {
                 Func<string, Run> FEditorFont = s => new Run(s).SetEditorFontC().With(r => r.FontWeight = FontWeights.Bold);
 
                 // The command line key line is added only when an IProductCommandLine component is
-                // present. The key name is built from SuspendResume.CmdLineResume in both modes.
+                // present. The key name is built from SuspendResume.CmdLineResume or SuspendResume.CmdLineSuspend, by mode.
                 commandline.Value.WithNotNull(cmdl => entries.AddPara().Append(FEditorFont(
-                    "/" + cmdl.MakeFullCommandLineKeyName(SuspendResume.CmdLineResume))).Append(": Visual Studio command line key. " +
+                    "/" + cmdl.MakeFullCommandLineKeyName(isResumeNotSuspend ? SuspendResume.CmdLineResume : SuspendResume.CmdLineSuspend))).Append(": Visual Studio command line key. " +
                     string.Format("Ensures the product is {0} when Visual Studio starts.",
                         isResumeNotSuspend ? "not suspended" : "suspended")));
 
