@@ -65,7 +65,9 @@ namespace JetBrains.VsIntegration.PersistableView
 
         // The same IUnknown serves as doc data and doc view, so the pane that owns the document is
         // also its editor window.
+        System.Runtime.InteropServices.Marshal.AddRef(punkDocDataExisting);
         ppunkDocData = punkDocDataExisting;
+        System.Runtime.InteropServices.Marshal.AddRef(punkDocDataExisting);
         ppunkDocView = punkDocDataExisting;
         pbstrEditorCaption = string.Empty;
         pguidCmdUI = Guid.Empty;
