@@ -85,9 +85,11 @@ namespace JetBrains.VsIntegration.PersistableView
         // Adding a moniker that is already registered fails here, inside the bracket, not at the
         // argument checks.
         myMapMonikerToItemid.Add(moniker, itemid);
-        // The new item is reported as added after the largest id in the map, which after the Add
-        // is the new item itself whenever ids increase.
-        FireVsHierarchyEvents(sink => sink.OnItemAdded((uint) VSITEMID.VSITEMID_ROOT, (uint) myMapMonikerToItemid.RightKeys.Max(), (uint) itemid));
+        // The new item is reported as added after the largest smaller id in the map, or as the
+        // first child when there is none.
+        var previous = myMapMonikerToItemid.RightKeys.Where(other => other.CompareTo(itemid) < 0).ToList();
+        var previousId = previous.Any() ? previous.Max() : VSITEMID.VSITEMID_NIL;
+        FireVsHierarchyEvents(sink => sink.OnItemAdded((uint) VSITEMID.VSITEMID_ROOT, (uint) previousId, (uint) itemid));
       },
       () =>
       {
