@@ -199,7 +199,8 @@ namespace JetBrains.VsIntegration.ProjectModel
         } else
         {
           var parentDescriptor = GetOrCreateDescriptor(vsHierarchyParent, descriptors, flags, projectLookup);          
-          projectPointer = new ProjectPointerByProjectDescriptor(parentDescriptor, myProjectModelUpdater);
+          if (parentDescriptor != null)
+            projectPointer = new ProjectPointerByProjectDescriptor(parentDescriptor, myProjectModelUpdater);
         }
       }
 
