@@ -59,11 +59,10 @@ namespace JetBrains.VsIntegration.ProjectModel
 
       private int CalculateHashCode()
       {
-        // Flavours are combined in set iteration order, so this presumes equal sets enumerate in
-        // the same order; equality itself does not depend on it.
+        // Flavour hashes are summed, so equal sets hash alike whatever their iteration order.
         var hc = myProjectTypeGuid.GetHashCode();
         foreach (var flavourGuid in myFlavourGuids)
-          hc = (hc * 347) + flavourGuid.GetHashCode();
+          hc += flavourGuid.GetHashCode();
         return hc;
       }
 
