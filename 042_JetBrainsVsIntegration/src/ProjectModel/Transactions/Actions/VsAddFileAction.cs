@@ -51,11 +51,11 @@ namespace JetBrains.VsIntegration.ProjectModel.Transactions.Actions
         if (vsProject != null)
         {
           VSADDRESULT[] result = new VSADDRESULT[1];
-          // A file inside the parent folder's directory is linked as is; one outside it goes
-          // through the wizard operation instead.
+          // A file inside the parent folder's directory is added as is; one outside it is
+          // linked instead.
           VSADDITEMOPERATION operation = parentFolder.Location.IsPrefixOf(location)
-                                           ? VSADDITEMOPERATION.VSADDITEMOP_LINKTOFILE
-                                           : VSADDITEMOPERATION.VSADDITEMOP_RUNWIZARD;
+                                           ? VSADDITEMOPERATION.VSADDITEMOP_OPENFILE
+                                           : VSADDITEMOPERATION.VSADDITEMOP_LINKTOFILE;
           // The call is wrapped in both callback mergers so the notifications the environment
           // raises while adding the item are expected by both the project model and the document
           // synchronization.
