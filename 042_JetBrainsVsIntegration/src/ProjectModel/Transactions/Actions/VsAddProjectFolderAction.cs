@@ -51,12 +51,14 @@ namespace JetBrains.VsIntegration.ProjectModel.Transactions.Actions
                   // so we have to perform the following 'trick' for WinJS folders
                   var dirInfo = folderLocation.GetChildFiles();
                   // Only an entirely empty directory is deleted and re-added as a project folder;
-                  // a non-empty directory in a WinJS project is left as it is and not added.
+                  // a non-empty directory in a WinJS project is added with the files already in it.
                   if ((dirInfo.Count == 0) && (!folderLocation.GetChildDirectories().Any()))
                   {
                     folderLocation.Delete();
                     projectItems.AddFolder(AddedProjectFolder.Name, EnvDTE.Constants.vsProjectItemKindPhysicalFolder);
                   }
+                  else
+                    projectItems.AddFromDirectory(folderLocation.FullPath);
                 }
                 else
                 {
