@@ -68,7 +68,11 @@ namespace JetBrains.VsIntegration.ProjectModel
         return ProjectOutputType.UNKNOWN;
 
       // Enum.IsDefined throws for a value whose type is neither the enum's underlying type nor a
-      // string. A string is accepted here and is compared against the member names.
+      // string, so other integer types are converted to the enum first. A string is compared
+      // against the member names.
+      if (value is uint || value is long || value is ulong || value is short || value is ushort || value is byte || value is sbyte)
+        value = Enum.ToObject(typeof (VSLangProj.prjOutputType), value);
+
       if (Enum.IsDefined(typeof (VSLangProj.prjOutputType), value))
       {
         switch ((VSLangProj.prjOutputType) Enum.ToObject(typeof (VSLangProj.prjOutputType), value))
