@@ -120,7 +120,7 @@ namespace JetBrains.VsIntegration.ProjectModel
     {
       Guid solutionExplorer = new Guid("{3AE79031-E1BC-11D0-8F78-00A0C9110057}");
       IVsWindowFrame frame;
-      myIvsUiShell.FindToolWindow((uint) __VSFINDTOOLWIN.FTW_fFindFirst, ref solutionExplorer, out frame)
+      myIvsUiShell.FindToolWindow((uint) (__VSFINDTOOLWIN.FTW_fFindFirst | __VSFINDTOOLWIN.FTW_fForceCreate), ref solutionExplorer, out frame)
         .AssertSucceeded("Could not find the Solution Explorer tool window.");
 
       if (frame == null)
