@@ -677,7 +677,7 @@ namespace JetBrains.VsIntegration.ProjectModel
             return;
 
           GetProjectModelSynchronizer(CurrentSolution).HandleRename(cDirs, rgpProjects, rgFirstIndices,
-            rgszMkOldNames, rgszMkNewNames, rgFlags.Select(_ => false).ToArray());
+            rgszMkOldNames, rgszMkNewNames, rgFlags.Select(_ => true).ToArray());
         }
       });
 
