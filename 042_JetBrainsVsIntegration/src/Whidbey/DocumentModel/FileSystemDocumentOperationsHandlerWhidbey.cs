@@ -69,9 +69,9 @@ namespace JetBrains.VsIntegration.Whidbey.DocumentModel
 
     public int GetTextLength()
     {
-      // The length is the file size in bytes, which can differ from the text length in characters
-      // for multibyte encodings.
-      return (int) myProjectFile.Location.GetFileLength();
+      // The length is the text length in characters, read the same way as GetText.
+      Encoding encoding;
+      return GetText(out encoding).Length;
     }
 
     public void ReplaceText(TextRange range, string newText)
