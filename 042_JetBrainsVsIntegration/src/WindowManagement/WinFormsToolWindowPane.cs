@@ -107,8 +107,8 @@ namespace JetBrains.VsIntegration.WindowManagement
           // http://msdn.microsoft.com/en-us/library/envdte80.ivscommandwindowcontroller_members.aspx
 
           if (msg.WParam == new IntPtr((int)Keys.Escape) || // Escape
-              msg.WParam == new IntPtr((int)(Keys.Control | Keys.Tab)) || // Ctrl+Tab
-              msg.WParam == new IntPtr((int)(Keys.Control | Keys.Shift | Keys.Tab))) // Ctrl+Shift+Tab
+              (msg.WParam == new IntPtr((int)Keys.Tab) && ModifierKeys == Keys.Control) || // Ctrl+Tab
+              (msg.WParam == new IntPtr((int)Keys.Tab) && ModifierKeys == (Keys.Control | Keys.Shift))) // Ctrl+Shift+Tab
             return false;
         }
 
