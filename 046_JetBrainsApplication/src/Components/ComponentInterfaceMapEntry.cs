@@ -124,7 +124,7 @@ namespace JetBrains.Application.Components
         list = new List<IComponentDescriptor> {(IComponentDescriptor) myDescriptors};
       }
 
-      var copy = list;
+      var copy = new List<IComponentDescriptor>(list);
       copy.AddRange(descriptors);
       myDescriptors = copy;
     }
