@@ -67,13 +67,13 @@ namespace JetBrains.Application.Extensibility
         }
         
         var instance = default(T);
-        // Only a missing parameterless constructor is caught here; any other exception from a
-        // constructor escapes AddParts.
+        // Any exception from creating the instance is logged and the type is skipped, so one
+        // broken type does not stop the rest.
         try
         {
           instance = (T) Activator.CreateInstance(type);
         }
-        catch (MissingMethodException exc)
+        catch (Exception exc)
         {
           Logger.LogException(string.Format("Can not instantiate type {0}", type.FullName), exc);
         }
