@@ -15,6 +15,8 @@ namespace JetBrains.SyneLio.RsPlugin
       // changes.
       JetBrains.Application.ShellComponent.Shell.Change.Advise_RaisingFront(args =>
         {
+            if (args.New == null)
+              return;
             args.New.Invocator.ReentrancyGuard.Queue("InstallReSharperPlugin", () =>
               {
                   // Checked again when the queued action runs, because the shell may have been
