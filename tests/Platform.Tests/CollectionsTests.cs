@@ -1,6 +1,10 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using JetBrains.DataStructures;
 using JetBrains.Util;
+using JetBrains.Util.DataStructures;
+using JetBrains.Util.dataStructures;
 using Xunit;
 
 namespace Platform.Tests
@@ -34,6 +38,43 @@ namespace Platform.Tests
       Assert.Equal(501, map.GetLeftByRight("v501"));
       Assert.False(map.ContainsRight("v500"));
       Assert.Throws<System.ArgumentException>(() => map.Add(1, "other"));
+    }
+
+    [Fact]
+    public void ACyclicBufferWrittenUpToItsFreeSpaceAfterARead()
+    {
+      var buffer = new CyclicBuffer();
+      var data = Enumerable.Range(0, 256).Select(i => (byte) i).ToArray();
+      buffer.Input.Write(data, 0, 200);
+      buffer.Output.Read(new byte[100], 0, 100);
+      buffer.Input.Write(data, 0, 156);
+
+      Assert.Equal(data.Skip(100).Take(100).Concat(data.Take(156)).ToArray(), buffer.ToArray());
+    }
+
+    [Fact]
+    public void CompactedCollectionsKeepTheirItems()
+    {
+      var list = new ChunkList<int>(Enumerable.Range(0, 5000));
+      list.RemoveRange(new HashSet<int>(Enumerable.Range(100, 4900)));
+      list.Compact();
+      list.Add(100);
+      Assert.Equal(Enumerable.Range(0, 101).ToArray(), list.ToArray());
+
+      var map = new OneToListMultimap<string, int>();
+      map.AddValueRange("k", Enumerable.Range(0, 512));
+      map.Compact();
+      Assert.Equal(Enumerable.Range(0, 512).ToArray(), map["k"].ToArray());
+
+      using (var bits = ConciseBitArray.CreateEmpty())
+      {
+        bits.Set(5);
+        bits.Set(6);
+        bits.Unset(5);
+        bits.Unset(6);
+        bits.Compactify();
+        Assert.Equal(0, bits.Cardinality());
+      }
     }
 
     [Fact]
