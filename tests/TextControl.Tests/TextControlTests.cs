@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using JetBrains.ActionManagement;
 using JetBrains.Application;
 using JetBrains.Application.Components;
@@ -160,6 +161,33 @@ namespace TextControl.Tests
         Assert.Equal(6, textControl.Caret.Offset());
         return 0;
       });
+    }
+
+    /// <summary>Text deleted between a CR and an LF joins them into one line break: the next line follows the first.</summary>
+    [Fact]
+    public void DeletingTheTextBetweenCrAndLfJoinsTheBreaks()
+    {
+      WithTextControl("first\rX\nthird", (container, textControl) =>
+      {
+        using (container.GetComponent<IShellLocks>().UsingWriteLock())
+          textControl.Document.DeleteText(new TextRange(6, 7));
+        Assert.Equal("1:2", LineColumn(textControl.Coords.FromDocOffset(9)));
+        return 0;
+      });
+    }
+
+    /// <summary>The graphics a control paints with make a font once and give that one when it is asked again.</summary>
+    [Fact]
+    public void AFontIsMadeOnceForItsAttributes()
+    {
+      using (var bitmap = new Bitmap(1, 1))
+      using (var graphics = new DrawingEditorGraphics(System.Drawing.Graphics.FromImage(bitmap), Color.White))
+      {
+        var regular = new FontAttributes(FontFamily.GenericMonospace, FontStyle.Regular, 10);
+        var bold = new FontAttributes(FontFamily.GenericMonospace, FontStyle.Bold, 10);
+        Assert.Same(graphics.GetEditorFont(regular), graphics.GetEditorFont(regular));
+        Assert.Same(graphics.GetEditorFont(bold), graphics.GetEditorFont(bold));
+      }
     }
 
     /// <summary>With a selection, a typed character replaces the selected text.</summary>
