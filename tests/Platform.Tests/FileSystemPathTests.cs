@@ -25,5 +25,14 @@ namespace Platform.Tests
       root.Delete();
       Assert.Equal(FileSystemPath.Existence.Missing, root.Exists);
     }
+
+    [Fact]
+    public void TwoFoldersUnderTheRootHaveTheRootAsTheirDeepestCommonParent()
+    {
+      var root = new FileSystemPath(Path.GetPathRoot(Path.GetTempPath()));
+
+      Assert.True(root.IsPrefixOf(root.Combine("a")));
+      Assert.Equal(root, FileSystemPath.GetDeepestCommonParent(root.Combine("a"), root.Combine("b")));
+    }
   }
 }
