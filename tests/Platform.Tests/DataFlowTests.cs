@@ -86,5 +86,28 @@ namespace Platform.Tests
       Assert.Equal(new[] {"+1", "-1"}, seen);
       Assert.Single(collection);
     }
+
+    [Fact]
+    public void DisposingAPropertyOrABindingEndsItWhileTheOuterLifetimeLives()
+    {
+      var lifetime = Lifetimes.Define(EternalLifetime.Instance, "test");
+      var source = new Property<string>(lifetime.Lifetime, "source", "a");
+      var target = new Property<string>(lifetime.Lifetime, "target", "");
+      var binding = new PropertyBinding<string, string>(lifetime.Lifetime, source, target, DataFlowDirection.FromSource);
+      var changes = new List<string>();
+      source.Change.Advise(lifetime.Lifetime, args =>
+      {
+        if (!args.IsAcknowledging) changes.Add(args.New);
+      });
+
+      binding.Dispose();
+      source.Value = "b";
+      ((System.IDisposable) source).Dispose();
+      source.Value = "c";
+
+      Assert.Equal("a", target.Value);
+      Assert.Equal(new[] {"b"}, changes);
+      lifetime.Terminate();
+    }
   }
 }
