@@ -20,6 +20,14 @@ namespace Container.Tests
     }
   }
 
+  [ComponentImplementation]
+  public class HiddenConstructorComponent
+  {
+    internal HiddenConstructorComponent()
+    {
+    }
+  }
+
   public class ComponentsExecutableTests
   {
     [Fact]
@@ -51,6 +59,16 @@ namespace Container.Tests
       Assert.Equal(-1, code);
       Assert.Contains("Unhandled exception: JetBrains.Container.ComponentContainerException", output.ToString());
       Assert.Contains("IApplication", output.ToString());
+    }
+
+    [Fact]
+    public void CreatesAComponentWhoseOnlyConstructorIsNotPublic()
+    {
+      using (var container = new JetContainer())
+      {
+        container.Binder.BindAssemblyRecursive(typeof(HiddenConstructorComponent).Assembly);
+        Assert.IsType<HiddenConstructorComponent>(container.GetComponent(typeof(HiddenConstructorComponent)));
+      }
     }
   }
 }

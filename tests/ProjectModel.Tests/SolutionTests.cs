@@ -34,6 +34,20 @@ namespace ProjectModel.Tests
     public ISolution Solution { get; private set; }
   }
 
+  /// <summary>
+  /// A close handler of the tests: refuses the close while Refuse is set.
+  /// </summary>
+  [ShellComponent]
+  public class TestCloseHandler : IQuerySolutionCloseHandler
+  {
+    public static bool Refuse;
+
+    public bool QuerySolutionClose(ISolution solution)
+    {
+      return !Refuse;
+    }
+  }
+
   public class SolutionTests
   {
     private readonly ITestOutputHelper myOutput;
@@ -190,6 +204,36 @@ namespace ProjectModel.Tests
         return before.Concat(new[] { component.Lifetime.IsTerminated, manager.CurrentSolution == null }).ToArray();
       });
       Assert.Equal(new[] { true, true, false, true, true }, states);
+    }
+
+    /// <summary>
+    /// A close handler that refuses keeps the solution: CloseSolution answers false, the solution stays current and its
+    /// components live on.
+    /// </summary>
+    [Fact]
+    public void RefusedCloseKeepsTheSolutionOpen()
+    {
+      var states = WithSolutionManager((manager, locks) =>
+      {
+        var solution = Open(manager, locks, "Two.sln");
+        var component = solution.GetComponent<TestSolutionComponent>();
+        bool closed;
+        TestCloseHandler.Refuse = true;
+        try
+        {
+          using (locks.UsingWriteLock())
+            closed = manager.CloseSolution(solution);
+        }
+        finally
+        {
+          TestCloseHandler.Refuse = false;
+        }
+        var after = new[] { closed, ReferenceEquals(manager.CurrentSolution, solution), component.Lifetime.IsTerminated };
+        if (manager.CurrentSolution != null)
+          Close(manager, locks, solution);
+        return after;
+      });
+      Assert.Equal(new[] { false, true, false }, states);
     }
 
     /// <summary>
