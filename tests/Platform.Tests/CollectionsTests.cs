@@ -53,6 +53,14 @@ namespace Platform.Tests
     }
 
     [Fact]
+    public void AnAlphanumericComparerOrdersDigitRunsLongerThanAnIntByValue()
+    {
+      var comparer = new AlphanumericComparer();
+      Assert.True(comparer.Compare("build20240517140307.log", "build20240517140308.log") < 0);
+      Assert.True(comparer.Compare("file99999999999", "file100") > 0);
+    }
+
+    [Fact]
     public void CompactedCollectionsKeepTheirItems()
     {
       var list = new ChunkList<int>(Enumerable.Range(0, 5000));
