@@ -16,11 +16,11 @@ namespace JetBrains.Util
       // set.
       if (b1 == 255 || ((int) b1 & 128) == 0)
         return (uint) b1;
-      uint num;
+      uint value;
       if (((int) b1 & 192) == 128)
       {
         // Two-byte form keeps 14 bits, e.g. 0x81 0x2C gives (1 << 8) | 0x2C = 300.
-        num = (uint) (((int) b1 & 63) << 8) | (uint) reader.ReadByte();
+        value = (uint) (((int) b1 & 63) << 8) | (uint) reader.ReadByte();
       }
       else
       {
@@ -28,9 +28,9 @@ namespace JetBrains.Util
         uint b3 = (uint) reader.ReadByte();
         uint b4 = (uint) reader.ReadByte();
         // Four-byte form keeps 29 bits; the top three bits of the first byte are dropped.
-        num = (uint) (((int) b1 & 31) << 24) | b2 << 16 | b3 << 8 | b4;
+        value = (uint) (((int) b1 & 31) << 24) | b2 << 16 | b3 << 8 | b4;
       }
-      return num;
+      return value;
     }
 
     /// <summary>
@@ -70,35 +70,35 @@ namespace JetBrains.Util
     {
       // Negative values are measured by their complement so -1 counts as 0 and -64 as 63, keeping
       // the ranges symmetric.
-      uint num = value >= 0 ? (uint) value : (uint) ~value;
-      if (num <= 63U)
+      uint magnitude = value >= 0 ? (uint) value : (uint) ~value;
+      if (magnitude <= 63U)
       {
         // E.g. -3 gives (-3 & 63) << 1 | 1 = 123, one byte.
-        byte num2 = (byte) ((value & 63) << 1);
+        byte encoded = (byte) ((value & 63) << 1);
         if (value < 0)
-          num2 |= (byte) 1;
-        writer.Write(num2);
+          encoded |= (byte) 1;
+        writer.Write(encoded);
       }
-      else if (num <= 8191U)
+      else if (magnitude <= 8191U)
       {
-        uint num2 = (uint) ((value & 8191) << 1);
+        uint encoded = (uint) ((value & 8191) << 1);
         if (value < 0)
-          num2 |= 1U;
-        writer.Write((byte) ((num2 & 65280U) >> 8 | 128U));
-        writer.Write((byte) ((int) num2 & (int) byte.MaxValue));
+          encoded |= 1U;
+        writer.Write((byte) ((encoded & 65280U) >> 8 | 128U));
+        writer.Write((byte) ((int) encoded & (int) byte.MaxValue));
       }
       else
       {
         // Magnitudes above 28 bits do not fit once the sign bit takes one of the 29 payload bits.
-        if (num > 268435455U)
+        if (magnitude > 268435455U)
           throw new NotSupportedException();
-        uint num2 = (uint) ((value & 268435455) << 1);
+        uint encoded = (uint) ((value & 268435455) << 1);
         if (value < 0)
-          num2 |= 1U;
-        writer.Write((byte) ((num2 & 4278190080U) >> 24 | 192U));
-        writer.Write((byte) ((num2 & 16711680U) >> 16));
-        writer.Write((byte) ((num2 & 65280U) >> 8));
-        writer.Write((byte) ((int) num2 & (int) byte.MaxValue));
+          encoded |= 1U;
+        writer.Write((byte) ((encoded & 4278190080U) >> 24 | 192U));
+        writer.Write((byte) ((encoded & 16711680U) >> 16));
+        writer.Write((byte) ((encoded & 65280U) >> 8));
+        writer.Write((byte) ((int) encoded & (int) byte.MaxValue));
       }
     }
 
@@ -109,31 +109,31 @@ namespace JetBrains.Util
     public static int ReadCompressedInt32(this BinaryReader reader)
     {
       Stream baseStream = reader.BaseStream;
-      long position1 = baseStream.Position;
-      uint num = reader.ReadCompressedUInt32();
-      long position2 = baseStream.Position;
+      long startPosition = baseStream.Position;
+      uint payload = reader.ReadCompressedUInt32();
+      long endPosition = baseStream.Position;
       // An even payload means a non-negative value, stored as value << 1.
-      if (((int) num & 1) == 0)
-        return (int) (num >> 1);
-      uint num2;
+      if (((int) payload & 1) == 0)
+        return (int) (payload >> 1);
+      uint signBits;
       // Only 1, 2 and 4 bytes are valid lengths; the mask restores the high bits cut off by that
       // length (6, 13 or 28 payload bits).
-      switch ((int) (position2 - position1))
+      switch ((int) (endPosition - startPosition))
       {
         case 1:
-          num2 = 4294967232U;
+          signBits = 4294967232U;
           break;
         case 2:
-          num2 = 4294959104U;
+          signBits = 4294959104U;
           break;
         case 4:
-          num2 = 4026531840U;
+          signBits = 4026531840U;
           break;
         default:
           throw new NotSupportedException();
       }
       // E.g. one byte 123: 123 >> 1 = 61, OR 0xFFFFFFC0 gives -3.
-      return (int) (num >> 1) | (int) num2;
+      return (int) (payload >> 1) | (int) signBits;
     }
   }
 }

@@ -85,23 +85,23 @@ namespace JetBrains.Util
         {
           int j = myPatternLength - 1;
 
-          char ch2 = buffer[curMatchIndex + j];
+          char lastChar = buffer[curMatchIndex + j];
 
           if (!myCaseSensitive)
-            ch2 = Char.ToLower(ch2, CultureInfo.InvariantCulture);
+            lastChar = Char.ToLower(lastChar, CultureInfo.InvariantCulture);
 
-          if (myPatternArray[j] == ch2)
+          if (myPatternArray[j] == lastChar)
           {
             j--;
 
             for (; j >= 0; j--)
             {
-              char ch1 = buffer[curMatchIndex + j];
+              char ch = buffer[curMatchIndex + j];
 
               if (!myCaseSensitive)
-                ch1 = Char.ToLower(ch1, CultureInfo.InvariantCulture);
+                ch = Char.ToLower(ch, CultureInfo.InvariantCulture);
 
-              if (myPatternArray[j] != ch1)
+              if (myPatternArray[j] != ch)
                 break;
             }
 
@@ -110,9 +110,9 @@ namespace JetBrains.Util
           }
 
           // get bad-char shift
-          int num3 = (ch2 >= '\x0000') && (ch2 < '\u0080') ? mySearchTable[ch2 & 0x7F] : 1;
+          int shift = (lastChar >= '\x0000') && (lastChar < '\u0080') ? mySearchTable[lastChar & 0x7F] : 1;
 
-          curMatchIndex += num3;
+          curMatchIndex += shift;
         }
 
         return -1;
@@ -126,23 +126,23 @@ namespace JetBrains.Util
         {
           int j = myPatternLength - 1;
 
-          char ch2 = buffer[buffer.Length - (curMatchIndex + j)];
+          char lastChar = buffer[buffer.Length - (curMatchIndex + j)];
 
           if (!myCaseSensitive)
-            ch2 = Char.ToLower(ch2, CultureInfo.InvariantCulture);
+            lastChar = Char.ToLower(lastChar, CultureInfo.InvariantCulture);
 
-          if (myPatternArray[myPatternLength - 1 - j] == ch2)
+          if (myPatternArray[myPatternLength - 1 - j] == lastChar)
           {
             j--;
 
             for (; j >= 0; j--)
             {
-              char ch1 = buffer[buffer.Length - (curMatchIndex + j)];
+              char ch = buffer[buffer.Length - (curMatchIndex + j)];
 
               if (!myCaseSensitive)
-                ch1 = Char.ToLower(ch1, CultureInfo.InvariantCulture);
+                ch = Char.ToLower(ch, CultureInfo.InvariantCulture);
 
-              if (myPatternArray[myPatternLength - 1 - j] != ch1)
+              if (myPatternArray[myPatternLength - 1 - j] != ch)
                 break;
             }
 
@@ -151,9 +151,9 @@ namespace JetBrains.Util
           }
 
           // get bad-char shift
-          int num3 = (ch2 >= '\x0000') && (ch2 < '\u0080') ? mySearchTable[ch2 & 0x7F] : 1;
+          int shift = (lastChar >= '\x0000') && (lastChar < '\u0080') ? mySearchTable[lastChar & 0x7F] : 1;
 
-          curMatchIndex += num3;
+          curMatchIndex += shift;
         }
 
         return -1;

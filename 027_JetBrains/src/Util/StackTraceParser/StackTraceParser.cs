@@ -200,11 +200,11 @@ namespace JetBrains.Util.StackTraceParser
       while (myLexer.TokenType is WordTokenType)
         myLexer.Advance();
       SkipWhiteSpace();
-      int num;
-      if (myLexer.TokenType is NumberTokenType && int.TryParse(myLexer.TokenText, out num))
+      int coordinate;
+      if (myLexer.TokenType is NumberTokenType && int.TryParse(myLexer.TokenText, out coordinate))
       {
         myLexer.Advance();
-        return num;
+        return coordinate;
       }
       myLexer.RestoreState(state);
       return -1;

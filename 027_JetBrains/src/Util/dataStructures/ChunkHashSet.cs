@@ -287,13 +287,13 @@ namespace JetBrains.Util.DataStructures
         throw new ArgumentNullException("array");
 
       // Copies at most count items in enumeration order, stopping early once count reaches zero.
-      int num = count;
-      int num2 = arrayIndex;
-      foreach (T local in this)
+      int remaining = count;
+      int targetIndex = arrayIndex;
+      foreach (T item in this)
       {
-        if (num-- == 0)
+        if (remaining-- == 0)
           return;
-        array[num2++] = local;
+        array[targetIndex++] = item;
       }
     }
 
@@ -494,29 +494,29 @@ namespace JetBrains.Util.DataStructures
       if (predicate == null)
         throw new ArgumentNullException("predicate");
 
-      var num = 0;
+      var removedCount = 0;
       // Walks every chain rather than the entry slots so each removal can relink its predecessor.
       // The predicate must not change the set.
       for (var i = 0; i < myHashToEntryIndex.Length; i++)
       {
         var prevIndex = -1;
-        var num3 = myHashToEntryIndex[i];
-        while (num3 >= 0)
+        var entryIndex = myHashToEntryIndex[i];
+        while (entryIndex >= 0)
         {
-          var entry = myEntries[num3];
+          var entry = myEntries[entryIndex];
           if (predicate(entry.Element))
           {
-            RemoveEntry(num3, prevIndex);
-            num++;
+            RemoveEntry(entryIndex, prevIndex);
+            removedCount++;
           }
           else
-            prevIndex = num3;
+            prevIndex = entryIndex;
 
-          num3 = entry.NextEntryIndex;
+          entryIndex = entry.NextEntryIndex;
         }
       }
 
-      return num;
+      return removedCount;
     }
 
 
