@@ -198,8 +198,7 @@ namespace JetBrains.Metadata.Utils
     private static double ComputeDistanceComponent(int firstVersionComponent, int secondVersionComponent)
     {
       var separate = Math.Abs(firstVersionComponent - secondVersionComponent);
-      var distance = (double)separate;
-      return distance;
+      return (double)separate;
     }
 
     private static long Distance(Version first, Version second)

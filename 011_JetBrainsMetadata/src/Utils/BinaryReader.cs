@@ -100,8 +100,7 @@ namespace JetBrains.Metadata.Utils
           compressedIndex |= 0x1B000000;
           break;
       }
-      var ret = new JetBrains.Metadata.Access.MetadataToken((uint)(compressedIndex));
-      return ret;
+      return new JetBrains.Metadata.Access.MetadataToken(compressedIndex);
     }
 
     #endregion
@@ -175,8 +174,7 @@ namespace JetBrains.Metadata.Utils
           compressedIndex |= 0x1B000000;
           break;
       }
-      var ret = new JetBrains.Metadata.Access.MetadataToken(compressedIndex);
-      return ret;
+      return new JetBrains.Metadata.Access.MetadataToken(compressedIndex);
     }
     
     /// <summary>

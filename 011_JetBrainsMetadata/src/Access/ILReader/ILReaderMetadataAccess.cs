@@ -260,12 +260,12 @@ namespace JetBrains.Metadata.Access.ILReader
     public GenericParamProperties GetGenericParamProperties(MetadataToken gpToken)
     {
       var genericParamRow = myTables.GetTableRow(gpToken);
-      ushort num = genericParamRow.ReadUInt16();
+      ushort paramIndex = genericParamRow.ReadUInt16();
       var flags = (CorGenericParamAttr)genericParamRow.ReadUInt16();
       var owner = genericParamRow.ReadToken(MetadataTokenType.TypeOrMethodDef).ToMetadataToken();
       var name = GetString(genericParamRow.ReadString());
 
-      return new GenericParamProperties(name, num, owner, flags, GetGenericParamContstraints(gpToken));
+      return new GenericParamProperties(name, paramIndex, owner, flags, GetGenericParamContstraints(gpToken));
     }
 
 

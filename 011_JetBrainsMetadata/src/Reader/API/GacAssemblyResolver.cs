@@ -39,19 +39,19 @@ namespace JetBrains.Metadata.Reader.API
       // there.
       if (myGacPath != null)
       {
-        var tmp = GacUtil.ResolveInGac(name, myGacPath);
-        if (tmp != null)
+        var path = GacUtil.ResolveInGac(name, myGacPath);
+        if (path != null)
         {
-          return tmp;
+          return path;
         }
       }
 
       if (myGacPath40 != null)
       {
-        var tmp = GacUtil.ResolveInGac40(name, "v4.0", myGacPath40);
-        if (tmp != null)
+        var path = GacUtil.ResolveInGac40(name, "v4.0", myGacPath40);
+        if (path != null)
         {
-          return tmp;
+          return path;
         }
       }
       return null;

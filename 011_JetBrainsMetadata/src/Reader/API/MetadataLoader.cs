@@ -224,8 +224,7 @@ namespace JetBrains.Metadata.Reader.API
         if (metadataAccess != null)
           myMetadataAccessToDispose.Add(metadataAccess);
 
-        IMetadataAssembly result = LoadAssemblyModule(location, metadataAccess, MetadataToken.Nil, predicate);
-        return result;
+        return LoadAssemblyModule(location, metadataAccess, MetadataToken.Nil, predicate);
       }
       catch (Exception e)
       {

@@ -107,8 +107,7 @@ namespace JetBrains.Metadata.Reader.Impl
     /// </summary>
     private static FileSystemPath CheckedGetAssemblyLocation(IMetadataAssembly assembly)
     {
-      FileSystemPath location = assembly.Location;
-      return location;
+      return assembly.Location;
     }
   }
 }

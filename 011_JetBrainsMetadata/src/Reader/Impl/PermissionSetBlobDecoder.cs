@@ -53,7 +53,7 @@ namespace JetBrains.Metadata.Reader.Impl
         var decoder = new CustomAttributeBlobDecoder(assembly, td, EmptyArray<IMetadataType>.Instance);
 
         // This value is read only to advance past it; the named arguments follow it.
-        var str = b.ReadCompressedInteger();
+        var namedArgsSize = b.ReadCompressedInteger();
         var numNamed = b.ReadCompressedInteger();
         for (uint j = 0; j < numNamed; j++)
         {
@@ -87,10 +87,10 @@ namespace JetBrains.Metadata.Reader.Impl
       if (assembly == null)
         return EmptyArray<IMetadataSecurityAttribute>.Instance;
 
-      string str;
+      string xml;
       try
       {
-        str = Encoding.Unicode.GetString(blob.ReadBytes(0, blob.Length));
+        xml = Encoding.Unicode.GetString(blob.ReadBytes(0, blob.Length));
       }
       catch (Exception)
       {
@@ -122,7 +122,7 @@ namespace JetBrains.Metadata.Reader.Impl
           {
             new CustomAttributeBlobDecoder.NamedArgInitializationData(
               prop,
-              MetadataAttributeValue.MakeScalar(mst, str)
+              MetadataAttributeValue.MakeScalar(mst, xml)
               )
           },
           context

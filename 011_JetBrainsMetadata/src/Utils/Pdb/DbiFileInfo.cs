@@ -25,15 +25,15 @@ namespace JetBrains.Metadata.Utils.Pdb
         for (int i = 0; i < module.Files; i++)
         {
           int offset = reader.ReadInt32() ;
-          string str;
+          string fileName;
 
           using (reader.Mark())
           {
             reader.Position = offset + startStrOffset;
-            str = reader.ReadStringUtf8();
+            fileName = reader.ReadStringUtf8();
           }
 
-          myFiles.AddValue(module, str);
+          myFiles.AddValue(module, fileName);
         }
       }
     }

@@ -119,9 +119,9 @@ namespace JetBrains.Metadata.Utils.Pdb
         // String offsets are relative to the start of the string buffer; the position is restored
         // so the next entry is read in sequence.
         nameStream.Position = strPosBase + strOff;
-        var str = nameStream.ReadCString();
+        var name = nameStream.ReadCString();
         nameStream.Position = back;
-        result.Add(str.ToUpperInvariant(), strId);
+        result.Add(name.ToUpperInvariant(), strId);
         readable++;
       }
       if (readable != present)
@@ -163,9 +163,9 @@ namespace JetBrains.Metadata.Utils.Pdb
           continue;
         var back = evs.Position;
         evs.Position = strPosBase + strOff;
-        var str = evs.ReadCString();
+        var name = evs.ReadCString();
         evs.Position = back;
-        res[strOff] = str;
+        res[strOff] = name;
       }
       myNameStream = new ReadOnlyDictionary<int, string>(res);
       return myNameStream;

@@ -44,8 +44,7 @@ namespace JetBrains.Metadata.Utils.Pdb
           // LoadFuncAndStatement bit is set.
           if((level & PdbParseLevel.LoadFunc) == PdbParseLevel.LoadFunc)
             sourceFile = pdbFile.GetSourceFileInfo((level & PdbParseLevel.LoadFuncAndStatement) == PdbParseLevel.LoadFuncAndStatement);
-          var result = new ParsedPdb(type2Files, srcSrvInfo, sourceFile, lastModified);
-          return result;
+          return new ParsedPdb(type2Files, srcSrvInfo, sourceFile, lastModified);
         }
       }
       catch (Exception e)

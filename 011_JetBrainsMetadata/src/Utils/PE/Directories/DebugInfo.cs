@@ -53,8 +53,7 @@ namespace JetBrains.Metadata.Utils.PE.Directories
       }
       var bytes = reader.ReadBytes(count + 1);
       var enc = new System.Text.ASCIIEncoding();
-      var retVal = enc.GetString(bytes, 0, count);
-      return retVal;
+      return enc.GetString(bytes, 0, count);
     }
   }
 }

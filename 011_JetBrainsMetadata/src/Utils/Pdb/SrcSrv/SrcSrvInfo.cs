@@ -84,8 +84,7 @@ namespace JetBrains.Metadata.Utils.Pdb.SrcSrv
         var converter = pair.Value;
         result = regex.Replace(result, delegate(Match m)
         {
-          string replacement = converter(ParseString(m.Groups[1].Value, context) ?? "");
-          return replacement;
+          return converter(ParseString(m.Groups[1].Value, context) ?? "");
         });
       }
       
