@@ -197,8 +197,7 @@ namespace JetBrains.Application.FileSystemTracker
         {
           if (!cookie.CanonicalName.Equals(data.Filter, StringComparison.OrdinalIgnoreCase))
           {
-            var newData = new WatcherData(data.Path, data.IsRecursive, null);
-            return newData;
+            return new WatcherData(data.Path, data.IsRecursive, null);
           }
         }
         else if (data.Path.IsPrefixOf(cookie.Path))

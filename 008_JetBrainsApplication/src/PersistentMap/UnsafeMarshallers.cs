@@ -61,15 +61,15 @@ namespace JetBrains.Application.PersistentMap
     /// Bytewise comparison with unsigned bytes. When one array is a prefix of the other, the
     /// shorter one sorts first; for example [1,2] &lt; [1,2,0].
     /// </summary>
-    public static unsafe int Compare(byte* arg1, int size1, byte* arg2, int size2)
+    public static unsafe int Compare(byte* bytes1, int size1, byte* bytes2, int size2)
     {
       if (size1 < 0) throw new ArgumentException("size1 < 0");
       if (size2 < 0) throw new ArgumentException("size2 < 0");
       var i = 0;
       for(; i < Math.Min(size1, size2); i++)
       {
-        if (arg1[i] < arg2[i]) return -1;
-        if (arg1[i] > arg2[i]) return 1;
+        if (bytes1[i] < bytes2[i]) return -1;
+        if (bytes1[i] > bytes2[i]) return 1;
       }
       if (size1>i) return 1;
       if (size2>i) return -1;

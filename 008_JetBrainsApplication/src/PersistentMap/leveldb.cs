@@ -7,8 +7,8 @@ namespace JetBrains.Application.PersistentMap
 {
   public class DBException : Exception
   {
-    public DBException(string str)
-      : base(str)
+    public DBException(string message)
+      : base(message)
     {
     }
   }

@@ -43,8 +43,8 @@ namespace JetBrains.Application.Settings
       // digits after the 16th byte are ignored. For example, "0A-1b" gives the bytes 0x0A, 0x1B,
       // then zeros.
       GuidIndex index = new GuidIndex();
-      bool flag = false;
-      uint num = 0;
+      bool hasHighNibble = false;
+      uint currentByte = 0;
       int i = 0;
       foreach (char ch in s)
       {
@@ -54,45 +54,45 @@ namespace JetBrains.Application.Settings
         }
         // Maps '0'-'9', 'A'-'F' and 'a'-'f' to 0-15. Any other character keeps the all-ones marker
         // and is skipped.
-        uint num2 = (uint) ch;
-        uint num3 = 4294967295;
-        if ((((((uint) num2) >= ((uint) 48)) && (((uint) num2) <= ((uint) 57)))))
+        uint code = (uint) ch;
+        uint digit = 4294967295;
+        if ((((code >= ((uint) 48)) && (code <= ((uint) 57)))))
         {
-          num3 = num2 - 48;
+          digit = code - 48;
         }
         else
         {
-          if ((((((uint) num2) >= ((uint) 65)) && (((uint) num2) <= ((uint) 70)))))
+          if ((((code >= ((uint) 65)) && (code <= ((uint) 70)))))
           {
-            num3 = (num2 - ((uint)65) + ((uint)10));
+            digit = (code - ((uint)65) + ((uint)10));
           }
           else
           {
-            if ((((((uint) num2) >= ((uint) 97)) && (((uint) num2) <= ((uint) 102)))))
+            if ((((code >= ((uint) 97)) && (code <= ((uint) 102)))))
             {
-              num3 = (num2 - ((uint)97) + ((uint)10));
+              digit = (code - ((uint)97) + ((uint)10));
             }
           }
         }
-        if (num3 != 0xFFFFFFFF)
+        if (digit != 0xFFFFFFFF)
         {
           unchecked {
-          num |= num3;
+          currentByte |= digit;
           }
           // The first digit of a pair is shifted into the high nibble. The second completes the
           // byte. An odd trailing digit is dropped.
-          if (unchecked((flag)))
+          if (unchecked((hasHighNibble)))
           {
             unchecked {
-            index.myData[i++] = unchecked((byte) num);
+            index.myData[i++] = unchecked((byte) currentByte);
             }
-            flag = false;
-            num = 0;
+            hasHighNibble = false;
+            currentByte = 0;
           }
           else
           {
-            num <<= 4;
-            flag = true;
+            currentByte <<= 4;
+            hasHighNibble = true;
           }
         }
       }
@@ -175,31 +175,31 @@ namespace JetBrains.Application.Settings
     /// </summary>
     public int CompareTo(GuidIndex other)
     {
-      int num = this.myDwData0.CompareTo(other.myDwData0);
-      if (num != 0)
+      int result = this.myDwData0.CompareTo(other.myDwData0);
+      if (result != 0)
       {
-        return num;
+        return result;
       }
       unchecked {
-      num = this.myDwData1.CompareTo(other.myDwData1);
+      result = this.myDwData1.CompareTo(other.myDwData1);
       }
-      if (num != 0)
+      if (result != 0)
       {
-        return num;
+        return result;
       }
       unchecked {
-      num = this.myDwData2.CompareTo(other.myDwData2);
+      result = this.myDwData2.CompareTo(other.myDwData2);
       }
-      if (num != 0)
+      if (result != 0)
       {
-        return num;
+        return result;
       }
       unchecked {
-      num = this.myDwData3.CompareTo(other.myDwData3);
+      result = this.myDwData3.CompareTo(other.myDwData3);
       }
-      if (num != 0)
+      if (result != 0)
       {
-        return num;
+        return result;
       }
       return 0;
     }

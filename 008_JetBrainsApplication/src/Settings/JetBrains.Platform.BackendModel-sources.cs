@@ -73,7 +73,7 @@ namespace JetBrains.Application.Settings
       // rather than losing a possible change, but its subtree may be left only partly pruned.
       try
       {
-        bool flag = chKey.IsChangedItself;
+        bool isChanged = chKey.IsChangedItself;
         for (int i = (chKey.Entries.Count - 1); i >= 0; i--)
         {
           // Only entries flagged as changed themselves are collected. A key being changed does not
@@ -81,7 +81,7 @@ namespace JetBrains.Application.Settings
           if (chKey.Entries[i].IsChangedItself)
           {
             this.ChangedEntries.Add(chKey.Entries[i].SettingsEntry);
-            flag = true;
+            isChanged = true;
           }
           else
           {
@@ -92,18 +92,18 @@ namespace JetBrains.Application.Settings
         {
           if (this.RemoveUnchangedThingsAndCollectLists_Key(chKey.Children[k], logger))
           {
-            flag = true;
+            isChanged = true;
           }
           else
           {
             chKey.Children.RemoveAt(k);
           }
         }
-        if (flag)
+        if (isChanged)
         {
           this.ChangedKeys.Add(chKey.SettingsKey);
         }
-        return flag;
+        return isChanged;
       }
       catch (System.Exception e)
       {

@@ -45,13 +45,13 @@ namespace JetBrains.Application.Install.InstallationData
 
         int IComparable<InstalledRegistryItemBase>.CompareTo(InstalledRegistryItemBase other) {
             // Orders by hive first, then by key with the culture-sensitive string comparison.
-            int num = this.Hive.CompareTo(other.Hive);
-            if (num != 0) {
-                return num;
+            int result = this.Hive.CompareTo(other.Hive);
+            if (result != 0) {
+                return result;
             }
-            num = (this.Key ?? "").CompareTo(other.Key ?? "");
-            if (num != 0) {
-                return num;
+            result = (this.Key ?? "").CompareTo(other.Key ?? "");
+            if (result != 0) {
+                return result;
             }
             return 0;
         }

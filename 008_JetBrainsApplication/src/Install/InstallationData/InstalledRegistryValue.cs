@@ -56,12 +56,12 @@ namespace JetBrains.Application.Install.InstallationData
         }
 
         int IComparable<InstalledRegistryValue>.CompareTo(InstalledRegistryValue other) {
-            int num = ((IComparable<InstalledRegistryItemBase>) this).CompareTo(other);
-            if (num != 0)
-                return num;
-            num = string.CompareOrdinal(this.Name ?? "", other.Name ?? "");
-            if (num != 0)
-                return num;
+            int result = ((IComparable<InstalledRegistryItemBase>) this).CompareTo(other);
+            if (result != 0)
+                return result;
+            result = string.CompareOrdinal(this.Name ?? "", other.Name ?? "");
+            if (result != 0)
+                return result;
             return string.CompareOrdinal(this.Value ?? "", other.Value ?? "");
         }
 

@@ -73,11 +73,11 @@ namespace JetBrains.Application.Install.InstallationData
         public override int GetHashCode() {
             // unchecked makes the *397 steps wrap instead of throwing under checked arithmetic.
             unchecked {
-                int num = base.GetHashCode();
-                num = (num*397) ^ ((ShellLinkTargetDir != null) ? ShellLinkTargetDir.GetHashCode() : 0);
-                num = (num*397) ^ ((ShellLinkTargetName != null) ? ShellLinkTargetName.GetHashCode() : 0);
-                num = (num*397) ^ ShellLinkTargetRoot.GetHashCode();
-                return num;
+                int hashCode = base.GetHashCode();
+                hashCode = (hashCode*397) ^ ((ShellLinkTargetDir != null) ? ShellLinkTargetDir.GetHashCode() : 0);
+                hashCode = (hashCode*397) ^ ((ShellLinkTargetName != null) ? ShellLinkTargetName.GetHashCode() : 0);
+                hashCode = (hashCode*397) ^ ShellLinkTargetRoot.GetHashCode();
+                return hashCode;
             }
         }
 

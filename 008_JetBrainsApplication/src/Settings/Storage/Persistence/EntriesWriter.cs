@@ -111,10 +111,10 @@ namespace JetBrains.Application.Settings.Storage.Persistence
 				// earliest in document order.
 				posExistingResourceDictionary = new LocationAwareXmlReader.NodePosition?(enreader.ResourceDictionaryPositions.OrderBy(JetFunc<LocationAwareXmlReader.NodePosition>.Identity, JetBrains.Comparer.Create(delegate(LocationAwareXmlReader.NodePosition a, LocationAwareXmlReader.NodePosition b)
 				{
-					int num = a.Depth.CompareTo(b.Depth);
-					if (num != 0)
+					int result = a.Depth.CompareTo(b.Depth);
+					if (result != 0)
 					{
-						return num;
+						return result;
 					}
 					return a.CompareTo(b);
 				}))
@@ -203,12 +203,12 @@ namespace JetBrains.Application.Settings.Storage.Persistence
 				{
 					// A path seen again replaces its earlier ChangeValue with Keep, so the new
 					// value is written only at the last occurrence.
-					int num;
-					if (dictEntryPath2IndexAdd.TryGetValue(path, out num))
+					int index;
+					if (dictEntryPath2IndexAdd.TryGetValue(path, out index))
 					{
-						EntriesWriter.PositionAction value = elementactions[num];
+						EntriesWriter.PositionAction value = elementactions[index];
 						value.Action = EntriesWriter.EntryElementAction.Keep;
-						elementactions[num] = value;
+						elementactions[index] = value;
 					}
 					elementactions.Add(EntriesWriter.PositionAction.Of(posEntry, EntriesWriter.EntryElementAction.ChangeValue, path));
 					dictEntryPath2IndexAdd[path] = elementactions.Count - 1;

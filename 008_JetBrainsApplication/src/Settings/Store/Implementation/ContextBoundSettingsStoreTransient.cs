@@ -739,8 +739,7 @@ namespace JetBrains.Application.Settings.Store.Implementation
           if (object.Equals (moduleValue, BooleanBoxes.True))
             return null;
 
-          var deserialisedValue = SettingsEntryToSettingsStorageSerialization.DeserializeStorageValueToEntryValue (entry, valueGot.Value, myLogger);
-          return deserialisedValue;
+          return SettingsEntryToSettingsStorageSerialization.DeserializeStorageValueToEntryValue (entry, valueGot.Value, myLogger);
         }
         catch (Exception exc)
         {
