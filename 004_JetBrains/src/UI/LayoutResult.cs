@@ -47,13 +47,13 @@ namespace JetBrains.UI
       if (!(obj is LayoutResult))
         return false;
       LayoutResult layout = (LayoutResult) obj;
-      if (!object.Equals((object) this.Bounds, (object) layout.Bounds))
+      if (!object.Equals(this.Bounds, layout.Bounds))
         return false;
-      if (!object.Equals((object) this.AnchoringRect, (object) layout.AnchoringRect))
+      if (!object.Equals(this.AnchoringRect, layout.AnchoringRect))
         return false;
-      if (!object.Equals((object) this.Disposition, (object) layout.Disposition))
+      if (!object.Equals(this.Disposition, layout.Disposition))
         return false;
-      if (!object.Equals((object) this.Room, (object) layout.Room))
+      if (!object.Equals(this.Room, layout.Room))
         return false;
       return true;
     }
@@ -64,11 +64,10 @@ namespace JetBrains.UI
     /// </summary>
     public override int GetHashCode()
     {
-      int num = this.Bounds.GetHashCode();
-      int num2 = 29 * num + this.AnchoringRect.GetHashCode ();
-       num = 29 * num2 + this.Disposition.GetHashCode();
-      int num3 = 29 * num + this.Room.GetHashCode();
-      return num3;
+      int hashCode = this.Bounds.GetHashCode();
+      int boundsAndAnchorHash = 29 * hashCode + this.AnchoringRect.GetHashCode ();
+       hashCode = 29 * boundsAndAnchorHash + this.Disposition.GetHashCode();
+      return 29 * hashCode + this.Room.GetHashCode();
     }
 
     /// <summary>
@@ -76,20 +75,20 @@ namespace JetBrains.UI
     /// </summary>
     public override string ToString()
     {
-      return string.Format ("LayoutResult @{0} against {1} as {2}", (object) this.Bounds, (object) this.AnchoringRect, (object) this.Disposition);
+      return string.Format ("LayoutResult @{0} against {1} as {2}", this.Bounds, this.AnchoringRect, this.Disposition);
     }
 
     /// <summary>
     /// Both operators box and defer to Equals, so they always agree with it.
     /// </summary>
-    public static bool operator ==(LayoutResult α, LayoutResult β)
+    public static bool operator ==(LayoutResult left, LayoutResult right)
     {
-      return object.Equals((object) α, (object) β);
+      return object.Equals(left, right);
     }
 
-    public static bool operator !=(LayoutResult ξ, LayoutResult η)
+    public static bool operator !=(LayoutResult left, LayoutResult right)
     {
-      return !object.Equals((object) ξ, (object) η);
+      return !object.Equals(left, right);
     }
   }
 }

@@ -265,38 +265,38 @@ namespace JetBrains.UI.PopupMenu.Impl
           default:
             throw new ArgumentOutOfRangeException ("position");
         }
-      // num is the remaining client height in pixels and index1 becomes the new first visible
-      // item. For Top, or when the item lies above the view, the heights from index downward are
-      // subtracted first. Any height left over is then filled with items above index.
-      int num;
-      int index1;
+      // heightLeft is the remaining client height in pixels and firstVisible becomes the new first
+      // visible item. For Top, or when the item lies above the view, the heights from index downward
+      // are subtracted first. Any height left over is then filled with items above index.
+      int heightLeft;
+      int firstVisible;
       if (position == JetPopupMenuMainpartView.VisibleAt.Top ||
           position == JetPopupMenuMainpartView.VisibleAt.DontCare && index < this.FirstVisibleItem)
       {
-        num = this.myRects.MenuClient.Height;
-        index1 = index;
-        for (int index2 = index1; index2 < this.Document.CurrentItems.Count && num > 0; ++index2)
-          num -= this.myItemToView[this.Document.CurrentItems[index2]].GetSize (JetPopupMenuItemViewPresentationFlags.None).Height;
+        heightLeft = this.myRects.MenuClient.Height;
+        firstVisible = index;
+        for (int index2 = firstVisible; index2 < this.Document.CurrentItems.Count && heightLeft > 0; ++index2)
+          heightLeft -= this.myItemToView[this.Document.CurrentItems[index2]].GetSize (JetPopupMenuItemViewPresentationFlags.None).Height;
       }
       else
       {
-        num = this.myRects.MenuClient.Height;
-        index1 = index;
-        num -= this.myItemToView[this.Document.CurrentItems[index1]].GetSize (JetPopupMenuItemViewPresentationFlags.None).Height;
+        heightLeft = this.myRects.MenuClient.Height;
+        firstVisible = index;
+        heightLeft -= this.myItemToView[this.Document.CurrentItems[firstVisible]].GetSize (JetPopupMenuItemViewPresentationFlags.None).Height;
       }
       // Only whole items are pulled in above, so the first visible item is never partly clipped.
-      while (index1 > 0 && num > 0)
+      while (firstVisible > 0 && heightLeft > 0)
       {
-        Size size = this.myItemToView[this.Document.CurrentItems[index1 - 1]].GetSize (JetPopupMenuItemViewPresentationFlags.None);
-        if (num >= size.Height)
+        Size size = this.myItemToView[this.Document.CurrentItems[firstVisible - 1]].GetSize (JetPopupMenuItemViewPresentationFlags.None);
+        if (heightLeft >= size.Height)
         {
-          num -= size.Height;
-          --index1;
+          heightLeft -= size.Height;
+          --firstVisible;
         }
         else
           break;
       }
-      this.myScrollPos = index1;
+      this.myScrollPos = firstVisible;
       this.LayoutTopDown_PlaceMenuItems (true);
     }
 
@@ -341,18 +341,18 @@ namespace JetBrains.UI.PopupMenu.Impl
         return -1;
       if (this.Document.CurrentItems.Count <= 0)
         return -1;
-      int num1 = 0;
-      int num2 = this.Document.CurrentItems.Count - 1;
-      while (num1 <= num2)
+      int low = 0;
+      int high = this.Document.CurrentItems.Count - 1;
+      while (low <= high)
       {
-        int index = (num1 + num2) / 2;
+        int index = (low + high) / 2;
         switch (this.myItemToView[this.Document.CurrentItems[index]].HitTest (pt))
         {
           case JetPopupMenuItemViewHitTestResult.Above:
-            num2 = index - 1;
+            high = index - 1;
             break;
           case JetPopupMenuItemViewHitTestResult.Below:
-            num1 = index + 1;
+            low = index + 1;
             break;
           default:
             return index;
@@ -679,8 +679,8 @@ namespace JetBrains.UI.PopupMenu.Impl
         }
         sizeTotal.Height += nItemHeights[index];
       }
-      foreach (int num in nColumnWidths)
-        sizeTotal.Width += num;
+      foreach (int columnWidth in nColumnWidths)
+        sizeTotal.Width += columnWidth;
     }
 
     /// <summary>
@@ -709,12 +709,12 @@ namespace JetBrains.UI.PopupMenu.Impl
       int[] itemHeights;
       Size sizeTotal;
       this.LayoutBottomUp_MenuItems (out columnWidths, out itemHeights, out sizeTotal, gc, this.Size);
-      // num1 is the extra width (positive) or the shortfall (negative) against the menu width.
-      // Extra width goes to the last column.
-      int num1 = this.myRects.Menu.Width - sizeTotal.Width;
-      if (num1 > 0)
+      // widthLeft is the extra width (positive) or the shortfall (negative) against the menu
+      // width. Extra width goes to the last column.
+      int widthLeft = this.myRects.Menu.Width - sizeTotal.Width;
+      if (widthLeft > 0)
       {
-        columnWidths[columnWidths.Length - 1] += num1;
+        columnWidths[columnWidths.Length - 1] += widthLeft;
       }
       else
       {
@@ -722,30 +722,30 @@ namespace JetBrains.UI.PopupMenu.Impl
         // width. If that is not enough, the first column is dropped to 0 and its width is given to
         // the second. Example: widths {20, 100}, minimum label width 60, shortfall -50. The result
         // is {20, 50}? No: 100-50=50 is below 60, so the result is {0, 70}.
-        int num2 = System.Math.Min (columnWidths[1], JetPopupMenuItemView.Dim.LabelMinDesiredSize.Width);
-        if (columnWidths[1] + num1 >= num2)
+        int secondColumnMin = System.Math.Min (columnWidths[1], JetPopupMenuItemView.Dim.LabelMinDesiredSize.Width);
+        if (columnWidths[1] + widthLeft >= secondColumnMin)
         {
-          columnWidths[1] += num1;
+          columnWidths[1] += widthLeft;
         }
         else
         {
-          num1 += columnWidths[0];
+          widthLeft += columnWidths[0];
           columnWidths[0] = 0;
-          columnWidths[1] += num1;
+          columnWidths[1] += widthLeft;
         }
       }
-      int num3 = 0;
+      int contentHeight = 0;
       Size[] sizes = new Size[2];
       for (int index1 = 0; index1 < this.Document.CurrentItems.Count; ++index1)
       {
         IJetPopupMenuItemView itemview = this.myItemToView[this.Document.CurrentItems[index1]];
         for (int index2 = 0; index2 < sizes.Length; ++index2)
           sizes[index2] = new Size(columnWidths[index2], itemHeights[index1]);
-        num3 += itemview.LayoutTopDown (sizes, gc).Height;
+        contentHeight += itemview.LayoutTopDown (sizes, gc).Height;
       }
       // The content height omits one margin, as in LayoutBottomUp. Scrolling is needed only when
       // what remains exceeds the menu height.
-      int dy = num3 > 0 ? num3 - JetPopupMenuItemView.Dim.Margin.Height : 0;
+      int dy = contentHeight > 0 ? contentHeight - JetPopupMenuItemView.Dim.Margin.Height : 0;
       this.myRects.MenuClient = this.myRects.Menu;
       if (dy > this.myRects.Menu.Height)
       {
@@ -897,8 +897,8 @@ namespace JetBrains.UI.PopupMenu.Impl
       if (!this.ScrollNeeded)
         return;
       JetPopupMenuDoc.NextItemDir direction;
-      bool flag = this.GetAutoscrolling (out direction);
-      if (!flag)
+      bool isAutoscrolling = this.GetAutoscrolling (out direction);
+      if (!isAutoscrolling)
       {
         JetPopupMenuView.ColorSet.FillRectangles (g, colors.IconColumnLeft, colors.IconColumnMiddle, colors.IconColumnRight, Orientation.Horizontal, new Rectangle[2]
                 {
@@ -1034,7 +1034,7 @@ namespace JetBrains.UI.PopupMenu.Impl
     /// </summary>
     protected void PrerenderBitmapsStatic_ScrollArrows ()
     {
-      bool flag = false;
+      bool isAnyMissing = false;
       foreach (Bitmap bmpScrollArrow in new Bitmap[4]
       {
         this.myBmpArrowUpEnabled,
@@ -1045,11 +1045,11 @@ namespace JetBrains.UI.PopupMenu.Impl
       {
         if (bmpScrollArrow == null || bmpScrollArrow.Size != Dim.ScrollArrow)
         {
-          flag = true;
+          isAnyMissing = true;
           break;
         }
       }
-      if (!flag)
+      if (!isAnyMissing)
         return;
       Bitmap bitmap1 = new Bitmap(Dim.ScrollArrow.Width, Dim.ScrollArrow.Height,
         PixelFormat.Format32bppArgb);
@@ -1057,7 +1057,7 @@ namespace JetBrains.UI.PopupMenu.Impl
         PixelFormat.Format32bppArgb);
       // Example with width 7 and height 4: centre 3. The rows fill columns 3, 2..4, 1..5 and 0..6,
       // which needs width ≥ 2*(height-1)+1.
-      int num1 = Dim.ScrollArrow.Width / 2;
+      int centre = Dim.ScrollArrow.Width / 2;
       int argb1 = this.Colors.ScrollArrowEnabled.ToArgb();
       int argb2 = this.Colors.ScrollArrowDisabled.ToArgb();
       BitmapData bitmapdata1 = null;
@@ -1076,18 +1076,18 @@ namespace JetBrains.UI.PopupMenu.Impl
         long ptr2 = bitmapdata2.Scan0.ToInt64();
         for (int index = 0; index < Dim.ScrollArrow.Height; ++index)
         {
-          destination1[num1 - index] = argb1;
-          destination1[num1 + index] = argb1;
-          destination2[num1 - index] = argb2;
-          destination2[num1 + index] = argb2;
+          destination1[centre - index] = argb1;
+          destination1[centre + index] = argb1;
+          destination2[centre - index] = argb2;
+          destination2[centre + index] = argb2;
           Marshal.Copy(destination1, 0, (IntPtr) ptr1, Dim.ScrollArrow.Width);
           Marshal.Copy(destination2, 0, (IntPtr) ptr2, Dim.ScrollArrow.Width);
           // With hollow disabled arrows, the pixels just written are cleared again after copying.
           // Each disabled row then shows only its two newest edge pixels, giving an outline.
           if (JetPopupMenuView.myOptionHollowDisabledScrollArrows)
           {
-            destination2[num1 - index] = 0;
-            destination2[num1 + index] = 0;
+            destination2[centre - index] = 0;
+            destination2[centre + index] = 0;
           }
           ptr1 += (long) (Dim.ScrollArrow.Width * 4);
           ptr2 += (long) (Dim.ScrollArrow.Width * 4);
@@ -1150,12 +1150,12 @@ namespace JetBrains.UI.PopupMenu.Impl
           int lastVisibleItem = this.LastVisibleItem.Value;
           ++this.myScrollPos;
           this.LayoutTopDown_PlaceMenuItems (false);
-          int num1 = this.LastVisibleItem.Value;
-          int num2 = this.FirstVisibleItem;
+          int newLastVisibleItem = this.LastVisibleItem.Value;
+          int newFirstVisibleItem = this.FirstVisibleItem;
           dy = 0;
-          for (int index = firstVisibleItem; index < num2; ++index)
+          for (int index = firstVisibleItem; index < newFirstVisibleItem; ++index)
             dy += -this.myItemToView[this.Document.CurrentItems[index]].GetSize (JetPopupMenuItemViewPresentationFlags.None).Height;
-          for (int index = num1; index > lastVisibleItem; --index)
+          for (int index = newLastVisibleItem; index > lastVisibleItem; --index)
             this.InvalidateItem (index);
           break;
         default:
@@ -1223,7 +1223,7 @@ namespace JetBrains.UI.PopupMenu.Impl
         this.myScrollTimer.Interval = (mouseButtons & MouseButtons.Left) == MouseButtons.None && (mouseButtons & MouseButtons.Right) == MouseButtons.None ? 150 : 50;
         if (!this.myScrollTimer.Enabled)
         {
-          this.OnScrollTimerTick((object) this.myScrollTimer, EventArgs.Empty);
+          this.OnScrollTimerTick(this.myScrollTimer, EventArgs.Empty);
           this.Invalidate (this.myRects.MenuUpperScroll);
           this.Invalidate (this.myRects.MenuLowerScroll);
         }
@@ -1358,8 +1358,8 @@ namespace JetBrains.UI.PopupMenu.Impl
           return;
         // One wheel notch, of delta myMouseWheelScrollDelta, scrolls the system lines setting in
         // items. Partial notches round down to nothing.
-        int num = System.Math.Abs (e.Delta) / this.myMouseWheelScrollDelta * this.myMouseWheelScrollLines;
-        for (int index = 0; index < num; ++index)
+        int itemCount = System.Math.Abs (e.Delta) / this.myMouseWheelScrollDelta * this.myMouseWheelScrollLines;
+        for (int index = 0; index < itemCount; ++index)
           this.ScrollByOneItem (e.Delta > 0 ? JetPopupMenuDoc.NextItemDir.Backward : JetPopupMenuDoc.NextItemDir.Forward);
         this.SelectItemAtPoint (pt);
       }
