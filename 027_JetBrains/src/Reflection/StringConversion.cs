@@ -56,8 +56,7 @@ namespace JetBrains.Reflection
             // Reached when the type has no serializer, when the serializer declines, or when it
             // threw.
             var converter = GetTypeConverter(type);
-            var result = converter.ConvertToInvariantString(loggerTypeDescriptorContext, value) ?? "";
-            return result;
+            return converter.ConvertToInvariantString(loggerTypeDescriptorContext, value) ?? "";
         }
 
         [CanBeNull]

@@ -33,8 +33,7 @@ namespace JetBrains.UI
       // which the remarks above do not mention.
       if (!ControlGraphicsContainer.IsGoodControl(control))
       {
-        IGraphicsContainer gcontainer = new ScreenGraphics();
-        return gcontainer;
+        return new ScreenGraphics();
       }
 
       return new ControlGraphicsContainer(control);

@@ -131,15 +131,13 @@ namespace JetBrains.Util {
     }
 
     private static ArgumentException CreateDuplicateRightKeysException(TLeft left, TRight right, TLeft oldLeft) {
-      var exc = new ArgumentException(
+      return new ArgumentException(
         "Duplicate right keys. There is already an entry with such a key on the right.");
-      return exc;
     }
 
     private static ArgumentException CreateDuplicateLeftKeysException(TLeft left, TRight right, TRight oldRight) {
-      var exc = new ArgumentException(
+      return new ArgumentException(
         "Duplicate left keys. There is already an entry with such a key on the left.");
-      return exc;
     }
 
     public bool TryGetLeftByRight(TRight right, out TLeft left) {

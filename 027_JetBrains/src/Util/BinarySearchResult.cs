@@ -160,8 +160,7 @@ namespace JetBrains.Util
         {
           return 0;
         }
-        int rawCandI = ~RawResult;
-        return rawCandI;
+        return ~RawResult;
       }
     }
 

@@ -139,8 +139,7 @@ namespace JetBrains.Util
     /// </summary>
     private static bool CreateNewDirectoryAtomic(FileSystemPath path)
     {
-      var result = Kernel32Dll.CreateDirectoryW(path.FileAccessPath, IntPtr.Zero);
-      return result;
+      return Kernel32Dll.CreateDirectoryW(path.FileAccessPath, IntPtr.Zero);
     }
 
     /// <summary>

@@ -367,8 +367,7 @@ namespace JetBrains.Util
         if (nPeriod == -1)
         {
           var child = new StringSlice(qualifiedName, startIndex, qualifiedName.Length - startIndex);
-          Node result = GetChild(child);
-          return result;
+          return GetChild(child);
         }
         else
         {

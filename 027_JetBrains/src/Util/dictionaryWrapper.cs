@@ -89,8 +89,7 @@ namespace JetBrains.Util
     }
 
     public bool Remove(KeyValuePair<TKey, TValue> item) {
-      bool removed = (myDictionary as ICollection<KeyValuePair<TKey, TValue>>).Remove(item);
-      return removed;
+      return (myDictionary as ICollection<KeyValuePair<TKey, TValue>>).Remove(item);
     }
 
     public bool ContainsKey(TKey key) {
@@ -106,8 +105,7 @@ namespace JetBrains.Util
     }
 
     public bool Remove(TKey key) {
-      bool removed = myDictionary.Remove(key);
-      return removed;
+      return myDictionary.Remove(key);
     }
 
     public bool TryGetValue(TKey key, out TValue value) {

@@ -115,8 +115,7 @@ namespace JetBrains.Application.Progress
         /// </summary>
         private static InvalidOperationException WithUnitsData(InvalidOperationException exception, double units)
         {
-            var withUnitsData = exception;
-            return withUnitsData;
+            return exception;
         }
 
         public void Dispose()
