@@ -136,7 +136,7 @@ namespace JetBrains.ActivityCollector {
     /// Record layout: byte 1, int thread id, then a length-prefixed name.
     /// </summary>
     private static void RegisterThread(int id, string name) {
-      myBinaryWriter.Write((byte) THREAD_RECORD_ID);
+      myBinaryWriter.Write(THREAD_RECORD_ID);
       myBinaryWriter.Write(id);
       myBinaryWriter.Write(name ?? string.Empty);
     }
@@ -147,7 +147,7 @@ namespace JetBrains.ActivityCollector {
         EnsureThread();
 
         // Record layout: byte 2, int thread id, two DateTime.ToBinary longs, then the key name.
-        myBinaryWriter.Write((byte) ACTIVITY_RECORD_ID);
+        myBinaryWriter.Write(ACTIVITY_RECORD_ID);
         myBinaryWriter.Write(Thread.CurrentThread.ManagedThreadId);
         myBinaryWriter.Write(activity.StartTime.ToBinary());
         myBinaryWriter.Write(activity.EndTime.ToBinary());
