@@ -55,31 +55,31 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
       // instead of blocking it, so marking can be interrupted.
       using (TryReadLockCookie.Create(progress, this.myLocks, null))
       {
-        IList<IAssembly> list1 = this.myAssemblyCollection.GetAllAssemblies();
-        ICollection<IAssemblyFile> collection = this.myAssemblyCollection.GetAllAssemblyFiles();
-        unreachableAssemblyFiles = new HashSet<IAssemblyFile>((IEnumerable<IAssemblyFile>) collection);
-        unreachableAssemblies = new HashSet<IAssembly>((IEnumerable<IAssembly>) list1);
+        IList<IAssembly> allAssemblies = this.myAssemblyCollection.GetAllAssemblies();
+        ICollection<IAssemblyFile> allAssemblyFiles = this.myAssemblyCollection.GetAllAssemblyFiles();
+        unreachableAssemblyFiles = new HashSet<IAssemblyFile>(allAssemblyFiles);
+        unreachableAssemblies = new HashSet<IAssembly>(allAssemblies);
         timeStamp = this.myAssemblyCollection.Timestamp;
         IList<IAssemblyCookie> cookies = this.myAssemblyCollection.Cookies;
         // Cookie roots are collected in a set so an assembly held by several cookies is walked
         // only once.
-        JetHashSet<IAssembly> jetHashSet = new JetHashSet<IAssembly>(cookies.Count);
-        foreach (IAssemblyCookie assemblyCookie in (IEnumerable<IAssemblyCookie>) cookies)
+        JetHashSet<IAssembly> rootAssemblies = new JetHashSet<IAssembly>(cookies.Count);
+        foreach (IAssemblyCookie assemblyCookie in cookies)
         {
-          jetHashSet.Add(assemblyCookie.Assembly);
+          rootAssemblies.Add(assemblyCookie.Assembly);
           unreachableAssemblies.Remove(assemblyCookie.Assembly);
           unreachableAssemblyFiles.Remove(assemblyCookie.AssemblyFile);
         }
         InterruptableActivityCookie.CheckAndThrow(progress);
-        List<IAssembly> list2 = new List<IAssembly>(list1.Count);
-        list2.AddRange((IEnumerable<IAssembly>) jetHashSet);
+        List<IAssembly> assembliesToVisit = new List<IAssembly>(allAssemblies.Count);
+        assembliesToVisit.AddRange(rootAssemblies);
         // Depth-first walk using an explicit stack. An assembly is pushed only when Remove
         // succeeds, so each one is visited at most once even if references form cycles.
-        while (list2.Count > 0)
+        while (assembliesToVisit.Count > 0)
         {
-          IAssembly assembly = list2.Last<IAssembly>();
-          list2.RemoveAt(list2.Count - 1);
-          foreach (IModuleToAssemblyReference assemblyReference in assembly.GetReferences().OfType<IModuleToAssemblyReference>().Where<IModuleToAssemblyReference>((Func<IModuleToAssemblyReference, bool>) (reference => reference.IsValid())))
+          IAssembly assembly = assembliesToVisit.Last<IAssembly>();
+          assembliesToVisit.RemoveAt(assembliesToVisit.Count - 1);
+          foreach (IModuleToAssemblyReference assemblyReference in assembly.GetReferences().OfType<IModuleToAssemblyReference>().Where<IModuleToAssemblyReference>(reference => reference.IsValid()))
           {
             // The resolved file is kept alive even if no assembly resolves for the reference.
             IAssemblyFile resolvedAssemblyFile = this.myModuleReferencesResolveStore.GetAssemblyFileResolveResult(assemblyReference);
@@ -87,7 +87,7 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
               unreachableAssemblyFiles.Remove(resolvedAssemblyFile);
             IAssembly resolvedAssembly = this.myModuleReferencesResolveStore.GetResolveResult(assemblyReference);
             if (resolvedAssembly != null && unreachableAssemblies.Remove(resolvedAssembly))
-              list2.Add(resolvedAssembly);
+              assembliesToVisit.Add(resolvedAssembly);
           }
           InterruptableActivityCookie.CheckAndThrow(progress);
         }
@@ -115,7 +115,7 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
           {
             // Each Dispose is wrapped separately so one failure is logged and does not stop the
             // remaining items from being freed.
-            foreach (IAssemblyFile disposable in (IEnumerable<IAssemblyFile>) unreachableAssemblyFiles)
+            foreach (IAssemblyFile disposable in unreachableAssemblyFiles)
             {
               try
               {
@@ -126,7 +126,7 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
                 Logger.LogException(ex);
               }
             }
-            foreach (IAssembly disposable in (IEnumerable<IAssembly>) unreachableAssemblies)
+            foreach (IAssembly disposable in unreachableAssemblies)
             {
               try
               {
@@ -148,7 +148,7 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
     public override void Do(IProgressIndicator progress)
     {
       Thread currentThread = Thread.CurrentThread;
-      Lifetimes.Using((Action<Lifetime>) (lifetime =>
+      Lifetimes.Using(lifetime =>
       {
         try
         {
@@ -157,20 +157,20 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
           if (this.myRequeEvent != null)
           {
             bool interrupted = false;
-            EventHandler<BeforeAcquiringWriteLockEventArgs> onAcquireWriteLockInvoked = (EventHandler<BeforeAcquiringWriteLockEventArgs>) ((sender, args) =>
+            EventHandler<BeforeAcquiringWriteLockEventArgs> onAcquireWriteLockInvoked = (sender, args) =>
             {
               // Only a blocking write-lock request from another thread interrupts marking.
               // Try-acquires and this thread's own requests are ignored.
-              interrupted = !ReferenceEquals((object) Thread.CurrentThread, (object) currentThread) && !args.IsTryAcquire;
-            });
-            lifetime.AddDispose((IDisposable) new InterruptableActivityCookie((CheckForInterrupt) (() => interrupted)));
-            lifetime.AddBracket((Action) (() => this.myLocks.BeforeAcquiringWriteLock += onAcquireWriteLockInvoked), (Action)(() => this.myLocks.BeforeAcquiringWriteLock -= onAcquireWriteLockInvoked));
+              interrupted = !ReferenceEquals(Thread.CurrentThread, currentThread) && !args.IsTryAcquire;
+            };
+            lifetime.AddDispose(new InterruptableActivityCookie(() => interrupted));
+            lifetime.AddBracket(() => this.myLocks.BeforeAcquiringWriteLock += onAcquireWriteLockInvoked, () => this.myLocks.BeforeAcquiringWriteLock -= onAcquireWriteLockInvoked);
           }
           HashSet<IAssembly> unreachableAssemblies;
           HashSet<IAssemblyFile> unreachableAssemblyFiles;
           int timeStamp;
           this.Mark(progress, out unreachableAssemblies, out unreachableAssemblyFiles, out timeStamp);
-          this.ExecuteActionSafe("ProjectModeGC.Job.Sweep", (Action)(() => this.Sweep(unreachableAssemblies, unreachableAssemblyFiles, timeStamp, this.myRequeEvent)));
+          this.ExecuteActionSafe("ProjectModeGC.Job.Sweep", () => this.Sweep(unreachableAssemblies, unreachableAssemblyFiles, timeStamp, this.myRequeEvent));
         }
         catch (Exception ex)
         {
@@ -184,7 +184,7 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
           else
             throw;
         }
-      }));
+      });
     }
     private void ExecuteActionSafe(string name, Action action)
     {

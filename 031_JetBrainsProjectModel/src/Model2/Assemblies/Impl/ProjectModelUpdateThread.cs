@@ -32,12 +32,12 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
     /// <summary>Initializes a new instance of <see cref="T:ProjectModelUpdateThread"/>.</summary>
     public ProjectModelUpdateThread(Lifetime lifetime, IShellLocks locks)
     {
-      this.myShouldDie = (IProperty<bool>) new Property<bool>(lifetime, "ProjectModelUpdateThread::ShouldDie", false);
-      this.myIsIdle = (IProperty<bool>) new Property<bool>(lifetime, "IProjectModelUpdateThread.IsIdle", true);
+      this.myShouldDie = new Property<bool>(lifetime, "ProjectModelUpdateThread::ShouldDie", false);
+      this.myIsIdle = new Property<bool>(lifetime, "IProjectModelUpdateThread.IsIdle", true);
       this.myLocks = locks;
       this.myJobQueue = new OrderedDictionary<Job, LifetimeDefinition>();
       // Exceptions escaping Run are caught and logged so they cannot crash the process.
-      this.myThread = new Thread((ThreadStart) (() => Logger.Catch((Action) (() => this.Run())))) {
+      this.myThread = new Thread(() => Logger.Catch(() => this.Run())) {
         Name = "ProjectModelUpdateThread",
         IsBackground = true
       };
@@ -62,14 +62,12 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
     {
       if (lifetime.IsTerminated)
         return;
-      Action action1 = action;
-      Lifetime lifetime1 = lifetime;
       // Runs the action inline on the dispatcher thread or when async behavior is prohibited;
       // otherwise it queues it under a read lock. A terminated lifetime drops the action.
       if (this.myLocks.Dispatcher.CheckAccess() || this.myLocks.Dispatcher.IsAsyncBehaviorProhibited)
-        action1();
+        action();
       else
-        this.myLocks.ExecuteOrQueueReadLock(lifetime1, name, action1);
+        this.myLocks.ExecuteOrQueueReadLock(lifetime, name, action);
     }
     public void EnqueueJob(Lifetime lifetime, Job job)
     {
@@ -79,25 +77,25 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
         // Each job gets a nested lifetime. Terminating either it or the outer lifetime removes the
         // job from the queue.
         LifetimeDefinition lifetimeDefinition = Lifetimes.Define(lifetime, "ProjectModelUpdateThread.EnqueueJob");
-        Lifetime lifetime1 = lifetimeDefinition.Lifetime;
-        Action action1 = (Action) (() =>
+        Lifetime jobLifetime = lifetimeDefinition.Lifetime;
+        Action addToQueue = () =>
         {
           lock (this.myQueueLock)
           {
             this.myJobQueue.Add(job, lifetimeDefinition);
             Monitor.PulseAll(this.myQueueLock);
           }
-        });
-        Action action2 = (Action) (() =>
+        };
+        Action removeFromQueue = () =>
         {
           lock (this.myQueueLock)
           {
             this.myJobQueue.Remove(job);
           }
-        });
-        // AddBracket runs action1 right away, so the job is enqueued and the worker woken while
+        };
+        // AddBracket runs addToQueue right away, so the job is enqueued and the worker woken while
         // myQueueLock is still held; the lock is reentrant for this thread.
-        lifetime1.AddBracket(action1, action2);
+        jobLifetime.AddBracket(addToQueue, removeFromQueue);
       }
     }
     /// <summary>
@@ -115,7 +113,7 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
           try
           {
             job.AssertValid();
-            job.Do((IProgressIndicator) NullProgressIndicator.Instance);
+            job.Do(NullProgressIndicator.Instance);
           }
           finally
           {
@@ -143,14 +141,14 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
           if (!this.ShouldDie)
           {
             KeyValuePair<Job, LifetimeDefinition> item;
-            // The first entry is taken, not removed. It leaves the queue when value.Terminate
-            // fires the removal bracket after the job runs.
+            // The first entry is taken, not removed. It leaves the queue when
+            // jobLifetimeDefinition.Terminate fires the removal bracket after the job runs.
             lock (this.myQueueLock)
               item = this.myJobQueue.First<KeyValuePair<Job, LifetimeDefinition>>();
-            Job key = item.Key;
-            LifetimeDefinition value = item.Value;
-            this.Run_ExecJob(key, value.Lifetime);
-            value.Terminate();
+            Job job = item.Key;
+            LifetimeDefinition jobLifetimeDefinition = item.Value;
+            this.Run_ExecJob(job, jobLifetimeDefinition.Lifetime);
+            jobLifetimeDefinition.Terminate();
             this.UpdateIdle();
           }
           else
@@ -166,12 +164,12 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
     }
     private void UpdateIdle()
     {
-      bool flag;
+      bool isQueueEmpty;
       lock (this.myQueueLock)
-        flag = this.myJobQueue.Count == 0;
+        isQueueEmpty = this.myJobQueue.Count == 0;
       // Idle means the job queue is empty and the UI counter is zero.
-      long num = Interlocked.Read(ref this.myUIQUeueCount);
-      this.myIsIdle.BeginSetGuarded<bool>(flag && num == 0L, null);
+      long uiQueueCount = Interlocked.Read(ref this.myUIQUeueCount);
+      this.myIsIdle.BeginSetGuarded<bool>(isQueueEmpty && uiQueueCount == 0L, null);
     }
     private void SetNotIdle()
     {
@@ -185,11 +183,11 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
       ProgressIndicator progressIndicator = new ProgressIndicator(lifetime);
       // Shutdown and the end of the job's lifetime both cancel the job's progress indicator.
       this.myShouldDie.FlowInto<bool>(lifetime, progressIndicator.IsCanceled);
-      lifetime.AddBracket((Action) (() => this.myLocks.BeforeAcquiringWriteLock += new EventHandler<BeforeAcquiringWriteLockEventArgs>(this.OnAcquireWriteLockInvoked)), (Action) (() => this.myLocks.BeforeAcquiringWriteLock -= new EventHandler<BeforeAcquiringWriteLockEventArgs>(this.OnAcquireWriteLockInvoked)));
+      lifetime.AddBracket(() => this.myLocks.BeforeAcquiringWriteLock += new EventHandler<BeforeAcquiringWriteLockEventArgs>(this.OnAcquireWriteLockInvoked), () => this.myLocks.BeforeAcquiringWriteLock -= new EventHandler<BeforeAcquiringWriteLockEventArgs>(this.OnAcquireWriteLockInvoked));
       try
       {
         progressIndicator.CheckForInterrupt();
-        job.Do((IProgressIndicator) progressIndicator);
+        job.Do(progressIndicator);
       }
       catch (Exception ex)
       {
@@ -203,7 +201,7 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
     /// </summary>
     private void OnAcquireWriteLockInvoked(object sender, BeforeAcquiringWriteLockEventArgs e)
     {
-      if (!e.IsTryAcquire && ReferenceEquals((object) Thread.CurrentThread, (object) this.myThread))
+      if (!e.IsTryAcquire && ReferenceEquals(Thread.CurrentThread, this.myThread))
         Logger.LogError("AquireWriteLock should not be used in a cache job. Use TryAquireWriteLock (TryWriteLockCookie) and check for progress interruption.");
     }
     private void Terminate()
