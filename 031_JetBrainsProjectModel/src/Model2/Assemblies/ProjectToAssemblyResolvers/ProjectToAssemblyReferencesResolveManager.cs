@@ -66,11 +66,11 @@ namespace JetBrains.ProjectModel.model2.Assemblies.ProjectToAssemblyResolvers
       List<AssemblyNameInfo> source = (from candidate in accum
         select myAssemblyInfoCache.GetAssemblyInfo(candidate.Directory, candidate.Name, (path, s) => candidate, out _) into candidateResult
         select candidateResult.IfNotNull(info => info.AssemblyName)).ToList();
-      // num is the index of the best matching name, or negative when nothing fits.
-      referenceTarget.AssemblyName.ChooseAssemblyName(source, out int num);
-      if (num >= 0)
+      // bestIndex is the index of the best matching name, or negative when nothing fits.
+      referenceTarget.AssemblyName.ChooseAssemblyName(source, out int bestIndex);
+      if (bestIndex >= 0)
       {
-        return accum[num];
+        return accum[bestIndex];
       }
       Logger.LogMessage("Can't resolve reference {0} from {1}", referenceTarget.AssemblyName.FullName, referenceSource.Name);
       return null;
