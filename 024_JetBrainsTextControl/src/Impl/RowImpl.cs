@@ -43,14 +43,14 @@ namespace JetBrains.TextControl.Impl
       var firstData = 0;
       for (int i = 0; i < n; i++)
       {
-        var obj = myColumnData[i];
-        if (obj is int)
+        var entry = myColumnData[i];
+        if (entry is int)
         {
           // Each int entry advances the column by the characters since the previous int entry;
           // e.g. entries 0 then 4 put the second run at column 4. Every non-int entry adds exactly
           // one column.
-          firstData += prevSpaceColumn >= 0 ? (int) obj - prevSpaceColumn : 1;
-          prevSpaceColumn = (int) obj;
+          firstData += prevSpaceColumn >= 0 ? (int) entry - prevSpaceColumn : 1;
+          prevSpaceColumn = (int) entry;
         }
         else
         {
@@ -177,12 +177,12 @@ namespace JetBrains.TextControl.Impl
       var near = -1;
       for (var i = 0; i < myColumnData.Count; i++)
       {
-        var obj = myColumnData[i];
-        if (!(obj is int))
+        var entry = myColumnData[i];
+        if (!(entry is int))
           continue;
-        if ((int) obj == rowOffset)
+        if ((int) entry == rowOffset)
           return i;
-        if ((int) obj > rowOffset)
+        if ((int) entry > rowOffset)
           break;
         near = i;
       }
@@ -191,9 +191,9 @@ namespace JetBrains.TextControl.Impl
 
     private Int32<TextControlColumn> GetColumnNumber(int index, int rowOffset)
     {
-      var obj = myColumnData[index];
+      var entry = myColumnData[index];
       // A non-int entry occupies one column, so no offset delta applies within it.
-      var delta = obj is int ? rowOffset - (int) obj : 0;
+      var delta = entry is int ? rowOffset - (int) entry : 0;
       return (Int32<TextControlColumn>) (myColumnIndices[index] + delta);
     }
 
