@@ -311,13 +311,13 @@ namespace JetBrains.ActionManagement
       var toolStripItem = (ToolStripItem) item;
       toolStripItem.Font = Font;
       toolStripItem.ForeColor = ForeColor;
-      var item2 = item as ToolStripDropDownItem;
-      if (item2 != null)
+      var dropDownItem = item as ToolStripDropDownItem;
+      if (dropDownItem != null)
       {
-        item2.DropDown.Renderer = Renderer;
-        item2.DropDown.Font = Font;
-        item2.DropDown.ForeColor = ForeColor;
-        item2.DropDown.ImageScalingSize = ImageScalingSize;
+        dropDownItem.DropDown.Renderer = Renderer;
+        dropDownItem.DropDown.Font = Font;
+        dropDownItem.DropDown.ForeColor = ForeColor;
+        dropDownItem.DropDown.ImageScalingSize = ImageScalingSize;
       }
       return item;
     }

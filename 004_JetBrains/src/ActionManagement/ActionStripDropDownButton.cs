@@ -180,13 +180,13 @@ namespace JetBrains.ActionManagement
     private IActionBarItem CreateItem(IActionBase action)
     {
       var item = myManager.CreateItem(myActionBar, this, action);
-      var item2 = item as ToolStripDropDownItem;
-      if (item2 != null)
+      var dropDownItem = item as ToolStripDropDownItem;
+      if (dropDownItem != null)
       {
-        item2.DropDown.Renderer = DropDown.Renderer;
-        item2.DropDown.Font = DropDown.Font;
-        item2.DropDown.ForeColor = DropDown.ForeColor;
-        item2.DropDown.ImageScalingSize = DropDown.ImageScalingSize;
+        dropDownItem.DropDown.Renderer = DropDown.Renderer;
+        dropDownItem.DropDown.Font = DropDown.Font;
+        dropDownItem.DropDown.ForeColor = DropDown.ForeColor;
+        dropDownItem.DropDown.ImageScalingSize = DropDown.ImageScalingSize;
       }
       return item;
     }

@@ -675,15 +675,15 @@ namespace JetBrains.UI.Options
     public static Color GetEditionColor(string seed, string edition)
     {
       var random = new Random(edition.GetHashCode() ^ seed.GetHashCode());
-      uint num = 0U;
+      uint argb = 0U;
       // Four random bytes are packed high to low into an ARGB value, so alpha is random too. For
       // example, bytes 0x12, 0x34, 0x56, 0x78 give 0x12345678 with alpha 0x12.
       for (var i = 0; i < 4; i++)
       {
-        num <<= 8;
-        num |= (uint) random.Next(256);
+        argb <<= 8;
+        argb |= (uint) random.Next(256);
       }
-      return Color.FromArgb((int) num);
+      return Color.FromArgb((int) argb);
     }
 
     private void OnCurrentPage_View_PageTitle(OptionsPageDescriptor descriptor)
@@ -1171,18 +1171,18 @@ namespace JetBrains.UI.Options
 
         public void GoTo(string id)
         {
-          var num = Index.Value + 1;
-          if (num < 0 && num > myPageHistoryList.Count)
+          var insertAt = Index.Value + 1;
+          if (insertAt < 0 && insertAt > myPageHistoryList.Count)
           {
-              Logger.LogError("The history index is invalid against the list, {0} does not fall within [0…{1}]. The history has been reset.", num, myPageHistoryList.Count);
+              Logger.LogError("The history index is invalid against the list, {0} does not fall within [0…{1}]. The history has been reset.", insertAt, myPageHistoryList.Count);
               myPageHistoryList.Clear();
-              num = 0;
+              insertAt = 0;
           }
           // Insert at the slot after the current index, then drop everything beyond it, so going
           // to a new page discards the forward entries. With [A,B,C] at index 0, going to D gives
-          // num 1, then [A,D,B,C], then [A,D].
-          myPageHistoryList.Insert(num, id);
-          myPageHistoryList.RemoveRange(num + 1, myPageHistoryList.Count - (num + 1));
+          // insertAt 1, then [A,D,B,C], then [A,D].
+          myPageHistoryList.Insert(insertAt, id);
+          myPageHistoryList.RemoveRange(insertAt + 1, myPageHistoryList.Count - (insertAt + 1));
           // The history never holds more than MaximumHistoryDepth ids; the oldest are dropped
           // first. With 65 entries, one is removed from the front and Index becomes 63.
           if (myPageHistoryList.Count - MaximumHistoryDepth > 0)

@@ -80,16 +80,16 @@ namespace JetBrains.UI.Settings
         throw new ArgumentOutOfRangeException("sActionId", sActionId, "Not our action.");
       }
 
-      string tmp = sActionId.Substring(myActionPrefix.Length);
+      string indexText = sActionId.Substring(myActionPrefix.Length);
 
-      if (tmp.Length != myActionSuffixLength)
+      if (indexText.Length != myActionSuffixLength)
       {
         throw new ArgumentOutOfRangeException("sActionId", sActionId, "The action index is of a wrong length.");
       }
 
       int index;
 
-      if (!int.TryParse(tmp, out index))
+      if (!int.TryParse(indexText, out index))
       {
         throw new ArgumentOutOfRangeException("sActionId", sActionId, "Could not parse action index out of the action ID.");  
       }

@@ -127,7 +127,7 @@ namespace JetBrains.UI.Settings
     /// Parse failures are logged instead of thrown. Empty or non-matching text gives the default
     /// position with zero size, and a single bad number leaves that coordinate at 0.
     /// </summary>
-    internal static OwnedDialogPosition FromString(System.Globalization.CultureInfo arg2, string text, ILogger logger)
+    internal static OwnedDialogPosition FromString(System.Globalization.CultureInfo culture, string text, ILogger logger)
     {
       if (text.IsEmpty())
       {
@@ -149,14 +149,14 @@ namespace JetBrains.UI.Settings
       }
 
       double x;
-      if (!double.TryParse(match.Groups["X"].Value, System.Globalization.NumberStyles.Float, arg2, out x))
+      if (!double.TryParse(match.Groups["X"].Value, System.Globalization.NumberStyles.Float, culture, out x))
       {
         var e = new InvalidOperationException(string.Format("Cannot parse the X value out of {0} string {1}.",
           typeof (OwnedDialogPosition).Name, text.QuoteIfNeeded()));
         logger.LogOuterDataException(e);
       }
       double y;
-      if (!double.TryParse(match.Groups["Y"].Value, System.Globalization.NumberStyles.Float, arg2, out y))
+      if (!double.TryParse(match.Groups["Y"].Value, System.Globalization.NumberStyles.Float, culture, out y))
       {
         var e = new InvalidOperationException(string.Format("Cannot parse the Y value out of {0} string {1}.",
           typeof (OwnedDialogPosition).Name, text.QuoteIfNeeded()));
@@ -164,7 +164,7 @@ namespace JetBrains.UI.Settings
       }
 
       double w;
-      if (!double.TryParse(match.Groups["W"].Value, System.Globalization.NumberStyles.Float, arg2, out w))
+      if (!double.TryParse(match.Groups["W"].Value, System.Globalization.NumberStyles.Float, culture, out w))
       {
         var e = new InvalidOperationException(string.Format("Cannot parse the W value out of {0} string {1}.",
           typeof (OwnedDialogPosition).Name, text.QuoteIfNeeded()));
@@ -172,7 +172,7 @@ namespace JetBrains.UI.Settings
       }
 
       double h;
-      if (!double.TryParse(match.Groups["H"].Value, System.Globalization.NumberStyles.Float, arg2, out h))
+      if (!double.TryParse(match.Groups["H"].Value, System.Globalization.NumberStyles.Float, culture, out h))
       {
         var e = new InvalidOperationException(string.Format("Cannot parse the H value out of {0} string {1}.",
           typeof (OwnedDialogPosition).Name, text.QuoteIfNeeded()));

@@ -75,14 +75,14 @@ namespace JetBrains.UI.Settings
     /// Text conversion is delegated to Vector's converter, so the text format and culture handling
     /// are whatever Vector uses.
     /// </summary>
-    private static PointRelativeToMainWindow FromString(ITypeDescriptorContext arg1, System.Globalization.CultureInfo arg2, string arg3)
+    private static PointRelativeToMainWindow FromString(ITypeDescriptorContext context, System.Globalization.CultureInfo culture, string text)
     {
-      return (PointRelativeToMainWindow)(Vector)TypeDescriptor.GetConverter(typeof(Vector)).ConvertFromString(arg1, arg2, arg3);
+      return (PointRelativeToMainWindow)(Vector)TypeDescriptor.GetConverter(typeof(Vector)).ConvertFromString(context, culture, text);
     }
 
-    private static string ToString(ITypeDescriptorContext arg1, System.Globalization.CultureInfo arg2, PointRelativeToMainWindow arg3)
+    private static string ToString(ITypeDescriptorContext context, System.Globalization.CultureInfo culture, PointRelativeToMainWindow value)
     {
-      return TypeDescriptor.GetConverter(typeof(Vector)).ConvertToString(arg1, arg2, (Vector)arg3);
+      return TypeDescriptor.GetConverter(typeof(Vector)).ConvertToString(context, culture, (Vector)value);
     }
   }
 

@@ -23,12 +23,12 @@ namespace JetBrains.UI.Updates
       var memoryStream = new MemoryStream();
       var buffer = new byte[0x8000];
       while (true) {
-        var num = input.Read(buffer, 0, buffer.Length);
-        if (num <= 0) {
+        var bytesRead = input.Read(buffer, 0, buffer.Length);
+        if (bytesRead <= 0) {
           memoryStream.Position = 0;
           return memoryStream;
         }
-        memoryStream.Write(buffer, 0, num);
+        memoryStream.Write(buffer, 0, bytesRead);
       }
     }
 

@@ -84,7 +84,7 @@ namespace JetBrains.ReSharper.VSI.Misc
                  new TreeListViewColumn
                  {
                    Header = "Display Name", SortDescriptor = SortDescriptor.IComparableSortDescriptor,
-                   CellTemplate = new DataTemplate().SetTemplate<ISettingsStorageMountPoint, UIElement>((lifetime, mount, arg3) => new TextBlock(
+                   CellTemplate = new DataTemplate().SetTemplate<ISettingsStorageMountPoint, UIElement>((lifetime, mount, templatedParent) => new TextBlock(
                      new RunBindable().BindFrom(
                        mount.Metadata.GetOrCreateProperty(UserFriendlySettingsLayers.DisplayName, (string)null), lifetime, s => s.IsEmpty()
                                                                                                   ? mount.Name
@@ -96,14 +96,14 @@ namespace JetBrains.ReSharper.VSI.Misc
                  new TreeListViewColumn
                  {
                    Header = "Storage File", SortDescriptor = SortDescriptor.IComparableSortDescriptor,
-                   CellTemplate = new DataTemplate().SetTemplate<ISettingsStorageMountPoint, UIElement>((lifetime, mount, arg3) => new TextBlock(
+                   CellTemplate = new DataTemplate().SetTemplate<ISettingsStorageMountPoint, UIElement>((lifetime, mount, templatedParent) => new TextBlock(
                      new RunBindable().BindFrom(
                        mount.Metadata.GetOrCreateProperty(UserFriendlySettingsLayers.DiskFilePath, (FileSystemPath)null), lifetime, path => (path ?? FileSystemPath.Empty).FullPath)))
                  },
                  new TreeListViewColumn
                  {
                    Header = "Origin", SortDescriptor = SortDescriptor.IComparableSortDescriptor,
-                   CellTemplate = new DataTemplate().SetTemplate<ISettingsStorageMountPoint, UIElement>((lifetime, mount, arg3) => new TextBlock(
+                   CellTemplate = new DataTemplate().SetTemplate<ISettingsStorageMountPoint, UIElement>((lifetime, mount, templatedParent) => new TextBlock(
                      new RunBindable().BindFrom(
                        mount.Metadata.GetOrCreateProperty(UserFriendlySettingsLayers.Origin, (string)null), lifetime, s => s ?? "")))
                  },

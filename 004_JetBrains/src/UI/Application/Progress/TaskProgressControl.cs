@@ -90,11 +90,11 @@ namespace JetBrains.UI.Application.Progress
     {
       // An empty proposal means no limit; the result is the labels stacked over a bar at least 75
       // by 12, clipped to the proposal.
-      Size s1 = proposedSize.IsEmpty ? (proposedSize = Rects.MaxSize) : proposedSize;
+      Size sizeLimit = proposedSize.IsEmpty ? (proposedSize = Rects.MaxSize) : proposedSize;
       var labelItemTextSize = myLabelItemText.GetPreferredSize(proposedSize);
       var labelTaskNameSize = myLabelTaskName.GetPreferredSize(proposedSize);
       var size = new Size(Math.Max(Math.Max(DimProgressMinSize.Width, labelItemTextSize.Width), labelTaskNameSize.Width), DimProgressMinSize.Height + labelItemTextSize.Height + labelTaskNameSize.Height);
-      return Rects.Constrain(s1, size);
+      return Rects.Constrain(sizeLimit, size);
     }
 
     protected override void OnPaint(PaintEventArgs args)

@@ -112,11 +112,11 @@ namespace JetBrains.UI.Avalon.TreeListView
     public event Action<TreeListView, ContextMenuRequestArgs> ContextMenuRequested;
 
 
-    public void OnContextMenuRequested(ContextMenuRequestArgs arg2)
+    public void OnContextMenuRequested(ContextMenuRequestArgs args)
     {
-      var tmp = ContextMenuRequested;
-      if (tmp != null)
-        tmp(this, arg2);
+      var handler = ContextMenuRequested;
+      if (handler != null)
+        handler(this, args);
     }
 
     #endregion

@@ -224,7 +224,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
       return panel;
     }
 
-    private static UIElement CreateTemplate_PagesTree_Item(Lifetime arg1, OptionsPageWithoutContextUidata uidata, UIElement arg3)
+    private static UIElement CreateTemplate_PagesTree_Item(Lifetime lifetime, OptionsPageWithoutContextUidata uidata, UIElement templatedParent)
     {
       var stackPanel = new StackPanel {
         Orientation = Orientation.Horizontal,
@@ -239,7 +239,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
       return stackPanel;
     }
 
-    private static UIElement CreateTemplate_PagesTree_RootItem(Lifetime arg1, OptionsPageWithoutContextUidata uidata, UIElement arg3)
+    private static UIElement CreateTemplate_PagesTree_RootItem(Lifetime lifetime, OptionsPageWithoutContextUidata uidata, UIElement templatedParent)
     {
       var stackPanel = new StackPanel {
         Orientation = Orientation.Horizontal,

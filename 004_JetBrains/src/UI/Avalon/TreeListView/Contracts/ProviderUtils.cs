@@ -23,20 +23,20 @@ namespace JetBrains.UI.Avalon.TreeListView.Contracts
     public static void ExpandAll(this ITreeNodeStateProvider provider)
     {
       var model = provider.Model;
-      var list1 = model.GetChildren(model.Root);
-      if (list1 == null)
+      var rootChildren = model.GetChildren(model.Root);
+      if (rootChildren == null)
         return;
-      foreach (var node in list1.Cast<object>().Select(obj => provider.ByObjectPath(new[] {obj})))
+      foreach (var node in rootChildren.Cast<object>().Select(obj => provider.ByObjectPath(new[] {obj})))
         provider.ExpandAll(node, JetPredicate<INodeState>.True);
     }
 
     public static void CollapseAll(this ITreeNodeStateProvider provider)
     {
       var model = provider.Model;
-      var list1 = model.GetChildren(model.Root);
-      if (list1 == null)
+      var rootChildren = model.GetChildren(model.Root);
+      if (rootChildren == null)
         return;
-      list1.Cast<object>().Select(obj => provider.ByObjectPath(new[] {obj})).ForEach(provider.CollapseAll);
+      rootChildren.Cast<object>().Select(obj => provider.ByObjectPath(new[] {obj})).ForEach(provider.CollapseAll);
     }
 
     /// <summary>

@@ -39,8 +39,8 @@ namespace JetBrains.UI.Avalon.TreeListView.Implementation.Default {
     /// <summary>
     /// Equality always goes through the model's comparer so it matches the keys of the maps.
     /// </summary>
-    private bool ModelEquals(object arg1, object arg2) {
-      return myModel.GetCustomEqualityComparerOrDefault().Equals(arg1, arg2);
+    private bool ModelEquals(object first, object second) {
+      return myModel.GetCustomEqualityComparerOrDefault().Equals(first, second);
     }
 
     class VisibilityState {
@@ -392,8 +392,8 @@ namespace JetBrains.UI.Avalon.TreeListView.Implementation.Default {
       return true;
     }
 
-    private static int CompareByIndex(TreeNode arg1, TreeNode arg2) {
-      return arg1.Index.CompareTo(arg2.Index);
+    private static int CompareByIndex(TreeNode first, TreeNode second) {
+      return first.Index.CompareTo(second.Index);
     }
 
     internal IComparer<TreeNode> GetChildrenSort(TreeNode parent) {
