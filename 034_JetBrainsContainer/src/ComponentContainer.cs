@@ -85,16 +85,16 @@ namespace JetBrains.Container
         // array, instead of requiring exactly one.
         if (type.IsArray)
         {
-          Type t = type.GetElementType();
-          return LoadTypes(t, calledTypes).ToArray(t);
+          Type elementType = type.GetElementType();
+          return LoadTypes(elementType, calledTypes).ToArray(elementType);
         }
 
-        ArrayList o = LoadTypes(type, calledTypes);
+        ArrayList instances = LoadTypes(type, calledTypes);
 
-        switch (o.Count)
+        switch (instances.Count)
         {
           case 1:
-            return o[0];
+            return instances[0];
           case 0:
             throw new ComponentContainerException("No candidates found for interface " + type);
           default:
@@ -102,7 +102,7 @@ namespace JetBrains.Container
             builder.Append("Several instances of ");
             builder.Append(type.FullName);
             builder.Append(" with types :");
-            foreach(object item in o)
+            foreach(object item in instances)
               builder.AppendFormat("{0}, ", item.GetType());
             builder.Append(" was found. Can't make a choise");
             throw new ComponentContainerException(builder.ToString());
@@ -137,9 +137,7 @@ namespace JetBrains.Container
           LoadType(GetComponentConstructor(impl), calledTypes);
       }
 
-      ArrayList list = myComponentInstances.Get(component);
-      
-      return list;
+      return myComponentInstances.Get(component);
     }
 
     public event OnGetComponentDelegate OnGetComponent
@@ -366,13 +364,13 @@ namespace JetBrains.Container
         {
           Hashset assemblys = new Hashset();
           
-          foreach (var v in myComponentImpl.Get(key))
-            assemblys.Add(((Type) v).AssemblyQualifiedName);
+          foreach (var impl in myComponentImpl.Get(key))
+            assemblys.Add(((Type) impl).AssemblyQualifiedName);
           
-          ArrayList list1 = new ArrayList(assemblys.Values);
-          list1.Sort();
+          ArrayList implNames = new ArrayList(assemblys.Values);
+          implNames.Sort();
 
-          list.Add(key.AssemblyQualifiedName + " => " + string.Join(", ", (string[]) list1.ToArray(typeof(string))));
+          list.Add(key.AssemblyQualifiedName + " => " + string.Join(", ", (string[]) implNames.ToArray(typeof(string))));
         }
 
         ArrayList result = new ArrayList(list.Values);

@@ -62,19 +62,19 @@ namespace JetBrains.Container
         
         foreach (string file in fileList)
         {
-          Assembly asb = AssemblyLoader.LoadAssembly(file);
+          Assembly dependentAssembly = AssemblyLoader.LoadAssembly(file);
 
-          if (asb != null)
+          if (dependentAssembly != null)
           {
             try
             {
               // A failure in one dependent assembly is logged, and the remaining files are still
               // processed.
-              BindAssemblyRecursive(asb);
+              BindAssemblyRecursive(dependentAssembly);
             }
             catch (Exception e)
             {
-              LOG.Warn("Failed to load assmebly: " + asb.FullName, e);
+              LOG.Warn("Failed to load assmebly: " + dependentAssembly.FullName, e);
             }
           }
         }
@@ -149,11 +149,11 @@ namespace JetBrains.Container
 
       foreach (AssemblyName referencedAssemblyName in assembly.GetReferencedAssemblies())
       {
-        Assembly admd = AssemblyLoader.LoadAssembly(referencedAssemblyName);
-        if (admd == null)
+        Assembly referencedAssembly = AssemblyLoader.LoadAssembly(referencedAssemblyName);
+        if (referencedAssembly == null)
           LOG.WarnFormat("Can't load referenced assembly {0} (from {1})", referencedAssemblyName.FullName, assembly.FullName);
         else
-          BindAssemblyRecursive(admd);
+          BindAssemblyRecursive(referencedAssembly);
       }
     }
 
@@ -180,17 +180,17 @@ namespace JetBrains.Container
     /// </summary>
     private void OnAssemblyLoad(object sender, AssemblyLoadEventArgs args)
     {
-      Assembly assmbeml = args.LoadedAssembly;
+      Assembly loadedAssembly = args.LoadedAssembly;
       try
       {
-        LOG.DebugFormat("OnLoadAssembly: {0} from {1}", assmbeml.FullName, GetAssemblyCodebase(assmbeml));
+        LOG.DebugFormat("OnLoadAssembly: {0} from {1}", loadedAssembly.FullName, GetAssemblyCodebase(loadedAssembly));
 
-        if (CanAssemblyContainComponents(assmbeml))
-          BindAssembly(assmbeml);
+        if (CanAssemblyContainComponents(loadedAssembly))
+          BindAssembly(loadedAssembly);
       }
       catch (Exception e)
       {
-        LOG.Debug("Failed to scan assembly: " + assmbeml.FullName + ". " + e.Message, e);
+        LOG.Debug("Failed to scan assembly: " + loadedAssembly.FullName + ". " + e.Message, e);
       }
     }
   }
