@@ -20,10 +20,9 @@ namespace JetBrains.SyneLio.Utils.Runtime
     public static IRunProcess CreateArguments(string executable, PlatformVersion version, PlatformType platform,
                                               string[] arguments, EnvironmentArg[] environment)
     {
-      var exe = executable;
       bool viaMono = (CurrentEnvironment.UnderMono() || ParseUtil.IsMono(version)) && PEReader.IsManagedAssembly(executable);
       if (!viaMono)
-        return new RunProcess(exe, arguments, environment);
+        return new RunProcess(executable, arguments, environment);
 
       if (platform == PlatformType.X86 || platform == PlatformType.X64)
         if (platform != CurrentEnvironment.Platform())
