@@ -44,9 +44,9 @@ namespace JetBrains.BuildServer.MSBuildLoggers
             myProxy = new DVerbosityProxy();
             // The verbosity reads through the proxy, which reports Quiet until Init sets a source
             // and again after Dispose.
-            var mSBuildVerbosity = new MSBuildVerbosity(myProxy.DLoggerVerbosity, agent);
+            var verbosity = new MSBuildVerbosity(myProxy.DLoggerVerbosity, agent);
             myMulticaster = new Logging.Multicaster(myContext, instanceSelectorFactory,
-                mSBuildVerbosity,
+                verbosity,
                 myDetector, myAgent, pausable);
         }
 
@@ -93,12 +93,12 @@ namespace JetBrains.BuildServer.MSBuildLoggers
         /// Keeps a failing handler from propagating into the build engine: the error goes to the
         /// build log, or to stderr if that fails too, and always to the log file.
         /// </summary>
-        private void Catch([NotNull] BuildEventArgs evt, [NotNull] Action a)
+        private void Catch([NotNull] BuildEventArgs evt, [NotNull] Action action)
         {
             try
             {
                 LogEvent(evt);
-                a.Invoke();
+                action.Invoke();
             }
             catch (Exception e)
             {
@@ -211,10 +211,10 @@ namespace JetBrains.BuildServer.MSBuildLoggers
 
             public LoggerVerbosity DLoggerVerbosity()
             {
-                var p = myProxy;
-                if (p != null)
+                var verbosity = myProxy;
+                if (verbosity != null)
                 {
-                    return p();
+                    return verbosity();
                 }
                 return LoggerVerbosity.Quiet;
             }

@@ -26,10 +26,8 @@ namespace JetBrains.BuildServer.MSBuildLoggers
         /// </summary>
         public TestRunArguments GenerateArguments(NUnitSyneLio task)
         {
-            var parsers = myParsers;
-
             TestRunArguments arguments = task.GenerateTestRunArguments(myTypeFactory);
-            IPluginArgument coverage = task.BindCoverage(parsers);
+            IPluginArgument coverage = task.BindCoverage(myParsers);
             // Null means no Coverage item was given or no parser could handle it; the run then
             // goes ahead without coverage.
             if (coverage != null)

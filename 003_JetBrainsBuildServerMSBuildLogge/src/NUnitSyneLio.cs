@@ -215,15 +215,15 @@ namespace JetBrains.BuildServer.MSBuildLoggers
             testRunArguments.HaltOnFirstFailure = false;
             testRunArguments.PlatformType = myPlatform;
             testRunArguments.PlatformVersion = myRuntimeVersion;
-            NUnitArguments arg = new NUnitArguments();
-            arg.Addins = SplitAddins(myAddins);
-            arg.RunProcessPerAssembly = RunProcessPerAssembly;
+            NUnitArguments nunitArguments = new NUnitArguments();
+            nunitArguments.Addins = SplitAddins(myAddins);
+            nunitArguments.RunProcessPerAssembly = RunProcessPerAssembly;
 
             NUnitFormatter formatter = new NUnitFormatter();
             formatter.Type = FormatterType.Synelio;
             // Results go to the SyneLio formatter rather than to a file.
             formatter.UseFile = false;
-            arg.Formatters = new NUnitFormatter[] {formatter};
+            nunitArguments.Formatters = new NUnitFormatter[] {formatter};
 
             NUnitTestArguments testArguments = new NUnitTestArguments();
             testArguments.ExcludeCategories = SplitCategories(myExcludeCategory);
@@ -232,9 +232,9 @@ namespace JetBrains.BuildServer.MSBuildLoggers
 
             testArguments.TestAssemblies = GetAllTestAssemblies();
 
-            arg.Tests = new NUnitTestArguments[] {testArguments};
+            nunitArguments.Tests = new NUnitTestArguments[] {testArguments};
 
-            testRunArguments.AddPlugin(factory.GetPluginType(myNUnitVersion).Save(arg));
+            testRunArguments.AddPlugin(factory.GetPluginType(myNUnitVersion).Save(nunitArguments));
             return testRunArguments;
         }
 
@@ -242,20 +242,20 @@ namespace JetBrains.BuildServer.MSBuildLoggers
         /// The first parser that claims the value wins. If its Parse throws, a warning is logged
         /// and later parsers are tried.
         /// </summary>
-        public IPluginArgument BindCoverage(IMSBuildCoverageArgumentsParser[] components)
+        public IPluginArgument BindCoverage(IMSBuildCoverageArgumentsParser[] parsers)
         {
             if (Coverage == null)
                 return null;
 
             string value = Coverage.ItemSpec;
-            foreach (IMSBuildCoverageArgumentsParser component in components)
+            foreach (IMSBuildCoverageArgumentsParser parser in parsers)
             {
-                if (!component.Available(value))
+                if (!parser.Available(value))
                     continue;
 
                 try
                 {
-                    return component.Parse(value, Coverage.CloneCustomMetadata());
+                    return parser.Parse(value, Coverage.CloneCustomMetadata());
                 }
                 catch (Exception e)
                 {

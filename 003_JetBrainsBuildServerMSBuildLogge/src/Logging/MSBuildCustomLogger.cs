@@ -29,18 +29,18 @@ namespace JetBrains.BuildServer.MSBuildLoggers.Logging
     public void CustomEvent(CustomBuildEventArgs e)
     {
       // Any other custom event type is silently ignored.
-      var tcCustomLogMessage = e as ISyneLioCustomLogBuildEventArgs;
-      if (tcCustomLogMessage != null)
-        HandleSyneLioEvent(tcCustomLogMessage);
+      var syneLioEvent = e as ISyneLioCustomLogBuildEventArgs;
+      if (syneLioEvent != null)
+        HandleSyneLioEvent(syneLioEvent);
     }
 
-    private void HandleSyneLioEvent(ISyneLioCustomLogBuildEventArgs flowEventArgs)
+    private void HandleSyneLioEvent(ISyneLioCustomLogBuildEventArgs syneLioEvent)
     {
       // Pending empty blocks are opened first so the custom output lands inside its project,
       // target and task blocks.
       myFilter.FlushStack();
-      LOG.DebugFormat("[{0}] Custom message {1}", myKey, flowEventArgs);
-      flowEventArgs.DoLogging(myContainer);
+      LOG.DebugFormat("[{0}] Custom message {1}", myKey, syneLioEvent);
+      syneLioEvent.DoLogging(myContainer);
     }
 
     private class ContainerAdapter : IServiceProvider

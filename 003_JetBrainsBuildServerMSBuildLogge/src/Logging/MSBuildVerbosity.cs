@@ -40,9 +40,9 @@ namespace JetBrains.BuildServer.MSBuildLoggers.Logging
             return null;
         }
 
-        public bool LogMessage(MessageImportance imp)
+        public bool LogMessage(MessageImportance importance)
         {
-            switch (imp)
+            switch (importance)
             {
                 case MessageImportance.High:
                     return IsVerbosityAtLeast(LoggerVerbosity.Minimal);

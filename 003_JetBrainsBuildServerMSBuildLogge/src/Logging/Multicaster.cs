@@ -49,17 +49,17 @@ namespace JetBrains.BuildServer.MSBuildLoggers.Logging
             return myInstanceSelector.FromEvent(args);
         }
 
-        private T FindService<T>(MSBuildLoggingKey tid)
+        private T FindService<T>(MSBuildLoggingKey key)
         {
             IExtensibleLoggingContext processor;
             lock (this)
             {
                 AssertNotDisposed();
-                if (!myProcessors.TryGetValue(tid, out processor))
+                if (!myProcessors.TryGetValue(key, out processor))
                 {
-                    LOG.InfoFormat("Create processor for: {0}", tid);
-                    processor = CreateProcessor(tid);
-                    myProcessors[tid] = processor;
+                    LOG.InfoFormat("Create processor for: {0}", key);
+                    processor = CreateProcessor(key);
+                    myProcessors[key] = processor;
                 }
                 try
                 {
@@ -67,15 +67,15 @@ namespace JetBrains.BuildServer.MSBuildLoggers.Logging
                     // test IsDisposed themselves.
                     if (typeof (IExtensibleLoggingContext).IsAssignableFrom(typeof (T)))
                         return (T) processor;
-                    if (processor.IsDisposed) throw new ObjectDisposedException("LoggingContext is disposed for key: " + tid);
+                    if (processor.IsDisposed) throw new ObjectDisposedException("LoggingContext is disposed for key: " + key);
                     return (T) processor.Container.GetComponent(typeof (T));
                 }
                 catch (Exception e)
                 {
-                    var m = "Failed to create component: " + typeof (T) + ". " + e.Message + " for key: " + tid;
-                    LOG.Error(m, e);
+                    var message = "Failed to create component: " + typeof (T) + ". " + e.Message + " for key: " + key;
+                    LOG.Error(message, e);
                     // Any failure is logged and rethrown with the type and key in the message.
-                    throw new Exception(m, e);
+                    throw new Exception(message, e);
                 }
             }
         }
@@ -86,9 +86,9 @@ namespace JetBrains.BuildServer.MSBuildLoggers.Logging
         /// </summary>
         [NotNull] private IExtensibleLoggingContext CreateExtensibleLogger(ref MSBuildLoggingKey key)
         {
-            var pkey = key.ParentKey;
-            if (pkey == null) return myLogging.ForNewFlowId();
-            if (FindService<IExtensibleLoggingContext>(pkey).IsDisposed)
+            var parentKey = key.ParentKey;
+            if (parentKey == null) return myLogging.ForNewFlowId();
+            if (FindService<IExtensibleLoggingContext>(parentKey).IsDisposed)
             {
                 LOG.Warn("Failed to access disposed parent context. New context will be created for: " +
                     key);
@@ -98,8 +98,8 @@ namespace JetBrains.BuildServer.MSBuildLoggers.Logging
                 return myLogging.ForNewFlowId();
             }
             // Pending parent blocks are flushed first so they appear before the child's output.
-            FindService<MSBuildLogFilter>(pkey).FlushStack();
-            return FindService<ILoggingContext>(pkey).
+            FindService<MSBuildLogFilter>(parentKey).FlushStack();
+            return FindService<ILoggingContext>(parentKey).
                 ForNewFlowId();
         }
 
@@ -110,13 +110,13 @@ namespace JetBrains.BuildServer.MSBuildLoggers.Logging
             // May rewrite the key, so the checks below use the possibly parentless key.
             var context = CreateExtensibleLogger(ref key);
             var container = context.Container;
-            foreach (var o in myBeans)
+            foreach (var bean in myBeans)
             {
-                container.RegisterComponent(o);
+                container.RegisterComponent(bean);
             }
-            foreach (var o in extraBeans)
+            foreach (var bean in extraBeans)
             {
-                container.RegisterComponent(o);
+                container.RegisterComponent(bean);
             }
             // The container and the key are registered so components can take them as
             // dependencies.
@@ -156,9 +156,9 @@ namespace JetBrains.BuildServer.MSBuildLoggers.Logging
                 LOG.InfoFormat("Disposing Multicaster with {0} loggers", myProcessors.Count);
                 // Set before disposing, so any later lookup throws ObjectDisposedException.
                 myIsDisposed = true;
-                foreach (var procs in myProcessors.Values)
+                foreach (var processor in myProcessors.Values)
                 {
-                    procs.Dispose();
+                    processor.Dispose();
                 }
                 myProcessors.Clear();
             }
