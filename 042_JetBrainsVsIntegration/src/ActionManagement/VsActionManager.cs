@@ -390,17 +390,17 @@ namespace JetBrains.VsIntegration.ActionManagement {
         string actionText = action.Presentation.Text;
         if (actionText != null) {
           CommandBarControl commandBarControl;
-          var e = parentCommandBar.Controls.GetEnumerator();
+          var enumerator = parentCommandBar.Controls.GetEnumerator();
           // The COM enumerator is disposed explicitly, because a manual MoveNext loop does not get
           // the cleanup that foreach provides.
           try {
-            while (e.MoveNext()) {
-              commandBarControl = (CommandBarControl)e.Current;
+            while (enumerator.MoveNext()) {
+              commandBarControl = (CommandBarControl)enumerator.Current;
               popup = commandBarControl as CommandBarPopup;
               if (popup != null && popup.Caption == actionText) return popup;
             }
           } finally {
-            var disposable = e as IDisposable;
+            var disposable = enumerator as IDisposable;
             if (disposable != null) disposable.Dispose();
           }
         }

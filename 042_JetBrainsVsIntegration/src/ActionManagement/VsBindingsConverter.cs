@@ -49,14 +49,14 @@ namespace JetBrains.VsIntegration.ActionManagement
     public Pair<string, ActionShortcut> ToActionShortcut(string bindingString)
     {
       // The whole string is globalized before splitting, so the scope text is globalized as well.
-      string string2 = this.myVsLocalizer.GlobalizeString(bindingString);
+      string globalizedString = this.myVsLocalizer.GlobalizeString(bindingString);
 
-      int separatorIndex = string2.IndexOf("::", StringComparison.Ordinal);
+      int separatorIndex = globalizedString.IndexOf("::", StringComparison.Ordinal);
 
       // A leading "::" at index 0 gives an empty scope, while the keys are still taken after the
       // separator.
-      string scope = separatorIndex > 0 ? string2.Substring(0, separatorIndex) : string.Empty;
-      string keyString = separatorIndex >= 0 ? string2.Substring(separatorIndex + 2) : string2;
+      string scope = separatorIndex > 0 ? globalizedString.Substring(0, separatorIndex) : string.Empty;
+      string keyString = separatorIndex >= 0 ? globalizedString.Substring(separatorIndex + 2) : globalizedString;
       ActionShortcut shortcut = ShortcutUtil.BindingsToShortcut(keyString);
 
       return Pair.Of(scope, shortcut);

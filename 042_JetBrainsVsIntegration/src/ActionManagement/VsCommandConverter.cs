@@ -16,9 +16,9 @@ namespace JetBrains.VsIntegration.ActionManagement
     /// <summary>
     /// Returns null when either attribute is missing or empty, or the shortcut cannot be converted.
     /// </summary>
-    private static VsCommand StringToCommand(ITypeDescriptorContext arg1, System.Globalization.CultureInfo arg2, string arg3)
+    private static VsCommand StringToCommand(ITypeDescriptorContext context, System.Globalization.CultureInfo culture, string text)
     {
-      return TypeConverterUtil.FromStringThruXml(arg3, delegate(System.Xml.XmlElement element)
+      return TypeConverterUtil.FromStringThruXml(text, delegate(System.Xml.XmlElement element)
       {
         string commandIdString = element.ReadAttribute("id");
         if (string.IsNullOrEmpty(commandIdString))
@@ -41,7 +41,7 @@ namespace JetBrains.VsIntegration.ActionManagement
     /// Writes a "data" element with "id" and "shortcut" attributes; this is the format
     /// StringToCommand reads back.
     /// </summary>
-    private static string CommandToString(ITypeDescriptorContext arg1, System.Globalization.CultureInfo arg2, VsCommand vsCommand)
+    private static string CommandToString(ITypeDescriptorContext context, System.Globalization.CultureInfo culture, VsCommand vsCommand)
     {
       return TypeConverterUtil.ToStringThruXml(delegate(System.Xml.XmlElement element)
       {        

@@ -138,8 +138,8 @@ namespace JetBrains.VsIntegration.ActionManagement
         return;
       }
       string conflictingBinding = converter.ToBindingStringForWriting(scope, shortcut);
-      int num = list.RemoveAll(o => string.Equals(conflictingBinding, o));
-      if (num == 0)
+      int removedCount = list.RemoveAll(o => string.Equals(conflictingBinding, o));
+      if (removedCount == 0)
       {
         string message = "Nothing removed from command id={0} guid={1}";
         Logger.LogMessage(message, command.ID, command.Guid);

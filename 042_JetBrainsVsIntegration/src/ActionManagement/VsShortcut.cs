@@ -63,17 +63,17 @@ namespace JetBrains.VsIntegration.ActionManagement {
     public VsShortcutConverter() : base(ShortcutToString, StringToShortcut)
     {}
 
-    private static VsShortcut StringToShortcut(ITypeDescriptorContext arg1, CultureInfo arg2, string arg3) {
+    private static VsShortcut StringToShortcut(ITypeDescriptorContext context, CultureInfo culture, string text) {
       // The "Global" default is never used: text without "::" returns null.
       string scope = "Global";
       ActionShortcut actionShortcut = null;
 
       // Format is "Scope::keys", split at the first "::", e.g. "Text Editor::Ctrl+K" gives scope
       // "Text Editor".
-      var firstIndexOf = arg3.IndexOf("::", StringComparison.Ordinal);
+      var firstIndexOf = text.IndexOf("::", StringComparison.Ordinal);
       if (firstIndexOf >= 0) {
-        scope = arg3.Substring(0, firstIndexOf);
-        actionShortcut = ShortcutUtil.ParseKeyboardShortcut(arg3.Substring(firstIndexOf + 2));
+        scope = text.Substring(0, firstIndexOf);
+        actionShortcut = ShortcutUtil.ParseKeyboardShortcut(text.Substring(firstIndexOf + 2));
       }
 
       if (actionShortcut == null)
@@ -82,10 +82,10 @@ namespace JetBrains.VsIntegration.ActionManagement {
       return new VsShortcut(actionShortcut, scope);
     }
 
-    private static string ShortcutToString(ITypeDescriptorContext arg1, CultureInfo arg2, VsShortcut arg3) {
-      var shortcut = arg3.Shortcut;
+    private static string ShortcutToString(ITypeDescriptorContext context, CultureInfo culture, VsShortcut vsShortcut) {
+      var shortcut = vsShortcut.Shortcut;
       // A null Shortcut writes "Scope::", which does not parse back and yields null.
-      return string.Format("{0}::{1}", arg3.Scope, shortcut != null ? shortcut.ToString() : "");
+      return string.Format("{0}::{1}", vsShortcut.Scope, shortcut != null ? shortcut.ToString() : "");
     }
   }
 }

@@ -162,10 +162,10 @@ namespace JetBrains.VsIntegration.ActionManagement
       var result = new List<ActionShortcut>();
       foreach (var binding in bindings)
       {
-        var str = binding.ToString();
+        var bindingString = binding.ToString();
         try
         {
-          var shortcut = new VsShortcut(str, myBindingsConverter);
+          var shortcut = new VsShortcut(bindingString, myBindingsConverter);
           // Bindings that parse but produce no shortcut are dropped silently. Unparseable strings
           // are logged without interrupting the user.
           if (shortcut.Shortcut != null)
@@ -174,7 +174,7 @@ namespace JetBrains.VsIntegration.ActionManagement
         catch (KeyboardParseException e)
         {
           var exception = new InvalidOperationException(
-             string.Format("Failed to parse keyboard bindings string for CommandId='{0}' BindingsString='{1}'.", string.Format("{0} ({1})", cmd.Name, cmd.LocalizedName), str), e);
+             string.Format("Failed to parse keyboard bindings string for CommandId='{0}' BindingsString='{1}'.", string.Format("{0} ({1})", cmd.Name, cmd.LocalizedName), bindingString), e);
           Logger.LogExceptionSilently(exception);
         }
       }

@@ -378,8 +378,8 @@ namespace JetBrains.VsIntegration.ActionManagement
       if (CollectionUtil.IsEmpty(shortcuts)) return;
 
       CommandID overridenCommandId = null;
-      string s = action.OverridenAction;
-      if (!string.IsNullOrEmpty(s))
+      string overridenAction = action.OverridenAction;
+      if (!string.IsNullOrEmpty(overridenAction))
       {
         try
         {
