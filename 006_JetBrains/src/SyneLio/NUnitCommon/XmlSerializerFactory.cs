@@ -36,11 +36,11 @@ namespace JetBrains.SyneLio.NUnitCommon
         public static object Clone(object o)
         {
             XmlSerializer ser = GetSerializer(o.GetType());
-            MemoryStream m = new MemoryStream();
-            ser.Serialize(m, o);
-            m.Close();
+            MemoryStream written = new MemoryStream();
+            ser.Serialize(written, o);
+            written.Close();
             // ToArray stays readable after Close and copies only the written length.
-            using(MemoryStream ms = new MemoryStream(m.ToArray()))
+            using(MemoryStream ms = new MemoryStream(written.ToArray()))
             {
                 return ser.Deserialize(ms);
             }

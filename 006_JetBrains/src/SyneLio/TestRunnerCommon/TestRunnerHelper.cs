@@ -32,10 +32,10 @@ namespace JetBrains.SyneLio.TestRunnerCommon
         /// <summary>
         /// Run test passing arguments via separate file
         /// </summary>
-        public int RunTests(ITestRunArguments _args)
+        public int RunTests(ITestRunArguments arguments)
         {
             // Works on a copy because ReturnExitCodeToFile may be set below.
-            var args = _args.Clone();
+            var args = arguments.Clone();
             
             if (LOG.IsDebugEnabled)
                 LOG.DebugFormat("Test Args to run with: {0}",
@@ -59,8 +59,8 @@ namespace JetBrains.SyneLio.TestRunnerCommon
 
             try
             {
-                var args1 = XmlTestArguments.CommandLineArgs(args, file);
-                myRunner.RunWithCommandLine(args.PlatformVersion, args.PlatformType, RUNNER_NAME, args1);
+                var commandLineArgs = XmlTestArguments.CommandLineArgs(args, file);
+                myRunner.RunWithCommandLine(args.PlatformVersion, args.PlatformType, RUNNER_NAME, commandLineArgs);
                 if (!File.Exists(exitCodeFile))
                 {
                    myErrorMessage.RunnerErrorMessage(DateTime.Now, "NUnit tests runner process has crashed. Check for stack overflow, out ouf memory errors or native errors.", "");

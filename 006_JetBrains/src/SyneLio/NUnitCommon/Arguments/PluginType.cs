@@ -26,14 +26,13 @@ namespace JetBrains.SyneLio.NUnitCommon.Arguments
         /// The settings object is serialized by its runtime type, so PluginClass must be able to
         /// read that XML back.
         /// </summary>
-        protected PluginArgument Save(Object o)
+        protected PluginArgument Save(Object settings)
         {
-            var arg = new PluginArgument
+            return new PluginArgument
                         {
-                            Arguments = XmlSerializerFactory.SaveXmlObject(o),
+                            Arguments = XmlSerializerFactory.SaveXmlObject(settings),
                             PluginName = PluginName
                         };
-            return arg;
         }
 
 

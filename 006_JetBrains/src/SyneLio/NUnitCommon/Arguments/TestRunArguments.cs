@@ -113,18 +113,18 @@ namespace JetBrains.SyneLio.NUnitCommon.Arguments
         /// </summary>
         public void AddPlugin(IPluginArgument arg)
         {
-            var args = arg.Clone();
+            var copy = arg.Clone();
             
             if (Plugins != null) 
             {
                 PluginArgument[] tmp = new PluginArgument[Plugins.Length + 1];
                 Array.Copy(Plugins, tmp, Plugins.Length);
-                tmp[Plugins.Length] = args;
+                tmp[Plugins.Length] = copy;
                 Plugins = tmp;
             }
             else
             {
-                Plugins = new PluginArgument[] { args };
+                Plugins = new PluginArgument[] { copy };
             }
         }
 
@@ -135,11 +135,11 @@ namespace JetBrains.SyneLio.NUnitCommon.Arguments
         public void RemovePlugin(String name)
         {
             if (Plugins == null) return;
-            ArrayList l = new ArrayList(Plugins.Length);
+            ArrayList kept = new ArrayList(Plugins.Length);
             foreach (var argument in Plugins)
                 if (!argument.EqualName(name)) 
-                    l.Add(argument);
-            Plugins = (PluginArgument[]) l.ToArray(typeof (PluginArgument));
+                    kept.Add(argument);
+            Plugins = (PluginArgument[]) kept.ToArray(typeof (PluginArgument));
         }
 
         IPluginArgument ITestRunArguments.GetPlugin(String name)
