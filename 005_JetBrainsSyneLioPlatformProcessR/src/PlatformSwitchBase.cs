@@ -51,13 +51,13 @@ namespace JetBrains.SyneLio.PlatformProcessRunner
         throw new CommandLineParseException("Wrong commandline");
       }
 
-      var required = ParseUtil.ParsePlatform(args[0]);
+      var requiredPlatform = ParseUtil.ParsePlatform(args[0]);
       var requiredVersion = ParseUtil.ParseEnvironment(args[1]);
       var assembly = ParseUtil.ParseAssembly(args[2]);
       // When the running platform and runtime already match, the assembly runs in this process;
       // otherwise a new process is started under the required runtime and its exit code is
       // returned.
-      if (CurrentEnvironment.IsMatched(requiredVersion, required))
+      if (CurrentEnvironment.IsMatched(requiredVersion, requiredPlatform))
       {
         LOG.InfoFormat("Load process to the runtime");
         // The file check applies only to the in-process path; the restart path passes the path on
@@ -68,26 +68,26 @@ namespace JetBrains.SyneLio.PlatformProcessRunner
           throw new CommandLineParseException("Failed to locate assembly file at " + assembly);
         }
 
-        var assembly2 = ParseUtil.LoadAssembly(assembly);
-        var strings = ExtractProgramArguments(args);
-        var exitCode = RunInRuntime.RunInDomain(assembly2, strings);
+        var loadedAssembly = ParseUtil.LoadAssembly(assembly);
+        var programArgs = ExtractProgramArguments(args);
+        var exitCode = RunInRuntime.RunInDomain(loadedAssembly, programArgs);
         LOG.InfoFormat("Program exited with code {0}", exitCode);
         return exitCode;
       }
 
-      LOG.InfoFormat("Restart to desired runtime: {0} {1}", requiredVersion, required);
+      LOG.InfoFormat("Restart to desired runtime: {0} {1}", requiredVersion, requiredPlatform);
       LOG.InfoFormat("Current runtime: {0} {1}", CurrentEnvironment.Platform(), CurrentEnvironment.Version());
-      var strings2 = ExtractProgramArguments(args);
-      return ProcessRun.RunWithCommandLine(requiredVersion, required, assembly, strings2);
+      var forwardedArgs = ExtractProgramArguments(args);
+      return ProcessRun.RunWithCommandLine(requiredVersion, requiredPlatform, assembly, forwardedArgs);
     }
 
     private static string[] ExtractProgramArguments(string[] args)
     {
       // Program arguments are args[3..]; Main2 rejects fewer than 3 args first, so the length is
       // never negative. With exactly 3 args the result is an empty array.
-      var strings = new string[args.Length - 3];
-      Array.Copy(args, 3, strings, 0, args.Length - 3);
-      return strings;
+      var programArgs = new string[args.Length - 3];
+      Array.Copy(args, 3, programArgs, 0, args.Length - 3);
+      return programArgs;
     }
   }
 }
