@@ -37,18 +37,18 @@ namespace JetBrains.VsIntegration.Application
             // are re-parsed below because a very long run of digits still matches but overflows
             // int, and that folder is skipped too.
             var versionDirectoryRegex = new Regex(@"^v(?<ProductVersionMajor>\d+)\.(?<ProductVersionMinor>\d+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            foreach (var dir1 in baseDir.GetChildDirectories())
+            foreach (var productVersionDir in baseDir.GetChildDirectories())
             {
-                var match1 = versionDirectoryRegex.Match(dir1.Name);
-                if (!match1.Success)
+                var productVersionMatch = versionDirectoryRegex.Match(productVersionDir.Name);
+                if (!productVersionMatch.Success)
                     continue;
                 int productVersionMajor;
 
-                if (!int.TryParse(match1.Groups["ProductVersionMajor"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out productVersionMajor))
+                if (!int.TryParse(productVersionMatch.Groups["ProductVersionMajor"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out productVersionMajor))
                     continue;
 
                 int productVersionMinor;
-                if (!int.TryParse(match1.Groups["ProductVersionMinor"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out productVersionMinor))
+                if (!int.TryParse(productVersionMatch.Groups["ProductVersionMinor"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out productVersionMinor))
                     continue;
 
                 var productVersion = new Version(productVersionMajor, productVersionMinor);
@@ -56,24 +56,24 @@ namespace JetBrains.VsIntegration.Application
                 // Everything after the minor version is kept as the root suffix, so "vs10.0Exp"
                 // gives version 10.0 and suffix "Exp"; an empty suffix is allowed.
                 var versionVsDirectoryRegex = new Regex(@"^vs(?<VsVersionMajor>\d+)\.(?<VsVersionMinor>\d+)(?<VsRootSuffix>.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-                foreach (var dir2 in dir1.GetChildDirectories())
+                foreach (var vsVersionDir in productVersionDir.GetChildDirectories())
                 {
-                    var match2 = versionVsDirectoryRegex.Match(dir2.Name);
-                    if (!match2.Success)
+                    var vsVersionMatch = versionVsDirectoryRegex.Match(vsVersionDir.Name);
+                    if (!vsVersionMatch.Success)
                         continue;
 
                     int vsVersionMajor;
-                    if (!int.TryParse(match2.Groups["VsVersionMajor"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out vsVersionMajor))
+                    if (!int.TryParse(vsVersionMatch.Groups["VsVersionMajor"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out vsVersionMajor))
                         continue;
 
                     int vsVersionMinor;
-                    if (!int.TryParse(match2.Groups["VsVersionMinor"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out vsVersionMinor))
+                    if (!int.TryParse(vsVersionMatch.Groups["VsVersionMinor"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out vsVersionMinor))
                         continue;
 
-                    var vsRootSuffix = match2.Groups["VsRootSuffix"].Value;
+                    var vsRootSuffix = vsVersionMatch.Groups["VsRootSuffix"].Value;
 
                     var vsVersion = new Version(vsVersionMajor, vsVersionMinor);
-                    result.Add(JetTuple.Of(dir2, productVersion, vsVersion, vsRootSuffix));
+                    result.Add(JetTuple.Of(vsVersionDir, productVersion, vsVersion, vsRootSuffix));
                 }
             }
 
@@ -91,9 +91,9 @@ namespace JetBrains.VsIntegration.Application
 
             // The IDE version and suffix are used only for sorting; callers get only the folder
             // and the product version.
-            var r = new List<JetTuple<FileSystemPath, Version>>(result.Count);
-            r.AddRange(result.Select(tuple => JetTuple.Of(tuple.A, tuple.B)));
-            return r;
+            var dirs = new List<JetTuple<FileSystemPath, Version>>(result.Count);
+            dirs.AddRange(result.Select(tuple => JetTuple.Of(tuple.A, tuple.B)));
+            return dirs;
         }
 
         /// <summary>

@@ -25,8 +25,8 @@ namespace JetBrains.VsIntegration.Install
       if (attribute == null) throw new ArgumentNullException("attribute");
       // Key name is product name, dot, switch name, plus a dot and the root suffix only when one
       // is set; with product "P", switch "S" and suffix "Exp" it is "P.S.Exp".
-      string str = string.Format("{0}.{1}{2}", installer.ApplicationDescriptor.ProductName, attribute.Name, StringUtil.IsEmpty(installer.VsRootSuffix) ? "" : "." + installer.VsRootSuffix);
-      InstalledRegistryKey key = new InstalledRegistryKey(InstalledRegistryHive.Hkcu, string.Format("{0}\\{1}\\{2}", VsEnvironmentInformation.Discovery.GetVisualStudioRegistryPath(installer.VsVersion.ToString(2)), CommandLineInstallerVs.AppCommandLineRegistryKey, str));
+      string keyName = string.Format("{0}.{1}{2}", installer.ApplicationDescriptor.ProductName, attribute.Name, StringUtil.IsEmpty(installer.VsRootSuffix) ? "" : "." + installer.VsRootSuffix);
+      InstalledRegistryKey key = new InstalledRegistryKey(InstalledRegistryHive.Hkcu, string.Format("{0}\\{1}\\{2}", VsEnvironmentInformation.Discovery.GetVisualStudioRegistryPath(installer.VsVersion.ToString(2)), CommandLineInstallerVs.AppCommandLineRegistryKey, keyName));
       // The argument count is written in invariant culture so the stored digits never depend on
       // the installing machine's locale.
       InstalledRegistryValue installedRegistryValue = key.CreateValue("Arguments", attribute.ParametersCount.ToString(CultureInfo.InvariantCulture));

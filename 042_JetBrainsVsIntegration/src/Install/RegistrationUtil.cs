@@ -62,10 +62,10 @@ namespace JetBrains.VsIntegration.Install
       // The hive is the version key under Visual Studio, optionally with a root suffix, e.g.
       // "10.0".
       var path = string.Format(@"SOFTWARE\Microsoft\VisualStudio\{0}", sVsHive);
-      var s = Registry.LocalMachine.InWin32().GetStringValue(path, "InstallDir", OnError.Throw);
-      if (s == null)
+      var installDir = Registry.LocalMachine.InWin32().GetStringValue(path, "InstallDir", OnError.Throw);
+      if (installDir == null)
         throw new InvalidOperationException(string.Format("Could not get the VS InstallDir from the {0} Registry path.", path.QuoteIfNeeded()));
-      return new FileSystemPath(s);
+      return new FileSystemPath(installDir);
     }
 
     /// <summary>

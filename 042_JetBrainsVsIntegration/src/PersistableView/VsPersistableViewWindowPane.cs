@@ -487,10 +487,10 @@ namespace JetBrains.VsIntegration.PersistableView
           {
             case VSConstants.VSStd97CmdID.Save:
               string path;
-              int flag;
+              int saveCanceled;
               // The save flags and the out values are not used by SaveDocData's result here, so
               // they are ignored.
-              myOwner.SaveDocData(0, out path, out flag);
+              myOwner.SaveDocData(0, out path, out saveCanceled);
               return VSConstants.S_OK;
           }
         }

@@ -36,9 +36,9 @@ namespace JetBrains.VsIntegration.ProjectModel
           return defaultValue;
         }
 
-        bool flag;
-        if (bool.TryParse(value, out flag))
-          return flag;
+        bool parsed;
+        if (bool.TryParse(value, out parsed))
+          return parsed;
       }
       catch (Exception e)
       {

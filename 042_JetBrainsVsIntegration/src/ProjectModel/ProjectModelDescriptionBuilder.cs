@@ -86,13 +86,13 @@ namespace JetBrains.VsIntegration.ProjectModel
     {
       // collect path to our hitem
       var hitemsToProcess = new Stack<VsHierarchyItem>();
-      var h = hitem;
+      var currentItem = hitem;
       // Walks up from the item to the root, pushing each step so that the pops below visit the
       // path from the root downwards.
-      while (!h.IsRootItem && !h.IsNullItem)
+      while (!currentItem.IsRootItem && !currentItem.IsNullItem)
       {
-        hitemsToProcess.Push(h);
-        h = h.GetParent();
+        hitemsToProcess.Push(currentItem);
+        currentItem = currentItem.GetParent();
       }
 
       // Flags of zero build the project descriptor alone, without creating missing items for the
@@ -108,14 +108,14 @@ namespace JetBrains.VsIntegration.ProjectModel
       var currentFolderDescriptor = (IProjectFolderDescriptor) projectDescriptor;
       while (!hitemsToProcess.IsEmpty())
       {
-        h = hitemsToProcess.Pop();
-        var itemDescriptor = CreateChildItemDescriptor(h, currentFolderDescriptor);
+        currentItem = hitemsToProcess.Pop();
+        var itemDescriptor = CreateChildItemDescriptor(currentItem, currentFolderDescriptor);
         if (itemDescriptor == null) continue;
 
         currentFolderDescriptor.Items.Add(itemDescriptor);
         // some Vs hierarchies, for example, database hierarchies, they don't show directly in solution explorer hierarchy
         // instead, they are expanded only when enumerated
-        if (h == hitem && hitem.GetProperty<bool>(VSHPROPID.VSHPROPID_HasEnumerationSideEffects))
+        if (currentItem == hitem && hitem.GetProperty<bool>(VSHPROPID.VSHPROPID_HasEnumerationSideEffects))
         {
           var itemFolderDescriptor = itemDescriptor as IProjectFolderDescriptor;
           if (itemFolderDescriptor != null) 

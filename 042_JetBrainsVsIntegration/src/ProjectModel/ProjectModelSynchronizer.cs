@@ -1303,12 +1303,12 @@ namespace JetBrains.VsIntegration.ProjectModel
           {
             // The TargetFramework property packs the version into one value: major in the high 16
             // bits, build in bits 8 to 15 and minor in the low byte. For example, 0x00040005 gives
-            // n = 0 and Version(4, 5), while 0x00040105 gives n = 1 and Version(4, 5, 1).
-            var n = ((int)tgtFrameworkMoniker & 0xFF00) >> 8;
+            // build = 0 and Version(4, 5), while 0x00040105 gives build = 1 and Version(4, 5, 1).
+            var build = ((int)tgtFrameworkMoniker & 0xFF00) >> 8;
             // A two-part Version is returned when the build byte is zero, so 4.5 compares and
             // prints as 4.5 rather than 4.5.0.
-            return n == 0 ? new Version((int) (tgtFrameworkMoniker >> 16), (int) tgtFrameworkMoniker & 0xFF) :
-              new Version((int) (tgtFrameworkMoniker >> 16), (int)tgtFrameworkMoniker & 0xFF, n);
+            return build == 0 ? new Version((int) (tgtFrameworkMoniker >> 16), (int) tgtFrameworkMoniker & 0xFF) :
+              new Version((int) (tgtFrameworkMoniker >> 16), (int)tgtFrameworkMoniker & 0xFF, build);
           }
         }
         catch (Exception ex)

@@ -72,8 +72,8 @@ namespace JetBrains.VsIntegration.ProjectModel
 
     public void RemoveHierarchy([NotNull] IVsHierarchy hierarchy, [NotNull] VSProjectInfo projectInfo) {
       myHierarchyToInfoMap.RemoveLeft(hierarchy);
-      var p=new EnvDteProjectWrapper(projectInfo.GetExtProject());
-      myProjectToProjectInfoMap.RemoveValue(p, projectInfo);
+      var projectWrapper=new EnvDteProjectWrapper(projectInfo.GetExtProject());
+      myProjectToProjectInfoMap.RemoveValue(projectWrapper, projectInfo);
     }
 
     public void AddHitem([NotNull] VsHierarchyItem hItem, [NotNull] ISdkModule sdkModule)

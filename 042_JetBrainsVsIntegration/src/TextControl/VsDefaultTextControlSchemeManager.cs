@@ -138,12 +138,12 @@ namespace JetBrains.VsIntegration.TextControl
       if (fontsAndColorsItemsProperty == null)
         return;
 
-      var c = (EnvDTE.FontsAndColorsItems) fontsAndColorsItemsProperty.Object;
+      var fontsAndColorsItems = (EnvDTE.FontsAndColorsItems) fontsAndColorsItemsProperty.Object;
       EnvDTE.ColorableItems plainText = null;
       EnvDTE.ColorableItems currentLine = null;
-      EnvDTE.ColorableItems colorableKeywordItem3 = null;
-      EnvDTE.ColorableItems pPKeywordItem = null;
-      EnvDTE.ColorableItems colorableCommentItem2 = null;
+      EnvDTE.ColorableItems colorableKeywordItem = null;
+      EnvDTE.ColorableItems preprocessorKeywordItem = null;
+      EnvDTE.ColorableItems colorableCommentItem = null;
       EnvDTE.ColorableItems colorableStringItem = null;
       EnvDTE.ColorableItems definitionWindow = null;
 
@@ -151,14 +151,14 @@ namespace JetBrains.VsIntegration.TextControl
       // rest fall back to built-in defaults.
       try
       {
-        plainText = c.Item(PlainTextDisplayItem);
-        currentLine = c.Item(CurrentLineDisplayItem);
-        colorableKeywordItem3 = c.Item(KeywordItem);
+        plainText = fontsAndColorsItems.Item(PlainTextDisplayItem);
+        currentLine = fontsAndColorsItems.Item(CurrentLineDisplayItem);
+        colorableKeywordItem = fontsAndColorsItems.Item(KeywordItem);
         // The preprocessor keyword color is read from the same item as the keyword color.
-        pPKeywordItem = c.Item(KeywordItem);
-        colorableCommentItem2 = c.Item(CommentItem);
-        colorableStringItem = c.Item(StringItem);
-        definitionWindow = c.Item(CodeDefinitionWindowBackgroundItem);
+        preprocessorKeywordItem = fontsAndColorsItems.Item(KeywordItem);
+        colorableCommentItem = fontsAndColorsItems.Item(CommentItem);
+        colorableStringItem = fontsAndColorsItems.Item(StringItem);
+        definitionWindow = fontsAndColorsItems.Item(CodeDefinitionWindowBackgroundItem);
       }
       catch (Exception ex)
       {
@@ -169,11 +169,11 @@ namespace JetBrains.VsIntegration.TextControl
       Color currentLineBackgroundColor = currentLine == null ? GetDefaultCurrentLineBackgoundColor() : VsColorUtilities.GetColorFromColorableItem(currentLine, VsColorTypeEnum.BACKGROUND);
       Color definitionWindowBackgroundColor = definitionWindow == null ? GetDefaultDefinitionWindowBackgroundColor() : VsColorUtilities.GetColorFromColorableItem(definitionWindow, VsColorTypeEnum.BACKGROUND);
 
-      Color keywordColor = colorableKeywordItem3 == null ? GetDefaultKeywordColor() : VsColorUtilities.GetColorFromColorableItem(colorableKeywordItem3, VsColorTypeEnum.FOREGROUND);
-      Color commentColor = colorableCommentItem2 == null ? GetDefaultCommentColor() : VsColorUtilities.GetColorFromColorableItem(colorableCommentItem2, VsColorTypeEnum.FOREGROUND);
+      Color keywordColor = colorableKeywordItem == null ? GetDefaultKeywordColor() : VsColorUtilities.GetColorFromColorableItem(colorableKeywordItem, VsColorTypeEnum.FOREGROUND);
+      Color commentColor = colorableCommentItem == null ? GetDefaultCommentColor() : VsColorUtilities.GetColorFromColorableItem(colorableCommentItem, VsColorTypeEnum.FOREGROUND);
       Color stringColor = colorableStringItem == null ? GetDefaultStringColor() : VsColorUtilities.GetColorFromColorableItem(colorableStringItem, VsColorTypeEnum.FOREGROUND);
       Color plainTextForegroundColor = plainText == null ? SystemColors.ControlText : VsColorUtilities.GetColorFromColorableItem(plainText, VsColorTypeEnum.FOREGROUND);
-      Color preprocessorKeywordColor = pPKeywordItem == null ? GetDefaultPreprocessorKeywordColor() : VsColorUtilities.GetColorFromColorableItem(pPKeywordItem, VsColorTypeEnum.FOREGROUND);
+      Color preprocessorKeywordColor = preprocessorKeywordItem == null ? GetDefaultPreprocessorKeywordColor() : VsColorUtilities.GetColorFromColorableItem(preprocessorKeywordItem, VsColorTypeEnum.FOREGROUND);
 
       // Cached colors start as default values, so the first successful sync always counts as a
       // change.

@@ -125,10 +125,10 @@ namespace JetBrains.VsIntegration.Interop.Events
       public bool IsFirstShow
       {
         get {
-          var s = myIsFirstShow;
+          var isFirstShow = myIsFirstShow;
           // Only a default-constructed instance leaves this null; the public constructor always
           // sets it, so this tells a real false apart from an args value never filled in.
-          if (s == null) 
+          if (isFirstShow == null) 
             throw new InvalidOperationException("The args structure is missing a value.");
 
           return myIsFirstShow.Value; 

@@ -278,20 +278,20 @@ namespace JetBrains.VsIntegration.Interop.Events
       // Brings Selection in line with the host's current selection by removing stale items and
       // then adding new ones, so unchanged items raise no events. ToList copies each difference
       // first because Selection is changed while the set is being walked.
-      Action action = () =>
+      Action syncSelection = () =>
                              {
                                JetHashSet<VsHierarchyItem> selection = EnumerableExJet.ToHashSet(vsMonitorSelection.GetCurrentSelection(vsSolution));
                                Selection.Except(selection).ToList().ForEach(item => Selection.Remove(item, myReadonly));
                                selection.Except(Selection).ToList().ForEach(item => Selection.Add(item, myReadonly));
                              };
       // initially set up selection
-      SelectionChanged.Advise(lifetime, action); action();
+      SelectionChanged.Advise(lifetime, syncSelection); syncSelection();
 
       // Reads the selected window frame again on every element value change, whichever element
       // changed.
-      Action action2 = () => SelectedWindowFrame.Value = vsMonitorSelection.GetSelectedWindowFrame();
+      Action syncSelectedWindowFrame = () => SelectedWindowFrame.Value = vsMonitorSelection.GetSelectedWindowFrame();
       // initially set up selected window frame
-      ElementValueChanged.Advise(lifetime, action2); action2();
+      ElementValueChanged.Advise(lifetime, syncSelectedWindowFrame); syncSelectedWindowFrame();
     }
 
     /// <summary>

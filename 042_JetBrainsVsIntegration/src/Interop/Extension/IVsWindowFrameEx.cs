@@ -82,9 +82,9 @@ namespace JetBrains.VsIntegration.Interop.Extension
       if (vsCodeWindow == null) return ITextView.Null;
 
       // Get the primary view
-      IVsTextView textViewNative2;
-      if (vsCodeWindow.GetPrimaryView(out textViewNative2).SUCCEEDED())
-        return new ITextView(textViewNative2);
+      IVsTextView textViewNative;
+      if (vsCodeWindow.GetPrimaryView(out textViewNative).SUCCEEDED())
+        return new ITextView(textViewNative);
 
       return ITextView.Null;
     }

@@ -269,11 +269,11 @@ namespace JetBrains.VsIntegration.Interop.Shim.TextManager {
     public IOleUndoManager TryGetUndoManager() {
       // Returns null for a Null shim instead of throwing, so callers can probe a buffer that may
       // not be there.
-      var t = Raw;
-      if ( null == t )
+      var raw = Raw;
+      if ( null == raw )
         return null;
       IOleUndoManager mgr;
-      HResultsEx.AssertSucceeded( t.GetUndoManager( out mgr ) );
+      HResultsEx.AssertSucceeded( raw.GetUndoManager( out mgr ) );
       return mgr;
     }
 
@@ -347,10 +347,10 @@ namespace JetBrains.VsIntegration.Interop.Shim.TextManager {
     }
 
     public void SetUserData<TValue>( Guid data, TValue value ) {
-      var d = ( ( Microsoft.VisualStudio.TextManager.Interop.IVsUserData ) RawNotNull );
-      var k = data;
+      var userData = ( ( Microsoft.VisualStudio.TextManager.Interop.IVsUserData ) RawNotNull );
+      var key = data;
       // SetData takes the key by ref, so a local copy is passed to leave the argument untouched.
-      d.SetData( ref k, ( object ) value );
+      userData.SetData( ref key, value );
     }
 
     /// <summary>
