@@ -146,15 +146,15 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl {
             out unused);
 
         if (!myIsValid || minUnit != myMinUnitWhenValid || maxUnit != myMaxUnitWhenValid) {
-            Rectangle rectangle2 = new Rectangle();
+            Rectangle windowRect = new Rectangle();
 
           IntPtr hWnd = myOwner.myTextControl.VsTextView.GetWindowHandle();
           if (hWnd != IntPtr.Zero)
-            rectangle2 = User32Dll.Helpers.GetWindowRect(hWnd);
+            windowRect = User32Dll.Helpers.GetWindowRect(hWnd);
 
           // With no window handle the width falls back to zero, so the result is the text width
           // alone.
-          int clientWidth = rectangle2.Width;
+          int clientWidth = windowRect.Width;
           // Never narrower than the window: text 300 wide in a 500-wide window gives 500.
           myWidth = Width.Max(myOwner.CalculateTextWidth(), new Width(clientWidth));
 

@@ -66,8 +66,8 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl.Windows
 
       unsafe
       {
-        var w = myTextControl.VsTextView.GetWindowHandle();
-        void* hWnd = User32Dll.GetParent((void*)(IntPtr)w);
+        var textViewHandle = myTextControl.VsTextView.GetWindowHandle();
+        void* hWnd = User32Dll.GetParent((void*)(IntPtr)textViewHandle);
         // Control ID 2 is looked up in the parent of the text view window, and its screen
         // rectangle is mapped into the parent's coordinates.
         void* hScrollbar = User32Dll.GetDlgItem(hWnd, 2);
