@@ -42,8 +42,8 @@ namespace JetBrains.VsIntegration.DevTen.TextControl
       // Once the Visual Studio view is dead its selection can't be read, so the last known ranges
       // stay as they are.
       if (myVsTextControl.IsVsDead) return;
-      var anch1 = myVsTextControl.VsTextView.Selection.AnchorPoint.AssertValid();
-      var curr1 = myVsTextControl.VsTextView.Selection.ActivePoint.AssertValid();
+      var anchorPoint = myVsTextControl.VsTextView.Selection.AnchorPoint.AssertValid();
+      var activePoint = myVsTextControl.VsTextView.Selection.ActivePoint.AssertValid();
       ICollection<VirtualSnapshotSpan> spans = myVsTextControl.VsTextView.Selection.VirtualSelectedSpans;
 
       // An empty span list would make First() and Last() throw below, so a single anchor-to-active
@@ -60,36 +60,36 @@ namespace JetBrains.VsIntegration.DevTen.TextControl
       // Each vector encodes which end of the first or last span holds the point: X is +1 when the
       // point is a start for the anchor, Y is -1 when it sits in the last span rather than the
       // first. Anchor and active must give the same vector for a direction to be known.
-      if (anch1 == spans.First().Start)
+      if (anchorPoint == spans.First().Start)
         anchDir = new Vector(1, 1);
-      else if (anch1 == spans.First().End)
+      else if (anchorPoint == spans.First().End)
         anchDir = new Vector(-1, 1);
-      else if (anch1 == spans.Last().Start)
+      else if (anchorPoint == spans.Last().Start)
         anchDir = new Vector(1, -1);
-      else if (anch1 == spans.Last().End)
+      else if (anchorPoint == spans.Last().End)
         anchDir = new Vector(-1, -1);
 
       // Non-zero vector if current is in start or end position.
-      if (curr1 == spans.Last().End)
+      if (activePoint == spans.Last().End)
         currDir = new Vector(1, 1);
-      else if (curr1 == spans.Last().Start)
+      else if (activePoint == spans.Last().Start)
         currDir = new Vector(-1, 1);
-      else if (curr1 == spans.First().End)
+      else if (activePoint == spans.First().End)
         currDir = new Vector(1, -1);
-      else if (curr1 == spans.First().Start)
+      else if (activePoint == spans.First().Start)
         currDir = new Vector(-1, -1);
 
       // Visual Studio bug: If the tripple-click was done with VirtualSpace=false,
       // Visual Studio may report a single selection span that doesn't contain the caret point.
       if ((currDir == new Vector(0, 0)) &&
-          (curr1 == anch1) &&
+          (activePoint == anchorPoint) &&
           (spans.IsSingle()) &&
-          (!spans.Single().Contains(curr1)))
+          (!spans.Single().Contains(activePoint)))
       {
         // Treat the degenerate case as a forward selection from anchor to caret, replacing the
         // span that doesn't contain it.
         anchDir = currDir = new Vector(1, 1);
-        spans = new[] { new VirtualSnapshotSpan(anch1, curr1) };
+        spans = new[] { new VirtualSnapshotSpan(anchorPoint, activePoint) };
       }
 
       // A zero vector means the caret sits at no span end, and a mismatch means anchor and caret
