@@ -43,27 +43,27 @@ namespace JetBrains.VsIntegration.DevTen.TextControl
     {
             // Both values are written with the readonly cookie. Only the text view drives them,
             // and nothing may write them from outside.
-            this.ViewportRect.SetValue(VsTextControlCoordinateConversionDevTen.GetViewportRectFromTextView(this.VsTextControl.VsTextView), (object)myReadonly);
+            this.ViewportRect.SetValue(VsTextControlCoordinateConversionDevTen.GetViewportRectFromTextView(this.VsTextControl.VsTextView), myReadonly);
             ITextViewLineCollection textViewLines = this.VsTextControl.VsTextView.TextViewLines;
             // TextViewLines can be null before the first layout. In that case the visible range
             // keeps its previous value.
             if (textViewLines != null)
-                this.ViewportRange.SetValue(TextControlPosRange.FromDocRange((ITextControl)this.VsTextControl, new TextRange(textViewLines.FirstVisibleLine.Start.Position, textViewLines.LastVisibleLine.End.Position)), (object)myReadonly);
+                this.ViewportRange.SetValue(TextControlPosRange.FromDocRange(this.VsTextControl, new TextRange(textViewLines.FirstVisibleLine.Start.Position, textViewLines.LastVisibleLine.End.Position)), myReadonly);
     }
 
     private void InitChangeManager()
     {
             // Every viewport rectangle change is reported as a visible-area change on the owning
             // text control.
-            this.ViewportRect.Change.Advise((Action)(() => this.VsTextControl.FireTextControlChange.Fire(new TextControlChange((ITextControl)this.VsTextControl)
+            this.ViewportRect.Change.Advise((Action)(() => this.VsTextControl.FireTextControlChange.Fire(new TextControlChange(this.VsTextControl)
             {
-                VisibleAreaChange = (IVisibleAreaChange)this
+                VisibleAreaChange = this
             })));
     }
 
     private void InitEvents()
     {
-            EventHandler FOnViewportChanged = (EventHandler)((sender, args) => this.VsTextControl.SyncToVsUnguarded());
+            EventHandler FOnViewportChanged = (sender, args) => this.VsTextControl.SyncToVsUnguarded();
             // Event handlers are bracketed on the control's disposables, so they are detached when
             // the control is disposed. Left, width and height changes all trigger the same resync.
             this.VsTextControl.DisposablesUnguarded.AddBracket((Action)(() => this.VsTextControl.VsTextView.ViewportLeftChanged += FOnViewportChanged), (Action)(() => this.VsTextControl.VsTextView.ViewportLeftChanged -= FOnViewportChanged));
@@ -100,13 +100,13 @@ namespace JetBrains.VsIntegration.DevTen.TextControl
                 if (virtualSnapshotPoint.Position.Position < 0)
                 {
                     ArgumentOutOfRangeException outOfRangeException = new ArgumentOutOfRangeException("position", "Document position offset must be nonnegative.");
-                    Logger.LogException((Exception)outOfRangeException);
+                    Logger.LogException(outOfRangeException);
                     virtualSnapshotPoint = new VirtualSnapshotPoint(virtualSnapshotPoint.Position.Snapshot, 0);
                 }
                 if (virtualSnapshotPoint.Position.Position > this.VsTextControl.Document.GetTextLength())
                 {
                     ArgumentOutOfRangeException outOfRangeException = new ArgumentOutOfRangeException("position", "Document position offset cannot go beyond the document end.");
-                    Logger.LogException((Exception)outOfRangeException);
+                    Logger.LogException(outOfRangeException);
                     virtualSnapshotPoint = new VirtualSnapshotPoint(virtualSnapshotPoint.Position.Snapshot, this.VsTextControl.Document.GetTextLength());
                 }
                 // The VS snapshot can be shorter than the document's length. In that case clamp to
@@ -119,7 +119,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl
                 // Collapsed regions are expanded first, because a span hidden inside folded
                 // outlining cannot be scrolled into view.
                 Logger.Catch((Action)(() => this.VsTextControl.VsTextView.EnsureOutliningExpanded(span.SnapshotSpan, this.myOutliningManagerService)));
-        Action<EnsureSpanVisibleOptions> FDoDisplay = (Action<EnsureSpanVisibleOptions>)(opt => Logger.Catch((Action)(() => this.VsTextControl.VsTextView.ViewScroller.EnsureSpanVisible(span, opt))));
+        Action<EnsureSpanVisibleOptions> FDoDisplay = opt => Logger.Catch((Action)(() => this.VsTextControl.VsTextView.ViewScroller.EnsureSpanVisible(span, opt)));
         switch (scrolltype)
         {
           case TextControlScrollType.MakeCaretVisible:
@@ -152,7 +152,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl
             // Unknown scroll types are logged and fall back to a minimal scroll instead of
             // failing.
             InvalidOperationException invalidOperationException = new InvalidOperationException("Unexpected scroll type.");
-            Logger.LogException((Exception) invalidOperationException);
+            Logger.LogException(invalidOperationException);
             FDoDisplay.Invoke(EnsureSpanVisibleOptions.MinimumScroll);
             break;
         }
