@@ -364,9 +364,9 @@ namespace JetBrains.DataFlow
       var propTarget = new Property<TTarget>(string.Format("{0}.OfType({1})", propSource.Id.Id, typeof(TTarget).Name));
       propSource.Change.Advise(delegate(object args)
       {
-        var obj = propSource.GetValue();
+        var value = propSource.GetValue();
         // A value of the wrong type is turned into default(TTarget) with no logging, unlike Cast.
-        var valueNew = obj is TTarget ? (TTarget) obj : default(TTarget);
+        var valueNew = value is TTarget ? (TTarget) value : default(TTarget);
         propTarget.SetValue(valueNew);
       }, lifetime);
 

@@ -48,31 +48,31 @@ namespace JetBrains.Util
 		/// </summary>
 		public static void StartTimer(object key)
     {
-      object obj;
-      obj = ourWorkingTimers[key];
-      if (obj != null)
-        ourWorkingTimers[key] = ((int)obj)+1;
+      object entry;
+      entry = ourWorkingTimers[key];
+      if (entry != null)
+        ourWorkingTimers[key] = ((int)entry)+1;
       else
       {
         ourWorkingTimers[key] = 1;
         ourStartTimes[key] = DateTime.Now;
       }
 
-      obj = ourCallCounter[key];
-      if (obj != null)
-        ourCallCounter[key] = ((int) obj) + 1;
+      entry = ourCallCounter[key];
+      if (entry != null)
+        ourCallCounter[key] = ((int) entry) + 1;
       else
         ourCallCounter[key] = 1;
     }
 
     public static void StopTimer(object key)
     {
-      object obj = ourWorkingTimers[key];
+      object entry = ourWorkingTimers[key];
       // A StopTimer with no matching StartTimer is ignored.
-      if (obj == null)
+      if (entry == null)
         return;
 
-      int raised = (int)obj;
+      int raised = (int)entry;
       // Only the stop that closes the outermost start adds time. Start, Start, Stop, Stop adds one
       // interval, from the first Start to the last Stop.
       if (raised > 1)
@@ -84,10 +84,10 @@ namespace JetBrains.Util
       // A null entry makes TimerWorks report false and lets the next StartTimer record a new start
       // time.
       ourWorkingTimers[key] = null;      
-      obj = ourStartTimes[key];
-      if (obj is DateTime)
+      entry = ourStartTimes[key];
+      if (entry is DateTime)
       {
-        TimeSpan delta = DateTime.Now - (DateTime)obj;
+        TimeSpan delta = DateTime.Now - (DateTime)entry;
         ourStartTimes[key] = null;
         if (!ourClock.ContainsKey(key))
           ourClock[key] = delta.TotalMilliseconds;

@@ -292,55 +292,55 @@ namespace JetBrains.Util.StackTraceParser
       }
       if (myLexer.TokenType == StackTokenTypes.LANGLE)
       {
-        var str = new System.Text.StringBuilder();
-        str.Append(myLexer.TokenText);
+        var name = new System.Text.StringBuilder();
+        name.Append(myLexer.TokenText);
 
         myLexer.Advance();
         
         // ".ctor"
         if (myLexer.TokenType == StackTokenTypes.DOT)
         {
-          str.Append(myLexer.TokenText);
+          name.Append(myLexer.TokenText);
           myLexer.Advance();
         }
 
         if (myLexer.TokenType == StackTokenTypes.IDENTIFIER)
         {
-          str.Append(myLexer.TokenText);
+          name.Append(myLexer.TokenText);
           myLexer.Advance();
 
           if (myLexer.TokenType == StackTokenTypes.RANGLE)
           {
-            str.Append(myLexer.TokenText);
+            name.Append(myLexer.TokenText);
 
             myLexer.Advance();
             if (myLexer.TokenType == StackTokenTypes.IDENTIFIER)
             {
-              str.Append(myLexer.TokenText);
+              name.Append(myLexer.TokenText);
               myLexer.Advance();
             }
           }
           else
-            str = null;
+            name = null;
         }
         else if (myLexer.TokenType == StackTokenTypes.RANGLE)
         {
-          str.Append(myLexer.TokenText);
+          name.Append(myLexer.TokenText);
           myLexer.Advance();
           if (myLexer.TokenType == StackTokenTypes.IDENTIFIER)
           {
-            str.Append(myLexer.TokenText);
+            name.Append(myLexer.TokenText);
             myLexer.Advance();
           }
           else
-            str = null;
+            name = null;
         }
         else
-          str = null;
+          name = null;
 
-        if (str != null)
+        if (name != null)
         {
-          var identifier = new IdentifierNode(str.ToString(), new TextRange(state.BufferStart, myLexer.TokenStart));
+          var identifier = new IdentifierNode(name.ToString(), new TextRange(state.BufferStart, myLexer.TokenStart));
           if (myLexer.TokenType == StackTokenTypes.DOT)
           {
             myLexer.Advance();

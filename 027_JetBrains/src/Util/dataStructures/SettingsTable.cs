@@ -26,8 +26,8 @@ namespace JetBrains.Util.DataStructures
     public bool GetBoolean(string settingName, bool defaultVal)
     {
       bool val;
-      string str;
-      return myValues.TryGetValue(settingName, out str) && bool.TryParse(str, out val) ? val : defaultVal;
+      string text;
+      return myValues.TryGetValue(settingName, out text) && bool.TryParse(text, out val) ? val : defaultVal;
     }
 
     public int GetInteger(string settingName)
@@ -38,8 +38,8 @@ namespace JetBrains.Util.DataStructures
     public int GetInteger(string settingName, int defaultVal)
     {
       int val;
-      string str;
-      return myValues.TryGetValue(settingName, out str) && int.TryParse(str, NumberStyles.Integer, CultureInfo.InvariantCulture, out val) ? val : defaultVal;
+      string text;
+      return myValues.TryGetValue(settingName, out text) && int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out val) ? val : defaultVal;
     }
 
     public string GetString(string settingName)
@@ -49,8 +49,8 @@ namespace JetBrains.Util.DataStructures
 
     public string GetString(string settingName, string defaultVal)
     {
-      string str;
-      return myValues.TryGetValue(settingName, out str) ? str : defaultVal;
+      string text;
+      return myValues.TryGetValue(settingName, out text) ? text : defaultVal;
     }
 
     public void SetBoolean(string settingName, bool val)
