@@ -17,7 +17,7 @@ namespace JetBrains.SyneLio.MSTestSupport
     /// </summary>
     public IPluginArgument Save(MSTestRunParameters args)
     {
-      PluginArgument argument = (PluginArgument) base.Save(args);
+      PluginArgument argument = base.Save(args);
       argument.AllreadyLoaded = true;
       return argument;
     }

@@ -15,7 +15,7 @@ namespace JetBrains.SyneLio.MSTestSupport.Executable
     /// </summary>
     public IPluginArgument Save(MSTestExeArguments args)
     {
-      PluginArgument argument = (PluginArgument) base.Save(args);
+      PluginArgument argument = base.Save(args);
       argument.AllreadyLoaded = true;
       return argument;
     }

@@ -119,7 +119,7 @@ namespace JetBrains.SyneLio.MSTestSupport.Executable
 		/// Splits on both CR and LF so Windows and Unix line endings both work; blank and
 		/// whitespace-only lines are dropped.
 		/// </summary>
-		private void ForEachNewLine(ArrayList argz, string items, string KEY, bool fullPath)
+		private void ForEachNewLine(ArrayList argz, string items, string prefix, bool fullPath)
 		{
 			if (items == null) return;
 
@@ -128,7 +128,7 @@ namespace JetBrains.SyneLio.MSTestSupport.Executable
 			{
 				string name = s.Trim();
 				if (name.Length == 0) continue;
-				argz.Add(KEY + (fullPath ? FullPath(name) : name));
+				argz.Add(prefix + (fullPath ? FullPath(name) : name));
 			}
 		}
 
