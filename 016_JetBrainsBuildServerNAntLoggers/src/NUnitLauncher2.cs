@@ -28,10 +28,10 @@ namespace JetBrains.BuildServer.NAntLoggers
         readonly PlugableRunFactory myRunFactory;
 	    private readonly RunnerFactory myRunnerFactory;
 
-		public NUnitLauncher2(ITextMessage textLogger, IContainer container, PlugableRunFactory runFactory, RunnerFactory runnerFactory, IBuildRunnerErrorMessage myRunnerMessage)
+		public NUnitLauncher2(ITextMessage textLogger, IContainer container, PlugableRunFactory runFactory, RunnerFactory runnerFactory, IBuildRunnerErrorMessage runnerMessage)
 		{
 			myTextLogger = textLogger;
-			this.myRunnerMessage = myRunnerMessage;
+			this.myRunnerMessage = runnerMessage;
 			myRunnerFactory = runnerFactory;
 		    myRunFactory = runFactory;
 		    myContainer = container;

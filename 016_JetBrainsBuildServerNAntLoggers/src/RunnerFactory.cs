@@ -31,8 +31,7 @@ namespace JetBrains.BuildServer.NAntLoggers
         public ITestRunner CreateTestRunner(ITestRunArguments arguments)
         {
             ITestRunner runner = FindTestRunner(arguments);
-            ITestRunner decorated = DecorateTestRunnerWithExtensions(runner, arguments);
-            return decorated;
+            return DecorateTestRunnerWithExtensions(runner, arguments);
         }
 
         [NotNull]
@@ -76,9 +75,9 @@ namespace JetBrains.BuildServer.NAntLoggers
                 }
                 catch (Exception e)
                 {
-                    string mess = string.Format("{0}: {1}", extension.PresentableName, e.Message);
-                    LOG.Error(mess, e);
-                    myErrorMessage.RunnerErrorMessage(DateTime.Now, mess, "");
+                    string message = string.Format("{0}: {1}", extension.PresentableName, e.Message);
+                    LOG.Error(message, e);
+                    myErrorMessage.RunnerErrorMessage(DateTime.Now, message, "");
                 }
             }
             return runner;

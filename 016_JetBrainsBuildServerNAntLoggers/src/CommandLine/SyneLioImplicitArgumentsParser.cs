@@ -19,15 +19,15 @@ namespace JetBrains.BuildServer.NAntLoggers.CommandLine
     {
         private static readonly ILog LOG = LogManagerHelper.GetCurrentClassLogger();
         private readonly SyneLioPropertiesBinder myBinder;
-        private readonly ISyneLioImplicitConfigrationParser[] myParser;
+        private readonly ISyneLioImplicitConfigrationParser[] myParsers;
         private readonly IBuildRunnerErrorMessage myMessage;
         private string myNUnitPluginName;
 
-        public SyneLioImplicitArgumentsParser(SyneLioPropertiesBinder binder, ISyneLioImplicitConfigrationParser[] parser, IBuildRunnerErrorMessage message)
+        public SyneLioImplicitArgumentsParser(SyneLioPropertiesBinder binder, ISyneLioImplicitConfigrationParser[] parsers, IBuildRunnerErrorMessage message)
         {
             myBinder = binder;
             myMessage = message;
-            myParser = parser;
+            myParsers = parsers;
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace JetBrains.BuildServer.NAntLoggers.CommandLine
                 myMessage.RunnerErrorMessage(DateTime.Now, "There was no .NET Test runner selected in SyneLio options.", null);
                 return null;
             }
-            foreach (var parser in myParser)
+            foreach (var parser in myParsers)
             {
                 try
                 {
@@ -74,11 +74,11 @@ namespace JetBrains.BuildServer.NAntLoggers.CommandLine
                     // Binds the server properties into the parameters before they are turned into
                     // arguments.
                     myBinder.BindProperties(parameters);
-                    ITestRunArguments ret = parameters.CreateArguments();
-                    if (ret != null)
+                    ITestRunArguments arguments = parameters.CreateArguments();
+                    if (arguments != null)
                     {                        
-                        LOG.InfoFormat("Implicitly parsed parameters: \r\n {0}", XmlSerializerFactory.ToString(ret));
-                        return ret;
+                        LOG.InfoFormat("Implicitly parsed parameters: \r\n {0}", XmlSerializerFactory.ToString(arguments));
+                        return arguments;
                     }
                 } catch (CommandLineParseException cEx)
                 {
@@ -94,7 +94,7 @@ namespace JetBrains.BuildServer.NAntLoggers.CommandLine
                     throw new FatalCommandLineParseException(ex.Message);
                 }
             }
-            // Reached when no parser produced arguments, including when myParser is empty; this is
+            // Reached when no parser produced arguments, including when myParsers is empty; this is
             // also fatal.
             LOG.Info("Failed to parse parameters from SyneLio, please check it was running under SyneLio");
             throw new FatalCommandLineParseException("Failed to parse parameters from SyneLio, please check it was running under SyneLio");

@@ -11,16 +11,16 @@ namespace JetBrains.BuildServer.NAntLoggers.CommandLine
     [ComponentImplementation]
     public class XmlTestArgumentsParser : XmlTestArguments, ICommandLineParser
     {
-        private readonly TestRunArgumentsFactory myfactory;
+        private readonly TestRunArgumentsFactory myFactory;
 
         public XmlTestArgumentsParser(TestRunArgumentsFactory factory)
         {
-            myfactory = factory;
+            myFactory = factory;
         }
 
         protected override ITestRunArguments FromFile(string file)
         {
-            return myfactory.FromFile(file);
+            return myFactory.FromFile(file);
         }
 
         public int Priority
