@@ -182,8 +182,8 @@ namespace JetBrains.Application.Extensibility
         var sorted = unsorted.AsList();
         sorted.Sort((x, y) =>
         {
-          var x_attr = ((object) x).GetType().GetCustomAttributeNoInherit<TAttribute>();
-          var y_attr = ((object) y).GetType().GetCustomAttributeNoInherit<TAttribute>();
+          var x_attr = x.GetType().GetCustomAttributeNoInherit<TAttribute>();
+          var y_attr = y.GetType().GetCustomAttributeNoInherit<TAttribute>();
           return myComparison(Pair.Of(x_attr, x), Pair.Of(y_attr, y));
         });
 

@@ -298,7 +298,7 @@ namespace JetBrains.Application.Parts
 
     #endregion
 
-    public void AddExceptionData(Exception obj)
+    public void AddExceptionData(Exception ex)
     {
     }
 
