@@ -41,7 +41,7 @@ namespace JetBrains.Application.PluginSupport
       {
         // Each record is added inside Logger.Catch, so a failure while adding a record is not
         // meant to abort discovery. The same applies to every Record call below.
-        Logger.Catch(() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Error, InfoRecordSenderId, (RichText)string.Format("Could not discover plugins in the {0} folder because it did not exist.", (object)FileSystemPathEx.QuoteIfNeeded(pathDirectory)), null)));
+        Logger.Catch(() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Error, InfoRecordSenderId, (RichText)string.Format("Could not discover plugins in the {0} folder because it did not exist.", FileSystemPathEx.QuoteIfNeeded(pathDirectory)), null)));
         return EmptyList<Plugin>.InstanceList;
       }
       List<FileSystemPath> pluginfiles =
@@ -49,10 +49,10 @@ namespace JetBrains.Application.PluginSupport
       // An existing but empty folder is only a Warning, whereas a missing folder is an Error.
       if (pluginfiles.IsEmpty<FileSystemPath>())
       {
-        Logger.Catch(() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Warning, InfoRecordSenderId, (RichText)string.Format("Could not discover plugins in the {0} folder because there are no files in it.", (object)FileSystemPathEx.QuoteIfNeeded(pathDirectory)), null)));
+        Logger.Catch(() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Warning, InfoRecordSenderId, (RichText)string.Format("Could not discover plugins in the {0} folder because there are no files in it.", FileSystemPathEx.QuoteIfNeeded(pathDirectory)), null)));
         return EmptyList<Plugin>.InstanceList;
       }
-      Logger.Catch(() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Info, InfoRecordSenderId, (RichText)string.Format("Looking for plugins among {0:N0} files in the {1} folder and its subfolders.", (object)pluginfiles.Count, (object)FileSystemPathEx.QuoteIfNeeded(pathDirectory)), null)));
+      Logger.Catch(() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Info, InfoRecordSenderId, (RichText)string.Format("Looking for plugins among {0:N0} files in the {1} folder and its subfolders.", pluginfiles.Count, FileSystemPathEx.QuoteIfNeeded(pathDirectory)), null)));
       // Every file gets the folder's name as its origin. The origin is only used to word the error
       // records.
       return CreatePluginsFromFileSet(lifetime, pluginfiles.Select<FileSystemPath, JetTuple<string, FileSystemPath>>((Func<FileSystemPath, JetTuple<string, FileSystemPath>>) (path => JetTuple.Of<string, FileSystemPath>(pathDirectory.Name, path))), product, infoRecords, loader);
@@ -97,7 +97,7 @@ namespace JetBrains.Application.PluginSupport
       // All files in a group go into a single Plugin. The presentation is left null.
       Func<IEnumerable<JetTuple<string, FileSystemPath, string>>, Plugin> FCreatePlugin =
         (Func<IEnumerable<JetTuple<string, FileSystemPath, string>>, Plugin>) (assemblies =>
-          new Plugin(lifetime, (IEnumerable<FileSystemPath>) assemblies.Select<JetTuple<string, FileSystemPath, string>, FileSystemPath>((Func<JetTuple<string, FileSystemPath, string>, FileSystemPath>)(tuple => tuple.B)), product, (PluginPresentation) null, loader));
+          new Plugin(lifetime, assemblies.Select<JetTuple<string, FileSystemPath, string>, FileSystemPath>((Func<JetTuple<string, FileSystemPath, string>, FileSystemPath>)(tuple => tuple.B)), product, null, loader));
       // GroupBy is lazy, but it runs over the materialized titled list. Re-counting the groups
       // therefore never reloads any files.
       IEnumerable<IGrouping<string, JetTuple<string, FileSystemPath, string>>> groupedByTitle =
@@ -105,10 +105,10 @@ namespace JetBrains.Application.PluginSupport
           (Func<JetTuple<string, FileSystemPath, string>, string>)(tuple => tuple.C));
       if (groupedByTitle.CountIs<IGrouping<string, JetTuple<string, FileSystemPath, string>>>(1))
       {
-        Logger.Catch(() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Info, InfoRecordSenderId, (RichText) string.Format("Creating one plugin out of {0:N0} plugin assemblies that have the same plugin title {1}.", (object) groupedByTitle.Single<IGrouping<string, JetTuple<string, FileSystemPath, string>>>().Count<JetTuple<string, FileSystemPath, string>>(), (object) groupedByTitle.Single<IGrouping<string, JetTuple<string, FileSystemPath, string>>>().Key.QuoteIfNeeded()), (Exception) null)));
-        return (IEnumerable<Plugin>) new Plugin[1]
+        Logger.Catch(() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Info, InfoRecordSenderId, (RichText) string.Format("Creating one plugin out of {0:N0} plugin assemblies that have the same plugin title {1}.", groupedByTitle.Single<IGrouping<string, JetTuple<string, FileSystemPath, string>>>().Count<JetTuple<string, FileSystemPath, string>>(), groupedByTitle.Single<IGrouping<string, JetTuple<string, FileSystemPath, string>>>().Key.QuoteIfNeeded()), null)));
+        return new Plugin[1]
         {
-          FCreatePlugin((IEnumerable<JetTuple<string, FileSystemPath, string>>) groupedByTitle.Single<IGrouping<string, JetTuple<string, FileSystemPath, string>>>())
+          FCreatePlugin(groupedByTitle.Single<IGrouping<string, JetTuple<string, FileSystemPath, string>>>())
         };
       }
       // With exactly one titled group plus the untitled group, the untitled files are merged into
@@ -118,18 +118,18 @@ namespace JetBrains.Application.PluginSupport
       if (groupedByTitle.CountIs<IGrouping<string, JetTuple<string, FileSystemPath, string>>>(2) && groupedByTitle.Any<IGrouping<string, JetTuple<string, FileSystemPath, string>>>((Func<IGrouping<string, JetTuple<string, FileSystemPath, string>>, bool>) (group => group.Key == "")))
       {
         // Exactly one non-empty key exists here, so First always finds it.
-        Logger.Catch(() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Info, InfoRecordSenderId, (RichText) string.Format("Creating one plugin out of {0:N0} plugin assemblies that have the same plugin title {1} and {2:N0} anonymous plugin assemblies that go alongside them.", (object) groupedByTitle.First(group => !group.Key.IsEmpty()).Count<JetTuple<string, FileSystemPath, string>>(), (object) groupedByTitle.First(group => !group.Key.IsEmpty()).Key.QuoteIfNeeded(), (object) groupedByTitle.Where(group => group.Key.IsEmpty()).SelectMany(x => (IEnumerable<JetTuple<string, FileSystemPath, string>>) x).Count<JetTuple<string, FileSystemPath, string>>()), (Exception) null)));
-        return (IEnumerable<Plugin>) new Plugin[1]
+        Logger.Catch(() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Info, InfoRecordSenderId, (RichText) string.Format("Creating one plugin out of {0:N0} plugin assemblies that have the same plugin title {1} and {2:N0} anonymous plugin assemblies that go alongside them.", groupedByTitle.First(group => !group.Key.IsEmpty()).Count<JetTuple<string, FileSystemPath, string>>(), groupedByTitle.First(group => !group.Key.IsEmpty()).Key.QuoteIfNeeded(), groupedByTitle.Where(group => group.Key.IsEmpty()).SelectMany(x => x).Count<JetTuple<string, FileSystemPath, string>>()), null)));
+        return new Plugin[1]
         {
-          FCreatePlugin(groupedByTitle.SelectMany(group => (IEnumerable<JetTuple<string, FileSystemPath, string>>) group))
+          FCreatePlugin(groupedByTitle.SelectMany(group => group))
         };
       }
       // This result is lazy. The Info records are added, and new Plugin objects are built, each
       // time a caller enumerates it, not when this method returns.
       return groupedByTitle.Select<IGrouping<string, JetTuple<string, FileSystemPath, string>>, Plugin>((Func<IGrouping<string, JetTuple<string, FileSystemPath, string>>, Plugin>) (tuple =>
       {
-        Logger.Catch((Action) (() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Info, InfoRecordSenderId, (RichText) string.Format("Creating one plugin out of {0:N0} plugin assemblies grouped by the same plugin title {1} (in total, there're {2:N0} plugin files in {3:N0} groups).", (object) tuple.Count<JetTuple<string, FileSystemPath, string>>(), (object) tuple.Key.QuoteIfNeeded(), (object) titled.Count, (object) groupedByTitle.Count<IGrouping<string, JetTuple<string, FileSystemPath, string>>>()), (Exception) null))));
-        return FCreatePlugin((IEnumerable<JetTuple<string, FileSystemPath, string>>) tuple);
+        Logger.Catch(() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Info, InfoRecordSenderId, (RichText) string.Format("Creating one plugin out of {0:N0} plugin assemblies grouped by the same plugin title {1} (in total, there're {2:N0} plugin files in {3:N0} groups).", tuple.Count<JetTuple<string, FileSystemPath, string>>(), tuple.Key.QuoteIfNeeded(), titled.Count, groupedByTitle.Count<IGrouping<string, JetTuple<string, FileSystemPath, string>>>()), null)));
+        return FCreatePlugin(tuple);
       }));
     }
 
@@ -149,22 +149,22 @@ namespace JetBrains.Application.PluginSupport
         IMetadataAssembly assembly = loader.TryLoadFrom(path, JetFunc<AssemblyNameInfo>.True);
         if (assembly == null)
         {
-          Logger.Catch((Action)(() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Error, InfoRecordSenderId, (RichText) string.Format("The plugin {0}file {1} could not be loaded as valid a .NET assembly.", (!StringUtil.IsEmpty(sPluginOrigin) ? (object) ("“" + sPluginOrigin + "” ") : (object) ""), (object) path), (Exception) null))));
-          return (string) null;
+          Logger.Catch(() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Error, InfoRecordSenderId, (RichText) string.Format("The plugin {0}file {1} could not be loaded as valid a .NET assembly.", (!StringUtil.IsEmpty(sPluginOrigin) ? ("“" + sPluginOrigin + "” ") : ""), path), null)));
+          return null;
         }
         // A missing title becomes "" rather than null, so the untitled file survives the null
         // filter in CreatePluginsFromFileSet.
         string title = PluginPresentation.TryReadTitle(assembly, infoRecords) ?? "";
-        Logger.Catch((Action) (() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Info, InfoRecordSenderId, (RichText) string.Format("The plugin file {0} with plugin title {1} is eligible for loading as a plugin assembly.", (object) path.QuoteIfNeeded(), (object) title.QuoteIfNeeded()), (Exception) null))));
+        Logger.Catch(() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Info, InfoRecordSenderId, (RichText) string.Format("The plugin file {0} with plugin title {1} is eligible for loading as a plugin assembly.", path.QuoteIfNeeded(), title.QuoteIfNeeded()), null)));
         return title;
       }
       catch (Exception ex)
       {
         // Any exception while loading or reading the title is turned into an Error record and a
         // null result. One bad file therefore does not stop the other files from being discovered.
-        Logger.Catch((Action) (() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Error, InfoRecordSenderId, (RichText) string.Format("The plugin {0}file {1} could not be loaded as valid a .NET assembly and checked for the plugin title. {2}", (!StringUtil.IsEmpty(sPluginOrigin) ? (object) ("“" + sPluginOrigin + "” ") : (object) ""), (object) path, (object) ExceptionRenderer.RenderException(ex).Message), ex))));
+        Logger.Catch(() => infoRecords.Add(new PluginsDirectory.Record(PluginsDirectory.RecordKind.Error, InfoRecordSenderId, (RichText) string.Format("The plugin {0}file {1} could not be loaded as valid a .NET assembly and checked for the plugin title. {2}", (!StringUtil.IsEmpty(sPluginOrigin) ? ("“" + sPluginOrigin + "” ") : ""), path, ExceptionRenderer.RenderException(ex).Message), ex)));
         Logger.LogExceptionSilently(ex);
-        return (string) null;
+        return null;
       }
     }
   }

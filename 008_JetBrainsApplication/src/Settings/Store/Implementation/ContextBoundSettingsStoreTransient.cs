@@ -819,7 +819,7 @@ namespace JetBrains.Application.Settings.Store.Implementation
 
         // The removed-mark component is written alongside the value: TRUE when removing, FALSE
         // when setting, so a set also clears an earlier removal.
-        var valueWhenPresent = (isRemovingIndexedValue) ? (object) BooleanBoxes.True : (object) BooleanBoxes.False;
+        var valueWhenPresent = (isRemovingIndexedValue) ? BooleanBoxes.True : BooleanBoxes.False;
 
         var doSF_Soft = myIsIgnoringReadonlyFlag
           | (isRemovingIndexedValue ? SettingsStorageOnMountPoints.SetFlags.Soft : 0)
