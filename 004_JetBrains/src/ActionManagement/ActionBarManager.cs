@@ -237,7 +237,7 @@ namespace JetBrains.ActionManagement
           {
             hideList.Add(tsItem);
             if (isAny)
-              separatorToHide = (ToolStripSeparator)(object)tsItem;
+              separatorToHide = (ToolStripSeparator)tsItem;
           }
           else if (separatorToHide != null)
             hideList.Remove(separatorToHide);

@@ -152,7 +152,7 @@ namespace JetBrains.ActionManagement
       if (item == null)
         return;
       myItems.Add(item);
-      ToolStripItem tsItem = (ToolStripItem)(object)item;
+      ToolStripItem tsItem = (ToolStripItem)item;
       tsItem.Overflow = ToolStripItemOverflow.Never;
       // Inserted at the end of the main section, before any overflow items, so the index mapping
       // above holds.
@@ -164,7 +164,7 @@ namespace JetBrains.ActionManagement
       if (item == null)
         return;
       myOverflowItems.Add(item);
-      ToolStripItem tsItem = (ToolStripItem)(object)item;
+      ToolStripItem tsItem = (ToolStripItem)item;
       tsItem.Overflow = ToolStripItemOverflow.Always;
       Items.Add(tsItem);
     }
@@ -174,7 +174,7 @@ namespace JetBrains.ActionManagement
       if (item == null)
         return;
       myItems.Remove(item);
-      ToolStripItem tsItem = (ToolStripItem)(object)item;
+      ToolStripItem tsItem = (ToolStripItem)item;
       Items.Remove(tsItem);
     }
 
@@ -183,7 +183,7 @@ namespace JetBrains.ActionManagement
       if (item == null)
         return;
       myOverflowItems.Remove(item);
-      ToolStripItem tsItem = (ToolStripItem)(object)item;
+      ToolStripItem tsItem = (ToolStripItem)item;
       Items.Remove(tsItem);
     }
 
@@ -192,7 +192,7 @@ namespace JetBrains.ActionManagement
       if (item == null)
         return;
       myItems.Insert(index, item);
-      ToolStripItem tsItem = (ToolStripItem)(object)item;
+      ToolStripItem tsItem = (ToolStripItem)item;
       tsItem.Overflow = ToolStripItemOverflow.Never;
       Items.Insert(index, tsItem);
     }
@@ -202,7 +202,7 @@ namespace JetBrains.ActionManagement
       if (item == null)
         return;
       myOverflowItems.Insert(index, item);
-      ToolStripItem tsItem = (ToolStripItem)(object)item;
+      ToolStripItem tsItem = (ToolStripItem)item;
       tsItem.Overflow = ToolStripItemOverflow.Always;
       // Offset by myItems.Count because overflow items follow all main items; for example, with 5
       // main items, overflow index 2 goes to Items[7].

@@ -1139,24 +1139,16 @@ namespace JetBrains.UI.Options
           {
             return value > 0;
           });
-          Property<int> index = Index;
-          Lifetime lf = lifetime;
-          Property<bool> pIsForwardEnabled = IsForwardEnabled;
-          Func<int, bool> evIsForwardEnabled = delegate(int value)
+          Index.FlowInto(lifetime, IsForwardEnabled, delegate(int value)
           {
             // This reads the list count at the moment Index changes, not when the list changes
             // later.
             return value < myPageHistoryList.Count - 1;
-          };
-          index.FlowInto(lf, pIsForwardEnabled, evIsForwardEnabled);
-          Property<int> index2 = Index;
-          Lifetime lf2 = lifetime;
-          Property<string> currentPageId = CurrentPageId;
-          Func<int, string> evCurrentPage = delegate(int value)
+          });
+          Index.FlowInto(lifetime, CurrentPageId, delegate(int value)
           {
               return value >= 0 && value < myPageHistoryList.Count ? myPageHistoryList[value] : "";
-          };
-          index2.FlowInto(lf2, currentPageId, evCurrentPage);
+          });
         }
 
         public void GoBack()

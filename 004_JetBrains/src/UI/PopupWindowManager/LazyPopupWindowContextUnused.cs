@@ -137,7 +137,7 @@ namespace JetBrains.UI.PopupWindowManager
         return;
       myPopupWindowContext = myFactory ();
       if (myPopupWindowContext == null)
-        throw new InvalidOperationException (string.Format ("Factory was not able to create PopupWindowContext: {0}", (object) myFactory.Method));
+        throw new InvalidOperationException (string.Format ("Factory was not able to create PopupWindowContext: {0}", myFactory.Method));
     }
 
     /// <summary>
