@@ -25,103 +25,103 @@ namespace JetBrains.UI.Avalon.TreeListView.Implementation.VirtualData
         return;
       }
 
-      // index1 is the first range that ends after range starts; index2 is the last range that
-      // starts at or before range ends.
-      int index1 = BinarySearch(range, RelativeToStart);
-      bool found2;
-      int index2 = BinarySearch(range, RelativeToEnd, out found2);
-      if (!found2)
-        --index2;
+      // firstIndex is the first range that ends after range starts; lastIndex is the last range
+      // that starts at or before range ends.
+      int firstIndex = BinarySearch(range, RelativeToStart);
+      bool lastFound;
+      int lastIndex = BinarySearch(range, RelativeToEnd, out lastFound);
+      if (!lastFound)
+        --lastIndex;
 
-      // Limits index2 to the last stored range, so the range that ends the overlap can be read.
-      index2 = Math.Min(index2, myRanges.Count - 1);
+      // Limits lastIndex to the last stored range, so the range that ends the overlap can be read.
+      lastIndex = Math.Min(lastIndex, myRanges.Count - 1);
 
       TextRange mergedRList = range;
 
-      bool state1;
-      if (index1 < myRanges.Count)
+      bool firstOverlaps;
+      if (firstIndex < myRanges.Count)
       {
-        TextRange rangeList = myRanges[index1];
-        state1 = rangeList.Intersects(range);
+        TextRange rangeList = myRanges[firstIndex];
+        firstOverlaps = rangeList.Intersects(range);
       }
       else
-        state1 = false;
+        firstOverlaps = false;
 
-      bool state2;
-      if (state1)
-        mergedRList = myRanges[index1].Join(range);
+      bool lastOverlaps;
+      if (firstOverlaps)
+        mergedRList = myRanges[firstIndex].Join(range);
 
-      if (index2 > index1)
+      if (lastIndex > firstIndex)
       {
-        TextRange oldRange = myRanges[index2];
-        state2 = oldRange.Intersects(mergedRList);
+        TextRange oldRange = myRanges[lastIndex];
+        lastOverlaps = oldRange.Intersects(mergedRList);
       }
       else
-        state2 = false;
+        lastOverlaps = false;
 
-      if (state2)
-        mergedRList = myRanges[index2].Join(mergedRList);
+      if (lastOverlaps)
+        mergedRList = myRanges[lastIndex].Join(mergedRList);
 
-      // All ranges from index1 to index2 are swallowed by the merge and replaced by a single
-      // range.
-      if (state1 || state2)
-        myRanges.RemoveRange(index1, index2 + 1 - index1);
+      // All ranges from firstIndex to lastIndex are swallowed by the merge and replaced by a
+      // single range.
+      if (firstOverlaps || lastOverlaps)
+        myRanges.RemoveRange(firstIndex, lastIndex + 1 - firstIndex);
 
-      myRanges.Insert(index1, mergedRList);
+      myRanges.Insert(firstIndex, mergedRList);
     }
 
     public void SetOff(TextRange range)
     {
-      int index1 = BinarySearch(range, RelativeToStart);
-      int index2 = BinarySearch(range, RelativeToEnd);
+      int firstIndex = BinarySearch(range, RelativeToStart);
+      int lastIndex = BinarySearch(range, RelativeToEnd);
 
       // Every stored range ends at or before the start of the removed range, so nothing overlaps
       // it.
-      if (index1 == myRanges.Count)
+      if (firstIndex == myRanges.Count)
         return;
 
       // Every stored range starts at or after the end of the removed range.
-      if (index2 == 0)
+      if (lastIndex == 0)
         return;
 
       List<TextRange> result = new List<TextRange>();
 
-      bool state1;
+      bool firstOverlaps;
       {
-        var first = myRanges[index1];
-        state1 = first.StrictIntersects(range);
-        if (state1)
-          Split(myRanges[index1], range, result);
+        var first = myRanges[firstIndex];
+        firstOverlaps = first.StrictIntersects(range);
+        if (firstOverlaps)
+          Split(myRanges[firstIndex], range, result);
       }
 
-      index2 = Math.Min(index2 - 1, myRanges.Count - 1);
+      lastIndex = Math.Min(lastIndex - 1, myRanges.Count - 1);
 
-      bool state2 = index2 > index1 && myRanges[index2].StrictIntersects(range);
-      if (state2)
-        Split(myRanges[index2], range, result);
+      bool lastOverlaps = lastIndex > firstIndex && myRanges[lastIndex].StrictIntersects(range);
+      if (lastOverlaps)
+        Split(myRanges[lastIndex], range, result);
 
-      // If the range at index2 does not overlap, it stays as it is.
-      if (!state2 && index2 > index1)
-        --index2;
+      // If the range at lastIndex does not overlap, it stays as it is.
+      if (!lastOverlaps && lastIndex > firstIndex)
+        --lastIndex;
 
       // If the first range does not overlap, it stays as it is.
-      if (!state1)
-        ++index1;
+      if (!firstOverlaps)
+        ++firstIndex;
 
-      if (index2 < index1)
+      if (lastIndex < firstIndex)
         return;
 
-      myRanges.RemoveRange(index1, index2 + 1 - index1);
+      myRanges.RemoveRange(firstIndex, lastIndex + 1 - firstIndex);
 
       if (result.Count > 0)
-        myRanges.InsertRange(index1, result);
+        myRanges.InsertRange(firstIndex, result);
     }
 
     public void Invert(TextRange range)
     {
       // Toggling goes through the range from left to right; selected parts turn off and unselected
       // gaps turn on.
-      int index1 = BinarySearch(range, RelativeToStart);
+      int firstIndex = BinarySearch(range, RelativeToStart);
 
       if (myRanges.Count == 0)
       {
@@ -129,7 +129,7 @@ namespace JetBrains.UI.Avalon.TreeListView.Implementation.VirtualData
         return;
       }
 
-      int startIndex = index1;
+      int startIndex = firstIndex;
 
       if (startIndex < myRanges.Count)
       {
@@ -209,9 +209,9 @@ namespace JetBrains.UI.Avalon.TreeListView.Implementation.VirtualData
         range = right2.Value;
       }
 
-      // The toggle can leave the range at index1 touching the next one, so the two are joined
-      // here.
-      TryJoinNext(index1);
+      // The toggle can leave the range at firstIndex touching the next one, so the two are
+      // joined here.
+      TryJoinNext(firstIndex);
     }
 
     void TryJoinNext(int startIndex)
@@ -390,14 +390,14 @@ namespace JetBrains.UI.Avalon.TreeListView.Implementation.VirtualData
       // them.
       SetOff(oldRange);
 
-      int index1 = BinarySearch(oldRange, RelativeToStart);
+      int firstIndex = BinarySearch(oldRange, RelativeToStart);
 
-      if (index1 >= myRanges.Count)
+      if (firstIndex >= myRanges.Count)
         return;
 
-      int rangesIndex = index1;
+      int rangesIndex = firstIndex;
 
-      if (myRanges[index1].EndOffset <= oldRange.StartOffset)
+      if (myRanges[firstIndex].EndOffset <= oldRange.StartOffset)
         rangesIndex++;
 
       var lenDiff = oldRange.Length;
@@ -405,7 +405,7 @@ namespace JetBrains.UI.Avalon.TreeListView.Implementation.VirtualData
         myRanges[i] = myRanges[i].Shift(-lenDiff);
 
       // Shifting can make the ranges on both sides of the removed rows touch, so they are joined.
-      TryJoinNext(index1);
+      TryJoinNext(firstIndex);
     }
   }
 }
