@@ -158,8 +158,7 @@ namespace JetBrains.VsIntegration.ActionManagement
       if (pms == null) return null;
       // Hierarchy items with no matching project item are dropped rather than failing the whole
       // selection.
-      var items = hitems.SelectNotNull(hitem=>pms.TryGetProjectItemByHierarchyItem(hitem, true)).ToList();
-      return items;
+      return hitems.SelectNotNull(hitem=>pms.TryGetProjectItemByHierarchyItem(hitem, true)).ToList();
     }
 
     #endregion

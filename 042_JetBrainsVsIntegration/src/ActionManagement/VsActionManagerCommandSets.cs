@@ -202,14 +202,12 @@ namespace JetBrains.VsIntegration.ActionManagement
       // instead of throwing.
       if (commandid.Guid == this.ActionsCommandSetGuid)
       {
-        string actionid = TryMap_Cto_CommandToAction(commandid);
-        return actionid;
+        return TryMap_Cto_CommandToAction(commandid);
 
       }
       else if (commandid.Guid == this.DynamicCommandSetGuid)
       {
-        string actionid = TryMap_Runtime_CommandToAction(commandid);
-        return actionid;
+        return TryMap_Runtime_CommandToAction(commandid);
       }
       else
       {

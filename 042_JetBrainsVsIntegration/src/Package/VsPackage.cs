@@ -176,8 +176,7 @@ namespace JetBrains.VsIntegration.Package
     {
       if (lifetime == null) throw new ArgumentNullException("lifetime");
       if (site == null) throw new ArgumentNullException("site");
-      var host = JetVisualStudioHost.GetOrCreateHost(site);
-      return host;
+      return JetVisualStudioHost.GetOrCreateHost(site);
     }
 
     private static void Init_ExceptionReporter_NoAppDescriptor()

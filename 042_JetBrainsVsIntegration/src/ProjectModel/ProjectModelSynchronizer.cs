@@ -493,8 +493,7 @@ namespace JetBrains.VsIntegration.ProjectModel
         }
         else if (hitem.IsRootItem)
         {
-          IProject project = info.Project;
-          return project;
+          return info.Project;
         }
         else
         {
@@ -651,13 +650,11 @@ namespace JetBrains.VsIntegration.ProjectModel
       {
         case 0: 
           {
-            var specialFile = mySpecialFilesManager.CreateSpecialFile(path);
-            return specialFile;
+            return mySpecialFilesManager.CreateSpecialFile(path);
           }
         case 1:
           {
-            var projectFile = items.First() as IProjectFile;
-            return projectFile;
+            return items.First() as IProjectFile;
           }
         default:
           var exception = new LoggerException("Info: there're multiple project items for the location of the hierarchy item.");

@@ -330,8 +330,7 @@ namespace JetBrains.VsIntegration.ProjectModel
 
     private ManagedProjectConfiguration GetOtherConfigDispatch()
     {
-      var others = new OtherProjectConfiguration();
-      return others;
+      return new OtherProjectConfiguration();
     }
 
     private ManagedProjectConfiguration GetCsConfigDispatch(VSLangProj80.ProjectConfigurationProperties3 settings)

@@ -231,8 +231,7 @@ namespace JetBrains.VsIntegration.ProjectModel
 
       // When nothing implicit was added the original list is returned as is; otherwise Union drops
       // pairs equal to ones already present, so an implicit reference never appears twice.
-      var itemsToR = result.IsEmpty() ? references : references.Union(result).ToList();
-      return itemsToR;
+      return result.IsEmpty() ? references : references.Union(result).ToList();
     }
 
     private void FixStdLibReferences(IList<Pair<IProjectReferenceDescriptor, IProjectReferenceProperties>> references, PlatformID platformId, JetHashSet<string> referencedAssemblyNames, List<Pair<IProjectReferenceDescriptor, IProjectReferenceProperties>> additionalReferences)

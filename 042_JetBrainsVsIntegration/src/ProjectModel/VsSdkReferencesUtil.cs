@@ -28,8 +28,7 @@ namespace JetBrains.VsIntegration.ProjectModel
           return null;
         string[] args = nameProp.Split(new[] {','});
         // Split always gives at least one element, so args[0] is safe even without a comma.
-        var referenceAssemblyName = args[0];
-        return referenceAssemblyName;
+        return args[0];
       }
       return null;
     }

@@ -141,8 +141,7 @@ namespace JetBrains.VsIntegration.Interop.Shim.Shell
       // If the element is missing or is not a window frame, TryGetCurrentElementValue yields null.
       // The result is then a wrapper with a null Raw rather than a null return, so callers check
       // IsNull.
-      var result = new IVsWindowFrame {Raw = TryGetCurrentElementValue<global::Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame>(VSSELELEMID.SEID_WindowFrame)};
-      return result;
+      return new IVsWindowFrame {Raw = TryGetCurrentElementValue<global::Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame>(VSSELELEMID.SEID_WindowFrame)};
     }
 
     /// <summary>Gets the active selection container if there is one.</summary>
