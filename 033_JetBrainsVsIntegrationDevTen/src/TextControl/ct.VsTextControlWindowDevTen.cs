@@ -221,8 +221,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl
       // rectangle is returned.
       if (!myVsTextControl.IsVsAlive)
       {
-        var result = new StaticAnchoringRect(lifetime, default(Rect));
-        return result;
+        return new StaticAnchoringRect(lifetime, default(Rect));
       }
       return new AvalonAnchoringRect(
         lifetime, myVsTextControl.VsTextView.VisualElement, PlatformObsoleteStatics.Instance.GetComponent<WindowsMessageHookManager>());

@@ -19,8 +19,7 @@ namespace JetBrains.VsIntegration.DevTen.Interop.Shim
                 throw new InvalidOperationException(string.Format("Cannot get space width."));
             // The value is unboxed as double, so a property of any other type throws
             // InvalidCastException.
-            var spaceWidth = (double)propertyInfo.GetValue(formatted, EmptyArray<object>.Instance);
-            return spaceWidth;
+            return (double)propertyInfo.GetValue(formatted, EmptyArray<object>.Instance);
         }
     } // class ShimDynamicApi
 }

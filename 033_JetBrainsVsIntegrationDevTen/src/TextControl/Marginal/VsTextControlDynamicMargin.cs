@@ -357,8 +357,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl.Marginal
             // A new dynamic assembly is defined on every call, so each added margin produces its
             // own assembly in the AppDomain.
             var typeWpfTextViewMarginMetadata = typebuildThisType.CreateType();
-            var instWpfTextViewMarginMetadata = Activator.CreateInstance(typeWpfTextViewMarginMetadata);
-            return instWpfTextViewMarginMetadata;
+            return Activator.CreateInstance(typeWpfTextViewMarginMetadata);
         }
 
         private static void CreateWpfTextViewMarginMetadata_EmitNullProp(
