@@ -990,12 +990,12 @@ namespace JetBrains.Util
     /// </summary>
     public static IList<T> Reverse<T>([NotNull] this IList<T> list)
     {
-      var n = list.Count;
-      var s = new T[n];
-      for (var i = 0; i < n; i++)
-        s[n - 1 - i] = list[i];
+      var count = list.Count;
+      var reversed = new T[count];
+      for (var i = 0; i < count; i++)
+        reversed[count - 1 - i] = list[i];
 
-      return s;
+      return reversed;
     }
 
     [Obsolete("Use System.Linq.Enumerable.LastOfDefault or System.Linq.Enumerable.Last instead")]

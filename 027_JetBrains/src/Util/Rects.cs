@@ -633,20 +633,20 @@ namespace JetBrains.Util
         if (alpha == null) return -1;
         if (beta == null) return 1;
 
-        var n = alpha.GetEnumerator();
-        var m = beta.GetEnumerator();
+        var alphaEnumerator = alpha.GetEnumerator();
+        var betaEnumerator = beta.GetEnumerator();
 
         while (true)
         {
           // An enumerator is set to null once exhausted, so the null tests below detect which
           // sequence ended first.
-          if (!n.MoveNext()) n = null;
-          if (!m.MoveNext()) m = null;
-          if (n == null && m == null) return 0;
-          if (n == null) return -1;
-          if (m == null) return 1;
+          if (!alphaEnumerator.MoveNext()) alphaEnumerator = null;
+          if (!betaEnumerator.MoveNext()) betaEnumerator = null;
+          if (alphaEnumerator == null && betaEnumerator == null) return 0;
+          if (alphaEnumerator == null) return -1;
+          if (betaEnumerator == null) return 1;
 
-          var result = Compare(n.Current, m.Current);
+          var result = Compare(alphaEnumerator.Current, betaEnumerator.Current);
           if (result != 0) return result;
         }
       }

@@ -16,9 +16,9 @@ namespace JetBrains.Util
       var paths = Parse(text);
       foreach (var path in paths)
       {
-        var p = path.ToString();
+        var pathText = path.ToString();
         // The path text is read before Mangle, because Mangle rewrites the builders in place.
-        text = text.Replace(p, path.Mangle());
+        text = text.Replace(pathText, path.Mangle());
       }
       return text;
     }
@@ -146,7 +146,7 @@ namespace JetBrains.Util
       {
         // A new unseeded Random per call; rapid calls on .NET Framework can share the time-based
         // seed.
-        var r = new Random();
+        var random = new Random();
         foreach (var part in Parts)
         {
           for (var i = 0; i < part.Text.Length; i++)
@@ -156,12 +156,12 @@ namespace JetBrains.Util
             // uppercase letter is never shifted twice.
             if (ch >= 'A' && ch <= 'Z')
             {
-              ch = Shift(ch, r, 65, 90);
+              ch = Shift(ch, random, 65, 90);
               part.Text[i] = ch;
             }
             if (ch >= 'a' && ch <= 'z')
             {
-              ch = Shift(ch, r, 97, 122);
+              ch = Shift(ch, random, 97, 122);
               part.Text[i] = ch;
             }
           }
@@ -171,18 +171,18 @@ namespace JetBrains.Util
 
       /// <summary>
       /// Moves ch toward the farther range end by a random amount below that distance, so the
-      /// result stays in [l, u]. E.g. 'c' in 'a'..'z': d1=2, d2=23, so it moves up by 0 to 22.
+      /// result stays in [lower, upper]. E.g. 'c' in 'a'..'z': distanceToLower=2, distanceToUpper=23, so it moves up by 0 to 22.
       /// </summary>
-      private static char Shift(char ch, Random r, int l, int u)
+      private static char Shift(char ch, Random random, int lower, int upper)
       {
-        var d1 = (ch - l);
-        var d2 = (u - ch);
-        var max = Math.Max(d1, d2);
-        var n = r.Next(max);
-        if (max == d1)
-          ch = (char) (ch - n);
+        var distanceToLower = (ch - lower);
+        var distanceToUpper = (upper - ch);
+        var max = Math.Max(distanceToLower, distanceToUpper);
+        var offset = random.Next(max);
+        if (max == distanceToLower)
+          ch = (char) (ch - offset);
         else
-          ch = (char) (ch + n);
+          ch = (char) (ch + offset);
         return ch;
       }
     }
