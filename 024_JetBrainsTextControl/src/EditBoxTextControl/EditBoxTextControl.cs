@@ -168,8 +168,8 @@ namespace JetBrains.TextControl.EditBoxTextControl
     {
       // Only document changes to this control's own document cause a resync. The return value is
       // always null.
-      var z = changeMap.GetChange<DocumentChange>(PlatformObsoleteStatics.Instance.GetComponent<DocumentChangeManager>()); // imprecise hack
-      if (z != null && z.Document == Document)
+      var documentChange = changeMap.GetChange<DocumentChange>(PlatformObsoleteStatics.Instance.GetComponent<DocumentChangeManager>()); // imprecise hack
+      if (documentChange != null && documentChange.Document == Document)
       {
         SyncToViewGuarded();
       }

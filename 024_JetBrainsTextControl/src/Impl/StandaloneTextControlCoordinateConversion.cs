@@ -77,10 +77,10 @@ namespace JetBrains.TextControl.Impl
             var upperLeft = rect.Location;
             var lowerRight = rect.Location + (Size) rect.Size;
             var shift = GetViewportLocation();
-            var a1 = upperLeft - shift;
-            var a2 = lowerRight - shift;
-            var controlUpperLeft = StandaloneTextControl.ControlToScreen(a1);
-            var controlLowerRight = StandaloneTextControl.ControlToScreen(a2);
+            var shiftedUpperLeft = upperLeft - shift;
+            var shiftedLowerRight = lowerRight - shift;
+            var controlUpperLeft = StandaloneTextControl.ControlToScreen(shiftedUpperLeft);
+            var controlLowerRight = StandaloneTextControl.ControlToScreen(shiftedLowerRight);
             // Built from the two converted corners, so the size comes from the screen corners
             // rather than being copied from the canvas.
             return new Rectangle(controlUpperLeft, (Size) (controlLowerRight - (Size) controlUpperLeft));

@@ -227,29 +227,29 @@ namespace JetBrains.IDE
       if (tc.IsDisposed)
         throw new InvalidOperationException("The text control is disposed, but the text control anchoring rect is not.");
 
-      TextRange r;
-      Rect p;
-      Rect e;
+      TextRange range;
+      Rect viewport;
+      Rect anchorRect;
       using(myLocks.UsingReadLock())
       {
       // Prefer the marker's range, because it follows edits. For example, if the range is 10..15
       // and 3 characters are inserted before offset 10, the marker gives 13..18. If the marker is
       // invalid, the range as last set is used.
-      r = myRangeMarker != null && myRangeMarker.IsValid ? myRangeMarker.Range : myRange.GetValueOrDefault();
-      p = myViewportAnchor.Rectangle.Value;
+      range = myRangeMarker != null && myRangeMarker.IsValid ? myRangeMarker.Range : myRange.GetValueOrDefault();
+      viewport = myViewportAnchor.Rectangle.Value;
 
       // An empty range is a single position, so it maps to the cell at its start offset.
-      if (r.IsEmpty)
-        e = tc.Coords.FromDocOffset(r.StartOffset).ToScreen().ToAvalonRect96();
+      if (range.IsEmpty)
+        anchorRect = tc.Coords.FromDocOffset(range.StartOffset).ToScreen().ToAvalonRect96();
       else
       {
-        TextControlLineColumn start = tc.Coords.FromDocOffset(r.StartOffset).ToTextControlLineColumn();
-        TextControlLineColumn end = tc.Coords.FromDocOffset(r.EndOffset).ToTextControlLineColumn();
+        TextControlLineColumn start = tc.Coords.FromDocOffset(range.StartOffset).ToTextControlLineColumn();
+        TextControlLineColumn end = tc.Coords.FromDocOffset(range.EndOffset).ToTextControlLineColumn();
         // When start and end are on one line, the rectangle spans from the start cell to the end
         // cell.
         if (start.Line == end.Line)
         {
-          e =
+          anchorRect =
             System.Drawing.Rectangle.Union(
               tc.Coords.FromTextControlLineColumn(start).ToScreen(), tc.Coords.FromTextControlLineColumn(end).ToScreen()).
               ToAvalonRect96();
@@ -268,15 +268,15 @@ namespace JetBrains.IDE
               ToAvalonRect96().Bottom;
 
           // NOTE: to stay off the viewport's edge (i.e., to compensate for possible clipping) is done by smart clipping below.
-          e = Rects.FromLtrbNonnegative(p.Left, top, p.Right, bottom);
+          anchorRect = Rects.FromLtrbNonnegative(viewport.Left, top, viewport.Right, bottom);
         }
       }
       // Clipping to the viewport keeps a partly scrolled-off range inside the visible area.
-      e = e.ClipSmart(p);
+      anchorRect = anchorRect.ClipSmart(viewport);
       }
       // Assigned after the read lock is released, so subscribers to the change run without it
       // held.
-      Rectangle.Value = e;
+      Rectangle.Value = anchorRect;
     }
 
     private void UpdateAnchor()
