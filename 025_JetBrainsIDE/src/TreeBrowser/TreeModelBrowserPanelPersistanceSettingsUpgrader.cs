@@ -23,18 +23,18 @@ namespace JetBrains.IDE.TreeBrowser
       if (!fullSettingName.StartsWith(prefix))
         return null;
 
-      var s1 = fullSettingName.Substring(prefix.Length);
-      var index = s1.IndexOf(".", StringComparison.Ordinal);
+      var afterPrefix = fullSettingName.Substring(prefix.Length);
+      var index = afterPrefix.IndexOf(".", StringComparison.Ordinal);
       // An empty segment (the key continues straight with a dot) or no dot at all rejects the key.
       if (index <= 0)
         return null;
 
       // Tail must match everything after the first dot exactly, so a tail that itself contains
       // dots still works.
-      if (!tail.Equals(s1.Substring(index + 1)))
+      if (!tail.Equals(afterPrefix.Substring(index + 1)))
         return null;
 
-      return s1.Substring(0, index);
+      return afterPrefix.Substring(0, index);
     }
 
     public TreeModelBrowserPanelPersistanceSettingsUpgrader(ProductConfigurations productConfigurations) : base(productConfigurations)
