@@ -79,9 +79,9 @@ namespace JetBrains.ProjectModel.impl
       FileSystemPath v3Path0 = myFrameworkDetectionHelper.GetNetFrameworkV3AssembliesPath(0);
       if (v3Path0 != null)
         result[v3Path0] = new PlatformID(FrameworkIdentifier.NetFramework, version3, ProfileIdentifier.Default);
-      FileSystemPath v3 = myFrameworkDetectionHelper.GetNetFrameworkDirectory(version3);
-      if (v3 != null)
-        result[v3] = new PlatformID(FrameworkIdentifier.NetFramework, version3, ProfileIdentifier.Default);
+      FileSystemPath v3Path = myFrameworkDetectionHelper.GetNetFrameworkDirectory(version3);
+      if (v3Path != null)
+        result[v3Path] = new PlatformID(FrameworkIdentifier.NetFramework, version3, ProfileIdentifier.Default);
     }
 
     public PlatformID DetectPlatformIdByReferences(AssemblyNameInfo cr, AssemblyNameInfo[] otherReferences,

@@ -94,11 +94,10 @@ namespace JetBrains.ProjectModel.Update {
       var token = myReferenceFactory.DescriptorToToken(referenceDescriptor);
       if (token == null) return null;
 
-      var reference = project.GetModuleReferences().FirstOrDefault(reference1 => {
-        var r = myReferenceFactory.ReferenceToToken(reference1);
-        return token.Equals(r);
+      return project.GetModuleReferences().FirstOrDefault(reference => {
+        var referenceToken = myReferenceFactory.ReferenceToToken(reference);
+        return token.Equals(referenceToken);
       });
-      return reference;
     }
 
     /// <summary>

@@ -134,8 +134,8 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
           var project = module as IProject;
           if (project != null)
           {
-            var k = myProjectToAssemblyReferences.Where(pair => pair.Key.OwnerModule == project).ToList();
-            foreach (var pair in k)
+            var projectEntries = myProjectToAssemblyReferences.Where(pair => pair.Key.OwnerModule == project).ToList();
+            foreach (var pair in projectEntries)
             {
               myProjectToAssemblyReferences.Remove(pair.Key);
               // The entry is removed before its cookie is disposed, so no lookup can hand out a
@@ -149,8 +149,8 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
           var assembly = module as IAssembly;
           if (assembly != null)
           {
-            var d = myAssemblyToAssemblyReferences.Where(pair => pair.Key.OwnerModule == assembly).ToList();
-            foreach (var pair in d)
+            var assemblyEntries = myAssemblyToAssemblyReferences.Where(pair => pair.Key.OwnerModule == assembly).ToList();
+            foreach (var pair in assemblyEntries)
               myAssemblyToAssemblyReferences.Remove(pair.Key);
           }
         }
