@@ -93,11 +93,11 @@ static BOOL fail(DWORD code)
 static char *utf8_of(const WCHAR *s)
 {
   size_t n = 0, i, o = 0;
-  char *r;
+  char *utf8;
   while (s[n])
     n++;
-  r = malloc(n * 3 + 1);
-  if (r == NULL)
+  utf8 = malloc(n * 3 + 1);
+  if (utf8 == NULL)
     return NULL;
   for (i = 0; i < n; i++)
   {
@@ -105,28 +105,28 @@ static char *utf8_of(const WCHAR *s)
     if (c >= 0xD800 && c < 0xDC00 && i + 1 < n && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
       c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
     if (c < 0x80)
-      r[o++] = (char) c;
+      utf8[o++] = (char) c;
     else if (c < 0x800)
     {
-      r[o++] = (char) (0xC0 | c >> 6);
-      r[o++] = (char) (0x80 | (c & 0x3F));
+      utf8[o++] = (char) (0xC0 | c >> 6);
+      utf8[o++] = (char) (0x80 | (c & 0x3F));
     }
     else if (c < 0x10000)
     {
-      r[o++] = (char) (0xE0 | c >> 12);
-      r[o++] = (char) (0x80 | (c >> 6 & 0x3F));
-      r[o++] = (char) (0x80 | (c & 0x3F));
+      utf8[o++] = (char) (0xE0 | c >> 12);
+      utf8[o++] = (char) (0x80 | (c >> 6 & 0x3F));
+      utf8[o++] = (char) (0x80 | (c & 0x3F));
     }
     else
     {
-      r[o++] = (char) (0xF0 | c >> 18);
-      r[o++] = (char) (0x80 | (c >> 12 & 0x3F));
-      r[o++] = (char) (0x80 | (c >> 6 & 0x3F));
-      r[o++] = (char) (0x80 | (c & 0x3F));
+      utf8[o++] = (char) (0xF0 | c >> 18);
+      utf8[o++] = (char) (0x80 | (c >> 12 & 0x3F));
+      utf8[o++] = (char) (0x80 | (c >> 6 & 0x3F));
+      utf8[o++] = (char) (0x80 | (c & 0x3F));
     }
   }
-  r[o] = 0;
-  return r;
+  utf8[o] = 0;
+  return utf8;
 }
 
 /* UTF-16 path to a UTF-8 string (malloc'ed), without the \\?\ prefix. */
@@ -215,8 +215,8 @@ static BOOL fail_errno(const char *path)
 
 static FILETIME filetime(struct timespec t)
 {
-  int64_t v = (int64_t) t.tv_sec * 10000000 + t.tv_nsec / 100 + EPOCH_DIFFERENCE;
-  FILETIME r = { (DWORD) v, (DWORD) ((uint64_t) v >> 32) };
+  int64_t ticks = (int64_t) t.tv_sec * 10000000 + t.tv_nsec / 100 + EPOCH_DIFFERENCE;
+  FILETIME r = { (DWORD) ticks, (DWORD) ((uint64_t) ticks >> 32) };
   return r;
 }
 
@@ -225,22 +225,22 @@ static FILETIME filetime(struct timespec t)
 static int stat_entry(const char *path, struct stat *st, DWORD *attributes)
 {
   const char *name = strrchr(path, '/');
-  DWORD a = 0;
+  DWORD attrs = 0;
   if (lstat(path, st) != 0)
     return -1;
   if (S_ISLNK(st->st_mode))
   {
-    a |= FILE_ATTRIBUTE_REPARSE_POINT;
+    attrs |= FILE_ATTRIBUTE_REPARSE_POINT;
     stat(path, st);
   }
   name = name ? name + 1 : path;
   if (S_ISDIR(st->st_mode))
-    a |= FILE_ATTRIBUTE_DIRECTORY;
+    attrs |= FILE_ATTRIBUTE_DIRECTORY;
   if (!(st->st_mode & S_IWUSR))
-    a |= FILE_ATTRIBUTE_READONLY;
+    attrs |= FILE_ATTRIBUTE_READONLY;
   if (name[0] == '.' && strcmp(name, ".") != 0 && strcmp(name, "..") != 0)
-    a |= FILE_ATTRIBUTE_HIDDEN;
-  *attributes = a ? a : FILE_ATTRIBUTE_NORMAL;
+    attrs |= FILE_ATTRIBUTE_HIDDEN;
+  *attributes = attrs ? attrs : FILE_ATTRIBUTE_NORMAL;
   return 0;
 }
 

@@ -242,7 +242,7 @@ void *GetForegroundWindow(void)
  * checked request hands the error for a missing window back to the caller (Xlib would report it to the process's
  * error handler, which Mono's Windows Forms sets). No display: there are no windows. */
 static struct {
-  void *c;
+  void *connection;
   unsigned (*GetWindowAttributes)(void *, uint32_t);
   void *(*GetWindowAttributesReply)(void *, unsigned, void **);
 } xcb;
@@ -258,17 +258,17 @@ static void xcb_open(void)
     return;
   xcb.GetWindowAttributes = (unsigned (*)(void *, uint32_t))dlsym(lib, "xcb_get_window_attributes");
   xcb.GetWindowAttributesReply = (void *(*)(void *, unsigned, void **))dlsym(lib, "xcb_get_window_attributes_reply");
-  if (xcb.GetWindowAttributes && xcb.GetWindowAttributesReply && (xcb.c = connect(NULL, NULL)) && has_error(xcb.c))
-    xcb.c = NULL;
+  if (xcb.GetWindowAttributes && xcb.GetWindowAttributesReply && (xcb.connection = connect(NULL, NULL)) && has_error(xcb.connection))
+    xcb.connection = NULL;
 }
 
 int IsWindow(void *hwnd)
 {
   void *reply, *error = NULL;
   pthread_once(&xcb_once, xcb_open);
-  if (!xcb.c || !hwnd || (uintptr_t)hwnd > UINT32_MAX)
+  if (!xcb.connection || !hwnd || (uintptr_t)hwnd > UINT32_MAX)
     return 0;
-  reply = xcb.GetWindowAttributesReply(xcb.c, xcb.GetWindowAttributes(xcb.c, (uint32_t)(uintptr_t)hwnd), &error);
+  reply = xcb.GetWindowAttributesReply(xcb.connection, xcb.GetWindowAttributes(xcb.connection, (uint32_t)(uintptr_t)hwnd), &error);
   free(error);
   free(reply);
   return reply != NULL;
@@ -330,20 +330,20 @@ int CallNextHookEx(void *hhk, int code, intptr_t wParam, intptr_t lParam)
 static char *utf8_of(const uint16_t *s)
 {
   size_t n = 0, in_left, out_left;
-  char *r, *in = (char *)s, *out;
+  char *utf8, *in = (char *)s, *out;
   iconv_t cd = iconv_open("UTF-8", "UTF-16LE");
   while (s && s[n])
     n++;
   in_left = n * 2;
   out_left = n * 3 + 1;
-  r = out = malloc(out_left);
-  if (r && cd != (iconv_t)-1)
+  utf8 = out = malloc(out_left);
+  if (utf8 && cd != (iconv_t)-1)
     iconv(cd, &in, &in_left, &out, &out_left);
   if (cd != (iconv_t)-1)
     iconv_close(cd);
-  if (r)
+  if (utf8)
     *out = 0;
-  return r;
+  return utf8;
 }
 
 /* Writes the caption and the text to standard error and returns the default button (MB_DEFBUTTON1..4, bits 8-11; the
@@ -355,16 +355,16 @@ int MessageBoxW(void *hwnd, const uint16_t *text, const uint16_t *caption, uint3
     { 1 /* IDOK */ }, { 1, 2 /* IDCANCEL */ }, { 3 /* IDABORT */, 4 /* IDRETRY */, 5 /* IDIGNORE */ },
     { 6 /* IDYES */, 7 /* IDNO */, 2 }, { 6, 7 }, { 4, 2 }, { 2, 10 /* IDTRYAGAIN */, 11 /* IDCONTINUE */ } };
   unsigned set = type & 0xF, index = (type >> 8) & 0xF;
-  char *t, *c;
+  char *text_utf8, *caption_utf8;
   (void)hwnd;
   if (set > 6)
     return errno = 1158, 0;
-  t = utf8_of(text);
-  c = utf8_of(caption);
-  fprintf(stderr, "%s\n%s\n", c ? c : "", t ? t : "");
+  text_utf8 = utf8_of(text);
+  caption_utf8 = utf8_of(caption);
+  fprintf(stderr, "%s\n%s\n", caption_utf8 ? caption_utf8 : "", text_utf8 ? text_utf8 : "");
   fflush(stderr);
-  free(t);
-  free(c);
+  free(text_utf8);
+  free(caption_utf8);
   return index < 3 && buttons[set][index] ? buttons[set][index] : buttons[set][0];
 }
 
