@@ -189,8 +189,8 @@ namespace JetBrains.UI.Updates
       get {
         // Fields that are null simply add nothing to the concatenation. For example, "u" + null +
         // "1.0" gives "u1.0".
-        string str = InformationUri + DownloadUri + ProductVersion;
-        return str ?? "";
+        string identity = InformationUri + DownloadUri + ProductVersion;
+        return identity ?? "";
       }
     }
 

@@ -41,9 +41,9 @@ namespace JetBrains.ReSharper.VSI.Misc
       }
 
       // The new entry starts with a copy of the selected entry's value, or empty.
-      var v = (settingsStorageEntry != null ? settingsStorageEntry.Storage.GetObsolete(settingsStorageEntry.Key) : null) ?? "";
+      var initialValue = (settingsStorageEntry != null ? settingsStorageEntry.Storage.GetObsolete(settingsStorageEntry.Key) : null) ?? "";
 
-      StorageView.EditRawStorageValue(EternalLifetime.Instance, null, storage, nameKey, v, true);
+      StorageView.EditRawStorageValue(EternalLifetime.Instance, null, storage, nameKey, initialValue, true);
     }
   }
 }

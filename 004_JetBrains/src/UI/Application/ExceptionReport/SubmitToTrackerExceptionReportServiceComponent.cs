@@ -157,16 +157,16 @@ namespace JetBrains.UI.Application.ExceptionReport
       // property-to-settings handlers also compare before writing, and that keeps the two-way sync
       // from bouncing back and forth.
       settingsStore.GetValueLive(lifetime, fDataContext, (SubmitToTrackerExceptionReportServiceSettings s) => s.ShowBrowserFormAfterSubmission)
-        .Change.Advise(lifetime, args => { var v = ShowBrowserFormAfterSubmission.Value; if (args.HasNew && args.New != v) ShowBrowserFormAfterSubmission.Value = args.New; });
+        .Change.Advise(lifetime, args => { var current = ShowBrowserFormAfterSubmission.Value; if (args.HasNew && args.New != current) ShowBrowserFormAfterSubmission.Value = args.New; });
 
       settingsStore.GetValueLive(lifetime, fDataContext, (SubmitToTrackerExceptionReportServiceSettings s) => s.SubmitAutomatically)
-        .Change.Advise(lifetime, args => { var v = SubmitAutomatically.Value; if (args.HasNew && args.New != v) SubmitAutomatically.Value = args.New; });
+        .Change.Advise(lifetime, args => { var current = SubmitAutomatically.Value; if (args.HasNew && args.New != current) SubmitAutomatically.Value = args.New; });
 
       settingsStore.GetValueLive(lifetime, fDataContext, (SubmitToTrackerExceptionReportServiceSettings s) => s.PersistExceptions)
-        .Change.Advise(lifetime, args => { var v = StoreExceptions.Value; if (args.HasNew && args.New != v) StoreExceptions.Value = args.New; });
+        .Change.Advise(lifetime, args => { var current = StoreExceptions.Value; if (args.HasNew && args.New != current) StoreExceptions.Value = args.New; });
 
       settingsStore.GetValueLive(lifetime, fDataContext, (SubmitToTrackerExceptionReportServiceSettings s) => s.WatchExceptionStorage)
-        .Change.Advise(lifetime, args => { var v = WatchExceptionStorage.Value; if (args.HasNew && args.New != v) WatchExceptionStorage.Value = args.New; });
+        .Change.Advise(lifetime, args => { var current = WatchExceptionStorage.Value; if (args.HasNew && args.New != current) WatchExceptionStorage.Value = args.New; });
 
       settingsStore.GetValueLive(lifetime, fDataContext, (SubmitToTrackerExceptionReportServiceSettings s) => s.Username)
         .Change.Advise(lifetime, args => { var loginInformation = LoginInformationProperty.Value; if (args.HasNew && args.New != null && args.New != loginInformation.UserName) LoginInformationProperty.Value = new LoginInformation { UserName = args.New, Password = loginInformation.Password, SubmitAnonymously = loginInformation.SubmitAnonymously }; });

@@ -25,7 +25,7 @@ namespace JetBrains.UI.Application.Progress
     // ReSharper disable once InconsistentNaming
     private static readonly StandardPreconditions.ReadonlyToken myReadonlyToken = new StandardPreconditions.ReadonlyToken("UITaskExecutorRun");
     // ReSharper disable once InconsistentNaming
-    private static JetDispatcher myBackingA;
+    private static JetDispatcher myFreeAffinityWorker;
 
 // ReSharper disable once InconsistentNaming
     public static bool Run(
@@ -217,12 +217,12 @@ namespace JetBrains.UI.Application.Progress
         case TaskThreadAffinity.Free:
           // One worker thread is shared by all free-affinity tasks and recreated only when it has
           // died; it is created under the eternal lifetime, so it outlives any single run.
-          if (myBackingA == null || !myBackingA.Thread.IsAlive)
+          if (myFreeAffinityWorker == null || !myFreeAffinityWorker.Thread.IsAlive)
           {
             var shop = PlatformObsoleteStatics.Instance.GetComponent<WorkerThreadShop>();
-            return myBackingA = shop.Create(EternalLifetime.Instance, "UiTaskExecutorWorker");
+            return myFreeAffinityWorker = shop.Create(EternalLifetime.Instance, "UiTaskExecutorWorker");
           }
-          return myBackingA;
+          return myFreeAffinityWorker;
         default:
           throw new InvalidOperationException(string.Format("Invalid thread affinity {0}.", taskThreadAffinity));
       }
