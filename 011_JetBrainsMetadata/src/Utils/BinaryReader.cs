@@ -91,13 +91,13 @@ namespace JetBrains.Metadata.Utils
       switch (compressedToken)
       {
         case 0:
-          compressedIndex |= 0x02000000;
+          compressedIndex |= JetBrains.Metadata.Access.MetadataToken.TT_TYPEDEF;
           break;
         case 1:
-          compressedIndex |= 0x01000000;
+          compressedIndex |= JetBrains.Metadata.Access.MetadataToken.TT_TYPEREF;
           break;
         case 2:
-          compressedIndex |= 0x1B000000;
+          compressedIndex |= JetBrains.Metadata.Access.MetadataToken.TT_TYPESPEC;
           break;
       }
       return new JetBrains.Metadata.Access.MetadataToken(compressedIndex);
@@ -165,13 +165,13 @@ namespace JetBrains.Metadata.Utils
       switch (compressedToken)
       {
         case 0:
-          compressedIndex |= 0x02000000;
+          compressedIndex |= JetBrains.Metadata.Access.MetadataToken.TT_TYPEDEF;
           break;
         case 1:
-          compressedIndex |= 0x01000000;
+          compressedIndex |= JetBrains.Metadata.Access.MetadataToken.TT_TYPEREF;
           break;
         case 2:
-          compressedIndex |= 0x1B000000;
+          compressedIndex |= JetBrains.Metadata.Access.MetadataToken.TT_TYPESPEC;
           break;
       }
       return new JetBrains.Metadata.Access.MetadataToken(compressedIndex);
