@@ -73,9 +73,9 @@ namespace JetBrains.BuildServer.NUnitAddin
         {
             // Picks the first assembly whose simple name ends with "-code". The Hashtable order is
             // unspecified, so having several such assemblies is ambiguous.
-            foreach (var a in collection.Assemblies)
-                if (a.GetName().Name.EndsWith("-code"))
-                    return a;
+            foreach (var assembly in collection.Assemblies)
+                if (assembly.GetName().Name.EndsWith("-code"))
+                    return assembly;
 
             return null;
         }
