@@ -28,20 +28,20 @@ namespace JetBrains.SyneLio.NUnitLauncher
     {
       if (test != null)
       {
-        TestSuite ts = test as TestSuite;
-        if (ts != null)
+        TestSuite suite = test as TestSuite;
+        if (suite != null)
         {
-          Type type = ts.FixtureType;
+          Type type = suite.FixtureType;
           if (type != null)
           {
             return ExplicitCheckHelper.CheckType(type);
           }
         }
 
-        TestMethod tm = test as TestMethod;
-        if (tm != null)
+        TestMethod method = test as TestMethod;
+        if (method != null)
         {
-          return ExplicitCheckHelper.CheckMethodInfo(tm.Method);
+          return ExplicitCheckHelper.CheckMethodInfo(method.Method);
         }     
       }
 

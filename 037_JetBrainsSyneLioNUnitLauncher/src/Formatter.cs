@@ -17,9 +17,9 @@ namespace JetBrains.SyneLio.NUnitLauncher
     private readonly JetBrains.BuildServer.CommonLoggers.Messages.ITextMessage myTextMessage;
     private static readonly ILog LOG = LogManager.GetLogger(typeof(Formatter));
 
-    public Formatter(JetBrains.BuildServer.CommonLoggers.Messages.ITextMessage myTextMessage)
+    public Formatter(JetBrains.BuildServer.CommonLoggers.Messages.ITextMessage textMessage)
     {
-      this.myTextMessage = myTextMessage;
+      this.myTextMessage = textMessage;
     }
 
     /// <summary>
@@ -148,24 +148,24 @@ namespace JetBrains.SyneLio.NUnitLauncher
         WriteNotRunReport( writer, result );
     }
 
-    private static void WriteSummaryReport(TextWriter w, ResultSummarizer summary)
+    private static void WriteSummaryReport(TextWriter writer, ResultSummarizer summary)
     {
-      w.WriteLine("Tests run: {0}, Errors: {1}, Failures: {2}, Inconclusive: {3} Time: {4} seconds",
+      writer.WriteLine("Tests run: {0}, Errors: {1}, Failures: {2}, Inconclusive: {3} Time: {4} seconds",
         summary.TestsRun, summary.Errors, summary.Failures, summary.Inconclusive, summary.Time);
-      w.WriteLine("  Not run: {0}, Invalid: {1}, Ignored: {2}, Skipped: {3}",
+      writer.WriteLine("  Not run: {0}, Invalid: {1}, Ignored: {2}, Skipped: {3}",
         summary.TestsNotRun, summary.NotRunnable, summary.Ignored, summary.Skipped);
-      w.WriteLine();
+      writer.WriteLine();
     }
 
-    private void WriteErrorsAndFailuresReport(TextWriter w, NUnit.Core.TestResult result)
+    private void WriteErrorsAndFailuresReport(TextWriter writer, NUnit.Core.TestResult result)
     {
       reportIndex = 0;
-      w.WriteLine("Errors and Failures:");
-      WriteErrorsAndFailures( w, result );
-      w.WriteLine();
+      writer.WriteLine("Errors and Failures:");
+      WriteErrorsAndFailures( writer, result );
+      writer.WriteLine();
     }
 
-    private void WriteErrorsAndFailures(TextWriter w, NUnit.Core.TestResult result)
+    private void WriteErrorsAndFailures(TextWriter writer, NUnit.Core.TestResult result)
     {
       if ( result.Executed )
       {
@@ -174,52 +174,52 @@ namespace JetBrains.SyneLio.NUnitLauncher
           // A setup failure on a suite is written once for the suite itself, then its children are
           // still walked.
           if ((result.IsFailure || result.IsError) && result.FailureSite == FailureSite.SetUp)
-            WriteSingleResult( w, result );
+            WriteSingleResult( writer, result );
           foreach ( NUnit.Core.TestResult childResult in result.Results )
-            WriteErrorsAndFailures( w, childResult );
+            WriteErrorsAndFailures( writer, childResult );
         }
         else if ( result.IsFailure || result.IsError )
         {
-          WriteSingleResult( w, result );
+          WriteSingleResult( writer, result );
         }
       }
     }
 
-    private void WriteNotRunReport(TextWriter w, NUnit.Core.TestResult result)
+    private void WriteNotRunReport(TextWriter writer, NUnit.Core.TestResult result)
     {
       reportIndex = 0;
-      w.WriteLine("Tests Not Run:");
-      WriteNotRunResults( w, result );
-      w.WriteLine();
+      writer.WriteLine("Tests Not Run:");
+      WriteNotRunResults( writer, result );
+      writer.WriteLine();
     }
 
-    private void WriteNotRunResults(TextWriter w, NUnit.Core.TestResult result)
+    private void WriteNotRunResults(TextWriter writer, NUnit.Core.TestResult result)
     {
       // Only leaf results are listed as not run; suites only recurse.
       if ( result.HasResults )
       {
         foreach ( NUnit.Core.TestResult childResult in result.Results )
-          WriteNotRunResults( w, childResult );
+          WriteNotRunResults( writer, childResult );
       }
       else if ( !result.Executed )
       {
-        WriteSingleResult( w, result );
+        WriteSingleResult( writer, result );
       }
     }
 
-    private void WriteSingleResult(TextWriter w, NUnit.Core.TestResult result)
+    private void WriteSingleResult(TextWriter writer, NUnit.Core.TestResult result)
     {
       string resultType = result.IsFailure || result.IsError
         ? string.Format("{0} {1}", result.FailureSite, result.ResultState)
         : result.ResultState.ToString();
 
-      w.WriteLine("{0}) {1} : {2}", ++reportIndex, resultType, result.FullName);
+      writer.WriteLine("{0}) {1} : {2}", ++reportIndex, resultType, result.FullName);
 
       if (result.Message != null && result.Message != string.Empty)
-        w.WriteLine("   {0}", result.Message);
+        writer.WriteLine("   {0}", result.Message);
 
       if (result.StackTrace != null && result.StackTrace != string.Empty)
-        w.WriteLine(result.IsFailure ? StackTraceFilter.Filter(result.StackTrace) : result.StackTrace + Environment.NewLine);
+        writer.WriteLine(result.IsFailure ? StackTraceFilter.Filter(result.StackTrace) : result.StackTrace + Environment.NewLine);
     }
   }
 }

@@ -26,9 +26,9 @@ namespace JetBrains.SyneLio.NUnitLauncher
     }
 
     public InitAssemblyAction CreateAction(ArrayList assemblies,
-                                        String assemblyFile, NUnitTestArguments agrs)
+                                        String assemblyFile, NUnitTestArguments args)
     {
-      return new InitAssemblyAction(myMessage, errorReporter, myTestArgs, agrs, assemblyFile, myFactory, assemblies);
+      return new InitAssemblyAction(myMessage, errorReporter, myTestArgs, args, assemblyFile, myFactory, assemblies);
     }
   }
 }

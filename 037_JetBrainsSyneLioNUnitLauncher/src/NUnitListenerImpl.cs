@@ -12,8 +12,8 @@ namespace JetBrains.SyneLio.NUnitLauncher
   [ComponentImplementation,Serializable]
   public class NUnitListenerImpl : NUnitEventListenerBase
   {
-    public NUnitListenerImpl(IFlushable flush, ITestMessage myLogger, ITextMessage myMessage, ITestListener[] myExtra) : base(
-      flush, myLogger, myMessage, myExtra)
+    public NUnitListenerImpl(IFlushable flush, ITestMessage logger, ITextMessage message, ITestListener[] extra) : base(
+      flush, logger, message, extra)
     {
     }
 

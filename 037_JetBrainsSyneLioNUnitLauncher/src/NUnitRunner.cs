@@ -71,9 +71,9 @@ namespace JetBrains.SyneLio.NUnitLauncher
       // The category filter is built before the strategy filter so the strategy can be ANDed onto
       // it.
       var filter = SetUpFilter(args);
-      var myLogger = logger as NUnitEventListener;
-      if (myLogger != null)
-	      myLogger.SetSkipFirstSuite(); 
+      var eventListener = logger as NUnitEventListener;
+      if (eventListener != null)
+	      eventListener.SetSkipFirstSuite(); 
 
       // An empty ordering strategy adds no restriction, so no extra filter is wrapped around the
       // category filter.
@@ -93,10 +93,10 @@ namespace JetBrains.SyneLio.NUnitLauncher
     /// Only the text "true", ignoring case and surrounding whitespace, enables the option; any
     /// other value gives false.
     /// </summary>
-    private bool ParseOption(string name, bool def)
+    private bool ParseOption(string name, bool defaultValue)
     {
       var parameter = myAgent.GetConfigParameter(name);
-      if (parameter == null) return def;
+      if (parameter == null) return defaultValue;
       parameter = parameter.Trim();
       return parameter.ToLower() == "true";
     }
@@ -105,15 +105,15 @@ namespace JetBrains.SyneLio.NUnitLauncher
     /// The value is matched by name against LoggingThreshold members, ignoring case; an unknown
     /// name falls back to the default.
     /// </summary>
-    private LoggingThreshold ParseLoggingThreshold(string name, LoggingThreshold def)
+    private LoggingThreshold ParseLoggingThreshold(string name, LoggingThreshold defaultValue)
     {
       var parameter = myAgent.GetConfigParameter(name);
-      if (parameter == null) return def;
+      if (parameter == null) return defaultValue;
       parameter = parameter.Trim().ToLower();
       foreach (LoggingThreshold threshold in Enum.GetValues(typeof (LoggingThreshold)))
         if (string.Equals(Enum.GetName(typeof (LoggingThreshold), threshold), parameter, StringComparison.OrdinalIgnoreCase))
           return threshold;
-      return def;
+      return defaultValue;
     }
 
     /// <summary>
@@ -129,15 +129,14 @@ namespace JetBrains.SyneLio.NUnitLauncher
       // creating proxy result for test to avoid loading NUnit assembly in main domain
       var testInfo = result.Test as TestInfo;
       var mergedResult = new TestResult(testInfo);
-      foreach (var res in results)
+      foreach (var runResult in results)
       {
-        var r = res;
         // A result with no children, or a null result, is added as it stands.
-        if (r != null && r.Results != null)
-          foreach (TestResult testResult in r.Results)
+        if (runResult != null && runResult.Results != null)
+          foreach (TestResult testResult in runResult.Results)
             mergedResult.AddResult(testResult);
         else
-          mergedResult.AddResult(res);
+          mergedResult.AddResult(runResult);
       }
       return new[] {mergedResult};
     }
@@ -183,11 +182,11 @@ namespace JetBrains.SyneLio.NUnitLauncher
     private void LoadAddins(AppDomain domain, string[] addins)
     {
       LOG.DebugFormat("Loading NUnit addins: {0}", string.Join(", ", addins));
-      var obj = domain.CreateInstanceFrom(typeof (RemoteAddinsLoader).Assembly.CodeBase,
+      var handle = domain.CreateInstanceFrom(typeof (RemoteAddinsLoader).Assembly.CodeBase,
                                                           typeof (RemoteAddinsLoader).FullName);
-      if (obj == null)
+      if (handle == null)
         throw new BuildException("Failed to create " + typeof (RemoteAddinsLoader).FullName + " class in tests app domain");
-      var remoteAddinsLoader = (RemoteAddinsLoader)obj.Unwrap();
+      var remoteAddinsLoader = (RemoteAddinsLoader)handle.Unwrap();
       string[] loadResult = remoteAddinsLoader.LoadAddins(addins);
       if (loadResult.Length > 0)
       {
@@ -274,8 +273,8 @@ namespace JetBrains.SyneLio.NUnitLauncher
           foreach (Type type in assembly.GetExportedTypes())
             if (type.GetCustomAttributes(typeof(NUnitAddinAttribute), false).Length == 1)
             {
-              var t = new Addin(type);
-              addinRegistry.Register(t);
+              var addin = new Addin(type);
+              addinRegistry.Register(addin);
               count++;
             }
           // An assembly with no NUnitAddin types is reported as an error, not silently ignored.

@@ -107,9 +107,9 @@ namespace JetBrains.SyneLio.NUnitLauncher
         public AssemblyTest[] ReadTests()
         {
             ArrayList tests = new ArrayList();
-            foreach (NUnitTestArguments t in myNUnitArguments.Tests)
+            foreach (NUnitTestArguments testArgs in myNUnitArguments.Tests)
             {
-                string[] assemblies = t.TestAssemblies;
+                string[] assemblies = testArgs.TestAssemblies;
 
                 foreach (string assembly in assemblies)
                 {
@@ -120,7 +120,7 @@ namespace JetBrains.SyneLio.NUnitLauncher
                     }
                     else
                     {
-                        DoTry(myLoadFactory.CreateAction(tests, assembly, t));
+                        DoTry(myLoadFactory.CreateAction(tests, assembly, testArgs));
                     }
                 }
             }

@@ -41,8 +41,7 @@ namespace JetBrains.SyneLio.NUnitLauncher
             if (pluginArgs == null) return null;
         	if(!pluginArgs.RunProcessPerAssembly)
         	{
-	            ITestRunner runner = new NUnitTestRunnerImpl(myArguments, myContainer, myMessage, pluginArgs);
-	            return runner;
+	            return new NUnitTestRunnerImpl(myArguments, myContainer, myMessage, pluginArgs);
         	}else
         	{
         		// The per-assembly runner reloads the plugin arguments itself from the run
