@@ -10,9 +10,9 @@ namespace JetBrains.SyneLio.MSpecSupport
     public IPluginArgument Save(MSpecArguments args)
     {
       // The saved plugin argument is marked as already loaded before it is handed back.
-      var save = base.Save(args);
-      save.AllreadyLoaded = true;
-      return save;
+      var argument = base.Save(args);
+      argument.AllreadyLoaded = true;
+      return argument;
     }
 
     [CanBeNull]

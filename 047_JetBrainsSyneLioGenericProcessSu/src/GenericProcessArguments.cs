@@ -118,9 +118,9 @@ namespace JetBrains.SyneLio.GenericProcessSupport
     {
       // AllreadyLoaded is set on the saved argument because it was built from a live object rather
       // than read back from stored data.
-      var res = base.Save(args);
-      res.AllreadyLoaded = true;
-      return res;
+      var argument = base.Save(args);
+      argument.AllreadyLoaded = true;
+      return argument;
     }
 
     /// <summary>

@@ -35,8 +35,8 @@ namespace JetBrains.SyneLio.GenericProcessSupport
     {
       // A null result means this run is not a generic-process run. Returning null lets other
       // factories handle it.
-      var clrds = myType.Load(args);
-      if (clrds == null)
+      var arguments = myType.Load(args);
+      if (arguments == null)
       {
         LOG.Debug("No Generic Process arguments found");
         return null;
@@ -44,7 +44,7 @@ namespace JetBrains.SyneLio.GenericProcessSupport
 
       // Path resolution happens here, so a missing executable throws from CreateRunner instead of
       // returning null.
-      return new GenericProcessRunenr(myGen.GenerateTargetContent(clrds));
+      return new GenericProcessRunenr(myGen.GenerateTargetContent(arguments));
     }
 
     /// <summary>

@@ -31,9 +31,8 @@ namespace JetBrains.SyneLio.GenericProcessSupport
       // Spaces inside a line are kept, so one line is one argument.
       var additionalArguments = Split("\r\n",argz.Commandline);
 
-      // A relative Path is resolved against the checkout directory. This assumes the injected
-      // agent also implements IAgentParameters; otherwise the cast throws.
-      var executablePath = FileUtil.MakeFullPath(argz.Path, ((IAgentParameters)myAgent).CheckoutDirectory);
+      // A relative Path is resolved against the checkout directory.
+      var executablePath = FileUtil.MakeFullPath(argz.Path, myAgent.CheckoutDirectory);
       LOG.DebugFormat("Will start process from path: {0}", executablePath);
 
       // The existence check runs before the runner is created, so a bad path fails the build
