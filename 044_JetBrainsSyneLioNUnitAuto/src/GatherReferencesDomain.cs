@@ -19,24 +19,24 @@ namespace JetBrains.SyneLio.NUnit.Auto
       // may lack.
       string [] extraPaths = {AssemblyHelper.GetAssemblyDirectory(typeof(CrossAppDomain))};
       // Gathers the references of every test assembly together; the set drops repeated names.
-      var ret = new Hashset();
+      var references = new Hashset();
       foreach (var test in args.Tests)
       {
         var appConfig = test.AppConfigFile == null
           ? null
           : new FileInfo(test.AppConfigFile);
-        foreach (var assemblyfile in test.TestAssemblies)
+        foreach (var assemblyFile in test.TestAssemblies)
         {
           // A test assembly that fails to load is logged and skipped, so the others are still
           // inspected.
           try
           {
-            var file = new FileInfo(assemblyfile);
+            var file = new FileInfo(assemblyFile);
             // Disposing the wrapper ends the domain, so each assembly's load is released after its
             // references are read.
             using (var domain = new AppDomainWrapper(file, appConfig, extraPaths))
             {
-              ret.AddRange(GetReferences(domain.AppDomain, file));
+              references.AddRange(GetReferences(domain.AppDomain, file));
             }
           }
           catch (Exception e)
@@ -45,7 +45,7 @@ namespace JetBrains.SyneLio.NUnit.Auto
           }
         }
       }
-      return (AssemblyName[]) ret.ToArray(typeof(AssemblyName));
+      return (AssemblyName[]) references.ToArray(typeof(AssemblyName));
     }
 
     private static AssemblyName[] GetReferences(AppDomain domain, FileInfo file)

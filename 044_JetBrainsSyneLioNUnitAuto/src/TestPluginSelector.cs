@@ -25,14 +25,14 @@ namespace JetBrains.SyneLio.NUnit.Auto
       LOG.DebugFormat("Auto name: {0}", pluginType.PluginName);
       var name = SelectPlugin(nunitArguments);
       LOG.DebugFormat("Selected plugin name: {0}", name);
-      var arg = pluginType.Save(nunitArguments, name);
+      var selectedPlugin = pluginType.Save(nunitArguments, name);
       // Only the first entry with the auto name is replaced; others stay as they were.
       for (var i = 0; i < myArgs.Plugins.Length; i++)
       {
         if (myArgs.Plugins[i].EqualName(pluginType.PluginName))
         {
           //change arguments
-          myArgs.Plugins[i] = arg;
+          myArgs.Plugins[i] = selectedPlugin;
           break;
         }
       }
@@ -47,19 +47,19 @@ namespace JetBrains.SyneLio.NUnit.Auto
           LOG.DebugFormat("Name {0}", reference.FullName);
       }
 
-      var testSelectorS =
+      var testSelectors =
         new ArrayList(
           myContainer.GetComponents(typeof(ITestSelector)));
       // The -1 puts the highest priority first, so with several matches the first match wins.
-      testSelectorS.Sort(new PriorityComparer(-1));
-      foreach (ITestSelector selector in testSelectorS)
+      testSelectors.Sort(new PriorityComparer(-1));
+      foreach (ITestSelector selector in testSelectors)
       {
         LOG.DebugFormat("TestSelector: {0}", selector.GetType().FullName);
-        var s = selector.Plugin(references);
-        if (s != null)
+        var plugin = selector.Plugin(references);
+        if (plugin != null)
         {
-          LOG.DebugFormat("Found runner {0}", s);
-          return s;
+          LOG.DebugFormat("Found runner {0}", plugin);
+          return plugin;
         }
       }
       LOG.Error("No test runner plugin found");
