@@ -774,15 +774,15 @@ namespace JetBrains.UI.Options
         if (id == null)
           return;
         OptionsPageDescriptor descriptor = myPagesTree.GetElementByID(id);
-        OptionsPageDescriptor descriptor2 = null;
-        OptionsPageDescriptor descriptor3;
+        OptionsPageDescriptor childOnCurrentPath = null;
+        OptionsPageDescriptor ancestor;
         // Finds the child of the clicked page that lies on the current page's ancestor chain, so
         // that entry can be checked and shown in bold.
-        for (descriptor3 = myPagesTree.GetElementByID(CurrentPage.Id); descriptor3 != null; descriptor3 = descriptor3.Parent)
+        for (ancestor = myPagesTree.GetElementByID(CurrentPage.Id); ancestor != null; ancestor = ancestor.Parent)
         {
-          if (descriptor3.Parent == descriptor)
+          if (ancestor.Parent == descriptor)
           {
-            descriptor2 = descriptor3;
+            childOnCurrentPath = ancestor;
             break;
           }
         }
@@ -794,7 +794,7 @@ namespace JetBrains.UI.Options
                              Tag = current.Id,
                              Image = current.GetIcon1()
                            };
-          if (current == descriptor2)
+          if (current == childOnCurrentPath)
           {
             menuItem.Checked = true;
             menuItem.Font = new Font(menuItem.Font, FontStyle.Bold);

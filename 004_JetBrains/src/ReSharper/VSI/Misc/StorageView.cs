@@ -225,39 +225,39 @@ namespace JetBrains.ReSharper.VSI.Misc
             // the type id. The tabs must therefore be added in the same order as the
             // StorageValueTypeId values.
             tabControl.Bind(System.Windows.Controls.Primitives.Selector.SelectedIndexProperty, new System.Windows.Data.Binding { Path = new System.Windows.PropertyPath(EditRawStorageValueViewModel.DataTypeAsIndexProperty) });
-            var grid1 = (Grid)((TabItem)tabControl.Items[tabControl.Items.Count - 1]).Content;
-            grid1.AddRowChild("Auto", new CheckBox { Content = "Boolean _Value" }
+            var tabGrid = (Grid)((TabItem)tabControl.Items[tabControl.Items.Count - 1]).Content;
+            tabGrid.AddRowChild("Auto", new CheckBox { Content = "Boolean _Value" }
               .Bind(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, new System.Windows.Data.Binding { Path = new System.Windows.PropertyPath(EditRawStorageValueViewModel.BooleanValueProperty) }));
-            grid1.AddRowChild("*", new System.Windows.UIElement { });
-            grid1.AddRowChild("Auto", new WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right }.With(fillButtonPanel));
+            tabGrid.AddRowChild("*", new System.Windows.UIElement { });
+            tabGrid.AddRowChild("Auto", new WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right }.With(fillButtonPanel));
           }
           {
             tabControl.Items.Add(new TabItem { Header = "_Integer", Content = new Grid() });
-            var grid1 = (Grid)((TabItem)tabControl.Items[tabControl.Items.Count - 1]).Content;
-            grid1.AddRowChild("Auto", new TextBox { }.Bind(TextBox.TextProperty, new System.Windows.Data.Binding { Path = new System.Windows.PropertyPath(EditRawStorageValueViewModel.IntegerValueProperty) }));
-            grid1.AddRowChild("*", new UIElement());
-            grid1.AddRowChild("Auto", new WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right }.With(fillButtonPanel));
+            var tabGrid = (Grid)((TabItem)tabControl.Items[tabControl.Items.Count - 1]).Content;
+            tabGrid.AddRowChild("Auto", new TextBox { }.Bind(TextBox.TextProperty, new System.Windows.Data.Binding { Path = new System.Windows.PropertyPath(EditRawStorageValueViewModel.IntegerValueProperty) }));
+            tabGrid.AddRowChild("*", new UIElement());
+            tabGrid.AddRowChild("Auto", new WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right }.With(fillButtonPanel));
           }
           {
             tabControl.Items.Add(new TabItem { Header = "_Floating", Content = new Grid() });
-            var grid1 = (Grid)((TabItem)tabControl.Items[tabControl.Items.Count - 1]).Content;
-            grid1.AddRowChild("Auto", new TextBox { }.Bind(TextBox.TextProperty, new System.Windows.Data.Binding { Path = new System.Windows.PropertyPath(EditRawStorageValueViewModel.FloatingValueProperty) }));
-            grid1.AddRowChild("*", new UIElement());
-            grid1.AddRowChild("Auto", new WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right }.With(fillButtonPanel));
+            var tabGrid = (Grid)((TabItem)tabControl.Items[tabControl.Items.Count - 1]).Content;
+            tabGrid.AddRowChild("Auto", new TextBox { }.Bind(TextBox.TextProperty, new System.Windows.Data.Binding { Path = new System.Windows.PropertyPath(EditRawStorageValueViewModel.FloatingValueProperty) }));
+            tabGrid.AddRowChild("*", new UIElement());
+            tabGrid.AddRowChild("Auto", new WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right }.With(fillButtonPanel));
           }
           {
             tabControl.Items.Add(new TabItem { Header = "_String", Content = new Grid { } });
-            var grid1 = (Grid)((TabItem)tabControl.Items[tabControl.Items.Count - 1]).Content;
-            grid1.AddRowChild("Auto", new TextBox { }.Bind(TextBox.TextProperty, new System.Windows.Data.Binding { Path = new System.Windows.PropertyPath(EditRawStorageValueViewModel.StringValueProperty) }));
-            grid1.AddRowChild("*", new UIElement());
-            grid1.AddRowChild("Auto", new WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right }.With(fillButtonPanel));
+            var tabGrid = (Grid)((TabItem)tabControl.Items[tabControl.Items.Count - 1]).Content;
+            tabGrid.AddRowChild("Auto", new TextBox { }.Bind(TextBox.TextProperty, new System.Windows.Data.Binding { Path = new System.Windows.PropertyPath(EditRawStorageValueViewModel.StringValueProperty) }));
+            tabGrid.AddRowChild("*", new UIElement());
+            tabGrid.AddRowChild("Auto", new WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right }.With(fillButtonPanel));
 
           }
           {
             tabControl.Items.Add(new TabItem { Header = "Bl_ob", Content = new Grid { } });
-            var grid1 = (Grid)((TabItem)tabControl.Items[tabControl.Items.Count - 1]).Content;
-            grid1.AddRowChild("*", new UIElement());
-            grid1.AddRowChild("Auto", new WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right }.With(fillButtonPanel));
+            var tabGrid = (Grid)((TabItem)tabControl.Items[tabControl.Items.Count - 1]).Content;
+            tabGrid.AddRowChild("*", new UIElement());
+            tabGrid.AddRowChild("Auto", new WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right }.With(fillButtonPanel));
           }
         }
         window.Show();

@@ -122,23 +122,24 @@ namespace JetBrains.UI.PopupMenu.Impl
 
             // Pick the next conflicting item.
             int selIdx = SelectedIndex.Value;
-            // Count stands for "none found". min1 is the first match after the selection, min2 the
-            // first match overall, used for wrapping. For example, matches at 2 and 5 with the
-            // selection at 5 give min1 = Count and min2 = 2, so the selection goes to 2.
-            int min1 = CurrentItems.Count;
-            int min2 = CurrentItems.Count;
+            // Count stands for "none found". nextAfterSelection is the first match after the
+            // selection, firstOverall the first match overall, used for wrapping. For example,
+            // matches at 2 and 5 with the selection at 5 give nextAfterSelection = Count and
+            // firstOverall = 2, so the selection goes to 2.
+            int nextAfterSelection = CurrentItems.Count;
+            int firstOverall = CurrentItems.Count;
             foreach (JetPopupMenuItem item in items)
             {
                 int idx = CurrentItems.IndexOf(item);
-                if (idx > selIdx && idx < min1)
-                    min1 = idx;
-                if (idx < min2)
-                    min2 = idx;
+                if (idx > selIdx && idx < nextAfterSelection)
+                    nextAfterSelection = idx;
+                if (idx < firstOverall)
+                    firstOverall = idx;
             }
-            if (min1 < CurrentItems.Count)
-                SelectedIndex.Value = min1;
-            else if (min2 < CurrentItems.Count)
-                SelectedIndex.Value = min2;
+            if (nextAfterSelection < CurrentItems.Count)
+                SelectedIndex.Value = nextAfterSelection;
+            else if (firstOverall < CurrentItems.Count)
+                SelectedIndex.Value = firstOverall;
             else
             {
                 Logger.Fail("Could not locate the conflicting items for mnemonic {0} in the list.{1}{2}", ch, Environment.NewLine, DumpItemsToString());

@@ -275,22 +275,22 @@ namespace JetBrains.UI.Avalon.TreeListView.Implementation.VirtualData
 
     internal static void Split(TextRange textRange, TextRange range, List<TextRange> result)
     {
-      TextRange? nullable1;
-      TextRange? nullable2;
-      Split(textRange, range, out nullable1, out nullable2);
-      if (nullable1.HasValue)
-        result.Add(nullable1.Value);
-      if (nullable2.HasValue)
-        result.Add(nullable2.Value);
+      TextRange? left;
+      TextRange? right;
+      Split(textRange, range, out left, out right);
+      if (left.HasValue)
+        result.Add(left.Value);
+      if (right.HasValue)
+        result.Add(right.Value);
     }
 
     public static void Split(TextRange textRange, TextRange range, out TextRange? leftR, out TextRange? rightR)
     {
       // Returns the parts of the union of both ranges that lie to the left and right of range, and
       // skips empty parts.
-      TextRange textRange1 = textRange.Join(range);
-      var left = new TextRange(textRange1.StartOffset, range.StartOffset);
-      var right = new TextRange(textRange1.EndOffset, range.EndOffset);
+      TextRange union = textRange.Join(range);
+      var left = new TextRange(union.StartOffset, range.StartOffset);
+      var right = new TextRange(union.EndOffset, range.EndOffset);
 
       left = left.Normalized();
       right = right.Normalized();
