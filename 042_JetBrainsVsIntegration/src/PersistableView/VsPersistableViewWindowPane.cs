@@ -332,14 +332,14 @@ namespace JetBrains.VsIntegration.PersistableView
     private int VsCloseCore()
     {
       myLifetimeDefinition.Terminate();
-      return 0;
+      return VSConstants.S_OK;
     }
 
 
     public int GetGuidEditorType(out Guid pClassID)
     {
       pClassID = myEditorFactoryTypeGuid;
-      return 0;
+      return VSConstants.S_OK;
     }
 
 
@@ -352,7 +352,7 @@ namespace JetBrains.VsIntegration.PersistableView
       if (VsPersistDocData2.Value == null)
       {
         pfDirty = 0;
-        return 0;
+        return VSConstants.S_OK;
       }
       else
         return VsPersistDocData2.Value.IsDocDataDirty(out pfDirty);
@@ -366,14 +366,14 @@ namespace JetBrains.VsIntegration.PersistableView
     public int IsDocDataReadOnly(out int pfReadOnly)
     {
       pfReadOnly = 0;
-      return 0;
+      return VSConstants.S_OK;
     }
 
 
     public int IsDocDataReloadable(out int pfReloadable)
     {
       pfReloadable = 0;
-      return 0;
+      return VSConstants.S_OK;
     }
 
 
@@ -383,7 +383,7 @@ namespace JetBrains.VsIntegration.PersistableView
     public int LoadDocData(string pszMkDocument)
     {
       if (VsPersistDocData2.Value == null)
-        return 0;
+        return VSConstants.S_OK;
       else
         return VsPersistDocData2.Value.LoadDocData(pszMkDocument);
     }
@@ -391,13 +391,13 @@ namespace JetBrains.VsIntegration.PersistableView
 
     public int OnRegisterDocData(uint docCookie, IVsHierarchy pHierNew, uint itemidNew)
     {
-      return 0;
+      return VSConstants.S_OK;
     }
 
 
     public int ReloadDocData(uint grfFlags)
     {
-      return 0;
+      return VSConstants.S_OK;
     }
 
 
@@ -406,7 +406,7 @@ namespace JetBrains.VsIntegration.PersistableView
                              uint itemidNew,
                              string pszMkDocumentNew)
     {
-      return 0;
+      return VSConstants.S_OK;
     }
 
 
@@ -419,7 +419,7 @@ namespace JetBrains.VsIntegration.PersistableView
       myPerDocVs.PersistableDocument.SaveRequested.Fire();
       pbstrMkDocumentNew = null;
       pfSaveCanceled = 0;
-      return 0;
+      return VSConstants.S_OK;
     }
 
     #endregion
@@ -436,13 +436,13 @@ namespace JetBrains.VsIntegration.PersistableView
       if (VsPersistDocData2.Value != null)
         VsPersistDocData2.Value.SetDocDataDirty(fDirty);
 
-      return 0;
+      return VSConstants.S_OK;
     }
 
 
     public int SetDocDataReadOnly(int fReadOnly)
     {
-      return 0;
+      return VSConstants.S_OK;
     }
 
 
@@ -452,7 +452,7 @@ namespace JetBrains.VsIntegration.PersistableView
     public int SetUntitledDocPath(string pszDocDataPath)
     {
       if (VsPersistDocData2.Value == null)
-        return 0;
+        return VSConstants.S_OK;
       else
         return VsPersistDocData2.Value.SetUntitledDocPath(pszDocDataPath);
     }

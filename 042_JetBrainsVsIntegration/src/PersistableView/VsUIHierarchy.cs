@@ -541,52 +541,52 @@ namespace JetBrains.VsIntegration.PersistableView
     // ReSharper disable InconsistentNaming
     int IVsUIHierarchy.Unused0()
     {
-      return 0;
+      return VSConstants.S_OK;
     }
 
     int IVsUIHierarchy.Unused1()
     {
-      return 0;
+      return VSConstants.S_OK;
     }
 
     int IVsUIHierarchy.Unused2()
     {
-      return 0;
+      return VSConstants.S_OK;
     }
 
     int IVsUIHierarchy.Unused3()
     {
-      return 0;
+      return VSConstants.S_OK;
     }
 
     int IVsUIHierarchy.Unused4()
     {
-      return 0;
+      return VSConstants.S_OK;
     }
 
     int IVsHierarchy.Unused0()
     {
-      return 0;
+      return VSConstants.S_OK;
     }
 
     int IVsHierarchy.Unused1()
     {
-      return 0;
+      return VSConstants.S_OK;
     }
 
     int IVsHierarchy.Unused2()
     {
-      return 0;
+      return VSConstants.S_OK;
     }
 
     int IVsHierarchy.Unused3()
     {
-      return 0;
+      return VSConstants.S_OK;
     }
 
     int IVsHierarchy.Unused4()
     {
-      return 0;
+      return VSConstants.S_OK;
     }
 
     // ReSharper restore InconsistentNaming
