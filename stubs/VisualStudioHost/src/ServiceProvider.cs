@@ -50,7 +50,7 @@ namespace VisualStudioHost
       Program.Log("QueryService {0} as {1}", service.Name, service.InterfaceName(riid));
       // the package turns the pointer back into the object (Marshal.GetObjectForIUnknown): it gets the service itself
       ppvObject = Marshal.GetIUnknownForObject(service.GetTransparentProxy());
-      return 0;
+      return Service.S_OK;
     }
 
     /// <summary>
