@@ -52,8 +52,7 @@ namespace JetBrains.TextControl
         throw new ArgumentNullException("tc");
       // The current cursor position in screen coordinates.
       POINT point = User32Dll.Helpers.GetCursorInfo();
-      var res = new TextControlMouseEventArgs(tc, point);
-      return res;
+      return new TextControlMouseEventArgs(tc, point);
     }
     /// <summary>
     /// Returns null when the cursor is outside the text control's viewport.

@@ -47,8 +47,7 @@ namespace JetBrains.TextControl.EditBoxTextControl
       Point screenRelativeCurrentViewTopleft = Screen_To_Viewport(ptScreen);
       // Viewport point plus viewport origin gives the canvas point.
       Point canvasLocation = screenRelativeCurrentViewTopleft + GetViewportLocation();
-      TextControlLineColumn result = Canvas_To_TextControlLineColumn(new PointEx(canvasLocation));
-      return result;
+      return Canvas_To_TextControlLineColumn(new PointEx(canvasLocation));
     }
 
     /// <inheritdoc/>

@@ -42,8 +42,7 @@ namespace JetBrains.TextControl.EditBoxTextControl
       // Without a live handle, an empty fixed rect is returned instead of a window anchor.
       if (myEditBoxTextControl.IsDisposed || myEditBoxTextControl.EditBox.Handle == IntPtr.Zero)
       {
-        IAnchoringRect empty = new StaticAnchoringRect(lifetime, new Rect());
-        return empty;
+        return new StaticAnchoringRect(lifetime, new Rect());
       }
 
       return new JetBrains.UI.WindowAnchoringRect(lifetime, this, myWindowsMessageHookManager);

@@ -52,8 +52,7 @@ namespace JetBrains.TextControl.Impl
       // A disposed canvas gets a static empty rectangle instead of one bound to the window.
       if (myStandaloneTextControl.CanvasControl.IsDisposed)
       {
-        IAnchoringRect rect = new StaticAnchoringRect(lifetime, new Rect());
-        return rect;
+        return new StaticAnchoringRect(lifetime, new Rect());
       }
 
       // For more details see WindowAnchoringRect

@@ -104,8 +104,7 @@ namespace JetBrains.TextControl.Impl
         return index;
       // On a miss, BinarySearch returns the complement of the next larger index; stepping back one
       // gives the entry whose run covers this column.
-      var nearIndex = (-index - 1) - 1;
-      return nearIndex;
+      return (-index - 1) - 1;
     }
 
     public ColumnType GetColumnType(Int32<TextControlColumn> columnIndex)
