@@ -151,8 +151,7 @@ namespace JetBrains.IDE.TreeBrowser
     [NotNull]
     protected virtual UI.TreeView.TreeModelPresentableView CreateView(TreeModel model)
     {
-      UI.TreeView.TreeModelPresentableView result = myTreeFactory(this, model);
-      return result;
+      return myTreeFactory(this, model);
     }
 
     private void NavigateNode(object sender, UI.TreeView.TreeModelView.TreeModelViewNavigateEventArgs e)
