@@ -59,8 +59,7 @@ namespace JetBrains.ProjectModel {
 			var projectItemChange =
 				new ProjectItemChange(new ProjectModelChange[] { this },
 				  oldProject, oldProject.ParentFolder, ProjectModelChangeType.SUBTREE, oldProject.Location, oldProject.GetPersistentID());
-			var result = projectItemChange.Propagate();
-			return result;
+			return projectItemChange.Propagate();
 		}
 
 		protected

@@ -23,8 +23,7 @@ namespace JetBrains.ProjectModel
             // Reported as a SUBTREE change of the owning project, located through its parent
             // folder, location and persistent ID.
             var projectItemChange = new ProjectItemChange(new ProjectModelChange[] {this}, project, project.ParentFolder, ProjectModelChangeType.SUBTREE, project.Location, project.GetPersistentID());
-            var result = projectItemChange.Propagate();
-            return result;
+            return projectItemChange.Propagate();
         }
 
         public override void Accept(IProjectModelChangeDeltaVisitor visitor)

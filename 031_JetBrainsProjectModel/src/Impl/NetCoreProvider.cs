@@ -57,8 +57,7 @@ namespace JetBrains.ProjectModel.impl
 
     private static PlatformID GetCorePlatformId(ProfileIdentifier profileIdentifier)
     {
-      var platformId = new PlatformID(FrameworkIdentifier.NetCore, ourVersion, profileIdentifier);
-      return platformId;
+      return new PlatformID(FrameworkIdentifier.NetCore, ourVersion, profileIdentifier);
     }
 
     public ICollection<FileSystemPath> GetNetCorePlatformFolders()

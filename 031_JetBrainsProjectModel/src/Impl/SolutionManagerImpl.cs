@@ -104,8 +104,7 @@ namespace JetBrains.ProjectModel.Impl
         }
       }
 
-      var change = result.Count > 0 ? new TimestampChange(result) : null;
-      return change;
+      return result.Count > 0 ? new TimestampChange(result) : null;
     }
 
     public SolutionElement CreateSolution(FileSystemPath solutionFilePath)

@@ -140,8 +140,7 @@ namespace JetBrains.ProjectModel.MSBuild
         {
           parentFolderPath = parentFolderPath + "\\";
         }
-        string itemPath = parentFolderPath + projectItem.Name;
-        return itemPath;
+        return parentFolderPath + projectItem.Name;
       }
     }
 

@@ -654,8 +654,7 @@ namespace JetBrains.ProjectModel.MSBuild
                                                      FileSystemPath filePath)
     {
       var containingFolder = EnsureFolderExists(project, splittedRelPath, 1);
-      var file = containingFolder.DoCreateFile(filePath);
-      return file;
+      return containingFolder.DoCreateFile(filePath);
     }
 
     private static IProjectToProjectReference CreateProjectReferenceFromReferencedProjectGuid(IProject containingProject, string guid, string name)

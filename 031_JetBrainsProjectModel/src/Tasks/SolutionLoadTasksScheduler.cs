@@ -159,8 +159,7 @@ namespace JetBrains.ProjectModel.Tasks
           Queue<SolutionLoadTask> queue = myTasks[i];
           if (queue.Count != 0)
           {
-            var task = queue.Dequeue();
-            return task;
+            return queue.Dequeue();
           }
         }
         // Null means every queue is empty, which ends the dispatch loop.

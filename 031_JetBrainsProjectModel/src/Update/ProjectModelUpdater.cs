@@ -417,8 +417,7 @@ namespace JetBrains.ProjectModel.Update {
       // A folder stored directly under its parent needs no explicit path. Any other location is
       // passed along in full.
       var projectFolderPath = new ProjectFolderPath(folderDescriptor.Name, parentFolder.Location == folderDescriptor.Location.Directory ? null : folderDescriptor.Location);
-      var folder = ((ProjectFolderImpl) parentFolder).DoCreateFolder(projectFolderPath);
-      return folder;
+      return ((ProjectFolderImpl) parentFolder).DoCreateFolder(projectFolderPath);
     }
 
     [CanBeNull]
