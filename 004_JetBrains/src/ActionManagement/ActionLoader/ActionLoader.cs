@@ -115,46 +115,46 @@ namespace JetBrains.ActionManagement.ActionLoader
 
     public virtual void OnBeforeLoadActions([NotNull] ActionsXmlInfo info)
     {
-      var client1 = myActionManager as IActionLoadClient;
-      if (client1 != null)
-        client1.OnBeforeLoadActions(info);
+      var actionManagerClient = myActionManager as IActionLoadClient;
+      if (actionManagerClient != null)
+        actionManagerClient.OnBeforeLoadActions(info);
 
-      var client2 = myShortcutManager as IActionLoadClient;
-      if (client2 != null)
-        client2.OnBeforeLoadActions(info);
+      var shortcutManagerClient = myShortcutManager as IActionLoadClient;
+      if (shortcutManagerClient != null)
+        shortcutManagerClient.OnBeforeLoadActions(info);
     }
 
     public virtual void OnAfterLoadActions([NotNull] ActionsXmlInfo info)
     {
-      var client1 = myActionManager as IActionLoadClient;
-      if (client1 != null)
-        client1.OnAfterLoadActions(info);
+      var actionManagerClient = myActionManager as IActionLoadClient;
+      if (actionManagerClient != null)
+        actionManagerClient.OnAfterLoadActions(info);
 
-      var client2 = myShortcutManager as IActionLoadClient;
-      if (client2 != null)
-        client2.OnAfterLoadActions(info);
+      var shortcutManagerClient = myShortcutManager as IActionLoadClient;
+      if (shortcutManagerClient != null)
+        shortcutManagerClient.OnAfterLoadActions(info);
     }
 
     public virtual void OnAfterLoadActions(ICollection<ActionsXmlInfo> infos)
     {
-      var client1 = myActionManager as IActionLoadClient;
-      if (client1 != null)
-        client1.OnAfterLoadActions(infos);
+      var actionManagerClient = myActionManager as IActionLoadClient;
+      if (actionManagerClient != null)
+        actionManagerClient.OnAfterLoadActions(infos);
 
-      var client2 = myShortcutManager as IActionLoadClient;
-      if (client2 != null)
-        client2.OnAfterLoadActions(infos);
+      var shortcutManagerClient = myShortcutManager as IActionLoadClient;
+      if (shortcutManagerClient != null)
+        shortcutManagerClient.OnAfterLoadActions(infos);
     }
 
     public virtual void OnBeforeLoadActions(ICollection<ActionsXmlInfo> infos)
     {
-      var client1 = myActionManager as IActionLoadClient;
-      if (client1 != null)
-        client1.OnBeforeLoadActions(infos);
+      var actionManagerClient = myActionManager as IActionLoadClient;
+      if (actionManagerClient != null)
+        actionManagerClient.OnBeforeLoadActions(infos);
 
-      var client2 = myShortcutManager as IActionLoadClient;
-      if (client2 != null)
-        client2.OnBeforeLoadActions(infos);
+      var shortcutManagerClient = myShortcutManager as IActionLoadClient;
+      if (shortcutManagerClient != null)
+        shortcutManagerClient.OnBeforeLoadActions(infos);
     }
 
     [NotNull]

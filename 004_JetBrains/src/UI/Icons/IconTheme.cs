@@ -56,10 +56,10 @@ namespace JetBrains.UI.Icons
     /// Gets an IconTheme instance from its sorted set of aspects, easy and fast if the sequence is already ordered ascending by priorities.
     /// </summary>
     [NotNull]
-    public static IconTheme FromAspectsUnsorted([NotNull] IEnumerable<IconThemeAspect> aspects1)
+    public static IconTheme FromAspectsUnsorted([NotNull] IEnumerable<IconThemeAspect> unsortedAspects)
     {
       List<IconThemeAspect> aspects = new List<IconThemeAspect>();
-      foreach (IconThemeAspect aspect in aspects1)
+      foreach (IconThemeAspect aspect in unsortedAspects)
       {
         // Aspects count as duplicates when name and value match; of those, only the one with the
         // lowest priority is kept.

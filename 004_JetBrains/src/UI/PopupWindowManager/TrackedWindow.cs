@@ -218,9 +218,9 @@ namespace JetBrains.UI.PopupWindowManager
       Show();
     }
 
-    private void OnShouldHaveGlassChanged(PropertyChangedEventArgs<bool> e1)
+    private void OnShouldHaveGlassChanged(PropertyChangedEventArgs<bool> args)
     {
-      bool shouldhaveglass = e1.HasNew && e1.New;
+      bool shouldhaveglass = args.HasNew && args.New;
       bool glassified = Helpers.Glassify(this, shouldhaveglass, Helpers.NoWindowHandleAction.Ignore);
       // Glassify reports false when there is no handle yet, so IsGlassified stays false until it
       // actually succeeds.

@@ -35,11 +35,11 @@ namespace JetBrains.UI.Avalon.Interop
           {
             // The '_' itself is dropped. For example, "_Open" gives "", an underlined "O" and
             // "pen".
-            var run1 = new Run(s.Substring(0, accessPosition));
-            var run2 = new Run(s.Substring(accessPosition + 1, 1));
-            var run3 = new Run(s.Substring(accessPosition + 2));
-            run2.TextDecorations.Add(TextDecorations.Underline);
-            inline = new Span { Inlines = { run1, run2, run3 } };
+            var runBefore = new Run(s.Substring(0, accessPosition));
+            var runAccessKey = new Run(s.Substring(accessPosition + 1, 1));
+            var runAfter = new Run(s.Substring(accessPosition + 2));
+            runAccessKey.TextDecorations.Add(TextDecorations.Underline);
+            inline = new Span { Inlines = { runBefore, runAccessKey, runAfter } };
 
             // Only the first '_' becomes an access key; any later '_' stays literal text.
             handleAccessKeyCharacter = false; // skip '_' character replacing only once
