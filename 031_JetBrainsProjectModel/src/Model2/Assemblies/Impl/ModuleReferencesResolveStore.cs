@@ -78,7 +78,7 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
         myAssemblyToAssemblyReferences.Remove(assemblyReferenceToAssemblyReference);
         return;
       }
-      var assemblyReferenceToProjectReference = (IProjectToAssemblyReference)(object)reference;
+      var assemblyReferenceToProjectReference = (IProjectToAssemblyReference)reference;
       IAssemblyCookie cookie;
       // The cookie is disposed before the entry is removed so the assembly handle is not leaked.
       myProjectToAssemblyReferences.TryGetValue(assemblyReferenceToProjectReference, out cookie);
@@ -101,11 +101,11 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
       var assemblyReferenceToAssemblyReference = reference as IAssemblyToAssemblyReference;
       if (assemblyReferenceToAssemblyReference != null)
       {
-        var assemblyToAssemblywemblyFile = myAssemblyFactory.GetOrCreateAssemblyFileInternal(resolveResult.PathToAssemblyFile, null);
-        myAssemblyToAssemblyReferences[assemblyReferenceToAssemblyReference] = assemblyToAssemblywemblyFile;
-        return assemblyToAssemblywemblyFile;
+        var assemblyFile = myAssemblyFactory.GetOrCreateAssemblyFileInternal(resolveResult.PathToAssemblyFile, null);
+        myAssemblyToAssemblyReferences[assemblyReferenceToAssemblyReference] = assemblyFile;
+        return assemblyFile;
       }
-      var assemblyReferenceToProjectReference = (IProjectToAssemblyReference) (object) reference;
+      var assemblyReferenceToProjectReference = (IProjectToAssemblyReference) reference;
       IAssemblyCookie cookie;
       myProjectToAssemblyReferences.TryGetValue(assemblyReferenceToProjectReference, out cookie);
       if (cookie != null)
@@ -169,7 +169,7 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
         return assemblyFile;
       }
       IAssemblyCookie cookie;
-      myProjectToAssemblyReferences.TryGetValue((IProjectToAssemblyReference)(object)reference, out cookie);
+      myProjectToAssemblyReferences.TryGetValue((IProjectToAssemblyReference)reference, out cookie);
       if (cookie == null)
         return null;
       return cookie.AssemblyFile;
@@ -192,10 +192,10 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
       {
         return GetResolveResult(projectReference);
       }
-      var projectReference2 = reference as IProjectToSdkReference;
-      if (projectReference2 != null)
+      var sdkReference = reference as IProjectToSdkReference;
+      if (sdkReference != null)
       {
-        return GetResolveResult(projectReference2);
+        return GetResolveResult(sdkReference);
       }
 
       throw new NotSupportedException(string.Format("Not supported reference type '{0}'", reference.GetType()));
@@ -213,7 +213,7 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Impl
         return assemblyFile.Assembly;
       }
       IAssemblyCookie cookie;
-      myProjectToAssemblyReferences.TryGetValue((IProjectToAssemblyReference)(object)reference, out cookie);
+      myProjectToAssemblyReferences.TryGetValue((IProjectToAssemblyReference)reference, out cookie);
       if (cookie == null)
         return null;
       return cookie.Assembly;
