@@ -27,9 +27,9 @@ namespace JetBrains.SyneLio.VSTS
             return changes.Where(vcsChange => vcsChange is TFSChange).Cast<TFSChange>().Select(vcsChange => vcsChange.Change).ToArray();
         }
 
-        public static bool HasTfsCommit(ICommitParameters param)
+        public static bool HasTfsCommit(ICommitParameters parameters)
         {
-            return param.IsCommitPossible && !CollectionUtil.IsEmpty(param.PendingChanges.OfType<TFSChange>());
+            return parameters.IsCommitPossible && !CollectionUtil.IsEmpty(parameters.PendingChanges.OfType<TFSChange>());
         }
 
         /// <summary>

@@ -119,12 +119,12 @@ namespace JetBrains.SyneLio.VSTS.UI
             myTreeList.FocusedNode = null;
         }
 
-        public override void SaveParameters(IParametersBag param)
+        public override void SaveParameters(IParametersBag parameters)
         {
-            param.SetExtraParameter(GetResultCheckinNote());
+            parameters.SetExtraParameter(GetResultCheckinNote());
         }
 
-        protected override void UpdateUIIfDelayedCommit(IParametersBag param)
+        protected override void UpdateUIIfDelayedCommit(IParametersBag parameters)
         {
         }
 

@@ -18,14 +18,14 @@ namespace JetBrains.SyneLio.VSTS.UI
       Controls.Add(myList);
     }
 
-    public override void SaveParameters(IParametersBag param)
+    public override void SaveParameters(IParametersBag parameters)
     {
     }
 
-    protected override void UpdateUIIfDelayedCommit(IParametersBag param)
+    protected override void UpdateUIIfDelayedCommit(IParametersBag parameters)
     {
       myList.Items.Clear();
-      var failures = param.GetExtraParameter<PolicyFailure[]>();
+      var failures = parameters.GetExtraParameter<PolicyFailure[]>();
       if (failures == null) return;
       foreach (PolicyFailure failure in failures)
         myList.Items.Add(failure.Message, 0);

@@ -84,7 +84,7 @@ namespace JetBrains.SyneLio.VSTS.UI
             myTabs.SelectedItem = myWorkItemsTabIndex;
             // Switching tabs asks the dialog to refresh so the newly shown control can update
             // itself.
-            myTabs.OnSelectionChanged += (param, param1) => FireWantUpdate();
+            myTabs.OnSelectionChanged += (oldIndex, newIndex) => FireWantUpdate();
         }
 
         public override void LoadRequiredData(IParametersWriteBag dataContext, IProgressIndicator pi)
@@ -248,9 +248,9 @@ namespace JetBrains.SyneLio.VSTS.UI
             myTabs.SelectedItem = myPolicyWarningsTabIndex;
             ctx.SetExtraParameter(policyFailures);
             myPolicies.ForceUpdate(ctx);
-            string error2 = "Policy override information have not beed set";
-            if (!ConfirmUser(!ctx.IsCommitPossible, error2))
-                return EnableReason.Disabled(error2, this);
+            string missingOverrideError = "Policy override information have not beed set";
+            if (!ConfirmUser(!ctx.IsCommitPossible, missingOverrideError))
+                return EnableReason.Disabled(missingOverrideError, this);
             return EnableReason.Enable;
         }
 

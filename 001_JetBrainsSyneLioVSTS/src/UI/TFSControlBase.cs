@@ -9,17 +9,17 @@ namespace JetBrains.SyneLio.VSTS.UI
     /// </summary>
     public abstract class TFSControlBase : ControlWithUpdateSupport
     {
-        public sealed override void UpdateUI(IParametersBag param)
+        public sealed override void UpdateUI(IParametersBag parameters)
         {
             // Updates only when the control is visible and the commit contains TFS changes; the
             // cast assumes the bag is commit parameters.
-            if (Visible && TFSUtils.HasTfsCommit((ICommitParameters)param))
-                UpdateUIIfDelayedCommit(param);
+            if (Visible && TFSUtils.HasTfsCommit((ICommitParameters)parameters))
+                UpdateUIIfDelayedCommit(parameters);
         }
 
         /// <summary>
         /// Called only after the visibility and TFS commit checks above have passed.
         /// </summary>
-        protected abstract void UpdateUIIfDelayedCommit(IParametersBag param);
+        protected abstract void UpdateUIIfDelayedCommit(IParametersBag parameters);
     }
 }

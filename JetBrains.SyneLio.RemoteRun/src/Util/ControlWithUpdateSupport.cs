@@ -10,16 +10,16 @@ namespace JetBrains.SyneLio.RemoteRun.Util
   /// </summary>
   public abstract class ControlWithUpdateSupport : UserControl
   {
-    public abstract void UpdateUI([NotNull] IParametersBag param);
+    public abstract void UpdateUI([NotNull] IParametersBag parameters);
 
-    public abstract void SaveParameters([NotNull] IParametersBag param);
+    public abstract void SaveParameters([NotNull] IParametersBag parameters);
 
     /// <summary>
     /// Shows the parameters at once, not waiting for the dialog to ask.
     /// </summary>
-    public void ForceUpdate([NotNull] IParametersBag param)
+    public void ForceUpdate([NotNull] IParametersBag parameters)
     {
-      UpdateUI(param);
+      UpdateUI(parameters);
     }
 
     /// <summary>

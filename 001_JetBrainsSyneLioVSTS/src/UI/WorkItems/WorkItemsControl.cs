@@ -172,12 +172,12 @@ namespace JetBrains.SyneLio.VSTS.UI.WorkItems
       HideError();
     }
 
-    public override void SaveParameters(IParametersBag param)
+    public override void SaveParameters(IParametersBag parameters)
     {
-      param.SetExtraParameter(GetResultWorkItems());
+      parameters.SetExtraParameter(GetResultWorkItems());
     }
 
-    protected override void UpdateUIIfDelayedCommit(IParametersBag param)
+    protected override void UpdateUIIfDelayedCommit(IParametersBag parameters)
     {
     }
 
@@ -269,9 +269,9 @@ namespace JetBrains.SyneLio.VSTS.UI.WorkItems
         // it was.
         myMessageBox.Error(ex.Message);
       }
-      catch (Exception ex2)
+      catch (Exception ex)
       {
-        Logger.LogException(ex2);
+        Logger.LogException(ex);
       }
     }
     #endregion
