@@ -103,8 +103,7 @@ namespace JetBrains.SyneLio.VSTS
     {
       get
       {
-        var absolutePath = TFSUtils.GetFilePath(myWorkspace, myChange).FullPath;
-        return absolutePath;
+        return TFSUtils.GetFilePath(myWorkspace, myChange).FullPath;
       }
     }
 

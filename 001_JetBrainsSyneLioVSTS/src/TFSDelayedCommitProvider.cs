@@ -84,8 +84,7 @@ namespace JetBrains.SyneLio.VSTS
     {
       get
       {
-        bool enabled = !this.myLifetime.IsTerminated && this.myTFSSettings.SupportEnabled;
-        return enabled;
+        return !this.myLifetime.IsTerminated && this.myTFSSettings.SupportEnabled;
       }
     }
 
