@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using JetBrains.Application.Components;
@@ -61,7 +60,7 @@ namespace JetBrains.SyneLio.RsIntegration
     /// </summary>
     public IEnumerable<ITestNavigationPoint> GetNavigationPoints(string testName)
     {
-      return ((IEnumerable) GetFacade().GetNavigationPoints(testName)).Cast<ITestNavigationPoint>();
+      return GetFacade().GetNavigationPoints(testName).Cast<ITestNavigationPoint>();
     }
 
     public void RunTests(IEnumerable<string> testNames)
