@@ -59,22 +59,21 @@ namespace JetBrains.SyneLio.RsPlugin
         {
           // Only the first element with this id is used; other elements sharing the id are
           // ignored.
-          var testId = myTestElementsCache.GetElementsById(testName).FirstOrDefault();
-          if (testId == null)
+          var testElement = myTestElementsCache.GetElementsById(testName).FirstOrDefault();
+          if (testElement == null)
           {
             LogMessage("There is no unit test element for the test '{0}'.", testName);
             return;
           }
 
-          var declaredElement = testId.GetDeclaredElement();
+          var declaredElement = testElement.GetDeclaredElement();
           if (declaredElement == null)
           {
             LogMessage("There is no declared element for the test '{0}'.", testName);
             return;
           }
 
-          var points = CollectNavigationPoints(declaredElement);
-          result = points;
+          result = CollectNavigationPoints(declaredElement);
         }
       );
 
