@@ -60,11 +60,11 @@ namespace JetBrains.CommandLine.InspectCode
         myLogger.LogDebug = true;
       }
 
-      var run = true;
+      var runSolutionWideAnalysis = true;
       if (mySettings.NoSolutionWideAnalysis)
       {
         myLogger.Info("Disabled solution-wide analysis");
-        run = false;
+        runSolutionWideAnalysis = false;
       }
       else
         myLogger.Info("Solution-wide analysis is enabled");
@@ -86,10 +86,10 @@ namespace JetBrains.CommandLine.InspectCode
         if (mySettings.DumpProjectModel)
         {
           FileSystemPath file = null;
-          var dumpProjectModelToFile = false;
-          ExecuteWithWriteLock("DumpProjectModelToFile", delegate { dumpProjectModelToFile = DumpUtils.DumpProjectModelToFile(solution, ref file); });
+          var isDumped = false;
+          ExecuteWithWriteLock("DumpProjectModelToFile", delegate { isDumped = DumpUtils.DumpProjectModelToFile(solution, ref file); });
           // A dump counts as done only when it reports success and gives back a file path.
-          if (dumpProjectModelToFile && file != null)
+          if (isDumped && file != null)
           {
             myLogger.Info("Dumped project model to file {0}", file.QuoteIfNeeded());
             return 0;
@@ -112,7 +112,7 @@ namespace JetBrains.CommandLine.InspectCode
         CheckForUnresolvedReferences(solution);
 
         // Run InspectCodeRunner.
-        solution.GetComponent<InspectCodeRunner>().Run(scopeElements, files, mySettings.OutputFile, run);
+        solution.GetComponent<InspectCodeRunner>().Run(scopeElements, files, mySettings.OutputFile, runSolutionWideAnalysis);
         return 0;
       }
       catch (InspectCodeException ex)

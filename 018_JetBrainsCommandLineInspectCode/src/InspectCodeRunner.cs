@@ -303,10 +303,10 @@ namespace JetBrains.CommandLine.InspectCode
 					var allIssues = issueSet.AllIssues;
 					// A per-iteration copy for the closure run through
 					// RunOperationFromNonPrimaryThread.
-					var file1 = file;
+					var fileCopy = file;
 					allIssues.RunOperationFromNonPrimaryThread(() =>
 					{
-						var issues = allIssues.GetIssues(file1);
+						var issues = allIssues.GetIssues(fileCopy);
 						var clonedIssues = new IssueData[issues.Count];
 						int i = 0;
 						foreach (var issue in issues)
