@@ -134,9 +134,9 @@ namespace JetBrains.CommandLine.DupFinder
     /// Splitting on both '\n' and '\r' handles CRLF, LF and CR endings; RemoveEmptyEntries drops
     /// the empty piece left between '\r' and '\n'.
     /// </summary>
-    static IEnumerable<string> SplitStringToLines(string str)
+    static IEnumerable<string> SplitStringToLines(string text)
     {
-      return str.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+      return text.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
     }
   }
 }

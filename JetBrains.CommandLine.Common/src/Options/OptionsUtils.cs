@@ -69,10 +69,10 @@ namespace JetBrains.CommandLine.Common.Options
       {
         if (value.Length == 0)
           return true;
-        bool flag;
-        if (!bool.TryParse(value, out flag))
+        bool parsed;
+        if (!bool.TryParse(value, out parsed))
           throw new OptionException(string.Format("Option '{0}' takes true or false, not '{1}'", key, value), key);
-        return flag;
+        return parsed;
       }
 
       if (value.Length == 0)
