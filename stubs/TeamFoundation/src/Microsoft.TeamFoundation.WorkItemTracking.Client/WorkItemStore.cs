@@ -57,15 +57,15 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
       var clause = new Regex(@"^\[(?<field>[^\]]+)\]\s*(?<op><>|<=|>=|=|<|>|CONTAINS\b)\s*(?<value>'(?:[^']|'')*'|@\w+|-?\d+)\s*(?:(?<join>AND|OR)\b\s*)?", RegexOptions.IgnoreCase);
       while (rest.Length > 0)
       {
-        Match m = clause.Match(rest);
-        if (!m.Success)
+        Match clauseMatch = clause.Match(rest);
+        if (!clauseMatch.Success)
           throw new TeamFoundationServerException("The work item query is not understood at: " + rest);
-        string field = m.Groups["field"].Value, op = m.Groups["op"].Value.ToUpperInvariant();
-        string value = GetValue(m.Groups["value"].Value, context);
+        string field = clauseMatch.Groups["field"].Value, op = clauseMatch.Groups["op"].Value.ToUpperInvariant();
+        string value = GetValue(clauseMatch.Groups["value"].Value, context);
         branches.Last().Add(item => Holds(item[field], op, value));
-        if (m.Groups["join"].Value.Equals("OR", StringComparison.OrdinalIgnoreCase))
+        if (clauseMatch.Groups["join"].Value.Equals("OR", StringComparison.OrdinalIgnoreCase))
           branches.Add(new List<Func<WorkItem, bool>>());
-        rest = rest.Substring(m.Length);
+        rest = rest.Substring(clauseMatch.Length);
       }
 
       IEnumerable<WorkItem> items = Directory.GetFiles(Folder("workitems"), "*.xml").Select(file => new WorkItem(this, XElement.Load(file)))
@@ -95,15 +95,15 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
     {
       if (op == "CONTAINS")
         return actual.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0;
-      int c = Compare(actual, value);
+      int comparison = Compare(actual, value);
       switch (op)
       {
-        case "=": return c == 0;
-        case "<>": return c != 0;
-        case "<": return c < 0;
-        case ">": return c > 0;
-        case "<=": return c <= 0;
-        default: return c >= 0;
+        case "=": return comparison == 0;
+        case "<>": return comparison != 0;
+        case "<": return comparison < 0;
+        case ">": return comparison > 0;
+        case "<=": return comparison <= 0;
+        default: return comparison >= 0;
       }
     }
 
@@ -112,9 +112,9 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
     /// </summary>
     private static int Compare(string x, string y)
     {
-      long a, b;
-      if (long.TryParse(x, out a) && long.TryParse(y, out b))
-        return a.CompareTo(b);
+      long xNumber, yNumber;
+      if (long.TryParse(x, out xNumber) && long.TryParse(y, out yNumber))
+        return xNumber.CompareTo(yNumber);
       return string.Compare(x, y, StringComparison.OrdinalIgnoreCase);
     }
   }
