@@ -56,7 +56,7 @@ namespace JetBrains.VsIntegration.Interop.Events
           myOwner = owner;
         }
 
-        int Microsoft.VisualStudio.Shell.Interop.IVsWindowFrameNotify.OnDockableChange(int fDockable1)
+        int Microsoft.VisualStudio.Shell.Interop.IVsWindowFrameNotify.OnDockableChange(int fDockable)
         {
           return VSConstants.E_NOTIMPL;
         }
@@ -66,10 +66,10 @@ namespace JetBrains.VsIntegration.Interop.Events
           return VSConstants.E_NOTIMPL;
         }
 
-        int Microsoft.VisualStudio.Shell.Interop.IVsWindowFrameNotify.OnShow(int fShow1)
+        int Microsoft.VisualStudio.Shell.Interop.IVsWindowFrameNotify.OnShow(int fShow)
         {
           // no return value required
-          Logger.Catch(() => myOwner.OnShow.Fire(new EventArgs<FRAMESHOW2>((FRAMESHOW2)fShow1)));
+          Logger.Catch(() => myOwner.OnShow.Fire(new EventArgs<FRAMESHOW2>((FRAMESHOW2)fShow)));
           // Always S_OK, even when a handler threw, because Logger.Catch swallows it.
           return VSConstants.S_OK;
         }
@@ -98,7 +98,7 @@ namespace JetBrains.VsIntegration.Interop.Events
           return VSConstants.S_OK;
         }
 
-        int Microsoft.VisualStudio.Shell.Interop.IVsWindowFrameNotify3.OnDockableChange(int fDockable1, int x, int y, int w, int h)
+        int Microsoft.VisualStudio.Shell.Interop.IVsWindowFrameNotify3.OnDockableChange(int fDockable, int x, int y, int w, int h)
         {
           return VSConstants.E_NOTIMPL;
         }
@@ -108,10 +108,10 @@ namespace JetBrains.VsIntegration.Interop.Events
           return VSConstants.E_NOTIMPL;
         }
 
-        int Microsoft.VisualStudio.Shell.Interop.IVsWindowFrameNotify3.OnShow(int fShow1)
+        int Microsoft.VisualStudio.Shell.Interop.IVsWindowFrameNotify3.OnShow(int fShow)
         {
           // no return value required
-          Logger.Catch(() => myOwner.OnShow.Fire(new EventArgs<FRAMESHOW2>((FRAMESHOW2)fShow1)));
+          Logger.Catch(() => myOwner.OnShow.Fire(new EventArgs<FRAMESHOW2>((FRAMESHOW2)fShow)));
           return VSConstants.S_OK;
         }
 

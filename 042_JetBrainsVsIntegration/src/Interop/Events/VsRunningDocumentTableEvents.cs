@@ -156,19 +156,19 @@ namespace JetBrains.VsIntegration.Interop.Events
       /// The plain attribute change is ignored in every version; attribute changes reach
       /// subscribers only through AfterAttributeChangeEx.
       /// </summary>
-      int IVsRunningDocTableEvents.OnAfterAttributeChange(uint docCookie, uint grfAttribs1)
+      int IVsRunningDocTableEvents.OnAfterAttributeChange(uint docCookie, uint grfAttribs)
       {
         return VSConstants.S_OK;
       }
 
       [Guard(Rgc.Any)]
-      int IVsRunningDocTableEvents2.OnAfterAttributeChange(uint docCookie, uint grfAttribs1)
+      int IVsRunningDocTableEvents2.OnAfterAttributeChange(uint docCookie, uint grfAttribs)
       {
         return VSConstants.S_OK;
       }
 
       [Guard(Rgc.Any)]
-      int IVsRunningDocTableEvents3.OnAfterAttributeChange(uint docCookie, uint grfAttribs1)
+      int IVsRunningDocTableEvents3.OnAfterAttributeChange(uint docCookie, uint grfAttribs)
       {
         return VSConstants.S_OK;
       }
@@ -244,7 +244,7 @@ namespace JetBrains.VsIntegration.Interop.Events
       /// <summary>
       /// Fires with no arguments, so subscribers cannot tell which document or frame was hidden.
       /// </summary>
-      int IVsRunningDocTableEvents.OnAfterDocumentWindowHide(uint docCookie, Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame pFrame1)
+      int IVsRunningDocTableEvents.OnAfterDocumentWindowHide(uint docCookie, Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame pFrame)
       {
         try
         {
@@ -259,7 +259,7 @@ namespace JetBrains.VsIntegration.Interop.Events
       }
 
       [Guard(Rgc.Any)]
-      int IVsRunningDocTableEvents2.OnAfterDocumentWindowHide(uint docCookie, Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame pFrame1)
+      int IVsRunningDocTableEvents2.OnAfterDocumentWindowHide(uint docCookie, Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame pFrame)
       {
         try
         {
@@ -274,7 +274,7 @@ namespace JetBrains.VsIntegration.Interop.Events
       }
 
       [Guard(Rgc.Any)]
-      int IVsRunningDocTableEvents3.OnAfterDocumentWindowHide(uint docCookie, Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame pFrame1)
+      int IVsRunningDocTableEvents3.OnAfterDocumentWindowHide(uint docCookie, Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame pFrame)
       {
         try
         {
@@ -291,7 +291,7 @@ namespace JetBrains.VsIntegration.Interop.Events
       /// <summary>
       /// Lock type and remaining lock counts are dropped; subscribers get only the cookie.
       /// </summary>
-      int IVsRunningDocTableEvents.OnAfterFirstDocumentLock(uint docCookie, uint dwRDTLockType1,
+      int IVsRunningDocTableEvents.OnAfterFirstDocumentLock(uint docCookie, uint dwRDTLockType,
         uint dwReadLocksRemaining, uint dwEditLocksRemaining)
       {
         try
@@ -307,7 +307,7 @@ namespace JetBrains.VsIntegration.Interop.Events
       }
 
       [Guard(Rgc.Any)]
-      int IVsRunningDocTableEvents2.OnAfterFirstDocumentLock(uint docCookie, uint dwRDTLockType1,
+      int IVsRunningDocTableEvents2.OnAfterFirstDocumentLock(uint docCookie, uint dwRDTLockType,
         uint dwReadLocksRemaining, uint dwEditLocksRemaining)
       {
         try
@@ -323,7 +323,7 @@ namespace JetBrains.VsIntegration.Interop.Events
       }
 
       [Guard(Rgc.Any)]
-      int IVsRunningDocTableEvents3.OnAfterFirstDocumentLock(uint docCookie, uint dwRDTLockType1,
+      int IVsRunningDocTableEvents3.OnAfterFirstDocumentLock(uint docCookie, uint dwRDTLockType,
         uint dwReadLocksRemaining, uint dwEditLocksRemaining)
       {
         try
@@ -440,7 +440,7 @@ namespace JetBrains.VsIntegration.Interop.Events
       /// Lock type and remaining lock counts are dropped here as well; subscribers get only the
       /// cookie.
       /// </summary>
-      int IVsRunningDocTableEvents.OnBeforeLastDocumentUnlock(uint docCookie, uint dwRDTLockType1,
+      int IVsRunningDocTableEvents.OnBeforeLastDocumentUnlock(uint docCookie, uint dwRDTLockType,
         uint dwReadLocksRemaining, uint dwEditLocksRemaining)
       {
         try
@@ -457,7 +457,7 @@ namespace JetBrains.VsIntegration.Interop.Events
 
       [Guard(Rgc.Any)]
       int IVsRunningDocTableEvents2.OnBeforeLastDocumentUnlock(uint docCookie,
-        uint dwRDTLockType1, uint dwReadLocksRemaining, uint dwEditLocksRemaining)
+        uint dwRDTLockType, uint dwReadLocksRemaining, uint dwEditLocksRemaining)
       {
         try
         {
@@ -473,7 +473,7 @@ namespace JetBrains.VsIntegration.Interop.Events
 
       [Guard(Rgc.Any)]
       int IVsRunningDocTableEvents3.OnBeforeLastDocumentUnlock(uint docCookie,
-        uint dwRDTLockType1, uint dwReadLocksRemaining, uint dwEditLocksRemaining)
+        uint dwRDTLockType, uint dwReadLocksRemaining, uint dwEditLocksRemaining)
       {
         try
         {
