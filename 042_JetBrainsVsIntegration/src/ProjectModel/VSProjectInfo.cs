@@ -304,13 +304,13 @@ namespace JetBrains.VsIntegration.ProjectModel
       else
       { 
         // Std lib is required
-        foreach (var pair1 in referencesMsCorLib)
+        foreach (var stdReference in referencesMsCorLib)
         {
           // mscorlib goes through the smart-device checks first; any other name is added directly
           // if missing.
-          var msCorLibReference = pair1.First == "mscorlib"
+          var msCorLibReference = stdReference.First == "mscorlib"
                                     ? CreateReferenceToMscorlibIfNecessary(referencedAssemblyNames)
-                                    : CreateReferenceIfNotExists(referencedAssemblyNames, pair1.First, pair1.Second);
+                                    : CreateReferenceIfNotExists(referencedAssemblyNames, stdReference.First, stdReference.Second);
           if (msCorLibReference != null)
             additionalReferences.Add(new Pair<IProjectReferenceDescriptor, IProjectReferenceProperties>(msCorLibReference, new ProjectReferenceProperties()));
         }

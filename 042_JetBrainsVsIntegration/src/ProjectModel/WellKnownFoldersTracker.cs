@@ -45,8 +45,7 @@ namespace JetBrains.VsIntegration.ProjectModel
 
       foreach (var folder in folders)
       {
-        var folder1 = folder;
-        myTracker.AdviseDirectoryChanges(lifetime, folder1, true);
+        myTracker.AdviseDirectoryChanges(lifetime, folder, true);
       }
     }
   }

@@ -88,7 +88,7 @@ namespace JetBrains.VsIntegration.EditorManager.Install
       // Exactly one public, protected or protected internal instance constructor is accepted, so
       // the emitted class has one base call to forward to. Private or internal-only constructors
       // are ignored.
-      var ctorBase = typeFactory.GetConstructors(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).Where(ctor1 => ctor1.IsPublic || ctor1.IsFamily || ctor1.IsFamilyOrAssembly)
+      var ctorBase = typeFactory.GetConstructors(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).Where(constructor => constructor.IsPublic || constructor.IsFamily || constructor.IsFamilyOrAssembly)
         .Single(string.Format("There're no public or family constructors on the {0} editor factory type.", typeFactory.FullName.QuoteIfNeeded()),
                 string.Format("There're ambiguous public constructors on the {0} editor factory type.", typeFactory.FullName.QuoteIfNeeded()));
       // Constructor parameter types are deduplicated, so a base constructor that already takes a

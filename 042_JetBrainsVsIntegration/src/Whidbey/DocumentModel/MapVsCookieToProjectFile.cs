@@ -120,10 +120,10 @@ namespace JetBrains.VsIntegration.Whidbey.DocumentModel
     {
       try
       {
-        uint temp1, temp2;
+        uint readLocks, editLocks;
         string moniker;
         VSRDTFLAGS flags; object docData; VsHierarchyItem hitem;
-        myRdt.GetDocumentInfo(docCookie, out flags, out temp1, out temp2, out moniker, out hitem, out docData);
+        myRdt.GetDocumentInfo(docCookie, out flags, out readLocks, out editLocks, out moniker, out hitem, out docData);
         // Documents without doc data or outside any hierarchy give no buffer data.
         if (docData == null || hitem == null)
           return null;
