@@ -284,7 +284,7 @@ namespace JetBrains.VsIntegration.DevTen.Local
           Content = text,
           HorizontalAlignment = HorizontalAlignment.Stretch,
           VerticalAlignment = VerticalAlignment.Top
-        }.With(b => b.Click += (param0, param1) =>
+        }.With(b => b.Click += (sender, args) =>
         {
           // The window is closed first and the action then runs under Logger.Catch, so a throwing
           // action never leaves the dialog open.
@@ -395,7 +395,7 @@ namespace JetBrains.VsIntegration.DevTen.Local
         myWindow = new Window();
         // Closing the window terminates the lifetime, and terminating it closes the window, so
         // either path tears both down.
-        myWindow.Closed += (param0, param1) => Disposables.Terminate();
+        myWindow.Closed += (sender, args) => Disposables.Terminate();
         Disposables.AddAction(myWindow.Close);
 
         // Applies the product-name prefix even when no title is set afterwards.

@@ -45,7 +45,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl
       myDocumentMarkupManager = documentMarkupManager;
       // Editor layout changes and track-span changes both request a re-render, so marker positions
       // follow scrolling and resizing.
-      EventHandler<TextViewLayoutChangedEventArgs> FOnScrollInfoChange = (param0, param1) => myRender.FireIncomingDontProlongate();
+      EventHandler<TextViewLayoutChangedEventArgs> FOnScrollInfoChange = (sender, args) => myRender.FireIncomingDontProlongate();
       lifetime.AddBracket(
         () => myTextControl.VsTextView.LayoutChanged += FOnScrollInfoChange,
         () => myTextControl.VsTextView.LayoutChanged -= FOnScrollInfoChange);
@@ -59,7 +59,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl
       if (myMarginRightControl == null)
         throw new InvalidOperationException("The text view has no right-contol margin.");
 
-      EventHandler FOnTrackSpanChanged = (param0, param1) => myRender.FireIncomingDontProlongate();
+      EventHandler FOnTrackSpanChanged = (sender, args) => myRender.FireIncomingDontProlongate();
       lifetime.AddBracket(() => myVsVerticalScrollBar.TrackSpanChanged += FOnTrackSpanChanged, () => myVsVerticalScrollBar.TrackSpanChanged -= FOnTrackSpanChanged);
     }
 

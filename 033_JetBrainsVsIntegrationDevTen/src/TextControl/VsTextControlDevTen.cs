@@ -135,7 +135,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl {
     private void Init_SyncOnLayoutChanged() {
       // Layout changes cover scrolling and re-wrapping in the view, which can move the caret or
       // visible range without a document change.
-      EventHandler<TextViewLayoutChangedEventArgs> FOnLayoutChanged = (param0, param1) => SyncToVsUnguarded();
+      EventHandler<TextViewLayoutChangedEventArgs> FOnLayoutChanged = (sender, args) => SyncToVsUnguarded();
       DisposablesUnguarded.AddBracket(() => VsTextView.LayoutChanged += FOnLayoutChanged, () => VsTextView.LayoutChanged -= FOnLayoutChanged);
     }
 

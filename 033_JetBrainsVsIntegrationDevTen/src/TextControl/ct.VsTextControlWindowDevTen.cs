@@ -142,7 +142,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl
     private void Init_FocusTracking()
     {
       EventHandler FOnGotFocus =
-        (param0, param1) =>
+        (sender, args) =>
           myIsFocusedUnguarded.SetValue(true, null);
       myVsTextControl.DisposablesUnguarded.AddBracket(
         () => myVsTextControl.VsTextView.GotAggregateFocus += FOnGotFocus,
@@ -151,7 +151,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl
 
 
       EventHandler FOnLostFocus =
-        (param0, param1) =>
+        (sender, args) =>
           myIsFocusedUnguarded.SetValue(false, null);
       myVsTextControl.DisposablesUnguarded.AddBracket(
         () => myVsTextControl.VsTextView.LostAggregateFocus += FOnLostFocus,

@@ -141,7 +141,7 @@ namespace JetBrains.VsIntegration.DevTen.TextControl
       // Any editor-side selection change is pulled back through the owner, so Ranges follows
       // selection made by the user in Visual Studio.
       EventHandler FOnVsSelectionChanged =
-        (param0, param1) =>
+        (sender, args) =>
         {
           myVsTextControl.SyncToVsUnguarded();
         };
