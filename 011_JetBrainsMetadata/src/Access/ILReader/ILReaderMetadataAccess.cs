@@ -777,16 +777,16 @@ namespace JetBrains.Metadata.Access.ILReader
       int typeRefRids = myTables.TableRows[(int)ILReaderBaseDefinitions.GetMetadataTableIndex(MetadataTableId.TypeRef)];
       int rowLen = myTables.TableRowSize[(int)ILReaderBaseDefinitions.GetMetadataTableIndex(MetadataTableId.TypeRef)];
 
-      int p = myTables.TableOffsets[(int)ILReaderBaseDefinitions.GetMetadataTableIndex(MetadataTableId.TypeRef)] - rowLen;
+      int rowOffset = myTables.TableOffsets[(int)ILReaderBaseDefinitions.GetMetadataTableIndex(MetadataTableId.TypeRef)] - rowLen;
       for (int rid = 1; rid <= typeRefRids; rid++)
       {
-        p += rowLen;
-        uint v = ReadToken(p, MetadataTokenType.ResolutionScope);
-        if (v != resolutionScope.Value)
+        rowOffset += rowLen;
+        uint scope = ReadToken(rowOffset, MetadataTokenType.ResolutionScope);
+        if (scope != resolutionScope.Value)
           continue;
 
-        int name = ReadString(p + myTables.TokenSize[(int)MetadataTokenType.ResolutionScope]);
-        int strNs = ReadString(p + myTables.TokenSize[(int)MetadataTokenType.ResolutionScope] + myTables.StringIdxSize);
+        int name = ReadString(rowOffset + myTables.TokenSize[(int)MetadataTokenType.ResolutionScope]);
+        int strNs = ReadString(rowOffset + myTables.TokenSize[(int)MetadataTokenType.ResolutionScope] + myTables.StringIdxSize);
         var typeNameNotQualified = GetString(name);
         var typeNamespace = GetString(strNs);
         if (MakeTypeFqn(typeNamespace, typeNameNotQualified) != qualifiedName)
@@ -1256,11 +1256,11 @@ namespace JetBrains.Metadata.Access.ILReader
 
     private IntInterval FindTokensClusterInTable(MetadataToken aroundToken, int tokenOffset, MetadataTokenType tokenType)
     {
-      int t = (int)aroundToken.TableId;
-      int tableStart = myTables.TableOffsets[t];
-      int rowLen = myTables.TableRowSize[t];
+      int tableIndex = (int)aroundToken.TableId;
+      int tableStart = myTables.TableOffsets[tableIndex];
+      int rowLen = myTables.TableRowSize[tableIndex];
 
-      return FindValuesCluster(myTables.TableRows[t], (int)aroundToken.RID - 1, tableStart, rowLen, tokenType, tokenOffset);
+      return FindValuesCluster(myTables.TableRows[tableIndex], (int)aroundToken.RID - 1, tableStart, rowLen, tokenType, tokenOffset);
     }
 
     private uint ReadRawToken(int index, int tableStart, int tableRowSize, MetadataTokenType tokenType, int tokenOffset)
@@ -1429,7 +1429,7 @@ namespace JetBrains.Metadata.Access.ILReader
 
     private uint InternalReadCodedToken(int offset, EncodedTokenType type)
     {
-      int t = myTables.TokenSize[(int)type] == 4 ? myImage.ReadInt32(offset) : myImage.ReadUInt16(offset);
+      int codedToken = myTables.TokenSize[(int)type] == 4 ? myImage.ReadInt32(offset) : myImage.ReadUInt16(offset);
 
       int rid;
       // ReSharper disable SwitchStatementMissingSomeCases
@@ -1437,8 +1437,8 @@ namespace JetBrains.Metadata.Access.ILReader
       // ReSharper restore SwitchStatementMissingSomeCases
       {
         case EncodedTokenType.TypeDefOrRef:
-          rid = t >> 2;
-          int tdRefType = t & 3;
+          rid = codedToken >> 2;
+          int tdRefType = codedToken & 3;
           switch (tdRefType)
           {
             case 0:
@@ -1450,8 +1450,8 @@ namespace JetBrains.Metadata.Access.ILReader
           }
           break;
         case EncodedTokenType.HasConstant:
-          rid = t >> 2;
-          int constType = t & 3;
+          rid = codedToken >> 2;
+          int constType = codedToken & 3;
           switch (constType)
           {
             case 0:
@@ -1463,8 +1463,8 @@ namespace JetBrains.Metadata.Access.ILReader
           }
           break;
         case EncodedTokenType.HasCustomAttribute:
-          rid = t >> 5;
-          int attrType = t & 31;
+          rid = codedToken >> 5;
+          int attrType = codedToken & 31;
           switch (attrType)
           {
             case 0:
@@ -1511,8 +1511,8 @@ namespace JetBrains.Metadata.Access.ILReader
           break;
 
         case EncodedTokenType.HasFieldMarshal:
-          rid = t >> 1;
-          int marshType = t & 1;
+          rid = codedToken >> 1;
+          int marshType = codedToken & 1;
           switch (marshType)
           {
             case 0:
@@ -1522,8 +1522,8 @@ namespace JetBrains.Metadata.Access.ILReader
           }
           break;
         case EncodedTokenType.HasDeclSecurity:
-          rid = t >> 2;
-          int securityType = t & 3;
+          rid = codedToken >> 2;
+          int securityType = codedToken & 3;
           switch (securityType)
           {
             case 0:
@@ -1536,8 +1536,8 @@ namespace JetBrains.Metadata.Access.ILReader
           break;
 
         case EncodedTokenType.MemberRefParent:
-          rid = t >> 3;
-          int memberParentType = t & 7;
+          rid = codedToken >> 3;
+          int memberParentType = codedToken & 7;
           switch (memberParentType)
           {
             case 0:
@@ -1553,8 +1553,8 @@ namespace JetBrains.Metadata.Access.ILReader
           }
           break;
         case EncodedTokenType.HasSemantics:
-          rid = t >> 1;
-          int semantType = t & 1;
+          rid = codedToken >> 1;
+          int semantType = codedToken & 1;
           switch (semantType)
           {
             case 0:
@@ -1564,8 +1564,8 @@ namespace JetBrains.Metadata.Access.ILReader
           }
           break;
         case EncodedTokenType.MethodDefOrRef:
-          rid = t >> 1;
-          int methodRefType = t & 1;
+          rid = codedToken >> 1;
+          int methodRefType = codedToken & 1;
           switch (methodRefType)
           {
             case 0:
@@ -1575,8 +1575,8 @@ namespace JetBrains.Metadata.Access.ILReader
           }
           break;
         case EncodedTokenType.MemberForwarded:
-          rid = t >> 1;
-          int forwType = t & 1;
+          rid = codedToken >> 1;
+          int forwType = codedToken & 1;
           switch (forwType)
           {
             case 0:
@@ -1587,8 +1587,8 @@ namespace JetBrains.Metadata.Access.ILReader
           break;
 
         case EncodedTokenType.Implementation:
-          rid = t >> 2;
-          int implemType = t & 3;
+          rid = codedToken >> 2;
+          int implemType = codedToken & 3;
           switch (implemType)
           {
             case 0:
@@ -1601,8 +1601,8 @@ namespace JetBrains.Metadata.Access.ILReader
           break;
 
         case EncodedTokenType.CustomAttributeType:
-          rid = t >> 3;
-          int custAttrType = t & 7;
+          rid = codedToken >> 3;
+          int custAttrType = codedToken & 7;
           switch (custAttrType)
           {
             case 2:
@@ -1613,8 +1613,8 @@ namespace JetBrains.Metadata.Access.ILReader
           break;
 
         case EncodedTokenType.ResolutionScope:
-          rid = t >> 2;
-          int resType = t & 3;
+          rid = codedToken >> 2;
+          int resType = codedToken & 3;
           switch (resType)
           {
             case 0:
@@ -1628,8 +1628,8 @@ namespace JetBrains.Metadata.Access.ILReader
           }
           break;
         case EncodedTokenType.TypeOrMethodDef:
-          rid = t >> 1;
-          int typeMethodDefType = t & 1;
+          rid = codedToken >> 1;
+          int typeMethodDefType = codedToken & 1;
           switch (typeMethodDefType)
           {
             case 0:
