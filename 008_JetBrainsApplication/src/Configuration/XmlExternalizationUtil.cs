@@ -138,11 +138,11 @@ namespace JetBrains.Application.Configuration
     {
       // The struct is boxed so the reflection-based reader can modify the copy; the boxed copy is
       // unboxed back into the caller's variable, otherwise the changes would be lost.
-      object o = externalizable;
-      ReadFromXml(parent, o, proptoken);
+      object boxed = externalizable;
+      ReadFromXml(parent, boxed, proptoken);
       // Unboxing copies the modified values back; without this assignment the ref argument would
       // stay unchanged.
-      externalizable = (T) o;
+      externalizable = (T) boxed;
     }
 
     /// <summary>

@@ -98,10 +98,10 @@ namespace JetBrains.Util
       lock (LOCK)
       {
         // Returns false once the request has fired or was already cancelled.
-        bool f = ourRequests.Contains(actionHandle);
+        bool isPending = ourRequests.Contains(actionHandle);
         myRequests.Remove(actionHandle);
         ourRequests.Remove(actionHandle);
-        return f;
+        return isPending;
       }
     }
 
