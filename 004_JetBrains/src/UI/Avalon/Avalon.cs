@@ -76,16 +76,16 @@ public class ControlTemplateBorder<TViewModel, TTemplatedParent> : ControlTempla
   /// </summary>
   private static void OnObjectGraphCreatorPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs args)
   {
-    var o = (ControlTemplateBorder<TViewModel, TTemplatedParent>)d;
-    o.myObjectGraphCreator.Value = (Func<Lifetime, TViewModel, TTemplatedParent, UIElement>)args.NewValue;
+    var border = (ControlTemplateBorder<TViewModel, TTemplatedParent>)d;
+    border.myObjectGraphCreator.Value = (Func<Lifetime, TViewModel, TTemplatedParent, UIElement>)args.NewValue;
   }
   
   public override void OnViewModelDependencyPropertyChanged(DependencyPropertyChangedEventArgs args)
   {
-    var x = myViewModel;
+    var viewModel = myViewModel;
     if (args.NewValue == null)
     {
-      x.Value = null;
+      viewModel.Value = null;
       return;
     }
     // A value of the wrong type becomes null after the log. The view model then counts as absent,
@@ -96,15 +96,15 @@ public class ControlTemplateBorder<TViewModel, TTemplatedParent> : ControlTempla
       var e = new InvalidOperationException(string.Format("View Model type mismatch: cannot assign {0} as a {1} view model on a {2} control.", args.NewValue.GetType().Name, typeof(TViewModel).Name, typeof(TTemplatedParent).Name));
       Logger.LogException(e);
     }
-    x.Value = value;
+    viewModel.Value = value;
   }
   
   public override void OnTemplatedParentDependencyPropertyChanged(DependencyPropertyChangedEventArgs args)
   {
-    var x = myTemplatedParent;
+    var templatedParent = myTemplatedParent;
     if (args.NewValue == null)
     {
-      x.Value = null;
+      templatedParent.Value = null;
       return;
     }
 
@@ -116,7 +116,7 @@ public class ControlTemplateBorder<TViewModel, TTemplatedParent> : ControlTempla
       var e = new InvalidOperationException(string.Format("{0} cannot be assigned to a {1} content control template templated parent.", args.NewValue.GetType().Name, typeof(TTemplatedParent).Name));
       Logger.LogException(e);
     }
-    x.Value = value;
+    templatedParent.Value = value;
   }
 }
 

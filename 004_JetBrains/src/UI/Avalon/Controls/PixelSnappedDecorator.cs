@@ -48,16 +48,16 @@ namespace JetBrains.UI.Avalon.Controls
       myZeroOffsetRetried = atOrigin;
 
       double dx = p.X - Math.Round(p.X);
-      double y = p.Y - Math.Round(p.Y);
+      double dy = p.Y - Math.Round(p.Y);
       // Differences under 0.005 pixel are ignored, so arrange does not keep adjusting the offset
       // on every pass.
-      if (Math.Abs(dx) < 0.005 && Math.Abs(y) < 0.005)
+      if (Math.Abs(dx) < 0.005 && Math.Abs(dy) < 0.005)
         return false;
 
       // The offsets add up across passes. Example: a child at x = 10.3 gives 0.3, which moves the
       // next arrange by that amount.
       myOffsetX += dx;
-      myOffsetY += y;
+      myOffsetY += dy;
       return true;
     }
 
