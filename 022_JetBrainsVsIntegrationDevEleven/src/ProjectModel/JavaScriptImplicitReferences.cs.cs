@@ -71,8 +71,8 @@ namespace JetBrains.VsIntegration.DevEleven.ProjectModel
                           if (regKey == null)
                             return;
                           // read raw value form
-                          var obj = regKey.GetValue(ReferenceGroups, string.Empty);
-                          registryValue = obj as string;
+                          var rawValue = regKey.GetValue(ReferenceGroups, string.Empty);
+                          registryValue = rawValue as string;
                         });
       // A missing key, a non-string value or a blank string all fall back to the built-in
       // defaults.
