@@ -100,8 +100,8 @@ namespace JetBrains.VsIntegration.DevTen.DocumentModel {
 
       var table = IVsRunningDocumentTable.Null; 
 
-      var obj = table.GetDocumentInfo_DocData(doccookie);
-      var vsTextBuffer = obj as IVsTextBuffer;
+      var docData = table.GetDocumentInfo_DocData(doccookie);
+      var vsTextBuffer = docData as IVsTextBuffer;
       // Documents whose data is not a text buffer get a no-op disposable, so callers can always
       // dispose the result.
       if (vsTextBuffer == null)
@@ -163,7 +163,7 @@ namespace JetBrains.VsIntegration.DevTen.DocumentModel {
       if (!myLocks.Dispatcher.CheckAccess())
         return false;
 
-      object obj;
+      object docData;
       VSCOOKIE doccookie;
       VsHierarchyItem _;
 
@@ -177,7 +177,7 @@ namespace JetBrains.VsIntegration.DevTen.DocumentModel {
           moniker,
           hitem,
           out _,
-          out obj,
+          out docData,
           out doccookie);
       } catch (Exception ex) {
         Logger.LogException("Could not register and lock document.", ex);
@@ -186,7 +186,7 @@ namespace JetBrains.VsIntegration.DevTen.DocumentModel {
       }
 
       try {
-        var vsTextBuffer = obj as IVsTextBuffer;
+        var vsTextBuffer = docData as IVsTextBuffer;
         var textBuffer = vsTextBuffer == null ? null : myVsEditorAdaptersFactoryService.GetDocumentBuffer(vsTextBuffer);
 
         if (textBuffer == null)
