@@ -90,9 +90,9 @@ namespace JetBrains.TextControl.DataConstants
 
       contexts.RegisterDataRule(
         lifetime, "DocumentFromTextControl", DocumentModel.DataContext.DataConstants.DOCUMENT,
-        context1 =>
+        context =>
           {
-            var textControl = context1.GetData(TextControl.DataContext.DataConstants.TEXT_CONTROL);
+            var textControl = context.GetData(TextControl.DataContext.DataConstants.TEXT_CONTROL);
             // Null when no editor is present, so the document value is simply absent.
             return textControl.IfNotNull(_ => _.Document);
           });

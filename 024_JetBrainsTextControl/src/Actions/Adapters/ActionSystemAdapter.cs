@@ -68,15 +68,15 @@ namespace JetBrains.TextControl.Actions.Adapters
           if (method.IsDefined(typeof (CaretAttribute), true))
           {
             string name = commandName + ".Selection";
-            IExecutableAction action1 = addAction(name, actionManager);
-            action1.AddHandler(EternalLifetime.Instance, new TextControlShiftActionHandler(method, name, isEditing, commandProcessor));
+            IExecutableAction selectionAction = addAction(name, actionManager);
+            selectionAction.AddHandler(EternalLifetime.Instance, new TextControlShiftActionHandler(method, name, isEditing, commandProcessor));
             if (registerShortcuts)
             {
               foreach (ShortcutAttribute shortcutAttribute in shortcutAttributes)
               {
-                shortcutManager.AddShortcut(ShortcutScheme.Idea, action1, ShortcutScope.TextEditor,
+                shortcutManager.AddShortcut(ShortcutScheme.Idea, selectionAction, ShortcutScope.TextEditor,
                   new SingleShortcut(new KeyboardShortcut(shortcutAttribute.Key | System.Windows.Forms.Keys.Shift)));
-                shortcutManager.AddShortcut(ShortcutScheme.VS, action1, ShortcutScope.TextEditor,
+                shortcutManager.AddShortcut(ShortcutScheme.VS, selectionAction, ShortcutScope.TextEditor,
                   new SingleShortcut(new KeyboardShortcut(shortcutAttribute.Key | System.Windows.Forms.Keys.Shift)));
               }
             }
