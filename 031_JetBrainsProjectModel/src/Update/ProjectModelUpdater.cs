@@ -252,7 +252,7 @@ namespace JetBrains.ProjectModel.Update {
     /// </summary>
     private static T FindAndRemoveItem<T>(OneToListMap<FileSystemPath, IProjectItem> items, FileSystemPath path) where T : class, IProjectItem {
       var oldItems = items[path];
-      var item = oldItems.FirstOrDefault(item1 => item1 is T);
+      var item = oldItems.FirstOrDefault(candidate => candidate is T);
       if (item != null) {
         items.RemoveValue(path, item);
       }
