@@ -65,14 +65,14 @@ public struct IVsTextView : IEquatable<IVsTextView>
   {
     if (lifetime == null) throw new ArgumentNullException("lifetime");
     if (filter == null) throw new ArgumentNullException("filter");
-    var raw = RawNotNull; IOleCommandTarget tmp = null;
+    var raw = RawNotNull; IOleCommandTarget nextTarget = null;
     // The filter is added when the bracket opens and removed when the lifetime ends; the next
     // target is captured by the add callback, so it is only set if the add runs synchronously
     // here.
-    lifetime.Add(Disposable.CreateBracket_FinalizableSingleThreaded("IOleCommandFilter", () => raw.AddCommandFilter(filter, out tmp).AssertSucceeded(), () => raw.RemoveCommandFilter(filter).AssertSucceeded(), null));
+    lifetime.Add(Disposable.CreateBracket_FinalizableSingleThreaded("IOleCommandFilter", () => raw.AddCommandFilter(filter, out nextTarget).AssertSucceeded(), () => raw.RemoveCommandFilter(filter).AssertSucceeded(), null));
     // A filter added without a next target would have nowhere to forward unhandled commands.
-    if (tmp == null) throw new InvalidOperationException("Failed to yield the next command target.");
-    callnext = tmp;
+    if (nextTarget == null) throw new InvalidOperationException("Failed to yield the next command target.");
+    callnext = nextTarget;
   }
 
   public void AssertNotNull()
