@@ -604,11 +604,11 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl.TextViewShimImpl
 
         // The right column is split into splitter on top, scroll corner at the bottom, and the
         // vertical scrollbar between them.
-        Rectangle tmp = Rects_Dock(ref clientRect, DockStyle.Right, wvertSBar);
-        myRectSplitter = Rects_Dock(ref tmp, DockStyle.Top, SplitterHeight);
+        Rectangle rightColumn = Rects_Dock(ref clientRect, DockStyle.Right, wvertSBar);
+        myRectSplitter = Rects_Dock(ref rightColumn, DockStyle.Top, SplitterHeight);
         myRectScrollCorner = Rects_Dock(
-          ref tmp, DockStyle.Bottom, hhorzSBar);
-        myRectScrollVert = tmp;
+          ref rightColumn, DockStyle.Bottom, hhorzSBar);
+        myRectScrollVert = rightColumn;
 
         // The horizontal scrollbar is docked after the right column is removed, so it ends before
         // the corner.
