@@ -11,7 +11,7 @@ using JetBrains.SyneLio.NUnitCommon.NUnit;
 namespace JetBrains.SyneLio.NUnitLauncher
 {
     /// <summary>
-    /// internal class. used to imlement "recently changed test run first" feature
+    /// internal class. used to imlement "TW-16748 recently changed test run first" feature
     /// </summary>
     [Serializable]
     [ComponentImplementation]
