@@ -235,13 +235,13 @@ namespace JetBrains.VsIntegration.Whidbey.TextControl.TextViewShimImpl
     private unsafe void LayoutChildControls(ref LocalDim dim)
     {
       // Stored even when the stripe is hidden, so the size-change check does not rerun this on
-      // every message.
+      // every message; a hidden stripe gets its empty rectangle, so it no longer covers the editor.
       myClientRectLastLaidOut = dim.RectClient;
+      myErrorStripeControl.SetBounds(dim.RectErrorStripe);
 
       if (!IsErrorStripeVisible)
         return;
 
-      myErrorStripeControl.SetBounds(dim.RectErrorStripe);
       myScrollHorz.SetBounds(dim.RectScrollHorz);
       myScrollVert.SetBounds(dim.RectScrollVert);
       myTextViewWindow.SetBounds(dim.RectTextView);
