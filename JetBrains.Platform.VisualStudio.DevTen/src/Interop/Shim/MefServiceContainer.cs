@@ -12,12 +12,13 @@ namespace JetBrains.VsIntegration.DevTen.Interop.Shim
     public class MefServiceContainer : IComponentModel
     {
         /// <summary>
-        /// Every member dereferences this field, and the shown constructor never assigns it.
+        /// Every member dereferences this field; the constructor assigns it.
         /// </summary>
         private readonly IComponentModel myComponentModel;
 
-        public MefServiceContainer()
+        public MefServiceContainer(IComponentModel componentModel)
         {
+            myComponentModel = componentModel;
         }
 
         ComposablePartCatalog IComponentModel.GetCatalog(string catalogName)
