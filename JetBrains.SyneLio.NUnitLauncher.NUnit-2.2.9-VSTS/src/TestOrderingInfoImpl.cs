@@ -27,8 +27,8 @@ namespace JetBrains.SyneLio.NUnitLauncher
       // The mode is on only when the parameter contains the recently-failed value; a missing
       // parameter or any other value leaves it disabled.
       myMode = buildParameter != null && StringUtil.Contains(buildParameter, RECENTLY_FAILED_VALUE)
-                 ? RiskGroupMode.RecentlyFailedMode
-                 : RiskGroupMode.Disabled;
+                 ? RiskGroupMode.RECENTLY_FAILED
+                 : RiskGroupMode.DISABLED;
       LOG.Info("Recently failed tests mode: " + myMode);
       string orderFile = util.GetBuildParameter(RECENTLY_FAILED_TESTS_FILE_PARAM);
       // A missing parameter or a file that does not exist leaves the name list empty rather than
