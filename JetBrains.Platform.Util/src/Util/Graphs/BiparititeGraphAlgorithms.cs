@@ -20,7 +20,7 @@ namespace JetBrains.Util.Graphs
       foreach (T1 vertice in graph.FirstPartVertices)
         localPairs[vertice] = ourNilVertex;
       foreach (T2 vertice in graph.SecondPartVertices)
-        localPairs[vertice] = ourNilVertex;
+        localPairs[System.Tuple.Create(vertice)] = ourNilVertex;
 
       while (BFS(graph, localPairs, localDistance))
       {
@@ -32,11 +32,11 @@ namespace JetBrains.Util.Graphs
       // Build the result.
       foreach (var pair in localPairs)
       {
-        if (pair.Key is T1 && pair.Value is T2 && graph.FirstPartVertices.Contains((T1) pair.Key))
-          matches.Add(new Pair<T1, T2>((T1) pair.Key, (T2) pair.Value));
+        if (pair.Key is T1 && pair.Value is System.Tuple<T2> && graph.FirstPartVertices.Contains((T1) pair.Key))
+          matches.Add(new Pair<T1, T2>((T1) pair.Key, ((System.Tuple<T2>) pair.Value).Item1));
         
-        if (pair.Key is T2 && pair.Value is T1 && graph.FirstPartVertices.Contains((T1) pair.Value))
-          matches.Add(new Pair<T1, T2>((T1) pair.Value, (T2) pair.Key));
+        if (pair.Key is System.Tuple<T2> && pair.Value is T1 && graph.FirstPartVertices.Contains((T1) pair.Value))
+          matches.Add(new Pair<T1, T2>((T1) pair.Value, ((System.Tuple<T2>) pair.Key).Item1));
       }
 
       return matches;
@@ -110,12 +110,12 @@ namespace JetBrains.Util.Graphs
       {
         IEnumerable<T2> items = graph.ConnectedVertices((T1) vertex);
         if (items.Any())
-          return items.Cast<object>();
+          return items.Select(item => (object) System.Tuple.Create(item));
       }
       
-      if (vertex is T2)
+      if (vertex is System.Tuple<T2>)
       {
-        IEnumerable<T1> items = graph.ConnectedVertices((T2) vertex);
+        IEnumerable<T1> items = graph.ConnectedVertices(((System.Tuple<T2>) vertex).Item1);
         if (items.Any())
           return items.Cast<object>();
       }

@@ -44,6 +44,20 @@ namespace JetBrains.Util.Graphs
       CheckEdge(result, 4, 3);
     }
 
+    [Test]
+    public void TestMaximalMatchingSameVertexInBothParts()
+    {
+      var graph = new BipartiteGraph<int, int>();
+      // 1 is a vertex of both parts: 0-1 and 1-2 are both in the maximum matching.
+      graph.AddEdge(0, 1);
+      graph.AddEdge(1, 2);
+
+      IEnumerable<Pair<int, int>> result = graph.MaximalMatching();
+      Assert.AreEqual(2, result.Count());
+      CheckEdge(result, 0, 1);
+      CheckEdge(result, 1, 2);
+    }
+
 
     private static void CheckEdge<T1, T2>(IEnumerable<Pair<T1, T2>> result, T1 from, T2 to)
     {
