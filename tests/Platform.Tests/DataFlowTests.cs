@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using JetBrains.DataFlow;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Platform.Tests
@@ -108,6 +109,31 @@ namespace Platform.Tests
       Assert.Equal("a", target.Value);
       Assert.Equal(new[] {"b"}, changes);
       lifetime.Terminate();
+    }
+
+    [Fact]
+    public void SettingARegistryValuePropertyToNullWhenTheValueWasNeverWrittenLeavesItUnset()
+    {
+      var lifetime = Lifetimes.Define(EternalLifetime.Instance, "test");
+      var keyPath = "Software\\Platform.Tests\\" + System.Guid.NewGuid().ToString("N");
+      try
+      {
+        var property = RegistryValueProperty.CreatePassive<int?>(lifetime.Lifetime, Registry.CurrentUser, keyPath, "Name", 5);
+        var log = new System.IO.StringWriter();
+
+        using (JetBrains.Util.Logger.AppendListener(new JetBrains.Util.TextWriterLogEventListener(log)))
+          property.Value = null;
+
+        Assert.Null(property.Value);
+        Assert.Equal("", log.ToString());
+        using (var key = Registry.CurrentUser.OpenSubKey(keyPath))
+          Assert.Null(key.GetValue("Name"));
+      }
+      finally
+      {
+        lifetime.Terminate();
+        Registry.CurrentUser.DeleteSubKeyTree(keyPath, false);
+      }
     }
   }
 }

@@ -62,7 +62,7 @@ namespace JetBrains.DataFlow
             if (sDataName == null)
               key.SetValue(string.Empty, string.Empty);
             else
-              key.DeleteValue(sDataName);
+              key.DeleteValue(sDataName, false);
           }
           else
             key.SetValue(sDataName, value.ToInvariantString());
