@@ -338,6 +338,38 @@ namespace ProjectModel.Tests
       Assert.Equal("0:Words.cs:Text.cs [COMPILE]\nWords.cs [UNKNOWN]\nWords.txt [EMBEDDED_RESOURCE]\n", seen);
     }
 
+    /// <summary>
+    /// A DependentUpon path set without notification links the dependent file to the project file already at that path,
+    /// and clearing the path the same way drops the link.
+    /// </summary>
+    [Fact]
+    public void DependsUponPathSetWithoutNotificationLinksAndUnlinksTheMainFile()
+    {
+      var mainFiles = WithSolutionManager((manager, locks) =>
+      {
+        var solution = Open(manager, locks, "Two.sln");
+        try
+        {
+          using (locks.UsingWriteLock())
+          {
+            var greeter = (IProjectFile) solution.GetTopLevelProjects().Single(p => p.Name == "Lib").GetSubItem("Greeter.cs");
+            var dependencies = (IFileDependencies) Activator.CreateInstance(typeof(IFileDependencies).Assembly.GetType("JetBrains.ProjectModel.Impl.FileDependencies"));
+            var setDependsUpon = dependencies.GetType().GetMethod("SetDependsUponItemForItem");
+            setDependsUpon.Invoke(dependencies, new object[] { greeter, "Readme.txt", false });
+            var linked = dependencies.GetMainFile(greeter);
+            setDependsUpon.Invoke(dependencies, new object[] { greeter, null, false });
+            var unlinked = dependencies.GetMainFile(greeter);
+            return new[] { linked == null ? null : linked.Name, unlinked == null ? null : unlinked.Name };
+          }
+        }
+        finally
+        {
+          Close(manager, locks, solution);
+        }
+      });
+      Assert.Equal(new[] { "Readme.txt", null }, mainFiles);
+    }
+
     private class AddedFiles : RecursiveProjectModelChangeDeltaVisitor
     {
       private readonly List<string> myNames;

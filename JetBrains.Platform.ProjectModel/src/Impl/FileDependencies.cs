@@ -118,12 +118,11 @@ namespace JetBrains.ProjectModel.Impl
         }
       }
 
-      // Without notification only the path is recorded; the main-file link stays as it was until
-      // the target is added or the path is set again.
+      // The main-file link follows the new path either way; only the notification is optional.
+      var mainFile = EvaluateMainFile(dependentFile, newPath);
+      var oldMainFile = SetMapping(mainFile, dependentFile);
       if (raiseNotification)
       {
-        var mainFile = EvaluateMainFile(dependentFile, newPath);
-        var oldMainFile = SetMapping(mainFile, dependentFile);
         RaiseNotification(dependentFile, oldMainFile, mainFile);
       }
     }
