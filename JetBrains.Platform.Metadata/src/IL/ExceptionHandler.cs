@@ -93,7 +93,7 @@ namespace JetBrains.Metadata.IL
 
     /// <summary>
     /// Orders handlers so that one nested inside another's protected block or handler block sorts
-    /// first, giving innermost-first order.
+    /// after it, giving outermost-first order, in which IlMetadataFormatter opens their braces.
     /// </summary>
     public class ExceptionHandlersComparer : IComparer<IMethodBodyExceptionHandler>
     {
@@ -110,7 +110,7 @@ namespace JetBrains.Metadata.IL
         public int Compare(IMethodBodyExceptionHandler x,
                            IMethodBodyExceptionHandler y)
         {
-            // Nested regions sort first, then unrelated regions by handler offset.
+            // Enclosing regions sort first, then unrelated regions by handler offset.
             if (ContainedIn(x, y))
                 return 1;
             if (ContainedIn(y, x))
