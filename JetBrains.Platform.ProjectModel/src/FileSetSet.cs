@@ -75,8 +75,9 @@ namespace JetBrains.ProjectModel {
 		}
 
 		public static FileSetSet ReadFileSet(BinaryReader binaryReader) {
-			// Only the count is read back; the file sets written after it are not read here. A
-			// count of zero gives null, which matches the static writer's encoding for a null set.
+			// Only the count is read back; the file sets write nothing after it (Pattern.WritePattern
+			// writes no bytes), so there is nothing more to read. A count of zero gives null, which
+			// matches the static writer's encoding for a null set.
 			byte filePatternSetCount = binaryReader.ReadByte();
 			if (filePatternSetCount == 0)
 				return null;
