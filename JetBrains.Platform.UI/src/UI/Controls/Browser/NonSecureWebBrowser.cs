@@ -91,7 +91,7 @@ namespace JetBrains.UI.Controls.Browser
       }
 
       /// <summary>
-      /// Return URLPOLICY_ALLOW if dwAction covers common cases.
+      /// Return URLPOLICY_ALLOW for a file on this machine; other sites get INET_E_DEFAULT_ACTION.
       /// </summary>
       public int ProcessUrlAction(
         /*[IN] LPCWSTR*/string pwszUrl,
@@ -109,7 +109,10 @@ namespace JetBrains.UI.Controls.Browser
          * URLPOLICY_QUERY = 0x01
        * URLPOLICY_DISALLOW = 0x03*/
 
-        Marshal.WriteInt32(pPolicy, /*URLPOLICY_ALLOW*/0); // Infers almost all questions with Yes - BHO / ActiveX
+        Uri uri;
+        if (cbPolicy < 4 || !Uri.TryCreate(pwszUrl, UriKind.Absolute, out uri) || !uri.IsFile || uri.IsUnc)
+          return INET_E_DEFAULT_ACTION;
+        Marshal.WriteInt32(pPolicy, /*URLPOLICY_ALLOW*/0); // Infers all questions for the local file with Yes - BHO / ActiveX
         return (int) WinError.S_OK;
       }
 

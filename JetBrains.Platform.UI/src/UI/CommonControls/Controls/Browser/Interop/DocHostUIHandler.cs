@@ -13,8 +13,8 @@ namespace JetBrains.UI.CommonControls.Controls.Browser.Interop
   public struct DOCHOSTUIINFO
   {
     public uint cbSize;
-    public uint dwDoubleClick;
     public uint dwFlags;
+    public uint dwDoubleClick;
     [ComConversionLoss] public IntPtr pchHostCss;
     [ComConversionLoss] public IntPtr pchHostNS;
   }
