@@ -438,12 +438,12 @@ namespace JetBrains.UI.Avalon.TreeListView.Implementation.Default {
     private void ApplyFilterPrivate(IFilterDescriptor filterDescriptor) {
       myFilterDescriptor = filterDescriptor;
       FilterTimeStamp++;
-      // Inside an open transaction only the descriptor and timestamp change; EndTransaction
+      // The cache is replaced rather than cleared, because entries calculated under the previous
+      // filter are no longer valid.
+      myModelVisibility = new Dictionary<object, VisibilityState>(myModel.GetCustomEqualityComparerOrDefault());
+      // Inside an open transaction only the descriptor, timestamp and cache change; EndTransaction
       // recalculates visibility from the stored descriptor.
       if (!myCookieHelper.IsTaken) {
-        // The cache is replaced rather than cleared, because entries calculated under the previous
-        // filter are no longer valid.
-        myModelVisibility = new Dictionary<object, VisibilityState>(myModel.GetCustomEqualityComparerOrDefault());
         if (myFilterDescriptor != null)
           CalculateVisibility(myModel.Root);
         myRoot.BuildVisibleSubtree();
