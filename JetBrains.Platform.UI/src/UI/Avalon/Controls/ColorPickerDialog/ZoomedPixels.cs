@@ -23,10 +23,11 @@ namespace JetBrains.UI.Avalon.Controls.ColorPickerDialog
     public ZoomedPixels()
     {
       ClipToBounds = true;
-      SelectedCell = new Property<Pair<int, int>>("ZoomedPixels.SelectedCell") { Value = Pair.Of(0,0) };
+      SelectedCell = new Property<Pair<int, int>>(EternalLifetime.Instance, "ZoomedPixels.SelectedCell", Pair.Of(0,0), fireWithSameValue: true);
       SelectedColor = new Property<Color>("ZoomedPixels.SelectedColor");
       // SelectedColor follows SelectedCell only while pixels are loaded and the cell lies inside
-      // the grid; otherwise the previous colour stays.
+      // the grid; otherwise the previous colour stays. The cell signals even when set to the cell it
+      // holds, so new pixels under an unchanged cell still reach SelectedColor.
       SelectedCell.Change.Advise(() =>
                                          {
                                            if(myPixelz==null || OutOfBounds(SelectedCell.Value))
