@@ -278,7 +278,7 @@ namespace JetBrains.UI.Avalon
     }
     
     /// <summary>
-    /// Sets the template to the supplied control graph and sets DataContext to TemplatedParent.DataContext
+    /// Sets the template to the supplied control graph and sets DataContext to the TemplatedParent itself
     /// </summary>
     /// <typeparam name="TTemplate">Type of the template.</typeparam>
     /// <param name="template">The template.</param>
