@@ -282,6 +282,28 @@ namespace Core
     }
 
     /// <summary>
+    /// A settings profile given with /profile is only read: the analysis scope the run sets (file scope, with /no-swea)
+    /// neither goes into it nor takes the profile's own scope out of the file.
+    /// </summary>
+    [Fact]
+    public void TheCustomSettingsProfileIsLeftAsItWas()
+    {
+      const string PROFILE = "<wpf:ResourceDictionary xml:space=\"preserve\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" "
+        + "xmlns:s=\"clr-namespace:System;assembly=mscorlib\" xmlns:ss=\"urn:shemas-jetbrains-com:settings-storage-xaml\" "
+        + "xmlns:wpf=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">\n"
+        + "\t<s:String x:Key=\"/Default/Environment/Highlighting/AnalysisEnabled/@EntryValue\">SOLUTION</s:String>\n</wpf:ResourceDictionary>";
+      var directory = WriteSolution();
+      Write(directory, "Custom.DotSettings", PROFILE);
+      var result = Inspect(directory, "/no-swea", "/profile=Custom.DotSettings", "Inspect.sln");
+      myOutput.WriteLine(result.Output);
+
+      Assert.Equal(0, result.Code);
+      Assert.Contains("Custom settings layer is mounted", result.Output);
+      Assert.Equal(ourFileIssues.OrderBy(issue => issue), result.Issues.OrderBy(issue => issue));
+      Assert.Equal(PROFILE, File.ReadAllText(Path.Combine(directory, "Custom.DotSettings")));
+    }
+
+    /// <summary>
     /// A project wildcard matches anywhere in a project's name ("p*" matches App): only the projects it matches are
     /// inspected.
     /// </summary>

@@ -26,7 +26,7 @@ namespace JetBrains.CommandLine.InspectCode.Settings
         lifetime, 
         "InspectCode custom settings profile", 
         GetPath(lifetime, settings), 
-        isWritable: true,
+        isWritable: false,
         priority: SettingsStorageMountPointPriorityClasses.TemporaryOverrideWriteOperations, 
         isAvailable: isAvailable, 
         whenNoContent: SavingEmptyContent.KeepFile, 
