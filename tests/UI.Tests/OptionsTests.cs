@@ -3,11 +3,13 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
+using JetBrains.Application.Env;
 using JetBrains.DataFlow;
 using JetBrains.TreeModels;
 using JetBrains.UI.CrossFramework;
 using JetBrains.UI.Options;
 using JetBrains.UI.Options.OptionPages;
+using JetBrains.UI.Options.OptionsDialog2;
 using Xunit;
 
 namespace UI.Tests
@@ -125,6 +127,18 @@ namespace UI.Tests
       Assert.Equal(new[] { "Before", "Parent" }, tree.RootElement.Children.Select(d => d.Id));
       Assert.Equal(new[] { "First", "SecondSameNameY", "SecondSameNameZ", "Second", "NoSequence" }, tree.GetElementByID("Parent").Children.Select(d => d.Id));
       Assert.Same(tree.GetElementByID("Parent"), tree.GetElementByID("NoSequence").Parent);
+    }
+
+    [Fact]
+    public void APageViewModelWithoutASettingsLayerHasItsOptionsAutomation()
+    {
+      var tree = new OptionPagesTree(new List<OptionsPageEntity> { new OptionsPageEntity(typeof(TestProductOptionsPage), new OptionsPageAttribute("Page", "Page", null)) });
+      Lifetimes.Using(lifetime =>
+      {
+        var factory = new OptionsPageWithoutContextUidataFactory(lifetime, tree, ProductConfigurationsEx.InternalMode.PublicMode);
+        Assert.NotNull(factory.RootUidata.OptionsAutomation);
+        Assert.NotNull(factory.TopLevelViewModels.Single().OptionsAutomation);
+      });
     }
 
     private static OptionsPageEntity WithSequence(OptionsPageEntity entity, double sequence)

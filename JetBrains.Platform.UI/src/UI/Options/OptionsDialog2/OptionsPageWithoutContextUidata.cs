@@ -27,6 +27,7 @@ namespace JetBrains.UI.Options.OptionsDialog2
             myChildren = Lazy.Of(() => descriptor.Children.Select(factory.ModelToViewModel).ToList());
             Name = descriptor.Attribute.Name;
             Icon = descriptor.GetIcon(internalmode);
+            OptionsAutomation = new ChildrenOnlyOptionsAutomation(lifetime);
         }
 
         public List<OptionsPageWithoutContextUidata> Children
