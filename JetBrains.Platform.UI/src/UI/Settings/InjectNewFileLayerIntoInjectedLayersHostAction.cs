@@ -41,6 +41,13 @@ namespace JetBrains.UI.Settings
       if (dlg.ShowDialog() != true)
         return;
       var path = new FileSystemPath(dlg.FileName);
+      // The duplicate check comes before the delete, so choosing a file that is already a layer
+      // keeps its contents.
+      if (fileInjectedLayers.IsLayerInjected(group.Value, path)) {
+        MessageBox.ShowError("This file is already added as a settings layer.");
+        return;
+      }
+      
       try
       {
         // An existing file at the chosen path is deleted so the new layer starts empty. If
@@ -50,13 +57,6 @@ namespace JetBrains.UI.Settings
       catch (Exception e)
       {
         MessageBox.ShowError("The settings file could not be overwritten to create a new layer." + System.Environment.NewLine + System.Environment.NewLine + ExceptionRenderer.RenderException(e).Message);
-        return;
-      }
-      
-      // The duplicate check comes after the delete, so choosing a file that is already a layer
-      // still removes its contents before the error is shown.
-      if (fileInjectedLayers.IsLayerInjected(group.Value, path)) {
-        MessageBox.ShowError("This file is already added as a settings layer.");
         return;
       }
       
