@@ -140,8 +140,8 @@ namespace JetBrains.UI.Tooltips
             if (myCurrentTooltip != null && myCurrentTooltip.TooltipView != null)
             {
               myScreenCursorPositionWhenDismissedWithEsc = (Point) User32Dll.Helpers.GetCursorInfo();
-              DestroyTooltip();
             }
+            DestroyTooltip();
 
             break;
         }
