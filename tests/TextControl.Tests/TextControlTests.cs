@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using JetBrains.ActionManagement;
 using JetBrains.Application;
 using JetBrains.Application.Components;
@@ -172,6 +173,22 @@ namespace TextControl.Tests
         using (container.GetComponent<IShellLocks>().UsingWriteLock())
           textControl.Document.DeleteText(new TextRange(6, 7));
         Assert.Equal("1:2", LineColumn(textControl.Coords.FromDocOffset(9)));
+        return 0;
+      });
+    }
+
+    /// <summary>The caret moved to a line below the view, with no placement asked for, is scrolled into the view.</summary>
+    [Fact]
+    public void TheCaretMovedBelowTheViewIsScrolledIntoIt()
+    {
+      var text = string.Join("\n", Enumerable.Range(0, 300).Select(i => "line " + i));
+      WithTextControl(text, (container, textControl) =>
+      {
+        textControl.Scrolling.ScrollTo(new PointEx());
+        textControl.Caret.MoveTo(text.IndexOf("line 250"), CaretVisualPlacement.Generic);
+        Rect view = textControl.Scrolling.ViewportRect.Value;
+        Rect caret = textControl.Caret.Position.Value.ToCanvas();
+        Assert.True(view.Contains(caret.Left, caret.Top), view + " does not hold " + caret);
         return 0;
       });
     }

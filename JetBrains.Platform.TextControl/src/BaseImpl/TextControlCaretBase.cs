@@ -56,7 +56,7 @@ namespace JetBrains.TextControl.BaseImpl
                 case CaretVisualPlacement.Generic:
                 case CaretVisualPlacement.DirectionalUp:
                 case CaretVisualPlacement.DirectionalDown:
-                    scrolltype = TextControlScrollType.UpperHalf;
+                    scrolltype = TextControlScrollType.Smart;
                     break;
                 // Any placement not listed throws after the caret has already moved.
                 default:
