@@ -52,8 +52,6 @@ namespace UI.Tests
 
   public class TooltipManagerTests
   {
-    private const int WM_MOUSEMOVE = 0x200;
-
     /// <summary>
     /// Sends a hook message to the hooks of the type this thread has, as Windows does, through a hook set ahead of them.
     /// </summary>
@@ -83,7 +81,7 @@ namespace UI.Tests
         TestTooltipFinder.Armed = true;
         try
         {
-          SendToHooks(HookType.WH_MOUSE, new IntPtr(WM_MOUSEMOVE), new IntPtr(&mouse));
+          SendToHooks(HookType.WH_MOUSE, new IntPtr((int) WindowsMessages.WM_MOUSEMOVE), new IntPtr(&mouse));
           Lifetime session = TestTooltipFinder.LastSession;
           Assert.NotNull(session);
           Assert.False(session.IsTerminated);
