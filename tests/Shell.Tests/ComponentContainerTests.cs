@@ -53,6 +53,30 @@ namespace Shell.Tests
     }
   }
 
+  [OrderTestComponent]
+  public class EarlyReaderComponent
+  {
+    public EarlyReaderComponent(IEnumerable<StorageComponent> storages)
+    {
+    }
+  }
+
+  [OrderTestComponent]
+  public class LateReaderComponent : IDisposable
+  {
+    private readonly Journal myJournal;
+
+    public LateReaderComponent(Journal journal, IEnumerable<StorageComponent> storages)
+    {
+      myJournal = journal;
+    }
+
+    public void Dispose()
+    {
+      myJournal.Entries.Add("disposed late reader");
+    }
+  }
+
   public class ComponentContainerTests
   {
     [Fact]
@@ -71,6 +95,23 @@ namespace Shell.Tests
 
       definition.Terminate();
       Assert.Equal(new[] {"created storage", "created index", "disposed index", "disposed storage"}, journal.Entries);
+    }
+
+    [Fact]
+    public void AComponentAskingForAnEnumerableAskedForBeforeIsDisposedBeforeTheElements()
+    {
+      var journal = new Journal();
+      var definition = Lifetimes.Define(EternalLifetime.Instance, "ComponentContainerTests");
+      var catalogues = new PartsCatalogueSet(definition.Lifetime);
+      catalogues.Add(new TypesPartsCatalogue(typeof(EarlyReaderComponent)));
+      var container = new CatalogueComponentContainer<OrderTestComponentAttribute>(definition.Lifetime, "OrderTest", catalogues);
+      container.Inject(journal);
+      container.Compose();
+      // The early reader asked for the enumerable in the first batch; the late reader, listed first, asks for it again.
+      catalogues.Add(new TypesPartsCatalogue(typeof(LateReaderComponent), typeof(StorageComponent)));
+
+      definition.Terminate();
+      Assert.Equal(new[] {"created storage", "disposed late reader", "disposed storage"}, journal.Entries);
     }
   }
 }

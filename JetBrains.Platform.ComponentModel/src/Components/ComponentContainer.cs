@@ -639,15 +639,15 @@ namespace JetBrains.Application.Components {
       if (!type.IsGenericType || type.GetGenericTypeDefinition() != typeof (IEnumerable<>))
         return null;
 
+      Type elementType = type.GetGenericArguments().Single();
+      // The dependency on the element type is recorded for every caller, also when the enumerable
+      // descriptor for the type already exists, e.g. created by another dependee.
+      if (dependee != null)
+        myDependencyMap.AddDependency(dependee, elementType);
+
       IObjectDescriptor enumerableDescriptor;
       if (myEnumerables.TryGetValue(type, out enumerableDescriptor))
         return enumerableDescriptor;
-
-      Type elementType = type.GetGenericArguments().Single();
-      // The dependency on the element type is recorded even when the enumerable descriptor for the
-      // type already exists, e.g. created by another dependee, only for the first caller.
-      if (dependee != null)
-        myDependencyMap.AddDependency(dependee, elementType);
 
       Type descriptorType = typeof (EnumerableComponentDescriptor<>).
         MakeGenericType(elementType);
