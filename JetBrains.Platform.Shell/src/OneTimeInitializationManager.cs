@@ -15,7 +15,7 @@ namespace JetBrains.Application
     public const string CommandLineForceReinitKey = "ReInit";
     [NotNull] private readonly IEnumerable<IOneTimeInitializationHandler> myHandlers;
     [NotNull] private readonly ProductSettingsLocation myProductSettingsLocation;
-    [NotNull] private readonly IApplicationDescriptor myProduct;
+    [NotNull] protected readonly IApplicationDescriptor myProduct;
     [NotNull] private readonly IProductCommandLine myProductCommandLine;
     private readonly bool myIsOneTimeInitializationRequiredForCurrentUser;
 

@@ -15,8 +15,6 @@ namespace JetBrains.VsIntegration.Application
   [ShellComponent]
   internal class VSOneTimeInitializationManager : OneTimeInitializationManager
   {
-    readonly IApplicationDescriptor myProduct;
-
     public VSOneTimeInitializationManager(
       IEnumerable<IOneTimeInitializationHandler> handlers,
       ProductSettingsLocation proselo,
@@ -24,10 +22,9 @@ namespace JetBrains.VsIntegration.Application
       IProductCommandLine productCommandLine)
       : base(handlers, proselo, product, productCommandLine)
     {
-      // Runs before myProduct is assigned, so OnCheckFailed, if called during this call, would
-      // find myProduct still null.
+      // The base constructor has already set myProduct, which OnCheckFailed reads if the base's
+      // check or this call fails.
       OneTimeInitialize();
-      myProduct = product;
     }
 
     protected override bool IsOneTimeInitAllowed
