@@ -145,8 +145,8 @@ namespace JetBrains.VsIntegration.CodeEditorEmbedding
       CreateCodeWindow(parent.Handle, out myCodeWindow, textLines);
       // Lifetime actions run in reverse order of registration, so the field is cleared after Close
       // runs.
-      myLifetime.AddAction(() => myCodeWindow.Close());
       myLifetime.AddAction(() => myCodeWindow = null);
+      myLifetime.AddAction(() => myCodeWindow.Close());
 
       myCommandTarget = myCodeWindow as IOleCommandTarget;
 
