@@ -168,10 +168,13 @@ namespace JetBrains.VsIntegration.ActionManagement {
         insertionIndex = parentCommandBar.Controls.Count + 1;
         break;
       case AnchorPosition.Before:
-      case AnchorPosition.After:
         // The anchor index is stored 0-based, so + 1 places the actions at the anchor's own
         // 1-based slot, which puts them just before it.
         insertionIndex = anchorIndex.Value + 1;
+        break;
+      case AnchorPosition.After:
+        // + 2 is the 1-based slot after the anchor, which puts the actions just after it.
+        insertionIndex = anchorIndex.Value + 2;
         break;
       default:
         throw new InvalidOperationException("987236478923");
