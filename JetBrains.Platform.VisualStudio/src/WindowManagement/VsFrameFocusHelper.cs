@@ -42,7 +42,8 @@ namespace JetBrains.VsIntegration.WindowManagement
         if (selectedWindowFrame.IsNotNull)
           selectedWindowFrame.Show();
 
-        // Restored last, so the Show call above is not filtered out.
+        // Restored last, so listeners are not told of the Show call's focus change either, as they
+        // were not told of nested's; the filter holds back notices only, Show still moves focus.
         myFocusManager.Filter = oldFilter;
       }
     }
