@@ -207,6 +207,30 @@ namespace ProjectModel.Tests
     }
 
     /// <summary>
+    /// Closing the solution announces its REMOVED change while its components still live, so a component listening for
+    /// changes under its own lifetime hears it.
+    /// </summary>
+    [Fact]
+    public void ASolutionComponentHearsTheSolutionRemovedOnClose()
+    {
+      var heard = WithSolutionManager((manager, locks) =>
+      {
+        var solution = Open(manager, locks, "Two.sln");
+        var component = solution.GetComponent<TestSolutionComponent>();
+        var removed = false;
+        solution.GetComponent<ChangeManager>().Changed2.Advise(component.Lifetime, args =>
+        {
+          var change = args.ChangeMap.GetChange<ProjectModelChange>(solution);
+          if (change != null && change.IsRemoved)
+            removed = true;
+        });
+        Close(manager, locks, solution);
+        return removed;
+      });
+      Assert.True(heard);
+    }
+
+    /// <summary>
     /// A close handler that refuses keeps the solution: CloseSolution answers false, the solution stays current and its
     /// components live on.
     /// </summary>

@@ -105,9 +105,9 @@ namespace JetBrains.ProjectModel.Impl
         ProjectModelChangeUtil.OnChange(Solution.BatchChangeManager,
                                         new SolutionChange(ProjectModelChange.EMPTY_DELTAS, Solution,
                                                     ProjectModelChangeType.REMOVED));
-        // The lifetime ends inside the cookie, after the REMOVED change has been raised.
-        myLifetimeDefinition.Terminate();
       }
+      // The lifetime ends after the cookie has delivered the REMOVED change to the components.
+      myLifetimeDefinition.Terminate();
     }
 
     public static IComponentContainer GetContainer([NotNull] ISolution solution)
