@@ -44,8 +44,7 @@ namespace JetBrains.Metadata.Utils.Pdb.PdbDefinition
 
     public override void Visit_S_UNAMESPACE(IBinaryReader moduleStream, int stop)
     {
-      // Skips one leading byte before the namespace string.
-      moduleStream.ReadUInt8();
+      // The record body is just the zero-terminated namespace string.
       myUsedNamespaces.Add(moduleStream.ReadCString());
       moduleStream.Position = stop;
     }
