@@ -86,6 +86,15 @@ namespace Platform.Tests
     }
 
     [Fact]
+    public void RemovingAnotherValueKeepsTheSingleValueOfAKey()
+    {
+      var map = new CompactOneToListMap<string, string>();
+      map.AddValue("k", "a");
+      map.RemoveValue("k", "b");
+      Assert.Equal(new[] {"a"}, map["k"].ToArray());
+    }
+
+    [Fact]
     public void APathIsKeptInCanonicalForm()
     {
       var sep = Path.DirectorySeparatorChar;

@@ -159,8 +159,10 @@ namespace JetBrains.Util.DataStructures
       }
       else
       {
-        // A single-value key is removed whatever value was passed, without comparing it.
-        myValueMap.Remove(key);
+        // A single-value key is removed only when its value is the one passed.
+        TValue val;
+        if (myValueMap.TryGetValue(key, out val) && Equals(val, value))
+          myValueMap.Remove(key);
       }
     }
 
