@@ -147,6 +147,19 @@ namespace TextControl.Tests
       });
     }
 
+    /// <summary>
+    /// A row whose column data holds a non-offset entry between two runs ("abc", entry, "de"): the
+    /// entry's column, before the line end, is virtual space.
+    /// </summary>
+    [Fact]
+    public void ARowColumnOnANonOffsetEntryIsVirtualSpace()
+    {
+      var rowType = typeof(IRow).Assembly.GetType("JetBrains.TextControl.Impl.RowImpl", true);
+      var row = (IRow) Activator.CreateInstance(rowType, Int32<TextControlLine>.O, new System.Collections.ArrayList {0, null, 3}, 0, 5, false);
+      Assert.Equal((Int32<TextControlColumn>) 6, row.GetEOLColumnIndex());
+      Assert.Equal(ColumnType.VIRTUAL_SPACE, row.GetColumn((Int32<TextControlColumn>) 3).Type);
+    }
+
     /// <summary>A typed character goes into the document at the caret, with its change event, and the caret moves past it.</summary>
     [Fact]
     public void TypingInsertsAtTheCaretAndMovesIt()

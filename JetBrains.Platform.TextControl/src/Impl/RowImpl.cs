@@ -92,9 +92,11 @@ namespace JetBrains.TextControl.Impl
 
       var dataIndex = FindDataIndex((int) columnIndex);
       var data = myColumnData[dataIndex];
-      // This casts to int, so a column landing on a non-int entry throws here, unlike
-      // GetDocumentOffset, which returns -1.
-      return new Column(myStartOffset + (int) data + (int) columnIndex - myColumnIndices[dataIndex]);
+      // A column landing on a non-int entry has no document character (GetDocumentOffset gives -1
+      // there), so it is virtual space of a kind the row does not know.
+      if (data is int)
+        return new Column(myStartOffset + (int) data + (int) columnIndex - myColumnIndices[dataIndex]);
+      return new Column(VirtualSpaceType.None);
     }
 
     private int FindDataIndex(int columnIndex)
