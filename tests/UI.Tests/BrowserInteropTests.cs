@@ -21,6 +21,15 @@ namespace UI.Tests
     }
 
     [Fact]
+    public void KeyMessageHasTheNativeMessageLayout()
+    {
+      Assert.Equal(IntPtr.Size, (int) Marshal.OffsetOf(typeof(MSG), "message"));
+      Assert.Equal(2 * IntPtr.Size, (int) Marshal.OffsetOf(typeof(MSG), "wParam"));
+      Assert.Equal(3 * IntPtr.Size, (int) Marshal.OffsetOf(typeof(MSG), "lParam"));
+      Assert.Equal(4 * IntPtr.Size + 4, (int) Marshal.OffsetOf(typeof(MSG), "pt_x"));
+    }
+
+    [Fact]
     public void PreviewAllowsActionsForItsLocalFileOnlyAndLeavesOtherSitesToTheirZone()
     {
       var siteType = typeof(NonSecureWebBrowser).GetNestedType("WebBrowserNonSecureSite", BindingFlags.NonPublic);

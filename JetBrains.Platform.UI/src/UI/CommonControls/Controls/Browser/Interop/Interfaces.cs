@@ -311,11 +311,11 @@ namespace JetBrains.UI.CommonControls.Controls.Browser.Interop
   public struct MSG
   {
     public IntPtr hwnd;
-    public IntPtr lParam;
     public int message;
+    public IntPtr wParam;
+    public IntPtr lParam;
+    public int time;
     public int pt_x;
     public int pt_y;
-    public int time;
-    public IntPtr wParam;
   } 
 }
