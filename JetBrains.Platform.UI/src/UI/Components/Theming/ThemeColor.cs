@@ -24,17 +24,13 @@ namespace JetBrains.UI.Components.Theming
     public static readonly ThemeColor TextBoxBackground = new ThemeColor("TextBoxBackground", Color.White);
     public static readonly ThemeColor ControlLinkText = new ThemeColor("ControlLinkText", Color.Blue);
     public static readonly ThemeColor ControlLinkTextPressed = new ThemeColor("ControlLinkTextPressed", Color.Red);
-    /// <summary>
-    /// Several entries reuse another entry's name string; any lookup keyed by name cannot tell such
-    /// entries apart, so check the name before adding or copying one.
-    /// </summary>
-    public static readonly ThemeColor Highlight = new ThemeColor("ControlLinkTextPressed", SystemColors.Highlight);
-    public static readonly ThemeColor HighlightText = new ThemeColor("ControlLinkTextPressed", SystemColors.HighlightText);
+    public static readonly ThemeColor Highlight = new ThemeColor("Highlight", SystemColors.Highlight);
+    public static readonly ThemeColor HighlightText = new ThemeColor("HighlightText", SystemColors.HighlightText);
     
     // For new controls
     public static readonly ThemeColor Background = new ThemeColor("Background", SystemColors.Window);
     public static readonly ThemeColor Window = new ThemeColor("Window", SystemColors.Window);
-    public static readonly ThemeColor WindowText = new ThemeColor("Window", SystemColors.WindowText);
+    public static readonly ThemeColor WindowText = new ThemeColor("WindowText", SystemColors.WindowText);
     public static readonly ThemeColor DisabledText = new ThemeColor("DisabledText", Color.LightGray);
 
     // ScrollBar (GenericControls)
@@ -44,13 +40,13 @@ namespace JetBrains.UI.Components.Theming
     public static readonly ThemeColor TabStripBackground = new ThemeColor("TabStripBackground", Color.Violet);
 
     // GenericControls.TabStrip.TabStripItem 
-    public static readonly ThemeColor TabStripDisabledBackground = new ThemeColor("TabStripMouseOverBackground", Color.LightYellow);
-    public static readonly ThemeColor TabStripDisabledForeground = new ThemeColor("TabStripMouseOverBackground", Color.White);
-    public static readonly ThemeColor TabStripDisabledBorder = new ThemeColor("TabStripMouseOverBackground", Color.LightYellow);
+    public static readonly ThemeColor TabStripDisabledBackground = new ThemeColor("TabStripDisabledBackground", Color.LightYellow);
+    public static readonly ThemeColor TabStripDisabledForeground = new ThemeColor("TabStripDisabledForeground", Color.White);
+    public static readonly ThemeColor TabStripDisabledBorder = new ThemeColor("TabStripDisabledBorder", Color.LightYellow);
     
     public static readonly ThemeColor TabStripMouseOverBackground = new ThemeColor("TabStripMouseOverBackground", Color.LightYellow);
-    public static readonly ThemeColor TabStripMouseOverForeground = new ThemeColor("TabStripMouseOverBackground", Color.White);
-    public static readonly ThemeColor TabStripMouseOverBorder = new ThemeColor("TabStripMouseOverBackground", Color.LightYellow);
+    public static readonly ThemeColor TabStripMouseOverForeground = new ThemeColor("TabStripMouseOverForeground", Color.White);
+    public static readonly ThemeColor TabStripMouseOverBorder = new ThemeColor("TabStripMouseOverBorder", Color.LightYellow);
     
     public static readonly ThemeColor TabStripItemBackground = new ThemeColor("TabStripItemBackground", Color.Violet);
     public static readonly ThemeColor TabStripItemForeground = new ThemeColor("TabStripItemForeground", Color.YellowGreen);
@@ -58,7 +54,7 @@ namespace JetBrains.UI.Components.Theming
     
     public static readonly ThemeColor TabStripItemActiveBackground = new ThemeColor("TabStripItemActiveBackground", Color.Brown);
     public static readonly ThemeColor TabStripItemActiveForeground = new ThemeColor("TabStripItemActiveForeground", Color.Yellow);
-    public static readonly ThemeColor TabStripItemActiveBorder = new ThemeColor("TabStripItemActiveForeground", Color.Red);
+    public static readonly ThemeColor TabStripItemActiveBorder = new ThemeColor("TabStripItemActiveBorder", Color.Red);
 
     // Toolbar.Toolbar
     public static readonly ThemeColor ToolbarBackgroundGradientBegin = new ThemeColor("ToolbarBackgroundGradientBegin", Color.Green);
@@ -143,9 +139,9 @@ namespace JetBrains.UI.Components.Theming
     public static readonly ThemeColor TooltipBorder = new ThemeColor("TooltipBorder", Color.Red);
 
     public static readonly ThemeColor ToolWindowBackground = new ThemeColor("ToolWindowBackground", Color.IndianRed);
-    public static readonly ThemeColor ToolWindowForeground = new ThemeColor("ToolWindowBackground", Color.Yellow);
-    public static readonly ThemeColor ToolWindowTreeBackground = new ThemeColor("ToolWindowBackground", Color.Orange);
-    public static readonly ThemeColor ToolWindowTreeForeground = new ThemeColor("ToolWindowBackground", Color.Blue);
+    public static readonly ThemeColor ToolWindowForeground = new ThemeColor("ToolWindowForeground", Color.Yellow);
+    public static readonly ThemeColor ToolWindowTreeBackground = new ThemeColor("ToolWindowTreeBackground", Color.Orange);
+    public static readonly ThemeColor ToolWindowTreeForeground = new ThemeColor("ToolWindowTreeForeground", Color.Blue);
     
     public static readonly ThemeColor ToolWindowSelectedActiveTreeItemBackground = new ThemeColor("ToolWindowSelectedActiveTreeItemBackground", Color.DeepPink);
     public static readonly ThemeColor ToolWindowSelectedActiveTreeItemBorder = new ThemeColor("ToolWindowSelectedActiveTreeItemBorder", Color.Green);
@@ -155,7 +151,7 @@ namespace JetBrains.UI.Components.Theming
     public static readonly ThemeColor ToolWindowSelectedInactiveTreeItemBorder = new ThemeColor("ToolWindowSelectedInactiveTreeItemBorder", Color.Aquamarine);
     public static readonly ThemeColor ToolWindowSelectedInactiveTreeItemForeground = new ThemeColor("ToolWindowSelectedInactiveTreeItemForeground", Color.Blue);
 
-    public static readonly ThemeColor DialogFooterBackground = new ThemeColor("DialogFooterForeground", Color.Silver);
+    public static readonly ThemeColor DialogFooterBackground = new ThemeColor("DialogFooterBackground", Color.Silver);
     public static readonly ThemeColor DialogFooterForeground = new ThemeColor("DialogFooterForeground", Color.Black);
     
     //Status Bar
