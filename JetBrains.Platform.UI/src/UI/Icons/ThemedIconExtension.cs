@@ -77,10 +77,10 @@ namespace JetBrains.UI.Icons
       if (propTarget == null)
         throw new ArgumentNullException( "propTarget" );
 
-      // The binding below uses one attached property per element, so a second themed icon on the
-      // same element would overwrite the first.
+      // The binding below uses one attached property per element, so a themed icon on a second
+      // property of the same element would overwrite the first; the same property may take a new icon.
       var thicmanOverride = (DependencyProperty) elemTarget.GetValue(ThemedIconExtensionAppliedProperty);
-      if (thicmanOverride != null)
+      if (thicmanOverride != null && thicmanOverride != propTarget)
       {
         var ex = new InvalidOperationException( string.Format( "The {1} Markup Extension can only be applied to at most one property of an object. Cannot apply to {0} and {2} properties of {3} at the same time.",
           thicmanOverride.Name.QuoteIfNeeded(), "ThemedIconExtension", propTarget.Name.QuoteIfNeeded(), elemTarget.GetType().Name.QuoteIfNeeded() ) );
