@@ -56,6 +56,7 @@ namespace JetBrains.Application.PluginSupport
       }
     }
 
+    private readonly Lifetime myLifetime;
     private readonly IEnumerable<IExceptionReportDataProvider> myExceptionReportDataProviders;
     private readonly ProductSettingsLocation myProductSettingsLocation;
     private readonly IApplicationDescriptor myProduct;
@@ -63,6 +64,7 @@ namespace JetBrains.Application.PluginSupport
     public PluginManager(Lifetime lifetime, IEnumerable<IExceptionReportDataProvider> exceptionReportDataProviders, IApplicationDescriptor applicationDescriptor,
       IProductCommandLine productCommandLine, ProductSettingsLocation productSettingsLocation)
     {
+      myLifetime = lifetime;
       myExceptionReportDataProviders = exceptionReportDataProviders;
       myProductSettingsLocation = productSettingsLocation;
       myProduct = applicationDescriptor;
@@ -112,7 +114,7 @@ namespace JetBrains.Application.PluginSupport
 
     /// <summary>
     /// Load order is roaming, then local, then machine. When titles collide, the earlier folder's
-    /// plugin is added first.
+    /// plugin is kept.
     /// </summary>
     private void LoadPlugins()
     {
@@ -162,13 +164,16 @@ namespace JetBrains.Application.PluginSupport
         }
       }
 
-      // A duplicate is only reported; loading continues and the plugin is still added. The check
-      // compares the folder name with existing titles.
+      // A duplicate is reported and not added. The check compares the folder name with existing
+      // titles.
       if(myPlugins.Any(pl => pl.Presentation.Title == id))
+      {
         MessageBox.ShowError(string.Format("Cannot load the {0} plugin because a plugin with the same name has already been loaded.",
           StringUtil.QuoteIfNeeded(id)));
+        return;
+      }
 
-      var plugin = new Plugin(null, assfiles, null, null, null);
+      var plugin = new Plugin(myLifetime, assfiles, null, null, null);
       myPlugins.Add(plugin);
 
       bool state;
