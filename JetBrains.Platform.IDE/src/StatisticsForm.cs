@@ -220,9 +220,12 @@ namespace JetBrains.IDE
                                      Text = "C&lear",
                                      Margin = new Padding(3, 5, 3, 5)
                                  };
-            // Clear only re-enumerates the statistics into the model; nothing in this handler
-            // resets any counter.
-            clearButton.Click += (_, __) => myModel.Items = Util.Statistics.Enumerate();
+            // Clear resets all statistics, then re-enumerates them into the model.
+            clearButton.Click += (_, __) =>
+                                 {
+                                     Util.Statistics.ClearAll();
+                                     myModel.Items = Util.Statistics.Enumerate();
+                                 };
 
             myBreakpointButton = new Button
                                  {
