@@ -213,7 +213,7 @@ namespace JetBrains.VsIntegration.DocumentModel
       // Runs only for file changes we did not cause ourselves.
       var FileChanged = new Action(() =>
         JetBrains.Util.Special.GeneralUtil.If (
-          isMakingChanges,
+          !isMakingChanges,
           FUpdateForeignLock));
 
       Disposables.AddBracket (
@@ -426,7 +426,7 @@ namespace JetBrains.VsIntegration.DocumentModel
     {
       bool ret = false;
       // Any failure while counting markers reads as "no read-only regions".
-      Logger.Catch (() => ret = myVsTextStream.IsNotNull && myVsTextStream.EnumMarkers_Count (0, 0, MARKERTYPE.MARKER_SYNTAXERROR, ENUMMARKERFLAGS.EM_INCLUDEINVISIBLE | ENUMMARKERFLAGS.EM_ENTIREBUFFER) > 0);
+      Logger.Catch (() => ret = myVsTextStream.IsNotNull && myVsTextStream.EnumMarkers_Count (0, 0, MARKERTYPE.MARKER_READONLY, ENUMMARKERFLAGS.EM_INCLUDEINVISIBLE | ENUMMARKERFLAGS.EM_ENTIREBUFFER) > 0);
       return ret;
     }
 
