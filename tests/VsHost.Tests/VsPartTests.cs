@@ -122,5 +122,17 @@ namespace VsHost.Tests
       buffer.Markers.Add(MARKERTYPE.MARKER_READONLY);
       Assert.True(((IDocumentOperationsHandlerWhidbey) handler).ContainsReadOnlyRegions());
     }
+
+    [Fact]
+    public void ItemTypeGivesTheBuildActionOfAnItemWhoseEnumBuildActionIsNone()
+    {
+      var getBuildAction = typeof(ProjectModelPropertiesBuilder).GetMethod("GetBuildAction", BindingFlags.Static | BindingFlags.NonPublic);
+      Func<string, object> buildAction = itemType => getBuildAction.Invoke(null, new object[] {VSLangProj.prjBuildAction.prjBuildActionNone, itemType});
+      Assert.Equal(BuildAction.XAML_PAGE, buildAction("Page"));
+      Assert.Equal(BuildAction.XAML_RESOURCE, buildAction("Resource"));
+      Assert.Equal(BuildAction.XAML_APPLICATION_DEFINITION, buildAction("ApplicationDefinition"));
+      Assert.Equal(BuildAction.APPX_MANIFEST, buildAction("AppxManifest"));
+      Assert.Equal(BuildAction.NONE, buildAction("None"));
+    }
   }
 }

@@ -101,8 +101,8 @@ namespace JetBrains.VsIntegration.ProjectModel
         if (isMemberItem)
         {
           Property property = properties.TryGetProperty("BuildAction");
-          // A present but unreadable BuildAction falls back to None, while an absent one stays
-          // null so the item type decides.
+          // A present but unreadable BuildAction falls back to None, an absent one stays null;
+          // either way the item type decides.
           var buildAction = (property != null
                                ? property.GetValueSafe(VSLangProj.prjBuildAction.prjBuildActionNone)
                                : (VSLangProj.prjBuildAction?) null);
@@ -164,8 +164,8 @@ namespace JetBrains.VsIntegration.ProjectModel
     }
 
     /// <summary>
-    /// An enum build action wins when it is one of the four mapped values; any other value, or
-    /// null, falls through to the item-type name.
+    /// An enum build action wins when it is Compile, Content or EmbeddedResource; None, any other
+    /// value, or null falls through to the item-type name.
     /// </summary>
     private static BuildAction GetBuildAction(VSLangProj.prjBuildAction? value, string itemType = null)
     {
@@ -173,14 +173,13 @@ namespace JetBrains.VsIntegration.ProjectModel
       {
         switch (value.Value)
         {
-          case VSLangProj.prjBuildAction.prjBuildActionNone: return BuildAction.NONE;
           case VSLangProj.prjBuildAction.prjBuildActionCompile: return BuildAction.COMPILE;
           case VSLangProj.prjBuildAction.prjBuildActionContent: return BuildAction.CONTENT;
           case VSLangProj.prjBuildAction.prjBuildActionEmbeddedResource: return BuildAction.EMBEDDED_RESOURCE;
         }
       }
       // Matching is case-sensitive, which is why both XamlAppDef spellings are listed. A null or
-      // unknown item type yields CUSTOM.
+      // unknown item type yields NONE for an enum None, else UNKNOWN.
       switch (itemType)
       {
         case "Content":
@@ -204,7 +203,7 @@ namespace JetBrains.VsIntegration.ProjectModel
         case "AppxManifest":
           return BuildAction.APPX_MANIFEST;    
       }
-      return BuildAction.UNKNOWN;
+      return value == VSLangProj.prjBuildAction.prjBuildActionNone ? BuildAction.NONE : BuildAction.UNKNOWN;
     }
   }
 }
