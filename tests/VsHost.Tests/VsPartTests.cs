@@ -64,6 +64,27 @@ namespace VsHost.Tests
       public int GetCount(out int pcMarkers) { pcMarkers = myCount; return 0; }
     }
 
+    public sealed class Locks
+    {
+      public ReentrancyGuard ReentrancyGuard { get { return ReentrancyGuard.Current; } }
+    }
+
+    private sealed class TextControl : VsTextControlCommon
+    {
+      private TextControl() : base(null, null, null, null, null, null, null, null, null) { }
+      public override IOleCommandTarget GetVsTextViewOleCommandTarget() { throw new NotSupportedException(); }
+      public override void PushOleCommandFilter(Lifetime lifetime, IOleCommandTarget filter, out IOleCommandTarget callnext) { throw new NotSupportedException(); }
+      public override void SyncToVsGuarded() { }
+      protected override IVsCompoundAction GetVsTextViewCompoundAction() { return null; }
+      public override void FillVirtualSpaceUntilCaret() { }
+      protected override object Execute(IChangeMap changeMap) { return null; }
+      public override ITextControlCaret Caret { get { throw new NotSupportedException(); } }
+      public override ITextControlCoords Coords { get { throw new NotSupportedException(); } }
+      public override ITextControlScrolling Scrolling { get { throw new NotSupportedException(); } }
+      public override ITextControlSelection Selection { get { throw new NotSupportedException(); } }
+      public override ITextControlWindow Window { get { throw new NotSupportedException(); } }
+    }
+
     private static T Bare<T>()
     {
       return (T) FormatterServices.GetUninitializedObject(typeof(T));
@@ -133,6 +154,22 @@ namespace VsHost.Tests
       Assert.Equal(BuildAction.XAML_APPLICATION_DEFINITION, buildAction("ApplicationDefinition"));
       Assert.Equal(BuildAction.APPX_MANIFEST, buildAction("AppxManifest"));
       Assert.Equal(BuildAction.NONE, buildAction("None"));
+    }
+
+    [Fact]
+    public void TextControlIsNotYetDisposedWhileItsBeforeDisposeRuns()
+    {
+      var control = Bare<TextControl>();
+      Set(control, "Lifetime", NewLifetime());
+      Set(control, "DisposablesUnguarded", NewLifetime());
+      Set(control, "myIsDisposedUnguarded", new Property<bool>("IsDisposedUnguarded"));
+      Set(control, "myLocks", new Service("shell locks", new Locks(), typeof(IShellLocks)).GetTransparentProxy());
+      Call(control, typeof(VsTextControlCommon), "Init_Disposes");
+      bool? disposedThen = null;
+      control.BeforeDispose += (sender, args) => disposedThen = control.IsDisposed;
+      control.Dispose();
+      Assert.Equal(false, disposedThen);
+      Assert.True(control.IsDisposed);
     }
   }
 }

@@ -361,10 +361,10 @@ namespace JetBrains.VsIntegration.TextControl
 
     private void Init_Disposes()
     {
-      // Lifetime actions registered here fire BeforeDispose and then set myIsDisposed when
-      // Lifetime terminates, so the event handlers still see IsDisposed as false.
-      Lifetime.AddAction(() => BeforeDispose(this, new EventArgs<ITextControl>(this)));
+      // Lifetime actions run in reverse order when Lifetime terminates: BeforeDispose fires and
+      // then myIsDisposed is set, so the event handlers still see IsDisposed as false.
       Lifetime.AddAction(() => myIsDisposed = true);
+      Lifetime.AddAction(() => BeforeDispose(this, new EventArgs<ITextControl>(this)));
 
       // Nesting DisposablesUnguarded inside Lifetime means terminating Lifetime also terminates
       // the unguarded one, and the action above terminates Lifetime in return, so either can start
