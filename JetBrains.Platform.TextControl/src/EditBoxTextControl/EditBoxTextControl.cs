@@ -130,14 +130,14 @@ namespace JetBrains.TextControl.EditBoxTextControl
 
     private void Init_Disposes()
     {
-      // Actions run in the order added: BeforeDispose is raised while IsDisposed is still false,
+      // Actions run in reverse order: BeforeDispose is raised while IsDisposed is still false,
       // and then the flag is set.
+      Lifetime.AddAction(() => myIsDisposed = true);
       Lifetime.AddAction(() =>
         {
           var handler = BeforeDispose;
           if (handler != null) handler(this, new EventArgs <ITextControl>(this));
         });
-      Lifetime.AddAction(() => myIsDisposed = true);
     }
 
     public bool IsPositionInTextView(ITextControlPos position)
