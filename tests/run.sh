@@ -12,7 +12,8 @@ if [ -n "$need" ]; then
 fi
 export MONO_IOMAP=all
 dotnet build Program.sln -nologo -v q
-xvfb-run -a dotnet test Program.sln --no-build -nologo
+# a test that hangs is ended after 10 minutes and named, so that the run fails instead of waiting for it
+xvfb-run -a dotnet test Program.sln --no-build -nologo --blame-hang-timeout 10m --blame-hang-dump-type none
 # 027's NUnit tests under Debian's NUnit 2.6 console. Left out of the run: the stack-trace lexer and parser fixtures,
 # whose test data files (StackTrace/*.txt and their gold files) the first commit lacks, and TestDirectoryScanner.Smoke
 # (it lays out its folders through FileSystemPath's Windows path rules).

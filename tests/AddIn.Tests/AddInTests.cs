@@ -39,8 +39,13 @@ namespace AddIn.Tests
       {
         using (var process = Process.Start(start))
         {
-          var output = process.StandardOutput.ReadToEnd();
-          Assert.True(process.WaitForExit(300000), "The host did not end.");
+          var read = process.StandardOutput.ReadToEndAsync();
+          bool ended = process.WaitForExit(300000);
+          // a host that hangs is ended, so that its test fails instead of waiting for it
+          if (!ended)
+            process.Kill();
+          var output = read.Result;
+          Assert.True(ended, "The host did not end:\n" + output);
           Assert.True(process.ExitCode == 0, "The host ended with " + process.ExitCode + ":\n" + output);
           host = output.Split('\n').Select(line => line.TrimEnd('\r')).ToArray();
         }

@@ -47,8 +47,13 @@ namespace Coverage.Tests
       {
         using (var process = Process.Start(start))
         {
-          var output = process.StandardOutput.ReadToEnd();
-          Assert.True(process.WaitForExit(300000) && process.ExitCode == 0, output);
+          var read = process.StandardOutput.ReadToEndAsync();
+          bool ended = process.WaitForExit(300000);
+          // a host that hangs is ended, so that its test fails instead of waiting for it
+          if (!ended)
+            process.Kill();
+          var output = read.Result;
+          Assert.True(ended && process.ExitCode == 0, output);
           return output.Split('\n').Concat(File.ReadAllLines(logFile)).ToArray();
         }
       }

@@ -36,7 +36,7 @@ namespace RsIntegration.Tests
         "    public void Helper() { }\n  }\n}\n");
       var logFile = Path.Combine(temp, "synelio.log");
       var args = new[] {"VisualStudioHost.exe", "JetBrains.SyneLio.VsPackage.dll", "JetBrains.SyneLio.Product.VisualStudio.Customization.SyneLioVsPackage",
-        productPackage, "/Package:RsIntegration.Tests.dll|RsIntegration.Tests.JobsPackage", Path.Combine(temp, "Calc.sln"), "/MessageLoop:10",
+        productPackage, "/Package:RsIntegration.Tests.dll|RsIntegration.Tests.JobsPackage", Path.Combine(temp, "Calc.sln"), "/MessageLoop:20",
         "/SyneLio.LogFile:" + logFile};
       var start = new ProcessStartInfo("mono", string.Join(" ", args)) {WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true};
       // the add-in's settings (the integration's stored Enabled among them) and per-user state of this run only
@@ -46,8 +46,13 @@ namespace RsIntegration.Tests
       {
         using (var process = Process.Start(start))
         {
-          var output = process.StandardOutput.ReadToEnd();
-          Assert.True(process.WaitForExit(300000), "The host did not end.");
+          var read = process.StandardOutput.ReadToEndAsync();
+          bool ended = process.WaitForExit(300000);
+          // a host that hangs is ended, so that its test fails instead of waiting for it
+          if (!ended)
+            process.Kill();
+          var output = read.Result;
+          Assert.True(ended, "The host did not end:\n" + output);
           Assert.True(process.ExitCode == 0, "The host ended with " + process.ExitCode + ":\n" + output);
           var log = File.ReadAllLines(logFile).Select(line => line.Contains(": Thread:") ? line.Substring(line.IndexOf(": ", line.IndexOf(": Thread:") + 2) + 2) : line);
           return Tuple.Create(output.Split('\n').Select(line => line.TrimEnd('\r')).ToArray(), log.ToArray());

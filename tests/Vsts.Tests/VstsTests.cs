@@ -38,7 +38,7 @@ namespace Vsts.Tests
       File.WriteAllText(solution, "Microsoft Visual Studio Solution File, Format Version 12.00\n# Visual Studio 2012\nGlobal\nEndGlobal\n");
       var start = new ProcessStartInfo("mono", string.Join(" ", new[] {"VisualStudioHost.exe", "JetBrains.SyneLio.VsPackage.dll",
         "JetBrains.SyneLio.Product.VisualStudio.Customization.SyneLioVsPackage", "\"/Package:Vsts.Tests.dll|Vsts.Tests.TfsDriver\"", solution,
-        "/TfsJob:" + job, "/TfsData:" + Path.Combine(root, "data"), "/MessageLoop:10", "/SyneLio.LogFile:" + Path.Combine(root, "log.txt")}.Concat(args)))
+        "/TfsJob:" + job, "/TfsData:" + Path.Combine(root, "data"), "/MessageLoop:20", "/SyneLio.LogFile:" + Path.Combine(root, "log.txt")}.Concat(args)))
       {
         WorkingDirectory = Dir,
         UseShellExecute = false,
@@ -54,9 +54,14 @@ namespace Vsts.Tests
         using (var process = Process.Start(start))
         {
           var error = process.StandardError.ReadToEndAsync();
-          var output = process.StandardOutput.ReadToEnd();
+          var read = process.StandardOutput.ReadToEndAsync();
+          bool ended = process.WaitForExit(300000);
+          // a host that hangs is ended, so that its test fails instead of waiting for it
+          if (!ended)
+            process.Kill();
+          var output = read.Result;
           errors = error.Result;
-          Assert.True(process.WaitForExit(300000), "The host did not end.");
+          Assert.True(ended, "The host did not end:\n" + output);
           Assert.True(process.ExitCode == 0, "The host ended with " + process.ExitCode + ":\n" + output);
           var lines = output.Split('\n').Where(line => line.StartsWith("[tfs] ")).Select(line => line.Substring(6).TrimEnd('\r')).ToArray();
           Assert.True(lines.Length > 1 && !lines.Any(line => line.StartsWith("failed")), output);
